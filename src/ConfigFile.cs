@@ -1,0 +1,371 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+//-------------------------------------------------
+public sealed class ConfigFile
+{
+  public string ConfigPath;
+
+  public ProtocolMessage Settings;
+
+  public bool IsLoaded;
+
+  //
+  //  PUBLIC INTERFACE
+  //
+
+  //--------------------------------------------------
+  public ConfigFile()
+  {
+    // BaseDirectory normally ends in a separator, so appending the name puts the config file next
+    // to the program.
+    ConfigPath = StringTable.Get(-23635657);
+    string folder = AppDomain.CurrentDomain.BaseDirectory;
+    ConfigPath = folder + ConfigPath;
+
+    // These defaults stay in force for every field the file does not supply, and also when Load
+    // fails before reaching a field.
+    Settings = default(ProtocolMessage);
+    Settings.Device.Display.Count = 1;
+    Settings.Device.Display.Option2 = true;
+    Settings.Device.Display.Option3 = true;
+    Settings.Device.Display.Option4 = true;
+    Settings.Device.Visible = true;
+    Settings.Status.Legend = ChartLegend.Parity;
+    Settings.Status.CorrectErrors = true;
+    Settings.Label.Folder = folder;
+    // -1 marks an unset position, the same value Load stores when a position does not parse as an
+    // integer.
+    Settings.Span.Start = -1;
+    Settings.Span.End = -1;
+  }
+
+  //--------------------------------------------------
+  public string GetDirectory(string filepath)
+  {
+    string part = filepath;
+
+    // Scans from the second-to-last character, so a trailing backslash is ignored and the one
+    // before it is cut. Example: "C:\x\y.xml" gives "C:\x", and "C:\a\b\" gives "C:\a". Index 0 is
+    // never checked. Strings of two characters or fewer, or with no backslash, come back
+    // unchanged.
+    if (part.Length > 2)
+      // Work from the far end towards the beginning of the string
+      for (int index = part.Length-2; index > 0; index--)
+        // Check for '\' directory separators
+        if (part[index] == '\\')
+        {
+          part = part.Remove(index);
+          // Setting the index to -1 ends the loop, so only the last separator found is cut.
+          index = -1;
+        }
+     return part;
+  }
+
+  //--------------------------------------------------
+  public bool Load()
+  {
+    // Cleared first so that any failed load leaves IsLoaded false.
+    IsLoaded = false;
+
+    XmlReader reader;
+    try
+    {
+      reader = XmlReader.Create(ConfigPath);
+    }
+    catch (Exception)
+    {
+      // If the reader cannot be created, nothing is read and the constructor defaults remain.
+      return false;
+    }
+
+    // Section variable
+    int section = 0;
+    // Element string
+    string str = String.Empty;
+    // integer value
+    int num = 0;
+    string assist_str = String.Empty;
+    string value_str = String.Empty;
+
+    try
+    {
+      // Read Values from Xml elements
+      while (reader.Read())
+      {
+        if (reader.IsStartElement())
+        {
+          // Set data returned to trimmed lowercase for comparison
+          str = reader.Name.Trim().ToLower();
+
+          // Depth gives the meaning. The root at 0 must be "settings". Names at 1 choose a
+          // section, names at 2 are values in it, and names at 3 are values in a nested group.
+          switch (reader.Depth)
+          {
+            case 0:
+              if (str != "settings")
+              {
+                reader.Close();
+                return false;
+              }
+              break;
+            case 1:
+              // Section codes are spaced by ten so that adding 5 can mark a nested group. An
+              // unknown name here keeps the previous section number.
+              switch (str)
+              {
+                case "checksum":
+                  section = 10;
+                  break;
+                case "colours":
+                  section = 20;
+                  break;
+                case "settings":
+                  section = 30;
+                  break;
+                case "waveform":
+                  section = 40;
+                  break;
+                case "zoom":
+                  section = 50;
+                  break;
+              }
+              break;
+            case 2:
+              if (str == "x_position")
+              {
+                if (section == 50)
+                {
+                  // Non-numeric or empty text becomes -1, the same "unset" value the constructor
+                  // uses.
+                  if (!int.TryParse(reader.ReadString(), out num))
+                    num = -1;
+                  Settings.Span.Start = num;
+                }
+              }
+              else if (str == "y_position")
+              {
+                if (section == 50)
+                {
+                  if (!int.TryParse(reader.ReadString(), out num))
+                    num = -1;
+                  Settings.Span.End = num;
+                }
+              }
+              else if (str == StringTable.Get(-23635458))
+              {
+                // Moves into the nested group. Depth-3 values are applied only at 25, which means
+                // this element sat inside section 20.
+                section += 5;
+              }
+              else if (str == "subfolder")
+              {
+                // The section holds a single code, so at most one of these reads runs and consumes
+                // the element text.
+                if (section == 10)
+                  Settings.Header.Folder = reader.ReadString();
+                if (section == 20)
+                  Settings.Device.Folder = reader.ReadString();
+                if (section == 40)
+                  Settings.Label.Folder = reader.ReadString();
+              }
+              else if (str == StringTable.Get(-23635514))
+              {
+                if (section == 20)
+                  Settings.Device.Enabled = (reader.ReadString().ToLower() == "on");
+              }
+              else if (str == "errordetection")
+              {
+                if (section == 30)
+                {
+                  assist_str = reader.ReadString().ToLower();
+                  // An unrecognised value leaves Legend unchanged.
+                  if (assist_str == "checksum")
+                    Settings.Status.Legend = ChartLegend.Checksum;
+                  else if (assist_str == "none")
+                    Settings.Status.Legend = ChartLegend.None;
+                  else if (assist_str == StringTable.Get(-23635346))
+                    Settings.Status.Legend = ChartLegend.Parity;
+                }
+              }
+              else if (str == "correcterror")
+              {
+                if (section == 30)
+                  Settings.Status.CorrectErrors = (reader.ReadString().ToLower() == "on");
+              }
+              else if (str == "showstatus")
+              {
+                if (section == 30)
+                  Settings.Status.ShowStatus = (reader.ReadString().ToLower() == "on");
+              }
+              break;
+            case 3:
+              // get value from the reader
+              value_str = reader.ReadString();
+
+              // Trim and convert to lowercase for comparisons
+              assist_str = value_str.Trim().ToLower();
+
+              if (str == StringTable.Get(-23635392))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Option1 = (assist_str == "on");
+              }
+              else if (str == StringTable.Get(-23635383))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Option2 = (assist_str == "on");
+              }
+              else if (str == StringTable.Get(-23635275))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Option3 = (assist_str == "on");
+              }
+              else if (str == StringTable.Get(-23635296))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Option4 = (assist_str == "on");
+              }
+              else if (str == StringTable.Get(-23635285))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Option5 = (assist_str == "on");
+              }
+              else if (str == StringTable.Get(-23635304))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Caption = value_str;
+              }
+              else if (str == StringTable.Get(-23635317))
+              {
+                if (section == 25)
+                  Settings.Device.Display.Option6 = (assist_str == "on");
+              }
+              else if (str == StringTable.Get(-23635209))
+              {
+                if (section == 25)
+                {
+                  num = 0;
+                  // Count keeps its previous value when the text is not an integer.
+                  if (int.TryParse(value_str, out num))
+                    Settings.Device.Display.Count = num;
+                }
+              }
+              break;
+            default:
+              break;
+          }
+        }
+      }
+    }
+    catch (Exception)
+    {
+      // Any XML error closes the reader and reports failure. Fields assigned before the error keep
+      // their new values.
+      reader.Close();
+      return false;
+    }
+    reader.Close();
+    IsLoaded = true;
+    return true;
+  }
+
+  //--------------------------------------------------
+  public bool Save()
+  {
+    XmlWriterSettings settings = new XmlWriterSettings();
+    settings.NewLineOnAttributes = true;
+    settings.Indent = true;
+
+    XmlWriter writer;
+    try
+    {
+      // Creating the writer replaces any existing file at ConfigPath.
+      writer = XmlWriter.Create(ConfigPath, settings);
+    }
+    catch
+    {
+      return false;
+    }
+
+    try
+    {
+
+      writer.WriteStartDocument();
+
+      // <settings>
+      writer.WriteStartElement("settings");
+
+      // <checksum>
+      writer.WriteStartElement("checksum");
+      // Any Legend other than Checksum or None is written as "Parity".
+      string check = "Parity";
+      if (Settings.Status.Legend == ChartLegend.Checksum)
+        check = "checksum";
+      if (Settings.Status.Legend == ChartLegend.None)
+        check = "none";
+      writer.WriteElementString("errordetection", check);
+      check = "off";
+      if (Settings.Status.CorrectErrors)
+        check = "on";
+      writer.WriteElementString("correcterror", check);
+      check = "off";
+      if (Settings.Status.ShowStatus)
+        check = "on";
+      writer.WriteElementString("showstatus", check);
+      writer.WriteEndElement();
+
+      // <casesdir>
+      writer.WriteStartElement("casesdir");
+      writer.WriteElementString("subfolder", Settings.Header.Folder);
+      writer.WriteEndElement();
+
+      // <main_windowpos>
+      writer.WriteStartElement("main_windowpos");
+      // With the "#" format, zero is written as an empty string, which Load reads back as -1. For
+      // example, 120 is written as "120" and -1 as "-1".
+      writer.WriteElementString("x_position", String.Format("{0:#}", Settings.Span.Start));
+      writer.WriteElementString("y_position", String.Format("{0:#}", Settings.Span.End));
+      writer.WriteEndElement();
+
+      // <filelocation>
+      writer.WriteStartElement("filelocation");
+      writer.WriteElementString("subfolder", Settings.Label.Folder);
+      writer.WriteEndElement();
+
+      // <lastpanel_position>
+      writer.WriteStartElement("lastpanel_position");
+      writer.WriteElementString("subfolder", Settings.Device.Folder);
+      writer.WriteElementString("color", Settings.Device.Enabled.ToString());
+
+      // <size>
+      writer.WriteStartElement("size");
+      writer.WriteElementString(StringTable.Get(-23634907), Settings.Device.Display.Option1.ToString());
+      writer.WriteElementString(StringTable.Get(-23634898), Settings.Device.Display.Option2.ToString());
+      writer.WriteElementString(StringTable.Get(-23634918), Settings.Device.Display.Option3.ToString());
+      writer.WriteElementString(StringTable.Get(-23634939), Settings.Device.Display.Option4.ToString());
+      writer.WriteElementString(StringTable.Get(-23634832), Settings.Device.Display.Option5.ToString());
+      writer.WriteElementString(StringTable.Get(-23634819), Settings.Device.Display.Caption);
+      writer.WriteElementString(StringTable.Get(-23634864), Settings.Device.Display.Option6.ToString());
+      writer.WriteElementString(StringTable.Get(-23634852), Settings.Device.Display.Count.ToString());
+      writer.WriteEndElement();
+
+      // WriteEndDocument also closes every element still open, including the outer ones.
+      writer.WriteEndDocument();
+
+      writer.Flush();
+      writer.Close();
+    }
+    catch (Exception)
+    {
+      // On failure the file may already be partly written.
+      return false;
+    }
+
+    return true;
+  }
+
+
+//-------------------------------------------------
+}

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+
+#region Public Classes
+#region Frame Codec Class
+  /// <summary>
+  /// Frame layout: FrameStart, id, data, sum low, sum high, FrameStart, FrameEnd. A FrameStart
+  /// inside the data or sum is doubled.
+  /// </summary>
+  public sealed class FrameCodec
+  {
+    /// <summary>
+    /// Static, so every FrameCodec instance shares this decoder state.
+    /// </summary>
+    private static int bState = 0;
+    private ushort uControlSum;
+    private ushort uRxCheckSum;
+    private byte bLastByte;
+
+    public byte FrameStart = 0xC4;
+    public byte FrameEnd = 0x11;
+    public Frame CurrentFrame = new Frame();
+
+    public FrameCodec()
+    {
+    }
+
+    public byte[] Encode(byte id, List<byte> data)
+    {
+      byte[] bytes = new byte[data.Count];
+      data.CopyTo(bytes);
+      return Encode(id, bytes);
+    }
+
+    /// <summary>
+    /// The sum is id plus data modulo 65536. Example: id 0x01 with data {0xC4} encodes as C4 01 C4
+    /// C4 C5 00 C4 11.
+    /// </summary>
+    public byte[] Encode(byte id, byte[] data)
+    {
+      List<byte> output = new List<byte>(data.Length + 8);
+      output.Add(FrameStart);
+      output.Add(id);
+      ushort checkSum = id;
+      for (int i = 0; i < data.Length; i++)
+      {
+        output.Add(data[i]);
+        checkSum += data[i];
+        if (data[i] == FrameStart)
+          output.Add(FrameStart);
+      }
+      byte sumByte = (byte)checkSum;
+      output.Add(sumByte);
+      if (sumByte == FrameStart)
+        output.Add(FrameStart);
+      sumByte = (byte)(checkSum >> 8);
+      output.Add(sumByte);
+      if (sumByte == FrameStart)
+        output.Add(FrameStart);
+      output.Add(FrameStart);
+      output.Add(FrameEnd);
+      byte[] result = new byte[output.Count];
+      output.CopyTo(result);
+      return result;
+    }
+
+    public byte[] EncodeFrame(Frame frame)
+    {
+      return Encode(frame.us, frame.ut);
+    }
+
+    public void Reset()
+    {
+      CurrentFrame.us = 0;
+      CurrentFrame.ut.Clear();
+      CurrentFrame.uu = 0;
+      bState = 0;
+    }
+
+    /// <summary>
+    /// Returns the id of a completed frame whose sum matches, and otherwise 0, so an id of 0 looks
+    /// like no frame.
+    /// </summary>
+    public byte DecodeByte(byte InByte)
+    {
+      switch (bState)
+      {
+        case 0:
+          if (InByte == FrameStart)
+          {
+            bState = 1;
+            return 0;
+          }
+          else if (bLastByte != 0x00)
+          {
+            CurrentFrame.ut.Add(InByte);
+            uRxCheckSum += InByte;
+          }
+          break;
+        // After FrameStart, a doubled start is a literal and FrameEnd closes the frame. Any other
+        // byte opens a new frame with that byte as id and seeds the sum with it.
+        case 1:
+          bState = 0;
+          if (InByte == FrameStart)
+          {
+            CurrentFrame.ut.Add(InByte);
+            uRxCheckSum += InByte;
+            return 0;
+          }
+          else if (InByte == FrameEnd)
+          {
+            if (CurrentFrame.ut.Count < 2)
+            {
+              bLastByte = 0;
+              return 0;
+            }
+
+            uControlSum = CurrentFrame.ut[CurrentFrame.ut.Count - 1];
+            uControlSum <<= 8;
+            uControlSum += CurrentFrame.ut[CurrentFrame.ut.Count - 2];
+            // The two trailing sum bytes were added to the running sum and are taken out before
+            // comparing.
+            uRxCheckSum -= CurrentFrame.ut[CurrentFrame.ut.Count - 1];
+            uRxCheckSum -= CurrentFrame.ut[CurrentFrame.ut.Count - 2];
+
+            if (uRxCheckSum != uControlSum)
+            {
+              bLastByte = 0;
+              return 0;
+            }
+
+            CurrentFrame.ut.RemoveAt(CurrentFrame.ut.Count - 1);
+            CurrentFrame.ut.RemoveAt(CurrentFrame.ut.Count - 1);
+
+            CurrentFrame.us = bLastByte;
+            return CurrentFrame.us;
+          }
+          else
+          {
+            CurrentFrame.us = 0;
+            bLastByte = InByte;
+            CurrentFrame.ut.Clear();
+            uRxCheckSum = InByte;
+          }
+          break;
+      }
+      return 0;
+    }
+
+    /// <summary>
+    /// Resets first, then returns the first nonzero id other than FrameStart, or 0.
+    /// </summary>
+    public byte DecodeBytes(List<byte> LS)
+    {
+      byte returnByte = 0;
+      this.Reset();
+      for (int i = 0; i < LS.Count; i++)
+      {
+        returnByte = DecodeByte(LS[i]);
+        if (returnByte != 0 && returnByte != FrameStart)
+        {
+          return returnByte;
+        }
+      }
+      return 0;
+    }
+  }
+#endregion
+#endregion

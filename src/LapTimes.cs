@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+
+//-------------------------------------------------
+public sealed class LapTimes : ICloneable
+{
+  public int Number;
+
+  public string Name;
+
+  public string Note;
+
+  public List<RecordingSession> Laps;
+
+  public float ScaleX;
+
+  public float ScaleY;
+
+  public int Columns;
+
+  public int Rows;
+
+  public float MarginX;
+
+  public float MarginY;
+
+  public int FastestLapIndex;
+
+  public int SlowestLapIndex;
+
+  public bool IsComputed;
+
+  //--------------------------------------------------
+  public LapTimes()
+  {
+    Number = 0;
+    Name = String.Empty;
+    Laps = new List<RecordingSession>(1);
+    FastestLapIndex = -1;
+    SlowestLapIndex = -1;
+  }
+
+  //--------------------------------------------------
+  public bool ComputeLapDeltas()
+  {
+    if (Laps == null)
+      return false;
+    // The first and last laps are excluded, so at least three laps are needed. When the method
+    // returns false, both indexes keep their previous values.
+    if (Laps.Count < 3)
+      return false;
+
+    // Lap 1 seeds both searches, even when its EndTime is zero.
+    FastestLapIndex = 1;
+    SlowestLapIndex = 1;
+
+    // First and last laps are left out of the comparison
+    for (int index = 1; index < Laps.Count - 1; index++)
+    {
+      // Laps with a zero or negative EndTime are treated as unrecorded and skipped.
+      if (Laps[index].EndTime.TotalMilliseconds > 0)
+      {
+        if (Laps[index].EndTime > Laps[SlowestLapIndex].EndTime)
+          SlowestLapIndex = index;
+        if (Laps[index].EndTime < Laps[FastestLapIndex].EndTime)
+          FastestLapIndex = index;
+      }
+    }
+
+    // Each lap is compared with the fastest. For a fastest lap of 60 s, a 62.5 s lap gets 2.5 s.
+    // The first and last laps can come out negative.
+    for (int index = 0; index < Laps.Count; index++)
+      Laps[index].Elapsed = Laps[index].EndTime.Subtract(Laps[FastestLapIndex].EndTime);
+
+    return true;
+  }
+
+  //--------------------------------------------------
+  public object Clone()
+  {
+    // This is a shallow copy: the clone shares the same Laps list.
+    return MemberwiseClone();
+  }
+}

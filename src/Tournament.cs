@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+
+public struct Priority : IComparable
+{
+    public int Rank;
+    public List<LapPoints> Lanes;
+
+    public Priority(int seed)
+    {
+        this.Rank = seed;
+        this.Lanes = new List<LapPoints>(8);
+        for (int i = 0; i < this.Lanes.Count; i++)
+        {
+            this.Lanes[i] = new LapPoints(1);
+        }
+    }
+
+    #region IComparable Members
+
+    /// <summary>
+    /// Orders by Rank alone, lower Rank first, and ignores Lanes. An argument that is not a
+    /// Priority, null included, throws on the cast.
+    /// </summary>
+    public int CompareTo(object obj)
+    {
+        Priority other = (Priority)obj;
+        if (other.Rank < this.Rank)
+        {
+            return 1;
+        }
+        if (other.Rank > this.Rank)
+        {
+            return -1;
+        }
+        return 0;
+    }
+
+    #endregion
+}
+
+public struct Snapshot : ICloneable
+{
+    public bool Enabled;
+    public int Level;
+    public int Lives;
+    public int Score;
+    public int Combo;
+    public int Kills;
+    public int Misses;
+    public int Bonus;
+    public int Penalty;
+    public float Rate;
+    public float Scale;
+    public TimeSpan Elapsed;
+    public TimeSpan Offset;
+
+    public void SetRate(float pd)
+    {
+        this.Rate = pd;
+    }
+
+    public void SetScale(float re)
+    {
+        this.Scale = re;
+    }
+
+    public object Clone()
+    {
+        // Returns a boxed copy of all fields. Every field is a value type, so the copy shares
+        // nothing with the original.
+        return base.MemberwiseClone();
+    }
+}
