@@ -51,7 +51,7 @@ public sealed class BearingForm : Form {
 		cancelButton.Click += new EventHandler(OnCancelClick);
 		okButton.Click += new EventHandler(OnOkClick);
 
-		culture = new CultureInfo(StringTable.wp(-23638367));
+		culture = CultureInfo.InvariantCulture;
 	}
 	protected override void Dispose( bool disposing ) {
 		if( disposing && components != null ) {

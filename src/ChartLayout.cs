@@ -5,17 +5,17 @@
   /// </summary>
   public sealed class ChartLayout
   {
-    public int Left;
-    public int Top;
-    public int Right;
-    public int Bottom;
-    public int Step;
-    public int Scale;
-    public bool IsSelected;
-    public int Position;
-    public int Length;
+    public int Year;
+    public int Month;
+    public int Day;
+    public int Hour;
+    public int Minute;
+    public int Second;
+    public bool IsSelectable;
+    public int Kind;
+    public int Size;
     public int Id;
-    public bool IsLocked;
+    public bool UsesMiles;
     public bool IsHidden;
 
     public ChartLayout()

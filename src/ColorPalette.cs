@@ -27,4 +27,44 @@ internal sealed partial class ColorPalette
         AddColorPair(255, 140, 230, 175, 36, 175);
         AddColorPair(125, 250, 250, 0, 196, 196);
     }
+
+    public void AddColorPair(int r1, int g1, int b1, int r2, int g2, int b2)
+    {
+        primaryColors.Add(Color.FromArgb(r1, g1, b1));
+        secondaryColors.Add(Color.FromArgb(r2, g2, b2));
+    }
+
+    /// <summary>
+    /// The getters share one position: true peeks the current pair, false returns it and moves on
+    /// to the next, wrapping after the last.
+    /// </summary>
+    public Color TrackColor(bool peek)
+    {
+        return Next(primaryColors, peek);
+    }
+
+    public Color LapColor(bool peek)
+    {
+        return Next(secondaryColors, peek);
+    }
+
+    public Color MarkerColor(bool peek)
+    {
+        return Next(secondaryColors, peek);
+    }
+
+    public void Reset()
+    {
+        nextIndex = 0;
+    }
+
+    private Color Next(List<Color> colors, bool peek)
+    {
+        Color color = colors[nextIndex % colors.Count];
+        if (!peek)
+        {
+            nextIndex = (nextIndex + 1) % colors.Count;
+        }
+        return color;
+    }
 }

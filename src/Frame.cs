@@ -3,16 +3,16 @@ using System.Collections.Generic;
 
 public sealed class Frame : ICloneable
 {
-    public byte Mode;
-    public byte Channel;
-    public List<byte> Payload = new List<byte>(8192);
+    public byte us;
+    public byte uu;
+    public List<byte> ut = new List<byte>(8192);
 
     public Frame()
     {
     }
 
     /// <summary>
-    /// Shallow copy: the clone shares Payload with the original.
+    /// Shallow copy: the clone shares ut with the original.
     /// </summary>
     public object Clone()
     {

@@ -217,7 +217,7 @@ public sealed class ItemListPanel : System.Windows.Forms.UserControl
         }
     }
 
-    public void SetItemState(int row, bool isVisible)
+    public void SetItemVisible(int row, bool isVisible)
     {
         // The flag is inverted: a visible row is set not expanded. An invalid row index throws.
         items[row].SetExpanded(!isVisible);
@@ -231,7 +231,7 @@ public sealed class ItemListPanel : System.Windows.Forms.UserControl
         }
     }
 
-    public void SetAllItemFlags(int col, bool checkClearStatus)
+    public void SetEditing(int col, bool checkClearStatus)
     {
         for (int rowIndex = 0; rowIndex < items.Count; rowIndex++)
         {
@@ -239,7 +239,7 @@ public sealed class ItemListPanel : System.Windows.Forms.UserControl
         }
     }
 
-    public void ApplyScale(bool setToBigSize)
+    public void SetMetric(bool setToBigSize)
     {
         for (int rowIndex = 0; rowIndex < items.Count; rowIndex++)
         {

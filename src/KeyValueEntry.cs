@@ -2,11 +2,11 @@ using System.Collections.Generic;
 
 public sealed class KeyValueEntry
 {
-    public string Title = string.Empty;
+    public string uv = string.Empty;
     /// <summary>
-    /// Title starts empty, not null. 32 is initial capacity, not a limit.
+    /// uv starts empty, not null. 32 is initial capacity, not a limit.
     /// </summary>
-    public List<string> Tags = new List<string>(32);
+    public List<string> uw = new List<string>(32);
 
     public KeyValueEntry()
     {

@@ -15,7 +15,7 @@ public sealed partial class MainForm : Form
     private bool showExtraMenuItems;
 
     private TrackLog loadedTrack;
-    private Timeline timeline;
+    private ItemListPanel timeline;
     private ColorPalette palette;
     private RaceChartView chartView;
     private VersionInfo versionInfo;
@@ -170,7 +170,7 @@ public sealed partial class MainForm : Form
         {
             legend = config.Settings.Display.Legend;
         }
-        numberCulture = new CultureInfo(StringTable.Get(-23638367));
+        numberCulture = CultureInfo.InvariantCulture;
 
         openMenuItem.Click += new EventHandler(OpenFiles);
         unloadMenuItem.Click += new EventHandler(UnloadAll);
@@ -204,12 +204,12 @@ public sealed partial class MainForm : Form
         statusPoller.LastMessage = versionInfo.GetProductName();
         statusPoller.LowerLimit = versionInfo.GetBuildNumber();
         statusPoller.Settings = config;
-        statusPoller.Events.Raised += new SessionHandler(HandleCommand);
+        statusPoller.Events.EventSink += new SessionHandler(HandleCommand);
 
         overviewHeight = overviewPictureBox.Height;
         chartView = new RaceChartView();
         chartView.Display = config;
-        chartView.Notifier.Raised += new SessionHandler(HandleCommand);
+        chartView.Notifier.EventSink += new SessionHandler(HandleCommand);
 
         mapPictureBox.MouseDown += new MouseEventHandler(mapPictureBox_MouseDown);
         mapPictureBox.MouseMove += new MouseEventHandler(mapPictureBox_MouseMove);
@@ -243,9 +243,9 @@ public sealed partial class MainForm : Form
         FormClosing += new FormClosingEventHandler(MainForm_FormClosing);
 
         // The timeline sits just below the overview.
-        timeline = new Timeline(new Point(0, 24 + overviewPictureBox.Height), new Size(overviewPictureBox.Width, 50));
-        timeline.State = state;
-        timeline.Events.Raised += new SessionHandler(HandleCommand);
+        timeline = new ItemListPanel(new Point(0, 24 + overviewPictureBox.Height), new Size(overviewPictureBox.Width, 50));
+        timeline.styleSource = state;
+        timeline.host.EventSink += new SessionHandler(HandleCommand);
         this.Controls.Add(timeline);
 
         palette = new ColorPalette();
@@ -347,7 +347,6 @@ public sealed partial class MainForm : Form
         {
             dialog.InitialDirectory = config.Settings.Paths.LastDirectory;
         }
-        dialog.Filter = StringTable.Get(-23634204);
 
         string fileName;
         if (sender != null)
@@ -463,13 +462,13 @@ public sealed partial class MainForm : Form
                                 // Scale, and Y is not. Example: 12.001 with Origin.X 12 000 000
                                 // and Scale 0.5 gives (12 001 000 − 12 000 000) × 0.5 = 500. An
                                 // active track is required here.
-                                slots.Slots[slot].Position.Y = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Session.Tracks[activeTrack].Origin.Y;
+                                slots.Slots[slot].Position.Y = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Session.traces[activeTrack].Origin.Y;
                                 found[0] = true;
                             }
                             else if (name == StringTable.Get(-23634525))
                             {
-                                slots.Slots[slot].Position.X = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Session.Tracks[activeTrack].Origin.X;
-                                slots.Slots[slot].Position.X = slots.Slots[slot].Position.X * chartView.Session.Tracks[activeTrack].Scale;
+                                slots.Slots[slot].Position.X = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Session.traces[activeTrack].Origin.X;
+                                slots.Slots[slot].Position.X = slots.Slots[slot].Position.X * chartView.Session.traces[activeTrack].Scale;
                                 found[1] = true;
                             }
                             else if (name == StringTable.Get(-23634541))
@@ -609,7 +608,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void ExportMarkers(object sender, EventArgs e)
     {
-        string path = chartView.Session.Tracks[activeTrack].FilePath;
+        string path = chartView.Session.traces[activeTrack].FilePath;
         // The name is the second-to-last part after splitting on '\' and '.': "C:\runs\day1.x"
         // gives "day1".
         string[] parts = path.Split(new char[] { '\\', '.' });
@@ -634,7 +633,6 @@ public sealed partial class MainForm : Form
         {
             dialog.InitialDirectory = config.Settings.Paths.LastDirectory;
         }
-        dialog.Filter = StringTable.Get(-23634204);
         dialog.FileName = name.Trim() + StringTable.Get(-23634130);
         if (dialog.ShowDialog() != DialogResult.OK)
         {
@@ -685,12 +683,12 @@ public sealed partial class MainForm : Form
                 // Reverses the import conversion. It undoes the X scale (skipped when Scale is 0),
                 // adds the track origin back and divides by 1e6. Example: relative X 500, Scale
                 // 0.5 and Origin.X 12 000 000 give 500 / 0.5 = 1000, then 12 001 000, then 12.001.
-                if (chartView.Session.Tracks[activeTrack].Scale != 0d)
+                if (chartView.Session.traces[activeTrack].Scale != 0d)
                 {
-                    marker.Position.X = marker.Position.X / chartView.Session.Tracks[activeTrack].Scale;
+                    marker.Position.X = marker.Position.X / chartView.Session.traces[activeTrack].Scale;
                 }
-                marker.Position.X = marker.Position.X + chartView.Session.Tracks[activeTrack].Origin.X;
-                marker.Position.Y = marker.Position.Y + chartView.Session.Tracks[activeTrack].Origin.Y;
+                marker.Position.X = marker.Position.X + chartView.Session.traces[activeTrack].Origin.X;
+                marker.Position.Y = marker.Position.Y + chartView.Session.traces[activeTrack].Origin.Y;
                 marker.Position.X = marker.Position.X / 1e+06;
                 marker.Position.Y = marker.Position.Y / 1e+06;
                 writer.WriteElementString(StringTable.Get(-23634508), marker.Position.Y.ToString(numberCulture));
@@ -766,14 +764,14 @@ public sealed partial class MainForm : Form
     {
         // Assigns the track's own list, not a copy. SetMarkerEditing(true) clones again before the
         // next edits.
-        chartView.ActiveSeries = chartView.Session.Tracks[activeTrack].Markers;
+        chartView.ActiveSeries = chartView.Session.traces[activeTrack].Markers;
         SetMarkerEditing(false);
         RequestMapRender(view);
     }
 
     private void ApplyMarkers(object sender, EventArgs e)
     {
-        TrackLog track = chartView.Session.Tracks[activeTrack];
+        TrackLog track = chartView.Session.traces[activeTrack];
         track.Markers = new List<TrackMarker>(chartView.ActiveSeries.Count);
         for (int i = 0; i < chartView.ActiveSeries.Count; i++)
         {
@@ -794,9 +792,9 @@ public sealed partial class MainForm : Form
     {
         // Editing stops first. ActiveSeries is kept, and its markers are copied into every track.
         SetMarkerEditing(false);
-        for (int t = 0; t < chartView.Session.Tracks.Count; t++)
+        for (int t = 0; t < chartView.Session.traces.Count; t++)
         {
-            TrackLog track = chartView.Session.Tracks[t];
+            TrackLog track = chartView.Session.traces[t];
             track.Markers = new List<TrackMarker>(chartView.ActiveSeries.Count);
             for (int i = 0; i < chartView.ActiveSeries.Count; i++)
             {
@@ -1054,7 +1052,7 @@ public sealed partial class MainForm : Form
                 {
                     return;
                 }
-                metric = chartView.Session.Tracks[activeTrack].IsForward;
+                metric = chartView.Session.traces[activeTrack].IsForward;
                 break;
         }
         SetUnits(metric);
@@ -1069,15 +1067,15 @@ public sealed partial class MainForm : Form
         laps.ScaleX *= factor;
         for (int i = 0; i < laps.Laps.Count; i++)
         {
-            laps.Laps[i].Distance *= factor;
-            laps.Laps[i].MaxSpeed *= factor;
-            laps.Laps[i].AverageSpeed *= factor;
-            if (laps.Laps[i].Sectors != null)
+            laps.Laps[i].WorstValue *= factor;
+            laps.Laps[i].Maximum *= factor;
+            laps.Laps[i].Minimum *= factor;
+            if (laps.Laps[i].Slots != null)
             {
-                for (int j = 0; j < laps.Laps[i].Sectors.Length; j++)
+                for (int j = 0; j < laps.Laps[i].Slots.Length; j++)
                 {
-                    laps.Laps[i].Sectors[j].Distance *= factor;
-                    laps.Laps[i].Sectors[j].Speed *= factor;
+                    laps.Laps[i].Slots[j].MinValue *= factor;
+                    laps.Laps[i].Slots[j].MaxValue *= factor;
                 }
             }
         }
@@ -1085,9 +1083,9 @@ public sealed partial class MainForm : Form
 
     private void SetUnits(bool metric)
     {
-        for (int i = 0; i < chartView.Session.Tracks.Count; i++)
+        for (int i = 0; i < chartView.Session.traces.Count; i++)
         {
-            SetUnits(chartView.Session.Tracks[i], metric);
+            SetUnits(chartView.Session.traces[i], metric);
         }
     }
 
@@ -1217,8 +1215,8 @@ public sealed partial class MainForm : Form
                 // Dragging left raises the offset: with timeScale 2, a 15-pixel move left adds 30.
                 deltaX = dragStartX - e.X;
                 deltaTime = deltaX * timeScale;
-                chartView.Session.Tracks[dragTrack].Offset = dragStartOffset + deltaTime;
-                timeline.Items[dragTrack].SetOffset(dragStartOffset + deltaTime);
+                chartView.Session.traces[dragTrack].Offset = dragStartOffset + deltaTime;
+                timeline.items[dragTrack].SetRate(dragStartOffset + deltaTime);
                 chartView.MarkPending();
                 RequestTimingRender(currentTime);
                 chartView.MarkDirty();
@@ -1275,7 +1273,7 @@ public sealed partial class MainForm : Form
                     timingDragMode = 11;
                     dragStartX = e.X;
                     dragStartTime = currentTime;
-                    dragStartOffset = chartView.Session.Tracks[dragTrack].Offset;
+                    dragStartOffset = chartView.Session.traces[dragTrack].Offset;
                     return;
                 }
                 timingDragMode = 2;
@@ -1335,7 +1333,7 @@ public sealed partial class MainForm : Form
         int maxPoints = 0;
         bool tooManySamples = false;
         bool atLimit = false;
-        for (int i = 0; i < timeline.ItemCount; i++)
+        for (int i = 0; i < timeline.itemCount; i++)
         {
             if (maxPoints < chartView.GetPointCount(i))
             {
@@ -1378,7 +1376,7 @@ public sealed partial class MainForm : Form
         {
             return;
         }
-        chartView.Session.Tracks[dragTrack].Offset = 0;
+        chartView.Session.traces[dragTrack].Offset = 0;
         chartView.MarkPending();
         RequestTimingRender(currentTime);
         chartView.MarkDirty();
@@ -1396,7 +1394,7 @@ public sealed partial class MainForm : Form
         {
             return;
         }
-        timeline.Items[dragTrack].Hidden = true;
+        timeline.items[dragTrack].Expanded = true;
         HandleCommand(CommandKind.UpdateVisibility, null);
     }
 
@@ -1686,7 +1684,7 @@ public sealed partial class MainForm : Form
                 PointD shift = new PointD(chartView.ReferenceLine.End.X - chartView.ReferenceLine.Start.X, chartView.ReferenceLine.End.Y - chartView.ReferenceLine.Start.Y);
                 // While the dialog is open, PendingTrack holds the index the shifted copy has just
                 // been given. It returns to -1 whatever the answer.
-                chartView.Session.PendingTrack = chartView.GetCarCount();
+                chartView.Session.highlightTrace = chartView.GetCarCount();
                 ShiftTrack(chartView.ReferenceLine.TrackIndex, shift);
                 ConfirmDialog2 confirm = new ConfirmDialog2();
                 confirm.ShowDialog();
@@ -1716,7 +1714,7 @@ public sealed partial class MainForm : Form
                         items.Add(StringTable.Get(-23633921));
                         items.Add(StringTable.Get(-23633962));
                         chartView.Overlay.Items = items;
-                        lastTrack = timeline.ItemCount - 1;
+                        lastTrack = timeline.itemCount - 1;
                         timeline.RemoveItem(lastTrack);
                         RemoveTrack(lastTrack, false, false);
                         mapDragMode = -1;
@@ -1725,7 +1723,7 @@ public sealed partial class MainForm : Form
                         break;
                     case DialogResult.Cancel:
                         chartView.ReferenceLine.Visible = false;
-                        lastTrack = timeline.ItemCount - 1;
+                        lastTrack = timeline.itemCount - 1;
                         timeline.RemoveItem(lastTrack);
                         RemoveTrack(lastTrack, false, false);
                         mapDragMode = -1;
@@ -1734,7 +1732,7 @@ public sealed partial class MainForm : Form
                         EndTrackShift(null, null);
                         break;
                 }
-                chartView.Session.PendingTrack = -1;
+                chartView.Session.highlightTrace = -1;
                 return;
             case 0:
                 break;
@@ -1747,7 +1745,7 @@ public sealed partial class MainForm : Form
         pickedTrack = FindTrackAt(e.Location);
         if (pickedTrack >= 0)
         {
-            chartView.ReferenceLine.Color = chartView.Session.Tracks[pickedTrack].MarkerPen.Color;
+            chartView.ReferenceLine.Color = chartView.Session.traces[pickedTrack].MarkerPen.Color;
             chartView.ReferenceLine.Start = chartView.ToWorld(new PointD(e.Location.X, e.Location.Y), view);
             chartView.ReferenceLine.TrackIndex = pickedTrack;
             chartView.Overlay.Brush = new SolidBrush(Color.FromArgb(128, chartView.ReferenceLine.Color.R, chartView.ReferenceLine.Color.G, chartView.ReferenceLine.Color.B));
@@ -1860,7 +1858,7 @@ public sealed partial class MainForm : Form
             x += probeOffsets[offset++];
             y += probeOffsets[offset++];
             color = chartView.TakeFrame().GetPixel(x, y);
-            track = chartView.Session.FindTrackByColor(color);
+            track = chartView.Session.FindTraceByColor(color);
             if (track >= 0)
             {
                 return track;
@@ -1875,7 +1873,7 @@ public sealed partial class MainForm : Form
     private bool ShiftTrack(int trackIndex, PointD offset)
     {
         int carCount = chartView.GetCarCount();
-        shiftedTrack = chartView.Session.Tracks[chartView.ReferenceLine.TrackIndex].CloneDeep();
+        shiftedTrack = chartView.Session.traces[chartView.ReferenceLine.TrackIndex].CloneDeep();
         PointD shift = shiftedTrack.Origin;
         shift.X = offset.X;
         shift.Y = offset.Y;
@@ -2208,16 +2206,16 @@ public sealed partial class MainForm : Form
         {
             // The scale stays blank with no active track, no splits, no lap ends, or an offset at
             // or past the track's point count.
-            if (chartView.Session.Tracks[activeTrack].Splits == null)
+            if (chartView.Session.traces[activeTrack].Splits == null)
             {
                 empty = true;
             }
-            if (chartView.Session.Tracks[activeTrack].LapEnds.Count == 0)
+            if (chartView.Session.traces[activeTrack].LapEnds.Count == 0)
             {
                 empty = true;
             }
-            offset = chartView.Session.Tracks[activeTrack].Offset;
-            remaining = chartView.Session.Tracks[activeTrack].Points.Count - offset;
+            offset = chartView.Session.traces[activeTrack].Offset;
+            remaining = chartView.Session.traces[activeTrack].Points.Count - offset;
             if (remaining < 1)
             {
                 empty = true;
@@ -2248,13 +2246,13 @@ public sealed partial class MainForm : Form
                 startX = 14f;
             }
 
-            graphics.DrawLine(new Pen(chartView.Session.Tracks[activeTrack].TrackPen.Color, 2f), startX, 9f, endX, 9f);
+            graphics.DrawLine(new Pen(chartView.Session.traces[activeTrack].TrackPen.Color, 2f), startX, 9f, endX, 9f);
             graphics.DrawLine(blackPen, startX, 0f, startX, 10f);
             graphics.DrawLine(blackPen, endX, 0f, endX, 10f);
 
-            for (int lap = 0; lap < chartView.Session.Tracks[activeTrack].LapEnds.Count; lap++)
+            for (int lap = 0; lap < chartView.Session.traces[activeTrack].LapEnds.Count; lap++)
             {
-                float x = pixelsPerSample * (chartView.Session.Tracks[activeTrack].LapEnds[lap] - offset) + 14f;
+                float x = pixelsPerSample * (chartView.Session.traces[activeTrack].LapEnds[lap] - offset) + 14f;
                 // Lap ticks closer than 20 pixels to the previous drawn tick, or outside the
                 // margins, are skipped so the labels don't overlap.
                 if (!(x - lastX < 20f) && !(x < 12f) && !(x >= image.Width - 14))
@@ -2266,7 +2264,7 @@ public sealed partial class MainForm : Form
                 }
             }
 
-            lastX = pixelsPerSample * chartView.Session.Tracks[activeTrack].Points.Count + 14f;
+            lastX = pixelsPerSample * chartView.Session.traces[activeTrack].Points.Count + 14f;
             graphics.DrawLine(grayPen, lastX, 0f, lastX, 10f);
         }
         lapScalePictureBox.Image = image;
@@ -2376,7 +2374,6 @@ public sealed partial class MainForm : Form
         string[] files;
         if (!useStartupFiles)
         {
-            dialog.Filter = StringTable.Get(-23637273);
             dialog.Multiselect = true;
             if (dialog.ShowDialog() != DialogResult.OK)
             {
@@ -2413,7 +2410,7 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < files.Length; i++)
         {
             // Once maxTracks are loaded, the remaining files are counted as not loaded.
-            if (chartView.Session.Tracks.Count >= maxTracks)
+            if (chartView.Session.traces.Count >= maxTracks)
             {
                 tooMany = true;
             }
@@ -2435,9 +2432,9 @@ public sealed partial class MainForm : Form
                     }
                     // A later file is refused when its first point is farther than
                     // maxStartDistance from the session origin, in HaversineDistance's unit.
-                    if (chartView.Session.Tracks.Count != 0)
+                    if (chartView.Session.traces.Count != 0)
                     {
-                        double distance = grid.HaversineDistance(loadedTrack.Points[0], chartView.Session.Origin);
+                        double distance = grid.HaversineDistance(loadedTrack.Points[0], chartView.Session.firstPoint);
                         if (distance > maxStartDistance)
                         {
                             tooFar.Add(i);
@@ -2446,7 +2443,7 @@ public sealed partial class MainForm : Form
                     }
                     else
                     {
-                        chartView.Session.Origin = new PointD(0d, 0d);
+                        chartView.Session.firstPoint = new PointD(0d, 0d);
                     }
                     loaded++;
                     AddTrack(loadedTrack, -1, loadedTrack.BaseName);
@@ -2498,7 +2495,7 @@ public sealed partial class MainForm : Form
                 SetTrackShifting(false);
                 break;
         }
-        while (timeline.ItemCount > 0)
+        while (timeline.itemCount > 0)
         {
             timeline.RemoveItem(0);
         }
@@ -2527,9 +2524,9 @@ public sealed partial class MainForm : Form
         {
             color = palette.TrackColor(true);
             taken = false;
-            for (i = 0; i < chartView.Session.Tracks.Count; i++)
+            for (i = 0; i < chartView.Session.traces.Count; i++)
             {
-                if (chartView.Session.Tracks[i].TrackPen.Color == color)
+                if (chartView.Session.traces[i].TrackPen.Color == color)
                 {
                     taken = true;
                     break;
@@ -2550,12 +2547,12 @@ public sealed partial class MainForm : Form
         }
         chartView.TryAddSelection(track, new Pen(palette.TrackColor(true), 2f), new Pen(palette.LapColor(true), 2f), new Pen(palette.MarkerColor(true), 2f), markerWidth);
         timeline.AddItem(name, palette.LapColor(false), true);
-        timeline.Items[timeline.Items.Count - 1].ScaleX = (int)source.Splits.ScaleX;
-        timeline.Items[timeline.Items.Count - 1].ScaleY = (int)source.Splits.ScaleY;
-        timeline.Items[timeline.Items.Count - 1].TimeText = source.FormatTenths(source.Points.Count);
-        timeline.Items[timeline.Items.Count - 1].LapIndex = source.FindLapIndex(0);
-        timeline.Items[timeline.Items.Count - 1].SectorIndex = source.GetLapIndex(0);
-        timeline.Items[timeline.Items.Count - 1].UpdateText();
+        timeline.items[timeline.items.Count - 1].FirstCount = (int)source.Splits.ScaleX;
+        timeline.items[timeline.items.Count - 1].SecondCount = (int)source.Splits.ScaleY;
+        timeline.items[timeline.items.Count - 1].HeaderText = source.FormatTenths(source.Points.Count);
+        timeline.items[timeline.items.Count - 1].PageIndex = source.FindLapIndex(0);
+        timeline.items[timeline.items.Count - 1].LastIndex = source.GetLapIndex(0);
+        timeline.items[timeline.items.Count - 1].RebuildAndRender();
         return true;
     }
 
@@ -2568,9 +2565,9 @@ public sealed partial class MainForm : Form
         {
             color = palette.TrackColor(true);
             taken = false;
-            for (i = 0; i < chartView.Session.Tracks.Count; i++)
+            for (i = 0; i < chartView.Session.traces.Count; i++)
             {
-                if (chartView.Session.Tracks[i].TrackPen.Color == color)
+                if (chartView.Session.traces[i].TrackPen.Color == color)
                 {
                     taken = true;
                     break;
@@ -2583,11 +2580,11 @@ public sealed partial class MainForm : Form
         }
         TrackLog track = new TrackLog();
         // The track is found by caption; with no match a new empty TrackLog is used.
-        for (i = 0; i < chartView.Session.Tracks.Count; i++)
+        for (i = 0; i < chartView.Session.traces.Count; i++)
         {
-            if (chartView.Session.Tracks[i].Caption == caption)
+            if (chartView.Session.traces[i].Caption == caption)
             {
-                track = chartView.Session.Tracks[i].CloneDeep();
+                track = chartView.Session.traces[i].CloneDeep();
                 break;
             }
         }
@@ -2671,9 +2668,9 @@ public sealed partial class MainForm : Form
             hint = new ConfirmDialog();
             hint.Text = StringTable.Get(-23634186);
             count = 0;
-            for (i = 0; i < chartView.Session.Tracks.Count; i++)
+            for (i = 0; i < chartView.Session.traces.Count; i++)
             {
-                if (!chartView.Session.Tracks[i].IsDirty)
+                if (!chartView.Session.traces[i].IsDirty)
                 {
                     count++;
                 }
@@ -2689,9 +2686,9 @@ public sealed partial class MainForm : Form
         }
 
         int cleanCount = 0;
-        for (i = 0; i < chartView.Session.Tracks.Count; i++)
+        for (i = 0; i < chartView.Session.traces.Count; i++)
         {
-            if (!chartView.Session.Tracks[i].IsDirty)
+            if (!chartView.Session.traces[i].IsDirty)
             {
                 cleanCount++;
             }
@@ -2704,20 +2701,20 @@ public sealed partial class MainForm : Form
 
         StagePickerForm picker = new StagePickerForm();
         picker.Icon = Icon;
-        if (chartView.Session.Tracks.Count == 0)
+        if (chartView.Session.traces.Count == 0)
         {
             return;
         }
         picker.stageColors = new List<Color>(maxTracks);
         picker.Stages = new List<LapTimes>(maxTracks);
         picker.pickedNames = new List<string>(maxTracks);
-        for (i = 0; i < chartView.Session.Tracks.Count; i++)
+        for (i = 0; i < chartView.Session.traces.Count; i++)
         {
-            if (!chartView.Session.Tracks[i].IsDirty)
+            if (!chartView.Session.traces[i].IsDirty)
             {
-                picker.stageColors.Add(chartView.Session.Tracks[i].LapPen.Color);
-                picker.Stages.Add(chartView.Session.Tracks[i].Splits);
-                picker.pickedNames.Add(chartView.Session.Tracks[i].Caption);
+                picker.stageColors.Add(chartView.Session.traces[i].LapPen.Color);
+                picker.Stages.Add(chartView.Session.traces[i].Splits);
+                picker.pickedNames.Add(chartView.Session.traces[i].Caption);
             }
         }
         picker.ShowDialog();
@@ -2737,9 +2734,9 @@ public sealed partial class MainForm : Form
 
         // Dirty tracks are the lap copies from an earlier comparison. Removing them from the back
         // keeps the lower indices valid.
-        for (i = chartView.Session.Tracks.Count - 1; i >= 0; i--)
+        for (i = chartView.Session.traces.Count - 1; i >= 0; i--)
         {
-            if (chartView.Session.Tracks[i].IsDirty)
+            if (chartView.Session.traces[i].IsDirty)
             {
                 timeline.RemoveItem(i);
                 RemoveTrack(i, false, true);
@@ -2748,9 +2745,9 @@ public sealed partial class MainForm : Form
 
         int trackIndex = 0;
         int lapIndex = 0;
-        for (i = 0; i < chartView.Session.Tracks.Count; i++)
+        for (i = 0; i < chartView.Session.traces.Count; i++)
         {
-            chartView.Session.Tracks[i].HasFinish = true;
+            chartView.Session.traces[i].HasFinish = true;
             timeline.SetItemVisible(i, false);
         }
 
@@ -2758,17 +2755,17 @@ public sealed partial class MainForm : Form
         for (int s = 0; s < picker.Selections.Count; s++)
         {
             // Picker rows list the clean tracks in session order. Once the dirty ones are gone,
-            // that is also their index in Session.Tracks.
-            trackIndex = picker.Selections[s].Row;
-            lapIndex = picker.Selections[s].Column;
+            // that is also their index in Session.traces.
+            trackIndex = picker.Selections[s].First;
+            lapIndex = picker.Selections[s].Second;
             // Column -1 means the whole track: it is shown and unfinished. Any other column adds a
             // lap copy at the end of the session.
             if (lapIndex >= 0)
             {
-                AddLapTrack(picker.pickedNames[trackIndex], lapIndex, StringTable.Get(-23636738) + (lapIndex + 1).ToString() + StringTable.Get(-23638830) + chartView.Session.Tracks[trackIndex].BaseName);
+                AddLapTrack(picker.pickedNames[trackIndex], lapIndex, StringTable.Get(-23636738) + (lapIndex + 1).ToString() + StringTable.Get(-23638830) + chartView.Session.traces[trackIndex].BaseName);
                 if (firstTrack < 0)
                 {
-                    firstTrack = chartView.Session.Tracks.Count - 1;
+                    firstTrack = chartView.Session.traces.Count - 1;
                 }
             }
             else
@@ -2777,8 +2774,8 @@ public sealed partial class MainForm : Form
                 {
                     firstTrack = trackIndex;
                 }
-                chartView.Session.Tracks[trackIndex].HasFinish = false;
-                timeline.Items[trackIndex].SetFinished(false);
+                chartView.Session.traces[trackIndex].HasFinish = false;
+                timeline.items[trackIndex].SetExpanded(false);
             }
         }
 
@@ -2786,7 +2783,7 @@ public sealed partial class MainForm : Form
         activeTrack = firstTrack;
         chartView.SetActiveCar(firstTrack);
         timeline.SelectItem(firstTrack);
-        chartView.Session.Tracks[firstTrack].HasFinish = false;
+        chartView.Session.traces[firstTrack].HasFinish = false;
         timeline.SetItemVisible(firstTrack, true);
         timeline.RefreshItems();
         RequestMapRender(view);
@@ -2811,7 +2808,7 @@ public sealed partial class MainForm : Form
         settings.allowEditing = true;
         settings.writeBinaryLog = invertAxis;
         settings.logEnabled = showLabels;
-        settings.scanSettings.Raised += new SessionHandler(HandleCommand);
+        settings.scanSettings.EventSink += new SessionHandler(HandleCommand);
         settings.ShowDialog();
         settings.Close();
         config.Save();
@@ -2829,7 +2826,7 @@ public sealed partial class MainForm : Form
         settings.allowEditing = false;
         settings.writeBinaryLog = invertAxis;
         settings.logEnabled = showLabels;
-        settings.scanSettings.Raised += new SessionHandler(HandleCommand);
+        settings.scanSettings.EventSink += new SessionHandler(HandleCommand);
         settings.ShowDialog();
         settings.Close();
         config.Save();
@@ -2918,12 +2915,12 @@ public sealed partial class MainForm : Form
     {
         // Callers remove the timeline item before calling, and SelectedIndex carries the index to
         // ApplyLap below.
-        timeline.SelectedIndex = index;
+        timeline.selectedIndex = index;
 
         // Worked cases with four tracks and active track 2: removing 1 makes it 1, and removing 3
         // leaves it at 2. Removing the active track 0 keeps 0. It becomes -1 when the removed car
         // is the only one, because the count still includes it here.
-        if (activeTrack >= timeline.SelectedIndex)
+        if (activeTrack >= timeline.selectedIndex)
         {
             activeTrack--;
             if (activeTrack < 0)
@@ -2939,7 +2936,7 @@ public sealed partial class MainForm : Form
         ApplyUnits();
         timeline.SelectItem(activeTrack);
         timeline.RefreshItems();
-        chartView.ApplyLap(timeline.SelectedIndex);
+        chartView.ApplyLap(timeline.selectedIndex);
         chartView.SetActiveCar(activeTrack);
         chartView.SetCarVisible(activeTrack, true);
         chartView.MarkDirty();
@@ -2993,13 +2990,13 @@ public sealed partial class MainForm : Form
                 SetImage(timingPictureBox, timing);
                 return;
             case CommandKind.RemoveTrack:
-                RemoveTrack(timeline.SelectedIndex, true, true);
+                RemoveTrack(timeline.selectedIndex, true, true);
                 return;
             case CommandKind.UpdateVisibility:
-                for (int i = 0; i < timeline.ItemCount; i++)
+                for (int i = 0; i < timeline.itemCount; i++)
                 {
-                    bool pinned = timeline.Items[i].Pinned;
-                    bool visible = !timeline.Items[i].Hidden;
+                    bool pinned = timeline.items[i].IsRunning;
+                    bool visible = !timeline.items[i].Expanded;
                     // A pinned item stays visible even when hidden.
                     if (pinned)
                     {
@@ -3016,9 +3013,9 @@ public sealed partial class MainForm : Form
             case CommandKind.SelectTrack:
                 int selected = 0;
                 // With several items selected, the last one becomes the active track.
-                for (int i = 0; i < timeline.ItemCount; i++)
+                for (int i = 0; i < timeline.itemCount; i++)
                 {
-                    if (timeline.Items[i].Selected)
+                    if (timeline.items[i].ClearRequested)
                     {
                         selected = i;
                         activeTrack = i;
@@ -3041,11 +3038,11 @@ public sealed partial class MainForm : Form
                 return;
             case CommandKind.ShowReport:
                 int reportTrack = -1;
-                for (int i = 0; i < timeline.ItemCount; i++)
+                for (int i = 0; i < timeline.itemCount; i++)
                 {
-                    if (timeline.Items[i].ReportRequested)
+                    if (timeline.items[i].PauseRequested)
                     {
-                        timeline.Items[i].ReportRequested = false;
+                        timeline.items[i].PauseRequested = false;
                         reportTrack = i;
                         break;
                     }
@@ -3067,35 +3064,35 @@ public sealed partial class MainForm : Form
                         metric = false;
                         break;
                     case ChartLegend.Auto:
-                        SetUnits(chartView.Session.Tracks[activeTrack].IsForward);
-                        metric = chartView.Session.Tracks[activeTrack].IsForward;
+                        SetUnits(chartView.Session.traces[activeTrack].IsForward);
+                        metric = chartView.Session.traces[activeTrack].IsForward;
                         break;
                 }
-                for (int i = 0; i < chartView.Session.Tracks.Count; i++)
+                for (int i = 0; i < chartView.Session.traces.Count; i++)
                 {
-                    chartView.Session.Tracks[i].ShowLapTimes = metric;
+                    chartView.Session.traces[i].ShowLapTimes = metric;
                 }
                 DocumentViewerForm viewer = new DocumentViewerForm();
                 viewer.Session = config;
                 viewer.Icon = Icon;
-                chartView.Session.Tracks[reportTrack].Snapshot = chartView.Session.RenderSnapshot(new Size(640, 480), reportTrack);
-                Graphics graphics = Graphics.FromImage(chartView.Session.Tracks[reportTrack].Snapshot);
-                viewer.PageImage = chartView.Session.Tracks[reportTrack].Snapshot;
+                chartView.Session.traces[reportTrack].Snapshot = chartView.Session.RenderSnapshot(new Size(640, 480), reportTrack);
+                Graphics graphics = Graphics.FromImage(chartView.Session.traces[reportTrack].Snapshot);
+                viewer.PageImage = chartView.Session.traces[reportTrack].Snapshot;
                 chartView.DrawLapLabels(reportTrack, graphics);
-                chartView.Session.Tracks[reportTrack].RenderTo(viewer.Editor);
-                viewer.DocumentName = chartView.Session.Tracks[reportTrack].FilePath + StringTable.Get(-23636761);
-                viewer.DefaultSaveFileName = chartView.Session.Tracks[reportTrack].BaseName + StringTable.Get(-23636777);
+                chartView.Session.traces[reportTrack].RenderTo(viewer.Editor);
+                viewer.DocumentName = chartView.Session.traces[reportTrack].FilePath + StringTable.Get(-23636761);
+                viewer.DefaultSaveFileName = chartView.Session.traces[reportTrack].BaseName + StringTable.Get(-23636777);
                 viewer.Editor.SelectionStart = 0;
                 viewer.Editor.ScrollToCaret();
                 viewer.Show();
                 return;
             case CommandKind.ResetOffset:
-                for (int i = 0; i < timeline.Items.Count; i++)
+                for (int i = 0; i < timeline.items.Count; i++)
                 {
-                    if (timeline.Items[i].ResetRequested)
+                    if (timeline.items[i].ResetRequested)
                     {
-                        timeline.Items[i].ResetRequested = false;
-                        chartView.Session.Tracks[i].Offset = 0;
+                        timeline.items[i].ResetRequested = false;
+                        chartView.Session.traces[i].Offset = 0;
                         chartView.MarkPending();
                         RequestTimingRender(currentTime);
                         chartView.MarkDirty();
@@ -3148,16 +3145,15 @@ public sealed partial class MainForm : Form
         {
             dialog.InitialDirectory = Directory.GetCurrentDirectory();
         }
-        string baseName = chartView.Session.Tracks[index].BaseName;
+        string baseName = chartView.Session.traces[index].BaseName;
         if (baseName.Length >= 7 && baseName.Substring(baseName.Length - 7) == StringTable.Get(-23636794))
         {
             dialog.FileName = baseName + StringTable.Get(-23636684);
         }
         else
         {
-            dialog.FileName = chartView.Session.Tracks[index].BaseName + StringTable.Get(-23636674);
+            dialog.FileName = chartView.Session.traces[index].BaseName + StringTable.Get(-23636674);
         }
-        dialog.Filter = StringTable.Get(-23637273);
         if (dialog.ShowDialog() != DialogResult.OK)
         {
             return false;
@@ -3169,8 +3165,8 @@ public sealed partial class MainForm : Form
             config.Save();
         }
         TrackRecorder recorder = new TrackRecorder();
-        recorder.UsesMiles = chartView.Session.Tracks[index].IsForward;
-        recorder.WriteSessionFile(chartView.Session.Tracks[index], fileName);
+        recorder.UsesMiles = chartView.Session.traces[index].IsForward;
+        recorder.WriteSessionFile(chartView.Session.traces[index], fileName);
         return true;
     }
 
@@ -3185,8 +3181,8 @@ public sealed partial class MainForm : Form
         // Flips Y back from the view sign. The absolute position adds the session origin.
         marker.Position = new PointD(view.Frame.X, -view.Frame.Y);
         PointD position = marker.Position;
-        position.X = position.X + chartView.Session.Origin.X;
-        position.Y = position.Y + chartView.Session.Origin.Y;
+        position.X = position.X + chartView.Session.firstPoint.X;
+        position.Y = position.Y + chartView.Session.firstPoint.Y;
         PointD degree = chartView.Background.OffsetByOneDegree(position);
         // Truncated to whole units: a Y of 0.5 from OffsetByOneDegree gives 100.
         int east = (int)(50d / degree.Y);
@@ -3218,11 +3214,11 @@ public sealed partial class MainForm : Form
             TrackMarker marker;
             // Editing works on clones, so RevertMarkers can return to the track's own list. A
             // track without markers starts with one marker of radius 100.
-            if (chartView.Session.Tracks[activeTrack].Markers.Count > 0)
+            if (chartView.Session.traces[activeTrack].Markers.Count > 0)
             {
-                for (int i = 0; i < chartView.Session.Tracks[activeTrack].Markers.Count; i++)
+                for (int i = 0; i < chartView.Session.traces[activeTrack].Markers.Count; i++)
                 {
-                    chartView.ActiveSeries.Add((TrackMarker)chartView.Session.Tracks[activeTrack].Markers[i].Clone());
+                    chartView.ActiveSeries.Add((TrackMarker)chartView.Session.traces[activeTrack].Markers[i].Clone());
                 }
             }
             else
@@ -3286,55 +3282,55 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void UpdateTimeline(int time)
     {
-        for (int i = 0; i < timeline.ItemCount; i++)
+        for (int i = 0; i < timeline.itemCount; i++)
         {
-            TrackLog track = chartView.Session.Tracks[i];
+            TrackLog track = chartView.Session.traces[i];
             // The track's own position is the shared time plus its offset. Values appear only
             // while that position lies inside the track's points; otherwise the item keeps its
             // previous text.
             int index = time + track.Offset;
             if (index < track.Points.Count)
             {
-                timeline.Items[i].Speed = track.GetSpeed(time);
-                timeline.Items[i].Angle = track.GetRawAngle(time);
-                timeline.Items[i].GForce = track.GetGForce(time);
+                timeline.items[i].Gauge = track.GetSpeed(time);
+                timeline.items[i].Deviation = track.GetRawAngle(time);
+                timeline.items[i].Offset = track.GetGForce(time);
                 int lap = track.FindLapIndex(time);
                 if (lap < track.Splits.Laps.Count)
                 {
                     // Delta is shown in tenths: 1530 ms gives 15. The sign picks the prefix, and
                     // the magnitude is always formatted as a positive number.
-                    int delta = (int)(track.Splits.Laps[lap].Delta.TotalMilliseconds / 100d);
+                    int delta = (int)(track.Splits.Laps[lap].Elapsed.TotalMilliseconds / 100d);
                     if (delta >= 0)
                     {
-                        timeline.Items[i].DeltaText = StringTable.Get(-23635822) + FormatTime(delta);
+                        timeline.items[i].StatusText = StringTable.Get(-23635822) + FormatTime(delta);
                     }
                     else
                     {
-                        timeline.Items[i].DeltaText = StringTable.Get(-23642047) + FormatTime(-delta);
+                        timeline.items[i].StatusText = StringTable.Get(-23642047) + FormatTime(-delta);
                     }
-                    timeline.Items[i].LapIndex = lap;
+                    timeline.items[i].PageIndex = lap;
                     int sector = track.GetLapIndex(time);
                     int sectorTime;
                     if (showSplitTimes)
                     {
                         if (lap == 0)
                         {
-                            timeline.Items[i].TimeText = FormatTime(index);
+                            timeline.items[i].HeaderText = FormatTime(index);
                         }
                         else
                         {
                             // In split mode the lap time is the position minus the end of the
                             // previous lap, both in tenths. A position of 1450 with the previous
                             // lap ending at 120 000 ms gives 1450 − 1200 = 250.
-                            timeline.Items[i].TimeText = FormatTime(index - (int)track.Splits.Laps[lap - 1].End.TotalMilliseconds / 100);
+                            timeline.items[i].HeaderText = FormatTime(index - (int)track.Splits.Laps[lap - 1].StartTime.TotalMilliseconds / 100);
                         }
                         if (sector >= 0)
                         {
                             // The sector text is Duration − (Start − index), all in tenths.
                             // Example: Start 1200, Duration 300 and index 1250 give 300 − (−50) =
                             // 350. A value of -1 makes FormatTime return its placeholder text.
-                            sectorTime = (int)(track.Splits.Laps[lap].Sectors[sector].Start.TotalMilliseconds / 100d) - index;
-                            sectorTime = (int)(track.Splits.Laps[lap].Sectors[sector].Duration.TotalMilliseconds / 100d) - sectorTime;
+                            sectorTime = (int)(track.Splits.Laps[lap].Slots[sector].StartTime.TotalMilliseconds / 100d) - index;
+                            sectorTime = (int)(track.Splits.Laps[lap].Slots[sector].EndTime.TotalMilliseconds / 100d) - sectorTime;
                         }
                         else if (lap == 0)
                         {
@@ -3344,27 +3340,27 @@ public sealed partial class MainForm : Form
                         {
                             sectorTime = -1;
                         }
-                        timeline.Items[i].SectorText = FormatTime(sectorTime);
-                        timeline.Items[i].LapLabel = track.GetNextLapLabel(time);
+                        timeline.items[i].SecondaryText = FormatTime(sectorTime);
+                        timeline.items[i].PrimaryText = track.GetNextLapLabel(time);
                     }
                     else
                     {
-                        timeline.Items[i].TimeText = FormatTime((int)(track.Splits.Laps[lap].Time.TotalMilliseconds / 100d));
-                        timeline.Items[i].LapLabel = track.GetNextLapLabel(time);
+                        timeline.items[i].HeaderText = FormatTime((int)(track.Splits.Laps[lap].EndTime.TotalMilliseconds / 100d));
+                        timeline.items[i].PrimaryText = track.GetNextLapLabel(time);
                         if (sector >= 0)
                         {
-                            sectorTime = (int)(track.Splits.Laps[lap].Sectors[sector].Duration.TotalMilliseconds / 100d);
+                            sectorTime = (int)(track.Splits.Laps[lap].Slots[sector].EndTime.TotalMilliseconds / 100d);
                         }
                         else
                         {
                             sectorTime = -1;
                         }
-                        timeline.Items[i].SectorText = FormatTime(sectorTime);
+                        timeline.items[i].SecondaryText = FormatTime(sectorTime);
                     }
                 }
             }
         }
-        timeline.UpdateValues();
+        timeline.RefreshItems();
     }
 
     /// <summary>
@@ -3439,7 +3435,7 @@ public sealed partial class MainForm : Form
             }
             menu.Choice = MenuChoice.Undecided;
             menu.ShowDialog();
-            statusPoller.Choice = menu.Choice;
+            statusPoller.UserChoice = menu.Choice;
         }
         if (state.Timeline != SessionState.Playing)
         {

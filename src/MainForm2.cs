@@ -335,7 +335,7 @@ public sealed partial class MainForm2 : Form
         cb_NameTag.Checked = true;
         btn_DeleteSlots.Click += new EventHandler(DeleteSlotsButton_Click);
         m_previewForm = new BearingForm();
-        m_culture = new CultureInfo(StringTable.wp(-23638367));
+        m_culture = CultureInfo.InvariantCulture;
         cb_RawDump.Visible = m_rawDumpDefault;
         cb_RawDump.Checked = m_rawDumpDefault;
         btn_Firmware.Visible = true;
@@ -1244,7 +1244,7 @@ public sealed partial class MainForm2 : Form
             if (!m_controller.Config.IsRunning) {
                 m_controller.Config.IsRunning = true;
                 m_controller.Config.StatusEnabled = true;
-                m_controller.Config.StatusHandler += new MessageHandler(SetStatus);
+                m_controller.Config.StatusHandler += new MessageHandler((message, important) => SetStatus(message));
             }
             m_portSelected = true;
             lbl_Device.Text = m_controller.Label + StringTable.wp(-23626253) + m_controller.Description;
@@ -1346,7 +1346,6 @@ public sealed partial class MainForm2 : Form
         if (session != null && session.IsLoaded) {
             dialog.InitialDirectory = session.Settings.Download.LastDirectory;
         }
-        dialog.Filter = StringTable.wp(-23634204);
         dialog.FileName = m_slots[m_selectedRow].Name.TrimEnd();
         if (dialog.ShowDialog() != DialogResult.OK) {
             return;
@@ -1417,7 +1416,6 @@ public sealed partial class MainForm2 : Form
         if (session != null && session.IsLoaded) {
             dialog.InitialDirectory = session.Settings.Download.LastDirectory;
         }
-        dialog.Filter = StringTable.wp(-23634204);
         if (dialog.ShowDialog() != DialogResult.OK) {
             return;
         }
@@ -2531,7 +2529,6 @@ public sealed partial class MainForm2 : Form
                     if (session != null && session.IsLoaded) {
                         firmwareDialog.InitialDirectory = session.Settings.Firmware.LastDirectory;
                     }
-                    firmwareDialog.Filter = StringTable.wp(-23629472);
                     if (firmwareDialog.ShowDialog() == DialogResult.OK) {
                         session.Settings.Firmware.LastDirectory = session.GetDirectory(firmwareDialog.FileName);
                         m_recordParser = new RecordFileParser();
@@ -2556,7 +2553,6 @@ public sealed partial class MainForm2 : Form
                     if (session != null && session.IsLoaded) {
                         firmwareDialog.InitialDirectory = session.Settings.Firmware.LastDirectory;
                     }
-                    firmwareDialog.Filter = StringTable.wp(-23629344);
                     if (firmwareDialog.ShowDialog() == DialogResult.OK) {
                         session.Settings.Firmware.LastDirectory = session.GetDirectory(firmwareDialog.FileName);
                         m_segmentList = new SegmentList();

@@ -217,8 +217,8 @@ public sealed class PickerDialog : Form
             StartValue = StartValue / 4096;
         }
 
-        // Result is set before Close so the caller reads OPERATE rather than the previous value.
-        Result = ChunkBuffer.OPERATE;
+        // Result is set before Close so the caller reads Flash rather than the previous value.
+        Result = ChunkBuffer.Flash;
         Close();
 
     }
@@ -260,7 +260,7 @@ public sealed class PickerDialog : Form
 
     private void cancelBtn_Click(object sender, EventArgs e)
     {
-        Result = ChunkBuffer.CANCEL;
+        Result = ChunkBuffer.None;
         this.Close();
 
     }

@@ -284,7 +284,7 @@ internal sealed partial class RaceChartView {
 						y += this.Overlay.Index;
 					}
 				}
-				if (this.ReferenceLine.Dashed) {
+				if (this.ReferenceLine.Visible) {
 					graphics.DrawImage(this.RenderReferenceLine(frame), new System.Drawing.Point(0, 0));
 				}
 				// Raised only after every layer is drawn.
@@ -457,7 +457,7 @@ internal sealed partial class RaceChartView {
 	public System.Drawing.Bitmap RenderReferenceLine(FrameEntry frame) {
 		System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(frame.FrameSize.Width, frame.FrameSize.Height);
 		System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
-		if (this.ReferenceLine.Dashed) {
+		if (this.ReferenceLine.Visible) {
 			PointD screen = this.ToScreen(this.ReferenceLine.Start, frame);
 			System.Drawing.Point start = new System.Drawing.Point((int) screen.X, (int) screen.Y);
 			screen = this.ToScreen(this.ReferenceLine.End, frame);
@@ -850,15 +850,15 @@ internal sealed partial class RaceChartView {
 					fastest = 1;
 					slowest = 1;
 					for (int lap = 1; lap < laps[trace].Laps.Count - 1; lap++) {
-						if (laps[trace].Laps[lap].Duration != 0.0f) {
-							if (laps[trace].Laps[lap].Duration > laps[trace].Laps[slowest].Duration) {
+						if (laps[trace].Laps[lap].Status != 0.0f) {
+							if (laps[trace].Laps[lap].Status > laps[trace].Laps[slowest].Status) {
 								slowest = lap;
 							}
-							if (laps[trace].Laps[lap].Duration < laps[trace].Laps[fastest].Duration) {
+							if (laps[trace].Laps[lap].Status < laps[trace].Laps[fastest].Status) {
 								fastest = lap;
 							}
-							totalTime += laps[trace].Laps[lap].Duration;
-							totalDistance += laps[trace].Laps[lap].Distance;
+							totalTime += laps[trace].Laps[lap].Status;
+							totalDistance += laps[trace].Laps[lap].WorstValue;
 						}
 					}
 					totalTime /= laps[trace].Laps.Count - 2;
@@ -866,20 +866,20 @@ internal sealed partial class RaceChartView {
 				}
 				for (int lap = 0; lap < laps[trace].Laps.Count; lap++) {
 					// Writes into the lap entry held in Session.histograms, not a local copy.
-					if (laps[trace].Laps[lap].Duration == 0.0f) {
-						laps[trace].Laps[lap].AverageSpeed = 0.0f;
+					if (laps[trace].Laps[lap].Status == 0.0f) {
+						laps[trace].Laps[lap].Minimum = 0.0f;
 					}
 					string line = StringTable.Get(-23638528);
 					this.PadColumn(ref line, (lap + 1).ToString(), 3);
-					this.PadColumn(ref line, string.Format(StringTable.Get(-23638517), (float) laps[trace].Laps[lap].Time.TotalSeconds), 11);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].Distance).ToString() + StringTable.Get(-23638883), 11);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].MaxSpeed).ToString(), 10);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].MinSpeed).ToString(), 10);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].AverageSpeed).ToString(), 10);
-					this.PadColumn(ref line, laps[trace].Laps[lap].StartIndex.ToString(), 8);
-					this.PadColumn(ref line, laps[trace].Laps[lap].EndIndex.ToString(), 8);
-					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].MaxLateral), 10);
-					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].MaxBraking), 10);
+					this.PadColumn(ref line, string.Format(StringTable.Get(-23638517), (float) laps[trace].Laps[lap].EndTime.TotalSeconds), 11);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].WorstValue).ToString() + StringTable.Get(-23638883), 11);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].Maximum).ToString(), 10);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].BestValue).ToString(), 10);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].Minimum).ToString(), 10);
+					this.PadColumn(ref line, laps[trace].Laps[lap].Flags.ToString(), 8);
+					this.PadColumn(ref line, laps[trace].Laps[lap].Version.ToString(), 8);
+					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].AverageValue), 10);
+					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].TotalValue), 10);
 					// Slowest is tested first, so with a single inner lap (fastest and slowest
 					// both 1) the row gets the slowest color.
 					if (lap == slowest) {

@@ -2,17 +2,17 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Copies of this struct share one Entries list.
+/// Copies of this struct share one Rows list.
 /// </summary>
 public struct TimeColumn: IComparable
 {
     public int Rank;
-    public List<Priority> Entries;
+    public List<Priority> Rows;
 
     public TimeColumn(int index)
     {
         Rank = index;
-        Entries = new List<Priority>(1);
+        Rows = new List<Priority>(1);
     }
 
     /// <summary>

@@ -963,16 +963,16 @@ public sealed class TrackRecorder
             if (log.Splits != null)
             {
                 // The last split entry is skipped, and so is any entry with a zero time.
-                for (row_marker = 0; row_marker < (log.Splits.adw.Count - 1); row_marker++)
+                for (row_marker = 0; row_marker < (log.Splits.Laps.Count - 1); row_marker++)
                 {
                     for (int hh = 0; hh < 8; hh++)
                     {
-                        if (log.Splits.adw[row_marker].acz[hh].aan.TotalMilliseconds != 0)
+                        if (log.Splits.Laps[row_marker].Slots[hh].StartTime.TotalMilliseconds != 0)
                         {
                             // TimeSpan.Minutes is the 0 to 59 component, so whole hours are not
                             // written.
-                            writer.WriteLine(string.Format("85/{0};{1};{2};{3}", hh + 1, log.Splits.adw[row_marker].acz[hh].aan.Minutes, log.Splits.adw[row_marker].acz[hh].aan.Seconds, log.Splits.adw[row_marker].acz[hh].aan.Milliseconds));
-                            writer.WriteLine(string.Format("73/{0};{1};{2};{3};{4};{5}", (int)log.Splits.adw[row_marker].acz[hh].aaq, (int)log.Splits.adw[row_marker].acz[hh].aar, log.Splits.adw[row_marker].acz[hh].aas, log.Splits.adw[row_marker].acz[hh].aat, log.Splits.adw[row_marker].acz[hh].aau / 0.01875f, log.Splits.adw[row_marker].acz[hh].aav / 0.01875f));
+                            writer.WriteLine(string.Format("85/{0};{1};{2};{3}", hh + 1, log.Splits.Laps[row_marker].Slots[hh].StartTime.Minutes, log.Splits.Laps[row_marker].Slots[hh].StartTime.Seconds, log.Splits.Laps[row_marker].Slots[hh].StartTime.Milliseconds));
+                            writer.WriteLine(string.Format("73/{0};{1};{2};{3};{4};{5}", (int)log.Splits.Laps[row_marker].Slots[hh].MinValue, (int)log.Splits.Laps[row_marker].Slots[hh].MaxValue, log.Splits.Laps[row_marker].Slots[hh].Count, log.Splits.Laps[row_marker].Slots[hh].Hits, log.Splits.Laps[row_marker].Slots[hh].AverageValue / 0.01875f, log.Splits.Laps[row_marker].Slots[hh].TotalValue / 0.01875f));
                         }
                     }
                 }
@@ -995,7 +995,7 @@ public sealed class TrackRecorder
 
             // log.Splits is read here for every point, so it must be non-null even when markers
             // are written.
-            if (log.LapMarks[row_marker]+1 == log.Splits.adt)
+            if (log.LapMarks[row_marker]+1 == log.Splits.Number)
                 lapText = ";";
 
             double e7 = log.Points[row_marker].Y;
@@ -1553,9 +1553,10 @@ public sealed class TrackRecorder
         return true;
     }
 
-    #region Delegates
-
-    public delegate void MessageHandler(string message, bool log);
-
-    #endregion
 }
+
+#region Delegates
+
+public delegate void MessageHandler(string message, bool log);
+
+#endregion

@@ -737,7 +737,7 @@ internal sealed partial class WaveformPlot
 	/// <summary>
 	/// True selects acceleration colors and false the marker pen colors.
 	/// </summary>
-	public void SetColored(bool s)
+	public void SetOverlayEnabled(bool s)
 	{
 		useMarkerColors		= !s;
 	}
@@ -962,8 +962,8 @@ internal sealed partial class WaveformPlot
 											}
 											histograms[x].Laps[st].Status++;
 											float rr	= traces[x].GetSpeedOffset(qi, 0);
-											if(rr	> histograms[x].Laps[st].Peak) {
-												histograms[x].Laps[st].Peak	= rr;
+											if(rr	> histograms[x].Laps[st].Maximum) {
+												histograms[x].Laps[st].Maximum	= rr;
 											}
 											if(rr	< histograms[x].Laps[st].BestValue) {
 												histograms[x].Laps[st].BestValue	= rr;
@@ -1054,7 +1054,7 @@ internal sealed partial class WaveformPlot
 	}
 
 
-	public Bitmap RenderPreview(Size rpt, int x0)
+	public Bitmap RenderSnapshot(Size rpt, int x0)
 	{
 		Bitmap img	= RenderFitBitmap(rpt, ref previewView, false, x0);
 		if(traceCount == 0) {

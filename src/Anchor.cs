@@ -1,0 +1,5 @@
+internal enum Anchor
+{
+    TopLeft,
+    BottomRight
+}

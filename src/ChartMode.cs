@@ -1,0 +1,6 @@
+public enum ChartMode
+{
+    Normal,
+    Markers,
+    Shift
+}

@@ -1,0 +1,7 @@
+public enum CrossKind
+{
+    None,
+    Crossed,
+    Touching,
+    Missed
+}

@@ -1,0 +1,6 @@
+public enum ImagePosition
+{
+    AfterHeader,
+    Top,
+    Stretch
+}

@@ -1,0 +1,5 @@
+public enum LabelStyle
+{
+    Compact,
+    Extended
+}

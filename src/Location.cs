@@ -1,0 +1,6 @@
+internal enum Location
+{
+    Inside,
+    Edge,
+    Outside
+}

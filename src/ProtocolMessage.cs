@@ -1,0 +1,110 @@
+/// <summary>
+/// The program's settings. Every group is a struct field, so default(ProtocolMessage) already
+/// holds every group and its fields can be set in place.
+/// </summary>
+public struct ProtocolMessage
+{
+    public DeviceGroup Device;
+    public StatusGroup Status;
+    public FolderGroup Label;
+    public FolderGroup Header;
+    public SpanGroup Span;
+    public DisplayGroup Display;
+    public PathGroup Paths;
+    public RenderingGroup Rendering;
+    public SmoothingGroup Smoothing;
+    public NoticeGroup bjr;
+    public DownloadGroup Download;
+    public FirmwareGroup Firmware;
+
+    public struct DeviceGroup
+    {
+        public DisplayOptions Display;
+        public bool Enabled;
+        public string Folder;
+        public bool Visible;
+    }
+
+    public struct DisplayOptions
+    {
+        public int Count;
+        public bool Option1;
+        public bool Option2;
+        public bool Option3;
+        public bool Option4;
+        public bool Option5;
+        public bool Option6;
+        public string Caption;
+    }
+
+    public struct StatusGroup
+    {
+        public ChartLegend Legend;
+        public bool CorrectErrors;
+        public bool ShowStatus;
+    }
+
+    public struct FolderGroup
+    {
+        public string Folder;
+    }
+
+    public struct SpanGroup
+    {
+        public int Start;
+        public int End;
+    }
+
+    public struct DisplayGroup
+    {
+        public ChartLegend Legend;
+        public bool ShowCompareHint;
+    }
+
+    public struct PathGroup
+    {
+        public string LastDirectory;
+        public string ReportDirectory;
+    }
+
+    public struct RenderingGroup
+    {
+        public bool UseFilter;
+    }
+
+    public struct SmoothingGroup
+    {
+        public bool Enabled;
+    }
+
+    public struct NoticeGroup
+    {
+        public int wc;
+        public int wd;
+    }
+
+    public struct DownloadGroup
+    {
+        public NamingOptions FileNaming;
+        public string LastDirectory;
+        public bool RouteCheck;
+        public bool Smoothing;
+    }
+
+    public struct NamingOptions
+    {
+        public bool IncludeVersion;
+        public bool IncludeTag;
+        public bool IncludeTime;
+        public bool IncludeDate;
+        public bool IncludeCustomText;
+        public bool IncludeCounter;
+        public string CustomText;
+        public int Counter;
+    }
+
+    public struct FirmwareGroup
+    {
+        public string LastDirectory;
+    }
+}

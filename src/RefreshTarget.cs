@@ -1,0 +1,7 @@
+internal enum RefreshTarget
+{
+    Map,
+    Timing,
+    Markers,
+    Tick
+}

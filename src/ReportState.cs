@@ -1,0 +1,5 @@
+public enum ReportState
+{
+    bf,
+    be
+}

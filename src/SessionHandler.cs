@@ -1,0 +1,1 @@
+public delegate void SessionHandler(CommandKind kind, object data);

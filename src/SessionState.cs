@@ -1,0 +1,8 @@
+public enum SessionState
+{
+    Idle,
+    Playing,
+    MarkerEdit,
+    TrackShift,
+    PC7300 = TrackShift
+}
