@@ -53,8 +53,8 @@ public sealed class ConfigFile
     if (part.Length > 2)
       // Work from the far end towards the beginning of the string
       for (int index = part.Length-2; index > 0; index--)
-        // Check for '\' directory separators
-        if (part[index] == '\\')
+        // Check for '\' or the system's directory separators
+        if (part[index] == '\\' || part[index] == System.IO.Path.DirectorySeparatorChar)
         {
           part = part.Remove(index);
           // Setting the index to -1 ends the loop, so only the last separator found is cut.

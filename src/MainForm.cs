@@ -2338,11 +2338,11 @@ public sealed partial class MainForm : Form
         string directory = path;
         if (directory.Length > 2)
         {
-            // Starting at Length − 2 ignores a trailing backslash. The loop stops at index 1, so a
-            // path with no backslash comes back unchanged. "C:\runs\day1.x" gives "C:\runs".
+            // Starting at Length − 2 ignores a trailing separator. The loop stops at index 1, so a
+            // path with no separator comes back unchanged. "C:\runs\day1.x" gives "C:\runs".
             for (int i = directory.Length - 2; i > 0; i--)
             {
-                if (directory[i] == '\\')
+                if (directory[i] == '\\' || directory[i] == Path.DirectorySeparatorChar)
                 {
                     directory = directory.Remove(i);
                     i = -1;

@@ -231,7 +231,7 @@ public sealed partial class TrackLog : ICloneable {
         }
         // The base name is the last path part, cut at its first dot, e.g. "C:\logs\run.1.csv"
         // gives "run".
-        pathParts = path.Split(new char[] { '\\' });
+        pathParts = path.Split(new char[] { '\\', System.IO.Path.DirectorySeparatorChar });
         if (pathParts.Length > 0) {
             BaseName = pathParts[pathParts.Length - 1];
             if (BaseName.Contains(".")) {

@@ -7,17 +7,12 @@ public class StartTests
     [Fact]
     public void MainWindowStartsWithTrackFileFromCommandLine()
     {
-        string path = TrackFiles.Write(2);
-        using (MainForm form = new MainForm(new[] { path }))
-        {
-            form.Show();
-            Application.DoEvents();
-            RaceChartView chart = TrackFiles.Field<RaceChartView>(form, "chartView");
-            ItemListPanel timeline = TrackFiles.Field<ItemListPanel>(form, "timeline");
-            Assert.Single(chart.Session.traces);
-            Assert.Equal(1, timeline.itemCount);
-            form.Close();
-        }
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2));
+        RaceChartView chart = TrackFiles.Field<RaceChartView>(form, "chartView");
+        ItemListPanel timeline = TrackFiles.Field<ItemListPanel>(form, "timeline");
+        Assert.Single(chart.Session.traces);
+        Assert.Equal(1, timeline.itemCount);
+        form.Hide();
     }
 
     [Fact]

@@ -2,7 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
+
+// The windows share one Mono Windows Forms driver, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Makes track files in TrackLog.LoadFile's format (a circuit driven for a number of laps) and
@@ -12,8 +17,13 @@ internal static class TrackFiles
 {
     public static string Write(int laps)
     {
+        return Write(laps, 50, 20);
+    }
+
+    public static string Write(int laps, double latitude, double longitude)
+    {
         CultureInfo culture = CultureInfo.InvariantCulture;
-        double radius = 300, latitude = 50, longitude = 20;
+        double radius = 300;
         double dLat = radius / 111320, dLon = radius / (111320 * Math.Cos(latitude * Math.PI / 180));
         int lapSamples = 940;
         List<string> lines = new List<string> { "#TID=TEST", "#VEHICLEID=CAR", "#DATE=06-15-2026 10:20:30", "[trackpoints]" };
@@ -38,6 +48,58 @@ internal static class TrackFiles
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
         File.WriteAllLines(path, lines);
         return path;
+    }
+
+    /// <summary>
+    /// Opens the main window as Main does, with these files on its command line.
+    /// </summary>
+    public static MainForm Open(params string[] files)
+    {
+        MainForm form = new MainForm(files);
+        form.Show();
+        Pump();
+        return form;
+    }
+
+    public static void Pump()
+    {
+        for (int i = 0; i < 5; i++)
+        {
+            Application.DoEvents();
+        }
+    }
+
+    /// <summary>
+    /// Runs the action while a timer hands each dialog it opens, other than the given windows, to
+    /// answer (which should close it); returns the texts of the dialogs seen.
+    /// </summary>
+    public static List<string> WithDialogs(Action action, Action<Form> answer, params Form[] windows)
+    {
+        List<string> seen = new List<string>();
+        Timer timer = new Timer();
+        timer.Interval = 100;
+        timer.Tick += (sender, e) =>
+        {
+            foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
+            {
+                if (Array.IndexOf(windows, open) < 0 && open.Visible && open.Modal)
+                {
+
+                    seen.Add(open.Text + "|" + string.Join("|", open.Controls.Cast<Control>().Select(c => c.Text)));
+                    answer(open);
+                }
+            }
+        };
+        timer.Start();
+        try
+        {
+            action();
+        }
+        finally
+        {
+            timer.Stop();
+        }
+        return seen;
     }
 
     public static T Field<T>(object owner, string name)
