@@ -22,6 +22,18 @@ internal static class TrackFiles
 
     public static string Write(int laps, double latitude, double longitude)
     {
+        return Save(Lines(laps, latitude, longitude));
+    }
+
+    public static string Save(IEnumerable<string> lines)
+    {
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    public static List<string> Lines(int laps, double latitude, double longitude)
+    {
         CultureInfo culture = CultureInfo.InvariantCulture;
         double radius = 300;
         double dLat = radius / 111320, dLon = radius / (111320 * Math.Cos(latitude * Math.PI / 180));
@@ -35,19 +47,29 @@ internal static class TrackFiles
                 latitude + 0.8 * dLat * Math.Sin(a), longitude + 0.8 * dLon * Math.Cos(a),
                 latitude + 1.2 * dLat * Math.Sin(a), longitude + 1.2 * dLon * Math.Cos(a)));
         }
-        lines.AddRange(new[] { "[/trackpoints]", "[dataheadermetric]", "#1,00:31.400", "#2,01:02.800", "#3,01:34.000", "72,40,61,60,20,-25", "[/dataheader]", "[data]" });
+        lines.AddRange(new[] { "[/trackpoints]", "[dataheader]" });
+        List<string> data = new List<string> { "[/dataheader]", "[data]" };
         for (int i = 0; i < laps * lapSamples + 20; i++)
         {
             int position = i % lapSamples;
             double a = 2 * Math.PI * position / lapSamples;
             string flag = position == 0 && i > 0 ? "f" : position == lapSamples / 3 ? "1" : position == 2 * lapSamples / 3 ? "2" : "0";
-            lines.Add(string.Format(culture, "{0:F6},{1:F6},{2},0,{3},{4},{5},90,0,0,{6}",
+            if (flag != "0")
+            {
+                // Every crossing is listed in the header as gate and time; the finish's is
+                // followed by its stats row.
+                lines.Add(string.Format(culture, "#{0},{1:00}:{2:00}.{3:000}", flag == "f" ? 3 : int.Parse(flag), i / 600, i / 10 % 60, i % 10 * 100));
+                if (flag == "f")
+                {
+                    lines.Add("72,40,61,60,20,-25");
+                }
+            }
+            data.Add(string.Format(culture, "{0:F6},{1:F6},{2},0,{3},{4},{5},90,0,0,{6}",
                 latitude + dLat * Math.Sin(a), longitude + dLon * Math.Cos(a), (int)(20 * Math.Sin(2 * a)),
                 (int)(30 * Math.Sin(a)), (int)(20 * Math.Cos(a)), 72 + (int)(10 * Math.Sin(3 * a)), flag));
         }
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllLines(path, lines);
-        return path;
+        lines.AddRange(data);
+        return lines;
     }
 
     /// <summary>
@@ -85,7 +107,9 @@ internal static class TrackFiles
                 if (Array.IndexOf(windows, open) < 0 && open.Visible && open.Modal)
                 {
 
-                    seen.Add(open.Text + "|" + string.Join("|", open.Controls.Cast<Control>().Select(c => c.Text)));
+                    // Mono's message box draws its text, which it keeps in msgbox_text.
+                    FieldInfo message = open.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    seen.Add(open.Text + "|" + message?.GetValue(open) + "|" + string.Join("|", open.Controls.Cast<Control>().Select(c => c.Text)));
                     answer(open);
                 }
             }
