@@ -95,4 +95,83 @@ public class MainWindowTests
         Assert.True(strip.ShowTrack2);
         form.Hide();
     }
+
+    [Fact]
+    public void TimingStripScrollsZoomsAndShiftsATrack()
+    {
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2), TrackFiles.Write(3, 50, 20, 800));
+        RaceChartView chart = Chart(form);
+        TrackFiles.Call(form, "timingPictureBox_MouseWheel", null, Mouse(MouseButtons.None, 10, 50, -120));
+        int scale = TrackFiles.Field<int>(form, "timeScale");
+        Assert.Equal(2, scale);
+        TrackFiles.Call(form, "timingPictureBox_MouseDown", null, Mouse(MouseButtons.Left, 300, 150));
+        TrackFiles.Call(form, "timingPictureBox_MouseMove", null, Mouse(MouseButtons.Left, 250, 150));
+        TrackFiles.Call(form, "timingPictureBox_MouseUp", null, Mouse(MouseButtons.Left, 250, 150));
+        Assert.Equal(50 * scale, TrackFiles.Field<int>(form, "currentTime"));
+        int height = TrackFiles.Field<int>(form, "timingPanelHeight");
+        TrackFiles.Call(form, "timingPictureBox_MouseDown", null, Mouse(MouseButtons.Left, 300, 5));
+        TrackFiles.Call(form, "timingPictureBox_MouseMove", null, Mouse(MouseButtons.Left, 300, -30));
+        TrackFiles.Call(form, "timingPictureBox_MouseUp", null, Mouse(MouseButtons.Left, 300, -30));
+        Assert.Equal(height + 30, TrackFiles.Field<int>(form, "timingPanelHeight"));
+        // The second track's line on the strip is dragged left, which delays it.
+        TrackFiles.Settle();
+        Point line = Enumerable.Range(0, 400).SelectMany(y => Enumerable.Range(0, 800).Select(x => new Point(x, y)))
+            .First(p => chart.HitTestSample(p) == 1);
+        TrackFiles.Call(form, "timingPictureBox_MouseDown", null, Mouse(MouseButtons.Left, line.X, line.Y));
+        TrackFiles.Call(form, "timingPictureBox_MouseMove", null, Mouse(MouseButtons.Left, line.X - 10, line.Y));
+        TrackFiles.Call(form, "timingPictureBox_MouseUp", null, Mouse(MouseButtons.Left, line.X - 10, line.Y));
+        Assert.Equal(10 * scale, chart.Session.traces[1].Offset);
+        Assert.Equal(10 * scale, Timeline(form).items[1].Rate);
+        TrackFiles.Call(form, "ResetTrackOffset", null, EventArgs.Empty);
+        Assert.Equal(0, chart.Session.traces[1].Offset);
+        TrackFiles.Call(form, "HideTrack", null, EventArgs.Empty);
+        Assert.True(Timeline(form).items[1].Expanded);
+        form.Hide();
+    }
+
+    [Fact]
+    public void PlaybackMovesTimeAndTheRowsFollow()
+    {
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2));
+        CounterPanel row = Timeline(form).items[0];
+        PlaybackTimer playback = TrackFiles.Field<PlaybackTimer>(form, "playback");
+        TrackFiles.Call(form, "fastForwardButton_Click", null, EventArgs.Empty);
+        Assert.Equal(SessionState.Playing, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
+        for (int tick = 0; tick < 12; tick++)
+        {
+            System.Threading.Thread.Sleep(70);
+            TrackFiles.Call(form, "refreshTimer_Tick", null, EventArgs.Empty);
+        }
+        int position = playback.GetPosition();
+        Assert.True(position > 0);
+        Assert.Equal(position, TrackFiles.Field<int>(form, "currentTime"));
+        Assert.Equal((int)Chart(form).Session.traces[0].GetSpeed(position), (int)row.Gauge);
+        TrackFiles.Call(form, "playButton_Click", null, EventArgs.Empty);
+        Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
+        TrackBar slider = TrackFiles.Field<TrackBar>(form, "timeTrackBar");
+        slider.Value = 1000;
+        TrackFiles.Call(form, "timeTrackBar_Scroll", null, EventArgs.Empty);
+        Assert.Equal(1000, playback.GetPosition());
+        Assert.Equal("1", row.PrimaryText);
+        form.Hide();
+    }
+
+    [Fact]
+    public void RowsSelectHideAndSwitchTimeMode()
+    {
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2), TrackFiles.Write(3));
+        ItemListPanel timeline = Timeline(form);
+        PressRow(timeline.items[1], "runButton");
+        Assert.Equal(1, TrackFiles.Field<int>(form, "activeTrack"));
+        Assert.True(timeline.items[1].IsRunning);
+        PressRow(timeline.items[0], "sizeButton");
+        Assert.True(timeline.items[0].Expanded);
+        Assert.True(Chart(form).Session.traces[0].HasFinish);
+        PressRow(timeline.items[0], "sizeButton");
+        Assert.False(timeline.items[0].Expanded);
+        bool split = TrackFiles.Field<bool>(form, "showSplitTimes");
+        PressRow(timeline.items[1], "statusArea");
+        Assert.NotEqual(split, TrackFiles.Field<bool>(form, "showSplitTimes"));
+        form.Hide();
+    }
 }

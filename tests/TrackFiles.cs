@@ -20,9 +20,9 @@ internal static class TrackFiles
         return Write(laps, 50, 20);
     }
 
-    public static string Write(int laps, double latitude, double longitude)
+    public static string Write(int laps, double latitude, double longitude, int lapSamples = 940)
     {
-        return Save(Lines(laps, latitude, longitude));
+        return Save(Lines(laps, latitude, longitude, lapSamples));
     }
 
     public static string Save(IEnumerable<string> lines)
@@ -32,12 +32,11 @@ internal static class TrackFiles
         return path;
     }
 
-    public static List<string> Lines(int laps, double latitude, double longitude)
+    public static List<string> Lines(int laps, double latitude, double longitude, int lapSamples = 940)
     {
         CultureInfo culture = CultureInfo.InvariantCulture;
         double radius = 300;
         double dLat = radius / 111320, dLon = radius / (111320 * Math.Cos(latitude * Math.PI / 180));
-        int lapSamples = 940;
         List<string> lines = new List<string> { "#TID=TEST", "#VEHICLEID=CAR", "#DATE=06-15-2026 10:20:30", "[trackpoints]" };
         double[] gateAngles = { 2 * Math.PI / 3, 4 * Math.PI / 3, 0 };
         for (int gate = 0; gate < 3; gate++)
@@ -81,6 +80,18 @@ internal static class TrackFiles
         form.Show();
         Pump();
         return form;
+    }
+
+    /// <summary>
+    /// Lets the chart's render threads finish what was asked of them.
+    /// </summary>
+    public static void Settle()
+    {
+        for (int i = 0; i < 10; i++)
+        {
+            System.Threading.Thread.Sleep(30);
+            Pump();
+        }
     }
 
     public static void Pump()
