@@ -174,4 +174,93 @@ public class MainWindowTests
         Assert.NotEqual(split, TrackFiles.Field<bool>(form, "showSplitTimes"));
         form.Hide();
     }
+
+    [Fact]
+    public void RowMenuReachesReportOffsetMarkersAndSave()
+    {
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2));
+        CounterPanel row = Timeline(form).items[0];
+        TrackFiles.Call(row, "PauseMenuItem_Click", null, EventArgs.Empty);
+        DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
+        Assert.NotNull(report.PageImage);
+        Assert.NotEmpty(report.Editor.Text);
+        Assert.False(row.PauseRequested);
+        report.Close();
+        Chart(form).Session.traces[0].Offset = 25;
+        row.SetRate(25);
+        TrackFiles.Call(row, "RateMenuItem_Click", null, EventArgs.Empty);
+        Assert.Equal(0, Chart(form).Session.traces[0].Offset);
+        var seen = TrackFiles.WithDialogs(() => TrackFiles.Call(row, "ExitMenuItem_Click", null, EventArgs.Empty), dialog => dialog.Close(), form);
+        Assert.Single(seen);
+        TrackFiles.Call(row, "PlayMenuItem_Click", null, EventArgs.Empty);
+        Assert.Equal(SessionState.MarkerEdit, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
+        form.Hide();
+    }
+
+    [Fact]
+    public void CompareAddsThePickedLapAsATrack()
+    {
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2), TrackFiles.Write(3));
+        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "CompareLaps", null, EventArgs.Empty), dialog =>
+        {
+            if (dialog is StagePickerForm)
+            {
+                CheckBox lap = dialog.Controls.Find("1,2", true).OfType<CheckBox>().Single();
+                lap.Checked = true;
+                TrackFiles.Call(dialog, "finishBtn_Click", null, EventArgs.Empty);
+            }
+            else
+            {
+                dialog.Close();
+            }
+        }, form);
+        RaceChartView chart = Chart(form);
+        Assert.Equal(3, chart.Session.traces.Count);
+        Assert.Equal(3, Timeline(form).itemCount);
+        Assert.Equal(2, TrackFiles.Field<int>(form, "activeTrack"));
+        form.Hide();
+    }
+
+    [Fact]
+    public void OptionsSwitchUnitsOnRowsAndLaps()
+    {
+        MainForm form = TrackFiles.Open(TrackFiles.Write(2));
+        CounterPanel row = Timeline(form).items[0];
+        TrackLog track = Chart(form).Session.traces[0];
+        Action<string> choose = button => TrackFiles.WithDialogs(() => TrackFiles.Call(form, "ShowOptions", null, EventArgs.Empty), dialog =>
+        {
+            TrackFiles.Field<RadioButton>(dialog, button).Checked = true;
+            TrackFiles.Call(dialog, "OkButton_Click", null, EventArgs.Empty);
+        }, form);
+        // The file's header is not metric, so the rows start in miles.
+        int miles = row.FirstCount;
+        choose("endViewRadioButton");
+        Assert.Equal(ChartLegend.Metric, TrackFiles.Field<ChartLegend>(form, "legend"));
+        Assert.True(track.IsMetric && row.ShowCaption);
+        Assert.Equal((int)(miles * 1.609), row.FirstCount);
+        float lap = track.Laps.Laps[1].Maximum;
+        choose("sideViewRadioButton");
+        Assert.Equal(ChartLegend.Imperial, TrackFiles.Field<ChartLegend>(form, "legend"));
+        Assert.False(track.IsMetric || row.ShowCaption);
+        Assert.Equal(lap * 0.622f, track.Laps.Laps[1].Maximum, 3);
+        form.Hide();
+    }
+
+    [Fact]
+    public void AboutShowsTheVersionAndCloseEndsTheProgram()
+    {
+        MainForm form = TrackFiles.Open();
+        string text = null;
+        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "aboutMenuItem_Click", null, EventArgs.Empty), dialog =>
+        {
+            text = ((DocumentViewerForm)dialog).Editor.Text;
+            dialog.Close();
+        }, form);
+        Assert.Contains(new VersionInfo().GetProductName(), text);
+        form.Hide();
+        MainForm closing = new MainForm(new string[0]);
+        closing.Shown += (sender, e) => TrackFiles.Call(closing, "closeMenuItem_Click", null, EventArgs.Empty);
+        Application.Run(closing);
+        Assert.True(closing.IsDisposed);
+    }
 }
