@@ -684,20 +684,19 @@ public sealed class TrackRecorder
 
         writer.WriteLine("; PTV Speed File");
         writer.WriteLine("; Name of export file: " + file.Name);
-        writer.WriteLine();
-        writer.WriteLine("[Description]=" + Title + ";Name");
+        writer.WriteLine("#VEHICLEID=" + Title);
 
-        writer.WriteLine(string.Format("11/{0}/{1}/{2}/{3}/{4}/{5}", Day, Month, Year, Hour, Minute, Second));
-        writer.WriteLine("Lat/" + Athlete + ";Start Latitude");
-        writer.WriteLine("Lon/" + Event + ";Start Longitude");
-        writer.WriteLine("Type1limit/" + Location + ";Speed Band Boundary");
+        writer.WriteLine(string.Format("#DATE={0:00}-{1:00}-{2} {3:00}:{4:00}:{5:00}", Day, Month, Year, Hour, Minute, Second));
+        writer.WriteLine("#ACTIVITY=" + Athlete);
+        writer.WriteLine("#FILEID=" + Event + "=");
+        writer.WriteLine("#FILEVERSION=" + Location + "=");
         writer.WriteLine("UpperLim/" + DeviceModel + ";Upper Limit");
-        writer.WriteLine("PlotBackground/" + IsManual + ";Plot Background");
+        writer.WriteLine("#ADVANCED=" + IsManual);
 
         if (Label != null)
-            writer.WriteLine("DataComment1={0}", Label);
+            writer.WriteLine("#TID={0}", Label);
         else
-            writer.WriteLine("DataComment1=None");
+            writer.WriteLine("#TID=None");
 
         if (!HasLapData)
         {
@@ -707,34 +706,34 @@ public sealed class TrackRecorder
         }
         else
         {
-            writer.WriteLine(";Tile datum points;Tile index;start lat;start lon;end lat;end lon;Speed Limit", RecordCount);
+            writer.WriteLine("[trackpoints]", RecordCount);
 
             // Numbers are formatted with en-GB, so the decimal separator stays a dot whatever the
             // machine locale.
             for (row_marker = 0; row_marker < Data.Id; row_marker++)
-                writer.WriteLine(string.Format(culture, "51/{0};{1};{2};{3};{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X));
+                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X));
 
-            writer.WriteLine(";");
+            writer.WriteLine("[/trackpoints]");
             
             if (UsesMiles)
-                writer.WriteLine("[Speed_Tiles]\nVer=2;Corner Values in mph");
+                writer.WriteLine("[dataheader][dataheadermetric]");
             else
-                writer.WriteLine("[Speed_Tiles]\nVer=2;Corner Values in KPH");
+                writer.WriteLine("[dataheader]");
 
             for (row_marker = 0; row_marker < Data.Zones.Count; row_marker++)
             {
-                writer.WriteLine(string.Format("85/{0};{1};{2};{3}", Data.Zones[row_marker].Level + 1, Data.Zones[row_marker].Lives, Data.Zones[row_marker].Score, Data.Zones[row_marker].Combo));
+                writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", Data.Zones[row_marker].Level + 1, Data.Zones[row_marker].Lives, Data.Zones[row_marker].Score, Data.Zones[row_marker].Combo));
                 // Dividing by 0.01875 turns the stored 0.75 back into 40.
-                writer.WriteLine(string.Format("73/{0};{1};{2};{3};{4};{5}", Data.Zones[row_marker].Kills, Data.Zones[row_marker].Misses, Data.Zones[row_marker].Bonus, Data.Zones[row_marker].Penalty, (int)(Data.Zones[row_marker].Rate / 0.01875f), (int)(Data.Zones[row_marker].Scale / 0.01875f)));
+                writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", Data.Zones[row_marker].Kills, Data.Zones[row_marker].Misses, Data.Zones[row_marker].Bonus, Data.Zones[row_marker].Penalty, (int)(Data.Zones[row_marker].Rate / 0.01875f), (int)(Data.Zones[row_marker].Scale / 0.01875f)));
             }
 
-            writer.WriteLine(";");
+            writer.WriteLine("[/dataheader]");
         }
 
         tile_count = Xs.Count - 1;
 
         if (tile_count < 0) tile_count = 0;
-        writer.WriteLine("56;" + tile_count.ToString() + ";Column Count");
+        writer.WriteLine("[data]");
         column_count = length / 16;
 
         if (column_count > 0)
@@ -745,14 +744,14 @@ public sealed class TrackRecorder
             int lapIndex = LapIndices[row_marker];
             lapText = lapIndex.ToString();
 
-            // The lap field is left empty on rows where the lap index equals RecordCount, and on
-            // every row when there are no records.
+            // The gate field is the finish flag on rows where the lap index equals RecordCount, and
+            // no gate on every row when there are no records.
             if (LapIndices[row_marker] == RecordCount)
-                lapText = ";";
+                lapText = "f";
             if (RecordCount == 0)
-                lapText = ";";
+                lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "45;{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}", Ys[row_marker], Xs[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Ys[row_marker], Xs[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -796,20 +795,19 @@ public sealed class TrackRecorder
 
         writer.WriteLine("; PTV Speed File");
         writer.WriteLine("; Name of export file: " + file.Name);
-        writer.WriteLine();
-        writer.WriteLine("[Description]=" + Title + ";Name");
+        writer.WriteLine("#VEHICLEID=" + Title);
 
-        writer.WriteLine(string.Format("11/{0}/{1}/{2}/{3}/{4}/{5}", Day, Month, Year, Hour, Minute, Second));
-        writer.WriteLine("Lat/" + Athlete + ";Start Latitude");
-        writer.WriteLine("Lon/" + Event + ";Start Longitude");
-        writer.WriteLine("Type1limit/" + Location + ";Speed Band Boundary");
+        writer.WriteLine(string.Format("#DATE={0:00}-{1:00}-{2} {3:00}:{4:00}:{5:00}", Day, Month, Year, Hour, Minute, Second));
+        writer.WriteLine("#ACTIVITY=" + Athlete);
+        writer.WriteLine("#FILEID=" + Event + "=");
+        writer.WriteLine("#FILEVERSION=" + Location + "=");
         writer.WriteLine("UpperLim/" + DeviceModel + ";Upper Limit");
-        writer.WriteLine("PlotBackground/" + IsManual + ";Plot Background");
+        writer.WriteLine("#ADVANCED=" + IsManual);
 
         if (Label != null)
-            writer.WriteLine("DataComment1={0}", Label);
+            writer.WriteLine("#TID={0}", Label);
         else
-            writer.WriteLine("DataComment1=None");
+            writer.WriteLine("#TID=None");
 
         // No corner speed information
         if (!HasLapData)
@@ -820,32 +818,32 @@ public sealed class TrackRecorder
         }
         else
         {
-            writer.WriteLine(";Tile datum points;Tile index;start lat;start lon;end lat;end lon;Speed Limit", RecordCount);
+            writer.WriteLine("[trackpoints]", RecordCount);
 
             for (row_marker = 0; row_marker < Data.Id; row_marker++)
-                writer.WriteLine(string.Format(culture, "51/{0};{1};{2};{3};{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X));
+                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X));
 
-            writer.WriteLine(";");
+            writer.WriteLine("[/trackpoints]");
             
             if (UsesMiles)
-                writer.WriteLine("[Speed_Tiles]\nVer=2;Corner Values in mph");
+                writer.WriteLine("[dataheader][dataheadermetric]");
             else
-                writer.WriteLine("[Speed_Tiles]\nVer=2;Corner Values in KPH");
+                writer.WriteLine("[dataheader]");
 
             for (row_marker = 0; row_marker < Data.Zones.Count; row_marker++)
             {
-                writer.WriteLine(string.Format("85/{0};{1};{2};{3}", Data.Zones[row_marker].Level + 1, Data.Zones[row_marker].Lives, Data.Zones[row_marker].Score, Data.Zones[row_marker].Combo));
-                // Rate and Scale are truncated directly, so a stored 0.75 is written as 0.
-                writer.WriteLine(string.Format("73/{0};{1};{2};{3};{4};{5}", Data.Zones[row_marker].Kills, Data.Zones[row_marker].Misses, Data.Zones[row_marker].Bonus, Data.Zones[row_marker].Penalty, (int)Data.Zones[row_marker].Rate, (int)Data.Zones[row_marker].Scale));
+                writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", Data.Zones[row_marker].Level + 1, Data.Zones[row_marker].Lives, Data.Zones[row_marker].Score, Data.Zones[row_marker].Combo));
+                // Dividing by 0.01875 turns the stored 0.75 back into 40.
+                writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", Data.Zones[row_marker].Kills, Data.Zones[row_marker].Misses, Data.Zones[row_marker].Bonus, Data.Zones[row_marker].Penalty, (int)(Data.Zones[row_marker].Rate / 0.01875f), (int)(Data.Zones[row_marker].Scale / 0.01875f)));
             }
 
-            writer.WriteLine(";");
+            writer.WriteLine("[/dataheader]");
         }
 
         tile_count = Xs.Count - 1;
 
         if (tile_count < 0) tile_count = 0;
-        writer.WriteLine("56;" + tile_count.ToString() + ";Column Count");
+        writer.WriteLine("[data]");
 
         // Writes one row for every position in Xs rather than a count taken from a length.
         for (row_marker = 0; row_marker < Xs.Count; row_marker++)
@@ -854,11 +852,11 @@ public sealed class TrackRecorder
             lapText = lapIndex.ToString();
 
             if (LapIndices[row_marker] == RecordCount)
-                lapText = ";";
+                lapText = "f";
             if (RecordCount == 0)
-                lapText = ";";
+                lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "45;{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}", Ys[row_marker], Xs[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Ys[row_marker], Xs[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -897,25 +895,24 @@ public sealed class TrackRecorder
 
         writer.WriteLine("; PTV Speed File");
         writer.WriteLine("; Name of export file: " + file.Name);
-        writer.WriteLine();
-        writer.WriteLine("[Description]=" + log.Event + ";Name");
+        writer.WriteLine("#VEHICLEID=" + log.Event);
 
-        writer.WriteLine(string.Format("11/{0}/{1}/{2}/{3}/{4}/{5}", log.Month, log.Day, log.Year, log.Hour, log.Minute, log.Second));
-        writer.WriteLine("Lat/" + log.Date + ";Start Latitude");
-        writer.WriteLine("Lon/" + log.Driver + ";Start Longitude");
-        writer.WriteLine("Type1limit/" + log.Vehicle + ";Speed Band Boundary");
+        writer.WriteLine(string.Format("#DATE={0:00}-{1:00}-{2} {3:00}:{4:00}:{5:00}", log.Month, log.Day, log.Year, log.Hour, log.Minute, log.Second));
+        writer.WriteLine("#ACTIVITY=" + log.Date);
+        writer.WriteLine("#FILEID=" + log.Driver + "=");
+        writer.WriteLine("#FILEVERSION=" + log.Vehicle + "=");
         writer.WriteLine("UpperLim/" + DeviceModel + ";Upper Limit");
-        writer.WriteLine("PlotBackground/" + log.UseAltUnits + ";Plot Background");
+        writer.WriteLine("#ADVANCED=" + log.UseAltUnits);
 
         if (log.ShowLabels)
-            writer.WriteLine("Ver=12/" + log.Label + ";River Width");
+            writer.WriteLine("#UNITS=" + log.Label);
         else
-            writer.WriteLine("Ver=12/;No width data");
+            writer.WriteLine("#UNITS=none");
 
         if (Label != null)
-            writer.WriteLine("DataComment1=" + Label + ";Name");
+            writer.WriteLine("#TID=" + Label);
         else
-            writer.WriteLine("DataComment1=None");
+            writer.WriteLine("#TID=None");
 
         // No corner speed information
         if (log.Markers == null)
@@ -926,17 +923,17 @@ public sealed class TrackRecorder
         }
         else
         {
-            writer.WriteLine(";Tile datum points;Tile index;start lat;start lon;end lat;end lon;Speed Limit", log.Markers.Count);
+            writer.WriteLine("[trackpoints]", log.Markers.Count);
 
             for (row_marker = 0; row_marker < log.Markers.Count; row_marker++)
             {
-                // Y is shifted by Origin.Y, while X is divided by log.Scale before Origin.X is
-                // added. Both are then in millionths.
+                // Y is shifted by Origin.Y, while the position's X is divided by log.Scale before
+                // the unscaled offset and Origin.X are added. Both are then in millionths.
                 double e7s = log.Markers[row_marker].GetOffsetPositionRaw().Y;
                 e7s += log.Origin.Y;
                 e7s /= 1000000f;
                 double e6s = log.Markers[row_marker].GetOffsetPositionRaw().X;
-                e6s /= log.Scale;
+                e6s = (e6s - log.Markers[row_marker].EastOffset) / log.Scale + log.Markers[row_marker].EastOffset;
                 e6s += log.Origin.X;
                 e6s /= 1000000f;
 
@@ -944,20 +941,20 @@ public sealed class TrackRecorder
                 e7e += log.Origin.Y;
                 e7e /= 1000000f;
                 double e6e = log.Markers[row_marker].GetReversedOffsetPositionRaw().X;
-                e6e /= log.Scale;
+                e6e = (e6e + log.Markers[row_marker].EastOffset) / log.Scale - log.Markers[row_marker].EastOffset;
                 e6e += log.Origin.X;
                 e6e /= 1000000f;
 
                 // The reversed end point is written before the start point.
-                writer.WriteLine(string.Format(culture, "51/{0};{1};{2};{3};{4}", row_marker + 1, e7e, e6e, e7s, e6s));
+                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, e7e, e6e, e7s, e6s));
             }
 
-            writer.WriteLine(";");
+            writer.WriteLine("[/trackpoints]");
             
             if (UsesMiles)
-                writer.WriteLine("[Speed_Tiles]\nVer=2;Corner Values in mph");
+                writer.WriteLine("[dataheader][dataheadermetric]");
             else
-                writer.WriteLine("[Speed_Tiles]\nVer=2;Corner Values in KPH");
+                writer.WriteLine("[dataheader]");
 
             // Write out track corner attribute data
             if (log.Splits != null)
@@ -971,21 +968,21 @@ public sealed class TrackRecorder
                         {
                             // TimeSpan.Minutes is the 0 to 59 component, so whole hours are not
                             // written.
-                            writer.WriteLine(string.Format("85/{0};{1};{2};{3}", hh + 1, log.Splits.Laps[row_marker].Slots[hh].StartTime.Minutes, log.Splits.Laps[row_marker].Slots[hh].StartTime.Seconds, log.Splits.Laps[row_marker].Slots[hh].StartTime.Milliseconds));
-                            writer.WriteLine(string.Format("73/{0};{1};{2};{3};{4};{5}", (int)log.Splits.Laps[row_marker].Slots[hh].MinValue, (int)log.Splits.Laps[row_marker].Slots[hh].MaxValue, log.Splits.Laps[row_marker].Slots[hh].Count, log.Splits.Laps[row_marker].Slots[hh].Hits, log.Splits.Laps[row_marker].Slots[hh].AverageValue / 0.01875f, log.Splits.Laps[row_marker].Slots[hh].TotalValue / 0.01875f));
+                            writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", hh + 1, log.Splits.Laps[row_marker].Slots[hh].StartTime.Minutes, log.Splits.Laps[row_marker].Slots[hh].StartTime.Seconds, log.Splits.Laps[row_marker].Slots[hh].StartTime.Milliseconds));
+                            writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", (int)log.Splits.Laps[row_marker].Slots[hh].MinValue, (int)log.Splits.Laps[row_marker].Slots[hh].MaxValue, log.Splits.Laps[row_marker].Slots[hh].Count, log.Splits.Laps[row_marker].Slots[hh].Hits, (int)(log.Splits.Laps[row_marker].Slots[hh].AverageValue / 0.01875f), (int)(log.Splits.Laps[row_marker].Slots[hh].TotalValue / 0.01875f)));
                         }
                     }
                 }
             }
 
-            writer.WriteLine(";");
+            writer.WriteLine("[/dataheader]");
         }
 
         tile_count = log.Points.Count - 1;
         if (tile_count < 0)
             tile_count = 0;
 
-        writer.WriteLine("56;" + tile_count.ToString() + ";Column Count");
+        writer.WriteLine("[data]");
 
         for (row_marker = 0; row_marker < log.Points.Count; row_marker++)
         {
@@ -996,7 +993,7 @@ public sealed class TrackRecorder
             // log.Splits is read here for every point, so it must be non-null even when markers
             // are written.
             if (log.LapMarks[row_marker]+1 == log.Splits.Number)
-                lapText = ";";
+                lapText = "f";
 
             double e7 = log.Points[row_marker].Y;
             e7 += log.Origin.Y;
@@ -1007,7 +1004,7 @@ public sealed class TrackRecorder
             e6 /= 1000000f;
 
             // The intensity and flag columns are fixed at 4 and 1.
-            writer.WriteLine(string.Format(culture, "45;{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};{10}", e7, e6, log.RawAngles[row_marker * 2], log.RawAngles[(row_marker * 2) + 1], (int)(log.GForces[(row_marker * 2)] / 0.01875f), (int)(log.GForces[(row_marker * 2) + 1] / 0.01875f), log.Speeds[row_marker], log.Cadences[row_marker], 4, 1, lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", e7, e6, log.RawAngles[row_marker * 2], log.RawAngles[(row_marker * 2) + 1], (int)(log.GForces[(row_marker * 2)] / 0.01875f), (int)(log.GForces[(row_marker * 2) + 1] / 0.01875f), log.Speeds[row_marker], log.Cadences[row_marker], 4, 1, lapText));
         }
 
         writer.WriteLine(";");

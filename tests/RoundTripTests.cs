@@ -1,0 +1,49 @@
+using System.Linq;
+using Xunit;
+
+/// <summary>
+/// Files the program writes open again in the readers of the same kind of file.
+/// </summary>
+public class RoundTripTests
+{
+    static TrackLog Load(string path)
+    {
+        TrackLog track = new TrackLog();
+        Assert.True(track.LoadFile(path));
+        track.Laps = track.BuildLaps(track.Session, track.Points.Count);
+        return track;
+    }
+
+    [Fact]
+    public void SavedTrackLoadsWithItsPointsGatesAndLaps()
+    {
+        string path = TrackFiles.Write(3);
+        MainForm form = TrackFiles.Open(path);
+        TrackLog shown = TrackFiles.Field<RaceChartView>(form, "chartView").Session.traces[0];
+        string saved = System.IO.Path.GetTempFileName();
+        TrackRecorder recorder = new TrackRecorder();
+        recorder.UsesMiles = shown.IsForward;
+        Assert.True(recorder.WriteSessionFile(shown, saved));
+        form.Hide();
+        TrackLog original = Load(path), reloaded = Load(saved);
+        Assert.Equal(original.Points.Count, reloaded.Points.Count);
+        Assert.All(Enumerable.Range(0, original.Points.Count), i =>
+        {
+            Assert.Equal(original.Points[i].X, reloaded.Points[i].X, 0);
+            Assert.Equal(original.Points[i].Y, reloaded.Points[i].Y, 0);
+        });
+        Assert.Equal(original.Speeds, reloaded.Speeds);
+        Assert.Equal(original.LapMarks, reloaded.LapMarks);
+        Assert.Equal(original.IsForward, reloaded.IsForward);
+        Assert.Equal(original.Markers.Count, reloaded.Markers.Count);
+        Assert.All(Enumerable.Range(0, original.Markers.Count), i =>
+        {
+            Assert.InRange(reloaded.Markers[i].Position.X - original.Markers[i].Position.X, -2, 2);
+            Assert.InRange(reloaded.Markers[i].Position.Y - original.Markers[i].Position.Y, -2, 2);
+            // The window sets each gate's length when it shows the track: that is what is saved.
+            Assert.InRange(reloaded.Markers[i].EastOffset - shown.Markers[i].EastOffset, -2, 2);
+            Assert.InRange(reloaded.Markers[i].NorthOffset - shown.Markers[i].NorthOffset, -2, 2);
+        });
+        Assert.Equal(original.Laps.Laps.Select(l => l.EndTime), reloaded.Laps.Laps.Select(l => l.EndTime));
+    }
+}
