@@ -34,7 +34,7 @@ public sealed class ConfigFile
     Settings.Device.Visible = true;
     Settings.Status.Legend = ChartLegend.Parity;
     Settings.Status.CorrectErrors = true;
-    Settings.Label.Folder = folder;
+    Settings.Paths.LastDirectory = folder;
     // -1 marks an unset position, the same value Load stores when a position does not parse as an
     // integer.
     Settings.Span.Start = -1;
@@ -164,11 +164,11 @@ public sealed class ConfigFile
                 // The section holds a single code, so at most one of these reads runs and consumes
                 // the element text.
                 if (section == 10)
-                  Settings.Header.Folder = reader.ReadString();
+                  Settings.Paths.ReportDirectory = reader.ReadString();
                 if (section == 20)
-                  Settings.Device.Folder = reader.ReadString();
+                  Settings.Download.LastDirectory = reader.ReadString();
                 if (section == 40)
-                  Settings.Label.Folder = reader.ReadString();
+                  Settings.Paths.LastDirectory = reader.ReadString();
               }
               else if (str == StringTable.Get(-23635514))
               {
@@ -297,8 +297,8 @@ public sealed class ConfigFile
       // <settings>
       writer.WriteStartElement("settings");
 
-      // <checksum>
-      writer.WriteStartElement("checksum");
+      // <settings>
+      writer.WriteStartElement("settings");
       // Any Legend other than Checksum or None is written as "Parity".
       string check = "Parity";
       if (Settings.Status.Legend == ChartLegend.Checksum)
@@ -316,31 +316,31 @@ public sealed class ConfigFile
       writer.WriteElementString("showstatus", check);
       writer.WriteEndElement();
 
-      // <casesdir>
-      writer.WriteStartElement("casesdir");
-      writer.WriteElementString("subfolder", Settings.Header.Folder);
+      // <checksum>
+      writer.WriteStartElement("checksum");
+      writer.WriteElementString("subfolder", Settings.Paths.ReportDirectory);
       writer.WriteEndElement();
 
-      // <main_windowpos>
-      writer.WriteStartElement("main_windowpos");
+      // <zoom>
+      writer.WriteStartElement("zoom");
       // With the "#" format, zero is written as an empty string, which Load reads back as -1. For
       // example, 120 is written as "120" and -1 as "-1".
       writer.WriteElementString("x_position", String.Format("{0:#}", Settings.Span.Start));
       writer.WriteElementString("y_position", String.Format("{0:#}", Settings.Span.End));
       writer.WriteEndElement();
 
-      // <filelocation>
-      writer.WriteStartElement("filelocation");
-      writer.WriteElementString("subfolder", Settings.Label.Folder);
+      // <waveform>
+      writer.WriteStartElement("waveform");
+      writer.WriteElementString("subfolder", Settings.Paths.LastDirectory);
       writer.WriteEndElement();
 
-      // <lastpanel_position>
-      writer.WriteStartElement("lastpanel_position");
-      writer.WriteElementString("subfolder", Settings.Device.Folder);
-      writer.WriteElementString("color", Settings.Device.Enabled.ToString());
+      // <colours>
+      writer.WriteStartElement("colours");
+      writer.WriteElementString("subfolder", Settings.Download.LastDirectory);
+      writer.WriteElementString(StringTable.Get(-23635514), Settings.Device.Enabled ? "on" : "off");
 
-      // <size>
-      writer.WriteStartElement("size");
+      // the nested display group
+      writer.WriteStartElement(StringTable.Get(-23635458));
       writer.WriteElementString(StringTable.Get(-23634907), Settings.Device.Display.Option1.ToString());
       writer.WriteElementString(StringTable.Get(-23634898), Settings.Device.Display.Option2.ToString());
       writer.WriteElementString(StringTable.Get(-23634918), Settings.Device.Display.Option3.ToString());

@@ -168,7 +168,7 @@ public sealed partial class MainForm : Form
         config.Load();
         if (config.IsLoaded)
         {
-            legend = config.Settings.Display.Legend;
+            legend = config.Settings.Status.Legend;
         }
         numberCulture = CultureInfo.InvariantCulture;
 
@@ -1010,7 +1010,7 @@ public sealed partial class MainForm : Form
         dialog.Mode = ChartLegend.Auto;
         if (config.IsLoaded)
         {
-            dialog.Mode = config.Settings.Display.Legend;
+            dialog.Mode = config.Settings.Status.Legend;
         }
         dialog.ShowDialog();
         if (dialog.Result == DialogResult.Cancel)
@@ -1034,16 +1034,16 @@ public sealed partial class MainForm : Form
         {
             case ChartLegend.Metric:
                 metric = true;
-                config.Settings.Display.Legend = ChartLegend.Metric;
+                config.Settings.Status.Legend = ChartLegend.Metric;
                 break;
             case ChartLegend.Imperial:
                 metric = false;
-                config.Settings.Display.Legend = ChartLegend.Imperial;
+                config.Settings.Status.Legend = ChartLegend.Imperial;
                 break;
             // In Auto mode the active track's IsForward decides. With no cars or no active track,
             // nothing is changed beyond the saved setting.
             case ChartLegend.Auto:
-                config.Settings.Display.Legend = ChartLegend.Auto;
+                config.Settings.Status.Legend = ChartLegend.Auto;
                 if (chartView.GetCarCount() == 0)
                 {
                     return;
@@ -2663,7 +2663,7 @@ public sealed partial class MainForm : Form
         }
         ConfirmDialog hint;
         int count, i;
-        if (config.Settings.Display.ShowCompareHint)
+        if (config.Settings.Status.CorrectErrors)
         {
             hint = new ConfirmDialog();
             hint.Text = StringTable.Get(-23634186);
@@ -2678,7 +2678,7 @@ public sealed partial class MainForm : Form
             // The hint shows how many more tracks fit: maxTracks minus the clean tracks.
             hint.Message = string.Format(StringTable.Get(-23637050), maxTracks - count);
             hint.ShowDialog();
-            config.Settings.Display.ShowCompareHint = !hint.RememberChoice;
+            config.Settings.Status.CorrectErrors = !hint.RememberChoice;
             if (hint.RememberChoice)
             {
                 config.Save();

@@ -1,15 +1,13 @@
 /// <summary>
 /// The program's settings. Every group is a struct field, so default(ProtocolMessage) already
-/// holds every group and its fields can be set in place.
+/// holds every group and its fields can be set in place. ConfigFile keeps the units (Status),
+/// the track and report folders (Paths), the download folder and the device group.
 /// </summary>
 public struct ProtocolMessage
 {
     public DeviceGroup Device;
     public StatusGroup Status;
-    public FolderGroup Label;
-    public FolderGroup Header;
     public SpanGroup Span;
-    public DisplayGroup Display;
     public PathGroup Paths;
     public RenderingGroup Rendering;
     public SmoothingGroup Smoothing;
@@ -21,7 +19,6 @@ public struct ProtocolMessage
     {
         public DisplayOptions Display;
         public bool Enabled;
-        public string Folder;
         public bool Visible;
     }
 
@@ -44,21 +41,10 @@ public struct ProtocolMessage
         public bool ShowStatus;
     }
 
-    public struct FolderGroup
-    {
-        public string Folder;
-    }
-
     public struct SpanGroup
     {
         public int Start;
         public int End;
-    }
-
-    public struct DisplayGroup
-    {
-        public ChartLegend Legend;
-        public bool ShowCompareHint;
     }
 
     public struct PathGroup

@@ -497,19 +497,19 @@ internal sealed class SlotTable
                             string text5;
                             if ((text5 = xmlReader.Name) != null)
                             {
-                                if (text5 == "longitude")
+                                if (text5 == StringTable.wp(-23634525))
                                 {
                                     // Longitude goes to Y and latitude to X. Commas become dots
                                     // and parsing uses en-us, so "12,5" reads as 12.5.
                                     Slots[num].Position.Y = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     array[0] = true;
                                 }
-                                else if (text5 == "latitude")
+                                else if (text5 == StringTable.wp(-23634508))
                                 {
                                     Slots[num].Position.X = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     array[1] = true;
                                 }
-                                else if (text5 == "timeOffset")
+                                else if (text5 == StringTable.wp(-23634541))
                                 {
                                     var num3 = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     // Rounds to the nearest integer, with halves going to even.
@@ -526,7 +526,7 @@ internal sealed class SlotTable
                                     }
                                     array[2] = true;
                                 }
-                                else if (text5 == "txOffset")
+                                else if (text5 == StringTable.wp(-23634557))
                                 {
                                     // Parsed with the current culture and no comma replacement,
                                     // unlike the other fields.

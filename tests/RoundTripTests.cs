@@ -46,4 +46,34 @@ public class RoundTripTests
         });
         Assert.Equal(original.Laps.Laps.Select(l => l.EndTime), reloaded.Laps.Laps.Select(l => l.EndTime));
     }
+
+    [Fact]
+    public void SavedSettingsLoadWithTheirValues()
+    {
+        ConfigFile config = new ConfigFile();
+        config.Settings.Status.Legend = ChartLegend.Checksum;
+        config.Settings.Status.CorrectErrors = false;
+        config.Settings.Status.ShowStatus = true;
+        config.Settings.Paths.LastDirectory = "/data/tracks";
+        config.Settings.Paths.ReportDirectory = "/data/reports";
+        config.Settings.Download.LastDirectory = "/data/downloads";
+        config.Settings.Device.Enabled = true;
+        config.Settings.Span.Start = 120;
+        config.Settings.Span.End = 0;
+        Assert.True(config.Save());
+        ConfigFile loaded = new ConfigFile();
+        Assert.True(loaded.Load());
+        Assert.Equal(config.Settings.Status, loaded.Settings.Status);
+        Assert.Equal(config.Settings.Paths, loaded.Settings.Paths);
+        Assert.Equal("/data/downloads", loaded.Settings.Download.LastDirectory);
+        Assert.True(loaded.Settings.Device.Enabled);
+        Assert.Equal(120, loaded.Settings.Span.Start);
+        // Zero is written as an empty position, which reads back as unset.
+        Assert.Equal(-1, loaded.Settings.Span.End);
+        config.Settings.Status.Legend = ChartLegend.None;
+        config.Save();
+        Assert.True(loaded.Load());
+        Assert.Equal(ChartLegend.Imperial, loaded.Settings.Status.Legend);
+        System.IO.File.Delete(config.ConfigPath);
+    }
 }

@@ -76,6 +76,16 @@ internal static class TrackFiles
     /// </summary>
     public static MainForm Open(params string[] files)
     {
+        // Each window starts from the default settings, not from what an earlier test saved.
+        File.Delete(new ConfigFile().ConfigPath);
+        return Reopen(files);
+    }
+
+    /// <summary>
+    /// Opens the main window again with the settings saved before.
+    /// </summary>
+    public static MainForm Reopen(params string[] files)
+    {
         MainForm form = new MainForm(files);
         form.Show();
         Pump();
