@@ -436,16 +436,18 @@ internal sealed partial class RaceChartView {
 		}
 		// Every locked marker but the last gets its number; the last always gets the table label,
 		// locked or not. An empty list draws nothing. These calls store hit-test bounds, so the
-		// slot index must stay below 8.
-		if (this.Session.traces.Count > this.GetCurrentLap() && this.GetCurrentLap() > -1) {
+		// slot index must stay below 8. The list is read once: this runs on the render thread while
+		// SetActiveCar sets the current car before its list.
+		System.Collections.Generic.List<TrackMarker> series = this.ActiveSeries;
+		if (series != null && this.Session.traces.Count > this.GetCurrentLap() && this.GetCurrentLap() > -1) {
 			int marker;
-			for (marker = 0; marker < this.ActiveSeries.Count - 1; marker++) {
-				if (this.ActiveSeries[marker].IsLocked) {
-					this.DrawSeriesLabel(this.ActiveSeries[marker], frame, graphics, true, (marker + 1).ToString(), true, marker);
+			for (marker = 0; marker < series.Count - 1; marker++) {
+				if (series[marker].IsLocked) {
+					this.DrawSeriesLabel(series[marker], frame, graphics, true, (marker + 1).ToString(), true, marker);
 				}
 			}
-			if (marker < this.ActiveSeries.Count) {
-				this.DrawSeriesLabel(this.ActiveSeries[marker], frame, graphics, true, StringTable.Get(-23638740), true, marker);
+			if (marker < series.Count) {
+				this.DrawSeriesLabel(series[marker], frame, graphics, true, StringTable.Get(-23638740), true, marker);
 			}
 		}
 		if (this.ShowSelection) {

@@ -43,8 +43,8 @@ internal static class TrackFiles
         {
             double a = gateAngles[gate];
             lines.Add(string.Format(culture, "{0},{1:F6},{2:F6},{3:F6},{4:F6}", gate + 1,
-                latitude + 0.8 * dLat * Math.Sin(a), longitude + 0.8 * dLon * Math.Cos(a),
-                latitude + 1.2 * dLat * Math.Sin(a), longitude + 1.2 * dLon * Math.Cos(a)));
+                latitude + 1.2 * dLat * Math.Sin(a), longitude + 1.2 * dLon * Math.Cos(a),
+                latitude + 0.8 * dLat * Math.Sin(a), longitude + 0.8 * dLon * Math.Cos(a)));
         }
         lines.AddRange(new[] { "[/trackpoints]", "[dataheader]" });
         List<string> data = new List<string> { "[/dataheader]", "[data]" };
@@ -145,6 +145,20 @@ internal static class TrackFiles
             timer.Stop();
         }
         return seen;
+    }
+
+    /// <summary>
+    /// Answers a file dialog of Mono's with this path, as a user typing it and pressing the
+    /// dialog's Open or Save button.
+    /// </summary>
+    public static void AnswerFile(Form dialog, string path)
+    {
+        List<Control> controls = new List<Control>();
+        Action<Control> collect = null;
+        collect = control => { controls.Add(control); foreach (Control child in control.Controls) collect(child); };
+        collect(dialog);
+        controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        controls.OfType<Button>().First(button => button.Text.Replace("&", "") == "Save" || button.Text.Replace("&", "") == "Open").PerformClick();
     }
 
     public static T Field<T>(object owner, string name)
