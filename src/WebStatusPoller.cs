@@ -183,7 +183,6 @@ internal sealed class WebStatusPoller
 						{
 							if (ch == '=')
 							{
-								s = keyPrefix + s;
 								currentEntry = new KeyValueEntry();
 								currentEntry.uv = s;
 								s = string.Empty;
