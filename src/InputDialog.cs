@@ -43,14 +43,14 @@ public sealed class InputDialog : Form {
 
 	private void OnVisibleChanged(object sender, EventArgs e) {
 		// This fires on hide as well as on show, so the box is reset to inputText either way.
-		// OnOkClick takes result before calling Hide.
+		// OnOkClick takes result before calling Close, which hides the form.
 		inputTextBox.Text = inputText;
 	}
 
 	// キャンセル 
 	private void OnCancelClick(object sender, EventArgs e) {
 		Accepted = false;
-		Hide();
+		Close();
 	}
 
 	private void OnOkClick(object sender, EventArgs e) {
@@ -90,7 +90,7 @@ public sealed class InputDialog : Form {
 		result = text;
 
 		Accepted = true;
-		Hide();
+		Close();
 	}
 
 	private void OnInputKeyUp(object sender, KeyEventArgs e) {
