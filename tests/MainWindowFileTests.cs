@@ -93,6 +93,20 @@ public class MainWindowFileTests
         TrackFiles.WithDialogs(() => TrackFiles.Call(report, "SaveButton_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, saved), form, report);
         Assert.Contains(report.Editor.Lines[0], File.ReadAllText(saved));
         report.Close();
+        // The track's report prints its text with the picture after the header lines.
+        TrackFiles.Call(TrackFiles.Field<ItemListPanel>(form, "timeline").items[0], "PauseMenuItem_Click", null, EventArgs.Empty);
+        report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
+        Bitmap page = new Bitmap(850, 1100);
+        using (Graphics graphics = Graphics.FromImage(page))
+        {
+            graphics.Clear(Color.White);
+            var args = new System.Drawing.Printing.PrintPageEventArgs(graphics, new Rectangle(0, 0, 850, 1100), new Rectangle(0, 0, 850, 1100), null);
+            TrackFiles.Call(report, "Document_PrintPage", null, args);
+            Assert.True(args.HasMorePages);
+        }
+        int drawn = Enumerable.Range(0, 400).Count(y => page.GetPixel(10 + report.PageImage.Width / 2, 150 + y).ToArgb() != Color.White.ToArgb());
+        Assert.True(drawn > 0);
+        report.Close();
         form.Hide();
     }
 
