@@ -591,7 +591,7 @@ public sealed partial class MainForm2 : Form
             while (elapsed.TotalMilliseconds < 500d && !finished) {
                 finished = true;
                 for (int i = 0; i < m_controllers.Length; i++) {
-                    if (m_controllers[i].Mode == DeviceKind.Standard && m_controllers[i].GetStatus() == ChannelGroup.Done) {
+                    if (m_controllers[i].Mode == DeviceKind.Standard && m_controllers[i].GetStatus() == ChannelGroup.Busy) {
                         finished = false;
                     }
                 }

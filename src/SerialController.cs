@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Threading;
 
 internal sealed partial class SerialController : ControllerBase
 {
@@ -67,5 +69,272 @@ internal sealed partial class SerialController : ControllerBase
         {
             Channels[slot] = new SlotTable();
         }
+    }
+
+    // The wire. The existing code fixes the FrameCodec frames, the 0x10 blocks of StreamParser and
+    // the record and slot layouts; the rest is this choice. A command is a frame with one of the
+    // ids below. The logger answers with a frame of the same id whose first data byte is 0 when
+    // the command is done (anything else refuses it), followed by the answer's data. Bulk data
+    // comes first as 0x10 blocks of 1024 bytes, numbered from 0, the last one flagged.
+    //   0x20 identity: answers Version, Address, Label, Description (each ASCII ending in 0),
+    //        Count and 1 for a logger in its bootloader, else 0
+    //   0x21 record list: answers a LE16 count, then each record: LE16 year, month, day, hour,
+    //        minute, second, kind (2 = with its 4096-byte header), flags (bit 0 selectable, bit 1
+    //        miles), LE32 size in bytes and its tag (ASCII ending in 0)
+    //   0x22 record: LE16 record, header flag; the record comes as blocks
+    //   0x23 slot: index; answers the slot's 160 bytes (all 0xFF when it is empty)
+    //   0x24 write slot: index and the 177-byte record; the logger keeps the first 160 bytes
+    //   0x25 delete slot: index
+    //   0x26 name: 22 ASCII bytes
+    //   0x27 erase memory
+    //   0x28 mode: 0 enter the bootloader, 1 prepare a dump, 2 reset the debug counters
+    //   0x29 dump: LE16 first and last 4096-byte unit; the units come as blocks
+    // A firmware segment is sent as its own frame and answered under its own id.
+    private const byte IdentityId = 0x20;
+    private const byte RecordListId = 0x21;
+    private const byte RecordId = 0x22;
+    private const byte SlotId = 0x23;
+    private const byte WriteSlotId = 0x24;
+    private const byte DeleteSlotId = 0x25;
+    private const byte NameId = 0x26;
+    private const byte EraseId = 0x27;
+    private const byte ModeId = 0x28;
+    private const byte DumpId = 0x29;
+
+    protected override bool Supports(DeviceCommand command)
+    {
+        switch (command)
+        {
+            case DeviceCommand.ResetStandard:
+            case DeviceCommand.ConnectStandard:
+            case DeviceCommand.ReadDebugInfo:
+            case DeviceCommand.ResetDebug:
+            case DeviceCommand.ReadRecordStandard:
+            case DeviceCommand.ReadAllSlotsStandard:
+            case DeviceCommand.ReadSlot:
+            case DeviceCommand.WriteSlotStandard:
+            case DeviceCommand.DeleteSlotStandard:
+            case DeviceCommand.SetNameStandard:
+            case DeviceCommand.EraseMemoryStandard:
+            case DeviceCommand.EnterBootloaderStandard:
+            case DeviceCommand.ProgramSegments:
+            case DeviceCommand.PrepareDump:
+            case DeviceCommand.DumpMemory:
+                return true;
+        }
+        return false;
+    }
+
+    protected override bool Execute(DeviceCommand command, object argument)
+    {
+        switch (command)
+        {
+            case DeviceCommand.ResetStandard:
+            case DeviceCommand.ReadDebugInfo:
+                return ReadIdentity();
+            case DeviceCommand.ConnectStandard:
+                return ReadIdentity() && ReadRecordList();
+            case DeviceCommand.ResetDebug:
+                return Exchange(ModeId, new List<byte> { 2 }, 1000) != null;
+            case DeviceCommand.ReadRecordStandard:
+                int record = (int)argument;
+                List<byte> recordBytes = ReadBlocks(RecordId, new List<byte> { (byte)record, (byte)(record >> 8), (byte)(IsLoaded ? 1 : 0) }, Samples[record].Size);
+                if (recordBytes == null)
+                    return false;
+                ReadBuffer = recordBytes.GetRange(0, Samples[record].Size).ToArray();
+                return true;
+            case DeviceCommand.ReadAllSlotsStandard:
+                for (int slot = 0; slot < Channels.Length; slot++)
+                {
+                    if (!ReadSlotRecord(slot))
+                        return false;
+                }
+                return true;
+            case DeviceCommand.ReadSlot:
+                return ReadSlotRecord((int)argument);
+            case DeviceCommand.WriteSlotStandard:
+                int index = (int)argument;
+                // BuildRecord needs a 15-character name, so a copy is padded.
+                SlotTable copy = Channels[index].DeepCopy();
+                copy.Name = copy.Name.PadRight(15).Substring(0, 15);
+                if (!copy.PromoteFirstSlot() || !copy.BuildRecord())
+                    return false;
+                List<byte> slotRecord = new List<byte> { (byte)index };
+                slotRecord.AddRange(copy.RecordBytes);
+                return Exchange(WriteSlotId, slotRecord, 2000) != null;
+            case DeviceCommand.DeleteSlotStandard:
+                return Exchange(DeleteSlotId, new List<byte> { (byte)(int)argument }, 2000) != null;
+            case DeviceCommand.SetNameStandard:
+                string name = ((string)argument).PadRight(22).Substring(0, 22);
+                return Exchange(NameId, new List<byte>(System.Text.Encoding.ASCII.GetBytes(name)), 2000) != null;
+            case DeviceCommand.EraseMemoryStandard:
+                return Exchange(EraseId, new List<byte>(), 30000) != null;
+            case DeviceCommand.EnterBootloaderStandard:
+                return Exchange(ModeId, new List<byte> { 0 }, 2000) != null;
+            case DeviceCommand.PrepareDump:
+                return Exchange(ModeId, new List<byte> { 1 }, 2000) != null;
+            case DeviceCommand.ProgramSegments:
+                List<Frame> segments = ((SegmentList)argument).Segments;
+                for (int segment = 0; segment < segments.Count && IsRunning; segment++)
+                {
+                    if (Exchange(segments[segment].us, segments[segment].ut, 5000) == null)
+                        return false;
+                    Level = (segment + 1) * 100 / segments.Count;
+                }
+                return IsRunning;
+            case DeviceCommand.DumpMemory:
+                return Dump((TallyState)argument);
+        }
+        return false;
+    }
+
+    private bool ReadIdentity()
+    {
+        List<byte> answer = Exchange(IdentityId, new List<byte>(), 300);
+        if (answer == null)
+            return false;
+        int position = 0;
+        Version = ReadText(answer, ref position);
+        Address = ReadText(answer, ref position);
+        Label = ReadText(answer, ref position);
+        Description = ReadText(answer, ref position);
+        Count = answer[position];
+        if (answer[position + 1] != 0)
+            Mode = DeviceKind.Bootloader;
+        return true;
+    }
+
+    private bool ReadRecordList()
+    {
+        List<byte> answer = Exchange(RecordListId, new List<byte>(), 2000);
+        if (answer == null)
+            return false;
+        Samples = new List<ChartLayout>();
+        Tags = new List<string>();
+        int count = answer[0] + (answer[1] << 8);
+        int position = 2;
+        for (int i = 0; i < count; i++)
+        {
+            ChartLayout entry = new ChartLayout();
+            entry.Year = answer[position] + (answer[position + 1] << 8);
+            entry.Month = answer[position + 2];
+            entry.Day = answer[position + 3];
+            entry.Hour = answer[position + 4];
+            entry.Minute = answer[position + 5];
+            entry.Second = answer[position + 6];
+            entry.Kind = answer[position + 7];
+            entry.IsSelectable = (answer[position + 8] & 1) != 0;
+            entry.UsesMiles = (answer[position + 8] & 2) != 0;
+            entry.Size = BitConverter.ToInt32(answer.GetRange(position + 9, 4).ToArray(), 0);
+            position += 13;
+            string tag = ReadText(answer, ref position);
+            Samples.Add(entry);
+            Tags.Add(tag.Length == 0 ? null : tag);
+        }
+        Timeout = count;
+        return true;
+    }
+
+    private bool ReadSlotRecord(int index)
+    {
+        List<byte> answer = Exchange(SlotId, new List<byte> { (byte)index }, 2000);
+        if (answer == null || answer.Count != 160)
+            return false;
+        SlotTable slot = new SlotTable();
+        if (slot.LoadFromBytes(answer.ToArray()))
+        {
+            slot.CompactSlots();
+            slot.UpdateSlotLabels();
+        }
+        Channels[index] = slot;
+        Limit = index + 1;
+        return true;
+    }
+
+    /// <summary>
+    /// One request takes at most 4095 blocks, so a dump asks for up to 1023 units at a time.
+    /// </summary>
+    private bool Dump(TallyState range)
+    {
+        Pending.Clear();
+        for (int first = range.FirstCount; first <= range.SecondCount && IsRunning; first += 1023)
+        {
+            int last = Math.Min(first + 1022, range.SecondCount);
+            List<byte> units = ReadBlocks(DumpId, new List<byte> { (byte)first, (byte)(first >> 8), (byte)last, (byte)(last >> 8) }, (last - first + 1) * 4096);
+            if (units == null)
+                return false;
+            Pending.AddRange(units.GetRange(0, (last - first + 1) * 4096));
+            Level = (last - range.FirstCount + 1) * 100 / (range.SecondCount - range.FirstCount + 1);
+        }
+        return IsRunning;
+    }
+
+    private static string ReadText(List<byte> data, ref int position)
+    {
+        int end = data.IndexOf(0, position);
+        string text = System.Text.Encoding.ASCII.GetString(data.GetRange(position, end - position).ToArray());
+        position = end + 1;
+        return text;
+    }
+
+    /// <summary>
+    /// Sends the command and waits for its answer; null when the logger refuses it, or says
+    /// nothing in time.
+    /// </summary>
+    private List<byte> Exchange(byte id, List<byte> data, int timeout, List<byte> received = null)
+    {
+        Port.DiscardInBuffer();
+        byte[] frame = frameCodec.Encode(id, data);
+        Port.Write(frame, 0, frame.Length);
+        frameCodec.Reset();
+        DateTime end = DateTime.Now.AddMilliseconds(timeout);
+        while (IsRunning && DateTime.Now < end)
+        {
+            int available = Port.BytesToRead;
+            if (available == 0)
+            {
+                Thread.Sleep(1);
+                continue;
+            }
+            byte[] bytes = new byte[available];
+            Port.Read(bytes, 0, available);
+            for (int i = 0; i < available; i++)
+            {
+                if (received != null)
+                    received.Add(bytes[i]);
+                if (frameCodec.DecodeByte(bytes[i]) == id)
+                {
+                    List<byte> answer = new List<byte>(frameCodec.CurrentFrame.ut);
+                    if (answer.Count == 0 || answer[0] != 0)
+                        return null;
+                    answer.RemoveAt(0);
+                    return answer;
+                }
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Sends a command whose data comes as blocks before its answer, and joins the blocks; Offset
+    /// follows the bytes received.
+    /// </summary>
+    private List<byte> ReadBlocks(byte id, List<byte> data, int size)
+    {
+        Buffer.Reset();
+        Offset = 0;
+        Timer progress = new Timer(state => Offset = Math.Min(Buffer.RawBytes.Count * 1024 / 1035, size), null, 100, 100);
+        List<byte> answer = Exchange(id, data, 10000 + size / 20, Buffer.RawBytes);
+        progress.Dispose();
+        if (answer == null)
+            return null;
+        Buffer.ParseRecords();
+        if (Buffer.ActiveChannel < 0 || Buffer.ActiveChannel == 9999 || Buffer.NextChannel <= Buffer.ActiveChannel)
+            return null;
+        List<byte> joined = new List<byte>((Buffer.ActiveChannel + 1) * 1024);
+        for (int block = 0; block <= Buffer.ActiveChannel; block++)
+            joined.AddRange(Buffer.Channels[block].va);
+        Offset = size;
+        return joined.Count < size ? null : joined;
     }
 }
