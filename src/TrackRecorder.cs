@@ -711,7 +711,7 @@ public sealed class TrackRecorder
             // Numbers are formatted with en-GB, so the decimal separator stays a dot whatever the
             // machine locale.
             for (row_marker = 0; row_marker < Data.Id; row_marker++)
-                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X));
+                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y));
 
             writer.WriteLine("[/trackpoints]");
             
@@ -751,7 +751,7 @@ public sealed class TrackRecorder
             if (RecordCount == 0)
                 lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Ys[row_marker], Xs[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -821,7 +821,7 @@ public sealed class TrackRecorder
             writer.WriteLine("[trackpoints]", RecordCount);
 
             for (row_marker = 0; row_marker < Data.Id; row_marker++)
-                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X));
+                writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4}", row_marker + 1, Data.Waypoints[row_marker].GetShiftedPosition().X, Data.Waypoints[row_marker].GetShiftedPosition().Y, Data.Waypoints[row_marker].GetReversedShiftedPosition().X, Data.Waypoints[row_marker].GetReversedShiftedPosition().Y));
 
             writer.WriteLine("[/trackpoints]");
             
@@ -856,7 +856,7 @@ public sealed class TrackRecorder
             if (RecordCount == 0)
                 lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Ys[row_marker], Xs[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
