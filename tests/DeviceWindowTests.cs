@@ -102,4 +102,95 @@ public class DeviceWindowTests
             window.Close();
         }
     }
+
+    static void Press(Form dialog, string button)
+    {
+        dialog.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+    }
+
+    /// <summary>
+    /// Waits until the window has taken the request and is idle again.
+    /// </summary>
+    static void Idle(MainForm2 window, int seconds = 20)
+    {
+        Until(() => TrackFiles.Field<PendingAction>(window, "m_pendingAction") == PendingAction.None && State(window) == 4, seconds);
+    }
+
+    [Fact]
+    public void RenameIsKeptAndEraseEmptiesTheMemory()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            logger.AddRecord("20260615-102030-RACE", 1);
+            logger.Start();
+            MainForm2 window = Open();
+            Connect(window);
+            TrackFiles.Call(window, "RenameDeviceButton_Click", null, EventArgs.Empty);
+            TrackFiles.WithDialogs(() => { Thread.Sleep(200); Idle(window); }, dialog =>
+            {
+                TrackFiles.Field<TextBox>(dialog, "inputTextBox").Text = "RENAMED";
+                TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty);
+            }, window);
+            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "EraseButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "Yes"), window);
+            Thread.Sleep(200);
+            Idle(window);
+            // A rescan shows what the logger kept.
+            ControllerBase controller = Connect(window);
+            Assert.Equal("RENAMED", controller.Version);
+            Assert.Empty(controller.Samples);
+            Assert.Equal(0, TrackFiles.Field<DataGridView>(window, "dgv_Records").Rows.Count);
+            window.Close();
+        }
+    }
+
+    [Fact]
+    public void SlotsAreReadWrittenAndDeleted()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            SlotTable slot = new SlotTable();
+            slot.Name = "SLOT ONE       ";
+            slot.Slots[0].Position = new PointD(50.001, 20.002);
+            slot.Slots[0].IsLocked = true;
+            slot.Year = 26;
+            slot.Version = 6;
+            slot.Channel = 15;
+            Assert.True(slot.BuildRecord());
+            File.WriteAllBytes(Path.Combine(logger.Folder, "slots", "01.bin"), slot.RecordBytes.Take(160).ToArray());
+            logger.Start();
+            MainForm2 window = Open();
+            Connect(window);
+            TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
+            Thread.Sleep(200);
+            Idle(window);
+            SlotTable[] slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
+            Assert.Equal("SLOT ONE", slots[0].Name.Trim());
+            Assert.Equal(50.001, slots[0].Slots[0].Position.Latitude, 4);
+            Assert.False(slots[1].IsLoaded);
+            // The second slot gets a copy of the first, and both are written.
+            slots[1] = slots[0].DeepCopy();
+            slots[1].Name = "SLOT TWO";
+            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "WriteSlotsButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "OK"), window);
+            Thread.Sleep(200);
+            Idle(window);
+            TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
+            Thread.Sleep(200);
+            Idle(window);
+            slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
+            Assert.Equal("SLOT TWO", slots[1].Name.Trim());
+            TrackFiles.Call(window, "DeleteSlotsButton_Click", null, EventArgs.Empty);
+            TrackFiles.WithDialogs(() => { Thread.Sleep(200); Idle(window); }, dialog =>
+            {
+                TrackFiles.Field<CheckBox[]>(dialog, "itemCheckBoxes")[0].Checked = true;
+                TrackFiles.Call(dialog, "OkButton_Click", null, EventArgs.Empty);
+            }, window);
+            TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
+            Thread.Sleep(200);
+            Idle(window);
+            slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
+            Assert.False(slots[0].IsLoaded);
+            Assert.True(slots[1].IsLoaded);
+            window.Close();
+        }
+    }
 }
