@@ -193,4 +193,93 @@ public class DeviceWindowTests
             window.Close();
         }
     }
+
+    /// <summary>
+    /// A firmware file as SegmentList reads it: two stamps, then each segment as start marker, id,
+    /// length, data, checksum and end marker.
+    /// </summary>
+    static string Firmware(int segments, bool spoil = false)
+    {
+        System.Collections.Generic.List<byte> file = new System.Collections.Generic.List<byte>();
+        file.AddRange(BitConverter.GetBytes(1u));
+        file.AddRange(BitConverter.GetBytes(2u));
+        for (int segment = 0; segment < segments; segment++)
+        {
+            byte[] data = Enumerable.Range(0, 300).Select(i => (byte)(i + segment)).ToArray();
+            int sum = 0x40 + (300 & 0xFF) + (300 >> 8) + data.Sum(b => b);
+            file.AddRange(new byte[] { 0xC4, 0x40, 300 & 0xFF, 300 >> 8 });
+            file.AddRange(data);
+            file.AddRange(BitConverter.GetBytes((ushort)(spoil ? sum + 1 : sum)));
+            file.Add(0xFE);
+        }
+        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".fw");
+        File.WriteAllBytes(path, file.ToArray());
+        return path;
+    }
+
+    [Fact]
+    public void BootloaderTakesTheFirmwareAndRestarts()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            logger.Start("--bootloader");
+            MainForm2 window = Open();
+            ControllerBase controller = Connect(window);
+            Assert.Equal(DeviceKind.Bootloader, controller.Mode);
+            string firmware = Firmware(5);
+            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "FirmwareButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "OK"), window);
+            TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
+            Assert.Equal(100, controller.Level);
+            Assert.Equal(ChannelGroup.Done, controller.GetStatus());
+            // Programmed, the logger answers as a Standard one again.
+            Assert.Equal(DeviceKind.Standard, Connect(window).Mode);
+            window.Close();
+        }
+    }
+
+    [Fact]
+    public void FirmwareFileNeedsItsChecksums()
+    {
+        Assert.True(new SegmentList().LoadFile(Firmware(2)));
+        Assert.False(new SegmentList().LoadFile(Firmware(2, true)));
+        Assert.False(new SegmentList().LoadFile(TrackFiles.Write(1)));
+    }
+
+    [Fact]
+    public void CommandsAreBusyThenDoneOrFailed()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            logger.AddRecord("20260615-102030", 1);
+            logger.Start();
+            SerialController controller = new SerialController();
+            controller.Name = LoggerStandIn.Port;
+            Assert.Equal(ChannelGroup.Accepted, controller.SendCommand(DeviceCommand.ConnectStandard, null));
+            Assert.Equal(ChannelGroup.Busy, controller.GetStatus());
+            Until(() => controller.GetStatus() != ChannelGroup.Busy);
+            Assert.Equal(ChannelGroup.Done, controller.GetStatus());
+            Assert.Equal(1, controller.Timeout);
+            // A record the logger does not hold is refused; a command without an exchange is
+            // refused at once.
+            controller.Samples.Add(controller.Samples[0]);
+            controller.SendCommand(DeviceCommand.ReadRecordStandard, 1);
+            Until(() => controller.GetStatus() != ChannelGroup.Busy);
+            Assert.Equal(ChannelGroup.Failed, controller.GetStatus());
+            Assert.Equal(ChannelGroup.Failed, controller.SendCommand(DeviceCommand.Connect, null));
+            Assert.Equal(ChannelGroup.Failed, controller.GetStatus());
+            controller.SendCommand(DeviceCommand.ReadRecordStandard, 0);
+            Until(() => controller.GetStatus() != ChannelGroup.Busy);
+            Assert.Equal(controller.Samples[0].Size, controller.ReadBuffer.Length);
+            controller.Disconnect();
+            controller.Disconnect();
+            logger.Dispose();
+            // With nothing answering, the command times out.
+            SerialController silent = new SerialController();
+            silent.Name = "/dev/ptmx";
+            silent.SendCommand(DeviceCommand.ResetStandard, null);
+            Until(() => silent.GetStatus() != ChannelGroup.Busy);
+            Assert.Equal(ChannelGroup.Failed, silent.GetStatus());
+            silent.Disconnect();
+        }
+    }
 }
