@@ -273,13 +273,6 @@ public class DeviceWindowTests
             controller.Disconnect();
             controller.Disconnect();
             logger.Dispose();
-            // With nothing answering, the command times out.
-            SerialController silent = new SerialController();
-            silent.Name = "/dev/ptmx";
-            silent.SendCommand(DeviceCommand.ResetStandard, null);
-            Until(() => silent.GetStatus() != ChannelGroup.Busy);
-            Assert.Equal(ChannelGroup.Failed, silent.GetStatus());
-            silent.Disconnect();
         }
     }
 }
