@@ -275,4 +275,64 @@ public class DeviceWindowTests
             logger.Dispose();
         }
     }
+
+    [Fact]
+    public void StandardLoggerEntersItsBootloaderForFirmware()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            logger.Start();
+            MainForm2 window = Open();
+            ControllerBase controller = Connect(window);
+            string firmware = Firmware(3);
+            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "FirmwareButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "OK"), window);
+            TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
+            Assert.Equal(DeviceKind.Bootloader, controller.Mode);
+            Assert.Equal(100, controller.Level);
+            Assert.Equal(ChannelGroup.Done, controller.GetStatus());
+            window.Close();
+        }
+    }
+
+    [Fact]
+    public void DumpWritesTheMemoryAndADownloadCanBeCancelled()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            logger.AddRecord("20260615-102030", 30);
+            logger.Start();
+            string home = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = logger.Folder;
+            try
+            {
+                MainForm2 window = Open();
+                ControllerBase controller = Connect(window);
+                TrackFiles.WithDialogs(() => TrackFiles.Call(window, "DumpButton_Click", null, EventArgs.Empty), dialog =>
+                {
+                    TrackFiles.Field<RadioButton>(dialog, "addressTimeRadioButton").Checked = true;
+                    TrackFiles.Field<TextBox>(dialog, "startAddressText").Text = "0";
+                    TrackFiles.Field<TextBox>(dialog, "endAddressText").Text = "2";
+                    TrackFiles.Call(dialog, "openInputgateFormBtn_Click", null, EventArgs.Empty);
+                }, window);
+                Thread.Sleep(200);
+                Idle(window);
+                byte[] record = File.ReadAllBytes(Directory.GetFiles(Path.Combine(logger.Folder, "records")).Single());
+                Assert.Equal(record.Take(3 * 4096), controller.Pending);
+                // The range names the dump's binary file, which lands in the working folder.
+                Assert.Equal(3 * 4096, new FileInfo(Path.Combine(logger.Folder, "s-23627921")).Length);
+                // A second press of the download button while a record streams cancels it.
+                TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
+                TrackFiles.WithDialogs(() => Until(() => State(window) == 600), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(logger.Folder, "pick")), window);
+                TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
+                Assert.Equal(4, State(window));
+                // Nothing was written: the file would land beside the folder, named after it.
+                Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(logger.Folder), Path.GetFileName(logger.Folder) + "s-*"));
+                window.Close();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = home;
+            }
+        }
+    }
 }
