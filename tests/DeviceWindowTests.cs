@@ -335,4 +335,45 @@ public class DeviceWindowTests
             }
         }
     }
+
+    static void Download(MainForm2 window, string folder)
+    {
+        TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
+        TrackFiles.WithDialogs(() => Until(() => State(window) != 4), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
+        TrackFiles.WithDialogs(() => Until(() => State(window) == 4, 60), dialog => dialog.Close(), window);
+    }
+
+    [Fact]
+    public void NamingOptionsAndSmoothingChangeWhatIsWritten()
+    {
+        using (LoggerStandIn logger = new LoggerStandIn())
+        {
+            logger.AddRecord("20260615-102030-RACE", 1);
+            logger.Start();
+            MainForm2 window = Open();
+            Connect(window);
+            foreach (string box in new[] { "cb_NameVersion", "cb_NameTag", "cb_NameCounter" })
+                TrackFiles.Field<CheckBox>(window, box).Checked = true;
+            string folder = Path.Combine(logger.Folder, "out");
+            Directory.CreateDirectory(folder);
+            Download(window, folder);
+            // Ctrl+1, Ctrl+2, then Ctrl+T, Ctrl+S switch smoothing on for the next download.
+            foreach (Keys key in new[] { Keys.D1, Keys.D2, Keys.T, Keys.S })
+                TrackFiles.Call(window, "ProcessCmdKey", new Message(), Keys.Control | key);
+            Assert.True(TrackFiles.Field<ConfigFile>(window, "session").Settings.Download.Smoothing);
+            TrackFiles.Field<DataGridView>(window, "dgv_Records").Rows[0].Cells[1].Value = true;
+            Download(window, folder);
+            string[] files = Directory.GetFiles(logger.Folder, "out*").OrderBy(f => f).ToArray();
+            Assert.Equal(2, files.Length);
+            // Name, tag and counter, each followed by the (placeholder) separator; the counter
+            // starts at the box's 0 and moves on for the next file.
+            string separator = "s-23638830";
+            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "0" + separator, files[0]);
+            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "1" + separator, files[1]);
+            string[] plain = File.ReadAllLines(files[0]), smoothed = File.ReadAllLines(files[1]);
+            Assert.Equal(plain.Length, smoothed.Length);
+            Assert.NotEqual(plain.Skip(20), smoothed.Skip(20));
+            window.Close();
+        }
+    }
 }
