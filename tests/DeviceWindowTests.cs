@@ -190,6 +190,18 @@ public class DeviceWindowTests
             slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.False(slots[0].IsLoaded);
             Assert.True(slots[1].IsLoaded);
+            // The second slot is saved to XML, cleared, and loaded back.
+            string xml = Path.Combine(logger.Folder, "slot.xml");
+            TrackFiles.Field<DataGridView>(window, "dgv_Slots").Rows[1].Selected = true;
+            typeof(MainForm2).GetField("m_selectedRow", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(window, 1);
+            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "SaveSlotMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, xml), window);
+            TrackFiles.Call(window, "ClearSlotMenuItem_Click", null, EventArgs.Empty);
+            Assert.False(TrackFiles.Field<SlotTable[]>(window, "m_slots")[1].Slots[0].IsLocked);
+            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "LoadSlotMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, xml), window);
+            SlotTable loaded = TrackFiles.Field<SlotTable[]>(window, "m_slots")[1];
+            Assert.Equal("SLOT TWO", loaded.Name.Trim());
+            Assert.Equal(50.001, loaded.Slots[0].Position.Latitude, 4);
+            Assert.Equal(20.002, loaded.Slots[0].Position.Longitude, 4);
             window.Close();
         }
     }
