@@ -11,11 +11,6 @@ using Xunit;
 /// </summary>
 public class MainWindowFileTests
 {
-    static MouseEventArgs Mouse(MouseButtons button, Point point)
-    {
-        return new MouseEventArgs(button, 1, point.X, point.Y, 0);
-    }
-
     static RaceChartView Chart(MainForm form)
     {
         return TrackFiles.Field<RaceChartView>(form, "chartView");
@@ -39,12 +34,12 @@ public class MainWindowFileTests
             press = Enumerable.Range(5, frame.Height - 10).SelectMany(y => Enumerable.Range(5, frame.Width - 10).Select(x => new Point(x, y)))
                 .FirstOrDefault(p => frame.GetPixel(p.X, p.Y).ToArgb() == pen.ToArgb());
         }
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.None, press));
-        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, Mouse(MouseButtons.Left, press));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.None, press));
+        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Left, press));
         Point end = new Point(press.X + 30, press.Y + 10);
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Left, end));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Left, end));
         Assert.True(chart.ReferenceLine.Visible);
-        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "mapPictureBox_MouseDown", null, Mouse(MouseButtons.Left, end)),
+        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Left, end)),
             dialog => TrackFiles.Call(dialog, "OnYesClick", null, EventArgs.Empty), form);
         Assert.Equal(2, chart.Session.traces.Count);
         Assert.Equal(2, TrackFiles.Field<ItemListPanel>(form, "timeline").itemCount);
@@ -81,11 +76,11 @@ public class MainWindowFileTests
     public void ReportsShowTextAndPictureAndSave()
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.None, new Point(200, 100)));
-        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, Mouse(MouseButtons.Right, new Point(200, 100)));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Right, new Point(250, 120)));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Right, new Point(700, 300)));
-        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, Mouse(MouseButtons.Right, new Point(700, 300)));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.None, new Point(200, 100)));
+        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Right, new Point(200, 100)));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(250, 120)));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(700, 300)));
+        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, TrackFiles.Mouse(MouseButtons.Right, new Point(700, 300)));
         DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
         Assert.NotNull(report.PageImage);
         Assert.NotEmpty(report.Editor.Text);

@@ -10,11 +10,6 @@ using Xunit;
 /// </summary>
 public class MarkerTests
 {
-    static MouseEventArgs Mouse(MouseButtons button, Point point)
-    {
-        return new MouseEventArgs(button, 1, point.X, point.Y, 0);
-    }
-
     static Point Middle(Rectangle box)
     {
         return new Point(box.X + box.Width / 2, box.Y + box.Height / 2);
@@ -22,10 +17,10 @@ public class MarkerTests
 
     static void Drag(MainForm form, Point from, Point to)
     {
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.None, from));
-        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, Mouse(MouseButtons.Left, from));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Left, to));
-        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, Mouse(MouseButtons.Left, to));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.None, from));
+        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Left, from));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Left, to));
+        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, TrackFiles.Mouse(MouseButtons.Left, to));
         TrackFiles.Settle();
     }
 

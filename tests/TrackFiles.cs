@@ -161,6 +161,11 @@ internal static class TrackFiles
         controls.OfType<Button>().First(button => button.Text.Replace("&", "") == "Save" || button.Text.Replace("&", "") == "Open").PerformClick();
     }
 
+    public static MouseEventArgs Mouse(MouseButtons button, System.Drawing.Point point)
+    {
+        return new MouseEventArgs(button, 1, point.X, point.Y, 0);
+    }
+
     public static T Field<T>(object owner, string name)
     {
         return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
