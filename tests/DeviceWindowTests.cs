@@ -388,4 +388,38 @@ public class DeviceWindowTests
             window.Close();
         }
     }
+
+    static void Select(MainForm2 window, int row, int marker)
+    {
+        typeof(MainForm2).GetField("m_selectedRow", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(window, row);
+        typeof(MainForm2).GetField("m_selectedMarker", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(window, marker);
+    }
+
+    [Fact]
+    public void SlotEditsChangeTheWindowsSlots()
+    {
+        MainForm2 window = Open();
+        SlotTable[] slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
+        slots[0].Slots[0].Position = new PointD(50.001, 20.002);
+        slots[0].Slots[0].IsLocked = true;
+        Select(window, 0, 0);
+        TrackFiles.WithDialogs(() => TrackFiles.Call(window, "RenameSlotMenuItem_Click", null, EventArgs.Empty), dialog =>
+        {
+            TrackFiles.Field<TextBox>(dialog, "inputTextBox").Text = "FAST LAP";
+            TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty);
+        }, window);
+        Assert.Equal("FAST LAP", slots[0].Name.Trim());
+        TrackFiles.Call(window, "SetDateMenuItem_Click", null, EventArgs.Empty);
+        Assert.Equal(DateTime.Now.Year - 2000, slots[0].Year);
+        TrackFiles.WithDialogs(() => TrackFiles.Call(window, "EditMarkerMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty), window);
+        Assert.Equal(50.001, slots[0].Slots[0].Position.Latitude, 4);
+        TrackFiles.Call(window, "CopyMarkerMenuItem_Click", null, EventArgs.Empty);
+        Select(window, 0, 1);
+        TrackFiles.Call(window, "PasteMarkerMenuItem_Click", null, EventArgs.Empty);
+        Assert.True(slots[0].Slots[1].IsLocked);
+        Assert.Equal(20.002, slots[0].Slots[1].Position.Longitude, 4);
+        TrackFiles.Call(window, "SlotsGrid_CellMouseEnter", null, new DataGridViewCellEventArgs(6, 0));
+        Assert.NotNull(TrackFiles.Field<PictureBox>(window, "pb_Preview").Image);
+        window.Close();
+    }
 }
