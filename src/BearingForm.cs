@@ -211,13 +211,13 @@ public sealed class BearingForm : Form {
 	private void OnOkClick(object sender, EventArgs e) {		// OK
 		ReadInputs();
 		Confirmed = true;
-		this.Hide();
+		this.Close();
 	}
 
 	private void OnCancelClick(object sender, EventArgs e) {		// キャンセル
 		ReadInputs();
 		Confirmed = false;
-		this.Hide();
+		this.Close();
 	}
 
 	private void OnFormLoad(object sender, EventArgs e) {
