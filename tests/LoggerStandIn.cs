@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 
 /// <summary>
 /// Starts the logger's stand-in (stubs/start-logger) on a pseudo-terminal, from a folder made
@@ -29,12 +29,10 @@ internal sealed class LoggerStandIn : IDisposable
         string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
         process = Process.Start(new ProcessStartInfo("sh", string.Join(" ", new[] { Path.Combine(root, "stubs", "start-logger"), Port, Folder }.Concat(flags)))
         {
-            UseShellExecute = false
+            UseShellExecute = false,
+            RedirectStandardError = true
         });
-        for (int wait = 0; wait < 50 && !File.Exists(Port); wait++)
-        {
-            Thread.Sleep(100);
-        }
+        Task.Run(() => process.StandardError.ReadLine()).Wait(20000);
     }
 
     public void Dispose()

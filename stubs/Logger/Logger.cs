@@ -63,6 +63,8 @@ internal static class Logger
         }
         Stream input = Console.OpenStandardInput();
         output = Console.OpenStandardOutput();
+        // Said once the logger reads, which is later than socat makes the link.
+        Console.Error.WriteLine("ready");
         byte[] buffer = new byte[4096];
         int count;
         while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
