@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -285,6 +286,19 @@ public class DeviceWindowTests
             controller.Disconnect();
             controller.Disconnect();
             logger.Dispose();
+        }
+        // A logger that says nothing fails the command once its wait is over.
+        using (Process silent = Process.Start("socat", "pty,raw,echo=0,link=/dev/ttyUSB6 pty,raw,echo=0"))
+        {
+            Until(() => File.Exists("/dev/ttyUSB6"));
+            SerialController controller = new SerialController();
+            controller.Name = "/dev/ttyUSB6";
+            controller.SendCommand(DeviceCommand.ResetStandard, null);
+            Until(() => controller.GetStatus() != ChannelGroup.Busy);
+            Assert.Equal(ChannelGroup.Failed, controller.GetStatus());
+            controller.Disconnect();
+            silent.Kill();
+            File.Delete("/dev/ttyUSB6");
         }
     }
 
