@@ -244,4 +244,154 @@ internal partial class ControllerBase : ICloneable
             worker.Join(1000);
         }
     }
+
+    private readonly FrameCodec answerCodec = new FrameCodec();
+
+    protected static string ReadText(List<byte> data, ref int position)
+    {
+        int end = data.IndexOf(0, position);
+        string text = System.Text.Encoding.ASCII.GetString(data.GetRange(position, end - position).ToArray());
+        position = end + 1;
+        return text;
+    }
+
+    /// <summary>
+    /// Sends the request and waits for its answer; null when the logger refuses it, or says
+    /// nothing in time.
+    /// </summary>
+    protected List<byte> Exchange(byte id, byte[] request, int timeout, List<byte> received = null)
+    {
+        Port.DiscardInBuffer();
+        Port.Write(request, 0, request.Length);
+        answerCodec.Reset();
+        DateTime end = DateTime.Now.AddMilliseconds(timeout);
+        while (IsRunning && DateTime.Now < end)
+        {
+            int available = Port.BytesToRead;
+            if (available == 0)
+            {
+                Thread.Sleep(1);
+                continue;
+            }
+            byte[] bytes = new byte[available];
+            Port.Read(bytes, 0, available);
+            for (int i = 0; i < available; i++)
+            {
+                if (received != null)
+                    received.Add(bytes[i]);
+                if (answerCodec.DecodeByte(bytes[i]) == id)
+                {
+                    List<byte> answer = new List<byte>(answerCodec.CurrentFrame.ut);
+                    if (answer.Count == 0 || answer[0] != 0)
+                        return null;
+                    answer.RemoveAt(0);
+                    return answer;
+                }
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Sends a request whose data comes as blocks before its answer, and joins the blocks; Offset
+    /// follows the bytes received.
+    /// </summary>
+    protected List<byte> ReadBlocks(byte id, byte[] request, int size)
+    {
+        Buffer.Reset();
+        Offset = 0;
+        Timer progress = new Timer(state => Offset = Math.Min(Buffer.RawBytes.Count * 1024 / 1035, size), null, 100, 100);
+        List<byte> answer = Exchange(id, request, 10000 + size / 20, Buffer.RawBytes);
+        progress.Dispose();
+        if (answer == null)
+            return null;
+        Buffer.ParseRecords();
+        if (Buffer.ActiveChannel < 0 || Buffer.ActiveChannel == 9999 || Buffer.NextChannel <= Buffer.ActiveChannel)
+            return null;
+        List<byte> joined = new List<byte>((Buffer.ActiveChannel + 1) * 1024);
+        for (int block = 0; block <= Buffer.ActiveChannel; block++)
+            joined.AddRange(Buffer.Channels[block].va);
+        Offset = size;
+        return joined.Count < size ? null : joined;
+    }
+
+    /// <summary>
+    /// Reads Version, Address, Label, Description and Count from the answer; gives the flag byte
+    /// after them, or -1 when there is no answer.
+    /// </summary>
+    protected int ReadIdentity(byte id, byte[] request, int timeout)
+    {
+        List<byte> answer = Exchange(id, request, timeout);
+        if (answer == null)
+            return -1;
+        int position = 0;
+        Version = ReadText(answer, ref position);
+        Address = ReadText(answer, ref position);
+        Label = ReadText(answer, ref position);
+        Description = ReadText(answer, ref position);
+        Count = answer[position];
+        return answer[position + 1];
+    }
+
+    protected bool ReadRecordList(byte id, byte[] request)
+    {
+        List<byte> answer = Exchange(id, request, 2000);
+        if (answer == null)
+            return false;
+        Samples = new List<ChartLayout>();
+        Tags = new List<string>();
+        int count = answer[0] + (answer[1] << 8);
+        int position = 2;
+        for (int i = 0; i < count; i++)
+        {
+            ChartLayout entry = new ChartLayout();
+            entry.Year = answer[position] + (answer[position + 1] << 8);
+            entry.Month = answer[position + 2];
+            entry.Day = answer[position + 3];
+            entry.Hour = answer[position + 4];
+            entry.Minute = answer[position + 5];
+            entry.Second = answer[position + 6];
+            entry.Kind = answer[position + 7];
+            entry.IsSelectable = (answer[position + 8] & 1) != 0;
+            entry.UsesMiles = (answer[position + 8] & 2) != 0;
+            entry.Size = BitConverter.ToInt32(answer.GetRange(position + 9, 4).ToArray(), 0);
+            position += 13;
+            string tag = ReadText(answer, ref position);
+            Samples.Add(entry);
+            Tags.Add(tag.Length == 0 ? null : tag);
+        }
+        Timeout = count;
+        return true;
+    }
+
+    protected bool ReadSlotRecord(int index, byte id, byte[] request)
+    {
+        List<byte> answer = Exchange(id, request, 2000);
+        if (answer == null || answer.Count != 160)
+            return false;
+        SlotTable slot = new SlotTable();
+        if (slot.LoadFromBytes(answer.ToArray()))
+        {
+            slot.CompactSlots();
+            slot.UpdateSlotLabels();
+        }
+        Channels[index] = slot;
+        Limit = index + 1;
+        return true;
+    }
+
+    /// <summary>
+    /// The slot's index and its 177-byte record, or null when it cannot be built. BuildRecord
+    /// needs a 15-character name, so a copy is padded.
+    /// </summary>
+    protected List<byte> SlotRecord(int index)
+    {
+        SlotTable copy = Channels[index].DeepCopy();
+        copy.Name = copy.Name.PadRight(15).Substring(0, 15);
+        if (!copy.PromoteFirstSlot() || !copy.BuildRecord())
+            return null;
+        List<byte> record = new List<byte> { (byte)index };
+        record.AddRange(copy.RecordBytes);
+        return record;
+    }
 }

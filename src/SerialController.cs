@@ -133,12 +133,12 @@ internal sealed partial class SerialController : ControllerBase
             case DeviceCommand.ReadDebugInfo:
                 return ReadIdentity();
             case DeviceCommand.ConnectStandard:
-                return ReadIdentity() && ReadRecordList();
+                return ReadIdentity() && ReadRecordList(RecordListId, frameCodec.Encode(RecordListId, new List<byte>()));
             case DeviceCommand.ResetDebug:
                 return Exchange(ModeId, new List<byte> { 2 }, 1000) != null;
             case DeviceCommand.ReadRecordStandard:
                 int record = (int)argument;
-                List<byte> recordBytes = ReadBlocks(RecordId, new List<byte> { (byte)record, (byte)(record >> 8), (byte)(IsLoaded ? 1 : 0) }, Samples[record].Size);
+                List<byte> recordBytes = ReadBlocks(RecordId, frameCodec.Encode(RecordId, new List<byte> { (byte)record, (byte)(record >> 8), (byte)(IsLoaded ? 1 : 0) }), Samples[record].Size);
                 if (recordBytes == null)
                     return false;
                 ReadBuffer = recordBytes.GetRange(0, Samples[record].Size).ToArray();
@@ -153,15 +153,8 @@ internal sealed partial class SerialController : ControllerBase
             case DeviceCommand.ReadSlot:
                 return ReadSlotRecord((int)argument);
             case DeviceCommand.WriteSlotStandard:
-                int index = (int)argument;
-                // BuildRecord needs a 15-character name, so a copy is padded.
-                SlotTable copy = Channels[index].DeepCopy();
-                copy.Name = copy.Name.PadRight(15).Substring(0, 15);
-                if (!copy.PromoteFirstSlot() || !copy.BuildRecord())
-                    return false;
-                List<byte> slotRecord = new List<byte> { (byte)index };
-                slotRecord.AddRange(copy.RecordBytes);
-                return Exchange(WriteSlotId, slotRecord, 2000) != null;
+                List<byte> slotRecord = SlotRecord((int)argument);
+                return slotRecord != null && Exchange(WriteSlotId, slotRecord, 2000) != null;
             case DeviceCommand.DeleteSlotStandard:
                 return Exchange(DeleteSlotId, new List<byte> { (byte)(int)argument }, 2000) != null;
             case DeviceCommand.SetNameStandard:
@@ -190,65 +183,15 @@ internal sealed partial class SerialController : ControllerBase
 
     private bool ReadIdentity()
     {
-        List<byte> answer = Exchange(IdentityId, new List<byte>(), 300);
-        if (answer == null)
-            return false;
-        int position = 0;
-        Version = ReadText(answer, ref position);
-        Address = ReadText(answer, ref position);
-        Label = ReadText(answer, ref position);
-        Description = ReadText(answer, ref position);
-        Count = answer[position];
-        if (answer[position + 1] != 0)
+        int flag = ReadIdentity(IdentityId, frameCodec.Encode(IdentityId, new List<byte>()), 300);
+        if (flag > 0)
             Mode = DeviceKind.Bootloader;
-        return true;
-    }
-
-    private bool ReadRecordList()
-    {
-        List<byte> answer = Exchange(RecordListId, new List<byte>(), 2000);
-        if (answer == null)
-            return false;
-        Samples = new List<ChartLayout>();
-        Tags = new List<string>();
-        int count = answer[0] + (answer[1] << 8);
-        int position = 2;
-        for (int i = 0; i < count; i++)
-        {
-            ChartLayout entry = new ChartLayout();
-            entry.Year = answer[position] + (answer[position + 1] << 8);
-            entry.Month = answer[position + 2];
-            entry.Day = answer[position + 3];
-            entry.Hour = answer[position + 4];
-            entry.Minute = answer[position + 5];
-            entry.Second = answer[position + 6];
-            entry.Kind = answer[position + 7];
-            entry.IsSelectable = (answer[position + 8] & 1) != 0;
-            entry.UsesMiles = (answer[position + 8] & 2) != 0;
-            entry.Size = BitConverter.ToInt32(answer.GetRange(position + 9, 4).ToArray(), 0);
-            position += 13;
-            string tag = ReadText(answer, ref position);
-            Samples.Add(entry);
-            Tags.Add(tag.Length == 0 ? null : tag);
-        }
-        Timeout = count;
-        return true;
+        return flag >= 0;
     }
 
     private bool ReadSlotRecord(int index)
     {
-        List<byte> answer = Exchange(SlotId, new List<byte> { (byte)index }, 2000);
-        if (answer == null || answer.Count != 160)
-            return false;
-        SlotTable slot = new SlotTable();
-        if (slot.LoadFromBytes(answer.ToArray()))
-        {
-            slot.CompactSlots();
-            slot.UpdateSlotLabels();
-        }
-        Channels[index] = slot;
-        Limit = index + 1;
-        return true;
+        return ReadSlotRecord(index, SlotId, frameCodec.Encode(SlotId, new List<byte> { (byte)index }));
     }
 
     /// <summary>
@@ -260,7 +203,7 @@ internal sealed partial class SerialController : ControllerBase
         for (int first = range.FirstCount; first <= range.SecondCount && IsRunning; first += 1023)
         {
             int last = Math.Min(first + 1022, range.SecondCount);
-            List<byte> units = ReadBlocks(DumpId, new List<byte> { (byte)first, (byte)(first >> 8), (byte)last, (byte)(last >> 8) }, (last - first + 1) * 4096);
+            List<byte> units = ReadBlocks(DumpId, frameCodec.Encode(DumpId, new List<byte> { (byte)first, (byte)(first >> 8), (byte)last, (byte)(last >> 8) }), (last - first + 1) * 4096);
             if (units == null)
                 return false;
             Pending.AddRange(units.GetRange(0, (last - first + 1) * 4096));
@@ -269,72 +212,8 @@ internal sealed partial class SerialController : ControllerBase
         return IsRunning;
     }
 
-    private static string ReadText(List<byte> data, ref int position)
+    private List<byte> Exchange(byte id, List<byte> data, int timeout)
     {
-        int end = data.IndexOf(0, position);
-        string text = System.Text.Encoding.ASCII.GetString(data.GetRange(position, end - position).ToArray());
-        position = end + 1;
-        return text;
-    }
-
-    /// <summary>
-    /// Sends the command and waits for its answer; null when the logger refuses it, or says
-    /// nothing in time.
-    /// </summary>
-    private List<byte> Exchange(byte id, List<byte> data, int timeout, List<byte> received = null)
-    {
-        Port.DiscardInBuffer();
-        byte[] frame = frameCodec.Encode(id, data);
-        Port.Write(frame, 0, frame.Length);
-        frameCodec.Reset();
-        DateTime end = DateTime.Now.AddMilliseconds(timeout);
-        while (IsRunning && DateTime.Now < end)
-        {
-            int available = Port.BytesToRead;
-            if (available == 0)
-            {
-                Thread.Sleep(1);
-                continue;
-            }
-            byte[] bytes = new byte[available];
-            Port.Read(bytes, 0, available);
-            for (int i = 0; i < available; i++)
-            {
-                if (received != null)
-                    received.Add(bytes[i]);
-                if (frameCodec.DecodeByte(bytes[i]) == id)
-                {
-                    List<byte> answer = new List<byte>(frameCodec.CurrentFrame.ut);
-                    if (answer.Count == 0 || answer[0] != 0)
-                        return null;
-                    answer.RemoveAt(0);
-                    return answer;
-                }
-            }
-        }
-        return null;
-    }
-
-    /// <summary>
-    /// Sends a command whose data comes as blocks before its answer, and joins the blocks; Offset
-    /// follows the bytes received.
-    /// </summary>
-    private List<byte> ReadBlocks(byte id, List<byte> data, int size)
-    {
-        Buffer.Reset();
-        Offset = 0;
-        Timer progress = new Timer(state => Offset = Math.Min(Buffer.RawBytes.Count * 1024 / 1035, size), null, 100, 100);
-        List<byte> answer = Exchange(id, data, 10000 + size / 20, Buffer.RawBytes);
-        progress.Dispose();
-        if (answer == null)
-            return null;
-        Buffer.ParseRecords();
-        if (Buffer.ActiveChannel < 0 || Buffer.ActiveChannel == 9999 || Buffer.NextChannel <= Buffer.ActiveChannel)
-            return null;
-        List<byte> joined = new List<byte>((Buffer.ActiveChannel + 1) * 1024);
-        for (int block = 0; block <= Buffer.ActiveChannel; block++)
-            joined.AddRange(Buffer.Channels[block].va);
-        Offset = size;
-        return joined.Count < size ? null : joined;
+        return Exchange(id, frameCodec.Encode(id, data), timeout);
     }
 }
