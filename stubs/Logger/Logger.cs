@@ -12,6 +12,10 @@ using System.Text;
 /// the 15 slots (slots/NN.bin, 160 bytes each, 01 to 15), the name (name), the address (address)
 /// and the firmware version (firmware). Renames, erases and slot writes stay while it runs;
 /// every answer is computed from that state. With --bootloader it starts in its bootloader.
+/// With --legacy or --simple it is a Legacy or a Simple logger instead and answers their protocol
+/// (the wire written down in SerialDeviceController); a Legacy logger whose firmware version is 2
+/// or more says it takes the extended record read. A Simple logger takes firmware only in its
+/// bootloader.
 /// </summary>
 internal static class Logger
 {
@@ -33,11 +37,18 @@ internal static class Logger
     private static readonly byte[][] slots = new byte[15][];
     private static bool bootloader;
     private static int segments;
+    private static bool legacy;
+    private static bool simple;
+    private static bool lead;
+    private static byte command;
+    private static readonly List<byte> arguments = new List<byte>();
 
     private static void Main(string[] args)
     {
         string folder = args[0];
         bootloader = args.Contains("--bootloader");
+        legacy = args.Contains("--legacy");
+        simple = args.Contains("--simple");
         name = ReadText(folder, "name", "LOGGER");
         address = ReadText(folder, "address", "0001");
         firmware = ReadText(folder, "firmware", "1.0");
@@ -71,6 +82,11 @@ internal static class Logger
         {
             for (int i = 0; i < count; i++)
             {
+                if (legacy || simple)
+                {
+                    Take(buffer[i]);
+                    continue;
+                }
                 byte id = codec.DecodeByte(buffer[i]);
                 if (id != 0)
                     Handle(id, new List<byte>(codec.CurrentFrame.ut));
@@ -116,17 +132,7 @@ internal static class Logger
                 Answer(id, identity);
                 break;
             case 0x21:
-                List<byte> list = new List<byte> { (byte)records.Count, (byte)(records.Count >> 8) };
-                foreach (Record record in records)
-                {
-                    list.AddRange(new[] { (byte)record.Time.Year, (byte)(record.Time.Year >> 8), (byte)record.Time.Month, (byte)record.Time.Day, (byte)record.Time.Hour, (byte)record.Time.Minute, (byte)record.Time.Second });
-                    list.Add((byte)(record.Bytes.Length > 4096 ? 2 : 1));
-                    list.Add(1);
-                    list.AddRange(BitConverter.GetBytes(record.Bytes.Length));
-                    list.AddRange(Encoding.ASCII.GetBytes(record.Tag));
-                    list.Add(0);
-                }
-                Answer(id, list);
+                Answer(id, RecordList(0));
                 break;
             case 0x22:
                 int index = data[0] + (data[1] << 8);
@@ -179,6 +185,160 @@ internal static class Logger
                 Refuse(id);
                 break;
         }
+    }
+
+    /// <summary>
+    /// A request of the Legacy and Simple loggers: 00 and its id, then its arguments with every 0
+    /// doubled; it is served once its arguments are in.
+    /// </summary>
+    private static void Take(byte value)
+    {
+        if (value == 0 && !lead)
+        {
+            lead = true;
+            return;
+        }
+        if (lead && value != 0)
+        {
+            command = value;
+            arguments.Clear();
+        }
+        else if (command != 0)
+        {
+            arguments.Add(value);
+        }
+        lead = false;
+        if (command != 0 && arguments.Count == Length())
+        {
+            Serve(command, arguments);
+            command = 0;
+        }
+    }
+
+    private static int Length()
+    {
+        switch (command)
+        {
+            case 0x30:
+            case 0x39:
+                return 1;
+            case 0x31:
+            case 0x32:
+            case 0x3B:
+                return 2;
+            case 0x3A:
+                return 178;
+            case 0x3C:
+                return 22;
+            case 0x3F:
+                return arguments.Count < 2 ? 2 : 2 + arguments[0] + (arguments[1] << 8);
+        }
+        return 0;
+    }
+
+    private static void Serve(byte id, List<byte> data)
+    {
+        switch (id)
+        {
+            case 0x33:
+                // A programmed bootloader restarts into the logger.
+                if (segments > 0)
+                    bootloader = false;
+                List<byte> probe = new List<byte> { (byte)(simple ? 2 : 1) };
+                foreach (string text in new[] { name, address })
+                {
+                    probe.AddRange(Encoding.ASCII.GetBytes(text));
+                    probe.Add(0);
+                }
+                Answer(id, probe);
+                break;
+            case 0x35:
+                List<byte> info = new List<byte>();
+                foreach (string text in new[] { name, address, "Logger", firmware })
+                {
+                    info.AddRange(Encoding.ASCII.GetBytes(text));
+                    info.Add(0);
+                }
+                info.Add((byte)(100 - records.Sum(r => r.Bytes.Length) * 100L / Capacity));
+                info.Add((byte)((double.Parse(firmware, System.Globalization.CultureInfo.InvariantCulture) >= 2 ? 1 : 0) | (records.Count > 0 ? 2 : 0)));
+                Answer(id, info);
+                break;
+            case 0x38:
+                Answer(id, RecordList(4096));
+                break;
+            case 0x30:
+            case 0x31:
+            case 0x32:
+                int index = id == 0x30 ? data[0] : data[0] + (data[1] << 8);
+                if (index >= records.Count)
+                {
+                    Refuse(id);
+                    break;
+                }
+                byte[] bytes = records[index].Bytes;
+                SendBlocks(id == 0x31 ? bytes.Take(4096).ToArray() : bytes.Skip(4096).ToArray());
+                Answer(id, new List<byte>());
+                break;
+            case 0x39:
+                Answer(id, new List<byte>(slots[data[0]]));
+                break;
+            case 0x3A:
+                slots[data[0]] = data.GetRange(1, 160).ToArray();
+                Answer(id, new List<byte>());
+                break;
+            case 0x3B:
+                for (int slot = 0; slot < 15; slot++)
+                {
+                    if (((data[0] + (data[1] << 8)) & (1 << slot)) != 0)
+                        slots[slot] = Empty();
+                }
+                Answer(id, new List<byte>());
+                break;
+            case 0x3C:
+                name = Encoding.ASCII.GetString(data.ToArray()).TrimEnd();
+                Answer(id, new List<byte>());
+                break;
+            case 0x3D:
+                records.Clear();
+                Answer(id, new List<byte>());
+                break;
+            case 0x3E:
+                bootloader = true;
+                Answer(id, new List<byte>());
+                break;
+            case 0x3F:
+                if (simple && !bootloader)
+                {
+                    Refuse(id);
+                    break;
+                }
+                segments++;
+                Answer(id, new List<byte>());
+                break;
+            case 0x34:
+            case 0x36:
+            case 0x37:
+                Answer(id, new List<byte>());
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Each record's time, kind, flags, size less the given header part, and tag.
+    /// </summary>
+    private static List<byte> RecordList(int header)
+    {
+        List<byte> list = new List<byte> { (byte)records.Count, (byte)(records.Count >> 8) };
+        foreach (Record record in records)
+        {
+            list.AddRange(new[] { (byte)record.Time.Year, (byte)(record.Time.Year >> 8), (byte)record.Time.Month, (byte)record.Time.Day, (byte)record.Time.Hour, (byte)record.Time.Minute, (byte)record.Time.Second });
+            list.Add((byte)(record.Bytes.Length > 4096 ? 2 : 1));
+            list.Add(1);
+            list.AddRange(BitConverter.GetBytes(record.Bytes.Length - header));
+            list.AddRange(Encoding.ASCII.GetBytes(record.Tag));
+            list.Add(0);
+        }
+        return list;
     }
 
     /// <summary>
