@@ -12,7 +12,7 @@ using Xunit;
 /// </summary>
 public class DeviceWindowTests
 {
-    static MainForm2 Open()
+    internal static MainForm2 Open()
     {
         ConfigFile config = new ConfigFile();
         MainForm2 window = new MainForm2();
@@ -27,7 +27,7 @@ public class DeviceWindowTests
     /// <summary>
     /// Runs the window's timer until the condition holds, or fails after the time.
     /// </summary>
-    static void Until(Func<bool> condition, int seconds = 20)
+    internal static void Until(Func<bool> condition, int seconds = 20)
     {
         DateTime end = DateTime.Now.AddSeconds(seconds);
         while (!condition())
@@ -38,7 +38,7 @@ public class DeviceWindowTests
         }
     }
 
-    static int State(MainForm2 window)
+    internal static int State(MainForm2 window)
     {
         return TrackFiles.Field<int>(window, "m_state");
     }
@@ -46,7 +46,7 @@ public class DeviceWindowTests
     /// <summary>
     /// Scans, picks the stand-in's port and waits for its records.
     /// </summary>
-    static ControllerBase Connect(MainForm2 window)
+    internal static ControllerBase Connect(MainForm2 window)
     {
         TrackFiles.Call(window, "ScanPortsButton_Click", null, EventArgs.Empty);
         ComboBox ports = TrackFiles.Field<ComboBox>(window, "list_portList");
@@ -104,7 +104,7 @@ public class DeviceWindowTests
         }
     }
 
-    static void Press(Form dialog, string button)
+    internal static void Press(Form dialog, string button)
     {
         dialog.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
     }
@@ -112,7 +112,7 @@ public class DeviceWindowTests
     /// <summary>
     /// Waits until the window has taken the request and is idle again.
     /// </summary>
-    static void Idle(MainForm2 window, int seconds = 20)
+    internal static void Idle(MainForm2 window, int seconds = 20)
     {
         Until(() => TrackFiles.Field<PendingAction>(window, "m_pendingAction") == PendingAction.None && State(window) == 4, seconds);
     }
@@ -149,15 +149,7 @@ public class DeviceWindowTests
     {
         using (LoggerStandIn logger = new LoggerStandIn())
         {
-            SlotTable slot = new SlotTable();
-            slot.Name = "SLOT ONE       ";
-            slot.Slots[0].Position = new PointD(50.001, 20.002);
-            slot.Slots[0].IsLocked = true;
-            slot.Year = 26;
-            slot.Version = 6;
-            slot.Channel = 15;
-            Assert.True(slot.BuildRecord());
-            File.WriteAllBytes(Path.Combine(logger.Folder, "slots", "01.bin"), slot.RecordBytes.Take(160).ToArray());
+            logger.AddSlot();
             logger.Start();
             MainForm2 window = Open();
             Connect(window);
@@ -362,7 +354,7 @@ public class DeviceWindowTests
         }
     }
 
-    static void Download(MainForm2 window, string folder)
+    internal static void Download(MainForm2 window, string folder)
     {
         TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
         TrackFiles.WithDialogs(() => Until(() => State(window) != 4), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);

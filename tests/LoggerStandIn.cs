@@ -45,6 +45,22 @@ internal sealed class LoggerStandIn : IDisposable
     }
 
     /// <summary>
+    /// Slot 1 holds SLOT ONE, its first marker at 50.001, 20.002.
+    /// </summary>
+    public void AddSlot()
+    {
+        SlotTable slot = new SlotTable();
+        slot.Name = "SLOT ONE       ";
+        slot.Slots[0].Position = new PointD(50.001, 20.002);
+        slot.Slots[0].IsLocked = true;
+        slot.Year = 26;
+        slot.Version = 6;
+        slot.Channel = 15;
+        slot.BuildRecord();
+        File.WriteAllBytes(Path.Combine(Folder, "slots", "01.bin"), slot.RecordBytes.Take(160).ToArray());
+    }
+
+    /// <summary>
     /// A record of laps around a circle with a finish gate at angle 0: the 4096-byte header (the
     /// gate and each finish crossing's time) and 16-byte rows at 10 rows a second.
     /// </summary>
