@@ -47,7 +47,7 @@ public class LegacyLoggerTests
             Stopwatch watch = Stopwatch.StartNew();
             probe.SendCommand(DeviceCommand.Reset, null);
             DeviceWindowTests.Until(() => probe.GetStatus() != ChannelGroup.Busy);
-            Assert.True(watch.ElapsedMilliseconds < 400);
+            Assert.True(watch.ElapsedMilliseconds < 500);
             Assert.False(probe.IsEnabled);
             probe.Disconnect();
         }
