@@ -207,42 +207,42 @@ public sealed class ConfigFile
               // Trim and convert to lowercase for comparisons
               assist_str = value_str.Trim().ToLower();
 
-              if (str == StringTable.Get(-23635392))
+              if (str == StringTable.Get(-23634907))
               {
                 if (section == 25)
                   Settings.Device.Display.Option1 = (assist_str == "on");
               }
-              else if (str == StringTable.Get(-23635383))
+              else if (str == StringTable.Get(-23634898))
               {
                 if (section == 25)
                   Settings.Device.Display.Option2 = (assist_str == "on");
               }
-              else if (str == StringTable.Get(-23635275))
+              else if (str == StringTable.Get(-23634918))
               {
                 if (section == 25)
                   Settings.Device.Display.Option3 = (assist_str == "on");
               }
-              else if (str == StringTable.Get(-23635296))
+              else if (str == StringTable.Get(-23634939))
               {
                 if (section == 25)
                   Settings.Device.Display.Option4 = (assist_str == "on");
               }
-              else if (str == StringTable.Get(-23635285))
+              else if (str == StringTable.Get(-23634832))
               {
                 if (section == 25)
                   Settings.Device.Display.Option5 = (assist_str == "on");
               }
-              else if (str == StringTable.Get(-23635304))
+              else if (str == StringTable.Get(-23634819))
               {
                 if (section == 25)
                   Settings.Device.Display.Caption = value_str;
               }
-              else if (str == StringTable.Get(-23635317))
+              else if (str == StringTable.Get(-23634864))
               {
                 if (section == 25)
                   Settings.Device.Display.Option6 = (assist_str == "on");
               }
-              else if (str == StringTable.Get(-23635209))
+              else if (str == StringTable.Get(-23634852))
               {
                 if (section == 25)
                 {
@@ -341,13 +341,13 @@ public sealed class ConfigFile
 
       // the nested display group
       writer.WriteStartElement(StringTable.Get(-23635458));
-      writer.WriteElementString(StringTable.Get(-23634907), Settings.Device.Display.Option1.ToString());
-      writer.WriteElementString(StringTable.Get(-23634898), Settings.Device.Display.Option2.ToString());
-      writer.WriteElementString(StringTable.Get(-23634918), Settings.Device.Display.Option3.ToString());
-      writer.WriteElementString(StringTable.Get(-23634939), Settings.Device.Display.Option4.ToString());
-      writer.WriteElementString(StringTable.Get(-23634832), Settings.Device.Display.Option5.ToString());
+      writer.WriteElementString(StringTable.Get(-23634907), Settings.Device.Display.Option1 ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634898), Settings.Device.Display.Option2 ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634918), Settings.Device.Display.Option3 ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634939), Settings.Device.Display.Option4 ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634832), Settings.Device.Display.Option5 ? "on" : "off");
       writer.WriteElementString(StringTable.Get(-23634819), Settings.Device.Display.Caption);
-      writer.WriteElementString(StringTable.Get(-23634864), Settings.Device.Display.Option6.ToString());
+      writer.WriteElementString(StringTable.Get(-23634864), Settings.Device.Display.Option6 ? "on" : "off");
       writer.WriteElementString(StringTable.Get(-23634852), Settings.Device.Display.Count.ToString());
       writer.WriteEndElement();
 

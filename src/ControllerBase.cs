@@ -369,12 +369,15 @@ internal partial class ControllerBase : ICloneable
         List<byte> answer = Exchange(id, request, 2000);
         if (answer == null || answer.Count != 160)
             return false;
+        // An erased slot (0xFF filler) does not load and reads as an empty slot.
         SlotTable slot = new SlotTable();
         if (slot.LoadFromBytes(answer.ToArray()))
         {
             slot.CompactSlots();
             slot.UpdateSlotLabels();
         }
+        else
+            slot = new SlotTable();
         Channels[index] = slot;
         Limit = index + 1;
         return true;

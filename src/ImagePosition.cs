@@ -2,5 +2,5 @@ public enum ImagePosition
 {
     AfterHeader,
     Top,
-    Stretch
+    Stretch = Top
 }

@@ -609,9 +609,9 @@ public sealed partial class MainForm : Form
     private void ExportMarkers(object sender, EventArgs e)
     {
         string path = chartView.Session.traces[activeTrack].FilePath;
-        // The name is the second-to-last part after splitting on '\' and '.': "C:\runs\day1.x"
-        // gives "day1".
-        string[] parts = path.Split(new char[] { '\\', '.' });
+        // The name is the second-to-last part after splitting on '\', the system's separator and
+        // '.': "C:\runs\day1.x" gives "day1".
+        string[] parts = path.Split(new char[] { '\\', '.', Path.DirectorySeparatorChar });
         string name = StringTable.Get(-23634212);
         if (parts.Length > 1)
         {

@@ -472,18 +472,20 @@ public sealed partial class MainForm2 : Form
         }
         if (session != null) {
             session.Load();
-            cb_NameVersion.Checked = session.Settings.Download.FileNaming.IncludeVersion;
-            cb_NameTag.Checked = session.Settings.Download.FileNaming.IncludeTag;
-            cb_NameTime.Checked = session.Settings.Download.FileNaming.IncludeTime;
-            cb_NameDate.Checked = session.Settings.Download.FileNaming.IncludeDate;
-            cb_NameCustom.Checked = session.Settings.Download.FileNaming.IncludeCustomText;
+            cb_NameVersion.Checked = session.Settings.Device.Display.Option1;
+            cb_NameTag.Checked = session.Settings.Device.Display.Option2;
+            cb_NameTime.Checked = session.Settings.Device.Display.Option4;
+            cb_NameDate.Checked = session.Settings.Device.Display.Option3;
+            cb_NameCustom.Checked = session.Settings.Device.Display.Option5;
             // A stored custom-text choice counts as already typed, so the next key press does not
             // clear the text.
             if (cb_NameCustom.Checked) {
                 m_customTextState = 1;
                 txt_CustomText.Font = new Font(StringTable.wp(-23638907), 9f);
+                txt_CustomText.Text = session.Settings.Device.Display.Caption;
             }
-            cb_NameCounter.Checked = session.Settings.Download.FileNaming.IncludeCounter;
+            cb_NameCounter.Checked = session.Settings.Device.Display.Option6;
+            txt_Counter.Text = session.Settings.Device.Display.Count.ToString();
             m_outputDirectory = session.Settings.Download.LastDirectory;
         }
     }
@@ -860,16 +862,16 @@ public sealed partial class MainForm2 : Form
         // Naming options and the output directory are copied back into the settings; a counter
         // that does not parse is stored as 0.
         session.Settings.Download.LastDirectory = m_outputDirectory;
-        session.Settings.Download.FileNaming.IncludeVersion = cb_NameVersion.Checked;
-        session.Settings.Download.FileNaming.IncludeTag = cb_NameTag.Checked;
-        session.Settings.Download.FileNaming.IncludeTime = cb_NameTime.Checked;
-        session.Settings.Download.FileNaming.IncludeDate = cb_NameDate.Checked;
-        session.Settings.Download.FileNaming.IncludeCustomText = cb_NameCustom.Checked;
-        session.Settings.Download.FileNaming.CustomText = txt_CustomText.Text;
-        session.Settings.Download.FileNaming.IncludeCounter = cb_NameCounter.Checked;
+        session.Settings.Device.Display.Option1 = cb_NameVersion.Checked;
+        session.Settings.Device.Display.Option2 = cb_NameTag.Checked;
+        session.Settings.Device.Display.Option4 = cb_NameTime.Checked;
+        session.Settings.Device.Display.Option3 = cb_NameDate.Checked;
+        session.Settings.Device.Display.Option5 = cb_NameCustom.Checked;
+        session.Settings.Device.Display.Caption = txt_CustomText.Text;
+        session.Settings.Device.Display.Option6 = cb_NameCounter.Checked;
         int counter = 0;
         int.TryParse(txt_Counter.Text, out counter);
-        session.Settings.Download.FileNaming.Counter = counter;
+        session.Settings.Device.Display.Count = counter;
         if (m_controller != null) {
             m_controller.Disconnect();
         }
@@ -1917,7 +1919,7 @@ public sealed partial class MainForm2 : Form
         cb_SelectAllRecords.Enabled = enabled;
         btn_RenameDevice.Enabled = enabled;
         btn_Erase.Enabled = enabled;
-        btn_Firmware.Enabled = Enabled & exportAllowed;
+        btn_Firmware.Enabled = enabled & exportAllowed;
         cb_SelectAllSlots.Enabled = enabled;
         btn_ReadSlots.Enabled = enabled;
         btn_WriteSlots.Enabled = enabled;

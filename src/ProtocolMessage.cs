@@ -71,22 +71,9 @@ public struct ProtocolMessage
 
     public struct DownloadGroup
     {
-        public NamingOptions FileNaming;
         public string LastDirectory;
         public bool RouteCheck;
         public bool Smoothing;
-    }
-
-    public struct NamingOptions
-    {
-        public bool IncludeVersion;
-        public bool IncludeTag;
-        public bool IncludeTime;
-        public bool IncludeDate;
-        public bool IncludeCustomText;
-        public bool IncludeCounter;
-        public string CustomText;
-        public int Counter;
     }
 
     public struct FirmwareGroup

@@ -1460,7 +1460,7 @@ public sealed partial class TrackLog : ICloneable {
         }
 
         LapTimes result = new LapTimes();
-        result.IsComputed = IsForward;
+        result.IsComputed = IsMetric;
         result.Number = finishGate + 1;
 
         // Same backward pass as LoadFile. marks must be at least as long as LapIndexes.
@@ -1609,12 +1609,6 @@ public sealed partial class TrackLog : ICloneable {
                 session.Version = lapMinAngle;
                 session.AverageValue = lapMaxG;
                 session.TotalValue = lapMinG;
-                lapSpeedSum = 0;
-                lapMaxSpeed = 0;
-                lapMaxG = 0;
-                lapMinG = 0;
-                lapMinAngle = 0;
-                lapMaxAngle = 0;
 
                 if (!isLast) {//if not last point
                     session.Slots[gate].IsValid = true;
@@ -1625,7 +1619,7 @@ public sealed partial class TrackLog : ICloneable {
 
                 if ((result.Laps.Count > 1) && (!isLast)) {
                     totalSamples += sinceLap;
-                    totalSpeed += lapSpeedSum * sinceLap;
+                    totalSpeed += lapSpeedSum;
                     if (lapMaxSpeed > maxSpeed) {
                         maxSpeed = lapMaxSpeed;
                     }
@@ -1642,6 +1636,12 @@ public sealed partial class TrackLog : ICloneable {
                         minG = lapMinG;
                     }
                 }
+                lapSpeedSum = 0;
+                lapMaxSpeed = 0;
+                lapMaxG = 0;
+                lapMinG = 0;
+                lapMinAngle = 0;
+                lapMaxAngle = 0;
                 // Status holds the number of samples in the lap.
                 session.Status = sinceLap;
                 sinceLap = 0;
@@ -1977,8 +1977,10 @@ public sealed partial class TrackLog : ICloneable {
 
             PointD from = this.Markers[gate].GetReversedOffsetPositionRaw();
             PointD to = this.Markers[gate].GetOffsetPositionRaw();
-            // Origin is added back and the result divided by 1,000,000 to print degrees, as (lat,
-            // lon) pairs.
+            // Recenter's Scale is undone on X, Origin is added back and the result divided by
+            // 1,000,000 to print degrees, as (lat, lon) pairs.
+            from.X /= this.Scale;
+            to.X /= this.Scale;
             from.X += this.Origin.X;
             from.Y += this.Origin.Y;
             to.X += this.Origin.X;

@@ -909,8 +909,8 @@ public sealed class TrackRecorder
         else
             writer.WriteLine("#UNITS=none");
 
-        if (Label != null)
-            writer.WriteLine("#TID=" + Label);
+        if (log.Name != null)
+            writer.WriteLine("#TID=" + log.Name);
         else
             writer.WriteLine("#TID=None");
 

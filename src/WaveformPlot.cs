@@ -536,8 +536,10 @@ internal sealed partial class WaveformPlot
 			return viewBitmap;
 		}
 		Graphics g				= Graphics.FromImage(viewBitmap);
-		// Copies the bitmap onto itself, shifted by the pan in pixels.
-		g.DrawImage(viewBitmap, new RectangleF((float)pxl_x, (float)pxl_y, viewBitmap.Width, viewBitmap.Height));
+		// Draws a copy of the bitmap onto it, shifted by the pan in pixels: drawn onto itself, Mono
+		// leaves nothing where the image moves right or down.
+		using(Bitmap copy = new Bitmap(viewBitmap))
+			g.DrawImage(copy, new RectangleF((float)pxl_x, (float)pxl_y, viewBitmap.Width, viewBitmap.Height));
 		FrameEntry xaoi			= default(FrameEntry);
 		xaoi.Duration			= aoi.Duration;
 		// Strips are padded by hp pixels on each side so no seam shows where they meet the shifted

@@ -370,8 +370,8 @@ public class DeviceWindowTests
             logger.Start();
             MainForm2 window = Open();
             Connect(window);
-            foreach (string box in new[] { "cb_NameVersion", "cb_NameTag", "cb_NameCounter" })
-                TrackFiles.Field<CheckBox>(window, box).Checked = true;
+            foreach (string box in new[] { "cb_NameVersion", "cb_NameTag", "cb_NameDate", "cb_NameTime", "cb_NameCounter" })
+                TrackFiles.Field<CheckBox>(window, box).Checked = !box.EndsWith("e");
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
             Download(window, folder);
@@ -384,10 +384,10 @@ public class DeviceWindowTests
             string[] files = Directory.GetFiles(logger.Folder, "out*").OrderBy(f => f).ToArray();
             Assert.Equal(2, files.Length);
             // Name, tag and counter, each followed by the (placeholder) separator; the counter
-            // starts at the box's 0 and moves on for the next file.
+            // starts at the settings' 1 and moves on for the next file.
             string separator = "s-23638830";
-            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "0" + separator, files[0]);
-            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "1" + separator, files[1]);
+            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "1" + separator, files[0]);
+            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "2" + separator, files[1]);
             string[] plain = File.ReadAllLines(files[0]), smoothed = File.ReadAllLines(files[1]);
             Assert.Equal(plain.Length, smoothed.Length);
             Assert.NotEqual(plain.Skip(20), smoothed.Skip(20));
