@@ -12,13 +12,17 @@ using Xunit;
 /// </summary>
 public class DeviceWindowTests
 {
-    internal static MainForm2 Open()
+    /// <summary>
+    /// Makes the window as the Data menu of a main window does, without its modal wait: the main
+    /// window's settings, and its HandleCommand takes what the window raises.
+    /// </summary>
+    internal static MainForm2 Open(MainForm main = null)
     {
-        ConfigFile config = new ConfigFile();
+        main = main ?? TrackFiles.Open();
         MainForm2 window = new MainForm2();
-        window.SetSession(config);
+        window.SetSession(TrackFiles.Field<ConfigFile>(main, "config"));
         window.allowEditing = true;
-        window.scanSettings.EventSink += (kind, data) => { };
+        window.scanSettings.EventSink += (SessionHandler)Delegate.CreateDelegate(typeof(SessionHandler), main, "HandleCommand");
         window.Show();
         TrackFiles.Pump();
         return window;
@@ -48,7 +52,7 @@ public class DeviceWindowTests
     /// </summary>
     internal static ControllerBase Connect(MainForm2 window)
     {
-        TrackFiles.Call(window, "ScanPortsButton_Click", null, EventArgs.Empty);
+        TrackFiles.Click(window, "btn_ScanPorts");
         ComboBox ports = TrackFiles.Field<ComboBox>(window, "list_portList");
         Assert.Single(ports.Items);
         ports.SelectedIndex = 0;
@@ -88,7 +92,7 @@ public class DeviceWindowTests
             Connect(window);
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
-            TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
+            TrackFiles.Click(window, "btn_Download");
             TrackFiles.WithDialogs(() => Until(() => State(window) != 4), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
             TrackFiles.WithDialogs(() => Until(() => State(window) == 4, 60), dialog => dialog.Close(), window);
             // The separator between the folder and the name is a hidden text, so the file lands
@@ -126,13 +130,13 @@ public class DeviceWindowTests
             logger.Start();
             MainForm2 window = Open();
             Connect(window);
-            TrackFiles.Call(window, "RenameDeviceButton_Click", null, EventArgs.Empty);
+            TrackFiles.Click(window, "btn_RenameDevice");
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); Idle(window); }, dialog =>
             {
                 TrackFiles.Field<TextBox>(dialog, "inputTextBox").Text = "RENAMED";
-                TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty);
+                TrackFiles.Click(dialog, "okButton");
             }, window);
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "EraseButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "Yes"), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Erase"), dialog => Press(dialog, "Yes"), window);
             Thread.Sleep(200);
             Idle(window);
             // A rescan shows what the logger kept.
@@ -153,33 +157,25 @@ public class DeviceWindowTests
             logger.Start();
             MainForm2 window = Open();
             Connect(window);
-            TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
-            Thread.Sleep(200);
-            Idle(window);
+            TrackFiles.Field<TabControl>(window, "tabControl").SelectedIndex = 1;
+            ReadSlots(window);
             SlotTable[] slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.Equal("SLOT ONE", slots[0].Name.Trim());
             Assert.Equal(50.001, slots[0].Slots[0].Position.Latitude, 4);
+            // The second slot is erased memory, which reads as an empty slot.
             Assert.False(slots[1].IsLoaded);
+            Assert.Equal(new SlotTable().Name, slots[1].Name);
             // The second slot gets a copy of the first, and both are written.
             slots[1] = slots[0].DeepCopy();
             slots[1].Name = "SLOT TWO";
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "WriteSlotsButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "OK"), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_WriteSlots"), dialog => Press(dialog, "OK"), window);
             Thread.Sleep(200);
             Idle(window);
-            TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
-            Thread.Sleep(200);
-            Idle(window);
+            ReadSlots(window);
             slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.Equal("SLOT TWO", slots[1].Name.Trim());
-            TrackFiles.Call(window, "DeleteSlotsButton_Click", null, EventArgs.Empty);
-            TrackFiles.WithDialogs(() => { Thread.Sleep(200); Idle(window); }, dialog =>
-            {
-                TrackFiles.Field<CheckBox[]>(dialog, "itemCheckBoxes")[0].Checked = true;
-                TrackFiles.Call(dialog, "OkButton_Click", null, EventArgs.Empty);
-            }, window);
-            TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
-            Thread.Sleep(200);
-            Idle(window);
+            DeleteFirstSlot(window);
+            ReadSlots(window);
             slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.False(slots[0].IsLoaded);
             Assert.True(slots[1].IsLoaded);
@@ -187,16 +183,39 @@ public class DeviceWindowTests
             string xml = Path.Combine(logger.Folder, "slot.xml");
             TrackFiles.Field<DataGridView>(window, "dgv_Slots").Rows[1].Selected = true;
             typeof(MainForm2).GetField("m_selectedRow", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(window, 1);
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "SaveSlotMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, xml), window);
-            TrackFiles.Call(window, "ClearSlotMenuItem_Click", null, EventArgs.Empty);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_saveSlotMenuItem"), dialog => TrackFiles.AnswerFile(dialog, xml), window);
+            TrackFiles.Click(window, "m_clearSlotMenuItem");
             Assert.False(TrackFiles.Field<SlotTable[]>(window, "m_slots")[1].Slots[0].IsLocked);
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "LoadSlotMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, xml), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_loadSlotMenuItem"), dialog => TrackFiles.AnswerFile(dialog, xml), window);
             SlotTable loaded = TrackFiles.Field<SlotTable[]>(window, "m_slots")[1];
             Assert.Equal("SLOT TWO", loaded.Name.Trim());
             Assert.Equal(50.001, loaded.Slots[0].Position.Latitude, 4);
             Assert.Equal(20.002, loaded.Slots[0].Position.Longitude, 4);
             window.Close();
         }
+    }
+
+    /// <summary>
+    /// Presses the window's read-slots button and waits until all are read.
+    /// </summary>
+    internal static void ReadSlots(MainForm2 window)
+    {
+        TrackFiles.Click(window, "btn_ReadSlots");
+        Thread.Sleep(200);
+        Idle(window);
+    }
+
+    /// <summary>
+    /// Presses the delete-slots button and ticks the first slot in the selection it shows.
+    /// </summary>
+    internal static void DeleteFirstSlot(MainForm2 window)
+    {
+        TrackFiles.Click(window, "btn_DeleteSlots");
+        TrackFiles.WithDialogs(() => { Thread.Sleep(200); Idle(window); }, dialog =>
+        {
+            TrackFiles.Field<CheckBox[]>(dialog, "itemCheckBoxes")[0].Checked = true;
+            TrackFiles.Click(dialog, "okButton");
+        }, window);
     }
 
     /// <summary>
@@ -232,7 +251,7 @@ public class DeviceWindowTests
             ControllerBase controller = Connect(window);
             Assert.Equal(DeviceKind.Bootloader, controller.Mode);
             string firmware = Firmware(5);
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "FirmwareButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "OK"), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Firmware"), dialog => Press(dialog, "OK"), window);
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
             Assert.Equal(100, controller.Level);
             Assert.Equal(ChannelGroup.Done, controller.GetStatus());
@@ -303,7 +322,7 @@ public class DeviceWindowTests
             MainForm2 window = Open();
             ControllerBase controller = Connect(window);
             string firmware = Firmware(3);
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "FirmwareButton_Click", null, EventArgs.Empty), dialog => Press(dialog, "OK"), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Firmware"), dialog => Press(dialog, "OK"), window);
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
             Assert.Equal(DeviceKind.Bootloader, controller.Mode);
             Assert.Equal(100, controller.Level);
@@ -317,7 +336,7 @@ public class DeviceWindowTests
     {
         using (LoggerStandIn logger = new LoggerStandIn())
         {
-            logger.AddRecord("20260615-102030", 30);
+            logger.AddRecord("20260615-102030", 100);
             logger.Start();
             string home = Environment.CurrentDirectory;
             Environment.CurrentDirectory = logger.Folder;
@@ -325,12 +344,15 @@ public class DeviceWindowTests
             {
                 MainForm2 window = Open();
                 ControllerBase controller = Connect(window);
-                TrackFiles.WithDialogs(() => TrackFiles.Call(window, "DumpButton_Click", null, EventArgs.Empty), dialog =>
+                // Ctrl+1, Ctrl+Q, Ctrl+F, Ctrl+A show the dump button.
+                foreach (Keys key in new[] { Keys.D1, Keys.Q, Keys.F, Keys.A })
+                    TrackFiles.Call(window, "ProcessCmdKey", new Message(), Keys.Control | key);
+                TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Dump"), dialog =>
                 {
                     TrackFiles.Field<RadioButton>(dialog, "addressTimeRadioButton").Checked = true;
                     TrackFiles.Field<TextBox>(dialog, "startAddressText").Text = "0";
                     TrackFiles.Field<TextBox>(dialog, "endAddressText").Text = "2";
-                    TrackFiles.Call(dialog, "openInputgateFormBtn_Click", null, EventArgs.Empty);
+                    TrackFiles.Click(dialog, "openInputgateFormBtn");
                 }, window);
                 Thread.Sleep(200);
                 Idle(window);
@@ -338,13 +360,13 @@ public class DeviceWindowTests
                 Assert.Equal(record.Take(3 * 4096), controller.Pending);
                 // The range names the dump's binary file, which lands in the working folder.
                 Assert.Equal(3 * 4096, new FileInfo(Path.Combine(logger.Folder, "s-23627921")).Length);
-                // A second press of the download button while a record streams cancels it.
-                TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
+                // A second press of the download button while a record streams cancels it: the
+                // controller stops reading at once, so the record never reaches it.
+                TrackFiles.Click(window, "btn_Download");
                 TrackFiles.WithDialogs(() => Until(() => State(window) == 600), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(logger.Folder, "pick")), window);
-                TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
-                Assert.Equal(4, State(window));
-                // Nothing was written: the file would land beside the folder, named after it.
-                Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(logger.Folder), Path.GetFileName(logger.Folder) + "s-*"));
+                TrackFiles.Click(window, "btn_Download");
+                Until(() => controller.GetStatus() != ChannelGroup.Busy, 2);
+                Assert.Null(controller.ReadBuffer);
                 window.Close();
             }
             finally
@@ -356,22 +378,27 @@ public class DeviceWindowTests
 
     internal static void Download(MainForm2 window, string folder)
     {
-        TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
+        TrackFiles.Click(window, "btn_Download");
         TrackFiles.WithDialogs(() => Until(() => State(window) != 4), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
         TrackFiles.WithDialogs(() => Until(() => State(window) == 4, 60), dialog => dialog.Close(), window);
     }
 
     [Fact]
-    public void NamingOptionsAndSmoothingChangeWhatIsWritten()
+    public void NamingOptionsAreKeptAndSmoothingChangesWhatIsWritten()
     {
         using (LoggerStandIn logger = new LoggerStandIn())
         {
             logger.AddRecord("20260615-102030-RACE", 1);
             logger.Start();
             MainForm2 window = Open();
+            string[] names = { "cb_NameVersion", "cb_NameTag", "cb_NameDate", "cb_NameTime", "cb_NameCustom", "cb_NameCounter" };
+            Func<bool[]> ticked = () => names.Select(box => TrackFiles.Field<CheckBox>(window, box).Checked).ToArray();
+            // A first start ticks tag, date and time.
+            Assert.Equal(new[] { false, true, true, true, false, false }, ticked());
             Connect(window);
-            foreach (string box in new[] { "cb_NameVersion", "cb_NameTag", "cb_NameDate", "cb_NameTime", "cb_NameCounter" })
+            foreach (string box in names)
                 TrackFiles.Field<CheckBox>(window, box).Checked = !box.EndsWith("e");
+            TrackFiles.Field<TextBox>(window, "txt_CustomText").Text = "DAY";
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
             Download(window, folder);
@@ -383,14 +410,22 @@ public class DeviceWindowTests
             Download(window, folder);
             string[] files = Directory.GetFiles(logger.Folder, "out*").OrderBy(f => f).ToArray();
             Assert.Equal(2, files.Length);
-            // Name, tag and counter, each followed by the (placeholder) separator; the counter
-            // starts at the settings' 1 and moves on for the next file.
+            // Name, tag, custom text and counter, each followed by the (placeholder) separator;
+            // the counter starts at the settings' 1 and moves on for the next file.
             string separator = "s-23638830";
-            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "1" + separator, files[0]);
-            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "2" + separator, files[1]);
+            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "DAY" + separator + "1" + separator, files[0]);
+            Assert.Contains("LOGGER-A" + separator + "RACE" + separator + "DAY" + separator + "2" + separator, files[1]);
             string[] plain = File.ReadAllLines(files[0]), smoothed = File.ReadAllLines(files[1]);
             Assert.Equal(plain.Length, smoothed.Length);
             Assert.NotEqual(plain.Skip(20), smoothed.Skip(20));
+            // Closed, the settings saved as the Data menu does, and the program started again:
+            // the same choices, text and counter.
+            window.Close();
+            TrackFiles.Field<ConfigFile>(window, "session").Save();
+            window = Open(TrackFiles.Reopen());
+            Assert.Equal(new[] { true, true, false, false, true, true }, ticked());
+            Assert.Equal("DAY", TrackFiles.Field<TextBox>(window, "txt_CustomText").Text);
+            Assert.Equal("3", TrackFiles.Field<TextBox>(window, "txt_Counter").Text);
             window.Close();
         }
     }
@@ -409,19 +444,23 @@ public class DeviceWindowTests
         slots[0].Slots[0].Position = new PointD(50.001, 20.002);
         slots[0].Slots[0].IsLocked = true;
         Select(window, 0, 0);
-        TrackFiles.WithDialogs(() => TrackFiles.Call(window, "RenameSlotMenuItem_Click", null, EventArgs.Empty), dialog =>
+        TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_renameSlotMenuItem"), dialog =>
         {
             TrackFiles.Field<TextBox>(dialog, "inputTextBox").Text = "FAST LAP";
-            TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty);
+            TrackFiles.Click(dialog, "okButton");
         }, window);
         Assert.Equal("FAST LAP", slots[0].Name.Trim());
-        TrackFiles.Call(window, "SetDateMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(window, "m_setDateMenuItem");
         Assert.Equal(DateTime.Now.Year - 2000, slots[0].Year);
-        TrackFiles.WithDialogs(() => TrackFiles.Call(window, "EditMarkerMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty), window);
-        Assert.Equal(50.001, slots[0].Slots[0].Position.Latitude, 4);
-        TrackFiles.Call(window, "CopyMarkerMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_editMarkerMenuItem"), dialog =>
+        {
+            TrackFiles.Field<TextBox>(dialog, "latitudeTextBox").Text = "50.123";
+            TrackFiles.Click(dialog, "okButton");
+        }, window);
+        Assert.Equal(50.123, slots[0].Slots[0].Position.Latitude, 4);
+        TrackFiles.Click(window, "m_copyMarkerMenuItem");
         Select(window, 0, 1);
-        TrackFiles.Call(window, "PasteMarkerMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(window, "m_pasteMarkerMenuItem");
         Assert.True(slots[0].Slots[1].IsLocked);
         Assert.Equal(20.002, slots[0].Slots[1].Position.Longitude, 4);
         TrackFiles.Call(window, "SlotsGrid_CellMouseEnter", null, new DataGridViewCellEventArgs(6, 0));

@@ -20,7 +20,7 @@ public class LegacyLoggerTests
         {
             logger.Start("--legacy");
             MainForm2 window = DeviceWindowTests.Open();
-            TrackFiles.Call(window, "ScanPortsButton_Click", null, EventArgs.Empty);
+            TrackFiles.Click(window, "btn_ScanPorts");
             // The entry's format, without a count, is hidden text; the probe gave what it shows.
             Assert.Equal("s-23627201", TrackFiles.Field<ComboBox>(window, "list_portList").Items.Cast<string>().Single());
             ControllerBase legacy = TrackFiles.Field<ControllerBase[]>(window, "m_controllers")[TrackFiles.Field<List<int>>(window, "m_portIndexes")[0]];
@@ -82,7 +82,7 @@ public class LegacyLoggerTests
         using (LoggerStandIn logger = new LoggerStandIn())
         {
             File.WriteAllText(Path.Combine(logger.Folder, "firmware"), "1.0");
-            logger.AddRecord("20260615-102030-RACE", 1);
+            logger.AddRecord("20260615-102030-RACE", 100);
             logger.Start("--legacy");
             MainForm2 window = DeviceWindowTests.Open();
             ControllerBase controller = DeviceWindowTests.Connect(window);
@@ -92,15 +92,15 @@ public class LegacyLoggerTests
             DeviceWindowTests.Download(window, folder);
             TrackLog track = new TrackLog();
             Assert.True(track.LoadFile(Directory.GetFiles(logger.Folder, "out*").Single()));
-            Assert.Equal(940 + 20, track.Points.Count);
-            // A second press of the download button while the header streams cancels it.
+            Assert.Equal(100 * 940 + 20, track.Points.Count);
+            // A second press of the download button while the samples stream cancels it: the
+            // controller stops reading at once and keeps only the record's header.
             TrackFiles.Field<DataGridView>(window, "dgv_Records").Rows[0].Cells[1].Value = true;
-            TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
-            TrackFiles.WithDialogs(() => DeviceWindowTests.Until(() => DeviceWindowTests.State(window) == 6), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
-            TrackFiles.Call(window, "DownloadButton_Click", null, EventArgs.Empty);
-            Assert.Equal(4, DeviceWindowTests.State(window));
-            DeviceWindowTests.Until(() => controller.GetStatus() != ChannelGroup.Busy);
-            Assert.Single(Directory.GetFiles(logger.Folder, "out*"));
+            TrackFiles.Click(window, "btn_Download");
+            TrackFiles.WithDialogs(() => DeviceWindowTests.Until(() => TrackFiles.Field<DeviceCommand>(controller, "Protocol") == DeviceCommand.ReadRecord), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
+            TrackFiles.Click(window, "btn_Download");
+            DeviceWindowTests.Until(() => controller.GetStatus() != ChannelGroup.Busy, 2);
+            Assert.Equal(4096, controller.ReadBuffer.Length);
             window.Close();
         }
     }
@@ -115,13 +115,13 @@ public class LegacyLoggerTests
             logger.Start("--legacy");
             MainForm2 window = DeviceWindowTests.Open();
             ControllerBase controller = DeviceWindowTests.Connect(window);
-            TrackFiles.Call(window, "RenameDeviceButton_Click", null, EventArgs.Empty);
+            TrackFiles.Click(window, "btn_RenameDevice");
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); DeviceWindowTests.Idle(window); }, dialog =>
             {
                 TrackFiles.Field<TextBox>(dialog, "inputTextBox").Text = "RENAMED";
-                TrackFiles.Call(dialog, "OnOkClick", null, EventArgs.Empty);
+                TrackFiles.Click(dialog, "okButton");
             }, window);
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "EraseButton_Click", null, EventArgs.Empty), dialog => DeviceWindowTests.Press(dialog, "Yes"), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Erase"), dialog => DeviceWindowTests.Press(dialog, "Yes"), window);
             Thread.Sleep(200);
             DeviceWindowTests.Idle(window);
             controller = DeviceWindowTests.Connect(window);
@@ -129,28 +129,18 @@ public class LegacyLoggerTests
             Assert.Empty(controller.Samples);
             // All slots are read with their progress; the first is copied to the second, both
             // are written, and the first is deleted.
-            Action readAll = () =>
-            {
-                TrackFiles.Call(window, "ReadSlotsButton_Click", null, EventArgs.Empty);
-                Thread.Sleep(200);
-                DeviceWindowTests.Idle(window);
-                Assert.Equal(16, controller.Limit);
-            };
-            readAll();
+            TrackFiles.Field<TabControl>(window, "tabControl").SelectedIndex = 1;
+            DeviceWindowTests.ReadSlots(window);
+            Assert.Equal(16, controller.Limit);
             SlotTable[] slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.Equal("SLOT ONE", slots[0].Name.Trim());
             slots[1] = slots[0].DeepCopy();
             slots[1].Name = "SLOT TWO";
-            TrackFiles.WithDialogs(() => TrackFiles.Call(window, "WriteSlotsButton_Click", null, EventArgs.Empty), dialog => DeviceWindowTests.Press(dialog, "OK"), window);
+            TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_WriteSlots"), dialog => DeviceWindowTests.Press(dialog, "OK"), window);
             Thread.Sleep(200);
             DeviceWindowTests.Idle(window);
-            TrackFiles.Call(window, "DeleteSlotsButton_Click", null, EventArgs.Empty);
-            TrackFiles.WithDialogs(() => { Thread.Sleep(200); DeviceWindowTests.Idle(window); }, dialog =>
-            {
-                TrackFiles.Field<CheckBox[]>(dialog, "itemCheckBoxes")[0].Checked = true;
-                TrackFiles.Call(dialog, "OkButton_Click", null, EventArgs.Empty);
-            }, window);
-            readAll();
+            DeviceWindowTests.DeleteFirstSlot(window);
+            DeviceWindowTests.ReadSlots(window);
             slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.False(slots[0].IsLoaded);
             Assert.Equal("SLOT TWO", slots[1].Name.Trim());
@@ -192,7 +182,7 @@ public class LegacyLoggerTests
                 MainForm2 window = DeviceWindowTests.Open();
                 ControllerBase controller = DeviceWindowTests.Connect(window);
                 string firmware = Firmware();
-                TrackFiles.WithDialogs(() => TrackFiles.Call(window, "FirmwareButton_Click", null, EventArgs.Empty), dialog => DeviceWindowTests.Press(dialog, "OK"), window);
+                TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Firmware"), dialog => DeviceWindowTests.Press(dialog, "OK"), window);
                 TrackFiles.WithDialogs(() => { Thread.Sleep(200); DeviceWindowTests.Until(() => DeviceWindowTests.State(window) == 96); DeviceWindowTests.Until(() => DeviceWindowTests.State(window) != 96); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
                 Assert.Equal(ChannelGroup.Done, controller.GetStatus());
                 Assert.Equal(100, controller.Level);

@@ -37,9 +37,11 @@ internal sealed class LoggerStandIn : IDisposable
 
     public void Dispose()
     {
+        // The shell started here execs socat, so this id is socat's: ended by its own TERM, it
+        // removes the link, and the logger under it reads the end of its input and stops.
         if (process != null && !process.HasExited)
         {
-            Process.Start("pkill", "-f \"link=" + Port + "\"").WaitForExit();
+            Process.Start("kill", process.Id.ToString()).WaitForExit();
             process.WaitForExit(2000);
         }
     }

@@ -21,7 +21,7 @@ public class MainWindowFileTests
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
         RaceChartView chart = Chart(form);
-        TrackFiles.Call(form, "shiftTrackMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "shiftTrackMenuItem");
         Assert.Equal(SessionState.TrackShift, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         // The map now draws the track in its marker colour; a pixel of it is pressed.
         Color pen = chart.Session.traces[0].MarkerPen.Color;
@@ -40,7 +40,7 @@ public class MainWindowFileTests
         TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Left, end));
         Assert.True(chart.ReferenceLine.Visible);
         TrackFiles.WithDialogs(() => TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Left, end)),
-            dialog => TrackFiles.Call(dialog, "OnYesClick", null, EventArgs.Empty), form);
+            dialog => TrackFiles.Click(dialog, "yesButton"), form);
         Assert.Equal(2, chart.Session.traces.Count);
         Assert.Equal(2, TrackFiles.Field<ItemListPanel>(form, "timeline").itemCount);
         TrackLog copy = chart.Session.traces[1];
@@ -50,7 +50,7 @@ public class MainWindowFileTests
         // The copy was saved beside the original, loaded back and deleted.
         Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(chart.Session.traces[0].FilePath) + "*"),
             file => file != chart.Session.traces[0].FilePath);
-        TrackFiles.Call(form, "shiftTrackMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "shiftTrackMenuItem");
         TrackFiles.Call(form, "ProcessCmdKey", new Message(), Keys.Escape);
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         form.Hide();
@@ -62,14 +62,29 @@ public class MainWindowFileTests
         MainForm form = TrackFiles.Open(TrackFiles.Write(3));
         string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
         CounterPanel row = TrackFiles.Field<ItemListPanel>(form, "timeline").items[0];
-        TrackFiles.WithDialogs(() => TrackFiles.Call(row, "ExitMenuItem_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, saved), form);
+        TrackFiles.WithDialogs(() => TrackFiles.RowMenu(row, 7), dialog => TrackFiles.AnswerFile(dialog, saved), form);
         Assert.True(File.Exists(saved));
-        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "OpenFiles", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, saved), form);
+        TrackFiles.WithDialogs(() => TrackFiles.Click(form, "openMenuItem"), dialog => TrackFiles.AnswerFile(dialog, saved), form);
         RaceChartView chart = Chart(form);
         Assert.Equal(2, chart.Session.traces.Count);
         Assert.Equal(chart.Session.traces[0].Points.Count, chart.Session.traces[1].Points.Count);
         Assert.Equal(chart.Session.traces[0].Laps.Laps.Select(l => l.EndTime), chart.Session.traces[1].Laps.Laps.Select(l => l.EndTime));
+        Assert.Equal("TEST", chart.Session.traces[1].Name);
         form.Hide();
+    }
+
+    /// <summary>
+    /// Prints the report's first page as its print button would, from its first character.
+    /// </summary>
+    static Bitmap Print(DocumentViewerForm report)
+    {
+        Bitmap page = new Bitmap(850, 1100);
+        using (Graphics graphics = Graphics.FromImage(page))
+        {
+            graphics.Clear(Color.White);
+            TrackFiles.Call(report, "Document_PrintPage", null, new System.Drawing.Printing.PrintPageEventArgs(graphics, new Rectangle(0, 0, 850, 1100), new Rectangle(0, 0, 850, 1100), null));
+        }
+        return page;
     }
 
     [Fact]
@@ -85,22 +100,25 @@ public class MainWindowFileTests
         Assert.NotNull(report.PageImage);
         Assert.NotEmpty(report.Editor.Text);
         string saved = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".rtf");
-        TrackFiles.WithDialogs(() => TrackFiles.Call(report, "SaveButton_Click", null, EventArgs.Empty), dialog => TrackFiles.AnswerFile(dialog, saved), form, report);
+        TrackFiles.WithDialogs(() => TrackFiles.Click(report, "saveButton"), dialog => TrackFiles.AnswerFile(dialog, saved), form, report);
         Assert.Contains(report.Editor.Lines[0], File.ReadAllText(saved));
+        // The box's picture prints below the first line; the hidden text has no line break, so
+        // one is typed at its start.
+        report.Editor.Text = "\n" + report.Editor.Text;
+        Bitmap picture = report.PageImage, page = Print(report);
+        Point[] drawn = Enumerable.Range(0, 32 * 24).Select(i => new Point(i % 32 * 25, i / 32 * 25))
+            .Where(p => picture.GetPixel(p.X, p.Y).A == 255 && picture.GetPixel(p.X, p.Y).ToArgb() != Color.White.ToArgb()).ToArray();
+        Assert.NotEmpty(drawn);
+        Assert.All(drawn, p => Assert.Equal(picture.GetPixel(p.X, p.Y), page.GetPixel(p.X + 10, p.Y + 12)));
         report.Close();
-        // The track's report prints its text with the picture after the header lines.
-        TrackFiles.Call(TrackFiles.Field<ItemListPanel>(form, "timeline").items[0], "PauseMenuItem_Click", null, EventArgs.Empty);
+        // The track's report prints its text with the picture after the header lines, and its
+        // gates where the file has them (gate 1's middle at 0.5 of the circle's radius west).
+        TrackFiles.RowMenu(TrackFiles.Field<ItemListPanel>(form, "timeline").items[0], 3);
         report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
-        Bitmap page = new Bitmap(850, 1100);
-        using (Graphics graphics = Graphics.FromImage(page))
-        {
-            graphics.Clear(Color.White);
-            var args = new System.Drawing.Printing.PrintPageEventArgs(graphics, new Rectangle(0, 0, 850, 1100), new Rectangle(0, 0, 850, 1100), null);
-            TrackFiles.Call(report, "Document_PrintPage", null, args);
-            Assert.True(args.HasMorePages);
-        }
-        int drawn = Enumerable.Range(0, 400).Count(y => page.GetPixel(10 + report.PageImage.Width / 2, 150 + y).ToArgb() != Color.White.ToArgb());
-        Assert.True(drawn > 0);
+        page = Print(report);
+        Assert.Contains(Enumerable.Range(0, 400), y => page.GetPixel(10 + report.PageImage.Width / 2, 150 + y).ToArgb() != Color.White.ToArgb());
+        var gate = System.Text.RegularExpressions.Regex.Match(report.Editor.Text, @"\(([\d.]+), ([\d.]+)\)-\(([\d.]+),([\d.]+)\)").Groups;
+        Assert.Equal(20 - 0.5 * 300 / (111320 * Math.Cos(50 * Math.PI / 180)), (double.Parse(gate[2].Value) + double.Parse(gate[4].Value)) / 2, 3);
         report.Close();
         form.Hide();
     }
@@ -114,12 +132,12 @@ public class MainWindowFileTests
         MainForm form = new MainForm(new[] { path });
         form.Shown += (sender, e) =>
         {
-            TrackFiles.WithDialogs(() => TrackFiles.Call(form, "ShowOptions", null, EventArgs.Empty), dialog =>
+            TrackFiles.WithDialogs(() => TrackFiles.Click(form, "optionsMenuItem"), dialog =>
             {
                 TrackFiles.Field<RadioButton>(dialog, "endViewRadioButton").Checked = true;
-                TrackFiles.Call(dialog, "OkButton_Click", null, EventArgs.Empty);
+                TrackFiles.Click(dialog, "okButton");
             }, form);
-            TrackFiles.Call(form, "closeMenuItem_Click", null, EventArgs.Empty);
+            TrackFiles.Click(form, "closeMenuItem");
         };
         Application.Run(form);
         MainForm again = TrackFiles.Reopen();

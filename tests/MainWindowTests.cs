@@ -57,7 +57,7 @@ public class MainWindowTests
         Assert.Single(Chart(form).Session.traces);
         Assert.Equal(3, Chart(form).Session.traces[0].Splits.Laps.Count - 1);
         Assert.Equal(1, Timeline(form).itemCount);
-        TrackFiles.Call(form, "UnloadAll", null, EventArgs.Empty);
+        TrackFiles.Click(form, "unloadMenuItem");
         Assert.Empty(Chart(form).Session.traces);
         Assert.Equal(0, Timeline(form).itemCount);
         form.Hide();
@@ -83,15 +83,15 @@ public class MainWindowTests
         Assert.Equal(panned.Frame.Y - panned.Duration, TrackFiles.Field<FrameEntry>(form, "view").Frame.Y, 6);
         TrackFiles.Call(form, "overviewPictureBox_MouseDown", null, Mouse(MouseButtons.Left, 5, 5));
         Assert.NotEqual(panned.Frame.X, TrackFiles.Field<FrameEntry>(form, "view").Frame.X);
-        TrackFiles.Call(form, "ToggleMap", null, EventArgs.Empty);
+        TrackFiles.Click(form, "mapMenuItem");
         Assert.False(TrackFiles.Field<bool>(form, "mapVisible"));
         TrackFiles.Call(form, "timingPictureBox_MouseDoubleClick", null, Mouse(MouseButtons.Left, 5, 50));
         Assert.True(TrackFiles.Field<bool>(form, "mapVisible"));
         ChartRenderer strip = TrackFiles.Field<ChartRenderer>(Chart(form), "chartRenderer");
-        TrackFiles.Call(form, "autoScaleMenuItem_Click", null, EventArgs.Empty);
-        TrackFiles.Call(form, "smoothingMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "autoScaleMenuItem");
+        TrackFiles.Click(form, "smoothingMenuItem");
         Assert.False(strip.ShowTrack0 || strip.ShowTrack1);
-        TrackFiles.Call(form, "highContrastMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "highContrastMenuItem");
         Assert.True(strip.ShowTrack2);
         form.Hide();
     }
@@ -122,6 +122,8 @@ public class MainWindowTests
         TrackFiles.Call(form, "timingPictureBox_MouseUp", null, Mouse(MouseButtons.Left, line.X - 10, line.Y));
         Assert.Equal(10 * scale, chart.Session.traces[1].Offset);
         Assert.Equal(10 * scale, Timeline(form).items[1].Rate);
+        // The strip's right-click menu is a ContextMenu, whose Show holds Mono's thread until it
+        // closes, so its items' handlers are called as its right-click would reach them.
         TrackFiles.Call(form, "ResetTrackOffset", null, EventArgs.Empty);
         Assert.Equal(0, chart.Session.traces[1].Offset);
         TrackFiles.Call(form, "HideTrack", null, EventArgs.Empty);
@@ -135,7 +137,7 @@ public class MainWindowTests
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
         CounterPanel row = Timeline(form).items[0];
         PlaybackTimer playback = TrackFiles.Field<PlaybackTimer>(form, "playback");
-        TrackFiles.Call(form, "fastForwardButton_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "fastForwardButton");
         Assert.Equal(SessionState.Playing, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         for (int tick = 0; tick < 12; tick++)
         {
@@ -146,7 +148,7 @@ public class MainWindowTests
         Assert.True(position > 0);
         Assert.Equal(position, TrackFiles.Field<int>(form, "currentTime"));
         Assert.Equal((int)Chart(form).Session.traces[0].GetSpeed(position), (int)row.Gauge);
-        TrackFiles.Call(form, "playButton_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "playButton");
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         TrackBar slider = TrackFiles.Field<TrackBar>(form, "timeTrackBar");
         slider.Value = 1000;
@@ -180,7 +182,7 @@ public class MainWindowTests
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
         CounterPanel row = Timeline(form).items[0];
-        TrackFiles.Call(row, "PauseMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.RowMenu(row, 3);
         DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
         Assert.NotNull(report.PageImage);
         Assert.NotEmpty(report.Editor.Text);
@@ -188,11 +190,11 @@ public class MainWindowTests
         report.Close();
         Chart(form).Session.traces[0].Offset = 25;
         row.SetRate(25);
-        TrackFiles.Call(row, "RateMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.RowMenu(row, 4);
         Assert.Equal(0, Chart(form).Session.traces[0].Offset);
-        var seen = TrackFiles.WithDialogs(() => TrackFiles.Call(row, "ExitMenuItem_Click", null, EventArgs.Empty), dialog => dialog.Close(), form);
+        var seen = TrackFiles.WithDialogs(() => TrackFiles.RowMenu(row, 7), dialog => dialog.Close(), form);
         Assert.Single(seen);
-        TrackFiles.Call(row, "PlayMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.RowMenu(row, 5);
         Assert.Equal(SessionState.MarkerEdit, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         form.Hide();
     }
@@ -201,13 +203,13 @@ public class MainWindowTests
     public void CompareAddsThePickedLapAsATrack()
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2), TrackFiles.Write(3));
-        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "CompareLaps", null, EventArgs.Empty), dialog =>
+        TrackFiles.WithDialogs(() => TrackFiles.Click(form, "compareMenuItem"), dialog =>
         {
             if (dialog is StagePickerForm)
             {
                 CheckBox lap = dialog.Controls.Find("1,2", true).OfType<CheckBox>().Single();
                 lap.Checked = true;
-                TrackFiles.Call(dialog, "finishBtn_Click", null, EventArgs.Empty);
+                TrackFiles.Click(dialog, "finishBtn");
             }
             else
             {
@@ -227,10 +229,10 @@ public class MainWindowTests
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
         CounterPanel row = Timeline(form).items[0];
         TrackLog track = Chart(form).Session.traces[0];
-        Action<string> choose = button => TrackFiles.WithDialogs(() => TrackFiles.Call(form, "ShowOptions", null, EventArgs.Empty), dialog =>
+        Action<string> choose = button => TrackFiles.WithDialogs(() => TrackFiles.Click(form, "optionsMenuItem"), dialog =>
         {
             TrackFiles.Field<RadioButton>(dialog, button).Checked = true;
-            TrackFiles.Call(dialog, "OkButton_Click", null, EventArgs.Empty);
+            TrackFiles.Click(dialog, "okButton");
         }, form);
         // The file's header is not metric, so the rows start in miles.
         int miles = row.FirstCount;
@@ -251,7 +253,7 @@ public class MainWindowTests
     {
         MainForm form = TrackFiles.Open();
         string text = null;
-        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "aboutMenuItem_Click", null, EventArgs.Empty), dialog =>
+        TrackFiles.WithDialogs(() => TrackFiles.Click(form, "aboutMenuItem"), dialog =>
         {
             text = ((DocumentViewerForm)dialog).Editor.Text;
             dialog.Close();
@@ -259,7 +261,7 @@ public class MainWindowTests
         Assert.Contains(new VersionInfo().GetProductName(), text);
         form.Hide();
         MainForm closing = new MainForm(new string[0]);
-        closing.Shown += (sender, e) => TrackFiles.Call(closing, "closeMenuItem_Click", null, EventArgs.Empty);
+        closing.Shown += (sender, e) => TrackFiles.Click(closing, "closeMenuItem");
         Application.Run(closing);
         Assert.True(closing.IsDisposed);
     }

@@ -31,12 +31,12 @@ public class MarkerTests
         RaceChartView chart = TrackFiles.Field<RaceChartView>(form, "chartView");
         TrackLog track = chart.Session.traces[0];
         int[] laps = chart.Session.traces.Select(t => t.Laps.Laps.Count).ToArray();
-        TrackFiles.Call(form, "markersMenuItem_Click", null, EventArgs.Empty);
+        TrackFiles.Click(form, "markersMenuItem");
         Assert.Equal(SessionState.MarkerEdit, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         Assert.Equal(3, chart.ActiveSeries.Count);
-        TrackFiles.Call(form, "AddMarker", null, EventArgs.Empty);
+        TrackFiles.MapMenu(form, "s-23638007");
         Assert.Equal(4, chart.ActiveSeries.Count);
-        TrackFiles.Call(form, "RemoveMarker", null, EventArgs.Empty);
+        TrackFiles.MapMenu(form, "s-23637893");
         Assert.Equal(3, chart.ActiveSeries.Count);
         // The map is drawn on its own thread, which then places the markers' grips.
         for (int wait = 0; wait < 20 && chart.PointBounds[2].X < 0; wait++)
@@ -53,28 +53,42 @@ public class MarkerTests
         Point arrow = Middle(chart.TargetBounds[2]);
         Drag(form, arrow, new Point(grip.X + 20, arrow.Y + 40));
         Assert.NotEqual(heading, finish.Heading);
-        TrackFiles.Call(form, "RevertMarkers", null, EventArgs.Empty);
+        TrackFiles.MapMenu(form, "s-23637866");
         Assert.Same(track.Markers, chart.ActiveSeries);
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
-        // Applying the file's own gates rebuilds the same laps from the samples.
-        TrackFiles.Call(form, "markersMenuItem_Click", null, EventArgs.Empty);
-        TrackFiles.Call(form, "ApplyMarkers", null, EventArgs.Empty);
+        // Applying the file's own gates rebuilds the same laps from the samples, in the unit
+        // shown (here km/h), with the track's top and average speed; the report, which sets the
+        // units again, keeps them.
+        TrackFiles.WithDialogs(() => TrackFiles.Click(form, "optionsMenuItem"), dialog =>
+        {
+            TrackFiles.Field<RadioButton>(dialog, "endViewRadioButton").Checked = true;
+            TrackFiles.Click(dialog, "okButton");
+        }, form);
+        TrackFiles.Click(form, "markersMenuItem");
+        TrackFiles.MapMenu(form, "s-23637875");
+        TrackFiles.RowMenu(TrackFiles.Field<ItemListPanel>(form, "timeline").items[0], 3);
+        Application.OpenForms.OfType<DocumentViewerForm>().Last().Close();
         Assert.Equal(laps[0], track.Laps.Laps.Count);
         Assert.Equal(94, track.Laps.Laps[1].EndTime.TotalSeconds, 0);
-        TrackFiles.Call(form, "markersMenuItem_Click", null, EventArgs.Empty);
-        TrackFiles.Call(form, "RemoveMarker", null, EventArgs.Empty);
-        TrackFiles.Call(form, "ApplyMarkersToAll", null, EventArgs.Empty);
+        float top = Enumerable.Range(0, track.Points.Count).Max(i => track.GetSpeed(i));
+        Assert.Equal(top, track.Laps.Laps[1].Maximum, 3);
+        Assert.Equal(top, track.Laps.ScaleX, 3);
+        Assert.InRange(track.Laps.ScaleY, 0.8 * top, top);
+        TrackFiles.Click(form, "markersMenuItem");
+        TrackFiles.MapMenu(form, "s-23637893");
+        TrackFiles.MapMenu(form, "s-23637790");
         Assert.All(chart.Session.traces, t => Assert.Equal(2, t.Markers.Count));
         Assert.Equal(laps, chart.Session.traces.Select(t => t.Laps.Laps.Count));
         // The numbered marker elements are named from hidden text that the placeholder strings
         // cannot match on import, so the finish alone is exported here.
-        TrackFiles.Call(form, "markersMenuItem_Click", null, EventArgs.Empty);
-        TrackFiles.Call(form, "RemoveMarker", null, EventArgs.Empty);
-        string exported = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml");
-        TrackFiles.WithDialogs(() => TrackFiles.Call(form, "ExportMarkers", null, EventArgs.Empty), dialog =>
+        TrackFiles.Click(form, "markersMenuItem");
+        TrackFiles.MapMenu(form, "s-23637893");
+        string exported = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xml"), proposed = null;
+        TrackFiles.WithDialogs(() => TrackFiles.MapMenu(form, "s-23637839"), dialog =>
         {
             if (dialog is InputDialog)
             {
+                proposed = TrackFiles.Field<TextBox>(dialog, "inputTextBox").Text;
                 dialog.Close();
             }
             else
@@ -82,12 +96,14 @@ public class MarkerTests
                 TrackFiles.AnswerFile(dialog, exported);
             }
         }, form);
+        // The name proposed is the track file's own.
+        Assert.Equal(Path.GetFileNameWithoutExtension(track.FilePath), proposed);
         SlotTable imported = new SlotTable();
         Assert.True(imported.LoadFromXml(exported));
         PointD finishPosition = chart.ActiveSeries[0].Position;
         Assert.Equal((finishPosition.X / track.Scale + track.Origin.X) / 1e6, imported.Slots[0].Position.Y, 5);
         Assert.Equal((finishPosition.Y + track.Origin.Y) / 1e6, imported.Slots[0].Position.X, 5);
-        TrackFiles.Call(form, "ClearMarkers", null, EventArgs.Empty);
+        TrackFiles.MapMenu(form, "s-23637854");
         Assert.Empty(chart.ActiveSeries);
         form.Hide();
     }

@@ -171,6 +171,41 @@ internal static class TrackFiles
         return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
     }
 
+    /// <summary>
+    /// Presses the button or menu item the field holds, as a user does.
+    /// </summary>
+    public static void Click(object owner, string name)
+    {
+        object item = Field<object>(owner, name);
+        if (item is Button)
+            ((Button)item).PerformClick();
+        else if (item is ToolStripItem)
+            ((ToolStripItem)item).PerformClick();
+        else
+            ((MenuItem)item).PerformClick();
+    }
+
+    /// <summary>
+    /// Presses an item of a timeline row's menu, which a click on its caption builds and shows.
+    /// </summary>
+    public static void RowMenu(CounterPanel row, int item)
+    {
+        Call(row, "BuildContextMenu");
+        Field<MenuItem[]>(row, "menuItems")[item].PerformClick();
+    }
+
+    /// <summary>
+    /// Right-clicks the map where nothing is drawn and presses the menu item whose (placeholder)
+    /// text starts as given.
+    /// </summary>
+    public static void MapMenu(MainForm form, string item)
+    {
+        MouseEventArgs click = Mouse(MouseButtons.Right, new System.Drawing.Point(3, 3));
+        foreach (string handler in new[] { "mapPictureBox_MouseDown", "mapPictureBox_MouseUp", "mapPictureBox_MouseClick" })
+            Call(form, handler, null, click);
+        Field<ContextMenuStrip>(form, "contextMenu").Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(item)).PerformClick();
+    }
+
     public static object Call(object owner, string name, params object[] arguments)
     {
         return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(owner, arguments);
