@@ -92,9 +92,7 @@ public class DeviceWindowTests
             Connect(window);
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
-            TrackFiles.Click(window, "btn_Download");
-            TrackFiles.WithDialogs(() => Until(() => State(window) != 4), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
-            TrackFiles.WithDialogs(() => Until(() => State(window) == 4, 60), dialog => dialog.Close(), window);
+            Download(window, folder);
             // The separator between the folder and the name is a hidden text, so the file lands
             // beside the folder, its name starting with the folder's.
             string file = Directory.GetFiles(logger.Folder, "out*").Single();
