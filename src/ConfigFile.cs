@@ -323,10 +323,9 @@ public sealed class ConfigFile
 
       // <zoom>
       writer.WriteStartElement("zoom");
-      // With the "#" format, zero is written as an empty string, which Load reads back as -1. For
-      // example, 120 is written as "120" and -1 as "-1".
-      writer.WriteElementString("x_position", String.Format("{0:#}", Settings.Span.Start));
-      writer.WriteElementString("y_position", String.Format("{0:#}", Settings.Span.End));
+      // Written as plain integers, so Load reads them back: 120 as "120", 0 as "0" and -1 as "-1".
+      writer.WriteElementString("x_position", String.Format("{0}", Settings.Span.Start));
+      writer.WriteElementString("y_position", String.Format("{0}", Settings.Span.End));
       writer.WriteEndElement();
 
       // <waveform>

@@ -50,7 +50,7 @@ public sealed class LapTimes : ICloneable
     if (Laps.Count < 3)
       return false;
 
-    // Lap 1 seeds both searches, even when its EndTime is zero.
+    // Lap 1 seeds both searches; an unrecorded lap 1 gives way to the first recorded lap.
     FastestLapIndex = 1;
     SlowestLapIndex = 1;
 
@@ -62,7 +62,7 @@ public sealed class LapTimes : ICloneable
       {
         if (Laps[index].EndTime > Laps[SlowestLapIndex].EndTime)
           SlowestLapIndex = index;
-        if (Laps[index].EndTime < Laps[FastestLapIndex].EndTime)
+        if (Laps[index].EndTime < Laps[FastestLapIndex].EndTime || Laps[FastestLapIndex].EndTime.TotalMilliseconds <= 0)
           FastestLapIndex = index;
       }
     }

@@ -224,7 +224,7 @@ public sealed partial class TrackLog : ICloneable {
             stepY;
 
         try {
-            stream = new System.IO.FileStream(path, System.IO.FileMode.Open);
+            stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             reader = new System.IO.StreamReader(stream);
         } catch (Exception) {
             return false;
@@ -283,8 +283,8 @@ public sealed partial class TrackLog : ICloneable {
         while (!reader.EndOfStream) {
             line = reader.ReadLine();
             if (section == 0) {
-                // Outside any section, a line starting with ';' is skipped.
-                if (line[0] == ';') {
+                // Outside any section, a blank line or one starting with ';' is skipped.
+                if (line.Length == 0 || line[0] == ';') {
                     continue;
                 }
                 if (line[0] == '#') {
@@ -473,7 +473,7 @@ public sealed partial class TrackLog : ICloneable {
                         break;
                     }
                     line = line.Trim();
-                    if (line[0] != '#') {
+                    if (line.Length == 0 || line[0] != '#') {
                         break;
                     }
                     line = line.Substring(1);
@@ -1034,7 +1034,7 @@ public sealed partial class TrackLog : ICloneable {
         }
         double distance = Distances[i];
         if (!metric) {
-            distance *= 1.6093440055847168;
+            distance /= 1.6093440055847168;
         }
         return distance;
     }
@@ -1049,7 +1049,7 @@ public sealed partial class TrackLog : ICloneable {
         }
         double distance = Distances[i];
         if (!metric) {
-            distance *= 1.6093440055847168;
+            distance /= 1.6093440055847168;
         }
         return distance;
     }
@@ -2103,7 +2103,7 @@ public sealed partial class TrackLog : ICloneable {
         }
 
 
-        return string.Format("{0}{1}.{2}00", prefix, minutes, seconds, tenth);
+        return string.Format("{0}{1}:{2:00}.{3}00", prefix, minutes, seconds, tenth);
     }
 
     /// <summary>

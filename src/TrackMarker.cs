@@ -190,13 +190,14 @@ public sealed class TrackMarker : ICloneable
         barbB.X += (float)(length * 0.8 * Math.Sin(angle - 0.1));
         barbB.Y -= (float)(length * 0.8 * Math.Cos(angle - 0.1));
 
-        graphics.DrawLine(new System.Drawing.Pen(System.Drawing.Color.Black, 2.0F),
+        Pen pen = new System.Drawing.Pen(System.Drawing.Color.Black, 2.0F);
+        graphics.DrawLine(pen,
             sideB, sideA);
-        graphics.DrawLine(new System.Drawing.Pen(System.Drawing.Color.Black, 2.0F),
+        graphics.DrawLine(pen,
             center, tip);
-        graphics.DrawLine(new System.Drawing.Pen(System.Drawing.Color.Black, 2.0F),
+        graphics.DrawLine(pen,
             tip, barbA);
-        graphics.DrawLine(new System.Drawing.Pen(System.Drawing.Color.Black, 2.0F),
+        graphics.DrawLine(pen,
             tip, barbB);
 
 		// Overlay text rows are 20 px apart from the top-left corner.
@@ -207,6 +208,8 @@ public sealed class TrackMarker : ICloneable
 			graphics.DrawString(string.Format("Speed:{0}", (int)GetScaleRange()), new Font("Arial", 10), new SolidBrush(Color.Black), 0, 40);
 		}
 
+        pen.Dispose();
+        graphics.Dispose();
         return image;
     }
 

@@ -21,6 +21,9 @@ public class TrackLogTests
         lines[0] = "#TID=A-NAME-LONGER-THAN-FIFTEEN";
         lines[2] = "#DATE=13-05-2026 10:20:30";
         lines.Insert(1, "; a comment line");
+        // Blank lines in the header and in the split-time header are skipped.
+        lines.Insert(1, "");
+        lines.Insert(lines.IndexOf("[dataheader]") + 1, "");
         TrackLog track = Load(lines);
         Assert.Equal("A-NAME-LONGER-T", track.Name);
         Assert.Equal("CAR", track.Event);
@@ -51,6 +54,12 @@ public class TrackLogTests
         lines.Insert(first, "50.0,20.0,x,0,0,0,0,0,0,0,0");
         lines.Insert(first, "50.0,20.0,1,2,3");
         Assert.Equal(940 + 20, Load(lines).Points.Count);
+        // A file another program holds open, or that is read-only, is read all the same.
+        string held = TrackFiles.Save(lines);
+        using (new System.IO.FileStream(held, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+        {
+            Assert.True(new TrackLog().LoadFile(held));
+        }
         Assert.False(new TrackLog().LoadFile(TrackFiles.Save(new[] { "#TID=EMPTY", "[data]" })));
         Assert.False(new TrackLog().LoadFile(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "missing", "none.txt")));
     }
@@ -66,5 +75,21 @@ public class TrackLogTests
         Assert.All(laps.Laps.Take(3), lap => Assert.Equal(94000, lap.EndTime.TotalMilliseconds));
         Assert.Equal(31.3, laps.Laps[1].Slots[0].EndTime.TotalSeconds, 1);
         Assert.Equal(940, laps.Laps[1].Status);
+        // Split times print as minutes, seconds and tenths.
+        Assert.EndsWith(":31.300", track.FormatTenths(313));
+    }
+
+    [Fact]
+    public void LapDeltasAreTakenFromTheFastestRecordedLap()
+    {
+        LapTimes laps = new LapTimes();
+        foreach (double seconds in new[] { 5, 0, 60, 62.5, 10 })
+        {
+            laps.Laps.Add(new RecordingSession { EndTime = System.TimeSpan.FromSeconds(seconds) });
+        }
+        Assert.True(laps.ComputeLapDeltas());
+        Assert.Equal(2, laps.FastestLapIndex);
+        Assert.Equal(3, laps.SlowestLapIndex);
+        Assert.Equal(2.5, laps.Laps[3].Elapsed.TotalSeconds);
     }
 }
