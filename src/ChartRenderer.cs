@@ -106,6 +106,9 @@ using System.Drawing;
 
     public void SetViewSize(int width, int height)
     {
+      // A new size makes the cached image unusable, so the next render is a full redraw.
+      if (width != ViewWidth || height != ViewHeight)
+        NeedsRedraw = true;
       ViewWidth = width;
       ViewHeight = height;
       // Example: width 800 with margins 17 and 5 gives PlotWidth 778; at 4 samples per column that
@@ -159,14 +162,16 @@ using System.Drawing;
       if (overlayBitmap == null)
         NeedsRedraw = true;
 
-      // Whole columns only: a shift smaller than PixelsPerSample samples keeps the cached range,
-      // so the image does not move.
+      // Whole columns only: the cached range moves by the columns the image moves, so a shift
+      // smaller than PixelsPerSample samples keeps it, and the rest of a larger one waits for the
+      // next call.
       shiftSamples = CachedStart - start;
       shiftPixels = shiftSamples / PixelsPerSample;
-      if (!NeedsRedraw && shiftPixels == 0)
+      if (!NeedsRedraw)
       {
-        start = CachedStart;
-        end = CachedEnd;
+        shiftSamples = shiftPixels * PixelsPerSample;
+        start = CachedStart - shiftSamples;
+        end = CachedEnd - shiftSamples;
       }
 
       if (NeedsRedraw)
@@ -175,6 +180,8 @@ using System.Drawing;
         ComputeLayout();
         if (ViewWidth <= 0 || ViewHeight <= 0)
           return null;
+        if (baseBitmap != null)
+          baseBitmap.Dispose();
         baseBitmap = new Bitmap(ViewWidth, ViewHeight);
         g = Graphics.FromImage(baseBitmap);
         g.FillRectangle(new SolidBrush(BackgroundColor), new Rectangle(0, 0, baseBitmap.Width, baseBitmap.Height));
@@ -205,6 +212,7 @@ using System.Drawing;
           part = baseBitmap.Clone(rect, baseBitmap.PixelFormat);
           g.FillRectangle(new SolidBrush(Color.White), new Rectangle(LeftMargin, 0, shiftPixels, ViewHeight));
           g.DrawImage(part, new Point(LeftMargin + shiftPixels, 0));
+          part.Dispose();
           for (int i = 0; i < tracks.Count; i++)
           {
             if (!tracks[i].HasFinish)
@@ -226,6 +234,7 @@ using System.Drawing;
           part = baseBitmap.Clone(rect, baseBitmap.PixelFormat);
           g.FillRectangle(new SolidBrush(Color.White), new Rectangle(LeftMargin + PlotWidth + shiftPixels, 0, -shiftPixels, ViewHeight));
           g.DrawImage(part, new Point(LeftMargin, 0));
+          part.Dispose();
           for (int i = 0; i < tracks.Count; i++)
           {
             if (!tracks[i].HasFinish)
@@ -245,8 +254,12 @@ using System.Drawing;
       CachedEnd = end;
       // Drawn on every call so a strip cleared by a scroll gets its zero lines back.
       DrawZeroLines(g);
+      g.Dispose();
 
       // Grid, cursor and labels go only on this copy, so they never build up in the cached base.
+      // The copy before stays with whoever shows it; only its Graphics is freed.
+      if (overlayGraphics != null)
+        overlayGraphics.Dispose();
       overlayBitmap = new Bitmap(baseBitmap.Width, baseBitmap.Height);
       overlayGraphics = Graphics.FromImage(overlayBitmap);
       overlayGraphics.DrawImage(baseBitmap, new Point(0, 0));
@@ -352,6 +365,7 @@ using System.Drawing;
         g.DrawLine(pen, point, last);
         last = point;
       }
+      pen.Dispose();
     }
 
     private void DrawAngleSeries(Graphics g, float x, int start, int width, int index, bool coarse)
@@ -369,6 +383,7 @@ using System.Drawing;
         g.DrawLine(pen, point, last);
         last = point;
       }
+      pen.Dispose();
     }
 
     /// <summary>
@@ -387,6 +402,7 @@ using System.Drawing;
         g.DrawLine(pen, point, last);
         last = point;
       }
+      pen.Dispose();
     }
 
     private void DrawAxes(Graphics g)

@@ -104,7 +104,13 @@ internal sealed class GeoGridRenderer
 
     public Bitmap RenderGrid(FrameEntry frame, PointD center)
     {
-        // Each call creates a new bitmap and Graphics and overwrites both fields.
+        // Each call creates a new bitmap and Graphics and overwrites both fields, freeing the ones
+        // of the call before, which its caller has drawn by now.
+        if (bitmap != null)
+        {
+            graphics.Dispose();
+            bitmap.Dispose();
+        }
         bitmap = new Bitmap(frame.FrameSize.Width, frame.FrameSize.Height);
         graphics = Graphics.FromImage(bitmap);
         PointD metersPerUnit = OffsetByOneDegree(center);
@@ -140,11 +146,19 @@ internal sealed class GeoGridRenderer
             graphics.DrawLine(pen, 0f, (float)y, bitmap.Width, (float)y);
             y += step.Y;
         }
+        pen.Dispose();
+        font.Dispose();
+        brush.Dispose();
         return bitmap;
     }
 
     public Bitmap RenderSquareGrid(FrameEntry frame, PointD center)
     {
+        if (bitmap != null)
+        {
+            graphics.Dispose();
+            bitmap.Dispose();
+        }
         bitmap = new Bitmap(frame.FrameSize.Width, frame.FrameSize.Height);
         graphics = Graphics.FromImage(bitmap);
         PointD metersPerUnit = OffsetByOneDegree(center);
@@ -175,6 +189,9 @@ internal sealed class GeoGridRenderer
             graphics.DrawLine(pen, 0f, (float)y, bitmap.Width, (float)y);
             y += step.Y;
         }
+        pen.Dispose();
+        font.Dispose();
+        brush.Dispose();
         return bitmap;
     }
 }

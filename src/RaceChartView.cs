@@ -229,17 +229,25 @@ internal sealed partial class RaceChartView {
 		this.Session.imageDirty = true;
 	}
 
+	/// <summary>
+	/// The request is stored under the render loop's lock, its flag last, so the loop never takes
+	/// the flag with the frame before.
+	/// </summary>
 	public bool RequestRender(FrameEntry frame) {
-		this.renderRequested = true;
-		this.pendingFrame = frame;
-		this.ForcedLapIndex = -1;
+		lock (this) {
+			this.pendingFrame = frame;
+			this.ForcedLapIndex = -1;
+			this.renderRequested = true;
+		}
 		return true;
 	}
 
 	public bool RequestRenderAtTime(FrameEntry frame, int time) {
-		this.renderRequested = true;
-		this.ForcedLapIndex = time;
-		this.pendingFrame = frame;
+		lock (this) {
+			this.ForcedLapIndex = time;
+			this.pendingFrame = frame;
+			this.renderRequested = true;
+		}
 		return true;
 	}
 
@@ -271,10 +279,12 @@ internal sealed partial class RaceChartView {
 				// Draws onto a copy of the session image so the overlays land on this frame only.
 				// Layers go grid, car markers and labels, overlay text, reference line, each on
 				// top of the one before.
-				this.frameImage = ((System.Drawing.Bitmap) this.Session.RenderPanned(frame).Clone());
-				System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(this.frameImage);
+				System.Drawing.Bitmap image = ((System.Drawing.Bitmap) this.Session.RenderPanned(frame).Clone());
+				System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(image);
 				graphics.DrawImage(this.Background.RenderSquareGrid(frame, this.Session.firstPoint), new System.Drawing.Point(0, 0));
-				graphics.DrawImage(this.RenderViewOverlay(frame), new System.Drawing.Point(0, 0));
+				using (System.Drawing.Bitmap cars = this.RenderViewOverlay(frame)) {
+					graphics.DrawImage(cars, new System.Drawing.Point(0, 0));
+				}
 				// Overlay lines start at Location and step down by Overlay.Index pixels.
 				if (this.Overlay.IsVisible) {
 					int x = this.Overlay.Location.X;
@@ -285,9 +295,13 @@ internal sealed partial class RaceChartView {
 					}
 				}
 				if (this.ReferenceLine.Visible) {
-					graphics.DrawImage(this.RenderReferenceLine(frame), new System.Drawing.Point(0, 0));
+					using (System.Drawing.Bitmap reference = this.RenderReferenceLine(frame)) {
+						graphics.DrawImage(reference, new System.Drawing.Point(0, 0));
+					}
 				}
-				// Raised only after every layer is drawn.
+				graphics.Dispose();
+				// The frame is taken, and raised, only after every layer is drawn.
+				this.frameImage = image;
 				this.Notifier.RaiseEvent(CommandKind.FrameRendered, null);
 			}
 		}
@@ -368,13 +382,16 @@ internal sealed partial class RaceChartView {
 	/// ones do not, until MarkPending is called again.
 	/// </summary>
 	public void QueueRender(int time, int width, int height, int scale) {
-		this.chartRequested = true;
-		this.chartTime = time;
-		this.chartHeight = height;
-		this.chartWidth = width;
-		this.chartScale = scale;
-		this.chartRedraw = this.pendingRedraw;
-		this.pendingRedraw = false;
+		lock (this) {
+			this.chartTime = time;
+			this.chartHeight = height;
+			this.chartWidth = width;
+			this.chartScale = scale;
+			// A full redraw asked for and not yet served is kept.
+			this.chartRedraw |= this.pendingRedraw;
+			this.pendingRedraw = false;
+			this.chartRequested = true;
+		}
 	}
 
 	/// <summary>

@@ -303,8 +303,11 @@ internal sealed partial class WaveformPlot
 				}
 			}
 		}
-		// The last run has no following cell change, so it is stored here.
-		columns[pt.X].Rows[pt.Y].Lanes[traceCount].Points.Add(new Point(min, nx));
+		// The last run has no following cell change, so it is stored here, up to the last point.
+		// A trace without points has no run.
+		if(s.Points.Count > 0) {
+			columns[pt.X].Rows[pt.Y].Lanes[traceCount].Points.Add(new Point(min, s.Points.Count - 1));
+		}
 		buildEnd			= System.DateTime.Now.Millisecond + (System.DateTime.Now.Second * 1000);
 
 		buildTime			= buildEnd - buildStart;
@@ -340,6 +343,11 @@ internal sealed partial class WaveformPlot
 		}
 		traces.RemoveAt(a);
 		traceCount--;
+		// The active trace stays in the list, or at 0 once the list is empty, so the drawing loop
+		// that wraps round to it ends.
+		if(activeTrace >= traceCount) {
+			activeTrace = traceCount > 0 ? traceCount - 1 : 0;
+		}
 		for(int x = 0; x < columns.Count; x++) {
 			for(int y = 0; y < columns[x].Rows.Count; y++) {
 				// Dropping lane a shifts later traces' lanes down to match their new index in
@@ -957,11 +965,11 @@ internal sealed partial class WaveformPlot
 										// edge are skipped.
 										if(loc == Location.Inside) {
 											st			= traces[x].FindLapIndexOffset(qi, 0);
-											bxy[x][st].Add(qi);
-
 											if(st >= histograms[x].Laps.Count) {
 												continue;
 											}
+											bxy[x][st].Add(qi);
+
 											histograms[x].Laps[st].Status++;
 											float rr	= traces[x].GetSpeedOffset(qi, 0);
 											if(rr	> histograms[x].Laps[st].Maximum) {
