@@ -278,7 +278,12 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
 
     private void RenderBackground(bool state)
     {
-        //Background picture
+        //Background picture, replacing the one drawn before
+        if (this.background != null)
+        {
+            this.backgroundGraphics.Dispose();
+            this.background.Dispose();
+        }
         this.background = new Bitmap(CollapsedSize.Width, CollapsedSize.Height);
         this.backgroundGraphics = Graphics.FromImage(this.background);
         this.backgroundGraphics.DrawImage(ResourceAccessor.GetBitmap(), new Rectangle(0, 0, this.CollapsedSize.Width, this.CollapsedSize.Height));
@@ -333,7 +338,9 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
     private void ResetCanvas()
     {
         // Later drawing goes to this copy, so RenderDisplay never alters the background it
-        // restores from.
+        // restores from. The copy replaces the one drawn before.
+        this.canvasGraphics.Dispose();
+        this.canvas.Dispose();
         this.canvas = (Bitmap)this.background.Clone();
         this.canvasGraphics = Graphics.FromImage(this.canvas);
     }
@@ -511,7 +518,7 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
 
         // Copying the background over the whole canvas erases the previous frame's values before
         // redrawing.
-        this.canvasGraphics.DrawImage(background.Clone(new RectangleF(0, 0, background.Width, background.Height), background.PixelFormat), new PointF(0, 0));
+        this.canvasGraphics.DrawImage(background, new PointF(0, 0));
 
         int leftAlignment = 1;
         int frequency = (int)this.Gauge;

@@ -362,7 +362,7 @@ public sealed class DocumentViewerForm : System.Windows.Forms.Form
               text});
       return;
     }
-    Editor.Text += text;
+    Editor.AppendText(text);
   }
 
   public void ClearText()

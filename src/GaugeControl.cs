@@ -114,8 +114,13 @@ public sealed class GaugeControl : UserControl
 
     this.Size = new Size(this.Width, 96);
 
-    // Create graphics for lines that show zero
+    // The gauge spans the width under the title, in the 96 px the control keeps expanded.
+    backgroundImage = new Bitmap(x_size, 73);
+    gaugeImage = new Bitmap(x_size, 73);
+
+    // Create graphics for lines that show zero, on the control's face colour
     Graphics g1 = Graphics.FromImage(backgroundImage);
+    g1.Clear(Color.FromArgb(255, 0, 31, 60));
     // The bar's zero point is x=161. The ticks at 131 and 191 lie 30 px either side, which is one
     // unit of BarValue in DrawGauge.
     g1.DrawLine(new System.Drawing.Pen(System.Drawing.Color.Red, 2), new Point(161, 62), new Point(116, 62));
@@ -361,8 +366,8 @@ public sealed class GaugeControl : UserControl
     if (Collapsed)
       return;
 
-    // Starting each frame from a copy of the background erases the previous needle, rim and bar.
-    gaugeGraphics.DrawImage(backgroundImage.Clone(new RectangleF(0, 0, backgroundImage.Width, backgroundImage.Height), backgroundImage.PixelFormat), new PointF(0, 0));
+    // Starting each frame from the background erases the previous needle, rim and bar.
+    gaugeGraphics.DrawImage(backgroundImage, new PointF(0, 0));
 
     PointF p1 = new PointF(59, 49);
     // Values are clamped to 40..350 and mapped at π/260 rad per unit, plus 1.22 rad. For example,
@@ -430,6 +435,8 @@ public sealed class GaugeControl : UserControl
       // Negative values draw leftward from 161. A value of zero lands here with zero width.
       gaugeGraphics.FillRectangle(new SolidBrush(Color.Red), new Rectangle(161 + len, 55, -len, 13));
     }
+    pen.Dispose();
+    brush.Dispose();
 
     gaugeBox.Image = gaugeImage;
   }

@@ -36,6 +36,7 @@ public sealed class InputDialog : Form {
 		this.Text = Title;
 
 		this.VisibleChanged += new EventHandler(OnVisibleChanged);
+		this.FormClosing += new FormClosingEventHandler(OnFormClosing);
 		System.Windows.Forms.KeyEventArgs keyArgs = new KeyEventArgs(Keys.None);
 		// Run once with no key so the remaining-count label is filled before typing.
 		OnInputKeyUp(null, keyArgs);
@@ -45,6 +46,14 @@ public sealed class InputDialog : Form {
 		// This fires on hide as well as on show, so the box is reset to inputText either way.
 		// OnOkClick takes result before calling Close, which hides the form.
 		inputTextBox.Text = inputText;
+	}
+
+	private void OnFormClosing(object sender, FormClosingEventArgs e) {
+		// Shown by ShowWithText, the dialog only hides, so it can be shown again.
+		if (!Modal) {
+			e.Cancel = true;
+			Hide();
+		}
 	}
 
 	// キャンセル 
@@ -66,7 +75,7 @@ public sealed class InputDialog : Form {
 
 		// 半角が来る前提で終わる
 		for( ; i < length ; i ++ )
-		    buffer[i] = (byte)text[i]; // half width only
+		    buffer[i] = (byte)Math.Min((int)text[i], 0xFF); // half width only
 
 		// Short input is padded with spaces up to MaxLength.
 		for( ; i < MaxLength ; i ++ )
@@ -75,7 +84,8 @@ public sealed class InputDialog : Form {
 		// 制御文字を可動文字に
 
 		for (i = 0; i < MaxLength; i++) {
-			// Clamp to printable ASCII: a tab becomes a space, and 'é' (0xE9) becomes '~'.
+			// Clamp to printable ASCII: a tab becomes a space, and 'é' (0xE9) or a full-width
+			// character becomes '~'.
 			if (buffer[i] < 0x20)
 				buffer[i] = 0x20;
 			if (buffer[i] > 0x7E) // 半角だけ

@@ -862,7 +862,7 @@ public sealed partial class MainForm : Form
                 }
                 break;
         }
-        return base.ProcessCmdKey(ref msg, Keys.None);
+        return base.ProcessCmdKey(ref msg, keyData);
     }
 
     private void MainForm_KeyDown(object sender, KeyEventArgs e)
@@ -1349,12 +1349,12 @@ public sealed partial class MainForm : Form
         {
             scale++;
         }
-        if (samples > maxPoints)
+        if (e.Delta < 0 && samples > maxPoints)
         {
             atLimit = true;
         }
-        // Both flags test samples > maxPoints. When that holds, one step is taken back off after
-        // the wheel step.
+        // Both flags test samples > maxPoints. When that holds for a wheel step out, that step is
+        // taken back off.
         if (tooManySamples)
         {
             if (atLimit)
@@ -1699,6 +1699,7 @@ public sealed partial class MainForm : Form
                         EndTrackShift(null, null);
                         if (activeTrack == chartView.ReferenceLine.TrackIndex)
                         {
+                            activeTrack = chartView.GetCarCount() - 1;
                             chartView.SetActiveCar(chartView.GetCarCount() - 1);
                             timeline.SelectItem(chartView.GetCarCount() - 1);
                         }
@@ -1913,7 +1914,7 @@ public sealed partial class MainForm : Form
         {
             return false;
         }
-        reloaded.MatchMarkersFirst(reloaded.Markers);
+        reloaded.LapMarks = reloaded.MatchMarkersFirst(reloaded.Markers);
         reloaded.LapEnds = reloaded.MatchMarkersStrict(reloaded.Markers);
         reloaded.Laps = reloaded.BuildLapsFromMarks(reloaded.LapMarks, reloaded.Markers.Count - 1);
         reloaded.Splits = (LapTimes)reloaded.Laps.Clone();
@@ -2287,7 +2288,13 @@ public sealed partial class MainForm : Form
 
         if (image != null)
         {
+            // The copy shown before is the picture box's own, and is freed once replaced.
+            Image shown = target.Image;
             target.Image = (Bitmap)image.Clone();
+            if (shown != null)
+            {
+                shown.Dispose();
+            }
         }
 
         mapPictureBox.Cursor = Cursors.Arrow;
@@ -2975,9 +2982,9 @@ public sealed partial class MainForm : Form
         switch (command)
         {
             case CommandKind.RefreshMap:
-                // The frame is cloned before being handed on, so the chart can keep drawing into
-                // its own.
-                Bitmap frame = (Bitmap)chartView.TakeFrame().Clone();
+                // The frame is complete and the chart draws the next one into a new bitmap, so it is
+                // handed on as it is; SetImage shows a copy of it.
+                Bitmap frame = chartView.TakeFrame();
                 SetImage(mapPictureBox, frame);
                 SetImage(overviewPictureBox, chartView.RenderExport(overviewPictureBox.Size));
                 return;

@@ -66,6 +66,7 @@ internal sealed class PlaybackTimer
     /// </summary>
     public void ResetSpeed()
     {
+        this.UpdateTimestamp();
         this.speed = 1.0f;
         this.SpeedIndex = 3;
     }
@@ -162,15 +163,18 @@ internal sealed class PlaybackTimer
             this.AtBoundary = false;
         }
         // Wraps forward to 0 and flags the loop. Rewinding past 0 wraps to the last unit without
-        // flagging. With a duration of 0 every call wraps and flags.
+        // flagging. With a duration of 0 every call wraps and flags. Each wrap rebases the
+        // interval, so the next advance counts on from the wrapped position.
         if (this.currentTime >= this.maxTime)
         {
             this.currentTime = 0;
             this.LoopCompleted = true;
+            this.UpdateTimestamp();
         }
         if(this.currentTime<0)
         {
             this.currentTime = this.maxTime - 1;
+            this.UpdateTimestamp();
         }
         return (int)currentTime;
     }

@@ -15,7 +15,7 @@ public sealed class StagePickerForm : Form
     public List<CellPosition> Selections;
     public List<LapTimes> Stages;
     public List<Color> stageColors;
-    private List<CheckBox> allCheckBoxes;
+    private List<CheckBox> allCheckBoxes = new List<CheckBox>(0);
     public List<string> pickedNames;
 
     public int maxSelections = 6;
@@ -68,6 +68,7 @@ public sealed class StagePickerForm : Form
         // Ticks still allowed. With maxSelections 6 and 2 names already picked, this is 4.
         remainLine = maxSelections - pickedNames.Count;
         remainLines.Text = string.Format("あと選択可能行数は{0}です",remainLine);
+        refleshcounter();
         initPanel();
 
     }
@@ -129,7 +130,7 @@ public sealed class StagePickerForm : Form
         {
             return false;
         }
-        // With no stages the panel stays empty and allCheckBoxes is never created.
+        // With no stages the panel and allCheckBoxes stay empty.
         if (Stages.Count < 1)
             return false;
 
@@ -263,7 +264,7 @@ public sealed class StagePickerForm : Form
 
     private void refleshcounter()
     {
-        nowSelections.Text = numberChecked.ToString() + "/6";
+        nowSelections.Text = numberChecked.ToString() + "/" + remainLine.ToString();
         // More ticks than remainLine turns the counter red and disables Finish. This is what
         // enforces the cap.
         if (numberChecked > remainLine)

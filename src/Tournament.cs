@@ -10,9 +10,9 @@ public struct Priority : IComparable
     {
         this.Rank = seed;
         this.Lanes = new List<LapPoints>(8);
-        for (int i = 0; i < this.Lanes.Count; i++)
+        for (int i = 0; i < 8; i++)
         {
-            this.Lanes[i] = new LapPoints(1);
+            this.Lanes.Add(new LapPoints(1));
         }
     }
 

@@ -162,6 +162,7 @@ internal sealed class WebStatusPoller
                                 case ',':
                                     // CSVの区切り
                                     currentEntry.uw.Add(s);
+                                    s = string.Empty;
                                     break;
 
                                 case '<':
@@ -327,14 +328,14 @@ internal sealed class WebStatusPoller
 				}
 				continue;
 			case 300:
-				// Checks for a new threshold once a second. The flag is cleared whether or not it
-				// was set.
+				// Checks for a new threshold once a second. The flag is cleared only when it was
+				// seen set, so a change made meanwhile is kept for the next check.
 				System.Threading.Thread.Sleep(1000);
 				if (this.thresholdChanged)
 				{
+					this.thresholdChanged = false;
 					this.phase = 310;
 				}
-				this.thresholdChanged = false;
 				continue;
 			case 310:
 				// The threshold is compared with the trailing number of "uri", not with the level.

@@ -45,6 +45,8 @@ public class MainWindowFileTests
         Assert.Equal(2, TrackFiles.Field<ItemListPanel>(form, "timeline").itemCount);
         TrackLog copy = chart.Session.traces[1];
         Assert.Equal(chart.Session.traces[0].Points.Count, copy.Points.Count);
+        // The copy takes the original's place as the active track.
+        Assert.Equal(1, TrackFiles.Field<int>(form, "activeTrack"));
         Assert.True(chart.Session.traces[0].HasFinish);
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         // The copy was saved beside the original, loaded back and deleted.

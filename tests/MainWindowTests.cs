@@ -67,6 +67,10 @@ public class MainWindowTests
     public void MapPansZoomsAndFollowsTheOverview()
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
+        // The map's cells hold the track's runs of points, the last run up to its last point.
+        TrackLog track = Chart(form).Session.traces[0];
+        Assert.Contains(TrackFiles.Field<System.Collections.Generic.List<TimeColumn>>(Chart(form).Session, "columns").SelectMany(c => c.Rows),
+            row => row.Lanes[0].Points.Any(run => run.Y == track.Points.Count - 1));
         FrameEntry start = TrackFiles.Field<FrameEntry>(form, "view");
         for (int i = 0; i < 4; i++)
         {
@@ -129,6 +133,41 @@ public class MainWindowTests
         TrackFiles.Call(form, "HideTrack", null, EventArgs.Empty);
         Assert.True(Timeline(form).items[1].Expanded);
         form.Hide();
+        // A track shorter than the strip: a step in at the finest scale keeps it at 1, and a step
+        // out is taken back.
+        form = TrackFiles.Open(TrackFiles.Write(1, 50, 20, 300));
+        TrackFiles.Settle();
+        TrackFiles.Call(form, "timingPictureBox_MouseWheel", null, Mouse(MouseButtons.None, 10, 50, 120));
+        Assert.Equal(1, TrackFiles.Field<int>(form, "timeScale"));
+        TrackFiles.Call(form, "timingPictureBox_MouseWheel", null, Mouse(MouseButtons.None, 10, 50, -120));
+        Assert.Equal(1, TrackFiles.Field<int>(form, "timeScale"));
+        form.Hide();
+    }
+
+    [Fact]
+    public void StripScrolledInStepsMatchesItsFullRedraw()
+    {
+        TrackLog track = new TrackLog();
+        Assert.True(track.LoadFile(TrackFiles.Write(2)));
+        ChartRenderer strip = new ChartRenderer();
+        strip.AddSeries(track);
+        strip.MaxTime = track.Points.Count;
+        strip.PixelsPerSample = 2;
+        strip.SetViewSize(400, 300);
+        strip.RenderChart(1000);
+        // Steps of three samples move the image by whole columns of two.
+        for (int center = 1003; center <= 1099; center += 3)
+        {
+            strip.RenderChart(center);
+        }
+        Bitmap scrolled = (Bitmap)strip.RenderChart(1100).Clone();
+        strip.NeedsRedraw = true;
+        Bitmap full = strip.RenderChart(1100);
+        int differ = Enumerable.Range(0, 400 * 300).Count(i => scrolled.GetPixel(i % 400, i / 400) != full.GetPixel(i % 400, i / 400));
+        Assert.InRange(differ, 0, 40);
+        // A new size is drawn in full at that size.
+        strip.SetViewSize(500, 300);
+        Assert.Equal(500, strip.RenderChart(1100).Width);
     }
 
     [Fact]
@@ -155,6 +194,16 @@ public class MainWindowTests
         TrackFiles.Call(form, "timeTrackBar_Scroll", null, EventArgs.Empty);
         Assert.Equal(1000, playback.GetPosition());
         Assert.Equal("1", row.PrimaryText);
+        // Rewound past the start, playback goes on from the end.
+        slider.Value = 5;
+        TrackFiles.Call(form, "timeTrackBar_Scroll", null, EventArgs.Empty);
+        TrackFiles.Click(form, "fastBackwardButton");
+        for (int tick = 0; tick < 20; tick++)
+        {
+            System.Threading.Thread.Sleep(70);
+            TrackFiles.Call(form, "refreshTimer_Tick", null, EventArgs.Empty);
+        }
+        Assert.InRange(playback.GetPosition(), playback.GetDuration() - 30, playback.GetDuration() - 3);
         form.Hide();
     }
 

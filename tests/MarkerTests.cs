@@ -25,6 +25,26 @@ public class MarkerTests
     }
 
     [Fact]
+    public void BoxReportCountsTheLapsOfAppliedMarkers()
+    {
+        // The file's samples carry no finish flags; applying its gates finds the finishes.
+        MainForm form = TrackFiles.Open(TrackFiles.Save(TrackFiles.Lines(2, 50, 20).Select(line => line.EndsWith(",f") ? line.Remove(line.Length - 1) + "0" : line)));
+        RaceChartView chart = TrackFiles.Field<RaceChartView>(form, "chartView");
+        TrackFiles.Click(form, "markersMenuItem");
+        TrackFiles.MapMenu(form, "s-23637875");
+        Assert.Equal(2, chart.Session.traces[0].LapEnds.Count);
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.None, new Point(10, 10)));
+        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Right, new Point(10, 10)));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(50, 20)));
+        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(790, 390)));
+        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, TrackFiles.Mouse(MouseButtons.Right, new Point(790, 390)));
+        DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
+        Assert.NotEmpty(report.Editor.Text);
+        report.Close();
+        form.Hide();
+    }
+
+    [Fact]
     public void MarkersAreEditedAppliedAndExported()
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(3), TrackFiles.Write(2));
