@@ -245,7 +245,11 @@ public sealed class BearingForm : Form {
 	private void UpdateDisplay() {
 		ReadInputs(); // set Scale
 		
+		// The arrow drawn before is freed once replaced.
+		Image shown = arrowPictureBox.Image;
 		arrowPictureBox.Image = RenderArrow(arrowPictureBox.Width, false);
+		if (shown != null)
+			shown.Dispose();
 		headingLabel.Text = String.Format(StringTable.wp(-23654657), Heading);
 
 		// The boxes are rewritten from the parsed values after every slider move, so a
@@ -397,6 +401,7 @@ public sealed class BearingForm : Form {
 
 			g.DrawString(String.Format(StringTable.wp(-23638024), (int)ComputeMagnitude()), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 40);
 		}
+		g.Dispose();
 		return bitmap;
 	}
 
@@ -504,8 +509,9 @@ public sealed class BearingForm : Form {
 
 		fields = sections[0].Split(new char[] { '°', '\'', '"', '′' });
 
-		// The sign comes from the text, not the parsed value, so "-0°30'" still gives -0.5.
-		negative = fields[0][0] == '-';
+		// The sign comes from the text, not the parsed value, so "-0°30'" still gives -0.5. With no
+		// degrees before the sign there is no sign, and the degrees do not parse.
+		negative = fields[0].StartsWith("-");
 
 		double d, m, s;
 

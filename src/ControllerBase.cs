@@ -384,13 +384,11 @@ internal partial class ControllerBase : ICloneable
     }
 
     /// <summary>
-    /// The slot's index and its 177-byte record, or null when it cannot be built. BuildRecord
-    /// needs a 15-character name, so a copy is padded.
+    /// The slot's index and its 177-byte record, or null when it cannot be built.
     /// </summary>
     protected List<byte> SlotRecord(int index)
     {
         SlotTable copy = Channels[index].DeepCopy();
-        copy.Name = copy.Name.PadRight(15).Substring(0, 15);
         if (!copy.PromoteFirstSlot() || !copy.BuildRecord())
             return null;
         List<byte> record = new List<byte> { (byte)index };

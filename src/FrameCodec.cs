@@ -10,9 +10,9 @@ using System.Collections.Generic;
   public sealed class FrameCodec
   {
     /// <summary>
-    /// Static, so every FrameCodec instance shares this decoder state.
+    /// Each FrameCodec keeps its own decoder state, so several streams decode apart.
     /// </summary>
-    private static int bState = 0;
+    private int bState = 0;
     private ushort uControlSum;
     private ushort uRxCheckSum;
     private byte bLastByte;

@@ -1496,7 +1496,8 @@ public sealed partial class MainForm2 : Form
                                     found[2] = true;
                                 }
                             } else if (markerField == StringTable.wp(-23634557)) {
-                                value = Convert.ToInt32(reader.ReadString());
+                                // A fractional heading rounds to the nearest degree.
+                                value = Convert.ToInt32(Convert.ToDouble(reader.ReadString().Replace(',', '.'), m_culture));
                                 slot.Slots[section].Heading = value;
                                 found[3] = true;
                             }
@@ -1533,6 +1534,7 @@ public sealed partial class MainForm2 : Form
             }
         } catch (Exception) {
             // Any parse error drops the whole file, and the current slot stays as it was.
+            reader.Close();
             return;
         }
         reader.Close();
@@ -1734,8 +1736,9 @@ public sealed partial class MainForm2 : Form
         }
         string[] fields = halves[0].Split(new char[] { '°', '\'', '"' });
         // The sign is read from the text rather than the parsed value, because -0 degrees would
-        // lose it. Degrees are made positive and the sign is applied at the end.
-        negative = fields[0][0] == '-';
+        // lose it. Degrees are made positive and the sign is applied at the end. Spaces before the
+        // sign are passed over; with no degrees there is no sign, and the degrees do not parse.
+        negative = fields[0].TrimStart().StartsWith("-");
         double degrees = 0d;
         double minutes = 0d;
         double seconds = 0d;
@@ -1766,7 +1769,7 @@ public sealed partial class MainForm2 : Form
         }
 
         fields = halves[1].Split(new char[] { '°', '\'', '"' });
-        negative = fields[0][0] == '-';
+        negative = fields[0].TrimStart().StartsWith("-");
         seconds = 0d;
         minutes = 0d;
         degrees = 0d;
@@ -3112,6 +3115,8 @@ public sealed partial class MainForm2 : Form
         case 100:
             if (m_controller.SendCommand(DeviceCommand.EnterBootloaderStandard, null) != ChannelGroup.Accepted) {
                 m_state = 4;
+                SetControlsEnabled(true);
+                dgv_Slots.Enabled = true;
                 MessageBox.Show(StringTable.wp(-23628324), StringTable.wp(-23626694));
                 SetStatus(StringTable.wp(-23628252));
                 break;
@@ -3165,6 +3170,8 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             SetStatus(StringTable.wp(-23628191));
+            SetControlsEnabled(true);
+            dgv_Slots.Enabled = true;
             m_state = 4;
             break;
 

@@ -239,17 +239,19 @@ public sealed class PickerDialog : Form
 
 
 
+    // In both Address modes the limit is the last address of unit 0x7FF, the range the label
+    // shows once the address is scaled.
     private void addressHexRadio_Click(object sender, EventArgs e)
     {
         label14.Text = "0 - 7FF";
-        MAX_ADDRESS = 0x03ffffff;
+        MAX_ADDRESS = 0x7FF * 4096 + 4095;
     }
 
 
     private void addressRadioButton_Click(object sender, EventArgs e)
     {
         label14.Text = "0 - 7FF";
-        MAX_ADDRESS = 0x03ffffff;
+        MAX_ADDRESS = 0x7FF * 4096 + 4095;
     }
 
     private void addressTimeRadioButton_Click(object sender, EventArgs e)

@@ -32,7 +32,7 @@ using System.Collections.Generic;
       System.IO.BinaryReader br;
       try
       {
-        fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
+        fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
         br = new System.IO.BinaryReader(fs);
         BitMapBytes = new byte[fs.Length];
         fs.Read(BitMapBytes, 0, BitMapBytes.Length);
@@ -50,6 +50,8 @@ using System.Collections.Generic;
       bool checkSumEnabled = true;
 
       Messages = new List<List<Byte>>(600);
+      // A parser used again starts without the previous file's result.
+      ChecksumValid = false;
 
       ParseState state = ParseState.None;
       ParseState newState;

@@ -301,9 +301,10 @@ internal sealed class RouteSmoother
 			case 1:
 				if (validFlags[index])
 				{
-					// Widens the span by one more sample. With valid 3, invalid 4–5 and valid 6,
-					// start becomes 2, span is 4, and points 3 to 5 are rewritten.
-					start--;
+					// Widens the span by one more sample, down to sample 0. With valid 3, invalid
+					// 4–5 and valid 6, start becomes 2, span is 4, and points 3 to 5 are rewritten.
+					if (start > 0)
+						start--;
 					int span = index - start;
 					if (span != 0)
 					{
@@ -323,9 +324,10 @@ internal sealed class RouteSmoother
 
 								route.Cadences[k] = (int)cadence;
 							}
-                            // Edge cadences come from their neighbours. SpeedBetween takes the
-                            // absolute value, so argument order does not matter.
-                            route.Cadences[start] = (int)this.SpeedBetween(route, start - 1, start + 1);
+                            // Edge cadences come from their neighbours, the start itself at sample
+                            // 0. SpeedBetween takes the absolute value, so argument order does not
+                            // matter.
+                            route.Cadences[start] = (int)this.SpeedBetween(route, System.Math.Max(start - 1, 0), start + 1);
                             route.Cadences[index] = (int)this.SpeedBetween(route, index + 1, index - 1);
 							break;
                         case InterpolationKind.ConstantAcceleration:

@@ -137,10 +137,11 @@ internal sealed class SlotTable
         RecordBytes = new byte[177];
         int j;
 
-        // Name needs at least 15 characters, each below 256, or these conversions throw.
+        // The name takes 15 bytes, padded with spaces when shorter. Each character must be below
+        // 256, or the conversion throws.
         for (j = 0; j < 15; j++)
         {
-            RecordBytes[j] = Convert.ToByte(Name[j]);
+            RecordBytes[j] = Convert.ToByte(j < Name.Length ? Name[j] : ' ');
         }
 
         RecordBytes[15] = 0;
@@ -528,9 +529,9 @@ internal sealed class SlotTable
                                 }
                                 else if (text5 == StringTable.wp(-23634557))
                                 {
-                                    // Parsed with the current culture and no comma replacement,
-                                    // unlike the other fields.
-                                    num2 = Convert.ToInt32(xmlReader.ReadString());
+                                    // Read as a number like the other fields, so a fractional
+                                    // heading rounds to the nearest degree.
+                                    num2 = Convert.ToInt32(Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture));
                                     Slots[num].Heading = num2;
                                     array[3] = true;
                                 }
@@ -605,6 +606,7 @@ internal sealed class SlotTable
         }
         catch (Exception)
         {
+            xmlReader.Close();
             return false;
         }
         xmlReader.Close();

@@ -143,9 +143,8 @@ using System.Collections.Generic;
         }
       }
       NextChannel = 0;
-      // Stops at the first i whose slot ux differs from i. This needs such a gap among the 4096
-      // slots.
-      while (NextChannel == Channels[NextChannel].ux)
+      // Stops at the first i whose slot ux differs from i, or after the last of the 4096 slots.
+      while (NextChannel < Channels.Count && NextChannel == Channels[NextChannel].ux)
         NextChannel++;
 
       return ValidCount;

@@ -990,9 +990,8 @@ public sealed class TrackRecorder
 
             lapText = lapNumber.ToString();
 
-            // log.Splits is read here for every point, so it must be non-null even when markers
-            // are written.
-            if (log.LapMarks[row_marker]+1 == log.Splits.Number)
+            // Without split data no sample is marked as the finish.
+            if (log.Splits != null && log.LapMarks[row_marker]+1 == log.Splits.Number)
                 lapText = "f";
 
             double e7 = log.Points[row_marker].Y;
@@ -1382,12 +1381,12 @@ public sealed class TrackRecorder
             if (val > lat)
                 lat = val;
             if (val < lon)
-                val = lon;
+                lon = val;
             val = SmoothedOffsets[row_marker * 2 + 1] * 1.5f / 80f;
             if (val > lat)
                 lat = val;
             if (val < lon)
-                val = lon;
+                lon = val;
 
             if (LapIndices[row_marker] != 0)
             {

@@ -87,9 +87,17 @@ public class DeviceWindowTests
         using (LoggerStandIn logger = new LoggerStandIn())
         {
             logger.AddRecord("20260615-102030-RACE", 2);
+            // The second sample jumps away; the route check (Ctrl+1, Ctrl+2, Ctrl+G, Ctrl+D)
+            // draws it back between its neighbours.
+            string record = Path.Combine(logger.Folder, "records", "20260615-102030-RACE.bin");
+            byte[] bytes = File.ReadAllBytes(record);
+            LoggerStandIn.Coordinate(55).CopyTo(bytes, 4096 + 16);
+            File.WriteAllBytes(record, bytes);
             logger.Start();
             MainForm2 window = Open();
             Connect(window);
+            foreach (Keys key in new[] { Keys.D1, Keys.D2, Keys.G, Keys.D })
+                TrackFiles.Call(window, "ProcessCmdKey", new Message(), Keys.Control | key);
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
             Download(window, folder);
@@ -99,6 +107,7 @@ public class DeviceWindowTests
             TrackLog track = new TrackLog();
             Assert.True(track.LoadFile(file));
             Assert.Equal(2 * 940 + 20, track.Points.Count);
+            Assert.InRange(track.Points[1].Y, track.Points[0].Y - 1000, track.Points[0].Y + 1000);
             LapTimes laps = track.BuildLaps(track.Session, track.Points.Count);
             Assert.Equal(3, laps.Laps.Count);
             Assert.Equal(94, laps.Laps[0].EndTime.TotalSeconds, 0);
@@ -182,6 +191,8 @@ public class DeviceWindowTests
             TrackFiles.Field<DataGridView>(window, "dgv_Slots").Rows[1].Selected = true;
             typeof(MainForm2).GetField("m_selectedRow", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(window, 1);
             TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_saveSlotMenuItem"), dialog => TrackFiles.AnswerFile(dialog, xml), window);
+            // A heading written with a fraction is read to the nearest degree.
+            File.WriteAllText(xml, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(xml), "(<s-23634557>-?[0-9]+)(</s-23634557>)", "${1}.4$2"));
             TrackFiles.Click(window, "m_clearSlotMenuItem");
             Assert.False(TrackFiles.Field<SlotTable[]>(window, "m_slots")[1].Slots[0].IsLocked);
             TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_loadSlotMenuItem"), dialog => TrackFiles.AnswerFile(dialog, xml), window);
@@ -253,6 +264,7 @@ public class DeviceWindowTests
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
             Assert.Equal(100, controller.Level);
             Assert.Equal(ChannelGroup.Done, controller.GetStatus());
+            Assert.True(TrackFiles.Field<Button>(window, "btn_Erase").Enabled && TrackFiles.Field<DataGridView>(window, "dgv_Slots").Enabled);
             // Programmed, the logger answers as a Standard one again.
             Assert.Equal(DeviceKind.Standard, Connect(window).Mode);
             window.Close();
@@ -265,6 +277,43 @@ public class DeviceWindowTests
         Assert.True(new SegmentList().LoadFile(Firmware(2)));
         Assert.False(new SegmentList().LoadFile(Firmware(2, true)));
         Assert.False(new SegmentList().LoadFile(TrackFiles.Write(1)));
+    }
+
+    [Fact]
+    public void FramesDecodeApartAndBlocksFillEveryIndex()
+    {
+        // Two ports' answers, decoded a byte of each in turn, each by its own codec.
+        FrameCodec first = new FrameCodec(), second = new FrameCodec();
+        byte[] one = first.Encode(0x21, new byte[] { 1, 2, 3 }), two = second.Encode(0x22, new byte[] { 4, 5, 6 });
+        int firstId = 0, secondId = 0;
+        for (int i = 0; i < one.Length; i++)
+        {
+            firstId |= first.DecodeByte(one[i]);
+            secondId |= second.DecodeByte(two[i]);
+        }
+        Assert.Equal(0x21, firstId);
+        Assert.Equal(0x22, secondId);
+        // A record of 4096 blocks, as many as the parser holds, parses whole.
+        StreamParser parser = new StreamParser();
+        for (int block = 0; block < 4096; block++)
+            parser.RawBytes.AddRange(first.Encode(0x10, new byte[] { 0, (byte)block, (byte)(block >> 8), 7, (byte)(block == 4095 ? 1 : 0) }));
+        Assert.Equal(4096, parser.ParseRecords());
+        Assert.Equal(4096, parser.NextChannel);
+    }
+
+    [Fact]
+    public void DumpAddressesStayInTheRangeShown()
+    {
+        PickerDialog picker = new PickerDialog();
+        picker.Show();
+        TrackFiles.Field<RadioButton>(picker, "addressRadioButton").PerformClick();
+        TrackFiles.Field<TextBox>(picker, "startAddressText").Text = "0";
+        // Unit 0x1000, past the 0 - 7FF shown.
+        TrackFiles.Field<TextBox>(picker, "endAddressText").Text = (0x1000 * 4096).ToString();
+        var seen = TrackFiles.WithDialogs(() => TrackFiles.Click(picker, "openInputgateFormBtn"), dialog => dialog.Close(), picker);
+        Assert.Single(seen);
+        Assert.True(picker.Visible);
+        picker.Close();
     }
 
     [Fact]
@@ -456,11 +505,22 @@ public class DeviceWindowTests
             TrackFiles.Click(dialog, "okButton");
         }, window);
         Assert.Equal(50.123, slots[0].Slots[0].Position.Latitude, 4);
+        // A degree sign with no degrees before it is no coordinate, and the latitude stays.
+        TrackFiles.WithDialogs(() => TrackFiles.Click(window, "m_editMarkerMenuItem"), dialog =>
+        {
+            TrackFiles.Field<TextBox>(dialog, "latitudeTextBox").Text = "°30'";
+            TrackFiles.Click(dialog, "okButton");
+        }, window);
+        Assert.Equal(50.123, slots[0].Slots[0].Position.Latitude, 4);
         TrackFiles.Click(window, "m_copyMarkerMenuItem");
         Select(window, 0, 1);
         TrackFiles.Click(window, "m_pasteMarkerMenuItem");
         Assert.True(slots[0].Slots[1].IsLocked);
         Assert.Equal(20.002, slots[0].Slots[1].Position.Longitude, 4);
+        // Pasted coordinates keep a longitude's sign after a comma and a space.
+        Clipboard.SetText("50°30', -10°15'");
+        TrackFiles.Click(window, "m_pasteCoordinatesMenuItem");
+        Assert.Equal(-10.25, slots[0].Slots[1].Position.Longitude, 4);
         TrackFiles.Call(window, "SlotsGrid_CellMouseEnter", null, new DataGridViewCellEventArgs(6, 0));
         Assert.NotNull(TrackFiles.Field<PictureBox>(window, "pb_Preview").Image);
         window.Close();
