@@ -93,11 +93,7 @@ public class MainWindowFileTests
     public void ReportsShowTextAndPictureAndSave()
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.None, new Point(200, 100)));
-        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Right, new Point(200, 100)));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(250, 120)));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(700, 300)));
-        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, TrackFiles.Mouse(MouseButtons.Right, new Point(700, 300)));
+        TrackFiles.DragBox(form, new Point(200, 100), new Point(700, 300));
         DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
         Assert.NotNull(report.PageImage);
         Assert.NotEmpty(report.Editor.Text);

@@ -33,11 +33,7 @@ public class MarkerTests
         TrackFiles.Click(form, "markersMenuItem");
         TrackFiles.MapMenu(form, "s-23637875");
         Assert.Equal(2, chart.Session.traces[0].LapEnds.Count);
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.None, new Point(10, 10)));
-        TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Right, new Point(10, 10)));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(50, 20)));
-        TrackFiles.Call(form, "mapPictureBox_MouseMove", null, TrackFiles.Mouse(MouseButtons.Right, new Point(790, 390)));
-        TrackFiles.Call(form, "mapPictureBox_MouseUp", null, TrackFiles.Mouse(MouseButtons.Right, new Point(790, 390)));
+        TrackFiles.DragBox(form, new Point(10, 10), new Point(790, 390));
         DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
         Assert.NotEmpty(report.Editor.Text);
         report.Close();

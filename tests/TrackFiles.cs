@@ -206,6 +206,18 @@ internal static class TrackFiles
         Field<ContextMenuStrip>(form, "contextMenu").Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(item)).PerformClick();
     }
 
+    /// <summary>
+    /// Drags a box on the map with the right button, which opens the box's report.
+    /// </summary>
+    public static void DragBox(MainForm form, System.Drawing.Point from, System.Drawing.Point to)
+    {
+        Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.None, from));
+        Call(form, "mapPictureBox_MouseDown", null, Mouse(MouseButtons.Right, from));
+        Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Right, new System.Drawing.Point(from.X + 50, from.Y + 20)));
+        Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Right, to));
+        Call(form, "mapPictureBox_MouseUp", null, Mouse(MouseButtons.Right, to));
+    }
+
     public static object Call(object owner, string name, params object[] arguments)
     {
         return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(owner, arguments);
