@@ -49,8 +49,9 @@ public sealed class InputDialog : Form {
 	}
 
 	private void OnFormClosing(object sender, FormClosingEventArgs e) {
-		// Shown by ShowWithText, the dialog only hides, so it can be shown again.
-		if (!Modal) {
+		// Shown by ShowWithText, the dialog only hides when the user closes it, so it can be shown
+		// again.
+		if (!Modal && e.CloseReason == CloseReason.UserClosing) {
 			e.Cancel = true;
 			Hide();
 		}
