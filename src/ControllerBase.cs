@@ -9,17 +9,17 @@ internal partial class ControllerBase : ICloneable
 
     public string Name;
 
-    public ChannelGroup Channel;
+    public ChannelGroup CommandStatus;
 
     protected Thread ReaderThread;
 
-    protected DeviceCommand Protocol = DeviceCommand.None;
+    protected DeviceCommand CurrentCommand = DeviceCommand.None;
 
     protected object SyncRoot;
 
     protected bool IsRunning;
 
-    public bool IsEnabled;
+    public bool IsPresent;
 
     internal SerialPort Port;
 
@@ -27,7 +27,7 @@ internal partial class ControllerBase : ICloneable
 
     public byte[] WriteBuffer;
 
-    public string Version;
+    public string DeviceName;
 
     public string Address;
 
@@ -35,7 +35,7 @@ internal partial class ControllerBase : ICloneable
 
     public string Description;
 
-    public int Timeout = -1;
+    public int RecordCount = -1;
 
     public int Priority = -1;
 
@@ -45,9 +45,9 @@ internal partial class ControllerBase : ICloneable
 
     public int Count;
 
-    public List<ChartLayout> Samples;
+    public List<ChartLayout> Records;
 
-    public int Offset;
+    public int ReadLength;
 
     internal bool IsConnected;
 
@@ -64,40 +64,40 @@ internal partial class ControllerBase : ICloneable
 
     public bool AutoRetry = true;
 
-    internal StreamParser Buffer = new StreamParser();
+    internal StreamParser BlockParser = new StreamParser();
 
-    internal PacketBuilder Clock = new PacketBuilder();
+    internal PacketBuilder RequestBuilder = new PacketBuilder();
 
     /// <summary>
     /// 4096 is only the starting capacity; the list grows past it.
     /// </summary>
-    public List<byte> Pending = new List<byte>(4096);
+    public List<byte> DumpBytes = new List<byte>(4096);
 
-    public bool IsValid;
+    public bool UsesExtendedRead;
 
     internal DataMode Format;
 
     public bool IsActive;
 
-    internal RecordFileParser Logger;
+    internal RecordFileParser Firmware;
 
-    public int Level;
+    public int Progress;
 
     public bool IsLocked;
 
-    public int Anchor = -1;
+    public int SlotIndex = -1;
 
-    public SlotTable[] Channels;
+    public SlotTable[] Slots;
 
-    public bool[] ChannelFlags;
+    public bool[] SelectedSlots;
 
-    public EventDispatcher Config;
+    public EventDispatcher Dispatcher;
 
     public string Prefix = string.Empty;
 
     public List<string> Tags;
 
-    public int Limit;
+    public int SlotsRead;
 
     public SlotTable Primary;
 
@@ -105,10 +105,10 @@ internal partial class ControllerBase : ICloneable
 
     public bool IsSaved;
 
-    public bool IsLoaded;
+    public bool WithHeader;
 
     /// <summary>
-    /// Shallow copy: the clone shares Port, SyncRoot, ReaderThread, both buffers, Pending, Channels
+    /// Shallow copy: the clone shares Port, SyncRoot, ReaderThread, both buffers, DumpBytes, Slots
     /// and every other list or array with the original, so closing the port or editing a list
     /// through one affects both.
     /// </summary>
@@ -134,11 +134,11 @@ internal partial class ControllerBase : ICloneable
         {
             if (!Supports(command))
             {
-                Channel = ChannelGroup.Failed;
+                CommandStatus = ChannelGroup.Failed;
                 return ChannelGroup.Failed;
             }
-            Channel = ChannelGroup.Busy;
-            Protocol = command;
+            CommandStatus = ChannelGroup.Busy;
+            CurrentCommand = command;
             IsRunning = true;
             ReaderThread = new Thread(() => RunCommand(command, argument));
             ReaderThread.IsBackground = true;
@@ -154,7 +154,7 @@ internal partial class ControllerBase : ICloneable
     {
         lock (SyncRoot)
         {
-            return Channel;
+            return CommandStatus;
         }
     }
 
@@ -177,12 +177,12 @@ internal partial class ControllerBase : ICloneable
     protected void InitializeState()
     {
         SyncRoot = new object();
-        Samples = new List<ChartLayout>();
+        Records = new List<ChartLayout>();
         Tags = new List<string>();
-        ChannelFlags = new bool[15];
-        Offset = 0;
-        Level = 0;
-        Limit = 0;
+        SelectedSlots = new bool[15];
+        ReadLength = 0;
+        Progress = 0;
+        SlotsRead = 0;
         Count = 0;
     }
 
@@ -223,8 +223,8 @@ internal partial class ControllerBase : ICloneable
         {
             if (ReaderThread == Thread.CurrentThread)
             {
-                Channel = done ? ChannelGroup.Done : ChannelGroup.Failed;
-                Protocol = DeviceCommand.None;
+                CommandStatus = done ? ChannelGroup.Done : ChannelGroup.Failed;
+                CurrentCommand = DeviceCommand.None;
                 IsRunning = false;
             }
         }
@@ -281,7 +281,7 @@ internal partial class ControllerBase : ICloneable
                     received.Add(bytes[i]);
                 if (answerCodec.DecodeByte(bytes[i]) == id)
                 {
-                    List<byte> answer = new List<byte>(answerCodec.CurrentFrame.ut);
+                    List<byte> answer = new List<byte>(answerCodec.CurrentFrame.Payload);
                     if (answer.Count == 0 || answer[0] != 0)
                         return null;
                     answer.RemoveAt(0);
@@ -293,30 +293,30 @@ internal partial class ControllerBase : ICloneable
     }
 
     /// <summary>
-    /// Sends a request whose data comes as blocks before its answer, and joins the blocks; Offset
+    /// Sends a request whose data comes as blocks before its answer, and joins the blocks; ReadLength
     /// follows the bytes received.
     /// </summary>
     protected List<byte> ReadBlocks(byte id, byte[] request, int size)
     {
-        Buffer.Reset();
-        Offset = 0;
-        Timer progress = new Timer(state => Offset = Math.Min(Buffer.RawBytes.Count * 1024 / 1035, size), null, 100, 100);
-        List<byte> answer = Exchange(id, request, 10000 + size / 20, Buffer.RawBytes);
+        BlockParser.Reset();
+        ReadLength = 0;
+        Timer progress = new Timer(state => ReadLength = Math.Min(BlockParser.RawBytes.Count * 1024 / 1035, size), null, 100, 100);
+        List<byte> answer = Exchange(id, request, 10000 + size / 20, BlockParser.RawBytes);
         progress.Dispose();
         if (answer == null)
             return null;
-        Buffer.ParseRecords();
-        if (Buffer.ActiveChannel < 0 || Buffer.ActiveChannel == 9999 || Buffer.NextChannel <= Buffer.ActiveChannel)
+        BlockParser.ParseRecords();
+        if (BlockParser.LastBlock < 0 || BlockParser.LastBlock == 9999 || BlockParser.ContiguousBlocks <= BlockParser.LastBlock)
             return null;
-        List<byte> joined = new List<byte>((Buffer.ActiveChannel + 1) * 1024);
-        for (int block = 0; block <= Buffer.ActiveChannel; block++)
-            joined.AddRange(Buffer.Channels[block].va);
-        Offset = size;
+        List<byte> joined = new List<byte>((BlockParser.LastBlock + 1) * 1024);
+        for (int block = 0; block <= BlockParser.LastBlock; block++)
+            joined.AddRange(BlockParser.Blocks[block].Payload);
+        ReadLength = size;
         return joined.Count < size ? null : joined;
     }
 
     /// <summary>
-    /// Reads Version, Address, Label, Description and Count from the answer; gives the flag byte
+    /// Reads DeviceName, Address, Label, Description and Count from the answer; gives the flag byte
     /// after them, or -1 when there is no answer.
     /// </summary>
     protected int ReadIdentity(byte id, byte[] request, int timeout)
@@ -325,7 +325,7 @@ internal partial class ControllerBase : ICloneable
         if (answer == null)
             return -1;
         int position = 0;
-        Version = ReadText(answer, ref position);
+        DeviceName = ReadText(answer, ref position);
         Address = ReadText(answer, ref position);
         Label = ReadText(answer, ref position);
         Description = ReadText(answer, ref position);
@@ -338,7 +338,7 @@ internal partial class ControllerBase : ICloneable
         List<byte> answer = Exchange(id, request, 2000);
         if (answer == null)
             return false;
-        Samples = new List<ChartLayout>();
+        Records = new List<ChartLayout>();
         Tags = new List<string>();
         int count = answer[0] + (answer[1] << 8);
         int position = 2;
@@ -357,10 +357,10 @@ internal partial class ControllerBase : ICloneable
             entry.Size = BitConverter.ToInt32(answer.GetRange(position + 9, 4).ToArray(), 0);
             position += 13;
             string tag = ReadText(answer, ref position);
-            Samples.Add(entry);
+            Records.Add(entry);
             Tags.Add(tag.Length == 0 ? null : tag);
         }
-        Timeout = count;
+        RecordCount = count;
         return true;
     }
 
@@ -378,8 +378,8 @@ internal partial class ControllerBase : ICloneable
         }
         else
             slot = new SlotTable();
-        Channels[index] = slot;
-        Limit = index + 1;
+        Slots[index] = slot;
+        SlotsRead = index + 1;
         return true;
     }
 
@@ -388,7 +388,7 @@ internal partial class ControllerBase : ICloneable
     /// </summary>
     protected List<byte> SlotRecord(int index)
     {
-        SlotTable copy = Channels[index].DeepCopy();
+        SlotTable copy = Slots[index].DeepCopy();
         if (!copy.PromoteFirstSlot() || !copy.BuildRecord())
             return null;
         List<byte> record = new List<byte> { (byte)index };

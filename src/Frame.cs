@@ -3,16 +3,16 @@ using System.Collections.Generic;
 
 public sealed class Frame : ICloneable
 {
-    public byte us;
-    public byte uu;
-    public List<byte> ut = new List<byte>(8192);
+    public byte Id;
+    public byte Channel;
+    public List<byte> Payload = new List<byte>(8192);
 
     public Frame()
     {
     }
 
     /// <summary>
-    /// Shallow copy: the clone shares ut with the original.
+    /// Shallow copy: the clone shares Payload with the original.
     /// </summary>
     public object Clone()
     {

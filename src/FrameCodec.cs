@@ -15,7 +15,7 @@ using System.Collections.Generic;
     private int bState = 0;
     private ushort uControlSum;
     private ushort uRxCheckSum;
-    private byte bLastByte;
+    private byte frameId;
 
     public byte FrameStart = 0xC4;
     public byte FrameEnd = 0x11;
@@ -66,14 +66,14 @@ using System.Collections.Generic;
 
     public byte[] EncodeFrame(Frame frame)
     {
-      return Encode(frame.us, frame.ut);
+      return Encode(frame.Id, frame.Payload);
     }
 
     public void Reset()
     {
-      CurrentFrame.us = 0;
-      CurrentFrame.ut.Clear();
-      CurrentFrame.uu = 0;
+      CurrentFrame.Id = 0;
+      CurrentFrame.Payload.Clear();
+      CurrentFrame.Channel = 0;
       bState = 0;
     }
 
@@ -81,66 +81,66 @@ using System.Collections.Generic;
     /// Returns the id of a completed frame whose sum matches, and otherwise 0, so an id of 0 looks
     /// like no frame.
     /// </summary>
-    public byte DecodeByte(byte InByte)
+    public byte DecodeByte(byte value)
     {
       switch (bState)
       {
         case 0:
-          if (InByte == FrameStart)
+          if (value == FrameStart)
           {
             bState = 1;
             return 0;
           }
-          else if (bLastByte != 0x00)
+          else if (frameId != 0x00)
           {
-            CurrentFrame.ut.Add(InByte);
-            uRxCheckSum += InByte;
+            CurrentFrame.Payload.Add(value);
+            uRxCheckSum += value;
           }
           break;
         // After FrameStart, a doubled start is a literal and FrameEnd closes the frame. Any other
         // byte opens a new frame with that byte as id and seeds the sum with it.
         case 1:
           bState = 0;
-          if (InByte == FrameStart)
+          if (value == FrameStart)
           {
-            CurrentFrame.ut.Add(InByte);
-            uRxCheckSum += InByte;
+            CurrentFrame.Payload.Add(value);
+            uRxCheckSum += value;
             return 0;
           }
-          else if (InByte == FrameEnd)
+          else if (value == FrameEnd)
           {
-            if (CurrentFrame.ut.Count < 2)
+            if (CurrentFrame.Payload.Count < 2)
             {
-              bLastByte = 0;
+              frameId = 0;
               return 0;
             }
 
-            uControlSum = CurrentFrame.ut[CurrentFrame.ut.Count - 1];
+            uControlSum = CurrentFrame.Payload[CurrentFrame.Payload.Count - 1];
             uControlSum <<= 8;
-            uControlSum += CurrentFrame.ut[CurrentFrame.ut.Count - 2];
+            uControlSum += CurrentFrame.Payload[CurrentFrame.Payload.Count - 2];
             // The two trailing sum bytes were added to the running sum and are taken out before
             // comparing.
-            uRxCheckSum -= CurrentFrame.ut[CurrentFrame.ut.Count - 1];
-            uRxCheckSum -= CurrentFrame.ut[CurrentFrame.ut.Count - 2];
+            uRxCheckSum -= CurrentFrame.Payload[CurrentFrame.Payload.Count - 1];
+            uRxCheckSum -= CurrentFrame.Payload[CurrentFrame.Payload.Count - 2];
 
             if (uRxCheckSum != uControlSum)
             {
-              bLastByte = 0;
+              frameId = 0;
               return 0;
             }
 
-            CurrentFrame.ut.RemoveAt(CurrentFrame.ut.Count - 1);
-            CurrentFrame.ut.RemoveAt(CurrentFrame.ut.Count - 1);
+            CurrentFrame.Payload.RemoveAt(CurrentFrame.Payload.Count - 1);
+            CurrentFrame.Payload.RemoveAt(CurrentFrame.Payload.Count - 1);
 
-            CurrentFrame.us = bLastByte;
-            return CurrentFrame.us;
+            CurrentFrame.Id = frameId;
+            return CurrentFrame.Id;
           }
           else
           {
-            CurrentFrame.us = 0;
-            bLastByte = InByte;
-            CurrentFrame.ut.Clear();
-            uRxCheckSum = InByte;
+            CurrentFrame.Id = 0;
+            frameId = value;
+            CurrentFrame.Payload.Clear();
+            uRxCheckSum = value;
           }
           break;
       }
@@ -150,13 +150,13 @@ using System.Collections.Generic;
     /// <summary>
     /// Resets first, then returns the first nonzero id other than FrameStart, or 0.
     /// </summary>
-    public byte DecodeBytes(List<byte> LS)
+    public byte DecodeBytes(List<byte> bytes)
     {
       byte returnByte = 0;
       this.Reset();
-      for (int i = 0; i < LS.Count; i++)
+      for (int i = 0; i < bytes.Count; i++)
       {
-        returnByte = DecodeByte(LS[i]);
+        returnByte = DecodeByte(bytes[i]);
         if (returnByte != 0 && returnByte != FrameStart)
         {
           return returnByte;

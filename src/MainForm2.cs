@@ -551,7 +551,7 @@ public sealed partial class MainForm2 : Form
         // Ports whose first probe did not enable the controller are retried as Standard devices on
         // a new SerialController.
         for (int i = 0; i < portCount; i++) {
-            if (!m_controllers[i].IsEnabled) {
+            if (!m_controllers[i].IsPresent) {
                 m_controllers[i].Disconnect();
                 m_controllers[i] = new SerialController();
                 m_controllers[i].Name = portNames[i];
@@ -572,7 +572,7 @@ public sealed partial class MainForm2 : Form
                 m_controllers[i].Name = portNames[i];
                 m_controllers[i].SendCommand(DeviceCommand.ResetStandard, null);
                 m_controllers[i].Mode = DeviceKind.Standard;
-                m_controllers[i].IsEnabled = false;
+                m_controllers[i].IsPresent = false;
                 retry = true;
                 break;
             case DeviceKind.Bootloader:
@@ -580,7 +580,7 @@ public sealed partial class MainForm2 : Form
                 m_controllers[i] = new SerialController();
                 m_controllers[i].Name = portNames[i];
                 m_controllers[i].Mode = DeviceKind.Bootloader;
-                m_controllers[i].IsEnabled = false;
+                m_controllers[i].IsPresent = false;
                 m_controllers[i].IsSaved = true;
                 break;
             }
@@ -612,15 +612,15 @@ public sealed partial class MainForm2 : Form
             // gaps.
             switch (m_controllers[i].Mode) {
             case DeviceKind.Legacy:
-                if (m_controllers[i].IsEnabled) {
-                    list_portList.Items.Add(FormatPortEntry(m_controllers[i].Name, m_controllers[i].Version, m_controllers[i].Address, -1));
+                if (m_controllers[i].IsPresent) {
+                    list_portList.Items.Add(FormatPortEntry(m_controllers[i].Name, m_controllers[i].DeviceName, m_controllers[i].Address, -1));
                     m_portIndexes.Add(i);
                 } else {
                     m_controllers[i].Disconnect();
                 }
                 break;
             case DeviceKind.Simple:
-                if (m_controllers[i].IsEnabled) {
+                if (m_controllers[i].IsPresent) {
                     list_portList.Items.Add(string.Concat(m_controllers[i].Name, StringTable.wp(-23627390)));
                     m_portIndexes.Add(i);
                 } else {
@@ -629,7 +629,7 @@ public sealed partial class MainForm2 : Form
                 break;
             case DeviceKind.Standard:
                 if (m_controllers[i].GetStatus() == ChannelGroup.Done) {
-                    list_portList.Items.Add(FormatPortEntry(m_controllers[i].Name, m_controllers[i].Version, m_controllers[i].Address, m_controllers[i].Count));
+                    list_portList.Items.Add(FormatPortEntry(m_controllers[i].Name, m_controllers[i].DeviceName, m_controllers[i].Address, m_controllers[i].Count));
                     m_portIndexes.Add(i);
                 } else {
                     m_controllers[i].Disconnect();
@@ -678,9 +678,9 @@ public sealed partial class MainForm2 : Form
         switch (m_state) {
         case 4:
             // Odznacz puste nagrania
-            for (int i = 0; i < m_controller.Timeout; i++) {
-                if (m_controller.Samples[i].Kind <= 1 || m_controller.Samples[i].Size <= 4351) {
-                    if (m_controller.Samples[i].Kind != 1 || m_controller.Samples[i].Size <= 255) {
+            for (int i = 0; i < m_controller.RecordCount; i++) {
+                if (m_controller.Records[i].Kind <= 1 || m_controller.Records[i].Size <= 4351) {
+                    if (m_controller.Records[i].Kind != 1 || m_controller.Records[i].Size <= 255) {
                         DataGridViewRow row = dgv_Records.Rows[i];
                         row.Cells[StringTable.wp(-23632206)].Value = false;
                     }
@@ -914,7 +914,7 @@ public sealed partial class MainForm2 : Form
         if (sender == null) {
             selected = cb_SelectAllRecords.Checked;
         }
-        selected &= m_controller.Samples[row].IsSelectable;
+        selected &= m_controller.Records[row].IsSelectable;
         dgv_Records[column, row].Value = selected;
         if (!selected) {
             cb_SelectAllRecords.Checked = false;
@@ -1241,12 +1241,12 @@ public sealed partial class MainForm2 : Form
         // SelectedIndex is -1 after the list is cleared, and nothing changes then.
         if (list_portList.SelectedIndex >= 0) {
             m_controller = m_controllers[m_portIndexes[list_portList.SelectedIndex]];
-            // Config.IsRunning marks a controller whose status handler is already attached, so
+            // Dispatcher.IsRunning marks a controller whose status handler is already attached, so
             // selecting it again adds no second handler.
-            if (!m_controller.Config.IsRunning) {
-                m_controller.Config.IsRunning = true;
-                m_controller.Config.StatusEnabled = true;
-                m_controller.Config.StatusHandler += new MessageHandler((message, important) => SetStatus(message));
+            if (!m_controller.Dispatcher.IsRunning) {
+                m_controller.Dispatcher.IsRunning = true;
+                m_controller.Dispatcher.StatusEnabled = true;
+                m_controller.Dispatcher.StatusHandler += new MessageHandler((message, important) => SetStatus(message));
             }
             m_portSelected = true;
             lbl_Device.Text = m_controller.Label + StringTable.wp(-23626253) + m_controller.Description;
@@ -1267,8 +1267,8 @@ public sealed partial class MainForm2 : Form
         if (m_controller.Mode == DeviceKind.Standard) {
             m_progressText = string.Empty;
             record = 0;
-            // Rows 0 to m_controller.Timeout - 1 are checked.
-            while (record < m_controller.Timeout) {
+            // Rows 0 to m_controller.RecordCount - 1 are checked.
+            while (record < m_controller.RecordCount) {
                 if ((bool)dgv_Records[1, record].Value) {
                     phase = 4;
                     dgv_Records[1, record].Value = false;
@@ -1303,13 +1303,13 @@ public sealed partial class MainForm2 : Form
                 m_recorder.Label = string.Empty;
                 m_progressText = string.Empty;
             }
-            if (record >= m_controller.Timeout) {
+            if (record >= m_controller.RecordCount) {
                 return false;
             }
             if (phase == 0) {
                 m_headerParsed = false;
                 if ((bool)dgv_Records[1, record].Value) {
-                    if (m_controller.Samples[record].Kind > 1) {
+                    if (m_controller.Records[record].Kind > 1) {
                         m_progressText = StringTable.wp(-23626257);
                         return true;
                     }
@@ -1818,7 +1818,7 @@ public sealed partial class MainForm2 : Form
         dgv_Slots[1, m_selectedRow].Value = true;
         UpdateSlotRow(m_selectedRow);
         if (m_controller != null) {
-            m_controller.Channels[m_selectedRow] = slot;
+            m_controller.Slots[m_selectedRow] = slot;
         }
     }
 
@@ -1845,7 +1845,7 @@ public sealed partial class MainForm2 : Form
         }
         m_slots[m_selectedRow].IsLoaded = true;
         if (m_controller != null) {
-            m_controller.Channels[m_selectedRow].Name = dialog.result;
+            m_controller.Slots[m_selectedRow].Name = dialog.result;
         }
         dgv_Slots[1, m_selectedRow].Value = true;
         UpdateSlotRow(m_selectedRow);
@@ -1901,9 +1901,9 @@ public sealed partial class MainForm2 : Form
         }
         m_pendingAction = PendingAction.WriteSlot;
         m_writeSlotIndex = m_selectedRow;
-        // Anchor and Channels are set now; the write itself starts from state 35 or 37.
-        m_controller.Anchor = m_writeSlotIndex;
-        m_controller.Channels[m_selectedRow] = m_slots[m_selectedRow];
+        // SlotIndex and Slots are set now; the write itself starts from state 35 or 37.
+        m_controller.SlotIndex = m_writeSlotIndex;
+        m_controller.Slots[m_selectedRow] = m_slots[m_selectedRow];
     }
 
     private void ReadSlotMenuItem_Click(object sender, EventArgs e)
@@ -1913,7 +1913,7 @@ public sealed partial class MainForm2 : Form
         }
         m_pendingAction = PendingAction.ReadSlot;
         m_readSlotIndex = m_selectedRow;
-        m_controller.Anchor = m_readSlotIndex;
+        m_controller.SlotIndex = m_readSlotIndex;
     }
 
     private void SetControlsEnabled(bool enabled)
@@ -1939,7 +1939,7 @@ public sealed partial class MainForm2 : Form
         if (cb_NameVersion.Checked) {
             // Each chosen part is followed by the same separator. Tag, date and time come from
             // m_recordIndex, not from record.
-            name = m_controller.Version.TrimEnd() + StringTable.wp(-23638830);
+            name = m_controller.DeviceName.TrimEnd() + StringTable.wp(-23638830);
             empty = false;
         }
         if (cb_NameTag.Checked) {
@@ -1949,16 +1949,16 @@ public sealed partial class MainForm2 : Form
             empty = false;
         }
         // The year is reduced by steps of 1000 until it is 1000 or less: 2023 becomes 23.
-        int year = m_controller.Samples[m_recordIndex].Year;
+        int year = m_controller.Records[m_recordIndex].Year;
         while (year > 1000) {
             year -= 1000;
         }
         if (cb_NameDate.Checked) {
-            name += string.Format(StringTable.wp(-23626172), m_controller.Samples[m_recordIndex].Month, m_controller.Samples[m_recordIndex].Day, year);
+            name += string.Format(StringTable.wp(-23626172), m_controller.Records[m_recordIndex].Month, m_controller.Records[m_recordIndex].Day, year);
             empty = false;
         }
         if (cb_NameTime.Checked) {
-            name += string.Format(StringTable.wp(-23626053), m_controller.Samples[m_recordIndex].Hour, m_controller.Samples[m_recordIndex].Minute, m_controller.Samples[m_recordIndex].Second);
+            name += string.Format(StringTable.wp(-23626053), m_controller.Records[m_recordIndex].Hour, m_controller.Records[m_recordIndex].Minute, m_controller.Records[m_recordIndex].Second);
             empty = false;
         }
         if (cb_NameCustom.Checked) {
@@ -2241,7 +2241,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             try {
-                list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.Version, m_controller.Address, m_controller.Count);
+                list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.DeviceName, m_controller.Address, m_controller.Count);
             } catch {
             }
             if (m_controller.Mode == DeviceKind.Standard) {
@@ -2256,19 +2256,19 @@ public sealed partial class MainForm2 : Form
             switch (m_controller.Mode) {
             case DeviceKind.Legacy:
                 // Legacy sizes have no header to subtract: 14400 bytes give 90 s.
-                for (int i = 0; i < m_controller.Samples.Count; i++) {
-                    AddRecordRow(m_controller.Samples[i].Year, m_controller.Samples[i].Month, m_controller.Samples[i].Day,
-                        m_controller.Samples[i].Hour, m_controller.Samples[i].Minute, m_controller.Samples[i].Second,
-                        m_controller.Samples[i].Size / 160, m_controller.Tags[i]);
+                for (int i = 0; i < m_controller.Records.Count; i++) {
+                    AddRecordRow(m_controller.Records[i].Year, m_controller.Records[i].Month, m_controller.Records[i].Day,
+                        m_controller.Records[i].Hour, m_controller.Records[i].Minute, m_controller.Records[i].Second,
+                        m_controller.Records[i].Size / 160, m_controller.Tags[i]);
                 }
                 break;
             case DeviceKind.Standard:
                 // Standard sizes include the 4096-byte header, and the duration assumes 160 bytes
                 // per second. For example, 18496 bytes give (18496 - 4096) / 160 = 90 s.
-                for (int i = 0; i < m_controller.Samples.Count; i++) {
-                    AddRecordRow(m_controller.Samples[i].Year, m_controller.Samples[i].Month, m_controller.Samples[i].Day,
-                        m_controller.Samples[i].Hour, m_controller.Samples[i].Minute, m_controller.Samples[i].Second,
-                        (m_controller.Samples[i].Size - 4096) / 160, m_controller.Tags[i]);
+                for (int i = 0; i < m_controller.Records.Count; i++) {
+                    AddRecordRow(m_controller.Records[i].Year, m_controller.Records[i].Month, m_controller.Records[i].Day,
+                        m_controller.Records[i].Hour, m_controller.Records[i].Minute, m_controller.Records[i].Second,
+                        (m_controller.Records[i].Size - 4096) / 160, m_controller.Tags[i]);
                 }
                 break;
             }
@@ -2297,10 +2297,10 @@ public sealed partial class MainForm2 : Form
                 }
                 switch (m_controller.Mode) {
                 case DeviceKind.Legacy:
-                    // A Legacy full read asks for every slot through ChannelFlags. The local table
+                    // A Legacy full read asks for every slot through SelectedSlots. The local table
                     // and grid are emptied only after the command has been accepted.
                     for (int i = 0; i < m_slots.Length; i++) {
-                        m_controller.ChannelFlags[i] = true;
+                        m_controller.SelectedSlots[i] = true;
                     }
                     if (m_controller.SendCommand(DeviceCommand.ReadAllSlots, null) == ChannelGroup.Accepted) {
                         dgv_Slots.Enabled = false;
@@ -2420,15 +2420,15 @@ public sealed partial class MainForm2 : Form
             case PendingAction.RenameDevice: {
                 InputDialog nameDialog = new InputDialog();
                 nameDialog.Icon = Icon;
-                // The device name is kept in m_controller.Version and limited to 22 characters.
+                // The device name is kept in m_controller.DeviceName and limited to 22 characters.
                 // The Legacy command reads it from the controller, while the Standard command gets
                 // it as its argument.
                 nameDialog.MaxLength = 22;
                 nameDialog.Title = StringTable.wp(-23633693);
-                nameDialog.inputText = m_controller.Version;
+                nameDialog.inputText = m_controller.DeviceName;
                 nameDialog.ShowDialog();
                 if (nameDialog.Accepted) {
-                    m_controller.Version = nameDialog.result;
+                    m_controller.DeviceName = nameDialog.result;
                     switch (m_controller.Mode) {
                     case DeviceKind.Legacy:
                         if (m_controller.SendCommand(DeviceCommand.SetName, null) == ChannelGroup.Failed) {
@@ -2440,7 +2440,7 @@ public sealed partial class MainForm2 : Form
                         }
                         break;
                     case DeviceKind.Standard:
-                        if (m_controller.SendCommand(DeviceCommand.SetNameStandard, m_controller.Version) == ChannelGroup.Failed) {
+                        if (m_controller.SendCommand(DeviceCommand.SetNameStandard, m_controller.DeviceName) == ChannelGroup.Failed) {
                             MessageBox.Show(StringTable.wp(-23629685));
                             SetStatus(StringTable.wp(-23629685));
                             m_state = 4;
@@ -2479,8 +2479,8 @@ public sealed partial class MainForm2 : Form
                 m_selectionForm.Icon = Icon;
                 // The picker lists only loaded channels; empty ones get a null label.
                 for (int i = 0; i < 15; i++) {
-                    if (m_controller.Channels[i].IsLoaded) {
-                        m_selectionForm.itemLabels[i] = m_controller.Channels[i].Name;
+                    if (m_controller.Slots[i].IsLoaded) {
+                        m_selectionForm.itemLabels[i] = m_controller.Slots[i].Name;
                     } else {
                         m_selectionForm.itemLabels[i] = null;
                     }
@@ -2499,9 +2499,9 @@ public sealed partial class MainForm2 : Form
                         // Flags are rebuilt so that the Legacy command, and states 82 and 83 for
                         // Standard, see exactly this selection. Standard deletes slot by slot,
                         // starting from 0.
-                        m_controller.ChannelFlags = new bool[15];
+                        m_controller.SelectedSlots = new bool[15];
                         for (int i = 0; i < 15; i++) {
-                            m_controller.ChannelFlags[i] = m_selectionForm.Selections[i];
+                            m_controller.SelectedSlots[i] = m_selectionForm.Selections[i];
                         }
                         switch (m_controller.Mode) {
                         case DeviceKind.Legacy:
@@ -2622,8 +2622,8 @@ public sealed partial class MainForm2 : Form
                 m_state = 0;
                 break;
             case 1:
-                // IsValid chooses the extended sample read over the plain one.
-                if (m_controller.IsValid) {
+                // UsesExtendedRead chooses the extended sample read over the plain one.
+                if (m_controller.UsesExtendedRead) {
                     if (m_controller.SendCommand(DeviceCommand.ReadRecordExtended, m_recordIndex) == ChannelGroup.Accepted) {
                         m_state = 6;
                         break;
@@ -2644,9 +2644,9 @@ public sealed partial class MainForm2 : Form
                 m_state = 0;
                 break;
             case 4:
-                // forceHeader is passed through IsLoaded before a Standard read. The whole record
+                // forceHeader is passed through WithHeader before a Standard read. The whole record
                 // comes back in one buffer, handled in state 600.
-                m_controller.IsLoaded = forceHeader;
+                m_controller.WithHeader = forceHeader;
                 if (m_controller.SendCommand(DeviceCommand.ReadRecordStandard, m_recordIndex) == ChannelGroup.Accepted) {
                     m_state = 600;
                     break;
@@ -2659,9 +2659,9 @@ public sealed partial class MainForm2 : Form
             break;
 
         case 6: {
-            // The +1 keeps an empty record from dividing by zero. Offset 2000 of Size 3999 shows
+            // The +1 keeps an empty record from dividing by zero. ReadLength 2000 of Size 3999 shows
             // 2000 * 100 / 4000 = 50.
-            int percent = m_controller.Offset * 100 / (m_controller.Samples[m_recordIndex].Size + 1);
+            int percent = m_controller.ReadLength * 100 / (m_controller.Records[m_recordIndex].Size + 1);
             string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.wp(-23629164));
             switch (m_controller.GetStatus()) {
             case ChannelGroup.Failed:
@@ -2704,11 +2704,11 @@ public sealed partial class MainForm2 : Form
                         if (m_outputDirectory != null) {
                             dumpDirectory = m_outputDirectory;
                         }
-                        WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.wp(-23629115), m_recordIndex + 1)), m_controller.ReadBuffer, m_controller.Offset);
+                        WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.wp(-23629115), m_recordIndex + 1)), m_controller.ReadBuffer, m_controller.ReadLength);
                     }
                     LogBytes(m_controller.ReadBuffer);
-                    // Sample data is only the first m_controller.Offset bytes of the read buffer.
-                    parsed = m_recorder.ParseSamples(m_controller.ReadBuffer, m_controller.Offset);
+                    // Sample data is only the first m_controller.ReadLength bytes of the read buffer.
+                    parsed = m_recorder.ParseSamples(m_controller.ReadBuffer, m_controller.ReadLength);
                     if (!parsed) {
                         LogText(StringTable.wp(-23629020));
                     } else {
@@ -2720,7 +2720,7 @@ public sealed partial class MainForm2 : Form
                             m_recorder.CorrectOffsets();
                         }
                         m_recorder.ComputeSmoothedOffsets(true);
-                        m_recorder.UsesMiles = m_controller.Samples[m_recordIndex].UsesMiles;
+                        m_recorder.UsesMiles = m_controller.Records[m_recordIndex].UsesMiles;
                         if (m_headerParsed) {
                             parsed = m_recorder.ApplyLapStatistics();
                         }
@@ -2733,23 +2733,23 @@ public sealed partial class MainForm2 : Form
                             m_smoother.InterpolateGaps(ref m_recorder);
                             m_recorder.ComputeSmoothedOffsets(true);
                         }
-                        m_recorder.Title = m_controller.Version;
+                        m_recorder.Title = m_controller.DeviceName;
                         m_recorder.Event = m_controller.Label;
                         m_recorder.Location = m_controller.Description;
                         m_recorder.Athlete = m_controller.Address;
-                        m_recorder.Second = m_controller.Samples[m_recordIndex].Second;
-                        m_recorder.Minute = m_controller.Samples[m_recordIndex].Minute;
-                        m_recorder.Hour = m_controller.Samples[m_recordIndex].Hour;
-                        m_recorder.Month = m_controller.Samples[m_recordIndex].Day;
-                        m_recorder.Day = m_controller.Samples[m_recordIndex].Month;
-                        m_recorder.Year = m_controller.Samples[m_recordIndex].Year;
+                        m_recorder.Second = m_controller.Records[m_recordIndex].Second;
+                        m_recorder.Minute = m_controller.Records[m_recordIndex].Minute;
+                        m_recorder.Hour = m_controller.Records[m_recordIndex].Hour;
+                        m_recorder.Month = m_controller.Records[m_recordIndex].Day;
+                        m_recorder.Day = m_controller.Records[m_recordIndex].Month;
+                        m_recorder.Year = m_controller.Records[m_recordIndex].Year;
                         m_recorder.HasLapData = m_headerParsed;
                         if (session.Settings.Download.Smoothing) {
                             m_recorder.SmoothSeries(5);
                         }
                         m_recorder.IsManual = true;
                         string fileName = BuildFileName(m_recordIndex);
-                        m_recorder.WriteTextFileSafe(m_controller.Offset, fileName);
+                        m_recorder.WriteTextFileSafe(m_controller.ReadLength, fileName);
                         m_recorder.Label = string.Empty;
                     }
                 }
@@ -2779,7 +2779,7 @@ public sealed partial class MainForm2 : Form
         case 20: {
             if (m_controller.GetStatus() == ChannelGroup.Done) {
                 for (int i = 0; i < 15; i++) {
-                    m_slots[i] = m_controller.Channels[i];
+                    m_slots[i] = m_controller.Slots[i];
                     UpdateSlotRow(i);
                 }
                 SetStatus(StringTable.wp(-23628968));
@@ -2790,9 +2790,9 @@ public sealed partial class MainForm2 : Form
                 }
                 m_state = 4;
             }
-            // Legacy read progress is Limit out of 16; for example, Limit 8 shows 50.
-            int progress = m_controller.Limit * 100 / 16;
-            if (m_controller.Limit < 16) {
+            // Legacy read progress is SlotsRead out of 16; for example, SlotsRead 8 shows 50.
+            int progress = m_controller.SlotsRead * 100 / 16;
+            if (m_controller.SlotsRead < 16) {
                 SetStatus(string.Format(StringTable.wp(-23628879), progress));
                 break;
             }
@@ -2805,7 +2805,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             for (int i = 0; i < 15; i++) {
-                m_slots[i] = m_controller.Channels[i];
+                m_slots[i] = m_controller.Slots[i];
                 UpdateSlotRow(i);
             }
             SetStatus(StringTable.wp(-23628968));
@@ -2828,10 +2828,10 @@ public sealed partial class MainForm2 : Form
                     m_slotCursor++;
                 } else {
                     SetStatus(string.Concat(StringTable.wp(-23628881), (m_slotCursor + 1).ToString()));
-                    m_controller.Anchor = m_slotCursor;
-                    // Channels must hold the slot before the command is sent. The Legacy command
+                    m_controller.SlotIndex = m_slotCursor;
+                    // Slots must hold the slot before the command is sent. The Legacy command
                     // also gets the slot as its argument.
-                    m_controller.Channels[m_slotCursor] = m_slots[m_slotCursor];
+                    m_controller.Slots[m_slotCursor] = m_slots[m_slotCursor];
                     if (m_controller.SendCommand(DeviceCommand.WriteSlot, m_slots[m_slotCursor]) != ChannelGroup.Accepted) {
                         SetStatus(string.Concat(StringTable.wp(-23628922), (m_slotCursor + 1).ToString(), StringTable.wp(-23628806)));
                         m_slotCursor++;
@@ -2869,10 +2869,10 @@ public sealed partial class MainForm2 : Form
                     m_slotCursor++;
                 } else {
                     SetStatus(string.Concat(StringTable.wp(-23628881), (m_slotCursor + 1).ToString()));
-                    m_controller.Anchor = m_slotCursor;
+                    m_controller.SlotIndex = m_slotCursor;
                     // The Standard command carries only the index, so the controller takes the
-                    // slot from the Channels entry set just above.
-                    m_controller.Channels[m_slotCursor] = m_slots[m_slotCursor];
+                    // slot from the Slots entry set just above.
+                    m_controller.Slots[m_slotCursor] = m_slots[m_slotCursor];
                     if (m_controller.SendCommand(DeviceCommand.WriteSlotStandard, m_slotCursor) != ChannelGroup.Accepted) {
                         SetStatus(string.Concat(StringTable.wp(-23628922), (m_slotCursor + 1).ToString(), StringTable.wp(-23628806)));
                         m_slotCursor++;
@@ -2955,7 +2955,7 @@ public sealed partial class MainForm2 : Form
             m_state = 4;
             SetStatus(StringTable.wp(-23628798));
             try {
-                list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.Version, m_controller.Address, m_controller.Count);
+                list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.DeviceName, m_controller.Address, m_controller.Count);
             } catch {
             }
             SetControlsEnabled(true);
@@ -2973,7 +2973,7 @@ public sealed partial class MainForm2 : Form
             }
             m_controller.Count = 100;
             try {
-                list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.Version, m_controller.Address, m_controller.Count);
+                list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.DeviceName, m_controller.Address, m_controller.Count);
             } catch {
             }
             m_state = 4;
@@ -2989,7 +2989,7 @@ public sealed partial class MainForm2 : Form
                 SetStatus(StringTable.wp(-23628732));
             } else {
                 SetStatus(StringTable.wp(-23628638));
-                m_slots[m_readSlotIndex] = m_controller.Channels[m_readSlotIndex];
+                m_slots[m_readSlotIndex] = m_controller.Slots[m_readSlotIndex];
                 UpdateSlotRow(m_readSlotIndex);
             }
             SetControlsEnabled(true);
@@ -3014,7 +3014,7 @@ public sealed partial class MainForm2 : Form
         case 82:
             // One slot per tick. Unselected slots and refused deletes just advance the cursor, and
             // an accepted delete waits in state 83.
-            if (m_controller.ChannelFlags[m_slotCursor] && m_controller.SendCommand(DeviceCommand.DeleteSlotStandard, m_slotCursor) == ChannelGroup.Accepted) {
+            if (m_controller.SelectedSlots[m_slotCursor] && m_controller.SendCommand(DeviceCommand.DeleteSlotStandard, m_slotCursor) == ChannelGroup.Accepted) {
                 m_state = 83;
                 break;
             }
@@ -3092,7 +3092,7 @@ public sealed partial class MainForm2 : Form
         case 96:
             switch (m_controller.GetStatus()) {
             case ChannelGroup.Busy:
-                SetStatus(string.Concat(StringTable.wp(-23628377), m_controller.Level.ToString(), StringTable.wp(-23629164)));
+                SetStatus(string.Concat(StringTable.wp(-23628377), m_controller.Progress.ToString(), StringTable.wp(-23629164)));
                 break;
             case ChannelGroup.Failed:
                 MessageBox.Show(StringTable.wp(-23628393));
@@ -3159,7 +3159,7 @@ public sealed partial class MainForm2 : Form
 
         case 122:
             if (m_controller.GetStatus() == ChannelGroup.Busy) {
-                SetStatus(string.Concat(StringTable.wp(-23628377), m_controller.Level.ToString(), StringTable.wp(-23629164)));
+                SetStatus(string.Concat(StringTable.wp(-23628377), m_controller.Progress.ToString(), StringTable.wp(-23629164)));
                 break;
             }
             if (m_controller.GetStatus() != ChannelGroup.Done) {
@@ -3214,7 +3214,7 @@ public sealed partial class MainForm2 : Form
 
         case 152:
             if (m_controller.GetStatus() == ChannelGroup.Busy) {
-                SetStatus(string.Concat(StringTable.wp(-23627991), m_controller.Level.ToString(), StringTable.wp(-23629164)));
+                SetStatus(string.Concat(StringTable.wp(-23627991), m_controller.Progress.ToString(), StringTable.wp(-23629164)));
             } else if (m_controller.GetStatus() == ChannelGroup.Failed) {
                 SetStatus(StringTable.wp(-23628030));
                 m_state = 4;
@@ -3224,8 +3224,8 @@ public sealed partial class MainForm2 : Form
                 // are both named from this range.
                 string range = string.Format(StringTable.wp(-23627921), m_tallyState.FirstCount * 4096, m_tallyState.SecondCount * 4096 + 4095);
                 SetStatus(string.Concat(StringTable.wp(-23627851), range));
-                WriteBinaryFile(range, m_controller.Pending, m_controller.Pending.Count);
-                WriteHexDump(string.Format(StringTable.wp(-23627864), m_tallyState.FirstCount * 4096, m_tallyState.SecondCount * 4096 + 4095), m_controller.Pending);
+                WriteBinaryFile(range, m_controller.DumpBytes, m_controller.DumpBytes.Count);
+                WriteHexDump(string.Format(StringTable.wp(-23627864), m_tallyState.FirstCount * 4096, m_tallyState.SecondCount * 4096 + 4095), m_controller.DumpBytes);
                 m_state = 4;
             }
             break;
@@ -3290,7 +3290,7 @@ public sealed partial class MainForm2 : Form
             break;
 
         case 600: {
-            int percent = m_controller.Offset * 100 / (m_controller.Samples[m_recordIndex].Size + 1);
+            int percent = m_controller.ReadLength * 100 / (m_controller.Records[m_recordIndex].Size + 1);
             string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.wp(-23629164));
             switch (m_controller.GetStatus()) {
             case ChannelGroup.Failed:
@@ -3331,7 +3331,7 @@ public sealed partial class MainForm2 : Form
                         m_recorder.CorrectOffsets();
                     }
                     m_recorder.ComputeSmoothedOffsets(true);
-                    m_recorder.UsesMiles = m_controller.Samples[m_recordIndex].UsesMiles;
+                    m_recorder.UsesMiles = m_controller.Records[m_recordIndex].UsesMiles;
                     if (m_headerParsed) {
                         bool lapsApplied = m_recorder.ApplyLapStatistics();
                         if (!lapsApplied) {
@@ -3344,16 +3344,16 @@ public sealed partial class MainForm2 : Form
                         m_smoother.InterpolateGaps(ref m_recorder);
                         m_recorder.ComputeSmoothedOffsets(true);
                     }
-                    m_recorder.Title = m_controller.Version;
+                    m_recorder.Title = m_controller.DeviceName;
                     m_recorder.Event = m_controller.Label;
                     m_recorder.Location = m_controller.Description;
                     m_recorder.Athlete = m_controller.Address;
-                    m_recorder.Second = m_controller.Samples[m_recordIndex].Second;
-                    m_recorder.Minute = m_controller.Samples[m_recordIndex].Minute;
-                    m_recorder.Hour = m_controller.Samples[m_recordIndex].Hour;
-                    m_recorder.Month = m_controller.Samples[m_recordIndex].Day;
-                    m_recorder.Day = m_controller.Samples[m_recordIndex].Month;
-                    m_recorder.Year = m_controller.Samples[m_recordIndex].Year;
+                    m_recorder.Second = m_controller.Records[m_recordIndex].Second;
+                    m_recorder.Minute = m_controller.Records[m_recordIndex].Minute;
+                    m_recorder.Hour = m_controller.Records[m_recordIndex].Hour;
+                    m_recorder.Month = m_controller.Records[m_recordIndex].Day;
+                    m_recorder.Day = m_controller.Records[m_recordIndex].Month;
+                    m_recorder.Year = m_controller.Records[m_recordIndex].Year;
                     m_recorder.HasLapData = m_headerParsed;
                     if (session.Settings.Download.Smoothing) {
                         m_recorder.SmoothSeries(5);

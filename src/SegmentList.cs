@@ -42,14 +42,14 @@ internal sealed class SegmentList
                     if (reader.ReadByte() != startMarker)
                         return false;
                     Frame frame = new Frame();
-                    frame.us = reader.ReadByte();
+                    frame.Id = reader.ReadByte();
                     length = reader.ReadUInt16();
-                    frame.ut.AddRange(reader.ReadBytes(length));
-                    ushort sum = (ushort)(frame.us + (length & 0xFF) + (length >> 8));
-                    foreach (byte value in frame.ut)
+                    frame.Payload.AddRange(reader.ReadBytes(length));
+                    ushort sum = (ushort)(frame.Id + (length & 0xFF) + (length >> 8));
+                    foreach (byte value in frame.Payload)
                         sum += value;
                     checksum = reader.ReadUInt16();
-                    if (frame.ut.Count != length || checksum != sum || reader.ReadByte() != endMarker)
+                    if (frame.Payload.Count != length || checksum != sum || reader.ReadByte() != endMarker)
                         return false;
                     segments.Add(frame);
                 }

@@ -44,8 +44,8 @@ internal sealed partial class SerialController : ControllerBase
     /// </summary>
     public SerialController()
     {
-        Config = new EventDispatcher();
-        Config.StatusEnabled = true;
+        Dispatcher = new EventDispatcher();
+        Dispatcher.StatusEnabled = true;
         Port = new SerialPort(StringTable.Get(-23640012), 500000, Parity.None, 8, StopBits.One);
         // 4 MiB receive buffer. At 500000 baud (about 50,000 bytes/s with start and stop bits) it
         // holds roughly 84 s of unread data. SerialPort accepts this only before the port is
@@ -64,10 +64,10 @@ internal sealed partial class SerialController : ControllerBase
         }
         Tags2 = new List<string>();
         // Fifteen slots, matching Selected; each slot gets its own SlotTable and is never null.
-        Channels = new SlotTable[15];
-        for (int slot = 0; slot < Channels.Length; slot++)
+        Slots = new SlotTable[15];
+        for (int slot = 0; slot < Slots.Length; slot++)
         {
-            Channels[slot] = new SlotTable();
+            Slots[slot] = new SlotTable();
         }
     }
 
@@ -76,7 +76,7 @@ internal sealed partial class SerialController : ControllerBase
     // ids below. The logger answers with a frame of the same id whose first data byte is 0 when
     // the command is done (anything else refuses it), followed by the answer's data. Bulk data
     // comes first as 0x10 blocks of 1024 bytes, numbered from 0, the last one flagged.
-    //   0x20 identity: answers Version, Address, Label, Description (each ASCII ending in 0),
+    //   0x20 identity: answers DeviceName, Address, Label, Description (each ASCII ending in 0),
     //        Count and 1 for a logger in its bootloader, else 0
     //   0x21 record list: answers a LE16 count, then each record: LE16 year, month, day, hour,
     //        minute, second, kind (2 = with its 4096-byte header), flags (bit 0 selectable, bit 1
@@ -138,13 +138,13 @@ internal sealed partial class SerialController : ControllerBase
                 return Exchange(ModeId, new List<byte> { 2 }, 1000) != null;
             case DeviceCommand.ReadRecordStandard:
                 int record = (int)argument;
-                List<byte> recordBytes = ReadBlocks(RecordId, frameCodec.Encode(RecordId, new List<byte> { (byte)record, (byte)(record >> 8), (byte)(IsLoaded ? 1 : 0) }), Samples[record].Size);
+                List<byte> recordBytes = ReadBlocks(RecordId, frameCodec.Encode(RecordId, new List<byte> { (byte)record, (byte)(record >> 8), (byte)(WithHeader ? 1 : 0) }), Records[record].Size);
                 if (recordBytes == null)
                     return false;
-                ReadBuffer = recordBytes.GetRange(0, Samples[record].Size).ToArray();
+                ReadBuffer = recordBytes.GetRange(0, Records[record].Size).ToArray();
                 return true;
             case DeviceCommand.ReadAllSlotsStandard:
-                for (int slot = 0; slot < Channels.Length; slot++)
+                for (int slot = 0; slot < Slots.Length; slot++)
                 {
                     if (!ReadSlotRecord(slot))
                         return false;
@@ -170,9 +170,9 @@ internal sealed partial class SerialController : ControllerBase
                 List<Frame> segments = ((SegmentList)argument).Segments;
                 for (int segment = 0; segment < segments.Count && IsRunning; segment++)
                 {
-                    if (Exchange(segments[segment].us, segments[segment].ut, 5000) == null)
+                    if (Exchange(segments[segment].Id, segments[segment].Payload, 5000) == null)
                         return false;
-                    Level = (segment + 1) * 100 / segments.Count;
+                    Progress = (segment + 1) * 100 / segments.Count;
                 }
                 return IsRunning;
             case DeviceCommand.DumpMemory:
@@ -199,15 +199,15 @@ internal sealed partial class SerialController : ControllerBase
     /// </summary>
     private bool Dump(TallyState range)
     {
-        Pending.Clear();
+        DumpBytes.Clear();
         for (int first = range.FirstCount; first <= range.SecondCount && IsRunning; first += 1023)
         {
             int last = Math.Min(first + 1022, range.SecondCount);
             List<byte> units = ReadBlocks(DumpId, frameCodec.Encode(DumpId, new List<byte> { (byte)first, (byte)(first >> 8), (byte)last, (byte)(last >> 8) }), (last - first + 1) * 4096);
             if (units == null)
                 return false;
-            Pending.AddRange(units.GetRange(0, (last - first + 1) * 4096));
-            Level = (last - range.FirstCount + 1) * 100 / (range.SecondCount - range.FirstCount + 1);
+            DumpBytes.AddRange(units.GetRange(0, (last - first + 1) * 4096));
+            Progress = (last - range.FirstCount + 1) * 100 / (range.SecondCount - range.FirstCount + 1);
         }
         return IsRunning;
     }

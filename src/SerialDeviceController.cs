@@ -8,20 +8,20 @@ internal sealed class SerialDeviceController : ControllerBase
 {
     public SerialDeviceController()
     {
-        Config = new EventDispatcher();
-        Config.StatusEnabled = true;
+        Dispatcher = new EventDispatcher();
+        Dispatcher.StatusEnabled = true;
         Port = new SerialPort();
         Port.BaudRate = 500000;
         Mode = DeviceKind.Serial;
-        Version = string.Empty;
+        DeviceName = string.Empty;
         Address = string.Empty;
         Label = string.Empty;
         Description = string.Empty;
         InitializeState();
-        Channels = new SlotTable[15];
-        for (int slot = 0; slot < Channels.Length; slot++)
+        Slots = new SlotTable[15];
+        for (int slot = 0; slot < Slots.Length; slot++)
         {
-            Channels[slot] = new SlotTable();
+            Slots[slot] = new SlotTable();
         }
     }
 
@@ -35,9 +35,9 @@ internal sealed class SerialDeviceController : ControllerBase
     //   0x30 record (1 byte, PacketBuilder.BuildFrameBytes): the record's samples as blocks
     //   0x31 header (LE16 record): the record's 4096-byte header as blocks
     //   0x32 record (LE16, PacketBuilder.BuildPacket): as 0x30, for loggers whose info says so
-    //   0x33 probe: answers kind (1 Legacy, 2 Simple), Version and Address (ASCII ending in 0)
+    //   0x33 probe: answers kind (1 Legacy, 2 Simple), DeviceName and Address (ASCII ending in 0)
     //   0x34 connect
-    //   0x35 info: answers Version, Address, Label, Description (ASCII ending in 0), Count and
+    //   0x35 info: answers DeviceName, Address, Label, Description (ASCII ending in 0), Count and
     //        flags (bit 0 the 0x32 read, bit 1 data held)
     //   0x36 debug info, 0x37 reset the debug counters
     //   0x38 record list: answered as the Standard logger's 0x21; Size holds the samples alone
@@ -102,15 +102,15 @@ internal sealed class SerialDeviceController : ControllerBase
                     return false;
                 Mode = probe[0] == 2 ? DeviceKind.Simple : DeviceKind.Legacy;
                 int position = 1;
-                Version = ReadText(probe, ref position);
+                DeviceName = ReadText(probe, ref position);
                 Address = ReadText(probe, ref position);
-                IsEnabled = true;
+                IsPresent = true;
                 return true;
             case DeviceCommand.Connect:
                 return Exchange(ConnectId, Request(ConnectId), 1000) != null;
             case DeviceCommand.ReadInfo:
                 int flags = ReadIdentity(InfoId, Request(InfoId), 1000);
-                IsValid = (flags & 1) != 0;
+                UsesExtendedRead = (flags & 1) != 0;
                 HasData = (flags & 2) != 0;
                 return flags >= 0;
             case DeviceCommand.ReadDebugInfo:
@@ -123,47 +123,47 @@ internal sealed class SerialDeviceController : ControllerBase
                 int record = (int)argument;
                 return Read(HeaderId, Request(HeaderId, (byte)record, (byte)(record >> 8)), 4096);
             case DeviceCommand.ReadRecord:
-                return Read(RecordId, Clock.BuildFrameBytes((int)argument), Samples[(int)argument].Size);
+                return Read(RecordId, RequestBuilder.BuildFrameBytes((int)argument), Records[(int)argument].Size);
             case DeviceCommand.ReadRecordExtended:
-                return Read(ExtendedRecordId, Clock.BuildPacket((int)argument), Samples[(int)argument].Size);
+                return Read(ExtendedRecordId, RequestBuilder.BuildPacket((int)argument), Records[(int)argument].Size);
             case DeviceCommand.ReadAllSlots:
-                for (int slot = 0; slot < Channels.Length; slot++)
+                for (int slot = 0; slot < Slots.Length; slot++)
                 {
-                    if (ChannelFlags[slot] && !ReadSlotRecord(slot, SlotId, Request(SlotId, (byte)slot)))
+                    if (SelectedSlots[slot] && !ReadSlotRecord(slot, SlotId, Request(SlotId, (byte)slot)))
                         return false;
-                    Limit = slot + 1;
+                    SlotsRead = slot + 1;
                 }
-                Limit = 16;
+                SlotsRead = 16;
                 return true;
             case DeviceCommand.ReadSlot:
                 return ReadSlotRecord((int)argument, SlotId, Request(SlotId, (byte)(int)argument));
             case DeviceCommand.WriteSlot:
-                List<byte> slotRecord = SlotRecord(Anchor);
+                List<byte> slotRecord = SlotRecord(SlotIndex);
                 return slotRecord != null && Exchange(WriteSlotId, Request(WriteSlotId, slotRecord.ToArray()), 2000) != null;
             case DeviceCommand.DeleteSlots:
                 int mask = 0;
-                for (int slot = 0; slot < ChannelFlags.Length; slot++)
+                for (int slot = 0; slot < SelectedSlots.Length; slot++)
                 {
-                    if (ChannelFlags[slot])
+                    if (SelectedSlots[slot])
                         mask |= 1 << slot;
                 }
                 return Exchange(DeleteSlotsId, Request(DeleteSlotsId, (byte)mask, (byte)(mask >> 8)), 2000) != null;
             case DeviceCommand.SetName:
-                string name = Version.PadRight(22).Substring(0, 22);
+                string name = DeviceName.PadRight(22).Substring(0, 22);
                 return Exchange(NameId, Request(NameId, System.Text.Encoding.ASCII.GetBytes(name)), 2000) != null;
             case DeviceCommand.EraseMemory:
                 return Exchange(EraseId, Request(EraseId), 30000) != null;
             case DeviceCommand.EnterBootloader:
                 return Exchange(BootloaderId, Request(BootloaderId), 2000) != null;
             case DeviceCommand.ProgramFirmware:
-                Logger = (RecordFileParser)argument;
-                for (int message = 0; message < Logger.Messages.Count && IsRunning; message++)
+                Firmware = (RecordFileParser)argument;
+                for (int message = 0; message < Firmware.Messages.Count && IsRunning; message++)
                 {
-                    List<byte> data = new List<byte> { (byte)Logger.Messages[message].Count, (byte)(Logger.Messages[message].Count >> 8) };
-                    data.AddRange(Logger.Messages[message]);
+                    List<byte> data = new List<byte> { (byte)Firmware.Messages[message].Count, (byte)(Firmware.Messages[message].Count >> 8) };
+                    data.AddRange(Firmware.Messages[message]);
                     if (Exchange(FirmwareId, Request(FirmwareId, data.ToArray()), 5000) == null)
                         return false;
-                    Level = (message + 1) * 100 / Logger.Messages.Count;
+                    Progress = (message + 1) * 100 / Firmware.Messages.Count;
                 }
                 return IsRunning;
         }
@@ -171,7 +171,7 @@ internal sealed class SerialDeviceController : ControllerBase
     }
 
     /// <summary>
-    /// ReadBuffer gets the blocks joined, and Offset the number of bytes that count.
+    /// ReadBuffer gets the blocks joined, and ReadLength the number of bytes that count.
     /// </summary>
     private bool Read(byte id, byte[] request, int size)
     {

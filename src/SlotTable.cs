@@ -501,7 +501,7 @@ internal sealed class SlotTable
                                 if (text5 == StringTable.wp(-23634525))
                                 {
                                     // Longitude goes to Y and latitude to X. Commas become dots
-                                    // and parsing uses en-us, so "12,5" reads as 12.5.
+                                    // and parsing uses en-Id, so "12,5" reads as 12.5.
                                     Slots[num].Position.Y = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     array[0] = true;
                                 }

@@ -70,12 +70,12 @@ public class DeviceWindowTests
             logger.Start();
             MainForm2 window = Open();
             ControllerBase controller = Connect(window);
-            Assert.Equal("LOGGER-A", controller.Version);
+            Assert.Equal("LOGGER-A", controller.DeviceName);
             Assert.Equal("2.1", controller.Description);
             DataGridView records = TrackFiles.Field<DataGridView>(window, "dgv_Records");
             Assert.Equal(2, records.Rows.Count);
             Assert.Equal("RACE", records.Rows[0].Cells[5].Value);
-            Assert.Equal(2026, controller.Samples[0].Year);
+            Assert.Equal(2026, controller.Records[0].Year);
             Assert.Contains("2.1", TrackFiles.Field<ToolStripStatusLabel>(window, "lbl_Device").Text);
             window.Close();
         }
@@ -148,8 +148,8 @@ public class DeviceWindowTests
             Idle(window);
             // A rescan shows what the logger kept.
             ControllerBase controller = Connect(window);
-            Assert.Equal("RENAMED", controller.Version);
-            Assert.Empty(controller.Samples);
+            Assert.Equal("RENAMED", controller.DeviceName);
+            Assert.Empty(controller.Records);
             Assert.Equal(0, TrackFiles.Field<DataGridView>(window, "dgv_Records").Rows.Count);
             window.Close();
         }
@@ -262,7 +262,7 @@ public class DeviceWindowTests
             string firmware = Firmware(5);
             TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Firmware"), dialog => Press(dialog, "OK"), window);
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
-            Assert.Equal(100, controller.Level);
+            Assert.Equal(100, controller.Progress);
             Assert.Equal(ChannelGroup.Done, controller.GetStatus());
             Assert.True(TrackFiles.Field<Button>(window, "btn_Erase").Enabled && TrackFiles.Field<DataGridView>(window, "dgv_Slots").Enabled);
             // Programmed, the logger answers as a Standard one again.
@@ -298,7 +298,7 @@ public class DeviceWindowTests
         for (int block = 0; block < 4096; block++)
             parser.RawBytes.AddRange(first.Encode(0x10, new byte[] { 0, (byte)block, (byte)(block >> 8), 7, (byte)(block == 4095 ? 1 : 0) }));
         Assert.Equal(4096, parser.ParseRecords());
-        Assert.Equal(4096, parser.NextChannel);
+        Assert.Equal(4096, parser.ContiguousBlocks);
     }
 
     [Fact]
@@ -329,10 +329,10 @@ public class DeviceWindowTests
             Assert.Equal(ChannelGroup.Busy, controller.GetStatus());
             Until(() => controller.GetStatus() != ChannelGroup.Busy);
             Assert.Equal(ChannelGroup.Done, controller.GetStatus());
-            Assert.Equal(1, controller.Timeout);
+            Assert.Equal(1, controller.RecordCount);
             // A record the logger does not hold is refused; a command without an exchange is
             // refused at once.
-            controller.Samples.Add(controller.Samples[0]);
+            controller.Records.Add(controller.Records[0]);
             controller.SendCommand(DeviceCommand.ReadRecordStandard, 1);
             Until(() => controller.GetStatus() != ChannelGroup.Busy);
             Assert.Equal(ChannelGroup.Failed, controller.GetStatus());
@@ -340,7 +340,7 @@ public class DeviceWindowTests
             Assert.Equal(ChannelGroup.Failed, controller.GetStatus());
             controller.SendCommand(DeviceCommand.ReadRecordStandard, 0);
             Until(() => controller.GetStatus() != ChannelGroup.Busy);
-            Assert.Equal(controller.Samples[0].Size, controller.ReadBuffer.Length);
+            Assert.Equal(controller.Records[0].Size, controller.ReadBuffer.Length);
             controller.Disconnect();
             controller.Disconnect();
             logger.Dispose();
@@ -372,7 +372,7 @@ public class DeviceWindowTests
             TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Firmware"), dialog => Press(dialog, "OK"), window);
             TrackFiles.WithDialogs(() => { Thread.Sleep(200); Until(() => State(window) == 122); Until(() => State(window) == 4); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
             Assert.Equal(DeviceKind.Bootloader, controller.Mode);
-            Assert.Equal(100, controller.Level);
+            Assert.Equal(100, controller.Progress);
             Assert.Equal(ChannelGroup.Done, controller.GetStatus());
             window.Close();
         }
@@ -404,7 +404,7 @@ public class DeviceWindowTests
                 Thread.Sleep(200);
                 Idle(window);
                 byte[] record = File.ReadAllBytes(Directory.GetFiles(Path.Combine(logger.Folder, "records")).Single());
-                Assert.Equal(record.Take(3 * 4096), controller.Pending);
+                Assert.Equal(record.Take(3 * 4096), controller.DumpBytes);
                 // The range names the dump's binary file, which lands in the working folder.
                 Assert.Equal(3 * 4096, new FileInfo(Path.Combine(logger.Folder, "s-23627921")).Length);
                 // A second press of the download button while a record streams cancels it: the

@@ -25,7 +25,7 @@ public class LegacyLoggerTests
             Assert.Equal("s-23627201", TrackFiles.Field<ComboBox>(window, "list_portList").Items.Cast<string>().Single());
             ControllerBase legacy = TrackFiles.Field<ControllerBase[]>(window, "m_controllers")[TrackFiles.Field<List<int>>(window, "m_portIndexes")[0]];
             Assert.Equal(DeviceKind.Legacy, legacy.Mode);
-            Assert.Equal("LOGGER-A", legacy.Version);
+            Assert.Equal("LOGGER-A", legacy.DeviceName);
             Assert.Equal("0001", legacy.Address);
             window.Close();
         }
@@ -48,7 +48,7 @@ public class LegacyLoggerTests
             probe.SendCommand(DeviceCommand.Reset, null);
             DeviceWindowTests.Until(() => probe.GetStatus() != ChannelGroup.Busy);
             Assert.True(watch.ElapsedMilliseconds < 500);
-            Assert.False(probe.IsEnabled);
+            Assert.False(probe.IsPresent);
             probe.Disconnect();
         }
     }
@@ -63,8 +63,8 @@ public class LegacyLoggerTests
             MainForm2 window = DeviceWindowTests.Open();
             ControllerBase controller = DeviceWindowTests.Connect(window);
             // Firmware 2.1 says the logger takes the extended read.
-            Assert.True(controller.IsValid);
-            Assert.Equal(2 * 940 + 20, controller.Samples[0].Size / 16);
+            Assert.True(controller.UsesExtendedRead);
+            Assert.Equal(2 * 940 + 20, controller.Records[0].Size / 16);
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
             DeviceWindowTests.Download(window, folder);
@@ -86,7 +86,7 @@ public class LegacyLoggerTests
             logger.Start("--legacy");
             MainForm2 window = DeviceWindowTests.Open();
             ControllerBase controller = DeviceWindowTests.Connect(window);
-            Assert.False(controller.IsValid);
+            Assert.False(controller.UsesExtendedRead);
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
             DeviceWindowTests.Download(window, folder);
@@ -97,7 +97,7 @@ public class LegacyLoggerTests
             // controller stops reading at once and keeps only the record's header.
             TrackFiles.Field<DataGridView>(window, "dgv_Records").Rows[0].Cells[1].Value = true;
             TrackFiles.Click(window, "btn_Download");
-            TrackFiles.WithDialogs(() => DeviceWindowTests.Until(() => TrackFiles.Field<DeviceCommand>(controller, "Protocol") == DeviceCommand.ReadRecord), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
+            TrackFiles.WithDialogs(() => DeviceWindowTests.Until(() => TrackFiles.Field<DeviceCommand>(controller, "CurrentCommand") == DeviceCommand.ReadRecord), dialog => TrackFiles.AnswerFile(dialog, Path.Combine(folder, "pick")), window);
             TrackFiles.Click(window, "btn_Download");
             DeviceWindowTests.Until(() => controller.GetStatus() != ChannelGroup.Busy, 2);
             Assert.Equal(4096, controller.ReadBuffer.Length);
@@ -125,13 +125,13 @@ public class LegacyLoggerTests
             Thread.Sleep(200);
             DeviceWindowTests.Idle(window);
             controller = DeviceWindowTests.Connect(window);
-            Assert.Equal("RENAMED", controller.Version);
-            Assert.Empty(controller.Samples);
+            Assert.Equal("RENAMED", controller.DeviceName);
+            Assert.Empty(controller.Records);
             // All slots are read with their progress; the first is copied to the second, both
             // are written, and the first is deleted.
             TrackFiles.Field<TabControl>(window, "tabControl").SelectedIndex = 1;
             DeviceWindowTests.ReadSlots(window);
-            Assert.Equal(16, controller.Limit);
+            Assert.Equal(16, controller.SlotsRead);
             SlotTable[] slots = TrackFiles.Field<SlotTable[]>(window, "m_slots");
             Assert.Equal("SLOT ONE", slots[0].Name.Trim());
             slots[1] = slots[0].DeepCopy();
@@ -185,7 +185,7 @@ public class LegacyLoggerTests
                 TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Firmware"), dialog => DeviceWindowTests.Press(dialog, "OK"), window);
                 TrackFiles.WithDialogs(() => { Thread.Sleep(200); DeviceWindowTests.Until(() => DeviceWindowTests.State(window) == 96); DeviceWindowTests.Until(() => DeviceWindowTests.State(window) != 96); }, dialog => TrackFiles.AnswerFile(dialog, firmware), window);
                 Assert.Equal(ChannelGroup.Done, controller.GetStatus());
-                Assert.Equal(100, controller.Level);
+                Assert.Equal(100, controller.Progress);
                 window.Close();
             }
         }

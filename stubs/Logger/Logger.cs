@@ -89,7 +89,7 @@ internal static class Logger
                 }
                 byte id = codec.DecodeByte(buffer[i]);
                 if (id != 0)
-                    Handle(id, new List<byte>(codec.CurrentFrame.ut));
+                    Handle(id, new List<byte>(codec.CurrentFrame.Payload));
             }
         }
     }
