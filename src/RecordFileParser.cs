@@ -27,15 +27,15 @@ using System.Collections.Generic;
     public bool ParseFile(string fileName)
     {
 
-      byte[] BitMapBytes;
+      byte[] fileBytes;
       System.IO.FileStream fs;
       System.IO.BinaryReader br;
       try
       {
         fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
         br = new System.IO.BinaryReader(fs);
-        BitMapBytes = new byte[fs.Length];
-        fs.Read(BitMapBytes, 0, BitMapBytes.Length);
+        fileBytes = new byte[fs.Length];
+        fs.Read(fileBytes, 0, fileBytes.Length);
       }
       catch
       {
@@ -60,37 +60,37 @@ using System.Collections.Generic;
 
       bool metaPattern = false;
 
-      for (int i = 0; i < BitMapBytes.Length; i++)
+      for (int i = 0; i < fileBytes.Length; i++)
       {
         newState = ParseState.Data;
         if (checkSumEnabled)
-          checkSum += BitMapBytes[i];
+          checkSum += fileBytes[i];
         // The byte after 0x3C picks the state. 0x3C 0x3C passes one literal 0x3C as data, and an
         // unknown pair is dropped.
         if (metaPattern)
         {
-          switch (BitMapBytes[i])
+          switch (fileBytes[i])
           {
-            case (byte)0x3C:
+            case 0x3C:
               newState = ParseState.Data;
               break;
-            case (byte)0x11:
+            case 0x11:
               newState = ParseState.End;
               break;
-            case (byte)0x10:
+            case 0x10:
               newState = ParseState.Message;
               break;
-            case (byte)0x12:
+            case 0x12:
               newState = ParseState.Marker;
               break;
-            case (byte)0x13:
+            case 0x13:
               newState = ParseState.Label;
               break;
-            case (byte)0x14:
+            case 0x14:
               newState = ParseState.Checksum;
               checkSumEnabled = false;
               break;
-            case (byte)0x15:
+            case 0x15:
               newState = ParseState.Skip;
               break;
             default:
@@ -99,7 +99,7 @@ using System.Collections.Generic;
           }
           metaPattern = false;
         }
-        else if (BitMapBytes[i] == 0x3C)
+        else if (fileBytes[i] == 0x3C)
         {
           metaPattern = true;
           newState = ParseState.None;
@@ -126,7 +126,7 @@ using System.Collections.Generic;
               switch (newState)
               {
                 case ParseState.Data:
-                  byteGroup.Add(BitMapBytes[i]);
+                  byteGroup.Add(fileBytes[i]);
                   break;
                 case ParseState.End:
                   state = ParseState.None;
@@ -140,7 +140,7 @@ using System.Collections.Generic;
               switch (newState)
               {
                 case ParseState.Data:
-                  byteGroup.Add(BitMapBytes[i]);
+                  byteGroup.Add(fileBytes[i]);
                   break;
                 case ParseState.End:
                   // A fresh list is started so the stored message is not appended to later.
@@ -154,7 +154,7 @@ using System.Collections.Generic;
               switch (newState)
               {
                 case ParseState.Data:
-                  byteGroup.Add(BitMapBytes[i]);
+                  byteGroup.Add(fileBytes[i]);
                   break;
                 case ParseState.End:
                 case ParseState.Marker:
@@ -162,10 +162,10 @@ using System.Collections.Generic;
                   // Little-endian: bytes 0x34 0x12 read as 0x1234.
                   if (byteGroup.Count == 2)
                   {
-                    ushort ControlSum = byteGroup[1];
-                    ControlSum <<= 8;
-                    ControlSum += byteGroup[0];
-                    if (checkSum == ControlSum)
+                    ushort storedSum = byteGroup[1];
+                    storedSum <<= 8;
+                    storedSum += byteGroup[0];
+                    if (checkSum == storedSum)
                       ChecksumValid = true;
                   }
                   break;

@@ -11,10 +11,10 @@ using System.Windows.Forms;
 /// </summary>
 public sealed class TrackRecorder
 {
-    public double LeftEdge;
-    public double TopEdge;
-    public double RightEdge;
-    public double BottomEdge;
+    public double LastLatitude;
+    public double LastLongitude;
+    public double LastNorthOffset;
+    public double LastEastOffset;
     public List<double> Xs;
     public List<double> Ys;
     public List<int> PrimaryOffsets;
@@ -229,10 +229,10 @@ public sealed class TrackRecorder
             double latitude = rawLat / 1000000f;
             double longitude = rawLon / 1000000f;
 
-            LeftEdge = latitude;
-            TopEdge = longitude;
-            RightEdge = northDegrees;
-            BottomEdge = eastDegrees;
+            LastLatitude = latitude;
+            LastLongitude = longitude;
+            LastNorthOffset = northDegrees;
+            LastEastOffset = eastDegrees;
 
             // The box spans latitude plus or minus eastDegrees and longitude plus or minus
             // northDegrees. Example: 51.5 and 0.01 give 51.49 to 51.51.
@@ -1222,13 +1222,13 @@ public sealed class TrackRecorder
                             return false;
                         }
 
-                        Snapshot adf = Data.Zones[last];
-                        adf.Rate = lat;
-                        adf.Scale = lon;
+                        Snapshot zone = Data.Zones[last];
+                        zone.Rate = lat;
+                        zone.Scale = lon;
 
                         // Puts the modified copy back at the same index, keeping the zone order.
                         Data.Zones.RemoveAt(last);
-                        Data.Zones.Insert(last, adf);
+                        Data.Zones.Insert(last, zone);
 
                         lat = 0;
                         lon = 0;
@@ -1329,18 +1329,18 @@ public sealed class TrackRecorder
                         // Rate and Scale get raw smoothed values here, without the 1.5 / 80
                         // scaling that AssignLapMinMax uses. Example: cadences 100, 110 and 120
                         // give Kills 110, or 177 with UsesMiles.
-                        Snapshot adf = Data.Zones[last];
-                        adf.Rate = lat;
-                        adf.Scale = lon;
-                        adf.Penalty = low;
-                        adf.Bonus = high;
-                        adf.Misses = (int)(maxSample * maxVar);
+                        Snapshot zone = Data.Zones[last];
+                        zone.Rate = lat;
+                        zone.Scale = lon;
+                        zone.Penalty = low;
+                        zone.Bonus = high;
+                        zone.Misses = (int)(maxSample * maxVar);
 
                         if (samples > 0)
-                            adf.Kills = (int)((dist * maxVar) / samples);
+                            zone.Kills = (int)((dist * maxVar) / samples);
 
                         Data.Zones.RemoveAt(last);
-                        Data.Zones.Insert(last, adf);
+                        Data.Zones.Insert(last, zone);
 
                         lat = 0;
                         lon = 0;
@@ -1411,10 +1411,10 @@ public sealed class TrackRecorder
                             return false;
                         }
 
-                        Snapshot adf = Data.Zones[last];
+                        Snapshot zone = Data.Zones[last];
                         // Uses the Snapshot setters instead of writing the copy back into the
                         // list.
-                        adf.SetRate(lat);
+                        zone.SetRate(lat);
                         Data.Zones[last].SetScale(lon);
                     }
                 }
