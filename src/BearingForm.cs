@@ -6,8 +6,8 @@ using System.Windows.Forms;
 using System.Globalization;
 
 /// <summary>
-/// Dialog that turns a heading and scale into an (OffsetX, OffsetY) vector and parses typed
-/// coordinates. It hides rather than closes, so the public fields stay readable after OK or Cancel.
+/// Dialog that turns a heading and scale into a (NorthOffset, EastOffset) vector and parses typed
+/// coordinates. Its public fields stay readable after OK or Cancel close it.
 /// </summary>
 public sealed class BearingForm : Form {
 	private System.ComponentModel.IContainer components;
@@ -27,11 +27,11 @@ public sealed class BearingForm : Form {
 	int initialScaleIndex;
 	public double Longitude;
 	public double Latitude;
-	public int OffsetY;
+	public int EastOffset;
 	public int Heading;
 	public bool Confirmed;
 	public int Scale = 100;
-	public int OffsetX = 12;
+	public int NorthOffset = 12;
 
 	public BearingForm() {
 		InitializeComponent();
@@ -287,8 +287,8 @@ public sealed class BearingForm : Form {
 		x = Scale / 0.4 * Math.Sin(Math.PI * angle / 180.0);
 		y = Scale / 0.4 * Math.Cos(Math.PI * angle / 180.0);
 
-		OffsetX = (int)x;
-		OffsetY = (int)y;
+		NorthOffset = (int)x;
+		EastOffset = (int)y;
 
 		longitudeText = longitudeTextBox.Text;
 		latitudeText = latitudeTextBox.Text;
@@ -322,7 +322,7 @@ public sealed class BearingForm : Form {
 		// 距離を返す
 		double magnitude;
 
-		magnitude = Math.Sqrt(OffsetX * OffsetX + OffsetY * OffsetY);
+		magnitude = Math.Sqrt(NorthOffset * NorthOffset + EastOffset * EastOffset);
 
 		// These factors give 0.4 times the vector length, which undoes the Scale / 0.4 in
 		// ReadInputs: length 250 gives 100 and length 150 gives 60.
@@ -339,7 +339,7 @@ public sealed class BearingForm : Form {
 	public double ComputeHeading() {
 		// This inverts ReadInputs: offset (250, 0) gives atan2 90°, and minus 90 gives heading 0.
 		// One wrap each way is enough because atan2 stays within ±180.
-		double heading = Math.Round(Math.Atan2(OffsetX, OffsetY) / Math.PI * 180);
+		double heading = Math.Round(Math.Atan2(NorthOffset, EastOffset) / Math.PI * 180);
 
 		heading -= 90;
 		if (heading < -180)
@@ -359,7 +359,7 @@ public sealed class BearingForm : Form {
 
 		// The angle runs clockwise from straight up, since screen Y grows downward. Heading 0
 		// draws the arrow pointing right.
-		double angle = Math.Atan2(OffsetX, OffsetY);
+		double angle = Math.Atan2(NorthOffset, EastOffset);
 		double leftAngle = angle - Math.PI / 2;
 		double rightAngle = angle + Math.PI / 2;
 
@@ -397,7 +397,7 @@ public sealed class BearingForm : Form {
 
 		if (showInfo) {
 			g.DrawString(ComputeHeading().ToString(), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 0);
-			g.DrawString(String.Format(StringTable.wp(-23635734), OffsetX, OffsetY), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 20);
+			g.DrawString(String.Format(StringTable.wp(-23635734), NorthOffset, EastOffset), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 20);
 
 			g.DrawString(String.Format(StringTable.wp(-23638024), (int)ComputeMagnitude()), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 40);
 		}

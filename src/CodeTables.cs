@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// </summary>
 internal static class CodeTables
 {
-    public static Dictionary<string, int> Commands;
+    public static Dictionary<string, int> Sections;
 
-    public static Dictionary<string, int> Responses;
+    public static Dictionary<string, int> HeaderFields;
 }

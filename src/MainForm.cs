@@ -516,11 +516,11 @@ public sealed partial class MainForm : Form
                             string name = reader.Name;
                             if (name == StringTable.Get(-23634445))
                             {
-                                slots.Channel = Convert.ToInt32(reader.ReadString());
+                                slots.Day = Convert.ToInt32(reader.ReadString());
                             }
                             else if (name == StringTable.Get(-23634435))
                             {
-                                slots.Version = Convert.ToInt32(reader.ReadString());
+                                slots.Month = Convert.ToInt32(reader.ReadString());
                             }
                             else if (name == StringTable.Get(-23634457))
                             {
@@ -529,15 +529,15 @@ public sealed partial class MainForm : Form
                             }
                             else if (name == StringTable.Get(-23634478))
                             {
-                                slots.Day = Convert.ToInt32(reader.ReadString());
+                                slots.Hour = Convert.ToInt32(reader.ReadString());
                             }
                             else if (name == StringTable.Get(-23634467))
                             {
-                                slots.Hour = Convert.ToInt32(reader.ReadString());
+                                slots.Minute = Convert.ToInt32(reader.ReadString());
                             }
                             else if (name == StringTable.Get(-23634489))
                             {
-                                slots.Minute = Convert.ToInt32(reader.ReadString());
+                                slots.Second = Convert.ToInt32(reader.ReadString());
                             }
                             else if (name == StringTable.Get(-23634383))
                             {
@@ -2811,11 +2811,11 @@ public sealed partial class MainForm : Form
         MainForm2 settings = new MainForm2();
         settings.showExtraMenuItems = showExtraMenuItems;
         settings.Icon = Icon;
-        settings.SetSession(config);
+        settings.SetConfigFile(config);
         settings.allowEditing = true;
         settings.writeBinaryLog = invertAxis;
         settings.logEnabled = showLabels;
-        settings.scanSettings.EventSink += new SessionHandler(HandleCommand);
+        settings.deviceEvents.EventSink += new SessionHandler(HandleCommand);
         settings.ShowDialog();
         settings.Close();
         config.Save();
@@ -2829,11 +2829,11 @@ public sealed partial class MainForm : Form
         MainForm2 settings = new MainForm2();
         settings.showExtraMenuItems = showExtraMenuItems;
         settings.Icon = Icon;
-        settings.SetSession(config);
+        settings.SetConfigFile(config);
         settings.allowEditing = false;
         settings.writeBinaryLog = invertAxis;
         settings.logEnabled = showLabels;
-        settings.scanSettings.EventSink += new SessionHandler(HandleCommand);
+        settings.deviceEvents.EventSink += new SessionHandler(HandleCommand);
         settings.ShowDialog();
         settings.Close();
         config.Save();

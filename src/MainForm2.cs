@@ -21,7 +21,7 @@ public sealed partial class MainForm2 : Form
     private ControllerBase[] m_controllers;          // Kontrolery wszystkich portów
     private TrackRecorder m_recorder;
     private SlotTable[] m_slots;                      // Sloty punktów
-    public ConfigFile session;
+    public ConfigFile configFile;
     private BearingForm m_previewForm;               // Podgląd punktu
 
     // Zmienne interfejsu
@@ -109,7 +109,7 @@ public sealed partial class MainForm2 : Form
     public bool saveHeaderOnly;
     public bool forceHeader;
     private TallyState m_tallyState = new TallyState();
-    public EventDispatcher scanSettings = new EventDispatcher();
+    public EventDispatcher deviceEvents = new EventDispatcher();
     /// <summary>
     /// 0 when idle, 1 after Ctrl+1, and 10/11 or 20/21 while waiting for the two chords.
     /// </summary>
@@ -145,7 +145,7 @@ public sealed partial class MainForm2 : Form
     private ToolStripStatusLabel lbl_Device;
     private Button btn_ScanPorts;
     private Label lbl_FileName;
-    private CheckBox cb_NameVersion;
+    private CheckBox cb_NameDevice;
     private CheckBox cb_NameTag;
     private CheckBox cb_NameDate;
     private CheckBox cb_NameTime;
@@ -383,8 +383,8 @@ public sealed partial class MainForm2 : Form
                 return true;
             }
             if (m_firstKey == (Keys.Control | Keys.G) && keyData == (Keys.Control | Keys.D)) {
-                session.Settings.Download.RouteCheck = !session.Settings.Download.RouteCheck;
-                if (session.Settings.Download.RouteCheck) {
+                configFile.Settings.Download.RouteCheck = !configFile.Settings.Download.RouteCheck;
+                if (configFile.Settings.Download.RouteCheck) {
                     SetStatus(StringTable.wp(-23627644));
                 } else {
                     SetStatus(StringTable.wp(-23627545));
@@ -392,8 +392,8 @@ public sealed partial class MainForm2 : Form
                 return true;
             }
             if (m_firstKey == (Keys.Control | Keys.T) && keyData == (Keys.Control | Keys.S)) {
-                session.Settings.Download.Smoothing = !session.Settings.Download.Smoothing;
-                if (session.Settings.Download.Smoothing) {
+                configFile.Settings.Download.Smoothing = !configFile.Settings.Download.Smoothing;
+                if (configFile.Settings.Download.Smoothing) {
                     SetStatus(StringTable.wp(-23627573));
                 } else {
                     SetStatus(StringTable.wp(-23627474));
@@ -462,31 +462,31 @@ public sealed partial class MainForm2 : Form
     }
 
     /// <summary>
-    /// session is null during construction and is expected to be set through SetSession before the
-    /// form loads.
+    /// configFile is null during construction and is expected to be set through SetConfigFile
+    /// before the form loads.
     /// </summary>
     private void MainForm2_Load(object sender, EventArgs e)
     {
         if (!allowEditing) {
             tabControl.SelectedIndex = 1;
         }
-        if (session != null) {
-            session.Load();
-            cb_NameVersion.Checked = session.Settings.Device.Display.Option1;
-            cb_NameTag.Checked = session.Settings.Device.Display.Option2;
-            cb_NameTime.Checked = session.Settings.Device.Display.Option4;
-            cb_NameDate.Checked = session.Settings.Device.Display.Option3;
-            cb_NameCustom.Checked = session.Settings.Device.Display.Option5;
+        if (configFile != null) {
+            configFile.Load();
+            cb_NameDevice.Checked = configFile.Settings.Device.Display.Option1;
+            cb_NameTag.Checked = configFile.Settings.Device.Display.Option2;
+            cb_NameTime.Checked = configFile.Settings.Device.Display.Option4;
+            cb_NameDate.Checked = configFile.Settings.Device.Display.Option3;
+            cb_NameCustom.Checked = configFile.Settings.Device.Display.Option5;
             // A stored custom-text choice counts as already typed, so the next key press does not
             // clear the text.
             if (cb_NameCustom.Checked) {
                 m_customTextState = 1;
                 txt_CustomText.Font = new Font(StringTable.wp(-23638907), 9f);
-                txt_CustomText.Text = session.Settings.Device.Display.Caption;
+                txt_CustomText.Text = configFile.Settings.Device.Display.Caption;
             }
-            cb_NameCounter.Checked = session.Settings.Device.Display.Option6;
-            txt_Counter.Text = session.Settings.Device.Display.Count.ToString();
-            m_outputDirectory = session.Settings.Download.LastDirectory;
+            cb_NameCounter.Checked = configFile.Settings.Device.Display.Option6;
+            txt_Counter.Text = configFile.Settings.Device.Display.Count.ToString();
+            m_outputDirectory = configFile.Settings.Download.LastDirectory;
         }
     }
 
@@ -795,8 +795,8 @@ public sealed partial class MainForm2 : Form
         }
         m_tallyState.Source = dialog.Result;
         // Both values are 4096-byte block numbers; see state 152.
-        m_tallyState.FirstCount = dialog.StartValue;
-        m_tallyState.SecondCount = dialog.EndValue;
+        m_tallyState.FirstUnit = dialog.StartValue;
+        m_tallyState.LastUnit = dialog.EndValue;
         dialog.Dispose();
         // Unlike the other buttons this does not check m_state, so the request waits until the
         // state machine is idle.
@@ -861,17 +861,17 @@ public sealed partial class MainForm2 : Form
     {
         // Naming options and the output directory are copied back into the settings; a counter
         // that does not parse is stored as 0.
-        session.Settings.Download.LastDirectory = m_outputDirectory;
-        session.Settings.Device.Display.Option1 = cb_NameVersion.Checked;
-        session.Settings.Device.Display.Option2 = cb_NameTag.Checked;
-        session.Settings.Device.Display.Option4 = cb_NameTime.Checked;
-        session.Settings.Device.Display.Option3 = cb_NameDate.Checked;
-        session.Settings.Device.Display.Option5 = cb_NameCustom.Checked;
-        session.Settings.Device.Display.Caption = txt_CustomText.Text;
-        session.Settings.Device.Display.Option6 = cb_NameCounter.Checked;
+        configFile.Settings.Download.LastDirectory = m_outputDirectory;
+        configFile.Settings.Device.Display.Option1 = cb_NameDevice.Checked;
+        configFile.Settings.Device.Display.Option2 = cb_NameTag.Checked;
+        configFile.Settings.Device.Display.Option4 = cb_NameTime.Checked;
+        configFile.Settings.Device.Display.Option3 = cb_NameDate.Checked;
+        configFile.Settings.Device.Display.Option5 = cb_NameCustom.Checked;
+        configFile.Settings.Device.Display.Caption = txt_CustomText.Text;
+        configFile.Settings.Device.Display.Option6 = cb_NameCounter.Checked;
         int counter = 0;
         int.TryParse(txt_Counter.Text, out counter);
-        session.Settings.Device.Display.Count = counter;
+        configFile.Settings.Device.Display.Count = counter;
         if (m_controller != null) {
             m_controller.Disconnect();
         }
@@ -982,8 +982,8 @@ public sealed partial class MainForm2 : Form
         }
         m_previewForm.Heading = marker.Heading;
         m_previewForm.Scale = marker.Radius;
-        m_previewForm.OffsetX = marker.NorthOffset;
-        m_previewForm.OffsetY = marker.EastOffset;
+        m_previewForm.NorthOffset = marker.NorthOffset;
+        m_previewForm.EastOffset = marker.EastOffset;
         m_previewForm.Longitude = marker.Position.Longitude;
         m_previewForm.Latitude = marker.Position.Latitude;
         pb_Preview.Image = m_previewForm.RenderArrow(pb_Preview.Width, false);
@@ -1131,12 +1131,9 @@ public sealed partial class MainForm2 : Form
         }
         SlotTable slot = m_slots[index];
         row.Cells[2].Value = m_slots[index].Name;
-        // Slot time fields are shifted by one place. Channel holds the day, Version the month (an
-        // index into m_monthNames) and Year the year minus 2000. Day holds the hour, Hour the
-        // minute and Minute the second. Every place that stamps the current time uses this same
-        // layout.
-        row.Cells[3].Value = string.Format(StringTable.wp(-23626745), slot.Channel, m_monthNames[slot.Version], slot.Year + 2000);
-        row.Cells[4].Value = string.Format(StringTable.wp(-23626754), slot.Day, slot.Hour, slot.Minute);
+        // Month indexes m_monthNames and Year holds the year minus 2000.
+        row.Cells[3].Value = string.Format(StringTable.wp(-23626745), slot.Day, m_monthNames[slot.Month], slot.Year + 2000);
+        row.Cells[4].Value = string.Format(StringTable.wp(-23626754), slot.Hour, slot.Minute, slot.Second);
         for (int i = 0; i < slot.Slots.Length; i++) {
             string text;
             // Only set markers show text; the others are blanked so that values do not linger
@@ -1345,17 +1342,17 @@ public sealed partial class MainForm2 : Form
     {
         SaveFileDialog dialog = new SaveFileDialog();
         dialog.InitialDirectory = Directory.GetCurrentDirectory();
-        if (session != null && session.IsLoaded) {
-            dialog.InitialDirectory = session.Settings.Download.LastDirectory;
+        if (configFile != null && configFile.IsLoaded) {
+            dialog.InitialDirectory = configFile.Settings.Download.LastDirectory;
         }
         dialog.FileName = m_slots[m_selectedRow].Name.TrimEnd();
         if (dialog.ShowDialog() != DialogResult.OK) {
             return;
         }
         string directory = GetDirectoryPart(dialog.FileName);
-        if (session != null) {
-            session.Settings.Download.LastDirectory = directory;
-            session.Save();
+        if (configFile != null) {
+            configFile.Settings.Download.LastDirectory = directory;
+            configFile.Save();
             m_outputDirectory = directory;
         }
         XmlWriterSettings settings = new XmlWriterSettings();
@@ -1368,13 +1365,13 @@ public sealed partial class MainForm2 : Form
             writer.WriteStartElement(StringTable.wp(-23634727));
             writer.WriteStartElement(StringTable.wp(-23634637));
             writer.WriteElementString(StringTable.wp(-23634383), slot.Name);
-            writer.WriteElementString(StringTable.wp(-23634445), slot.Channel.ToString());
-            writer.WriteElementString(StringTable.wp(-23634435), slot.Version.ToString());
+            writer.WriteElementString(StringTable.wp(-23634445), slot.Day.ToString());
+            writer.WriteElementString(StringTable.wp(-23634435), slot.Month.ToString());
             // The year is written as a full year and converted back on load.
             writer.WriteElementString(StringTable.wp(-23634457), (slot.Year + 2000).ToString());
-            writer.WriteElementString(StringTable.wp(-23634478), slot.Day.ToString());
-            writer.WriteElementString(StringTable.wp(-23634467), slot.Hour.ToString());
-            writer.WriteElementString(StringTable.wp(-23634489), slot.Minute.ToString());
+            writer.WriteElementString(StringTable.wp(-23634478), slot.Hour.ToString());
+            writer.WriteElementString(StringTable.wp(-23634467), slot.Minute.ToString());
+            writer.WriteElementString(StringTable.wp(-23634489), slot.Second.ToString());
             writer.WriteEndElement();
             // SlotCount is recomputed from the first 8 markers before writing. With none set, only
             // the header element is written.
@@ -1415,16 +1412,16 @@ public sealed partial class MainForm2 : Form
     {
         OpenFileDialog dialog = new OpenFileDialog();
         dialog.InitialDirectory = Directory.GetCurrentDirectory();
-        if (session != null && session.IsLoaded) {
-            dialog.InitialDirectory = session.Settings.Download.LastDirectory;
+        if (configFile != null && configFile.IsLoaded) {
+            dialog.InitialDirectory = configFile.Settings.Download.LastDirectory;
         }
         if (dialog.ShowDialog() != DialogResult.OK) {
             return;
         }
         string directory = GetDirectoryPart(dialog.FileName);
-        if (session != null) {
-            session.Settings.Download.LastDirectory = directory;
-            session.Save();
+        if (configFile != null) {
+            configFile.Settings.Download.LastDirectory = directory;
+            configFile.Save();
             m_outputDirectory = directory;
         }
         SlotTable slot = new SlotTable();
@@ -1505,17 +1502,17 @@ public sealed partial class MainForm2 : Form
                         if (section == 8) {
                             string headerField = reader.Name;
                             if (headerField == StringTable.wp(-23634445)) {
-                                slot.Channel = Convert.ToInt32(reader.ReadString());
+                                slot.Day = Convert.ToInt32(reader.ReadString());
                             } else if (headerField == StringTable.wp(-23634435)) {
-                                slot.Version = Convert.ToInt32(reader.ReadString());
+                                slot.Month = Convert.ToInt32(reader.ReadString());
                             } else if (headerField == StringTable.wp(-23634457)) {
                                 slot.Year = Convert.ToInt32(reader.ReadString()) - 2000;
                             } else if (headerField == StringTable.wp(-23634478)) {
-                                slot.Day = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634467)) {
                                 slot.Hour = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634489)) {
+                            } else if (headerField == StringTable.wp(-23634467)) {
                                 slot.Minute = Convert.ToInt32(reader.ReadString());
+                            } else if (headerField == StringTable.wp(-23634489)) {
+                                slot.Second = Convert.ToInt32(reader.ReadString());
                             } else if (headerField == StringTable.wp(-23634383)) {
                                 slot.Name = reader.ReadString();
                             }
@@ -1577,11 +1574,11 @@ public sealed partial class MainForm2 : Form
         // UpdateSlotRow.
         if (!m_slots[m_selectedRow].IsLoaded) {
             m_slots[m_selectedRow].Year = DateTime.Now.Year - 2000;
-            m_slots[m_selectedRow].Version = DateTime.Now.Month;
-            m_slots[m_selectedRow].Channel = DateTime.Now.Day;
-            m_slots[m_selectedRow].Day = DateTime.Now.Hour;
-            m_slots[m_selectedRow].Hour = DateTime.Now.Minute;
-            m_slots[m_selectedRow].Minute = DateTime.Now.Second;
+            m_slots[m_selectedRow].Month = DateTime.Now.Month;
+            m_slots[m_selectedRow].Day = DateTime.Now.Day;
+            m_slots[m_selectedRow].Hour = DateTime.Now.Hour;
+            m_slots[m_selectedRow].Minute = DateTime.Now.Minute;
+            m_slots[m_selectedRow].Second = DateTime.Now.Second;
         }
         m_slots[m_selectedRow].IsLoaded = true;
         m_slots[m_selectedRow].Slots[m_selectedMarker] = (TrackMarker)m_copiedMarker.Clone();
@@ -1607,11 +1604,11 @@ public sealed partial class MainForm2 : Form
         m_slots[m_selectedRow].Slots[m_selectedMarker].IsLocked = true;
         if (!m_slots[m_selectedRow].IsLoaded) {
             m_slots[m_selectedRow].Year = DateTime.Now.Year - 2000;
-            m_slots[m_selectedRow].Version = DateTime.Now.Month;
-            m_slots[m_selectedRow].Channel = DateTime.Now.Day;
-            m_slots[m_selectedRow].Day = DateTime.Now.Hour;
-            m_slots[m_selectedRow].Hour = DateTime.Now.Minute;
-            m_slots[m_selectedRow].Minute = DateTime.Now.Second;
+            m_slots[m_selectedRow].Month = DateTime.Now.Month;
+            m_slots[m_selectedRow].Day = DateTime.Now.Day;
+            m_slots[m_selectedRow].Hour = DateTime.Now.Hour;
+            m_slots[m_selectedRow].Minute = DateTime.Now.Minute;
+            m_slots[m_selectedRow].Second = DateTime.Now.Second;
         }
         m_slots[m_selectedRow].IsLoaded = true;
         dgv_Slots[1, m_selectedRow].Value = true;
@@ -1808,12 +1805,12 @@ public sealed partial class MainForm2 : Form
     private void SetDateMenuItem_Click(object sender, EventArgs e)
     {
         SlotTable slot = m_slots[m_selectedRow];
-        slot.Channel = DateTime.Now.Day;
-        slot.Version = DateTime.Now.Month;
+        slot.Day = DateTime.Now.Day;
+        slot.Month = DateTime.Now.Month;
         slot.Year = DateTime.Now.Year - 2000;
-        slot.Day = DateTime.Now.Hour;
-        slot.Hour = DateTime.Now.Minute;
-        slot.Minute = DateTime.Now.Second;
+        slot.Hour = DateTime.Now.Hour;
+        slot.Minute = DateTime.Now.Minute;
+        slot.Second = DateTime.Now.Second;
         m_slots[m_selectedRow].IsLoaded = true;
         dgv_Slots[1, m_selectedRow].Value = true;
         UpdateSlotRow(m_selectedRow);
@@ -1837,11 +1834,11 @@ public sealed partial class MainForm2 : Form
         m_slots[m_selectedRow].Name = dialog.result;
         if (!m_slots[m_selectedRow].IsLoaded) {
             m_slots[m_selectedRow].Year = DateTime.Now.Year - 2000;
-            m_slots[m_selectedRow].Version = DateTime.Now.Month;
-            m_slots[m_selectedRow].Channel = DateTime.Now.Day;
-            m_slots[m_selectedRow].Day = DateTime.Now.Hour;
-            m_slots[m_selectedRow].Hour = DateTime.Now.Minute;
-            m_slots[m_selectedRow].Minute = DateTime.Now.Second;
+            m_slots[m_selectedRow].Month = DateTime.Now.Month;
+            m_slots[m_selectedRow].Day = DateTime.Now.Day;
+            m_slots[m_selectedRow].Hour = DateTime.Now.Hour;
+            m_slots[m_selectedRow].Minute = DateTime.Now.Minute;
+            m_slots[m_selectedRow].Second = DateTime.Now.Second;
         }
         m_slots[m_selectedRow].IsLoaded = true;
         if (m_controller != null) {
@@ -1860,8 +1857,8 @@ public sealed partial class MainForm2 : Form
         TrackMarker marker = m_slots[m_selectedRow].Slots[m_selectedMarker];
         form.Heading = marker.Heading;
         form.Scale = marker.Radius;
-        form.OffsetX = marker.NorthOffset;
-        form.OffsetY = marker.EastOffset;
+        form.NorthOffset = marker.NorthOffset;
+        form.EastOffset = marker.EastOffset;
         form.Longitude = marker.Position.Longitude;
         form.Latitude = marker.Position.Latitude;
         form.ShowDialog();
@@ -1870,18 +1867,17 @@ public sealed partial class MainForm2 : Form
         }
         marker.Position.Longitude = form.Longitude;
         marker.Position.Latitude = form.Latitude;
-        // The dialog's OffsetX and OffsetY map to NorthOffset and EastOffset.
-        marker.NorthOffset = form.OffsetX;
-        marker.EastOffset = form.OffsetY;
+        marker.NorthOffset = form.NorthOffset;
+        marker.EastOffset = form.EastOffset;
         marker.Radius = form.Scale;
         marker.Heading = form.Heading;
         if (!m_slots[m_selectedRow].IsLoaded) {
             m_slots[m_selectedRow].Year = DateTime.Now.Year - 2000;
-            m_slots[m_selectedRow].Version = DateTime.Now.Month;
-            m_slots[m_selectedRow].Channel = DateTime.Now.Day;
-            m_slots[m_selectedRow].Day = DateTime.Now.Hour;
-            m_slots[m_selectedRow].Hour = DateTime.Now.Minute;
-            m_slots[m_selectedRow].Minute = DateTime.Now.Second;
+            m_slots[m_selectedRow].Month = DateTime.Now.Month;
+            m_slots[m_selectedRow].Day = DateTime.Now.Day;
+            m_slots[m_selectedRow].Hour = DateTime.Now.Hour;
+            m_slots[m_selectedRow].Minute = DateTime.Now.Minute;
+            m_slots[m_selectedRow].Second = DateTime.Now.Second;
         }
         marker.IsLocked = true;
         m_slots[m_selectedRow].IsLoaded = true;
@@ -1936,7 +1932,7 @@ public sealed partial class MainForm2 : Form
     {
         string name = string.Empty;
         bool empty = true;
-        if (cb_NameVersion.Checked) {
+        if (cb_NameDevice.Checked) {
             // Each chosen part is followed by the same separator. Tag, date and time come from
             // m_recordIndex, not from record.
             name = m_controller.DeviceName.TrimEnd() + StringTable.wp(-23638830);
@@ -2020,9 +2016,9 @@ public sealed partial class MainForm2 : Form
         return fileName;
     }
 
-    public void SetSession(ConfigFile config)
+    public void SetConfigFile(ConfigFile config)
     {
-        session = config;
+        configFile = config;
     }
 
     /// <summary>
@@ -2245,7 +2241,7 @@ public sealed partial class MainForm2 : Form
             } catch {
             }
             if (m_controller.Mode == DeviceKind.Standard) {
-                scanSettings.EventSink.Invoke(CommandKind.DeviceInfo, m_controller.Description);
+                deviceEvents.EventSink.Invoke(CommandKind.DeviceInfo, m_controller.Description);
             }
             dgv_Records.SuspendLayout();
             // The row count is read once because RemoveAt(0) shrinks the collection on every pass.
@@ -2383,13 +2379,13 @@ public sealed partial class MainForm2 : Form
                 break;
 
             case PendingAction.SaveRecords: {
-                // The session's last directory wins over any earlier choice; the current directory
+                // The settings' last directory wins over any earlier choice; the current directory
                 // is used only when nothing else is set.
                 if (m_outputDirectory == string.Empty) {
                     m_outputDirectory = Directory.GetCurrentDirectory();
                 }
-                if (session != null && session.IsLoaded) {
-                    m_outputDirectory = session.Settings.Download.LastDirectory;
+                if (configFile != null && configFile.IsLoaded) {
+                    m_outputDirectory = configFile.Settings.Download.LastDirectory;
                 }
                 // An OpenFileDialog acts as a folder picker. With name validation and the
                 // existence check turned off, the fixed placeholder name is accepted, and only the
@@ -2401,9 +2397,9 @@ public sealed partial class MainForm2 : Form
                 folderDialog.FileName = StringTable.wp(-23629648);
                 if (folderDialog.ShowDialog() == DialogResult.OK) {
                     m_outputDirectory = Path.GetDirectoryName(folderDialog.FileName);
-                    if (session != null) {
-                        session.Settings.Download.LastDirectory = m_outputDirectory;
-                        session.Save();
+                    if (configFile != null) {
+                        configFile.Settings.Download.LastDirectory = m_outputDirectory;
+                        configFile.Save();
                     }
                     // Record -1 makes NextRecordStep begin at record 0, phase 0, on the Legacy
                     // path. The Standard path rescans the ticked rows from 0 on every call.
@@ -2531,11 +2527,11 @@ public sealed partial class MainForm2 : Form
                 case DeviceKind.Legacy:
                 case DeviceKind.Simple:
                     firmwareDialog.InitialDirectory = Directory.GetCurrentDirectory();
-                    if (session != null && session.IsLoaded) {
-                        firmwareDialog.InitialDirectory = session.Settings.Firmware.LastDirectory;
+                    if (configFile != null && configFile.IsLoaded) {
+                        firmwareDialog.InitialDirectory = configFile.Settings.Firmware.LastDirectory;
                     }
                     if (firmwareDialog.ShowDialog() == DialogResult.OK) {
-                        session.Settings.Firmware.LastDirectory = session.GetDirectory(firmwareDialog.FileName);
+                        configFile.Settings.Firmware.LastDirectory = configFile.GetDirectory(firmwareDialog.FileName);
                         m_recordParser = new RecordFileParser();
                         if (!m_recordParser.ParseFile(firmwareDialog.FileName)) {
                             MessageBox.Show(StringTable.wp(-23629484));
@@ -2555,11 +2551,11 @@ public sealed partial class MainForm2 : Form
                 case DeviceKind.Standard:
                 case DeviceKind.Bootloader:
                     firmwareDialog.InitialDirectory = Directory.GetCurrentDirectory();
-                    if (session != null && session.IsLoaded) {
-                        firmwareDialog.InitialDirectory = session.Settings.Firmware.LastDirectory;
+                    if (configFile != null && configFile.IsLoaded) {
+                        firmwareDialog.InitialDirectory = configFile.Settings.Firmware.LastDirectory;
                     }
                     if (firmwareDialog.ShowDialog() == DialogResult.OK) {
-                        session.Settings.Firmware.LastDirectory = session.GetDirectory(firmwareDialog.FileName);
+                        configFile.Settings.Firmware.LastDirectory = configFile.GetDirectory(firmwareDialog.FileName);
                         m_segmentList = new SegmentList();
                         if (!m_segmentList.LoadFile(firmwareDialog.FileName)) {
                             MessageBox.Show(StringTable.wp(-23629354));
@@ -2729,7 +2725,7 @@ public sealed partial class MainForm2 : Form
                             LogText(StringTable.wp(-23629039));
                         }
                         m_smoother = new RouteSmoother();
-                        if (session.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
+                        if (configFile.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
                             m_smoother.InterpolateGaps(ref m_recorder);
                             m_recorder.ComputeSmoothedOffsets(true);
                         }
@@ -2744,7 +2740,7 @@ public sealed partial class MainForm2 : Form
                         m_recorder.Day = m_controller.Records[m_recordIndex].Month;
                         m_recorder.Year = m_controller.Records[m_recordIndex].Year;
                         m_recorder.HasLapData = m_headerParsed;
-                        if (session.Settings.Download.Smoothing) {
+                        if (configFile.Settings.Download.Smoothing) {
                             m_recorder.SmoothSeries(5);
                         }
                         m_recorder.IsManual = true;
@@ -3219,13 +3215,13 @@ public sealed partial class MainForm2 : Form
                 SetStatus(StringTable.wp(-23628030));
                 m_state = 4;
             } else {
-                // FirstCount and SecondCount are 4096-byte block numbers, and the range is
+                // FirstUnit and LastUnit are 4096-byte block numbers, and the range is
                 // inclusive: 1 and 2 give bytes 4096 to 12287. The binary file and the hex file
                 // are both named from this range.
-                string range = string.Format(StringTable.wp(-23627921), m_tallyState.FirstCount * 4096, m_tallyState.SecondCount * 4096 + 4095);
+                string range = string.Format(StringTable.wp(-23627921), m_tallyState.FirstUnit * 4096, m_tallyState.LastUnit * 4096 + 4095);
                 SetStatus(string.Concat(StringTable.wp(-23627851), range));
                 WriteBinaryFile(range, m_controller.DumpBytes, m_controller.DumpBytes.Count);
-                WriteHexDump(string.Format(StringTable.wp(-23627864), m_tallyState.FirstCount * 4096, m_tallyState.SecondCount * 4096 + 4095), m_controller.DumpBytes);
+                WriteHexDump(string.Format(StringTable.wp(-23627864), m_tallyState.FirstUnit * 4096, m_tallyState.LastUnit * 4096 + 4095), m_controller.DumpBytes);
                 m_state = 4;
             }
             break;
@@ -3340,7 +3336,7 @@ public sealed partial class MainForm2 : Form
                         }
                     }
                     m_smoother = new RouteSmoother();
-                    if (session.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
+                    if (configFile.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
                         m_smoother.InterpolateGaps(ref m_recorder);
                         m_recorder.ComputeSmoothedOffsets(true);
                     }
@@ -3355,7 +3351,7 @@ public sealed partial class MainForm2 : Form
                     m_recorder.Day = m_controller.Records[m_recordIndex].Month;
                     m_recorder.Year = m_controller.Records[m_recordIndex].Year;
                     m_recorder.HasLapData = m_headerParsed;
-                    if (session.Settings.Download.Smoothing) {
+                    if (configFile.Settings.Download.Smoothing) {
                         m_recorder.SmoothSeries(5);
                     }
                     m_recorder.IsManual = true;
@@ -3473,7 +3469,7 @@ public sealed partial class MainForm2 : Form
         btn_Exit = new Button();
         btn_ScanPorts = new Button();
         lbl_FileName = new Label();
-        cb_NameVersion = new CheckBox();
+        cb_NameDevice = new CheckBox();
         cb_NameTag = new CheckBox();
         cb_NameDate = new CheckBox();
         cb_NameTime = new CheckBox();
@@ -3719,14 +3715,14 @@ public sealed partial class MainForm2 : Form
         lbl_FileName.TabIndex = 10;
         lbl_FileName.Text = StringTable.wp(-23655664);
 
-        cb_NameVersion.AutoSize = true;
-        cb_NameVersion.Font = new Font(StringTable.wp(-23638907), 12f);
-        cb_NameVersion.Location = new Point(9, 63);
-        cb_NameVersion.Name = StringTable.wp(-23655673);
-        cb_NameVersion.Size = new Size(42, 22);
-        cb_NameVersion.TabIndex = 11;
-        cb_NameVersion.Text = StringTable.wp(-23634907);
-        cb_NameVersion.UseVisualStyleBackColor = true;
+        cb_NameDevice.AutoSize = true;
+        cb_NameDevice.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameDevice.Location = new Point(9, 63);
+        cb_NameDevice.Name = StringTable.wp(-23655673);
+        cb_NameDevice.Size = new Size(42, 22);
+        cb_NameDevice.TabIndex = 11;
+        cb_NameDevice.Text = StringTable.wp(-23634907);
+        cb_NameDevice.UseVisualStyleBackColor = true;
 
         cb_NameTag.AutoSize = true;
         cb_NameTag.Checked = true;
@@ -3812,7 +3808,7 @@ public sealed partial class MainForm2 : Form
         Controls.Add(cb_NameTime);
         Controls.Add(cb_NameDate);
         Controls.Add(cb_NameTag);
-        Controls.Add(cb_NameVersion);
+        Controls.Add(cb_NameDevice);
         Controls.Add(lbl_FileName);
         Controls.Add(btn_ScanPorts);
         Controls.Add(btn_Exit);

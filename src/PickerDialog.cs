@@ -6,16 +6,16 @@ using System.Windows.Forms;
 public sealed class PickerDialog : Form
 {
     private IContainer components;
-    private Button openInputgateFormBtn;
+    private Button okBtn;
     private Label startLabel;
     private Label endLabel;
     private TextBox startAddressText;
     private TextBox endAddressText;
-    private Label label14;
+    private Label rangeLabel;
     private Button cancelBtn;
     private GroupBox addressTypeGroup;
     private RadioButton addressRadioButton;
-    private RadioButton addressTimeRadioButton;
+    private RadioButton unitRadioButton;
     private RadioButton HEXRadioButton;
 
     public int StartValue;
@@ -31,7 +31,7 @@ public sealed class PickerDialog : Form
     /// Limit for Unit mode; the radio handlers replace it. The check compares it with the end value
     /// before any scaling.
     /// </summary>
-    private int MAX_ADDRESS = 8191;
+    private int maxAddress = 8191;
 
     protected override void Dispose(bool disposing)
     {
@@ -45,26 +45,26 @@ public sealed class PickerDialog : Form
     private void InitializeComponent()
     {
         ComponentResourceManager resources = new ComponentResourceManager(typeof(PickerDialog));
-        openInputgateFormBtn = new Button();
+        okBtn = new Button();
         startLabel = new Label();
         endLabel = new Label();
         startAddressText = new TextBox();
         endAddressText = new TextBox();
-        label14 = new Label();
+        rangeLabel = new Label();
         cancelBtn = new Button();
         addressTypeGroup = new GroupBox();
         HEXRadioButton = new RadioButton();
         addressRadioButton = new RadioButton();
-        addressTimeRadioButton = new RadioButton();
+        unitRadioButton = new RadioButton();
         addressTypeGroup.SuspendLayout();
         this.SuspendLayout();
 
-        openInputgateFormBtn.Location = new Point(283, 215);
-        openInputgateFormBtn.Name = "openInputgateFormBtn";
-        openInputgateFormBtn.Size = new Size(166, 48);
-        openInputgateFormBtn.TabIndex = 1;
-        openInputgateFormBtn.Text = "OK";
-        openInputgateFormBtn.UseVisualStyleBackColor = true;
+        okBtn.Location = new Point(283, 215);
+        okBtn.Name = "okBtn";
+        okBtn.Size = new Size(166, 48);
+        okBtn.TabIndex = 1;
+        okBtn.Text = "OK";
+        okBtn.UseVisualStyleBackColor = true;
 
         startLabel.AutoSize = true;
         startLabel.Location = new Point(22, 133);
@@ -92,12 +92,12 @@ public sealed class PickerDialog : Form
         endAddressText.TabIndex = 5;
         endAddressText.Text = "0";
 
-        label14.AutoSize = true;
-        label14.Location = new Point(29, 93);
-        label14.Name = "label14";
-        label14.Size = new Size(80, 17);
-        label14.TabIndex = 6;
-        label14.Text = "0 - 1FFF";
+        rangeLabel.AutoSize = true;
+        rangeLabel.Location = new Point(29, 93);
+        rangeLabel.Name = "rangeLabel";
+        rangeLabel.Size = new Size(80, 17);
+        rangeLabel.TabIndex = 6;
+        rangeLabel.Text = "0 - 1FFF";
 
         cancelBtn.Location = new Point(25, 215);
         cancelBtn.Name = "cancelBtn";
@@ -108,7 +108,7 @@ public sealed class PickerDialog : Form
 
         addressTypeGroup.Controls.Add(HEXRadioButton);
         addressTypeGroup.Controls.Add(addressRadioButton);
-        addressTypeGroup.Controls.Add(addressTimeRadioButton);
+        addressTypeGroup.Controls.Add(unitRadioButton);
         addressTypeGroup.Location = new Point(25, 2);
         addressTypeGroup.Name = "addressTypeGroup";
         addressTypeGroup.Size = new Size(430, 67);
@@ -134,39 +134,39 @@ public sealed class PickerDialog : Form
         addressRadioButton.Text = "Address";
         addressRadioButton.UseVisualStyleBackColor = true;
 
-        addressTimeRadioButton.AutoSize = true;
-        addressTimeRadioButton.Location = new Point(7, 24);
-        addressTimeRadioButton.Name = "addressTimeRadioButton";
-        addressTimeRadioButton.Size = new Size(107, 21);
-        addressTimeRadioButton.TabIndex = 0;
-        addressTimeRadioButton.TabStop = true;
-        addressTimeRadioButton.Text = "Unit";
-        addressTimeRadioButton.UseVisualStyleBackColor = true;
+        unitRadioButton.AutoSize = true;
+        unitRadioButton.Location = new Point(7, 24);
+        unitRadioButton.Name = "unitRadioButton";
+        unitRadioButton.Size = new Size(107, 21);
+        unitRadioButton.TabIndex = 0;
+        unitRadioButton.TabStop = true;
+        unitRadioButton.Text = "Unit";
+        unitRadioButton.UseVisualStyleBackColor = true;
 
         this.AutoScaleDimensions = new SizeF(9F, 17F);
         this.AutoScaleMode = AutoScaleMode.Font;
         this.ClientSize = new Size(462, 275);
         this.Controls.Add(addressTypeGroup);
         this.Controls.Add(cancelBtn);
-        this.Controls.Add(label14);
+        this.Controls.Add(rangeLabel);
         this.Controls.Add(endAddressText);
         this.Controls.Add(startAddressText);
         this.Controls.Add(endLabel);
         this.Controls.Add(startLabel);
-        this.Controls.Add(openInputgateFormBtn);
+        this.Controls.Add(okBtn);
         this.Font = new Font("MS UI Gothic", 11F);
         this.Icon = (Icon)resources.GetObject("$this.Icon");
         this.Margin = new Padding(4);
         this.Name = "PickerDialog";
         this.Text = "Range";
-        this.Load += Form3_Load;
+        this.Load += PickerDialog_Load;
         addressTypeGroup.ResumeLayout(false);
         addressTypeGroup.PerformLayout();
         this.ResumeLayout(false);
         this.PerformLayout();
     }
 
-    private void openInputgateFormBtn_Click(object sender, EventArgs e)
+    private void okBtn_Click(object sender, EventArgs e)
     {
 
         Boolean illegalInput = false;
@@ -203,7 +203,7 @@ public sealed class PickerDialog : Form
             return;
         }
 
-        if (EndValue > MAX_ADDRESS)
+        if (EndValue > maxAddress)
         {
             MessageBox.Show("illegal end address");
             return;
@@ -223,17 +223,17 @@ public sealed class PickerDialog : Form
 
     }
 
-    private void Form3_Load(object sender, EventArgs e)
+    private void PickerDialog_Load(object sender, EventArgs e)
     {
-        openInputgateFormBtn.Click += openInputgateFormBtn_Click;
+        okBtn.Click += okBtn_Click;
         cancelBtn.Click += cancelBtn_Click;
         
-        addressTimeRadioButton.Click += addressTimeRadioButton_Click;
+        unitRadioButton.Click += unitRadioButton_Click;
         addressRadioButton.Click += addressRadioButton_Click;
-        HEXRadioButton.Click += addressHexRadio_Click;
-        // Setting Checked in code raises no Click, so MAX_ADDRESS keeps its 8191 default, matching
+        HEXRadioButton.Click += HEXRadioButton_Click;
+        // Setting Checked in code raises no Click, so maxAddress keeps its 8191 default, matching
         // this mode.
-        addressTimeRadioButton.Checked = true;
+        unitRadioButton.Checked = true;
 
     }
 
@@ -241,23 +241,23 @@ public sealed class PickerDialog : Form
 
     // In both Address modes the limit is the last address of unit 0x7FF, the range the label
     // shows once the address is scaled.
-    private void addressHexRadio_Click(object sender, EventArgs e)
+    private void HEXRadioButton_Click(object sender, EventArgs e)
     {
-        label14.Text = "0 - 7FF";
-        MAX_ADDRESS = 0x7FF * 4096 + 4095;
+        rangeLabel.Text = "0 - 7FF";
+        maxAddress = 0x7FF * 4096 + 4095;
     }
 
 
     private void addressRadioButton_Click(object sender, EventArgs e)
     {
-        label14.Text = "0 - 7FF";
-        MAX_ADDRESS = 0x7FF * 4096 + 4095;
+        rangeLabel.Text = "0 - 7FF";
+        maxAddress = 0x7FF * 4096 + 4095;
     }
 
-    private void addressTimeRadioButton_Click(object sender, EventArgs e)
+    private void unitRadioButton_Click(object sender, EventArgs e)
     {
-        label14.Text = "0 - 1FFF";
-        MAX_ADDRESS = 8191;
+        rangeLabel.Text = "0 - 1FFF";
+        maxAddress = 8191;
     }
 
     private void cancelBtn_Click(object sender, EventArgs e)

@@ -55,32 +55,32 @@ public sealed class SelectionForm : System.Windows.Forms.Form
 
     this.titleLabel.AutoSize = true;
     this.titleLabel.Location = new System.Drawing.Point(12, 22);
-    this.titleLabel.Name = "uw";
+    this.titleLabel.Name = "titleLabel";
     this.titleLabel.Size = new System.Drawing.Size(362, 18);
     this.titleLabel.TabIndex = 0;
     this.titleLabel.Text = "K2 detected more than one SITE_GROUP in the current .STL file!";
     this.promptLabel.AutoSize = true;
     this.promptLabel.Location = new System.Drawing.Point(12, 53);
-    this.promptLabel.Name = "ut";
+    this.promptLabel.Name = "promptLabel";
     this.promptLabel.Size = new System.Drawing.Size(480, 36);
     this.promptLabel.TabIndex = 1;
     this.promptLabel.Text = "Do you want to display all these files? Or select one onlyby checking any of the f" +
         "olllowing boxes then press OK.";
     this.selectAllCheckBox.AutoSize = true;
     this.selectAllCheckBox.Location = new System.Drawing.Point(15, 96);
-    this.selectAllCheckBox.Name = "dw";
+    this.selectAllCheckBox.Name = "selectAllCheckBox";
     this.selectAllCheckBox.Size = new System.Drawing.Size(91, 22);
     this.selectAllCheckBox.TabIndex = 2;
     this.selectAllCheckBox.Text = "Select All";
     this.selectAllCheckBox.UseVisualStyleBackColor = true;
     this.okButton.Location = new System.Drawing.Point(617, 404);
-    this.okButton.Name = "uw";
+    this.okButton.Name = "okButton";
     this.okButton.Size = new System.Drawing.Size(163, 52);
     this.okButton.TabIndex = 3;
     this.okButton.Text = "OK";
     this.okButton.UseVisualStyleBackColor = true;
     this.cancelButton.Location = new System.Drawing.Point(448, 404);
-    this.cancelButton.Name = "uv";
+    this.cancelButton.Name = "cancelButton";
     this.cancelButton.Size = new System.Drawing.Size(163, 52);
     this.cancelButton.TabIndex = 4;
     this.cancelButton.Text = "CANCEL";
@@ -97,7 +97,7 @@ public sealed class SelectionForm : System.Windows.Forms.Form
     this.Font = new System.Drawing.Font("Lucida Sans Unicode", 12F);
     this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
     this.Margin = new System.Windows.Forms.Padding(4);
-    this.Name = "ux";
+    this.Name = "SelectionForm";
     this.Text = "K2 Site File Selector";
     this.Load += this.SelectionForm_Load;
     this.ResumeLayout(false);
@@ -180,9 +180,8 @@ public sealed class SelectionForm : System.Windows.Forms.Form
 
   protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, System.Windows.Forms.Keys keyData)
   {
-    System.Windows.Forms.Keys key = keyData;
     // Escape closes with Confirmed false and does not copy the box states into Selections.
-    if (key == System.Windows.Forms.Keys.Escape)
+    if (keyData == System.Windows.Forms.Keys.Escape)
     {
       this.Confirmed = false;
       this.Close();

@@ -200,14 +200,14 @@ internal sealed partial class SerialController : ControllerBase
     private bool Dump(TallyState range)
     {
         DumpBytes.Clear();
-        for (int first = range.FirstCount; first <= range.SecondCount && IsRunning; first += 1023)
+        for (int first = range.FirstUnit; first <= range.LastUnit && IsRunning; first += 1023)
         {
-            int last = Math.Min(first + 1022, range.SecondCount);
+            int last = Math.Min(first + 1022, range.LastUnit);
             List<byte> units = ReadBlocks(DumpId, frameCodec.Encode(DumpId, new List<byte> { (byte)first, (byte)(first >> 8), (byte)last, (byte)(last >> 8) }), (last - first + 1) * 4096);
             if (units == null)
                 return false;
             DumpBytes.AddRange(units.GetRange(0, (last - first + 1) * 4096));
-            Progress = (last - range.FirstCount + 1) * 100 / (range.SecondCount - range.FirstCount + 1);
+            Progress = (last - range.FirstUnit + 1) * 100 / (range.LastUnit - range.FirstUnit + 1);
         }
         return IsRunning;
     }

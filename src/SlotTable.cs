@@ -7,9 +7,9 @@ using System.Xml;
 internal sealed class SlotTable
 {
     public int Year;
-    public int Day;
     public int Hour;
     public int Minute;
+    public int Second;
     public int SlotCount;
     public TrackMarker[] Slots;
     public bool IsLoaded;
@@ -19,8 +19,8 @@ internal sealed class SlotTable
     public byte[] ValidityTable;
     public byte[] RecordBytes;
     public string Name = "Receiver";
-    public int Channel = 1;
-    public int Version = 1;
+    public int Day = 1;
+    public int Month = 1;
 
     private CultureInfo culture = new CultureInfo("en-us");
     
@@ -49,7 +49,7 @@ internal sealed class SlotTable
     
     public string FormatHeader()
     {
-        return string.Format("{0}-{1}-{2} {3}:{4}:{5}", Version, Channel, Year, Day, Hour, Minute);
+        return string.Format("{0}-{1}-{2} {3}:{4}:{5}", Month, Day, Year, Hour, Minute, Second);
     }
     
     /// <summary>
@@ -58,41 +58,40 @@ internal sealed class SlotTable
     /// </summary>
     public void SwapSlots(int i, int j)
     {
-        var marker = new TrackMarker();
-        marker = Slots[j];
+        var marker = Slots[j];
         Slots[j] = Slots[i];
         Slots[i] = marker;
     }
 
     /// <summary>
-    /// Writes the low 16 bits little-endian at offset j. Convert.ToInt16 throws OverflowException
-    /// outside -32768..32767, so offsets must fit that range.
+    /// Writes the low 16 bits of value little-endian at offset. Convert.ToInt16 throws
+    /// OverflowException outside -32768..32767, so values must fit that range.
     /// </summary>
-    private void WriteInt16(int i, int j)
+    private void WriteInt16(int value, int offset)
     {
-        var num = Convert.ToInt16(i);
-        RecordBytes[j] = (byte)num;
-        num >>= 8;
-        RecordBytes[j + 1] = (byte)num;
+        var word = Convert.ToInt16(value);
+        RecordBytes[offset] = (byte)word;
+        word >>= 8;
+        RecordBytes[offset + 1] = (byte)word;
     }
     
     /// <summary>
-    /// Writes i little-endian at offset j. When k is set, the top bit of the last byte is forced
-    /// on. i must stay below 2^31 so that bit is free for the flag.
+    /// Writes value little-endian at offset. When setFlag is set, the top bit of the last byte is
+    /// forced on. value must stay below 2^31 so that bit is free for the flag.
     /// </summary>
-    private void WriteInt32(int i, int j, bool k)
+    private void WriteInt32(int value, int offset, bool setFlag)
     {
-        var num = i & 255;
-        RecordBytes[j] = (byte)num;
-        num = i >> 8;
-        RecordBytes[j + 1] = (byte)num;
-        num = i >> 16;
-        RecordBytes[j + 2] = (byte)num;
-        num = i >> 24;
-        RecordBytes[j + 3] = (byte)num;
-        if (k)
+        var part = value & 255;
+        RecordBytes[offset] = (byte)part;
+        part = value >> 8;
+        RecordBytes[offset + 1] = (byte)part;
+        part = value >> 16;
+        RecordBytes[offset + 2] = (byte)part;
+        part = value >> 24;
+        RecordBytes[offset + 3] = (byte)part;
+        if (setFlag)
         {
-            RecordBytes[j + 3] |= 128;
+            RecordBytes[offset + 3] |= 128;
         }
     }
     
@@ -101,15 +100,15 @@ internal sealed class SlotTable
     /// For example, 12.5 gives 12 + 0.2999995, which becomes 12299999. Callers pass non-negative
     /// values; the sign travels separately as a flag bit.
     /// </summary>
-    private int EncodeCoordinate(double num)
+    private int EncodeCoordinate(double degrees)
     {
-        var v = 0.599999;
-        var num2 = (int)num;
-        var num3 = num - num2;
-        num3 *= v;
-        var num4 = num2 + num3;
-        num4 *= 1E+06;
-        return (int)num4;
+        var minuteScale = 0.599999;
+        var whole = (int)degrees;
+        var fraction = degrees - whole;
+        fraction *= minuteScale;
+        var result = whole + fraction;
+        result *= 1E+06;
+        return (int)result;
     }
     
     /// <summary>
@@ -118,18 +117,18 @@ internal sealed class SlotTable
     /// </summary>
     public bool BuildRecord()
     {
-        var num = 0;
+        var lockedCount = 0;
         int i;
 
         for (i = 0; i < 8; i++)
         {
             if (Slots[i].IsLocked)
             {
-                num++;
+                lockedCount++;
             }
         }
 
-        if (num == 0)
+        if (lockedCount == 0)
         {
             return false;
         }
@@ -148,30 +147,30 @@ internal sealed class SlotTable
         // Each header field must be 0..255 or Convert.ToByte throws. Year is kept as an offset
         // from 2000 for this reason.
         RecordBytes[16] = Convert.ToByte(Year);
-        RecordBytes[17] = Convert.ToByte(Version);
-        RecordBytes[18] = Convert.ToByte(Channel);
-        RecordBytes[19] = Convert.ToByte( Day);
-        RecordBytes[20] = Convert.ToByte( Hour);
-        RecordBytes[21] = Convert.ToByte( Minute);
-        RecordBytes[22] = Convert.ToByte( num);
+        RecordBytes[17] = Convert.ToByte(Month);
+        RecordBytes[18] = Convert.ToByte(Day);
+        RecordBytes[19] = Convert.ToByte( Hour);
+        RecordBytes[20] = Convert.ToByte( Minute);
+        RecordBytes[21] = Convert.ToByte( Second);
+        RecordBytes[22] = Convert.ToByte( lockedCount);
         for (var k = 23; k < 32; k++)
         {
             RecordBytes[k] = 255;
         }
 
-        int l;
+        int slot;
 
         // All eight slots are written whether or not they are locked.
-        for (l = 0; l < 8; l++)
+        for (slot = 0; slot < 8; slot++)
         {
-            WriteSlot( l, l);
+            WriteSlot( slot, slot);
         }
 
         // Everything from the end of the first count slots is overwritten with 255. With 3 locked
         // slots, bytes 80..176 become 255, so only the first count positions survive, locked or
         // not.
-        var m = 32 + num * 16;
-        for (var n = m; n < 177; n++)
+        var paddingStart = 32 + lockedCount * 16;
+        for (var n = paddingStart; n < 177; n++)
         {
             RecordBytes[n] = 255;
         }
@@ -181,61 +180,59 @@ internal sealed class SlotTable
     
     /// <summary>
     /// Slot layout: bytes 0-1 north offset, 2-3 east offset, 4-7 encoded X, 8-11 encoded Y, 12-15
-    /// zero. i picks the marker and j picks the position.
+    /// zero. markerIndex picks the marker and position the place it is written to.
     /// </summary>
-    private void WriteSlot(int i, int j)
+    private void WriteSlot(int markerIndex, int position)
     {
-        var num = 32 + j * 16;
-        var flag = false;
-        var flag2 = false;
+        var offset = 32 + position * 16;
+        var negativeX = false;
+        var negativeY = false;
 
-        if (Slots[i].Position.X < 0.0)
+        if (Slots[markerIndex].Position.X < 0.0)
         {
-            flag = true;
+            negativeX = true;
         }
 
-        if (Slots[i].Position.Y < 0.0)
+        if (Slots[markerIndex].Position.Y < 0.0)
         {
-            flag2 = true;
+            negativeY = true;
         }
 
-        var num2 = Slots[i].NorthOffset;
-        var num3 = Slots[i].EastOffset;
-        var num4 = Slots[i].Position.X;
-        var num5 = Slots[i].Position.Y;
+        var north = Slots[markerIndex].NorthOffset;
+        var east = Slots[markerIndex].EastOffset;
+        var x = Slots[markerIndex].Position.X;
+        var y = Slots[markerIndex].Position.Y;
 
         // A negative X is stored as its magnitude, and the north offset is negated with it.
         // LoadFromBytes reverses both together when the flag bit is clear.
-        if (flag)
+        if (negativeX)
         {
-            num2 *= -1;
-            num4 *= -1.0;
+            north *= -1;
+            x *= -1.0;
         }
 
-        if (flag2)
+        if (negativeY)
         {
-            num3 *= -1;
-            num5 *= -1.0;
+            east *= -1;
+            y *= -1.0;
         }
 
-        WriteInt16( num2, num);
-        num += 2;
-        WriteInt16(num3, num);
-        num += 2;
+        WriteInt16( north, offset);
+        offset += 2;
+        WriteInt16(east, offset);
+        offset += 2;
 
-        var num6 = num4;
-        var num7 = num5;
-        var num8 = EncodeCoordinate(num6);
-        var num9 = EncodeCoordinate(num7);
+        var encodedX = EncodeCoordinate(x);
+        var encodedY = EncodeCoordinate(y);
         // The flag bit is set for a non-negative coordinate, so a clear bit means negative.
-        WriteInt32(num8, num, !flag);
-        num += 4;
-        WriteInt32(num9, num, !flag2);
-        num += 4;
+        WriteInt32(encodedX, offset, !negativeX);
+        offset += 4;
+        WriteInt32(encodedY, offset, !negativeY);
+        offset += 4;
 
         for (var k = 0; k < 4; k++)
         {
-            RecordBytes[num++] = 0;
+            RecordBytes[offset++] = 0;
         }
     }
 
@@ -247,27 +244,27 @@ internal sealed class SlotTable
     /// </summary>
     public void UpdateSlotLabels()
     {
-        var num = -1;
+        var lockedIndex = -1;
         for (var i = 0; i < Slots.Length; i++)
         {
             Slots[i].Label = "Empty";
             if (Slots[i].IsLocked)
             {
-                num++;
-                if (num == 0)
+                lockedIndex++;
+                if (lockedIndex == 0)
                 {
                     Slots[i].Label = "Default";
                 }
                 else
                 {
-                    Slots[i].Label = "Channel " + num;
+                    Slots[i].Label = "Channel " + lockedIndex;
                 }
             }
         }
 
-        if (num > -1)
+        if (lockedIndex > -1)
         {
-            SlotCount = num + 1;
+            SlotCount = lockedIndex + 1;
         }
     }
     
@@ -371,11 +368,11 @@ internal sealed class SlotTable
     {
         var table = new SlotTable();
         table.Year = Year;
-        table.Version = Version;
-        table.Channel = Channel;
+        table.Month = Month;
         table.Day = Day;
         table.Hour = Hour;
         table.Minute = Minute;
+        table.Second = Second;
         table.Name = Name;
         table.SlotCount = SlotCount;
         table.IsLoaded = IsLoaded;
@@ -398,10 +395,10 @@ internal sealed class SlotTable
     {
         IsLoaded = true;
         var xmlReader = XmlReader.Create(path);
-        var num = -1;
-        var num2 = 0;
+        var slot = -1;
+        var value = 0;
 
-        var array = new bool[4];
+        var seen = new bool[4];
         try
         {
             while (xmlReader.Read())
@@ -419,68 +416,68 @@ internal sealed class SlotTable
                     }
                     else if (depth == 1)
                     {
-                        string text4;
-                        if ((text4 = xmlReader.Name) != null)
+                        string sectionName;
+                        if ((sectionName = xmlReader.Name) != null)
                         {
                             // The name-to-case tables are built once and cached in CodeTables for
                             // later loads.
-                            if (CodeTables.Commands == null)
+                            if (CodeTables.Sections == null)
                             {
-                                var commands = new Dictionary<string, int>(9);
-                                commands.Add(StringTable.wp(-23634637), 0);
-                                commands.Add(StringTable.wp(-23634655), 1);
-                                commands.Add(StringTable.wp(-23634641), 2);
-                                commands.Add(StringTable.wp(-23634659), 3);
-                                commands.Add(StringTable.wp(-23634677), 4);
-                                commands.Add(StringTable.wp(-23634567), 5);
-                                commands.Add(StringTable.wp(-23634585), 6);
-                                commands.Add(StringTable.wp(-23634603), 7);
-                                commands.Add(StringTable.wp(-23634621), 8);
-                                CodeTables.Commands = commands;
+                                var sections = new Dictionary<string, int>(9);
+                                sections.Add(StringTable.wp(-23634637), 0);
+                                sections.Add(StringTable.wp(-23634655), 1);
+                                sections.Add(StringTable.wp(-23634641), 2);
+                                sections.Add(StringTable.wp(-23634659), 3);
+                                sections.Add(StringTable.wp(-23634677), 4);
+                                sections.Add(StringTable.wp(-23634567), 5);
+                                sections.Add(StringTable.wp(-23634585), 6);
+                                sections.Add(StringTable.wp(-23634603), 7);
+                                sections.Add(StringTable.wp(-23634621), 8);
+                                CodeTables.Sections = sections;
                             }
 
-                            int num4;
-                            if (CodeTables.Commands.TryGetValue(text4, out num4))
+                            int section;
+                            if (CodeTables.Sections.TryGetValue(sectionName, out section))
                             {
-                                switch (num4)
+                                switch (section)
                                 {
                                     // Case 0 selects the header fields. Cases 1-7 select slots 1-7
                                     // and case 8 selects slot 0. Each slot selection clears the
                                     // record of which fields have been seen.
                                     case 0:
-                                        num = 8;
+                                        slot = 8;
                                         break;
                                     case 1:
-                                        num = 1;
-                                        array = new bool[4];
+                                        slot = 1;
+                                        seen = new bool[4];
                                         break;
                                     case 2:
-                                        num = 2;
-                                        array = new bool[4];
+                                        slot = 2;
+                                        seen = new bool[4];
                                         break;
                                     case 3:
-                                        num = 3;
-                                        array = new bool[4];
+                                        slot = 3;
+                                        seen = new bool[4];
                                         break;
                                     case 4:
-                                        num = 4;
-                                        array = new bool[4];
+                                        slot = 4;
+                                        seen = new bool[4];
                                         break;
                                     case 5:
-                                        num = 5;
-                                        array = new bool[4];
+                                        slot = 5;
+                                        seen = new bool[4];
                                         break;
                                     case 6:
-                                        num = 6;
-                                        array = new bool[4];
+                                        slot = 6;
+                                        seen = new bool[4];
                                         break;
                                     case 7:
-                                        num = 7;
-                                        array = new bool[4];
+                                        slot = 7;
+                                        seen = new bool[4];
                                         break;
                                     case 8:
-                                        num = 0;
-                                        array = new bool[4];
+                                        slot = 0;
+                                        seen = new bool[4];
                                         break;
                                 }
                             }
@@ -493,79 +490,79 @@ internal sealed class SlotTable
                     var depth2 = xmlReader.Depth;
                     if (depth2 == 2)
                     {
-                        if (num >= 0 && num < 8)
+                        if (slot >= 0 && slot < 8)
                         {
-                            string text5;
-                            if ((text5 = xmlReader.Name) != null)
+                            string fieldName;
+                            if ((fieldName = xmlReader.Name) != null)
                             {
-                                if (text5 == StringTable.wp(-23634525))
+                                if (fieldName == StringTable.wp(-23634525))
                                 {
                                     // Longitude goes to Y and latitude to X. Commas become dots
-                                    // and parsing uses en-Id, so "12,5" reads as 12.5.
-                                    Slots[num].Position.Y = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
-                                    array[0] = true;
+                                    // and parsing uses en-US, so "12,5" reads as 12.5.
+                                    Slots[slot].Position.Y = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
+                                    seen[0] = true;
                                 }
-                                else if (text5 == StringTable.wp(-23634508))
+                                else if (fieldName == StringTable.wp(-23634508))
                                 {
-                                    Slots[num].Position.X = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
-                                    array[1] = true;
+                                    Slots[slot].Position.X = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
+                                    seen[1] = true;
                                 }
-                                else if (text5 == StringTable.wp(-23634541))
+                                else if (fieldName == StringTable.wp(-23634541))
                                 {
-                                    var num3 = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
+                                    var radius = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     // Rounds to the nearest integer, with halves going to even.
                                     // Radius is 30 up to 45, 60 for 46..80 and 100 above 80.
-                                    num2 = Convert.ToInt32(num3);
-                                    Slots[num].Radius = 30;
-                                    if (num2 > 45)
+                                    value = Convert.ToInt32(radius);
+                                    Slots[slot].Radius = 30;
+                                    if (value > 45)
                                     {
-                                        Slots[num].Radius = 60;
+                                        Slots[slot].Radius = 60;
                                     }
-                                    if (num2 > 80)
+                                    if (value > 80)
                                     {
-                                        Slots[num].Radius = 100;
+                                        Slots[slot].Radius = 100;
                                     }
-                                    array[2] = true;
+                                    seen[2] = true;
                                 }
-                                else if (text5 == StringTable.wp(-23634557))
+                                else if (fieldName == StringTable.wp(-23634557))
                                 {
                                     // Read as a number like the other fields, so a fractional
                                     // heading rounds to the nearest degree.
-                                    num2 = Convert.ToInt32(Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture));
-                                    Slots[num].Heading = num2;
-                                    array[3] = true;
+                                    value = Convert.ToInt32(Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture));
+                                    Slots[slot].Heading = value;
+                                    seen[3] = true;
                                 }
                             }
                         }
 
-                        if (num == 8)
+                        if (slot == 8)
                         {
-                            string text6;
-                            if ((text6 = xmlReader.Name) != null)
+                            string headerName;
+                            if ((headerName = xmlReader.Name) != null)
                             {
-                                if (CodeTables.Responses == null)
+                                if (CodeTables.HeaderFields == null)
                                 {
-                                    var responses = new Dictionary<string, int>(7);
-                                    responses.Add(StringTable.wp(-23634445), 0);
-                                    responses.Add(StringTable.wp(-23634435), 1);
-                                    responses.Add(StringTable.wp(-23634457), 2);
-                                    responses.Add(StringTable.wp(-23634478), 3);
-                                    responses.Add(StringTable.wp(-23634467), 4);
-                                    responses.Add(StringTable.wp(-23634489), 5);
-                                    responses.Add(StringTable.wp(-23634383), 6);
-                                    CodeTables.Responses = responses;
+                                    var headerFields = new Dictionary<string, int>(7);
+                                    headerFields.Add(StringTable.wp(-23634445), 0);
+                                    headerFields.Add(StringTable.wp(-23634435), 1);
+                                    headerFields.Add(StringTable.wp(-23634457), 2);
+                                    headerFields.Add(StringTable.wp(-23634478), 3);
+                                    headerFields.Add(StringTable.wp(-23634467), 4);
+                                    headerFields.Add(StringTable.wp(-23634489), 5);
+                                    headerFields.Add(StringTable.wp(-23634383), 6);
+                                    CodeTables.HeaderFields = headerFields;
                                 }
 
-                                int num5;
-                                if (CodeTables.Responses.TryGetValue(text6, out num5))
+                                int headerField;
+                                if (CodeTables.HeaderFields.TryGetValue(headerName, out headerField))
                                 {
-                                    switch (num5)
+                                    switch (headerField)
                                     {
                                         case 0:
-                                            Channel = Convert.ToInt32(xmlReader.ReadString());
+                                            Day = Convert.ToInt32(xmlReader.ReadString());
                                             break;
                                         case 1:
-                                            Version = Convert.ToInt32(xmlReader.ReadString());
+                                            Month = Convert.ToInt32(xmlReader.ReadString());
                                             break;
                                         case 2:
                                             // Stored as an offset from 2000, so 2023 becomes 23
@@ -573,13 +570,13 @@ internal sealed class SlotTable
                                             Year = Convert.ToInt32(xmlReader.ReadString()) - 2000;
                                             break;
                                         case 3:
-                                            Day = Convert.ToInt32(xmlReader.ReadString());
-                                            break;
-                                        case 4:
                                             Hour = Convert.ToInt32(xmlReader.ReadString());
                                             break;
-                                        case 5:
+                                        case 4:
                                             Minute = Convert.ToInt32(xmlReader.ReadString());
+                                            break;
+                                        case 5:
+                                            Second = Convert.ToInt32(xmlReader.ReadString());
                                             break;
                                         case 6:
                                             Name = xmlReader.ReadString();
@@ -592,13 +589,13 @@ internal sealed class SlotTable
 
                     // A slot is locked only after all four fields are seen, so a slot missing any
                     // field keeps its old lock state.
-                    if (array[0] & array[1] & array[2] & array[3])
+                    if (seen[0] & seen[1] & seen[2] & seen[3])
                     {
-                        array = new bool[4];
-                        if (num >= 0 && num < 8)
+                        seen = new bool[4];
+                        if (slot >= 0 && slot < 8)
                         {
-                            Slots[num].IsLocked = true;
-                            Slots[num].UpdateOffsetsFromHeading();
+                            Slots[slot].IsLocked = true;
+                            Slots[slot].UpdateOffsetsFromHeading();
                         }
                     }
                 }
@@ -619,18 +616,18 @@ internal sealed class SlotTable
     /// about 5/3. For example, 12299999 gives 12000000 + about 499999. Input is never negative here
     /// because the flag bit is cleared first.
     /// </summary>
-    internal int NormalizeMicros(int num)
+    internal int NormalizeMicros(int value)
     {
-        var num2 = num / 1000000;
-        num2 *= 1000000;
-        var num3 = num - num2;
-        if (num3 > 599999)
+        var whole = value / 1000000;
+        whole *= 1000000;
+        var fraction = value - whole;
+        if (fraction > 599999)
         {
-            num3 = 599999;
+            fraction = 599999;
         }
 
-        var num4 = 1.6666695f;
-        return num2 + (int)(num3 * num4);
+        var scale = 1.6666695f;
+        return whole + (int)(fraction * scale);
     }
     
     public bool LoadFromBytes( byte[] buffer)
@@ -642,19 +639,19 @@ internal sealed class SlotTable
             return false;
         }
 
-        bool flag;
-        bool flag2;
+        bool negativeX;
+        bool negativeY;
 
-        flag = (flag2 = true);
+        negativeX = (negativeY = true);
         Name = string.Empty;
 
-        var flag3 = false;
+        var nameEnded = false;
         // The name ends at the first zero byte or after 15 bytes.
-        for (var i = 0; i < 15 && !flag3; i++)
+        for (var i = 0; i < 15 && !nameEnded; i++)
         {
             if (buffer[i] == 0)
             {
-                flag3 = true;
+                nameEnded = true;
                 continue;
             }
             Name += Convert.ToChar(buffer[i]);
@@ -662,13 +659,13 @@ internal sealed class SlotTable
 
         SlotCount = buffer[22];
         Year = buffer[16];
-        Version = buffer[17];
-        Channel = buffer[18];
-        Day = buffer[19];
-        Hour = buffer[20];
-        Minute = buffer[21];
+        Month = buffer[17];
+        Day = buffer[18];
+        Hour = buffer[19];
+        Minute = buffer[20];
+        Second = buffer[21];
 
-        ushort num = 32;
+        ushort offset = 32;
         // The header fields above are already overwritten when this rejects the buffer.
         if (SlotCount > 8)
         {
@@ -678,64 +675,64 @@ internal sealed class SlotTable
         
         for (var j = 0; j < SlotCount; j++)
         {
-            flag = (flag2 = true);
-            var num2 = (short)(buffer[num + 1] << 8);
-            num2 += buffer[num];
-            var num3 = (short)(buffer[num + 3] << 8);
-            num3 += buffer[num + 2];
+            negativeX = (negativeY = true);
+            var north = (short)(buffer[offset + 1] << 8);
+            north += buffer[offset];
+            var east = (short)(buffer[offset + 3] << 8);
+            east += buffer[offset + 2];
 
-            var num4 = 0;
-            var num5 = 0;
+            var rawX = 0;
+            var rawY = 0;
 
             // Clears the flag bit inside the caller's buffer. Reading the same buffer again would
             // find the bit clear and negate the values.
-            if (buffer[num + 7] > 127)
+            if (buffer[offset + 7] > 127)
             {
-                buffer[num + 7] -= 128;
-                flag = false;
+                buffer[offset + 7] -= 128;
+                negativeX = false;
             }
 
-            if (buffer[num + 11] > 127)
+            if (buffer[offset + 11] > 127)
             {
-                buffer[num + 11] -= 128;
-                flag2 = false;
+                buffer[offset + 11] -= 128;
+                negativeY = false;
             }
 
             for (var k = 7; k > 3; k--)
             {
-                num4 <<= 8;
-                num4 += buffer[num + k];
+                rawX <<= 8;
+                rawX += buffer[offset + k];
             }
 
             for (var l = 11; l > 7; l--)
             {
-                num5 <<= 8;
-                num5 += buffer[num + l];
+                rawY <<= 8;
+                rawY += buffer[offset + l];
             }
 
-            var num6 = NormalizeMicros(num4) / 1e+06f;
-            var num7 = NormalizeMicros(num5) / 1e+06f;
-            if (flag)
+            var x = NormalizeMicros(rawX) / 1e+06f;
+            var y = NormalizeMicros(rawY) / 1e+06f;
+            if (negativeX)
             {
-                num2 *= -1;
-                num6 = -num6;
+                north *= -1;
+                x = -x;
             }
 
-            if (flag2)
+            if (negativeY)
             {
-                num3 *= -1;
-                num7 = -num7;
+                east *= -1;
+                y = -y;
             }
 
             // Only the first SlotCount slots are replaced. The rest keep what they held before.
             Slots[j] = new TrackMarker();
-            Slots[j].NorthOffset = num2;
-            Slots[j].EastOffset = num3;
-            Slots[j].Position = new PointD(num6, num7);
+            Slots[j].NorthOffset = north;
+            Slots[j].EastOffset = east;
+            Slots[j].Position = new PointD(x, y);
             Slots[j].IsLocked = true;
             Slots[j].Radius = (int)Slots[j].GetSnappedScale();
 
-            num += 16;
+            offset += 16;
         }
         IsLoaded = true;
         return true;

@@ -1,20 +1,20 @@
 /// <summary>
-/// Holds a chunk buffer together with two counts.
+/// The memory and the range of 4096-byte units that the dump dialog asks for.
 /// </summary>
 public sealed class TallyState
 {
     /// <summary>
-    /// The chunk buffer the counts refer to.
+    /// The memory the units are read from.
     /// </summary>
     public ChunkBuffer Source;
     /// <summary>
-    /// The first count.
+    /// The first unit.
     /// </summary>
-    public int FirstCount;
+    public int FirstUnit;
     /// <summary>
-    /// The second count.
+    /// The last unit, included.
     /// </summary>
-    public int SecondCount;
+    public int LastUnit;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="TallyState"/> class.

@@ -20,9 +20,9 @@ public class DeviceWindowTests
     {
         main = main ?? TrackFiles.Open();
         MainForm2 window = new MainForm2();
-        window.SetSession(TrackFiles.Field<ConfigFile>(main, "config"));
+        window.SetConfigFile(TrackFiles.Field<ConfigFile>(main, "config"));
         window.allowEditing = true;
-        window.scanSettings.EventSink += (SessionHandler)Delegate.CreateDelegate(typeof(SessionHandler), main, "HandleCommand");
+        window.deviceEvents.EventSink += (SessionHandler)Delegate.CreateDelegate(typeof(SessionHandler), main, "HandleCommand");
         window.Show();
         TrackFiles.Pump();
         return window;
@@ -310,7 +310,7 @@ public class DeviceWindowTests
         TrackFiles.Field<TextBox>(picker, "startAddressText").Text = "0";
         // Unit 0x1000, past the 0 - 7FF shown.
         TrackFiles.Field<TextBox>(picker, "endAddressText").Text = (0x1000 * 4096).ToString();
-        var seen = TrackFiles.WithDialogs(() => TrackFiles.Click(picker, "openInputgateFormBtn"), dialog => dialog.Close(), picker);
+        var seen = TrackFiles.WithDialogs(() => TrackFiles.Click(picker, "okBtn"), dialog => dialog.Close(), picker);
         Assert.Single(seen);
         Assert.True(picker.Visible);
         picker.Close();
@@ -396,10 +396,10 @@ public class DeviceWindowTests
                     TrackFiles.Call(window, "ProcessCmdKey", new Message(), Keys.Control | key);
                 TrackFiles.WithDialogs(() => TrackFiles.Click(window, "btn_Dump"), dialog =>
                 {
-                    TrackFiles.Field<RadioButton>(dialog, "addressTimeRadioButton").Checked = true;
+                    TrackFiles.Field<RadioButton>(dialog, "unitRadioButton").Checked = true;
                     TrackFiles.Field<TextBox>(dialog, "startAddressText").Text = "0";
                     TrackFiles.Field<TextBox>(dialog, "endAddressText").Text = "2";
-                    TrackFiles.Click(dialog, "openInputgateFormBtn");
+                    TrackFiles.Click(dialog, "okBtn");
                 }, window);
                 Thread.Sleep(200);
                 Idle(window);
@@ -438,13 +438,13 @@ public class DeviceWindowTests
             logger.AddRecord("20260615-102030-RACE", 1);
             logger.Start();
             MainForm2 window = Open();
-            string[] names = { "cb_NameVersion", "cb_NameTag", "cb_NameDate", "cb_NameTime", "cb_NameCustom", "cb_NameCounter" };
+            string[] names = { "cb_NameDevice", "cb_NameTag", "cb_NameDate", "cb_NameTime", "cb_NameCustom", "cb_NameCounter" };
             Func<bool[]> ticked = () => names.Select(box => TrackFiles.Field<CheckBox>(window, box).Checked).ToArray();
             // A first start ticks tag, date and time.
             Assert.Equal(new[] { false, true, true, true, false, false }, ticked());
             Connect(window);
             foreach (string box in names)
-                TrackFiles.Field<CheckBox>(window, box).Checked = !box.EndsWith("e");
+                TrackFiles.Field<CheckBox>(window, box).Checked = !box.EndsWith("Date") && !box.EndsWith("Time");
             TrackFiles.Field<TextBox>(window, "txt_CustomText").Text = "DAY";
             string folder = Path.Combine(logger.Folder, "out");
             Directory.CreateDirectory(folder);
@@ -452,7 +452,7 @@ public class DeviceWindowTests
             // Ctrl+1, Ctrl+2, then Ctrl+T, Ctrl+S switch smoothing on for the next download.
             foreach (Keys key in new[] { Keys.D1, Keys.D2, Keys.T, Keys.S })
                 TrackFiles.Call(window, "ProcessCmdKey", new Message(), Keys.Control | key);
-            Assert.True(TrackFiles.Field<ConfigFile>(window, "session").Settings.Download.Smoothing);
+            Assert.True(TrackFiles.Field<ConfigFile>(window, "configFile").Settings.Download.Smoothing);
             TrackFiles.Field<DataGridView>(window, "dgv_Records").Rows[0].Cells[1].Value = true;
             Download(window, folder);
             string[] files = Directory.GetFiles(logger.Folder, "out*").OrderBy(f => f).ToArray();
@@ -468,7 +468,7 @@ public class DeviceWindowTests
             // Closed, the settings saved as the Data menu does, and the program started again:
             // the same choices, text and counter.
             window.Close();
-            TrackFiles.Field<ConfigFile>(window, "session").Save();
+            TrackFiles.Field<ConfigFile>(window, "configFile").Save();
             window = Open(TrackFiles.Reopen());
             Assert.Equal(new[] { true, true, false, false, true, true }, ticked());
             Assert.Equal("DAY", TrackFiles.Field<TextBox>(window, "txt_CustomText").Text);

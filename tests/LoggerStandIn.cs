@@ -56,8 +56,8 @@ internal sealed class LoggerStandIn : IDisposable
         slot.Slots[0].Position = new PointD(50.001, 20.002);
         slot.Slots[0].IsLocked = true;
         slot.Year = 26;
-        slot.Version = 6;
-        slot.Channel = 15;
+        slot.Month = 6;
+        slot.Day = 15;
         slot.BuildRecord();
         File.WriteAllBytes(Path.Combine(Folder, "slots", "01.bin"), slot.RecordBytes.Take(160).ToArray());
     }
