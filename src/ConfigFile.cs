@@ -27,10 +27,10 @@ public sealed class ConfigFile
     // These defaults stay in force for every field the file does not supply, and also when Load
     // fails before reaching a field.
     Settings = default(ProtocolMessage);
-    Settings.Device.Display.Count = 1;
-    Settings.Device.Display.Option2 = true;
-    Settings.Device.Display.Option3 = true;
-    Settings.Device.Display.Option4 = true;
+    Settings.Device.Display.Counter = 1;
+    Settings.Device.Display.IncludeTag = true;
+    Settings.Device.Display.IncludeDate = true;
+    Settings.Device.Display.IncludeTime = true;
     Settings.Device.Visible = true;
     Settings.Status.Legend = ChartLegend.Parity;
     Settings.Status.CorrectErrors = true;
@@ -83,11 +83,11 @@ public sealed class ConfigFile
     // Section variable
     int section = 0;
     // Element string
-    string str = String.Empty;
+    string name = String.Empty;
     // integer value
     int num = 0;
-    string assist_str = String.Empty;
-    string value_str = String.Empty;
+    string lowered = String.Empty;
+    string text = String.Empty;
 
     try
     {
@@ -97,14 +97,14 @@ public sealed class ConfigFile
         if (reader.IsStartElement())
         {
           // Set data returned to trimmed lowercase for comparison
-          str = reader.Name.Trim().ToLower();
+          name = reader.Name.Trim().ToLower();
 
           // Depth gives the meaning. The root at 0 must be "settings". Names at 1 choose a
           // section, names at 2 are values in it, and names at 3 are values in a nested group.
           switch (reader.Depth)
           {
             case 0:
-              if (str != "settings")
+              if (name != "settings")
               {
                 reader.Close();
                 return false;
@@ -113,7 +113,7 @@ public sealed class ConfigFile
             case 1:
               // Section codes are spaced by ten so that adding 5 can mark a nested group. An
               // unknown name here keeps the previous section number.
-              switch (str)
+              switch (name)
               {
                 case "checksum":
                   section = 10;
@@ -133,7 +133,7 @@ public sealed class ConfigFile
               }
               break;
             case 2:
-              if (str == "x_position")
+              if (name == "x_position")
               {
                 if (section == 50)
                 {
@@ -144,7 +144,7 @@ public sealed class ConfigFile
                   Settings.Span.Start = num;
                 }
               }
-              else if (str == "y_position")
+              else if (name == "y_position")
               {
                 if (section == 50)
                 {
@@ -153,13 +153,13 @@ public sealed class ConfigFile
                   Settings.Span.End = num;
                 }
               }
-              else if (str == StringTable.Get(-23635458))
+              else if (name == StringTable.Get(-23635458))
               {
                 // Moves into the nested group. Depth-3 values are applied only at 25, which means
                 // this element sat inside section 20.
                 section += 5;
               }
-              else if (str == "subfolder")
+              else if (name == "subfolder")
               {
                 // The section holds a single code, so at most one of these reads runs and consumes
                 // the element text.
@@ -170,31 +170,31 @@ public sealed class ConfigFile
                 if (section == 40)
                   Settings.Paths.LastDirectory = reader.ReadString();
               }
-              else if (str == StringTable.Get(-23635514))
+              else if (name == StringTable.Get(-23635514))
               {
                 if (section == 20)
                   Settings.Device.Enabled = (reader.ReadString().ToLower() == "on");
               }
-              else if (str == "errordetection")
+              else if (name == "errordetection")
               {
                 if (section == 30)
                 {
-                  assist_str = reader.ReadString().ToLower();
+                  lowered = reader.ReadString().ToLower();
                   // An unrecognised value leaves Legend unchanged.
-                  if (assist_str == "checksum")
+                  if (lowered == "checksum")
                     Settings.Status.Legend = ChartLegend.Checksum;
-                  else if (assist_str == "none")
+                  else if (lowered == "none")
                     Settings.Status.Legend = ChartLegend.None;
-                  else if (assist_str == StringTable.Get(-23635346))
+                  else if (lowered == StringTable.Get(-23635346))
                     Settings.Status.Legend = ChartLegend.Parity;
                 }
               }
-              else if (str == "correcterror")
+              else if (name == "correcterror")
               {
                 if (section == 30)
                   Settings.Status.CorrectErrors = (reader.ReadString().ToLower() == "on");
               }
-              else if (str == "showstatus")
+              else if (name == "showstatus")
               {
                 if (section == 30)
                   Settings.Status.ShowStatus = (reader.ReadString().ToLower() == "on");
@@ -202,54 +202,54 @@ public sealed class ConfigFile
               break;
             case 3:
               // get value from the reader
-              value_str = reader.ReadString();
+              text = reader.ReadString();
 
               // Trim and convert to lowercase for comparisons
-              assist_str = value_str.Trim().ToLower();
+              lowered = text.Trim().ToLower();
 
-              if (str == StringTable.Get(-23634907))
+              if (name == StringTable.Get(-23634907))
               {
                 if (section == 25)
-                  Settings.Device.Display.Option1 = (assist_str == "on");
+                  Settings.Device.Display.IncludeDevice = (lowered == "on");
               }
-              else if (str == StringTable.Get(-23634898))
+              else if (name == StringTable.Get(-23634898))
               {
                 if (section == 25)
-                  Settings.Device.Display.Option2 = (assist_str == "on");
+                  Settings.Device.Display.IncludeTag = (lowered == "on");
               }
-              else if (str == StringTable.Get(-23634918))
+              else if (name == StringTable.Get(-23634918))
               {
                 if (section == 25)
-                  Settings.Device.Display.Option3 = (assist_str == "on");
+                  Settings.Device.Display.IncludeDate = (lowered == "on");
               }
-              else if (str == StringTable.Get(-23634939))
+              else if (name == StringTable.Get(-23634939))
               {
                 if (section == 25)
-                  Settings.Device.Display.Option4 = (assist_str == "on");
+                  Settings.Device.Display.IncludeTime = (lowered == "on");
               }
-              else if (str == StringTable.Get(-23634832))
+              else if (name == StringTable.Get(-23634832))
               {
                 if (section == 25)
-                  Settings.Device.Display.Option5 = (assist_str == "on");
+                  Settings.Device.Display.IncludeCustomText = (lowered == "on");
               }
-              else if (str == StringTable.Get(-23634819))
+              else if (name == StringTable.Get(-23634819))
               {
                 if (section == 25)
-                  Settings.Device.Display.Caption = value_str;
+                  Settings.Device.Display.CustomText = text;
               }
-              else if (str == StringTable.Get(-23634864))
+              else if (name == StringTable.Get(-23634864))
               {
                 if (section == 25)
-                  Settings.Device.Display.Option6 = (assist_str == "on");
+                  Settings.Device.Display.IncludeCounter = (lowered == "on");
               }
-              else if (str == StringTable.Get(-23634852))
+              else if (name == StringTable.Get(-23634852))
               {
                 if (section == 25)
                 {
                   num = 0;
                   // Count keeps its previous value when the text is not an integer.
-                  if (int.TryParse(value_str, out num))
-                    Settings.Device.Display.Count = num;
+                  if (int.TryParse(text, out num))
+                    Settings.Device.Display.Counter = num;
                 }
               }
               break;
@@ -340,14 +340,14 @@ public sealed class ConfigFile
 
       // the nested display group
       writer.WriteStartElement(StringTable.Get(-23635458));
-      writer.WriteElementString(StringTable.Get(-23634907), Settings.Device.Display.Option1 ? "on" : "off");
-      writer.WriteElementString(StringTable.Get(-23634898), Settings.Device.Display.Option2 ? "on" : "off");
-      writer.WriteElementString(StringTable.Get(-23634918), Settings.Device.Display.Option3 ? "on" : "off");
-      writer.WriteElementString(StringTable.Get(-23634939), Settings.Device.Display.Option4 ? "on" : "off");
-      writer.WriteElementString(StringTable.Get(-23634832), Settings.Device.Display.Option5 ? "on" : "off");
-      writer.WriteElementString(StringTable.Get(-23634819), Settings.Device.Display.Caption);
-      writer.WriteElementString(StringTable.Get(-23634864), Settings.Device.Display.Option6 ? "on" : "off");
-      writer.WriteElementString(StringTable.Get(-23634852), Settings.Device.Display.Count.ToString());
+      writer.WriteElementString(StringTable.Get(-23634907), Settings.Device.Display.IncludeDevice ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634898), Settings.Device.Display.IncludeTag ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634918), Settings.Device.Display.IncludeDate ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634939), Settings.Device.Display.IncludeTime ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634832), Settings.Device.Display.IncludeCustomText ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634819), Settings.Device.Display.CustomText);
+      writer.WriteElementString(StringTable.Get(-23634864), Settings.Device.Display.IncludeCounter ? "on" : "off");
+      writer.WriteElementString(StringTable.Get(-23634852), Settings.Device.Display.Counter.ToString());
       writer.WriteEndElement();
 
       // WriteEndDocument also closes every element still open, including the outer ones.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 //-------------------------------------------------
 public sealed class LapTimes : ICloneable
 {
-  public int Number;
+  public int GateCount;
 
   public string Name;
 
@@ -12,17 +12,17 @@ public sealed class LapTimes : ICloneable
 
   public List<RecordingSession> Laps;
 
-  public float ScaleX;
+  public float MaxSpeed;
 
-  public float ScaleY;
+  public float AverageSpeed;
 
-  public int Columns;
+  public int MaxAngle;
 
-  public int Rows;
+  public int MinAngle;
 
-  public float MarginX;
+  public float MaxGForce;
 
-  public float MarginY;
+  public float MinGForce;
 
   public int FastestLapIndex;
 
@@ -33,7 +33,7 @@ public sealed class LapTimes : ICloneable
   //--------------------------------------------------
   public LapTimes()
   {
-    Number = 0;
+    GateCount = 0;
     Name = String.Empty;
     Laps = new List<RecordingSession>(1);
     FastestLapIndex = -1;
@@ -57,12 +57,12 @@ public sealed class LapTimes : ICloneable
     // First and last laps are left out of the comparison
     for (int index = 1; index < Laps.Count - 1; index++)
     {
-      // Laps with a zero or negative EndTime are treated as unrecorded and skipped.
-      if (Laps[index].EndTime.TotalMilliseconds > 0)
+      // Laps with a zero or negative LapTime are treated as unrecorded and skipped.
+      if (Laps[index].LapTime.TotalMilliseconds > 0)
       {
-        if (Laps[index].EndTime > Laps[SlowestLapIndex].EndTime)
+        if (Laps[index].LapTime > Laps[SlowestLapIndex].LapTime)
           SlowestLapIndex = index;
-        if (Laps[index].EndTime < Laps[FastestLapIndex].EndTime || Laps[FastestLapIndex].EndTime.TotalMilliseconds <= 0)
+        if (Laps[index].LapTime < Laps[FastestLapIndex].LapTime || Laps[FastestLapIndex].LapTime.TotalMilliseconds <= 0)
           FastestLapIndex = index;
       }
     }
@@ -70,7 +70,7 @@ public sealed class LapTimes : ICloneable
     // Each lap is compared with the fastest. For a fastest lap of 60 s, a 62.5 s lap gets 2.5 s.
     // The first and last laps can come out negative.
     for (int index = 0; index < Laps.Count; index++)
-      Laps[index].Elapsed = Laps[index].EndTime.Subtract(Laps[FastestLapIndex].EndTime);
+      Laps[index].Delta = Laps[index].LapTime.Subtract(Laps[FastestLapIndex].LapTime);
 
     return true;
   }

@@ -1040,7 +1040,7 @@ public sealed partial class MainForm : Form
                 metric = false;
                 config.Settings.Status.Legend = ChartLegend.Imperial;
                 break;
-            // In Auto mode the active track's IsForward decides. With no cars or no active track,
+            // In Auto mode the active track's HasMetricHeader decides. With no cars or no active track,
             // nothing is changed beyond the saved setting.
             case ChartLegend.Auto:
                 config.Settings.Status.Legend = ChartLegend.Auto;
@@ -1052,7 +1052,7 @@ public sealed partial class MainForm : Form
                 {
                     return;
                 }
-                metric = chartView.Session.traces[activeTrack].IsForward;
+                metric = chartView.Session.traces[activeTrack].HasMetricHeader;
                 break;
         }
         SetUnits(metric);
@@ -1063,19 +1063,19 @@ public sealed partial class MainForm : Form
 
     private void ScaleLaps(ref LapTimes laps, float factor)
     {
-        laps.ScaleY *= factor;
-        laps.ScaleX *= factor;
+        laps.AverageSpeed *= factor;
+        laps.MaxSpeed *= factor;
         for (int i = 0; i < laps.Laps.Count; i++)
         {
-            laps.Laps[i].WorstValue *= factor;
-            laps.Laps[i].Maximum *= factor;
-            laps.Laps[i].Minimum *= factor;
-            if (laps.Laps[i].Slots != null)
+            laps.Laps[i].Distance *= factor;
+            laps.Laps[i].MaxSpeed *= factor;
+            laps.Laps[i].AverageSpeed *= factor;
+            if (laps.Laps[i].Splits != null)
             {
-                for (int j = 0; j < laps.Laps[i].Slots.Length; j++)
+                for (int j = 0; j < laps.Laps[i].Splits.Length; j++)
                 {
-                    laps.Laps[i].Slots[j].MinValue *= factor;
-                    laps.Laps[i].Slots[j].MaxValue *= factor;
+                    laps.Laps[i].Splits[j].AverageSpeed *= factor;
+                    laps.Laps[i].Splits[j].MaxSpeed *= factor;
                 }
             }
         }
@@ -2554,8 +2554,8 @@ public sealed partial class MainForm : Form
         }
         chartView.TryAddSelection(track, new Pen(palette.TrackColor(true), 2f), new Pen(palette.LapColor(true), 2f), new Pen(palette.MarkerColor(true), 2f), markerWidth);
         timeline.AddItem(name, palette.LapColor(false), true);
-        timeline.items[timeline.items.Count - 1].FirstCount = (int)source.Splits.ScaleX;
-        timeline.items[timeline.items.Count - 1].SecondCount = (int)source.Splits.ScaleY;
+        timeline.items[timeline.items.Count - 1].FirstCount = (int)source.Splits.MaxSpeed;
+        timeline.items[timeline.items.Count - 1].SecondCount = (int)source.Splits.AverageSpeed;
         timeline.items[timeline.items.Count - 1].HeaderText = source.FormatTenths(source.Points.Count);
         timeline.items[timeline.items.Count - 1].PageIndex = source.FindLapIndex(0);
         timeline.items[timeline.items.Count - 1].LastIndex = source.GetLapIndex(0);
@@ -3071,8 +3071,8 @@ public sealed partial class MainForm : Form
                         metric = false;
                         break;
                     case ChartLegend.Auto:
-                        SetUnits(chartView.Session.traces[activeTrack].IsForward);
-                        metric = chartView.Session.traces[activeTrack].IsForward;
+                        SetUnits(chartView.Session.traces[activeTrack].HasMetricHeader);
+                        metric = chartView.Session.traces[activeTrack].HasMetricHeader;
                         break;
                 }
                 for (int i = 0; i < chartView.Session.traces.Count; i++)
@@ -3172,7 +3172,7 @@ public sealed partial class MainForm : Form
             config.Save();
         }
         TrackRecorder recorder = new TrackRecorder();
-        recorder.UsesMiles = chartView.Session.traces[index].IsForward;
+        recorder.UsesMiles = chartView.Session.traces[index].HasMetricHeader;
         recorder.WriteSessionFile(chartView.Session.traces[index], fileName);
         return true;
     }
@@ -3306,7 +3306,7 @@ public sealed partial class MainForm : Form
                 {
                     // Delta is shown in tenths: 1530 ms gives 15. The sign picks the prefix, and
                     // the magnitude is always formatted as a positive number.
-                    int delta = (int)(track.Splits.Laps[lap].Elapsed.TotalMilliseconds / 100d);
+                    int delta = (int)(track.Splits.Laps[lap].Delta.TotalMilliseconds / 100d);
                     if (delta >= 0)
                     {
                         timeline.items[i].StatusText = StringTable.Get(-23635822) + FormatTime(delta);
@@ -3329,15 +3329,15 @@ public sealed partial class MainForm : Form
                             // In split mode the lap time is the position minus the end of the
                             // previous lap, both in tenths. A position of 1450 with the previous
                             // lap ending at 120 000 ms gives 1450 − 1200 = 250.
-                            timeline.items[i].HeaderText = FormatTime(index - (int)track.Splits.Laps[lap - 1].StartTime.TotalMilliseconds / 100);
+                            timeline.items[i].HeaderText = FormatTime(index - (int)track.Splits.Laps[lap - 1].FinishTime.TotalMilliseconds / 100);
                         }
                         if (sector >= 0)
                         {
                             // The sector text is Duration − (Start − index), all in tenths.
                             // Example: Start 1200, Duration 300 and index 1250 give 300 − (−50) =
                             // 350. A value of -1 makes FormatTime return its placeholder text.
-                            sectorTime = (int)(track.Splits.Laps[lap].Slots[sector].StartTime.TotalMilliseconds / 100d) - index;
-                            sectorTime = (int)(track.Splits.Laps[lap].Slots[sector].EndTime.TotalMilliseconds / 100d) - sectorTime;
+                            sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].CrossingTime.TotalMilliseconds / 100d) - index;
+                            sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].SplitTime.TotalMilliseconds / 100d) - sectorTime;
                         }
                         else if (lap == 0)
                         {
@@ -3352,11 +3352,11 @@ public sealed partial class MainForm : Form
                     }
                     else
                     {
-                        timeline.items[i].HeaderText = FormatTime((int)(track.Splits.Laps[lap].EndTime.TotalMilliseconds / 100d));
+                        timeline.items[i].HeaderText = FormatTime((int)(track.Splits.Laps[lap].LapTime.TotalMilliseconds / 100d));
                         timeline.items[i].PrimaryText = track.GetNextLapLabel(time);
                         if (sector >= 0)
                         {
-                            sectorTime = (int)(track.Splits.Laps[lap].Slots[sector].EndTime.TotalMilliseconds / 100d);
+                            sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].SplitTime.TotalMilliseconds / 100d);
                         }
                         else
                         {

@@ -472,20 +472,20 @@ public sealed partial class MainForm2 : Form
         }
         if (configFile != null) {
             configFile.Load();
-            cb_NameDevice.Checked = configFile.Settings.Device.Display.Option1;
-            cb_NameTag.Checked = configFile.Settings.Device.Display.Option2;
-            cb_NameTime.Checked = configFile.Settings.Device.Display.Option4;
-            cb_NameDate.Checked = configFile.Settings.Device.Display.Option3;
-            cb_NameCustom.Checked = configFile.Settings.Device.Display.Option5;
+            cb_NameDevice.Checked = configFile.Settings.Device.Display.IncludeDevice;
+            cb_NameTag.Checked = configFile.Settings.Device.Display.IncludeTag;
+            cb_NameTime.Checked = configFile.Settings.Device.Display.IncludeTime;
+            cb_NameDate.Checked = configFile.Settings.Device.Display.IncludeDate;
+            cb_NameCustom.Checked = configFile.Settings.Device.Display.IncludeCustomText;
             // A stored custom-text choice counts as already typed, so the next key press does not
             // clear the text.
             if (cb_NameCustom.Checked) {
                 m_customTextState = 1;
                 txt_CustomText.Font = new Font(StringTable.wp(-23638907), 9f);
-                txt_CustomText.Text = configFile.Settings.Device.Display.Caption;
+                txt_CustomText.Text = configFile.Settings.Device.Display.CustomText;
             }
-            cb_NameCounter.Checked = configFile.Settings.Device.Display.Option6;
-            txt_Counter.Text = configFile.Settings.Device.Display.Count.ToString();
+            cb_NameCounter.Checked = configFile.Settings.Device.Display.IncludeCounter;
+            txt_Counter.Text = configFile.Settings.Device.Display.Counter.ToString();
             m_outputDirectory = configFile.Settings.Download.LastDirectory;
         }
     }
@@ -862,16 +862,16 @@ public sealed partial class MainForm2 : Form
         // Naming options and the output directory are copied back into the settings; a counter
         // that does not parse is stored as 0.
         configFile.Settings.Download.LastDirectory = m_outputDirectory;
-        configFile.Settings.Device.Display.Option1 = cb_NameDevice.Checked;
-        configFile.Settings.Device.Display.Option2 = cb_NameTag.Checked;
-        configFile.Settings.Device.Display.Option4 = cb_NameTime.Checked;
-        configFile.Settings.Device.Display.Option3 = cb_NameDate.Checked;
-        configFile.Settings.Device.Display.Option5 = cb_NameCustom.Checked;
-        configFile.Settings.Device.Display.Caption = txt_CustomText.Text;
-        configFile.Settings.Device.Display.Option6 = cb_NameCounter.Checked;
+        configFile.Settings.Device.Display.IncludeDevice = cb_NameDevice.Checked;
+        configFile.Settings.Device.Display.IncludeTag = cb_NameTag.Checked;
+        configFile.Settings.Device.Display.IncludeTime = cb_NameTime.Checked;
+        configFile.Settings.Device.Display.IncludeDate = cb_NameDate.Checked;
+        configFile.Settings.Device.Display.IncludeCustomText = cb_NameCustom.Checked;
+        configFile.Settings.Device.Display.CustomText = txt_CustomText.Text;
+        configFile.Settings.Device.Display.IncludeCounter = cb_NameCounter.Checked;
         int counter = 0;
         int.TryParse(txt_Counter.Text, out counter);
-        configFile.Settings.Device.Display.Count = counter;
+        configFile.Settings.Device.Display.Counter = counter;
         if (m_controller != null) {
             m_controller.Disconnect();
         }

@@ -11,7 +11,7 @@ public struct ProtocolMessage
     public PathGroup Paths;
     public RenderingGroup Rendering;
     public SmoothingGroup Smoothing;
-    public NoticeGroup bjr;
+    public NoticeGroup Notice;
     public DownloadGroup Download;
     public FirmwareGroup Firmware;
 
@@ -24,14 +24,14 @@ public struct ProtocolMessage
 
     public struct DisplayOptions
     {
-        public int Count;
-        public bool Option1;
-        public bool Option2;
-        public bool Option3;
-        public bool Option4;
-        public bool Option5;
-        public bool Option6;
-        public string Caption;
+        public int Counter;
+        public bool IncludeDevice;
+        public bool IncludeTag;
+        public bool IncludeDate;
+        public bool IncludeTime;
+        public bool IncludeCustomText;
+        public bool IncludeCounter;
+        public string CustomText;
     }
 
     public struct StatusGroup
@@ -65,8 +65,8 @@ public struct ProtocolMessage
 
     public struct NoticeGroup
     {
-        public int wc;
-        public int wd;
+        public int ShownLevel;
+        public int ShownId;
     }
 
     public struct DownloadGroup

@@ -877,7 +877,7 @@ internal sealed partial class RaceChartView {
 								fastest = lap;
 							}
 							totalTime += laps[trace].Laps[lap].Status;
-							totalDistance += laps[trace].Laps[lap].WorstValue;
+							totalDistance += laps[trace].Laps[lap].Distance;
 						}
 					}
 					totalTime /= laps[trace].Laps.Count - 2;
@@ -886,19 +886,19 @@ internal sealed partial class RaceChartView {
 				for (int lap = 0; lap < laps[trace].Laps.Count; lap++) {
 					// Writes into the lap entry held in Session.histograms, not a local copy.
 					if (laps[trace].Laps[lap].Status == 0.0f) {
-						laps[trace].Laps[lap].Minimum = 0.0f;
+						laps[trace].Laps[lap].AverageSpeed = 0.0f;
 					}
 					string line = StringTable.Get(-23638528);
 					this.PadColumn(ref line, (lap + 1).ToString(), 3);
-					this.PadColumn(ref line, string.Format(StringTable.Get(-23638517), (float) laps[trace].Laps[lap].EndTime.TotalSeconds), 11);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].WorstValue).ToString() + StringTable.Get(-23638883), 11);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].Maximum).ToString(), 10);
+					this.PadColumn(ref line, string.Format(StringTable.Get(-23638517), (float) laps[trace].Laps[lap].LapTime.TotalSeconds), 11);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].Distance).ToString() + StringTable.Get(-23638883), 11);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].MaxSpeed).ToString(), 10);
 					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].BestValue).ToString(), 10);
-					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].Minimum).ToString(), 10);
-					this.PadColumn(ref line, laps[trace].Laps[lap].Flags.ToString(), 8);
-					this.PadColumn(ref line, laps[trace].Laps[lap].Version.ToString(), 8);
-					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].AverageValue), 10);
-					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].TotalValue), 10);
+					this.PadColumn(ref line, ((int) laps[trace].Laps[lap].AverageSpeed).ToString(), 10);
+					this.PadColumn(ref line, laps[trace].Laps[lap].MaxAngle.ToString(), 8);
+					this.PadColumn(ref line, laps[trace].Laps[lap].MinAngle.ToString(), 8);
+					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].MaxGForce), 10);
+					this.PadColumn(ref line, string.Format(StringTable.Get(-23638407), laps[trace].Laps[lap].MinGForce), 10);
 					// Slowest is tested first, so with a single inner lap (fastest and slowest
 					// both 1) the row gets the slowest color.
 					if (lap == slowest) {

@@ -2,17 +2,17 @@ using System;
 
 public sealed class RecordingSession : ICloneable
 {
-    public int Count = 0;
-    public float Minimum;
-    public float Maximum;
-    public int Flags;
-    public int Version;
+    public int Number = 0;
+    public float AverageSpeed;
+    public float MaxSpeed;
+    public int MaxAngle;
+    public int MinAngle;
 
-    public float AverageValue;
-    public float TotalValue;
-    public TimeSpan StartTime;
+    public float MaxGForce;
+    public float MinGForce;
+    public TimeSpan FinishTime;
 
-    public ScheduleSlot[] Slots = {
+    public ScheduleSlot[] Splits = {
         new ScheduleSlot(), //0
         new ScheduleSlot(), //1
         new ScheduleSlot(), //2
@@ -23,25 +23,25 @@ public sealed class RecordingSession : ICloneable
         new ScheduleSlot(), //7
     };
 
-    public TimeSpan EndTime;
+    public TimeSpan LapTime;
     public int Status;
     public float BestValue;
-    public float WorstValue;
-    public TimeSpan Elapsed;
+    public float Distance;
+    public TimeSpan Delta;
 
     /// <summary>
     /// Replaces the initializer slots with fresh ones and sets Index to 0–7.
     /// </summary>
     public RecordingSession()
     {
-        for (int index = 0; index < this.Slots.Length; index++)
+        for (int index = 0; index < this.Splits.Length; index++)
         {
-            this.Slots[index] = new ScheduleSlot();
-            this.Slots[index].Index = index;
+            this.Splits[index] = new ScheduleSlot();
+            this.Splits[index].Index = index;
         }
         this.Status = 0;
         this.BestValue = 9999;
-        this.Elapsed = new TimeSpan(0);
+        this.Delta = new TimeSpan(0);
     }
 
     /// <summary>

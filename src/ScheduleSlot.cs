@@ -5,20 +5,20 @@ using System;
 /// </summary>
 public sealed class ScheduleSlot : ICloneable
 {
-    public TimeSpan StartTime;
-    public TimeSpan EndTime;
+    public TimeSpan CrossingTime;
+    public TimeSpan SplitTime;
     public int Index;
 
-    public float MinValue;
-    public float MaxValue;
+    public float AverageSpeed;
+    public float MaxSpeed;
 
-    public int Count;
-    public int Hits;
+    public int MaxAngle;
+    public int MinAngle;
 
-    public float AverageValue;
-    public float TotalValue;
+    public float MaxGForce;
+    public float MinGForce;
 
-    public bool IsValid = false;
+    public bool IsFinish = false;
     public bool IsFlagged;
 
     public object Clone()

@@ -176,12 +176,12 @@ public sealed class StagePickerForm : Form
                 minpoint = 1;
                 for (int j = 1; j < (Stages[i].Laps.Count - 1); j++)
                 {
-                    if (Stages[i].Laps[j].EndTime > Stages[i].Laps[minpoint].EndTime)
+                    if (Stages[i].Laps[j].LapTime > Stages[i].Laps[minpoint].LapTime)
                     {
                         minpoint = j;
 
                     }
-                    if (Stages[i].Laps[j].EndTime < Stages[i].Laps[maxpoint].EndTime)
+                    if (Stages[i].Laps[j].LapTime < Stages[i].Laps[maxpoint].LapTime)
                     {
                         maxpoint = j;
                     }
@@ -205,7 +205,7 @@ public sealed class StagePickerForm : Form
                     if (j < 9)
                         s += " ";
                     // For example, 1 min 5 s 30 ms shows as "G01:005:00030".
-                    firstCheckBox.Text = s+string.Format("G{0,2:D2}:{1,3:D3}:{2,5:D5}", Stages[i].Laps[j].EndTime.Minutes, Stages[i].Laps[j].EndTime.Seconds, Stages[i].Laps[j].EndTime.Milliseconds);
+                    firstCheckBox.Text = s+string.Format("G{0,2:D2}:{1,3:D3}:{2,5:D5}", Stages[i].Laps[j].LapTime.Minutes, Stages[i].Laps[j].LapTime.Seconds, Stages[i].Laps[j].LapTime.Milliseconds);
                     firstCheckBox.Name = i.ToString() + ","+j.ToString();
                     // Rows are 20 apart starting at y 160, below the whole-stage box at 120.
                     firstCheckBox.Location = new Point(10 + 170 * i, 140 + 20 * (1 + j));

@@ -9,14 +9,14 @@ public sealed partial class TrackLog : ICloneable {
     /// One loaded log. Per-sample lists share one index; the angle and g-force lists hold two
     /// entries per sample.
     /// </summary>
-    public string Date = string.Empty;
-    public string Driver = string.Empty;
-    public string Vehicle = string.Empty;
+    public string Activity = string.Empty;
+    public string FileId = string.Empty;
+    public string FileVersion = string.Empty;
     public string Name = string.Empty;
     public string FilePath = string.Empty;
-    public bool IsForward = true;
+    public bool HasMetricHeader = true;
     public bool IsMetric = true;
-    public string Event = string.Empty;
+    public string VehicleId = string.Empty;
     public string Caption = string.Empty;
     public string BaseName = string.Empty;
     private GeoGridRenderer renderer = new GeoGridRenderer();
@@ -308,9 +308,9 @@ public sealed partial class TrackLog : ICloneable {
                             if (tokens.Length < 2) {
                                 continue;
                             }
-                            Event = tokens[1];
-                            if (Event.Length > 22) {
-                                Event = Event.Substring(0, 22);
+                            VehicleId = tokens[1];
+                            if (VehicleId.Length > 22) {
+                                VehicleId = VehicleId.Substring(0, 22);
                             }
                             break;
                         case "#ACTIVITY":
@@ -318,7 +318,7 @@ public sealed partial class TrackLog : ICloneable {
                             if (tokens.Length < 2) {
                                 continue;
                             }
-                            this.Date = tokens[1];
+                            this.Activity = tokens[1];
                             break;
                         case "#DATE":
                             tokens = line.Split(new char[] { '=' });
@@ -326,7 +326,7 @@ public sealed partial class TrackLog : ICloneable {
                             // verbatim as Date. Other forms are parsed into the numeric date
                             // fields below.
                             if ((tokens.Length == 3) && (tokens[1].Length == 8)) {
-                                this.Date = tokens[1];
+                                this.Activity = tokens[1];
                                 continue;
                             }
 
@@ -361,14 +361,14 @@ public sealed partial class TrackLog : ICloneable {
                             if (tokens.Length != 3) {
                                 continue;
                             }
-                            this.Driver = tokens[1];
+                            this.FileId = tokens[1];
                             break;
                         case "#FILEVERSION":
                             tokens = line.Split(new char[] { '=' });
                             if (tokens.Length != 3) {
                                 continue;
                             }
-                            this.Vehicle = tokens[1];
+                            this.FileVersion = tokens[1];
                             break;
                         case "#ADVANCED":
                             line = line.ToLower();
@@ -409,11 +409,11 @@ public sealed partial class TrackLog : ICloneable {
                 Markers = new List<TrackMarker>(8);
             }
             if (line.Contains("[dataheader]")) {
-                // IsForward ends true only when this same line also holds the metric tag. It later
+                // HasMetricHeader ends true only when this same line also holds the metric tag. It later
                 // sets IsMetric and Session.IsActive.
-                IsForward = false;
+                HasMetricHeader = false;
                 if (line.Contains("[dataheadermetric]")) {
-                    this.IsForward = true;
+                    this.HasMetricHeader = true;
                 }
                 section = 20;
             }
@@ -426,7 +426,7 @@ public sealed partial class TrackLog : ICloneable {
                         section = 0;
                         // The gate count becomes the number of laps-table columns; the last gate
                         // is the finish.
-                        Laps.Number = Markers.Count;
+                        Laps.GateCount = Markers.Count;
                         break;
                     }
                     tokens = line.Split(separator);
@@ -558,8 +558,8 @@ public sealed partial class TrackLog : ICloneable {
                     snapshot.Penalty = penalty;
                     snapshot.Bonus = bonus;
                     // Rate and Scale use the same 0.01875 factor as the g-force readings.
-                    snapshot.Rate = (float)((float)rate * 0.01875f);
-                    snapshot.Scale = (float)((float)scale * 0.01875f);
+                    snapshot.Rate = rate * 0.01875f;
+                    snapshot.Scale = scale * 0.01875f;
                     snapshot.Elapsed = new TimeSpan(0, 0, minutes, seconds, milliseconds);
                     Session.Zones.Add(snapshot);
                     section = 20;
@@ -768,7 +768,7 @@ public sealed partial class TrackLog : ICloneable {
             }
         }
 
-        Session.IsActive = IsForward;
+        Session.IsActive = HasMetricHeader;
 
         // The caption combines the file path with the time of day the load finished.
         Caption = string.Format(StringTable.wp(-23638088), path, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
@@ -1207,13 +1207,13 @@ public sealed partial class TrackLog : ICloneable {
         if (lap >= Splits.Laps.Count) {
             return string.Empty;
         }
-        if (slot >= Splits.Laps[lap].Slots.Length) {
+        if (slot >= Splits.Laps[lap].Splits.Length) {
             return string.Empty;
         }
         if (slot < 0) {
             return string.Empty;
         }
-        return FormatTenths((int)(Splits.Laps[lap].Slots[slot].EndTime.TotalMilliseconds / 100));
+        return FormatTenths((int)(Splits.Laps[lap].Splits[slot].SplitTime.TotalMilliseconds / 100));
     }
 
     /// <summary>
@@ -1239,7 +1239,7 @@ public sealed partial class TrackLog : ICloneable {
     /// </summary>
     public LapTimes BuildLaps(TrackTable table, int finish) {
         LapTimes result = new LapTimes();
-        result.Number = table.Id;
+        result.GateCount = table.Id;
         result.Name = table.Name;
         RecordingSession session = new RecordingSession();
         TimeSpan previous = TimeSpan.Zero,
@@ -1294,7 +1294,7 @@ public sealed partial class TrackLog : ICloneable {
             totalSpeed = 0;
         int totalCount = 0;
         // From here on GetSpeed units follow the file's metric header.
-        IsMetric = IsForward;
+        IsMetric = HasMetricHeader;
         for (int z = 0; z < table.Zones.Count; z++) {
             Snapshot zone = table.Zones[z];
             slot = zone.Level;
@@ -1312,19 +1312,19 @@ public sealed partial class TrackLog : ICloneable {
             for (int s = start; s <= end; s++) {
                 float speed = GetSpeed(s);
 
-                // Slot fields are reused: MinValue collects the speed sum and then the average,
-                // Count is the largest positive angle, Hits the largest negative angle as a
-                // positive number, AverageValue the highest g, TotalValue the lowest g.
-                slotStats.MinValue += speed;
+                // AverageSpeed collects the speed sum and then the average, MaxAngle is the
+                // largest positive angle, MinAngle the largest negative angle as a positive
+                // number, MaxGForce the highest g, MinGForce the lowest g.
+                slotStats.AverageSpeed += speed;
                 speedSum += speed;
                 speedCount++;
 
-                if (slotStats.MaxValue < speed) {
-                    slotStats.MaxValue = speed;
+                if (slotStats.MaxSpeed < speed) {
+                    slotStats.MaxSpeed = speed;
                 }
 
-                if (lapStats.MaxValue < speed) {
-                    lapStats.MaxValue = speed;
+                if (lapStats.MaxSpeed < speed) {
+                    lapStats.MaxSpeed = speed;
                 }
 
                 if (maxSpeed < speed) {
@@ -1335,98 +1335,98 @@ public sealed partial class TrackLog : ICloneable {
                 totalCount++;
                 int angle = (int)GetRawAngle(s);
                 if (angle > 0) {
-                    if (slotStats.Count < angle) {
-                        slotStats.Count = angle;
+                    if (slotStats.MaxAngle < angle) {
+                        slotStats.MaxAngle = angle;
                     }
-                    if (lapStats.Count < angle) {
-                        lapStats.Count = angle;
+                    if (lapStats.MaxAngle < angle) {
+                        lapStats.MaxAngle = angle;
                     }
                 } else {
-                    if (slotStats.Hits < -angle) {
-                        slotStats.Hits = -angle;
+                    if (slotStats.MinAngle < -angle) {
+                        slotStats.MinAngle = -angle;
                     }
-                    if (lapStats.Hits < -angle) {
-                        lapStats.Hits = -angle;
+                    if (lapStats.MinAngle < -angle) {
+                        lapStats.MinAngle = -angle;
                     }
                 }
                 float g = GetGForce(s);
                 if (g > 0) {
-                    if (slotStats.AverageValue < g) {
-                        slotStats.AverageValue = g;
+                    if (slotStats.MaxGForce < g) {
+                        slotStats.MaxGForce = g;
                     }
-                    if (lapStats.AverageValue < g) {
-                        lapStats.AverageValue = g;
+                    if (lapStats.MaxGForce < g) {
+                        lapStats.MaxGForce = g;
                     }
                 } else {
-                    if (slotStats.TotalValue > g) {
-                        slotStats.TotalValue = g;
+                    if (slotStats.MinGForce > g) {
+                        slotStats.MinGForce = g;
                     }
-                    if (lapStats.TotalValue > g) {
-                        lapStats.TotalValue = g;
+                    if (lapStats.MinGForce > g) {
+                        lapStats.MinGForce = g;
                     }
                 }
             }
 
-            session.Slots[slot].MaxValue = slotStats.MaxValue;
+            session.Splits[slot].MaxSpeed = slotStats.MaxSpeed;
             if (end != start) {
-                session.Slots[slot].MinValue = slotStats.MinValue / (end - start);
+                session.Splits[slot].AverageSpeed = slotStats.AverageSpeed / (end - start);
             } else {
-                session.Slots[slot].MinValue = 0;
+                session.Splits[slot].AverageSpeed = 0;
             }
             start = end;
-            session.Slots[slot].Count = slotStats.Count;
-            session.Slots[slot].Hits = slotStats.Hits;
-            session.Slots[slot].AverageValue = slotStats.AverageValue;
-            session.Slots[slot].TotalValue = slotStats.TotalValue;
+            session.Splits[slot].MaxAngle = slotStats.MaxAngle;
+            session.Splits[slot].MinAngle = slotStats.MinAngle;
+            session.Splits[slot].MaxGForce = slotStats.MaxGForce;
+            session.Splits[slot].MinGForce = slotStats.MinGForce;
 
             current = zone.Elapsed;
-            session.Slots[slot].StartTime = zone.Elapsed;
-            // Zones must be in time order: EndTime is this split's duration since the previous
-            // zone, and StartTime is the absolute time.
-            session.Slots[slot].EndTime = current.Subtract(previous);
+            session.Splits[slot].CrossingTime = zone.Elapsed;
+            // Zones must be in time order: SplitTime is this split's duration since the previous
+            // zone, and CrossingTime is the absolute time.
+            session.Splits[slot].SplitTime = current.Subtract(previous);
 
             previous = current;
-            session.Slots[slot].IsValid = zone.Enabled;
+            session.Splits[slot].IsFinish = zone.Enabled;
             slotStats = new ScheduleSlot();
 
             // A finish zone closes a lap. Its time is measured from the previous lap's crossing,
             // or from zero for the first lap.
-            if (session.Slots[slot].IsValid) {
+            if (session.Splits[slot].IsFinish) {
                 if (z != table.Zones.Count - 1) {
-                    session.StartTime = zone.Elapsed;
-                    session.Count = result.Laps.Count + 1;
-                    if (session.Count > 1) {
-                        session.EndTime = session.StartTime.Subtract(result.Laps[session.Count - 2].StartTime);
+                    session.FinishTime = zone.Elapsed;
+                    session.Number = result.Laps.Count + 1;
+                    if (session.Number > 1) {
+                        session.LapTime = session.FinishTime.Subtract(result.Laps[session.Number - 2].FinishTime);
                     } else {
-                        session.EndTime = current;
+                        session.LapTime = current;
                     }
 
-                    session.Minimum = (float)(speedSum / speedCount);
-                    session.Maximum = lapStats.MaxValue;
-                    session.Flags = lapStats.Count;
-                    session.Version = lapStats.Hits;
-                    session.AverageValue = lapStats.AverageValue;
-                    session.TotalValue = lapStats.TotalValue;
+                    session.AverageSpeed = (float)(speedSum / speedCount);
+                    session.MaxSpeed = lapStats.MaxSpeed;
+                    session.MaxAngle = lapStats.MaxAngle;
+                    session.MinAngle = lapStats.MinAngle;
+                    session.MaxGForce = lapStats.MaxGForce;
+                    session.MinGForce = lapStats.MinGForce;
                     speedSum = 0;
 
                 } else {
-                    session.StartTime = new TimeSpan(0, 0, 0, 0, finish * 100);
-                    session.Count = result.Laps.Count + 1;
-                    if (session.Count > 1) {
-                        session.EndTime = session.StartTime.Subtract(result.Laps[session.Count - 2].StartTime);
+                    session.FinishTime = new TimeSpan(0, 0, 0, 0, finish * 100);
+                    session.Number = result.Laps.Count + 1;
+                    if (session.Number > 1) {
+                        session.LapTime = session.FinishTime.Subtract(result.Laps[session.Number - 2].FinishTime);
                     } else {
-                        session.EndTime = current;
+                        session.LapTime = current;
                     }
 
-                    session.Minimum = (float)(speedSum / speedCount);
-                    session.Maximum = lapStats.MaxValue;
-                    session.Flags = lapStats.Count;
-                    session.Version = lapStats.Hits;
-                    session.AverageValue = lapStats.AverageValue;
-                    session.TotalValue = lapStats.TotalValue;
+                    session.AverageSpeed = (float)(speedSum / speedCount);
+                    session.MaxSpeed = lapStats.MaxSpeed;
+                    session.MaxAngle = lapStats.MaxAngle;
+                    session.MinAngle = lapStats.MinAngle;
+                    session.MaxGForce = lapStats.MaxGForce;
+                    session.MinGForce = lapStats.MinGForce;
                 }
                 // Lap duration in tenths of a second.
-                session.Status = (int)(session.EndTime.TotalMilliseconds / 100);
+                session.Status = (int)(session.LapTime.TotalMilliseconds / 100);
                 result.Laps.Add((RecordingSession)session.Clone());
                 lapStats = new ScheduleSlot();
                 speedSum = 0;
@@ -1434,11 +1434,11 @@ public sealed partial class TrackLog : ICloneable {
                 session = new RecordingSession();
             }
         }
-        result.ScaleX = maxSpeed;
+        result.MaxSpeed = maxSpeed;
         if (totalCount == 0) {
-            result.ScaleY = 0;
+            result.AverageSpeed = 0;
         } else {
-            result.ScaleY = totalSpeed / totalCount;
+            result.AverageSpeed = totalSpeed / totalCount;
         }
         result.ComputeLapDeltas();
         result.IsComputed = table.IsActive;
@@ -1461,7 +1461,7 @@ public sealed partial class TrackLog : ICloneable {
 
         LapTimes result = new LapTimes();
         result.IsComputed = IsMetric;
-        result.Number = finishGate + 1;
+        result.GateCount = finishGate + 1;
 
         // Same backward pass as LoadFile. marks must be at least as long as LapIndexes.
         if (marks.Count > 1) {
@@ -1564,12 +1564,12 @@ public sealed partial class TrackLog : ICloneable {
                     continue;
                 }
 
-                session.Slots[gate].MinValue = splitSpeedSum / sinceSplit;
-                session.Slots[gate].MaxValue = splitMaxSpeed;
-                session.Slots[gate].Count = splitMaxAngle;
-                session.Slots[gate].Hits = splitMinAngle;
-                session.Slots[gate].AverageValue = splitMaxG;
-                session.Slots[gate].TotalValue = splitMinG;
+                session.Splits[gate].AverageSpeed = splitSpeedSum / sinceSplit;
+                session.Splits[gate].MaxSpeed = splitMaxSpeed;
+                session.Splits[gate].MaxAngle = splitMaxAngle;
+                session.Splits[gate].MinAngle = splitMinAngle;
+                session.Splits[gate].MaxGForce = splitMaxG;
+                session.Splits[gate].MinGForce = splitMinG;
 
                 splitSpeedSum = 0;
                 splitMaxSpeed = 0;
@@ -1584,8 +1584,8 @@ public sealed partial class TrackLog : ICloneable {
 
                 time = new TimeSpan(0, 0, 0, 0, (i * 100) - (100 - gatePercent));
 
-                session.Slots[gate].StartTime = time;
-                session.Slots[gate].EndTime = time.Subtract(splitTime);
+                session.Splits[gate].CrossingTime = time;
+                session.Splits[gate].SplitTime = time.Subtract(splitTime);
                 splitTime = time;
                 sinceSplit = 0;
             }
@@ -1598,23 +1598,23 @@ public sealed partial class TrackLog : ICloneable {
                 if (isLast) {
                     time = new TimeSpan(0, 0, 0, 0, i * 100);
                 }
-                session.StartTime = time;
-                session.EndTime = time - lapTime;
+                session.FinishTime = time;
+                session.LapTime = time - lapTime;
 
                 lapTime = time;
-                session.Count = lapNumber++;
-                session.Minimum = lapSpeedSum / sinceLap;
-                session.Maximum = lapMaxSpeed;
-                session.Flags = lapMaxAngle;
-                session.Version = lapMinAngle;
-                session.AverageValue = lapMaxG;
-                session.TotalValue = lapMinG;
+                session.Number = lapNumber++;
+                session.AverageSpeed = lapSpeedSum / sinceLap;
+                session.MaxSpeed = lapMaxSpeed;
+                session.MaxAngle = lapMaxAngle;
+                session.MinAngle = lapMinAngle;
+                session.MaxGForce = lapMaxG;
+                session.MinGForce = lapMinG;
 
                 if (!isLast) {//if not last point
-                    session.Slots[gate].IsValid = true;
+                    session.Splits[gate].IsFinish = true;
                 } else {
                     time = new TimeSpan(0, 0, 0, 0, i * 100);
-                    session.StartTime = time;
+                    session.FinishTime = time;
                 }
 
                 if ((result.Laps.Count > 1) && (!isLast)) {
@@ -1650,12 +1650,12 @@ public sealed partial class TrackLog : ICloneable {
             }
         }
 
-        result.ScaleX = maxSpeed;
-        result.ScaleY = totalSpeed / totalSamples;
-        result.Columns = maxAngle;
-        result.Rows = minAngle;
-        result.MarginX = maxG;
-        result.MarginY = minG;
+        result.MaxSpeed = maxSpeed;
+        result.AverageSpeed = totalSpeed / totalSamples;
+        result.MaxAngle = maxAngle;
+        result.MinAngle = minAngle;
+        result.MaxGForce = maxG;
+        result.MinGForce = minG;
 
         result.ComputeLapDeltas();
 
@@ -1737,16 +1737,16 @@ public sealed partial class TrackLog : ICloneable {
         this.AppendStyled("\t\t\t\t\t\t", true, false);
         this.AppendStyled(this.Name, false, true);
         this.AppendStyled("\t\t\t\t\t\t\t", true, false);
-        this.AppendStyled(this.Event, false, true);
+        this.AppendStyled(this.VehicleId, false, true);
         this.AppendStyled("\t\t\t\t\t\t\t", true, false);
         this.AppendStyled(string.Format("{0:00}-{1:00}-{2:000} {3:00}:{4:00}:{5:00}", Month, Day, Year, Hour, Minute, Second), false, true);
         this.AppendStyled("\t\t\t\t\t\t\t\t", true, false);
         this.AppendStyled(laps.Laps.Count.ToString(), false, false);
         this.AppendStyled("\t\t\t\t\t\t\t\t\t\t\t\t\t", true, false);
-        if (laps.Number == 0) {
+        if (laps.GateCount == 0) {
             this.AppendStyled("None", false, true);
         } else {
-            this.AppendStyled((laps.Number - 1).ToString(), false, true);
+            this.AppendStyled((laps.GateCount - 1).ToString(), false, true);
         }
         // Duration assumes 10 samples per second: 7250 samples give 725 s, printed as "12:5" with
         // no padding.
@@ -1791,17 +1791,17 @@ public sealed partial class TrackLog : ICloneable {
             best = 1;
             worst = 1;
             for (int l = 1; l < laps.Laps.Count - 1; l++) {
-                total += laps.Laps[l].EndTime;
+                total += laps.Laps[l].LapTime;
                 // Speed is averaged by time: laps of 60 s at 100 and 30 s at 130 give
                 // (6000+3900)/90 = 110.
-                averageSpeed += laps.Laps[l].Minimum * laps.Laps[l].EndTime.TotalMilliseconds;
+                averageSpeed += laps.Laps[l].AverageSpeed * laps.Laps[l].LapTime.TotalMilliseconds;
                 // Laps of 20 s or less are not ranked.
-                if (laps.Laps[l].EndTime.TotalMilliseconds > 20000) {
+                if (laps.Laps[l].LapTime.TotalMilliseconds > 20000) {
                     counted++;
-                    if (laps.Laps[l].EndTime > laps.Laps[worst].EndTime) {
+                    if (laps.Laps[l].LapTime > laps.Laps[worst].LapTime) {
                         worst = l;
                     }
-                    if (laps.Laps[l].EndTime < laps.Laps[best].EndTime) {
+                    if (laps.Laps[l].LapTime < laps.Laps[best].LapTime) {
                         best = l;
                     }
                 }
@@ -1827,12 +1827,12 @@ public sealed partial class TrackLog : ICloneable {
         this.PadAppend(ref line, this.FormatDuration(total), 29);
         this.PadAppend(ref line, ((int)averageSpeed).ToString(), 9);
         this.AppendStyled(line, false, true);
-        if (laps.Number > 1) {
+        if (laps.GateCount > 1) {
             this.output.AppendText("\n\n");
             this.AppendStyled("Splits", Color.Gold, Color.Black, true, false, false);
             this.AppendStyled("\t\tLap\t\t\t\tDist        Max   Max  Max  Min  Tilt  Tilt   Max     Min\n", Color.White, Color.Black, true, false, true);
             // One table per gate. Row 0 is labelled with the split or finish name.
-            for (int split = 0; split < laps.Number; split++) {
+            for (int split = 0; split < laps.GateCount; split++) {
                 best = 1;
                 worst = 1;
                 TimeSpan splitTotal = new TimeSpan();
@@ -1841,16 +1841,16 @@ public sealed partial class TrackLog : ICloneable {
                 for (int l = 1; l < laps.Laps.Count - 1; l++) {
                     // A zero split time means the lap has no time for that gate, so it is ignored
                     // for best, worst and average.
-                    if (laps.Laps[l].Slots[split].EndTime.TotalMilliseconds != 0) {
+                    if (laps.Laps[l].Splits[split].SplitTime.TotalMilliseconds != 0) {
                         splitCount++;
-                        if (laps.Laps[l].Slots[split].EndTime < laps.Laps[best].Slots[split].EndTime) {
+                        if (laps.Laps[l].Splits[split].SplitTime < laps.Laps[best].Splits[split].SplitTime) {
                             best = l;
                         }
-                        if (laps.Laps[l].Slots[split].EndTime > laps.Laps[worst].Slots[split].EndTime) {
+                        if (laps.Laps[l].Splits[split].SplitTime > laps.Laps[worst].Splits[split].SplitTime) {
                             worst = l;
                         }
-                        splitTotal = splitTotal.Add(laps.Laps[l].Slots[split].EndTime);
-                        splitSpeed += laps.Laps[l].Slots[split].MinValue * laps.Laps[l].Slots[split].EndTime.TotalMilliseconds;
+                        splitTotal = splitTotal.Add(laps.Laps[l].Splits[split].SplitTime);
+                        splitSpeed += laps.Laps[l].Splits[split].AverageSpeed * laps.Laps[l].Splits[split].SplitTime.TotalMilliseconds;
                     }
                 }
                 if (splitCount == 0) {
@@ -1862,7 +1862,7 @@ public sealed partial class TrackLog : ICloneable {
                 }
                 for (int row = 0; row < laps.Laps.Count; row++) {
                     if (row == 0) {
-                        if (laps.Number == (split + 1)) {
+                        if (laps.GateCount == (split + 1)) {
                             line = " Finish  ";
                         } else {
                             line = "Split #" + (split + 1) + ": ";
@@ -1875,13 +1875,13 @@ public sealed partial class TrackLog : ICloneable {
                     this.AppendStyled(line, false, false);
                     line = "\t\t\t\t\t";
                     this.PadAppend(ref line, (row + 1).ToString(), 3);
-                    this.PadAppend(ref line, this.FormatDuration(laps.Laps[row].Slots[split].EndTime), 13);
-                    this.PadAppend(ref line, ((int)laps.Laps[row].Slots[split].MinValue).ToString(), 9);
-                    this.PadAppend(ref line, ((int)laps.Laps[row].Slots[split].MaxValue).ToString(), 10);
-                    this.PadAppend(ref line, laps.Laps[row].Slots[split].Count.ToString(), 8);
-                    this.PadAppend(ref line, laps.Laps[row].Slots[split].Hits.ToString(), 8);
-                    this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[row].Slots[split].AverageValue), 11);
-                    this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[row].Slots[split].TotalValue), 11);
+                    this.PadAppend(ref line, this.FormatDuration(laps.Laps[row].Splits[split].SplitTime), 13);
+                    this.PadAppend(ref line, ((int)laps.Laps[row].Splits[split].AverageSpeed).ToString(), 9);
+                    this.PadAppend(ref line, ((int)laps.Laps[row].Splits[split].MaxSpeed).ToString(), 10);
+                    this.PadAppend(ref line, laps.Laps[row].Splits[split].MaxAngle.ToString(), 8);
+                    this.PadAppend(ref line, laps.Laps[row].Splits[split].MinAngle.ToString(), 8);
+                    this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[row].Splits[split].MaxGForce), 11);
+                    this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[row].Splits[split].MinGForce), 11);
                     if (row == best) {
                         this.AppendStyled(line, Color.White, Color.FromArgb(255, 130, 130, 130), false, false, true);
                     } else if (row == worst) {
@@ -1894,7 +1894,7 @@ public sealed partial class TrackLog : ICloneable {
                 this.PadAppend(ref line, this.FormatDuration(splitTotal), 12);
                 this.PadAppend(ref line, ((int)splitSpeed).ToString(), 9);
                 this.AppendLine(line);
-                if (split != (laps.Number - 1)) {
+                if (split != (laps.GateCount - 1)) {
                     this.AppendLine("\t\t\t\t\t\tHOVELLS\t\t\t\t");
                 }
             }
@@ -1903,64 +1903,64 @@ public sealed partial class TrackLog : ICloneable {
         double bestSpeed = 0;
         // Takes the fastest time at each gate across laps 1 to Count-2 to build the best possible
         // lap.
-        if ((laps.Laps.Count > 2) && (laps.Number > 1)) {
+        if ((laps.Laps.Count > 2) && (laps.GateCount > 1)) {
             this.output.AppendText("\n\n");
             this.AppendStyled("Best Split", Color.Gold, Color.Black, true, false, false);
             this.AppendStyled("\t\tLap\t\t\t\tDist        Max   Max  Max  Min  Tilt  Tilt   Max     Min\n", Color.White, Color.Black, true, false, true);
-            for (int split = 0; split < laps.Number; split++) {
+            for (int split = 0; split < laps.GateCount; split++) {
                 best = 1;
                 for (int l = 2; l < laps.Laps.Count - 1; l++) {
-                    if (laps.Laps[l].Slots[split].EndTime.TotalMilliseconds > 0) {
-                        if (laps.Laps[l].Slots[split].EndTime < laps.Laps[best].Slots[split].EndTime) {
+                    if (laps.Laps[l].Splits[split].SplitTime.TotalMilliseconds > 0) {
+                        if (laps.Laps[l].Splits[split].SplitTime < laps.Laps[best].Splits[split].SplitTime) {
                             best = l;
                         }
                     }
                 }
-                // StartTime is used as the running sum: best splits of 30.1, 28.4 and 25.0 s give
-                // 01:23.500. Maxima are the highest over the chosen splits, and TotalValue the
+                // FinishTime is used as the running sum: best splits of 30.1, 28.4 and 25.0 s give
+                // 01:23.500. Maxima are the highest over the chosen splits, and MinGForce the
                 // lowest.
-                bestLap.StartTime = bestLap.StartTime.Add(laps.Laps[best].Slots[split].EndTime);
-                bestSpeed += laps.Laps[best].Slots[split].MinValue * laps.Laps[best].Slots[split].EndTime.TotalMilliseconds;
-                if (bestLap.Maximum < laps.Laps[best].Slots[split].MaxValue) {
-                    bestLap.Maximum = laps.Laps[best].Slots[split].MaxValue;
+                bestLap.FinishTime = bestLap.FinishTime.Add(laps.Laps[best].Splits[split].SplitTime);
+                bestSpeed += laps.Laps[best].Splits[split].AverageSpeed * laps.Laps[best].Splits[split].SplitTime.TotalMilliseconds;
+                if (bestLap.MaxSpeed < laps.Laps[best].Splits[split].MaxSpeed) {
+                    bestLap.MaxSpeed = laps.Laps[best].Splits[split].MaxSpeed;
                 }
-                if (bestLap.Flags < laps.Laps[best].Slots[split].Count) {
-                    bestLap.Flags = laps.Laps[best].Slots[split].Count;
+                if (bestLap.MaxAngle < laps.Laps[best].Splits[split].MaxAngle) {
+                    bestLap.MaxAngle = laps.Laps[best].Splits[split].MaxAngle;
                 }
-                if (bestLap.Version < laps.Laps[best].Slots[split].Hits) {
-                    bestLap.Version = laps.Laps[best].Slots[split].Hits;
+                if (bestLap.MinAngle < laps.Laps[best].Splits[split].MinAngle) {
+                    bestLap.MinAngle = laps.Laps[best].Splits[split].MinAngle;
                 }
-                if (bestLap.AverageValue < laps.Laps[best].Slots[split].AverageValue) {
-                    bestLap.AverageValue = laps.Laps[best].Slots[split].AverageValue;
+                if (bestLap.MaxGForce < laps.Laps[best].Splits[split].MaxGForce) {
+                    bestLap.MaxGForce = laps.Laps[best].Splits[split].MaxGForce;
                 }
-                if (bestLap.TotalValue > laps.Laps[best].Slots[split].TotalValue) {
-                    bestLap.TotalValue = laps.Laps[best].Slots[split].TotalValue;
+                if (bestLap.MinGForce > laps.Laps[best].Splits[split].MinGForce) {
+                    bestLap.MinGForce = laps.Laps[best].Splits[split].MinGForce;
                 }
-                if (laps.Laps[best].Slots[split].IsValid) {
+                if (laps.Laps[best].Splits[split].IsFinish) {
                     line = "\t\tFinish\t\t\t\t";
                 } else {
                     line = "\t\t" + (split + 1).ToString() + "\t\t\t";
                 }
                 this.PadAppend(ref line, (best + 1).ToString(), 3);
-                this.PadAppend(ref line, this.FormatDuration(laps.Laps[best].Slots[split].EndTime), 13);
-                this.PadAppend(ref line, ((int)laps.Laps[best].Slots[split].MinValue).ToString(), 9);
-                this.PadAppend(ref line, ((int)laps.Laps[best].Slots[split].MaxValue).ToString(), 10);
-                this.PadAppend(ref line, laps.Laps[best].Slots[split].Count.ToString(), 8);
-                this.PadAppend(ref line, laps.Laps[best].Slots[split].Hits.ToString(), 8);
-                this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[best].Slots[split].AverageValue), 11);
-                this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[best].Slots[split].TotalValue), 11);
+                this.PadAppend(ref line, this.FormatDuration(laps.Laps[best].Splits[split].SplitTime), 13);
+                this.PadAppend(ref line, ((int)laps.Laps[best].Splits[split].AverageSpeed).ToString(), 9);
+                this.PadAppend(ref line, ((int)laps.Laps[best].Splits[split].MaxSpeed).ToString(), 10);
+                this.PadAppend(ref line, laps.Laps[best].Splits[split].MaxAngle.ToString(), 8);
+                this.PadAppend(ref line, laps.Laps[best].Splits[split].MinAngle.ToString(), 8);
+                this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[best].Splits[split].MaxGForce), 11);
+                this.PadAppend(ref line, string.Format("{0:0.0}", laps.Laps[best].Splits[split].MinGForce), 11);
                 this.AppendStyled(line, false, true);
             }
             this.AppendLine("\t\t\t\t\t\tHOVELLS\t\t\t\t");
-            bestSpeed /= bestLap.StartTime.TotalMilliseconds;
+            bestSpeed /= bestLap.FinishTime.TotalMilliseconds;
             line = string.Empty;
-            this.PadAppend(ref line, this.FormatDuration(bestLap.StartTime), 36);
+            this.PadAppend(ref line, this.FormatDuration(bestLap.FinishTime), 36);
             this.PadAppend(ref line, ((int)bestSpeed).ToString(), 9);
-            this.PadAppend(ref line, ((int)bestLap.Maximum).ToString(), 10);
-            this.PadAppend(ref line, bestLap.Flags.ToString(), 8);
-            this.PadAppend(ref line, bestLap.Version.ToString(), 8);
-            this.PadAppend(ref line, string.Format("{0:0.0}", bestLap.AverageValue), 11);
-            this.PadAppend(ref line, string.Format("{0:0.0}", bestLap.TotalValue), 11);
+            this.PadAppend(ref line, ((int)bestLap.MaxSpeed).ToString(), 10);
+            this.PadAppend(ref line, bestLap.MaxAngle.ToString(), 8);
+            this.PadAppend(ref line, bestLap.MinAngle.ToString(), 8);
+            this.PadAppend(ref line, string.Format("{0:0.0}", bestLap.MaxGForce), 11);
+            this.PadAppend(ref line, string.Format("{0:0.0}", bestLap.MinGForce), 11);
             this.AppendLine(line);
         }
 
@@ -1998,14 +1998,14 @@ public sealed partial class TrackLog : ICloneable {
 
     private string FormatLapRow(RecordingSession lap) {
         string row = "\t\t\t\t\t";
-        this.PadAppend(ref row, lap.Count.ToString(), 3);
-        this.PadAppend(ref row, this.FormatDuration(lap.EndTime), 30);
-        this.PadAppend(ref row, ((int)lap.Minimum).ToString(), 9);
-        this.PadAppend(ref row, ((int)lap.Maximum).ToString(), 10);
-        this.PadAppend(ref row, lap.Flags.ToString(), 8);
-        this.PadAppend(ref row, lap.Version.ToString(), 8);
-        this.PadAppend(ref row, string.Format("{0:0.0}", lap.AverageValue), 11);
-        this.PadAppend(ref row, string.Format("{0:0.0}", lap.TotalValue), 11);
+        this.PadAppend(ref row, lap.Number.ToString(), 3);
+        this.PadAppend(ref row, this.FormatDuration(lap.LapTime), 30);
+        this.PadAppend(ref row, ((int)lap.AverageSpeed).ToString(), 9);
+        this.PadAppend(ref row, ((int)lap.MaxSpeed).ToString(), 10);
+        this.PadAppend(ref row, lap.MaxAngle.ToString(), 8);
+        this.PadAppend(ref row, lap.MinAngle.ToString(), 8);
+        this.PadAppend(ref row, string.Format("{0:0.0}", lap.MaxGForce), 11);
+        this.PadAppend(ref row, string.Format("{0:0.0}", lap.MinGForce), 11);
         return row;
     }
 
@@ -2371,10 +2371,10 @@ public sealed partial class TrackLog : ICloneable {
         copy.Session = (TrackTable)this.Session.Clone();
         copy.Name = this.Name ?? string.Empty;
         copy.FilePath = this.FilePath ?? string.Empty;
-        copy.IsForward = this.IsForward;
+        copy.HasMetricHeader = this.HasMetricHeader;
         copy.IsMetric = this.IsMetric;
         copy.ShowLapTimes = this.ShowLapTimes;
-        copy.Event = this.Event ?? string.Empty;
+        copy.VehicleId = this.VehicleId ?? string.Empty;
         copy.FinishCount = this.FinishCount;
         copy.Laps = (LapTimes)this.Laps.Clone();
         copy.Splits = (LapTimes)this.Splits.Clone();
@@ -2389,9 +2389,9 @@ public sealed partial class TrackLog : ICloneable {
         copy.Hour = this.Hour;
         copy.Minute = this.Minute;
         copy.Second = this.Second;
-        copy.Vehicle = this.Vehicle;
-        copy.Date = this.Date;
-        copy.Driver = this.Driver;
+        copy.FileVersion = this.FileVersion;
+        copy.Activity = this.Activity;
+        copy.FileId = this.FileId;
         copy.ShowLabels = this.ShowLabels;
         copy.Label = this.Label;
         copy.Scale = this.Scale;

@@ -895,12 +895,12 @@ public sealed class TrackRecorder
 
         writer.WriteLine("; PTV Speed File");
         writer.WriteLine("; Name of export file: " + file.Name);
-        writer.WriteLine("#VEHICLEID=" + log.Event);
+        writer.WriteLine("#VEHICLEID=" + log.VehicleId);
 
         writer.WriteLine(string.Format("#DATE={0:00}-{1:00}-{2} {3:00}:{4:00}:{5:00}", log.Month, log.Day, log.Year, log.Hour, log.Minute, log.Second));
-        writer.WriteLine("#ACTIVITY=" + log.Date);
-        writer.WriteLine("#FILEID=" + log.Driver + "=");
-        writer.WriteLine("#FILEVERSION=" + log.Vehicle + "=");
+        writer.WriteLine("#ACTIVITY=" + log.Activity);
+        writer.WriteLine("#FILEID=" + log.FileId + "=");
+        writer.WriteLine("#FILEVERSION=" + log.FileVersion + "=");
         writer.WriteLine("UpperLim/" + DeviceModel + ";Upper Limit");
         writer.WriteLine("#ADVANCED=" + log.UseAltUnits);
 
@@ -964,12 +964,12 @@ public sealed class TrackRecorder
                 {
                     for (int hh = 0; hh < 8; hh++)
                     {
-                        if (log.Splits.Laps[row_marker].Slots[hh].StartTime.TotalMilliseconds != 0)
+                        if (log.Splits.Laps[row_marker].Splits[hh].CrossingTime.TotalMilliseconds != 0)
                         {
                             // TimeSpan.Minutes is the 0 to 59 component, so whole hours are not
                             // written.
-                            writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", hh + 1, log.Splits.Laps[row_marker].Slots[hh].StartTime.Minutes, log.Splits.Laps[row_marker].Slots[hh].StartTime.Seconds, log.Splits.Laps[row_marker].Slots[hh].StartTime.Milliseconds));
-                            writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", (int)log.Splits.Laps[row_marker].Slots[hh].MinValue, (int)log.Splits.Laps[row_marker].Slots[hh].MaxValue, log.Splits.Laps[row_marker].Slots[hh].Count, log.Splits.Laps[row_marker].Slots[hh].Hits, (int)(log.Splits.Laps[row_marker].Slots[hh].AverageValue / 0.01875f), (int)(log.Splits.Laps[row_marker].Slots[hh].TotalValue / 0.01875f)));
+                            writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", hh + 1, log.Splits.Laps[row_marker].Splits[hh].CrossingTime.Minutes, log.Splits.Laps[row_marker].Splits[hh].CrossingTime.Seconds, log.Splits.Laps[row_marker].Splits[hh].CrossingTime.Milliseconds));
+                            writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", (int)log.Splits.Laps[row_marker].Splits[hh].AverageSpeed, (int)log.Splits.Laps[row_marker].Splits[hh].MaxSpeed, log.Splits.Laps[row_marker].Splits[hh].MaxAngle, log.Splits.Laps[row_marker].Splits[hh].MinAngle, (int)(log.Splits.Laps[row_marker].Splits[hh].MaxGForce / 0.01875f), (int)(log.Splits.Laps[row_marker].Splits[hh].MinGForce / 0.01875f)));
                         }
                     }
                 }
@@ -991,7 +991,7 @@ public sealed class TrackRecorder
             lapText = lapNumber.ToString();
 
             // Without split data no sample is marked as the finish.
-            if (log.Splits != null && log.LapMarks[row_marker]+1 == log.Splits.Number)
+            if (log.Splits != null && log.LapMarks[row_marker]+1 == log.Splits.GateCount)
                 lapText = "f";
 
             double e7 = log.Points[row_marker].Y;

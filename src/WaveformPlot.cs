@@ -852,33 +852,33 @@ internal sealed partial class WaveformPlot
 										if(rc.Contains(pp) == true) {
 											hitCounts[x]++;
 											float rr	= traces[x].GetSpeed(qi);
-											if(rr	> channelStats[x].MaxValue) {
-												channelStats[x].MaxValue	= rr;
+											if(rr	> channelStats[x].MaxSpeed) {
+												channelStats[x].MaxSpeed	= rr;
 											}
-											// MinValue holds the speed sum here and becomes the
-											// average below. Count keeps the largest positive
-											// angle, Hits the magnitude of the largest negative
-											// one, AverageValue the highest G and TotalValue the
-											// lowest.
-											channelStats[x].MinValue			+= rr;
+											// AverageSpeed holds the speed sum here and becomes
+											// the average below. MaxAngle keeps the largest
+											// positive angle, MinAngle the magnitude of the largest
+											// negative one, MaxGForce the highest G and MinGForce
+											// the lowest.
+											channelStats[x].AverageSpeed			+= rr;
 											int rg	= (int)traces[x].GetRawAngle(qi);
 											if(rg	> 0) {
-												if(rg > channelStats[x].Count) {
-													channelStats[x].Count	= rg;
+												if(rg > channelStats[x].MaxAngle) {
+													channelStats[x].MaxAngle	= rg;
 												}
 											}
 											else {
 												rg	*= -1;
-												if(rg > channelStats[x].Hits) {
-													channelStats[x].Hits	= rg;
+												if(rg > channelStats[x].MinAngle) {
+													channelStats[x].MinAngle	= rg;
 												}
 											}
 											float ra	= traces[x].GetGForce(qi);
-											if(ra > channelStats[x].AverageValue) {
-												channelStats[x].AverageValue	= ra;
+											if(ra > channelStats[x].MaxGForce) {
+												channelStats[x].MaxGForce	= ra;
 											}
-											if(ra < channelStats[x].TotalValue) {
-												channelStats[x].TotalValue	= ra;
+											if(ra < channelStats[x].MinGForce) {
+												channelStats[x].MinGForce	= ra;
 											}
 										}
 									}
@@ -891,7 +891,7 @@ internal sealed partial class WaveformPlot
 		}
 		for(ix = 0; ix < traces.Count; ix++) {
 			if(hitCounts[ix] != 0) {
-				channelStats[ix].MinValue		/= hitCounts[ix];
+				channelStats[ix].AverageSpeed		/= hitCounts[ix];
 			}
 		}
 		statsState						= 2;
@@ -972,31 +972,31 @@ internal sealed partial class WaveformPlot
 
 											histograms[x].Laps[st].Status++;
 											float rr	= traces[x].GetSpeedOffset(qi, 0);
-											if(rr	> histograms[x].Laps[st].Maximum) {
-												histograms[x].Laps[st].Maximum	= rr;
+											if(rr	> histograms[x].Laps[st].MaxSpeed) {
+												histograms[x].Laps[st].MaxSpeed	= rr;
 											}
 											if(rr	< histograms[x].Laps[st].BestValue) {
 												histograms[x].Laps[st].BestValue	= rr;
 											}
-											histograms[x].Laps[st].Minimum	+= rr;
+											histograms[x].Laps[st].AverageSpeed	+= rr;
 											int rg	= (int)traces[x].GetRawAngleOffset(qi, 0);
 											if(rg	> 0) {
-												if(rg > histograms[x].Laps[st].Flags) {
-													histograms[x].Laps[st].Flags	= rg;
+												if(rg > histograms[x].Laps[st].MaxAngle) {
+													histograms[x].Laps[st].MaxAngle	= rg;
 												}
 											}
 											else {
 												rg	*= -1;
-												if(rg > histograms[x].Laps[st].Version) {
-													histograms[x].Laps[st].Version	= rg;
+												if(rg > histograms[x].Laps[st].MinAngle) {
+													histograms[x].Laps[st].MinAngle	= rg;
 												}
 											}
 											float ra	= traces[x].GetGForceOffset(qi, 0);
-											if(ra > histograms[x].Laps[st].AverageValue) {
-												histograms[x].Laps[st].AverageValue	= ra;
+											if(ra > histograms[x].Laps[st].MaxGForce) {
+												histograms[x].Laps[st].MaxGForce	= ra;
 											}
-											if(ra < histograms[x].Laps[st].TotalValue) {
-												histograms[x].Laps[st].TotalValue	= ra;
+											if(ra < histograms[x].Laps[st].MinGForce) {
+												histograms[x].Laps[st].MinGForce	= ra;
 											}
 										}
 									}
@@ -1041,21 +1041,21 @@ internal sealed partial class WaveformPlot
 						}
 					}
 				}
-				histograms[i0].Laps[i1].WorstValue	= (float)dst;
+				histograms[i0].Laps[i1].Distance	= (float)dst;
 			}
 		}
 		for(int i4 = 0; i4 < traces.Count; i4++) {
 			for(int i5 = 0; i5 < histograms[i4].Laps.Count; i5++) {
 				if(histograms[i4].Laps[i5].Status != 0) {
 					// Each inside sample counts as 100 ms, so 57 samples give 5.7 s.
-					histograms[i4].Laps[i5].EndTime	= System.TimeSpan.FromMilliseconds(histograms[i4].Laps[i5].Status * 100);
+					histograms[i4].Laps[i5].LapTime	= System.TimeSpan.FromMilliseconds(histograms[i4].Laps[i5].Status * 100);
 					if(traces[i4].IsMetric == false) {
 						// Scales by 1.6093, the miles-to-kilometres factor, where IsMetric is
 						// false.
-						histograms[i4].Laps[i5].WorstValue			*= 1.6093f;
+						histograms[i4].Laps[i5].Distance			*= 1.6093f;
 					}
-					// Minimum holds the speed sum until here and becomes the average.
-					histograms[i4].Laps[i5].Minimum	/= histograms[i4].Laps[i5].Status;
+					// AverageSpeed holds the speed sum until here and becomes the average.
+					histograms[i4].Laps[i5].AverageSpeed	/= histograms[i4].Laps[i5].Status;
 				}
 			}
 		}

@@ -282,7 +282,7 @@ internal sealed class WebStatusPoller
 						this.phase = 300;
 						continue;
 					}
-					if (CurrentStationLevel == this.Settings.Settings.bjr.wc)
+					if (CurrentStationLevel == this.Settings.Settings.Notice.ShownLevel)
 					{
 						this.phase = 300;
 						continue;
@@ -320,7 +320,7 @@ internal sealed class WebStatusPoller
 						break;
 					case MenuChoice.bd:
 						// Stores the shown level so the settings check in phase 200 matches it.
-						this.Settings.Settings.bjr.wc = this.CurrentStationLevel;
+						this.Settings.Settings.Notice.ShownLevel = this.CurrentStationLevel;
 						break;
 
 					}
@@ -344,7 +344,7 @@ internal sealed class WebStatusPoller
 					this.phase = 300;
 					continue;
 				}
-				if (this.CurrentStationId == this.Settings.Settings.bjr.wd)
+				if (this.CurrentStationId == this.Settings.Settings.Notice.ShownId)
 				{
 					this.phase = 300;
 					continue;
@@ -380,7 +380,7 @@ internal sealed class WebStatusPoller
 						break;
 					case MenuChoice.bd:
 						// Stores the shown id so the check in phase 310 skips it.
-						this.Settings.Settings.bjr.wd = this.CurrentStationId;
+						this.Settings.Settings.Notice.ShownId = this.CurrentStationId;
 						break;
 
 					}

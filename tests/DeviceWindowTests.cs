@@ -110,7 +110,7 @@ public class DeviceWindowTests
             Assert.InRange(track.Points[1].Y, track.Points[0].Y - 1000, track.Points[0].Y + 1000);
             LapTimes laps = track.BuildLaps(track.Session, track.Points.Count);
             Assert.Equal(3, laps.Laps.Count);
-            Assert.Equal(94, laps.Laps[0].EndTime.TotalSeconds, 0);
+            Assert.Equal(94, laps.Laps[0].LapTime.TotalSeconds, 0);
             window.Close();
         }
     }

@@ -70,7 +70,7 @@ public class MainWindowFileTests
         RaceChartView chart = Chart(form);
         Assert.Equal(2, chart.Session.traces.Count);
         Assert.Equal(chart.Session.traces[0].Points.Count, chart.Session.traces[1].Points.Count);
-        Assert.Equal(chart.Session.traces[0].Laps.Laps.Select(l => l.EndTime), chart.Session.traces[1].Laps.Laps.Select(l => l.EndTime));
+        Assert.Equal(chart.Session.traces[0].Laps.Laps.Select(l => l.LapTime), chart.Session.traces[1].Laps.Laps.Select(l => l.LapTime));
         Assert.Equal("TEST", chart.Session.traces[1].Name);
         form.Hide();
     }

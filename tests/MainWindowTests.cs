@@ -289,11 +289,11 @@ public class MainWindowTests
         Assert.Equal(ChartLegend.Metric, TrackFiles.Field<ChartLegend>(form, "legend"));
         Assert.True(track.IsMetric && row.ShowCaption);
         Assert.Equal((int)(miles * 1.609), row.FirstCount);
-        float lap = track.Laps.Laps[1].Maximum;
+        float lap = track.Laps.Laps[1].MaxSpeed;
         choose("sideViewRadioButton");
         Assert.Equal(ChartLegend.Imperial, TrackFiles.Field<ChartLegend>(form, "legend"));
         Assert.False(track.IsMetric || row.ShowCaption);
-        Assert.Equal(lap * 0.622f, track.Laps.Laps[1].Maximum, 3);
+        Assert.Equal(lap * 0.622f, track.Laps.Laps[1].MaxSpeed, 3);
         form.Hide();
     }
 

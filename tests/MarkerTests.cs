@@ -85,11 +85,11 @@ public class MarkerTests
         TrackFiles.RowMenu(TrackFiles.Field<ItemListPanel>(form, "timeline").items[0], 3);
         Application.OpenForms.OfType<DocumentViewerForm>().Last().Close();
         Assert.Equal(laps[0], track.Laps.Laps.Count);
-        Assert.Equal(94, track.Laps.Laps[1].EndTime.TotalSeconds, 0);
+        Assert.Equal(94, track.Laps.Laps[1].LapTime.TotalSeconds, 0);
         float top = Enumerable.Range(0, track.Points.Count).Max(i => track.GetSpeed(i));
-        Assert.Equal(top, track.Laps.Laps[1].Maximum, 3);
-        Assert.Equal(top, track.Laps.ScaleX, 3);
-        Assert.InRange(track.Laps.ScaleY, 0.8 * top, top);
+        Assert.Equal(top, track.Laps.Laps[1].MaxSpeed, 3);
+        Assert.Equal(top, track.Laps.MaxSpeed, 3);
+        Assert.InRange(track.Laps.AverageSpeed, 0.8 * top, top);
         TrackFiles.Click(form, "markersMenuItem");
         TrackFiles.MapMenu(form, "s-23637893");
         TrackFiles.MapMenu(form, "s-23637790");

@@ -75,11 +75,11 @@ public class StatusNoticeTests : IDisposable
         Assert.Equal(MenuChoice.bd, poller.UserChoice);
         Assert.Equal("Area12", poller.CurrentStationLabel);
         Assert.Equal(7, poller.CurrentStationId);
-        for (int wait = 0; wait < 20 && poller.Settings.Settings.bjr.wc != 12; wait++)
+        for (int wait = 0; wait < 20 && poller.Settings.Settings.Notice.ShownLevel != 12; wait++)
         {
             System.Threading.Thread.Sleep(100);
         }
-        Assert.Equal(12, poller.Settings.Settings.bjr.wc);
+        Assert.Equal(12, poller.Settings.Settings.Notice.ShownLevel);
         poller.Stopped = true;
         form.Hide();
     }

@@ -26,7 +26,7 @@ public class TrackLogTests
         lines.Insert(lines.IndexOf("[dataheader]") + 1, "");
         TrackLog track = Load(lines);
         Assert.Equal("A-NAME-LONGER-T", track.Name);
-        Assert.Equal("CAR", track.Event);
+        Assert.Equal("CAR", track.VehicleId);
         Assert.Equal(12, track.Month);
         Assert.Equal(5, track.Day);
         Assert.Equal(2026, track.Year);
@@ -38,12 +38,12 @@ public class TrackLogTests
         List<string> lines = TrackFiles.Lines(2, 50, 20);
         TrackLog track = Load(lines);
         Assert.Equal(3, track.Markers.Count);
-        Assert.False(track.IsForward);
+        Assert.False(track.HasMetricHeader);
         Assert.Equal(2 * 940 + 20, track.Points.Count);
         Assert.Equal(2, track.FinishCount);
         Assert.Equal(50000000, track.Points[0].Y, 0);
         lines[lines.IndexOf("[dataheader]")] = "[dataheader][dataheadermetric]";
-        Assert.True(Load(lines).IsForward);
+        Assert.True(Load(lines).HasMetricHeader);
     }
 
     [Fact]
@@ -71,9 +71,9 @@ public class TrackLogTests
         LapTimes laps = track.BuildLaps(track.Session, track.Points.Count);
         // Three finishes close three laps; the rest of the log after the last one is a fourth.
         Assert.Equal(4, laps.Laps.Count);
-        Assert.Equal(3, laps.Number);
-        Assert.All(laps.Laps.Take(3), lap => Assert.Equal(94000, lap.EndTime.TotalMilliseconds));
-        Assert.Equal(31.3, laps.Laps[1].Slots[0].EndTime.TotalSeconds, 1);
+        Assert.Equal(3, laps.GateCount);
+        Assert.All(laps.Laps.Take(3), lap => Assert.Equal(94000, lap.LapTime.TotalMilliseconds));
+        Assert.Equal(31.3, laps.Laps[1].Splits[0].SplitTime.TotalSeconds, 1);
         Assert.Equal(940, laps.Laps[1].Status);
         // Split times print as minutes, seconds and tenths.
         Assert.EndsWith(":31.300", track.FormatTenths(313));
@@ -85,11 +85,11 @@ public class TrackLogTests
         LapTimes laps = new LapTimes();
         foreach (double seconds in new[] { 5, 0, 60, 62.5, 10 })
         {
-            laps.Laps.Add(new RecordingSession { EndTime = System.TimeSpan.FromSeconds(seconds) });
+            laps.Laps.Add(new RecordingSession { LapTime = System.TimeSpan.FromSeconds(seconds) });
         }
         Assert.True(laps.ComputeLapDeltas());
         Assert.Equal(2, laps.FastestLapIndex);
         Assert.Equal(3, laps.SlowestLapIndex);
-        Assert.Equal(2.5, laps.Laps[3].Elapsed.TotalSeconds);
+        Assert.Equal(2.5, laps.Laps[3].Delta.TotalSeconds);
     }
 }
