@@ -41,28 +41,28 @@ public struct Priority : IComparable
 
 public struct Snapshot : ICloneable
 {
-    public bool Enabled;
-    public int Level;
-    public int Lives;
-    public int Score;
-    public int Combo;
-    public int Kills;
-    public int Misses;
-    public int Bonus;
-    public int Penalty;
-    public float Rate;
-    public float Scale;
+    public bool IsFinish;
+    public int Gate;
+    public int Minutes;
+    public int Seconds;
+    public int Milliseconds;
+    public int AverageSpeed;
+    public int MaxSpeed;
+    public int MaxAngle;
+    public int MinAngle;
+    public float MaxGForce;
+    public float MinGForce;
     public TimeSpan Elapsed;
     public TimeSpan Offset;
 
-    public void SetRate(float pd)
+    public void SetMaxGForce(float value)
     {
-        this.Rate = pd;
+        this.MaxGForce = value;
     }
 
-    public void SetScale(float re)
+    public void SetMinGForce(float value)
     {
-        this.Scale = re;
+        this.MinGForce = value;
     }
 
     public object Clone()

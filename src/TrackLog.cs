@@ -193,12 +193,12 @@ public sealed partial class TrackLog : ICloneable {
             minutes,
             seconds,
             milliseconds,
-            misses,
-            kills,
-            bonus,
-            penalty,
-            rate,
-            scale;
+            maxSpeed,
+            averageSpeed,
+            maxAngle,
+            minAngle,
+            maxGForce,
+            minGForce;
         Snapshot snapshot;
         string[] tokens;
         PointD point;
@@ -261,12 +261,12 @@ public sealed partial class TrackLog : ICloneable {
         minutes = 0;
         seconds = 0;
         milliseconds = 0;
-        misses = 0;
-        kills = 0;
-        bonus = 0;
-        penalty = 0;
-        rate = 0;
-        scale = 0;
+        maxSpeed = 0;
+        averageSpeed = 0;
+        maxAngle = 0;
+        minAngle = 0;
+        maxGForce = 0;
+        minGForce = 0;
 
         tokens = new string[] { string.Empty };
 
@@ -494,11 +494,11 @@ public sealed partial class TrackLog : ICloneable {
                     // next line, which carries its stats.
                     if (pointIndex + 1 != Markers.Count) {
                         snapshot = default(Snapshot);
-                        snapshot.Level = pointIndex;
-                        snapshot.Enabled = false;
-                        snapshot.Lives = minutes;
-                        snapshot.Score = seconds;
-                        snapshot.Combo = milliseconds;
+                        snapshot.Gate = pointIndex;
+                        snapshot.IsFinish = false;
+                        snapshot.Minutes = minutes;
+                        snapshot.Seconds = seconds;
+                        snapshot.Milliseconds = milliseconds;
                         snapshot.Elapsed = new TimeSpan(0, 0, minutes, seconds, milliseconds);
                         Session.Zones.Add(snapshot);
                         section = 20;
@@ -519,47 +519,47 @@ public sealed partial class TrackLog : ICloneable {
                         section = 20;
                         continue;
                     }
-                    if (!int.TryParse(tokens[0], out kills)) {
+                    if (!int.TryParse(tokens[0], out averageSpeed)) {
                         section = 20;
                         continue;
                     }
-                    if (!int.TryParse(tokens[1], out misses)) {
+                    if (!int.TryParse(tokens[1], out maxSpeed)) {
                         section = 20;
                         continue;
                     }
-                    if (!int.TryParse(tokens[2], out bonus)) {
+                    if (!int.TryParse(tokens[2], out maxAngle)) {
                         section = 20;
                         continue;
                     }
-                    if (!int.TryParse(tokens[3], out penalty)) {
+                    if (!int.TryParse(tokens[3], out minAngle)) {
                         section = 20;
                         continue;
                     }
-                    if (!int.TryParse(tokens[4], out rate)) {
+                    if (!int.TryParse(tokens[4], out maxGForce)) {
                         section = 20;
                         continue;
                     }
-                    if (!int.TryParse(tokens[5], out scale)) {
+                    if (!int.TryParse(tokens[5], out minGForce)) {
                         section = 20;
                         continue;
                     }
 
                     snapshot = default(Snapshot);
-                    snapshot.Level = pointIndex;
+                    snapshot.Gate = pointIndex;
                     if (pointIndex + 1 == Markers.Count) {
-                        snapshot.Enabled = true;
+                        snapshot.IsFinish = true;
                     }
 
-                    snapshot.Lives = minutes;
-                    snapshot.Score = seconds;
-                    snapshot.Combo = milliseconds;
-                    snapshot.Misses = misses;
-                    snapshot.Kills = kills;
-                    snapshot.Penalty = penalty;
-                    snapshot.Bonus = bonus;
-                    // Rate and Scale use the same 0.01875 factor as the g-force readings.
-                    snapshot.Rate = rate * 0.01875f;
-                    snapshot.Scale = scale * 0.01875f;
+                    snapshot.Minutes = minutes;
+                    snapshot.Seconds = seconds;
+                    snapshot.Milliseconds = milliseconds;
+                    snapshot.MaxSpeed = maxSpeed;
+                    snapshot.AverageSpeed = averageSpeed;
+                    snapshot.MinAngle = minAngle;
+                    snapshot.MaxAngle = maxAngle;
+                    // Both g-forces use the same 0.01875 factor as the g-force readings.
+                    snapshot.MaxGForce = maxGForce * 0.01875f;
+                    snapshot.MinGForce = minGForce * 0.01875f;
                     snapshot.Elapsed = new TimeSpan(0, 0, minutes, seconds, milliseconds);
                     Session.Zones.Add(snapshot);
                     section = 20;
@@ -1120,8 +1120,8 @@ public sealed partial class TrackLog : ICloneable {
 
     /// <summary>
     /// Always starts with lap 1 at zero. Finish zones add "L&lt;n&gt;" and other zones add
-    /// "P&lt;gate&gt;". Times print as Lives:Score:Combo, which the header parse fills with
-    /// minutes, seconds and milliseconds, followed by a literal ".000".
+    /// "P&lt;gate&gt;". Times print as Minutes:Seconds:Milliseconds, followed by a literal
+    /// ".000".
     /// </summary>
     public string BuildSplitSummary() {
         string summary = string.Empty;
@@ -1132,10 +1132,10 @@ public sealed partial class TrackLog : ICloneable {
         int lap = 1;
         summary = "L1 (0:00:00.000),";
         for (int z = 0; z < Session.Zones.Count; z++) {
-            if (Session.Zones[z].Enabled) {
-                summary += "L" + (++lap).ToString() + string.Format(" ({0}:{1}:{2}.000),", Session.Zones[z].Lives, Session.Zones[z].Score, Session.Zones[z].Combo);
+            if (Session.Zones[z].IsFinish) {
+                summary += "L" + (++lap).ToString() + string.Format(" ({0}:{1}:{2}.000),", Session.Zones[z].Minutes, Session.Zones[z].Seconds, Session.Zones[z].Milliseconds);
             } else {
-                summary += "P" + Session.Zones[z].Level + string.Format(" ({0}:{1}:{2}.000),", Session.Zones[z].Lives, Session.Zones[z].Score, Session.Zones[z].Combo);
+                summary += "P" + Session.Zones[z].Gate + string.Format(" ({0}:{1}:{2}.000),", Session.Zones[z].Minutes, Session.Zones[z].Seconds, Session.Zones[z].Milliseconds);
             }
         }
 
@@ -1270,9 +1270,9 @@ public sealed partial class TrackLog : ICloneable {
         while (sample < LapMarks.Count) {
             if ((LapMarks[sample] != -1) && (LapMarks[sample] < (Markers.Count - 1))) {
                 Snapshot mark = default(Snapshot);
-                mark.Enabled = false;
+                mark.IsFinish = false;
                 mark.Elapsed = new TimeSpan(0, 0, 0, 0, sample * 100);
-                mark.Level = LapMarks[sample];
+                mark.Gate = LapMarks[sample];
                 table.Zones.Add(mark);
             }
             sample++;
@@ -1281,9 +1281,9 @@ public sealed partial class TrackLog : ICloneable {
         // gates.
         Snapshot finishMark = default(Snapshot);
         finishMark.Elapsed = new TimeSpan(0, 0, 0, 0, finish * 100); // finish time
-        finishMark.Enabled = true; // last split
+        finishMark.IsFinish = true; // last split
         if (table.Id > 0) {
-            finishMark.Level = table.Id - 1;
+            finishMark.Gate = table.Id - 1;
         }
         table.Zones.Add(finishMark);
         if (finish > 1) {
@@ -1297,7 +1297,7 @@ public sealed partial class TrackLog : ICloneable {
         IsMetric = HasMetricHeader;
         for (int z = 0; z < table.Zones.Count; z++) {
             Snapshot zone = table.Zones[z];
-            slot = zone.Level;
+            slot = zone.Gate;
             // Each session has slots for gates 0-7 only, matching the eight-gate cap in LoadFile.
             if (slot < 0) {
                 return null;
@@ -1386,7 +1386,7 @@ public sealed partial class TrackLog : ICloneable {
             session.Splits[slot].SplitTime = current.Subtract(previous);
 
             previous = current;
-            session.Splits[slot].IsFinish = zone.Enabled;
+            session.Splits[slot].IsFinish = zone.IsFinish;
             slotStats = new ScheduleSlot();
 
             // A finish zone closes a lap. Its time is measured from the previous lap's crossing,

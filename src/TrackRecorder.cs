@@ -271,16 +271,16 @@ public sealed class TrackRecorder
         if (value == 0xFF)
             state = 999;
 
-        int level = 0;
-        int lives = 0;
-        int score = 0;
-        int combo = 0;
-        int kills = 0;
-        int misses = 0;
-        int bonus = 0;
-        int penalty = 0;
-        float rate = 0f;
-        float scale = 0f;
+        int gate = 0;
+        int minutes = 0;
+        int seconds = 0;
+        int milliseconds = 0;
+        int averageSpeed = 0;
+        int maxSpeed = 0;
+        int maxAngle = 0;
+        int minAngle = 0;
+        float maxGForce = 0f;
+        float minGForce = 0f;
         Snapshot zone = new Snapshot();
 
         // The buffer must hold 4096 bytes unless an end condition is met first, because each step
@@ -299,7 +299,7 @@ public sealed class TrackRecorder
                             state = 999;
                         else
                         {
-                            level = value;
+                            gate = value;
                             state = 10;
                         }
 
@@ -307,16 +307,16 @@ public sealed class TrackRecorder
                     }
                 case 10:
                     {
-                        lives = value;
+                        minutes = value;
                         state++;
 
                         break;
                     }
                 case 11:
                     {
-                        score = value;
+                        seconds = value;
 
-                        if (score > 59)
+                        if (seconds > 59)
                             state = 999;
                         else
                             state++;
@@ -325,7 +325,7 @@ public sealed class TrackRecorder
                     }
                 case 12:
                     {
-                        combo = value;
+                        milliseconds = value;
                         state++;
 
                         break;
@@ -334,47 +334,47 @@ public sealed class TrackRecorder
                 // 1000, which exceeds 999 and ends parsing.
                 case 13:
                     {
-                        combo += (value * 256);
+                        milliseconds += (value * 256);
 
-                        if (combo > 999)
+                        if (milliseconds > 999)
                             state = 999;
                         else
                         {
                             state++;
 
                             zone = new Snapshot();
-                            zone.Level = level;
-                            zone.Lives = lives;
-                            zone.Score = score;
-                            zone.Combo = combo;
+                            zone.Gate = gate;
+                            zone.Minutes = minutes;
+                            zone.Seconds = seconds;
+                            zone.Milliseconds = milliseconds;
 
                             // Only the zone for the last record carries the extended fields. Every
-                            // other zone is stored at this point with Enabled false.
-                            if (level != (RecordCount - 1))
+                            // other zone is stored at this point with IsFinish false.
+                            if (gate != (RecordCount - 1))
                             {
-                                zone.Enabled = false;
+                                zone.IsFinish = false;
 
                                 Data.Zones.Add(zone);
 
                                 state = 0;
                             }
                             else
-                                zone.Enabled = true;
+                                zone.IsFinish = true;
                         }
                         break;
                     }
                 case 14:
                     {
-                        kills = value;
+                        averageSpeed = value;
                         state++;
 
                         break;
                     }
                 case 15:
                     {
-                        kills += (value * 256);
+                        averageSpeed += (value * 256);
 
-                        if (kills > 410)
+                        if (averageSpeed > 410)
                             state = 999;
 
                         state++;
@@ -383,19 +383,19 @@ public sealed class TrackRecorder
                     }
                 case 16:
                     {
-                        misses = value;
+                        maxSpeed = value;
                         state++;
 
                         break;
                     }
                 case 17:
                     {
-                        misses += (value * 256);
+                        maxSpeed += (value * 256);
 
-                        if (misses > 410)
+                        if (maxSpeed > 410)
                             state = 999;
 
-                        if (misses < (kills))
+                        if (maxSpeed < (averageSpeed))
                             state = 999;
 
                         state++;
@@ -404,8 +404,8 @@ public sealed class TrackRecorder
                     }
                 case 18:
                     {
-                        bonus = value;
-                        if (bonus > 69)
+                        maxAngle = value;
+                        if (maxAngle > 69)
                             state = 999;
                         else
                             state++;
@@ -414,8 +414,8 @@ public sealed class TrackRecorder
                     }
                 case 19:
                     {
-                        penalty = value;
-                        if (penalty > 69)
+                        minAngle = value;
+                        if (minAngle > 69)
                             state = 999;
                         else
                             state++;
@@ -425,9 +425,9 @@ public sealed class TrackRecorder
                 // The byte is biased by 80, and bytes above 160 count as zero.
                 case 20:
                     {
-                        rate = value - 80f;
+                        maxGForce = value - 80f;
                         if (value > 160)
-                            rate = 0;
+                            maxGForce = 0;
 
                         state++;
 
@@ -435,18 +435,18 @@ public sealed class TrackRecorder
                     }
                 case 21:
                     {
-                        scale = value - 80f;
+                        minGForce = value - 80f;
                         if (value > 160)
-                            scale = 0;
+                            minGForce = 0;
 
-                        zone.Kills = kills;
-                        zone.Misses = misses;
-                        zone.Bonus = bonus;
-                        zone.Penalty = penalty;
+                        zone.AverageSpeed = averageSpeed;
+                        zone.MaxSpeed = maxSpeed;
+                        zone.MaxAngle = maxAngle;
+                        zone.MinAngle = minAngle;
                         // Scales by 1.5 / 80, so a byte of 120 gives 40 and then 0.75. The writers
                         // divide by 0.01875, which is the same 1.5 / 80, to get back 40.
-                        zone.Rate = rate * 1.5f / 80f;
-                        zone.Scale = scale * 1.5f / 80f;
+                        zone.MaxGForce = maxGForce * 1.5f / 80f;
+                        zone.MinGForce = minGForce * 1.5f / 80f;
 
                         Data.Zones.Add(zone);
 
@@ -722,9 +722,9 @@ public sealed class TrackRecorder
 
             for (row_marker = 0; row_marker < Data.Zones.Count; row_marker++)
             {
-                writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", Data.Zones[row_marker].Level + 1, Data.Zones[row_marker].Lives, Data.Zones[row_marker].Score, Data.Zones[row_marker].Combo));
+                writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", Data.Zones[row_marker].Gate + 1, Data.Zones[row_marker].Minutes, Data.Zones[row_marker].Seconds, Data.Zones[row_marker].Milliseconds));
                 // Dividing by 0.01875 turns the stored 0.75 back into 40.
-                writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", Data.Zones[row_marker].Kills, Data.Zones[row_marker].Misses, Data.Zones[row_marker].Bonus, Data.Zones[row_marker].Penalty, (int)(Data.Zones[row_marker].Rate / 0.01875f), (int)(Data.Zones[row_marker].Scale / 0.01875f)));
+                writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", Data.Zones[row_marker].AverageSpeed, Data.Zones[row_marker].MaxSpeed, Data.Zones[row_marker].MaxAngle, Data.Zones[row_marker].MinAngle, (int)(Data.Zones[row_marker].MaxGForce / 0.01875f), (int)(Data.Zones[row_marker].MinGForce / 0.01875f)));
             }
 
             writer.WriteLine("[/dataheader]");
@@ -832,9 +832,9 @@ public sealed class TrackRecorder
 
             for (row_marker = 0; row_marker < Data.Zones.Count; row_marker++)
             {
-                writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", Data.Zones[row_marker].Level + 1, Data.Zones[row_marker].Lives, Data.Zones[row_marker].Score, Data.Zones[row_marker].Combo));
+                writer.WriteLine(string.Format("#{0},{1:00}:{2:00}.{3:000}", Data.Zones[row_marker].Gate + 1, Data.Zones[row_marker].Minutes, Data.Zones[row_marker].Seconds, Data.Zones[row_marker].Milliseconds));
                 // Dividing by 0.01875 turns the stored 0.75 back into 40.
-                writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", Data.Zones[row_marker].Kills, Data.Zones[row_marker].Misses, Data.Zones[row_marker].Bonus, Data.Zones[row_marker].Penalty, (int)(Data.Zones[row_marker].Rate / 0.01875f), (int)(Data.Zones[row_marker].Scale / 0.01875f)));
+                writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5}", Data.Zones[row_marker].AverageSpeed, Data.Zones[row_marker].MaxSpeed, Data.Zones[row_marker].MaxAngle, Data.Zones[row_marker].MinAngle, (int)(Data.Zones[row_marker].MaxGForce / 0.01875f), (int)(Data.Zones[row_marker].MinGForce / 0.01875f)));
             }
 
             writer.WriteLine("[/dataheader]");
@@ -1168,8 +1168,8 @@ public sealed class TrackRecorder
     public bool AssignLapMinMax()
     {
         int last = -1;
-        float lat = 0;
-        float lon = 0;
+        float maxGForce = 0;
+        float minGForce = 0;
 
         // Both lists must come from ParseSamples with two offsets per sample.
         if (LapIndices.Count * 2 != SecondaryOffsets.Count)
@@ -1181,21 +1181,21 @@ public sealed class TrackRecorder
             return false;
         }
 
-        // lat and lon are the running maximum and minimum. They start at 0, so the maximum is
-        // never below zero and the minimum never above it.
+        // maxGForce and minGForce are the running maximum and minimum. They start at 0, so the
+        // maximum is never below zero and the minimum never above it.
         for (int row_marker = 0; row_marker < LapIndices.Count; row_marker++)
         {
             // Example: a smoothed offset of 40 gives 0.75.
             float val = SmoothedOffsets[row_marker * 2] * 1.5f / 80f;
-            if (val > lat)
-                lat = val;
-            if (val < lon)
-                lon = val;
+            if (val > maxGForce)
+                maxGForce = val;
+            if (val < minGForce)
+                minGForce = val;
             val = SmoothedOffsets[row_marker * 2 + 1] * 1.5f / 80f;
-            if (val > lat)
-                lat = val;
-            if (val < lon)
-                lon = val;
+            if (val > maxGForce)
+                maxGForce = val;
+            if (val < minGForce)
+                minGForce = val;
 
             // Every nonzero lap index advances last, but only a lap index equal to RecordCount
             // writes a zone. The maximum and minimum keep growing until a write resets them.
@@ -1216,22 +1216,22 @@ public sealed class TrackRecorder
 
                     if (Data.Zones.Count > last)
                     {
-                        if (!Data.Zones[last].Enabled)
+                        if (!Data.Zones[last].IsFinish)
                         {
                             MessageBox.Show(";Badgered: corner speed tiles marked incomplete!");
                             return false;
                         }
 
                         Snapshot zone = Data.Zones[last];
-                        zone.Rate = lat;
-                        zone.Scale = lon;
+                        zone.MaxGForce = maxGForce;
+                        zone.MinGForce = minGForce;
 
                         // Puts the modified copy back at the same index, keeping the zone order.
                         Data.Zones.RemoveAt(last);
                         Data.Zones.Insert(last, zone);
 
-                        lat = 0;
-                        lon = 0;
+                        maxGForce = 0;
+                        minGForce = 0;
                     }
                 }
             }
@@ -1247,14 +1247,14 @@ public sealed class TrackRecorder
     public bool ApplyLapStatistics()
     {
         int last = -1;
-        float lat = 0;
-        float lon = 0;
+        float maxGForce = 0;
+        float minGForce = 0;
         float dist = 0;
         float samples = 0;
         float maxSample = 0;
         float maxVar = 1;
-        int high = 0;
-        int low = 0;
+        int maxAngle = 0;
+        int minAngle = 0;
 
         // 1.609344 is the number of kilometres in a mile, applied to the cadence average and
         // maximum.
@@ -1273,15 +1273,15 @@ public sealed class TrackRecorder
         for (int row_marker = 0; row_marker < LapIndices.Count; row_marker++)
         {
             float val = SmoothedOffsets[row_marker * 2];
-            if (val > lat)
-                lat = val;
-            if (val < lon)
-                lon = val;
+            if (val > maxGForce)
+                maxGForce = val;
+            if (val < minGForce)
+                minGForce = val;
             val = SmoothedOffsets[row_marker * 2 + 1];
-            if (val > lat)
-                lat = val;
-            if (val < lon)
-                lon = val;
+            if (val > maxGForce)
+                maxGForce = val;
+            if (val < minGForce)
+                minGForce = val;
 
             val = Cadences[row_marker];
             dist += val;
@@ -1290,16 +1290,16 @@ public sealed class TrackRecorder
                 maxSample = val;
 
             int speed = PrimaryOffsets[row_marker * 2];
-            if (speed > high)
-                high = speed;
-            if (speed < low)
-                low = speed;
+            if (speed > maxAngle)
+                maxAngle = speed;
+            if (speed < minAngle)
+                minAngle = speed;
     
             speed = PrimaryOffsets[row_marker * 2 + 1];
-            if (speed > high)
-                high = speed;
-            if (speed < low)
-                low = speed;
+            if (speed > maxAngle)
+                maxAngle = speed;
+            if (speed < minAngle)
+                minAngle = speed;
 
             samples++;
 
@@ -1320,32 +1320,32 @@ public sealed class TrackRecorder
 
                     if (Data.Zones.Count > last)
                     {
-                        if (!Data.Zones[last].Enabled)
+                        if (!Data.Zones[last].IsFinish)
                         {
                             MessageBox.Show(";Badgered: corner speed tiles marked incomplete!");
                             return false;
                         }
 
-                        // Rate and Scale get raw smoothed values here, without the 1.5 / 80
-                        // scaling that AssignLapMinMax uses. Example: cadences 100, 110 and 120
-                        // give Kills 110, or 177 with UsesMiles.
+                        // MaxGForce and MinGForce get raw smoothed values here, without the
+                        // 1.5 / 80 scaling that AssignLapMinMax uses. Example: cadences 100, 110
+                        // and 120 give AverageSpeed 110, or 177 with UsesMiles.
                         Snapshot zone = Data.Zones[last];
-                        zone.Rate = lat;
-                        zone.Scale = lon;
-                        zone.Penalty = low;
-                        zone.Bonus = high;
-                        zone.Misses = (int)(maxSample * maxVar);
+                        zone.MaxGForce = maxGForce;
+                        zone.MinGForce = minGForce;
+                        zone.MinAngle = minAngle;
+                        zone.MaxAngle = maxAngle;
+                        zone.MaxSpeed = (int)(maxSample * maxVar);
 
                         if (samples > 0)
-                            zone.Kills = (int)((dist * maxVar) / samples);
+                            zone.AverageSpeed = (int)((dist * maxVar) / samples);
 
                         Data.Zones.RemoveAt(last);
                         Data.Zones.Insert(last, zone);
 
-                        lat = 0;
-                        lon = 0;
-                        high = 0;
-                        low = 0;
+                        maxGForce = 0;
+                        minGForce = 0;
+                        maxAngle = 0;
+                        minAngle = 0;
                         maxSample = 0;
                         dist = 0;
                         samples = 0;
@@ -1363,8 +1363,8 @@ public sealed class TrackRecorder
     public bool AssignLapBounds()
     {
         int last = -1;
-        float lat = 0;
-        float lon = 0;
+        float maxGForce = 0;
+        float minGForce = 0;
 
         if (LapIndices.Count * 2 != SecondaryOffsets.Count)
             return false;
@@ -1378,15 +1378,15 @@ public sealed class TrackRecorder
         for (int row_marker = 0; row_marker < LapIndices.Count; row_marker++)
         {
             float val = SmoothedOffsets[row_marker * 2] * 1.5f / 80f;
-            if (val > lat)
-                lat = val;
-            if (val < lon)
-                lon = val;
+            if (val > maxGForce)
+                maxGForce = val;
+            if (val < minGForce)
+                minGForce = val;
             val = SmoothedOffsets[row_marker * 2 + 1] * 1.5f / 80f;
-            if (val > lat)
-                lat = val;
-            if (val < lon)
-                lon = val;
+            if (val > maxGForce)
+                maxGForce = val;
+            if (val < minGForce)
+                minGForce = val;
 
             if (LapIndices[row_marker] != 0)
             {
@@ -1405,7 +1405,7 @@ public sealed class TrackRecorder
 
                     if (Data.Zones.Count > last)
                     {
-                        if (!Data.Zones[last].Enabled)
+                        if (!Data.Zones[last].IsFinish)
                         {
                             MessageBox.Show(";Badgered: corner speed tiles marked incomplete!");
                             return false;
@@ -1414,8 +1414,8 @@ public sealed class TrackRecorder
                         Snapshot zone = Data.Zones[last];
                         // Uses the Snapshot setters instead of writing the copy back into the
                         // list.
-                        zone.SetRate(lat);
-                        Data.Zones[last].SetScale(lon);
+                        zone.SetMaxGForce(maxGForce);
+                        Data.Zones[last].SetMinGForce(minGForce);
                     }
                 }
             }
