@@ -8,8 +8,7 @@ using System.Drawing;
 
   /// <summary>
   /// Draws each track as up to three stacked bands (speed, angle, g-force) into a cached base
-  /// bitmap, then builds a fresh overlay with time grid, cursor and value labels. Despite its name,
-  /// PixelsPerSample acts as samples per pixel column.
+  /// bitmap, then builds a fresh overlay with time grid, cursor and value labels.
   /// </summary>
   internal sealed class ChartRenderer
   {
@@ -38,15 +37,15 @@ using System.Drawing;
     private float speedScale;
     private float angleScale;
     private float gForceScale;
-    public bool ShowTrack2 = true;
-    public bool ShowTrack0 = true;
-    public bool ShowTrack1 = true;
+    public bool ShowGForce = true;
+    public bool ShowSpeed = true;
+    public bool ShowAngle = true;
     public Color BackgroundColor = Color.White;
     public bool NeedsRedraw = true;
     public int ValueRange = 350;
     public int ViewWidth = 1;
     public int ViewHeight = 1;
-    public int PixelsPerSample = 1;
+    public int SamplesPerPixel = 1;
     public int PlotWidth = 1;
     public int VisibleSamples = 1;
     public int MaxTime = 1;
@@ -114,13 +113,13 @@ using System.Drawing;
       // Example: width 800 with margins 17 and 5 gives PlotWidth 778; at 4 samples per column that
       // is 3112 visible samples.
       PlotWidth = ViewWidth - LeftMargin - RightMargin;
-      VisibleSamples = PlotWidth * PixelsPerSample;
+      VisibleSamples = PlotWidth * SamplesPerPixel;
     }
 
-    public void SetZoom(int pixelsPerSample)
+    public void SetZoom(int samplesPerPixel)
     {
-      PixelsPerSample = pixelsPerSample;
-      VisibleSamples = PlotWidth * PixelsPerSample;
+      SamplesPerPixel = samplesPerPixel;
+      VisibleSamples = PlotWidth * SamplesPerPixel;
       NeedsRedraw = true;
     }
 
@@ -135,8 +134,8 @@ using System.Drawing;
     public Bitmap RenderChart(int center)
     {
       Graphics g = null;
-      if (PixelsPerSample < 1)
-        PixelsPerSample = 1;
+      if (SamplesPerPixel < 1)
+        SamplesPerPixel = 1;
 
       int shiftPixels = 0;
       int shiftSamples = 0;
@@ -163,13 +162,13 @@ using System.Drawing;
         NeedsRedraw = true;
 
       // Whole columns only: the cached range moves by the columns the image moves, so a shift
-      // smaller than PixelsPerSample samples keeps it, and the rest of a larger one waits for the
+      // smaller than SamplesPerPixel samples keeps it, and the rest of a larger one waits for the
       // next call.
       shiftSamples = CachedStart - start;
-      shiftPixels = shiftSamples / PixelsPerSample;
+      shiftPixels = shiftSamples / SamplesPerPixel;
       if (!NeedsRedraw)
       {
-        shiftSamples = shiftPixels * PixelsPerSample;
+        shiftSamples = shiftPixels * SamplesPerPixel;
         start = CachedStart - shiftSamples;
         end = CachedEnd - shiftSamples;
       }
@@ -190,11 +189,11 @@ using System.Drawing;
         {
           if (!tracks[i].HasFinish)
           {
-            if (ShowTrack0)
+            if (ShowSpeed)
               DrawSpeedSeries(g, LeftMargin, start, PlotWidth, i, true);
-            if (ShowTrack1)
+            if (ShowAngle)
               DrawAngleSeries(g, LeftMargin, start, PlotWidth, i, true);
-            if (ShowTrack2)
+            if (ShowGForce)
               DrawGForceSeries(g, LeftMargin, start, PlotWidth, i);
           }
         }
@@ -217,11 +216,11 @@ using System.Drawing;
           {
             if (!tracks[i].HasFinish)
             {
-              if (ShowTrack0)
+              if (ShowSpeed)
                 DrawSpeedSeries(g, LeftMargin, start, shiftPixels + 2, i, true);
-              if (ShowTrack1)
+              if (ShowAngle)
                 DrawAngleSeries(g, LeftMargin, start, shiftPixels + 2, i, true);
-              if (ShowTrack2)
+              if (ShowGForce)
                 DrawGForceSeries(g, LeftMargin, start, shiftPixels + 2, i);
             }
           }
@@ -239,12 +238,12 @@ using System.Drawing;
           {
             if (!tracks[i].HasFinish)
             {
-              if (ShowTrack0)
-                DrawSpeedSeries(g, LeftMargin + PlotWidth + shiftPixels - 1, end + shiftSamples - PixelsPerSample, -shiftPixels + 1, i, true);
-              if (ShowTrack1)
-                DrawAngleSeries(g, LeftMargin + PlotWidth + shiftPixels - 1, end + shiftSamples - PixelsPerSample, -shiftPixels + 1, i, true);
-              if (ShowTrack2)
-                DrawGForceSeries(g, LeftMargin + PlotWidth + shiftPixels - 1, end + shiftSamples - PixelsPerSample, -shiftPixels + 1, i);
+              if (ShowSpeed)
+                DrawSpeedSeries(g, LeftMargin + PlotWidth + shiftPixels - 1, end + shiftSamples - SamplesPerPixel, -shiftPixels + 1, i, true);
+              if (ShowAngle)
+                DrawAngleSeries(g, LeftMargin + PlotWidth + shiftPixels - 1, end + shiftSamples - SamplesPerPixel, -shiftPixels + 1, i, true);
+              if (ShowGForce)
+                DrawGForceSeries(g, LeftMargin + PlotWidth + shiftPixels - 1, end + shiftSamples - SamplesPerPixel, -shiftPixels + 1, i);
             }
           }
         }
@@ -268,17 +267,17 @@ using System.Drawing;
       // apart. The division is integer: at 4 samples per column, 5 s gives 12 px and 20 s is the
       // first to reach 50.
       int secondsStep = 5;
-      float gridStep = secondsStep * 10 / PixelsPerSample;
+      float gridStep = secondsStep * 10 / SamplesPerPixel;
       while (gridStep < 50f)
       {
         secondsStep += 5;
-        gridStep = secondsStep * 10 / PixelsPerSample;
+        gridStep = secondsStep * 10 / SamplesPerPixel;
       }
 
       // Offset of the first grid line after CachedStart. Example: CachedStart 1000, 4 samples per
       // column, step 50 gives gridX 50 and 120 s, so the label reads 2:00.
-      float gridX = gridStep - CachedStart / PixelsPerSample % gridStep;
-      int seconds = (int)((gridX * PixelsPerSample + CachedStart) / 10f);
+      float gridX = gridStep - CachedStart / SamplesPerPixel % gridStep;
+      int seconds = (int)((gridX * SamplesPerPixel + CachedStart) / 10f);
       if (seconds % 10 == 9)
         seconds++;
       int minutes = seconds / 60;
@@ -300,7 +299,7 @@ using System.Drawing;
 
       // Example: center 2556, CachedStart 1000, 4 samples per column puts the cursor at 17 + 389 =
       // 406.
-      int cursorX = LeftMargin + (center - CachedStart) / PixelsPerSample;
+      int cursorX = LeftMargin + (center - CachedStart) / SamplesPerPixel;
       overlayGraphics.DrawLine(new Pen(Color.FromArgb(100, 100, 100, 100), 3f), cursorX, 0, cursorX, baseBitmap.Height);
 
       // At most three tracks get value labels, stacked 10 px apart from the top of each band.
@@ -316,20 +315,20 @@ using System.Drawing;
             font = labelFont;
           labelBrush.Color = tracks[i].LapPen.Color;
           PointF position;
-          if (ShowTrack0)
+          if (ShowSpeed)
           {
             // Only X comes from the mapping; Y is replaced by the label row.
             position = MapSpeed(tracks[i].GetSpeed(center), center, LeftMargin, CachedStart);
             position.Y = speedBaseY - bandHeight + 10 + row * 10;
             overlayGraphics.DrawString(tracks[i].FormatSpeed(center, false), font, labelBrush, position);
           }
-          if (ShowTrack1)
+          if (ShowAngle)
           {
             position = MapAngle(tracks[i].GetRawAngle(center), center, LeftMargin, CachedStart);
             position.Y = angleBaseY - bandHeight + row * 10 + 10;
             overlayGraphics.DrawString(tracks[i].FormatAngle(center, true), font, labelBrush, position);
           }
-          if (ShowTrack2)
+          if (ShowGForce)
           {
             position = MapGForce(tracks[i].GetGForce(center), center, LeftMargin, CachedStart);
             position.Y = gForceBaseY - bandHeight + row * 10 + 10;
@@ -357,8 +356,8 @@ using System.Drawing;
       PointF last = MapSpeed(tracks[index].GetSpeed(start), start, x, start);
       int step = 1;
       if (coarse)
-        step = PixelsPerSample;
-      int samples = width * PixelsPerSample;
+        step = SamplesPerPixel;
+      int samples = width * SamplesPerPixel;
       for (int t = start; t < start + samples; t += step)
       {
         point = MapSpeed(tracks[index].GetSpeed(t), t, x, start);
@@ -375,8 +374,8 @@ using System.Drawing;
       PointF last = MapAngle(tracks[index].GetRawAngle(start), start, x, start);
       int step = 1;
       if (coarse)
-        step = PixelsPerSample;
-      int samples = width * PixelsPerSample;
+        step = SamplesPerPixel;
+      int samples = width * SamplesPerPixel;
       for (int t = start; t < start + samples; t += step)
       {
         point = MapAngle(tracks[index].GetRawAngle(t), t, x, start);
@@ -393,8 +392,8 @@ using System.Drawing;
     {
       Pen pen = new Pen(tracks[index].LapPen.Color);
       PointF point, last;
-      int step = PixelsPerSample;
-      int samples = width * PixelsPerSample;
+      int step = SamplesPerPixel;
+      int samples = width * SamplesPerPixel;
       last = MapGForce(tracks[index].GetGForce(start), start, x, start);
       for (int t = start; t < start + samples; t += step)
       {
@@ -408,7 +407,7 @@ using System.Drawing;
     private void DrawAxes(Graphics g)
     {
       PointF top, bottom;
-      if (ShowTrack0)
+      if (ShowSpeed)
       {
         // The axis spans 0..300, while the band is scaled to ValueRange.
         top = MapSpeed(300f, 0, LeftMargin, 0);
@@ -424,7 +423,7 @@ using System.Drawing;
           unit = StringTable.wp(-23639641);
         DrawVerticalLabel(new PointF(0f, top.Y), unit, g);
       }
-      if (ShowTrack1)
+      if (ShowAngle)
       {
         // Plus and minus 69 is half the 138 span used in ComputeLayout. Positive angles plot
         // downward, so -69 is the top.
@@ -435,7 +434,7 @@ using System.Drawing;
         g.DrawLine(axisPen, top, bottom);
         DrawVerticalLabel(new PointF(0f, top.Y), StringTable.wp(-23639663), g);
       }
-      if (ShowTrack2)
+      if (ShowGForce)
       {
         top = MapGForce(1.5f, 0, LeftMargin, 0);
         bottom = MapGForce(-1.5f, 0, LeftMargin, 0);
@@ -450,17 +449,17 @@ using System.Drawing;
     {
       PointF origin;
       float right = ViewWidth - RightMargin;
-      if (ShowTrack0)
+      if (ShowSpeed)
       {
         origin = MapSpeed(0f, 0, LeftMargin, 0);
         g.DrawLine(axisPen, origin, new PointF(right, origin.Y));
       }
-      if (ShowTrack1)
+      if (ShowAngle)
       {
         origin = MapAngle(0f, 0, LeftMargin, 0);
         g.DrawLine(axisPen, origin, new PointF(right, origin.Y));
       }
-      if (ShowTrack2)
+      if (ShowGForce)
       {
         origin = MapGForce(0f, 0, LeftMargin, 0);
         g.DrawLine(axisPen, origin, new PointF(right, origin.Y));
@@ -478,11 +477,11 @@ using System.Drawing;
     private int CountVisibleTracks()
     {
       int count = 0;
-      if (ShowTrack2)
+      if (ShowGForce)
         count++;
-      if (ShowTrack1)
+      if (ShowAngle)
         count++;
-      if (ShowTrack0)
+      if (ShowSpeed)
         count++;
       return count;
     }
@@ -498,12 +497,12 @@ using System.Drawing;
       bandHeight = (ViewHeight - EdgeMargin * (count + 1)) / count;
       int top = EdgeMargin + bandHeight;
       speedBaseY = angleBaseY = gForceBaseY = top;
-      if (ShowTrack0)
+      if (ShowSpeed)
       {
         angleBaseY += bandHeight + EdgeMargin;
         gForceBaseY += bandHeight + EdgeMargin;
       }
-      if (ShowTrack1)
+      if (ShowAngle)
         gForceBaseY += bandHeight + EdgeMargin;
       // Speed runs from 0 at the bottom to ValueRange at the top. Angle covers a 138 span and
       // g-force a 3 span, both centred in the band.
@@ -514,7 +513,7 @@ using System.Drawing;
 
     private PointF MapSpeed(float value, int sample, float x, int start)
     {
-      float px = x + (sample - start) / PixelsPerSample;
+      float px = x + (sample - start) / SamplesPerPixel;
       float py = speedBaseY - speedScale * value;
       // Truncated to whole pixels so lines land on pixel boundaries.
       return new PointF((int)px, (int)py);
@@ -522,7 +521,7 @@ using System.Drawing;
 
     private PointF MapAngle(float value, int sample, float x, int start)
     {
-      float px = x + (sample - start) / PixelsPerSample;
+      float px = x + (sample - start) / SamplesPerPixel;
       // Positive angles go below the centre line.
       float py = angleBaseY - bandHeight / 2 + value * angleScale;
       return new PointF((int)px, (int)py);
@@ -530,7 +529,7 @@ using System.Drawing;
 
     private PointF MapGForce(float value, int sample, float x, int start)
     {
-      float px = x + (sample - start) / PixelsPerSample;
+      float px = x + (sample - start) / SamplesPerPixel;
       float py = gForceBaseY - bandHeight / 2 - value * gForceScale;
       return new PointF((int)px, (int)py);
     }
@@ -561,11 +560,11 @@ using System.Drawing;
         return -1;
       if (point.X >= overlayBitmap.Width - RightMargin)
         return -1;
-      if (ShowTrack0 && point.Y < speedBaseY && point.Y > speedBaseY - bandHeight)
+      if (ShowSpeed && point.Y < speedBaseY && point.Y > speedBaseY - bandHeight)
         return 0;
-      if (ShowTrack1 && point.Y < angleBaseY && point.Y > angleBaseY - bandHeight)
+      if (ShowAngle && point.Y < angleBaseY && point.Y > angleBaseY - bandHeight)
         return 1;
-      if (ShowTrack2 && point.Y < gForceBaseY && point.Y > gForceBaseY - bandHeight)
+      if (ShowGForce && point.Y < gForceBaseY && point.Y > gForceBaseY - bandHeight)
         return 2;
       return -1;
     }
@@ -574,7 +573,7 @@ using System.Drawing;
     {
       // Converts the column back to a sample. x and start are passed as 0 below because only Y is
       // compared.
-      int sample = (point.X - LeftMargin) * PixelsPerSample + CachedStart;
+      int sample = (point.X - LeftMargin) * SamplesPerPixel + CachedStart;
       float distance = 0f;
       for (int i = 0; i < trackCount; i++)
       {

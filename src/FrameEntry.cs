@@ -3,9 +3,9 @@ using System.Drawing;
 
 public struct FrameEntry : ICloneable
 {
-  public PointD Frame;
+  public PointD Center;
   public Size FrameSize;
-  public double Duration;
+  public double Scale;
 
   public object Clone()
   {

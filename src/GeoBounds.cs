@@ -8,12 +8,12 @@ public sealed class GeoBounds
     /// <summary>
     /// Arguments are stored in order into MaxLatitude, MinLatitude, MaxLongitude and MinLongitude.
     /// </summary>
-    public GeoBounds(double east, double west, double north, double south)
+    public GeoBounds(double maxLatitude, double minLatitude, double maxLongitude, double minLongitude)
     {
-        MaxLatitude=east;
-        MinLatitude=west;
-        MaxLongitude=north;
-        MinLongitude=south;
+        MaxLatitude=maxLatitude;
+        MinLatitude=minLatitude;
+        MaxLongitude=maxLongitude;
+        MinLongitude=minLongitude;
     }
 
     /// <summary>

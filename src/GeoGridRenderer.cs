@@ -20,7 +20,7 @@ internal sealed class GeoGridRenderer
     /// microdegree) east and north. At the equator both are about 0.1113 m; at 50° latitude X falls
     /// to about 0.0716 m through cos(latitude).
     /// </summary>
-    public PointD OffsetByOneDegree(PointD point)
+    public PointD MetersPerUnit(PointD point)
     {
         PointD east = new PointD(point.X, point.Y);
         PointD north = new PointD(point.X, point.Y);
@@ -113,21 +113,21 @@ internal sealed class GeoGridRenderer
         }
         bitmap = new Bitmap(frame.FrameSize.Width, frame.FrameSize.Height);
         graphics = Graphics.FromImage(bitmap);
-        PointD metersPerUnit = OffsetByOneDegree(center);
+        PointD metersPerUnit = MetersPerUnit(center);
         // A zero scale would make the step divisions infinite, so the blank bitmap is returned
         // instead.
         if (metersPerUnit.X == 0.0 || metersPerUnit.Y == 0.0)
         {
             return bitmap;
         }
-        // The label shows Duration × 10 metres. After the later division by Duration, the step
+        // The label shows Scale × 10 metres. After the later division by Scale, the step
         // reduces to 10 / metersPerUnit, which is about 89.8 units at the equator.
-        double gridMeters = frame.Duration * 10.0;
+        double gridMeters = frame.Scale * 10.0;
         PointD step = new PointD(gridMeters / metersPerUnit.X, gridMeters / metersPerUnit.Y);
-        // If Duration is zero, the step becomes NaN, so each loop draws one line at 0 and then
+        // If Scale is zero, the step becomes NaN, so each loop draws one line at 0 and then
         // exits.
-        step.X /= frame.Duration;
-        step.Y /= frame.Duration;
+        step.X /= frame.Scale;
+        step.Y /= frame.Scale;
         Pen pen = new Pen(Color.FromArgb(50, 50, 50, 50));
         Font font = new Font(StringTable.Get(-23639718), 13f);
         SolidBrush brush = new SolidBrush(Color.Black);
@@ -161,18 +161,18 @@ internal sealed class GeoGridRenderer
         }
         bitmap = new Bitmap(frame.FrameSize.Width, frame.FrameSize.Height);
         graphics = Graphics.FromImage(bitmap);
-        PointD metersPerUnit = OffsetByOneDegree(center);
+        PointD metersPerUnit = MetersPerUnit(center);
         if (metersPerUnit.X == 0.0 || metersPerUnit.Y == 0.0)
         {
             return bitmap;
         }
-        double gridMeters = frame.Duration * 10.0;
+        double gridMeters = frame.Scale * 10.0;
         // Both axes use the north-south spacing so that cells are square in pixels. Across, a cell
         // then spans about 10·cos(latitude) metres, for example about 6.4 m at 50°.
         double cell = gridMeters / metersPerUnit.Y;
         PointD step = new PointD(cell, cell);
-        step.X /= frame.Duration;
-        step.Y /= frame.Duration;
+        step.X /= frame.Scale;
+        step.Y /= frame.Scale;
         Pen pen = new Pen(Color.FromArgb(50, 50, 50, 50));
         Font font = new Font(StringTable.Get(-23639718), 13f);
         SolidBrush brush = new SolidBrush(Color.Black);

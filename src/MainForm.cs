@@ -36,7 +36,7 @@ public sealed partial class MainForm : Form
     private int timingPanelHeight;
 
     /// <summary>
-    /// Map centre and zoom; Frame keeps Y negated relative to track coordinates.
+    /// Map centre and zoom; Center keeps Y negated relative to track coordinates.
     /// </summary>
     private FrameEntry view;
     private bool mapVisible;
@@ -208,7 +208,7 @@ public sealed partial class MainForm : Form
 
         overviewHeight = overviewPictureBox.Height;
         chartView = new RaceChartView();
-        chartView.Display = config;
+        chartView.Config = config;
         chartView.Notifier.EventSink += new SessionHandler(HandleCommand);
 
         mapPictureBox.MouseDown += new MouseEventHandler(mapPictureBox_MouseDown);
@@ -250,7 +250,7 @@ public sealed partial class MainForm : Form
 
         palette = new ColorPalette();
         view.FrameSize = mapPictureBox.Size;
-        view.Duration = 1d;
+        view.Scale = 1d;
 
         ResizeBegin += new EventHandler(MainForm_ResizeBegin);
         ResizeEnd += new EventHandler(MainForm_ResizeEnd);
@@ -462,13 +462,13 @@ public sealed partial class MainForm : Form
                                 // Scale, and Y is not. Example: 12.001 with Origin.X 12 000 000
                                 // and Scale 0.5 gives (12 001 000 − 12 000 000) × 0.5 = 500. An
                                 // active track is required here.
-                                slots.Slots[slot].Position.Y = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Session.traces[activeTrack].Origin.Y;
+                                slots.Slots[slot].Position.Y = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Plot.traces[activeTrack].Origin.Y;
                                 found[0] = true;
                             }
                             else if (name == StringTable.Get(-23634525))
                             {
-                                slots.Slots[slot].Position.X = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Session.traces[activeTrack].Origin.X;
-                                slots.Slots[slot].Position.X = slots.Slots[slot].Position.X * chartView.Session.traces[activeTrack].Scale;
+                                slots.Slots[slot].Position.X = Convert.ToDouble(reader.ReadString().Replace(',', '.'), numberCulture) * 1e+06 - chartView.Plot.traces[activeTrack].Origin.X;
+                                slots.Slots[slot].Position.X = slots.Slots[slot].Position.X * chartView.Plot.traces[activeTrack].Scale;
                                 found[1] = true;
                             }
                             else if (name == StringTable.Get(-23634541))
@@ -585,21 +585,21 @@ public sealed partial class MainForm : Form
         // Slots 1–7 are added in order and slot 0 goes last. AddMarker inserts before the last
         // entry, RemoveMarker takes the one before it, and BuildLapsFromMarks receives Count − 1,
         // so the last entry keeps that role.
-        chartView.ActiveSeries = new List<TrackMarker>(count);
+        chartView.EditedMarkers = new List<TrackMarker>(count);
         for (int i = 1; i < 8; i++)
         {
             if (slots.Slots[i].IsLocked)
             {
-                chartView.ActiveSeries.Add((TrackMarker)slots.Slots[i].Clone());
+                chartView.EditedMarkers.Add((TrackMarker)slots.Slots[i].Clone());
             }
         }
-        chartView.ActiveSeries.Add((TrackMarker)slots.Slots[0].Clone());
+        chartView.EditedMarkers.Add((TrackMarker)slots.Slots[0].Clone());
         RequestMapRender(view);
     }
 
     private void ClearMarkers(object sender, EventArgs e)
     {
-        chartView.ActiveSeries = new List<TrackMarker>(0);
+        chartView.EditedMarkers = new List<TrackMarker>(0);
         RequestMapRender(view);
     }
 
@@ -608,7 +608,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void ExportMarkers(object sender, EventArgs e)
     {
-        string path = chartView.Session.traces[activeTrack].FilePath;
+        string path = chartView.Plot.traces[activeTrack].FilePath;
         // The name is the second-to-last part after splitting on '\', the system's separator and
         // '.': "C:\runs\day1.x" gives "day1".
         string[] parts = path.Split(new char[] { '\\', '.', Path.DirectorySeparatorChar });
@@ -668,10 +668,10 @@ public sealed partial class MainForm : Form
             // ImportMarkers reads slots 1–7 and appends slot 0 last, so the list order survives a
             // round trip.
             int written = 0;
-            int index = chartView.ActiveSeries.Count - 1;
-            while (written < chartView.ActiveSeries.Count)
+            int index = chartView.EditedMarkers.Count - 1;
+            while (written < chartView.EditedMarkers.Count)
             {
-                if (index == chartView.ActiveSeries.Count - 1)
+                if (index == chartView.EditedMarkers.Count - 1)
                 {
                     writer.WriteStartElement(StringTable.Get(-23634621));
                 }
@@ -679,26 +679,26 @@ public sealed partial class MainForm : Form
                 {
                     writer.WriteStartElement(StringTable.Get(-23634147) + (index + 1).ToString());
                 }
-                TrackMarker marker = (TrackMarker)chartView.ActiveSeries[index].Clone();
+                TrackMarker marker = (TrackMarker)chartView.EditedMarkers[index].Clone();
                 // Reverses the import conversion. It undoes the X scale (skipped when Scale is 0),
                 // adds the track origin back and divides by 1e6. Example: relative X 500, Scale
                 // 0.5 and Origin.X 12 000 000 give 500 / 0.5 = 1000, then 12 001 000, then 12.001.
-                if (chartView.Session.traces[activeTrack].Scale != 0d)
+                if (chartView.Plot.traces[activeTrack].Scale != 0d)
                 {
-                    marker.Position.X = marker.Position.X / chartView.Session.traces[activeTrack].Scale;
+                    marker.Position.X = marker.Position.X / chartView.Plot.traces[activeTrack].Scale;
                 }
-                marker.Position.X = marker.Position.X + chartView.Session.traces[activeTrack].Origin.X;
-                marker.Position.Y = marker.Position.Y + chartView.Session.traces[activeTrack].Origin.Y;
+                marker.Position.X = marker.Position.X + chartView.Plot.traces[activeTrack].Origin.X;
+                marker.Position.Y = marker.Position.Y + chartView.Plot.traces[activeTrack].Origin.Y;
                 marker.Position.X = marker.Position.X / 1e+06;
                 marker.Position.Y = marker.Position.Y / 1e+06;
                 writer.WriteElementString(StringTable.Get(-23634508), marker.Position.Y.ToString(numberCulture));
                 writer.WriteElementString(StringTable.Get(-23634525), marker.Position.X.ToString(numberCulture));
-                writer.WriteElementString(StringTable.Get(-23634541), chartView.ActiveSeries[index].GetScaleRange().ToString());
-                writer.WriteElementString(StringTable.Get(-23634557), (180d + chartView.ActiveSeries[index].GetHeadingDegrees()).ToString());
+                writer.WriteElementString(StringTable.Get(-23634541), chartView.EditedMarkers[index].GetScaleRange().ToString());
+                writer.WriteElementString(StringTable.Get(-23634557), (180d + chartView.EditedMarkers[index].GetHeadingDegrees()).ToString());
                 writer.WriteEndElement();
                 written++;
                 index++;
-                if (index >= chartView.ActiveSeries.Count)
+                if (index >= chartView.EditedMarkers.Count)
                 {
                     index = 0;
                 }
@@ -716,24 +716,24 @@ public sealed partial class MainForm : Form
     {
         // Removes the entry before the last one; with a single marker the index clamps to 0 and
         // removes it.
-        int index = chartView.ActiveSeries.Count - 2;
+        int index = chartView.EditedMarkers.Count - 2;
         if (index < 0)
         {
             index = 0;
         }
-        chartView.ActiveSeries.RemoveAt(index);
+        chartView.EditedMarkers.RemoveAt(index);
         RequestMapRender(view);
     }
 
     private void AddMarker(object sender, EventArgs e)
     {
-        int index = chartView.ActiveSeries.Count - 1;
+        int index = chartView.EditedMarkers.Count - 1;
         if (index < 0)
         {
             index = 0;
         }
         // Inserting before the last entry keeps it last; an empty list gets its first marker at 0.
-        chartView.ActiveSeries.Insert(index, CreateMarker(0, 100));
+        chartView.EditedMarkers.Insert(index, CreateMarker(0, 100));
         RequestMapRender(view);
     }
 
@@ -764,25 +764,25 @@ public sealed partial class MainForm : Form
     {
         // Assigns the track's own list, not a copy. SetMarkerEditing(true) clones again before the
         // next edits.
-        chartView.ActiveSeries = chartView.Session.traces[activeTrack].Markers;
+        chartView.EditedMarkers = chartView.Plot.traces[activeTrack].Markers;
         SetMarkerEditing(false);
         RequestMapRender(view);
     }
 
     private void ApplyMarkers(object sender, EventArgs e)
     {
-        TrackLog track = chartView.Session.traces[activeTrack];
-        track.Markers = new List<TrackMarker>(chartView.ActiveSeries.Count);
-        for (int i = 0; i < chartView.ActiveSeries.Count; i++)
+        TrackLog track = chartView.Plot.traces[activeTrack];
+        track.Markers = new List<TrackMarker>(chartView.EditedMarkers.Count);
+        for (int i = 0; i < chartView.EditedMarkers.Count; i++)
         {
-            track.Markers.Add((TrackMarker)chartView.ActiveSeries[i].Clone());
+            track.Markers.Add((TrackMarker)chartView.EditedMarkers[i].Clone());
         }
         SetMarkerEditing(false);
         // LapMarks must be built before BuildLapsFromMarks. Count − 1 counts the markers other
         // than the last entry.
         track.LapMarks = track.MatchMarkersFirst(track.Markers);
         track.LapEnds = track.MatchMarkersStrict(track.Markers);
-        track.Laps = track.BuildLapsFromMarks(track.LapMarks, chartView.ActiveSeries.Count - 1);
+        track.Laps = track.BuildLapsFromMarks(track.LapMarks, chartView.EditedMarkers.Count - 1);
         track.Splits = (LapTimes)track.Laps.Clone();
         DrawLapScale(activeTrack);
         RequestMapRender(view);
@@ -790,19 +790,19 @@ public sealed partial class MainForm : Form
 
     private void ApplyMarkersToAll(object sender, EventArgs e)
     {
-        // Editing stops first. ActiveSeries is kept, and its markers are copied into every track.
+        // Editing stops first. EditedMarkers is kept, and its markers are copied into every track.
         SetMarkerEditing(false);
-        for (int t = 0; t < chartView.Session.traces.Count; t++)
+        for (int t = 0; t < chartView.Plot.traces.Count; t++)
         {
-            TrackLog track = chartView.Session.traces[t];
-            track.Markers = new List<TrackMarker>(chartView.ActiveSeries.Count);
-            for (int i = 0; i < chartView.ActiveSeries.Count; i++)
+            TrackLog track = chartView.Plot.traces[t];
+            track.Markers = new List<TrackMarker>(chartView.EditedMarkers.Count);
+            for (int i = 0; i < chartView.EditedMarkers.Count; i++)
             {
-                track.Markers.Add((TrackMarker)chartView.ActiveSeries[i].Clone());
+                track.Markers.Add((TrackMarker)chartView.EditedMarkers[i].Clone());
             }
             track.LapMarks = track.MatchMarkersFirst(track.Markers);
             track.LapEnds = track.MatchMarkersStrict(track.Markers);
-            track.Laps = track.BuildLapsFromMarks(track.LapMarks, chartView.ActiveSeries.Count - 1);
+            track.Laps = track.BuildLapsFromMarks(track.LapMarks, chartView.EditedMarkers.Count - 1);
             track.Splits = (LapTimes)track.Laps.Clone();
         }
         DrawLapScale(activeTrack);
@@ -981,18 +981,18 @@ public sealed partial class MainForm : Form
                 wheel = new MouseEventArgs(MouseButtons.None, 0, 0, 0, -1);
                 mapPictureBox_MouseWheel(null, wheel);
                 break;
-            // One key press pans as far as a one-pixel drag, because both move by view.Duration.
+            // One key press pans as far as a one-pixel drag, because both move by view.Scale.
             case Keys.Up:
-                view.Frame.Y = view.Frame.Y - view.Duration;
+                view.Center.Y = view.Center.Y - view.Scale;
                 break;
             case Keys.Down:
-                view.Frame.Y = view.Frame.Y + view.Duration;
+                view.Center.Y = view.Center.Y + view.Scale;
                 break;
             case Keys.Left:
-                view.Frame.X = view.Frame.X + view.Duration;
+                view.Center.X = view.Center.X + view.Scale;
                 break;
             case Keys.Right:
-                view.Frame.X = view.Frame.X - view.Duration;
+                view.Center.X = view.Center.X - view.Scale;
                 break;
         }
         RequestMapRender(view);
@@ -1040,8 +1040,8 @@ public sealed partial class MainForm : Form
                 metric = false;
                 config.Settings.Status.Legend = ChartLegend.Imperial;
                 break;
-            // In Auto mode the active track's HasMetricHeader decides. With no cars or no active track,
-            // nothing is changed beyond the saved setting.
+            // In Auto mode the active track's HasMetricHeader decides. With no cars or no active
+            // track, nothing is changed beyond the saved setting.
             case ChartLegend.Auto:
                 config.Settings.Status.Legend = ChartLegend.Auto;
                 if (chartView.GetCarCount() == 0)
@@ -1052,7 +1052,7 @@ public sealed partial class MainForm : Form
                 {
                     return;
                 }
-                metric = chartView.Session.traces[activeTrack].HasMetricHeader;
+                metric = chartView.Plot.traces[activeTrack].HasMetricHeader;
                 break;
         }
         SetUnits(metric);
@@ -1083,9 +1083,9 @@ public sealed partial class MainForm : Form
 
     private void SetUnits(bool metric)
     {
-        for (int i = 0; i < chartView.Session.traces.Count; i++)
+        for (int i = 0; i < chartView.Plot.traces.Count; i++)
         {
-            SetUnits(chartView.Session.traces[i], metric);
+            SetUnits(chartView.Plot.traces[i], metric);
         }
     }
 
@@ -1207,7 +1207,7 @@ public sealed partial class MainForm : Form
                 chartView.TimeIndex = currentTime;
                 if (!freezeViewCheckBox.Checked)
                 {
-                    view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
+                    view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
                 }
                 RequestMapRender(view);
                 return;
@@ -1215,7 +1215,7 @@ public sealed partial class MainForm : Form
                 // Dragging left raises the offset: with timeScale 2, a 15-pixel move left adds 30.
                 deltaX = dragStartX - e.X;
                 deltaTime = deltaX * timeScale;
-                chartView.Session.traces[dragTrack].Offset = dragStartOffset + deltaTime;
+                chartView.Plot.traces[dragTrack].Offset = dragStartOffset + deltaTime;
                 timeline.items[dragTrack].SetRate(dragStartOffset + deltaTime);
                 chartView.MarkPending();
                 RequestTimingRender(currentTime);
@@ -1223,7 +1223,7 @@ public sealed partial class MainForm : Form
                 chartView.TimeIndex = currentTime;
                 if (!freezeViewCheckBox.Checked)
                 {
-                    view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
+                    view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
                 }
                 RequestMapRender(view);
                 DrawLapScale(activeTrack);
@@ -1273,7 +1273,7 @@ public sealed partial class MainForm : Form
                     timingDragMode = 11;
                     dragStartX = e.X;
                     dragStartTime = currentTime;
-                    dragStartOffset = chartView.Session.traces[dragTrack].Offset;
+                    dragStartOffset = chartView.Plot.traces[dragTrack].Offset;
                     return;
                 }
                 timingDragMode = 2;
@@ -1376,14 +1376,14 @@ public sealed partial class MainForm : Form
         {
             return;
         }
-        chartView.Session.traces[dragTrack].Offset = 0;
+        chartView.Plot.traces[dragTrack].Offset = 0;
         chartView.MarkPending();
         RequestTimingRender(currentTime);
         chartView.MarkDirty();
         chartView.TimeIndex = currentTime;
         if (!freezeViewCheckBox.Checked)
         {
-            view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
+            view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
         }
         RequestMapRender(view);
     }
@@ -1470,19 +1470,19 @@ public sealed partial class MainForm : Form
                 if (chartView.GetCarCount() != 0)
                 {
                     // Y goes back to track sign. Each side must cover at least 100 map units: at
-                    // Duration 4, a box narrower than 25 pixels is widened to 25 and the user is
+                    // Scale 4, a box narrower than 25 pixels is widened to 25 and the user is
                     // told.
                     selectionView = chartView.BuildSelectionView(view);
-                    selectionView.Frame.Y = selectionView.Frame.Y * -1d;
+                    selectionView.Center.Y = selectionView.Center.Y * -1d;
                     bool enlarged = false;
-                    if (selectionView.FrameSize.Width * selectionView.Duration < 100d)
+                    if (selectionView.FrameSize.Width * selectionView.Scale < 100d)
                     {
-                        selectionView.FrameSize.Width = (int)(100d / selectionView.Duration);
+                        selectionView.FrameSize.Width = (int)(100d / selectionView.Scale);
                         enlarged = true;
                     }
-                    if (selectionView.FrameSize.Height * selectionView.Duration < 100d)
+                    if (selectionView.FrameSize.Height * selectionView.Scale < 100d)
                     {
-                        selectionView.FrameSize.Height = (int)(100d / selectionView.Duration);
+                        selectionView.FrameSize.Height = (int)(100d / selectionView.Scale);
                         enlarged = true;
                     }
                     if (enlarged)
@@ -1497,7 +1497,7 @@ public sealed partial class MainForm : Form
                     if (chartView.CanRenderView(selectionView))
                     {
                         // -1 renders all tracks into the snapshot.
-                        Bitmap image = chartView.Session.RenderSnapshot(new Size(800, 600), -1);
+                        Bitmap image = chartView.Plot.RenderSnapshot(new Size(800, 600), -1);
                         chartView.DrawSelectionBox(ref image, Color.Black, view);
                         chartView.Snapshot = image;
                         viewer.PageImage = image;
@@ -1542,13 +1542,13 @@ public sealed partial class MainForm : Form
             case 1:
                 this.Cursor = Cursors.SizeAll;
                 delta = new System.Drawing.Point(mouseDownPoint.X - e.X, mouseDownPoint.Y - e.Y);
-                view.Frame.X = dragStartView.Frame.X + delta.X * view.Duration;
-                view.Frame.Y = dragStartView.Frame.Y + delta.Y * view.Duration;
+                view.Center.X = dragStartView.Center.X + delta.X * view.Scale;
+                view.Center.Y = dragStartView.Center.Y + delta.Y * view.Scale;
                 RequestMapRender(view);
                 return;
             case 2:
                 world = chartView.ToWorld(new PointD(e.Location.X, e.Location.Y), view);
-                chartView.HitSeries.Position = new PointD(world.X, world.Y);
+                chartView.HitMarker.Position = new PointD(world.X, world.Y);
                 RequestMapRender(view);
                 return;
             case 3:
@@ -1560,8 +1560,8 @@ public sealed partial class MainForm : Form
                 // 90. Below gives −180 and a heading of 180. The heading therefore grows clockwise
                 // from up, in whole degrees. 3.14159 is π to five places.
                 angle = (int)(Math.Atan2(dx, dy) * 180d / 3.14159) - 180;
-                chartView.HitSeries.Heading = -angle;
-                chartView.HitSeries.UpdateOffsetsFromHeading();
+                chartView.HitMarker.Heading = -angle;
+                chartView.HitMarker.UpdateOffsetsFromHeading();
                 RequestMapRender(view);
                 return;
             case 10:
@@ -1631,7 +1631,7 @@ public sealed partial class MainForm : Form
                         return;
                     case 1:
                         this.Cursor = Cursors.Hand;
-                        rotateCenter = chartView.ToScreen(chartView.HitSeries.Position, view).ToPointF();
+                        rotateCenter = chartView.ToScreen(chartView.HitMarker.Position, view).ToPointF();
                         mapDragMode = 3;
                         return;
                 }
@@ -1684,7 +1684,7 @@ public sealed partial class MainForm : Form
                 PointD shift = new PointD(chartView.ReferenceLine.End.X - chartView.ReferenceLine.Start.X, chartView.ReferenceLine.End.Y - chartView.ReferenceLine.Start.Y);
                 // While the dialog is open, PendingTrack holds the index the shifted copy has just
                 // been given. It returns to -1 whatever the answer.
-                chartView.Session.highlightTrace = chartView.GetCarCount();
+                chartView.Plot.highlightTrace = chartView.GetCarCount();
                 ShiftTrack(chartView.ReferenceLine.TrackIndex, shift);
                 ConfirmDialog2 confirm = new ConfirmDialog2();
                 confirm.ShowDialog();
@@ -1733,7 +1733,7 @@ public sealed partial class MainForm : Form
                         EndTrackShift(null, null);
                         break;
                 }
-                chartView.Session.highlightTrace = -1;
+                chartView.Plot.highlightTrace = -1;
                 return;
             case 0:
                 break;
@@ -1746,7 +1746,7 @@ public sealed partial class MainForm : Form
         pickedTrack = FindTrackAt(e.Location);
         if (pickedTrack >= 0)
         {
-            chartView.ReferenceLine.Color = chartView.Session.traces[pickedTrack].MarkerPen.Color;
+            chartView.ReferenceLine.Color = chartView.Plot.traces[pickedTrack].MarkerPen.Color;
             chartView.ReferenceLine.Start = chartView.ToWorld(new PointD(e.Location.X, e.Location.Y), view);
             chartView.ReferenceLine.TrackIndex = pickedTrack;
             chartView.Overlay.Brush = new SolidBrush(Color.FromArgb(128, chartView.ReferenceLine.Color.R, chartView.ReferenceLine.Color.G, chartView.ReferenceLine.Color.B));
@@ -1791,25 +1791,25 @@ public sealed partial class MainForm : Form
         switch (state.Timeline)
         {
             case SessionState.MarkerEdit:
-                int markerCount = chartView.ActiveSeries.Count;
+                int markerCount = chartView.EditedMarkers.Count;
                 if (markerCount == 0)
                 {
                     contextMenu.Items.Add(StringTable.Get(-23637989), null, new EventHandler(AddMarker));
                 }
                 else if (markerCount < 8)
                 {
-                    contextMenu.Items.Add(string.Concat(StringTable.Get(-23638007), chartView.ActiveSeries.Count.ToString()), null, new EventHandler(AddMarker));
+                    contextMenu.Items.Add(string.Concat(StringTable.Get(-23638007), chartView.EditedMarkers.Count.ToString()), null, new EventHandler(AddMarker));
                 }
-                if (chartView.ActiveSeries.Count > 1)
+                if (chartView.EditedMarkers.Count > 1)
                 {
-                    contextMenu.Items.Add(string.Concat(StringTable.Get(-23637893), (chartView.ActiveSeries.Count - 1).ToString()), null, new EventHandler(RemoveMarker));
+                    contextMenu.Items.Add(string.Concat(StringTable.Get(-23637893), (chartView.EditedMarkers.Count - 1).ToString()), null, new EventHandler(RemoveMarker));
                 }
-                if (chartView.ActiveSeries.Count == 1)
+                if (chartView.EditedMarkers.Count == 1)
                 {
                     contextMenu.Items.Add(StringTable.Get(-23637936), null, new EventHandler(RemoveMarker));
                 }
                 contextMenu.Items.Add(StringTable.Get(-23637952), null, new EventHandler(ImportMarkers));
-                if (chartView.ActiveSeries.Count > 0)
+                if (chartView.EditedMarkers.Count > 0)
                 {
                     contextMenu.Items.Add(StringTable.Get(-23637839), null, new EventHandler(ExportMarkers));
                 }
@@ -1859,7 +1859,7 @@ public sealed partial class MainForm : Form
             x += probeOffsets[offset++];
             y += probeOffsets[offset++];
             color = chartView.TakeFrame().GetPixel(x, y);
-            track = chartView.Session.FindTraceByColor(color);
+            track = chartView.Plot.FindTraceByColor(color);
             if (track >= 0)
             {
                 return track;
@@ -1874,7 +1874,7 @@ public sealed partial class MainForm : Form
     private bool ShiftTrack(int trackIndex, PointD offset)
     {
         int carCount = chartView.GetCarCount();
-        shiftedTrack = chartView.Session.traces[chartView.ReferenceLine.TrackIndex].CloneDeep();
+        shiftedTrack = chartView.Plot.traces[chartView.ReferenceLine.TrackIndex].CloneDeep();
         PointD shift = shiftedTrack.Origin;
         shift.X = offset.X;
         shift.Y = offset.Y;
@@ -1949,24 +1949,24 @@ public sealed partial class MainForm : Form
         wheelSteps = 0;
         if (e.Delta > 0)
         {
-            view.Duration = view.Duration - 1d;
+            view.Scale = view.Scale - 1d;
         }
         else
         {
-            view.Duration = view.Duration + 1d;
+            view.Scale = view.Scale + 1d;
         }
-        if (view.Duration < 1d)
+        if (view.Scale < 1d)
         {
-            view.Duration = 1d;
+            view.Scale = 1d;
         }
-        // Duration is the zoom: whole numbers 1 to 30, in map units per screen pixel, as the pan
+        // Scale is the zoom: whole numbers 1 to 30, in map units per screen pixel, as the pan
         // code uses it.
-        if (view.Duration > 30d)
+        if (view.Scale > 30d)
         {
-            view.Duration = 30d;
+            view.Scale = 30d;
         }
-        int zoom = (int)view.Duration;
-        view.Duration = zoom;
+        int zoom = (int)view.Scale;
+        view.Scale = zoom;
         mapPictureBox.Cursor = Cursors.WaitCursor;
         RequestMapRender(view);
     }
@@ -1996,7 +1996,7 @@ public sealed partial class MainForm : Form
         playback.SetPosition(timeTrackBar.Value);
         if (!freezeViewCheckBox.Checked)
         {
-            view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, playback.GetPosition()));
+            view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, playback.GetPosition()));
         }
         positionLabel.Text = playback.GetPositionText();
         SyncTimeSlider();
@@ -2207,16 +2207,16 @@ public sealed partial class MainForm : Form
         {
             // The scale stays blank with no active track, no splits, no lap ends, or an offset at
             // or past the track's point count.
-            if (chartView.Session.traces[activeTrack].Splits == null)
+            if (chartView.Plot.traces[activeTrack].Splits == null)
             {
                 empty = true;
             }
-            if (chartView.Session.traces[activeTrack].LapEnds.Count == 0)
+            if (chartView.Plot.traces[activeTrack].LapEnds.Count == 0)
             {
                 empty = true;
             }
-            offset = chartView.Session.traces[activeTrack].Offset;
-            remaining = chartView.Session.traces[activeTrack].Points.Count - offset;
+            offset = chartView.Plot.traces[activeTrack].Offset;
+            remaining = chartView.Plot.traces[activeTrack].Points.Count - offset;
             if (remaining < 1)
             {
                 empty = true;
@@ -2247,13 +2247,13 @@ public sealed partial class MainForm : Form
                 startX = 14f;
             }
 
-            graphics.DrawLine(new Pen(chartView.Session.traces[activeTrack].TrackPen.Color, 2f), startX, 9f, endX, 9f);
+            graphics.DrawLine(new Pen(chartView.Plot.traces[activeTrack].TrackPen.Color, 2f), startX, 9f, endX, 9f);
             graphics.DrawLine(blackPen, startX, 0f, startX, 10f);
             graphics.DrawLine(blackPen, endX, 0f, endX, 10f);
 
-            for (int lap = 0; lap < chartView.Session.traces[activeTrack].LapEnds.Count; lap++)
+            for (int lap = 0; lap < chartView.Plot.traces[activeTrack].LapEnds.Count; lap++)
             {
-                float x = pixelsPerSample * (chartView.Session.traces[activeTrack].LapEnds[lap] - offset) + 14f;
+                float x = pixelsPerSample * (chartView.Plot.traces[activeTrack].LapEnds[lap] - offset) + 14f;
                 // Lap ticks closer than 20 pixels to the previous drawn tick, or outside the
                 // margins, are skipped so the labels don't overlap.
                 if (!(x - lastX < 20f) && !(x < 12f) && !(x >= image.Width - 14))
@@ -2265,7 +2265,7 @@ public sealed partial class MainForm : Form
                 }
             }
 
-            lastX = pixelsPerSample * chartView.Session.traces[activeTrack].Points.Count + 14f;
+            lastX = pixelsPerSample * chartView.Plot.traces[activeTrack].Points.Count + 14f;
             graphics.DrawLine(grayPen, lastX, 0f, lastX, 10f);
         }
         lapScalePictureBox.Image = image;
@@ -2417,7 +2417,7 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < files.Length; i++)
         {
             // Once maxTracks are loaded, the remaining files are counted as not loaded.
-            if (chartView.Session.traces.Count >= maxTracks)
+            if (chartView.Plot.traces.Count >= maxTracks)
             {
                 tooMany = true;
             }
@@ -2439,9 +2439,9 @@ public sealed partial class MainForm : Form
                     }
                     // A later file is refused when its first point is farther than
                     // maxStartDistance from the session origin, in HaversineDistance's unit.
-                    if (chartView.Session.traces.Count != 0)
+                    if (chartView.Plot.traces.Count != 0)
                     {
-                        double distance = grid.HaversineDistance(loadedTrack.Points[0], chartView.Session.firstPoint);
+                        double distance = grid.HaversineDistance(loadedTrack.Points[0], chartView.Plot.firstPoint);
                         if (distance > maxStartDistance)
                         {
                             tooFar.Add(i);
@@ -2450,7 +2450,7 @@ public sealed partial class MainForm : Form
                     }
                     else
                     {
-                        chartView.Session.firstPoint = new PointD(0d, 0d);
+                        chartView.Plot.firstPoint = new PointD(0d, 0d);
                     }
                     loaded++;
                     AddTrack(loadedTrack, -1, loadedTrack.BaseName);
@@ -2531,9 +2531,9 @@ public sealed partial class MainForm : Form
         {
             color = palette.TrackColor(true);
             taken = false;
-            for (i = 0; i < chartView.Session.traces.Count; i++)
+            for (i = 0; i < chartView.Plot.traces.Count; i++)
             {
-                if (chartView.Session.traces[i].TrackPen.Color == color)
+                if (chartView.Plot.traces[i].TrackPen.Color == color)
                 {
                     taken = true;
                     break;
@@ -2572,9 +2572,9 @@ public sealed partial class MainForm : Form
         {
             color = palette.TrackColor(true);
             taken = false;
-            for (i = 0; i < chartView.Session.traces.Count; i++)
+            for (i = 0; i < chartView.Plot.traces.Count; i++)
             {
-                if (chartView.Session.traces[i].TrackPen.Color == color)
+                if (chartView.Plot.traces[i].TrackPen.Color == color)
                 {
                     taken = true;
                     break;
@@ -2587,11 +2587,11 @@ public sealed partial class MainForm : Form
         }
         TrackLog track = new TrackLog();
         // The track is found by caption; with no match a new empty TrackLog is used.
-        for (i = 0; i < chartView.Session.traces.Count; i++)
+        for (i = 0; i < chartView.Plot.traces.Count; i++)
         {
-            if (chartView.Session.traces[i].Caption == caption)
+            if (chartView.Plot.traces[i].Caption == caption)
             {
-                track = chartView.Session.traces[i].CloneDeep();
+                track = chartView.Plot.traces[i].CloneDeep();
                 break;
             }
         }
@@ -2626,7 +2626,7 @@ public sealed partial class MainForm : Form
             if (reset)
             {
                 activeTrack = 0;
-                view.Frame = new PointD(0d, 0d);
+                view.Center = new PointD(0d, 0d);
                 chartView.SetActiveCar(activeTrack);
                 playback.SetPosition(0);
             }
@@ -2675,9 +2675,9 @@ public sealed partial class MainForm : Form
             hint = new ConfirmDialog();
             hint.Text = StringTable.Get(-23634186);
             count = 0;
-            for (i = 0; i < chartView.Session.traces.Count; i++)
+            for (i = 0; i < chartView.Plot.traces.Count; i++)
             {
-                if (!chartView.Session.traces[i].IsDirty)
+                if (!chartView.Plot.traces[i].IsDirty)
                 {
                     count++;
                 }
@@ -2693,9 +2693,9 @@ public sealed partial class MainForm : Form
         }
 
         int cleanCount = 0;
-        for (i = 0; i < chartView.Session.traces.Count; i++)
+        for (i = 0; i < chartView.Plot.traces.Count; i++)
         {
-            if (!chartView.Session.traces[i].IsDirty)
+            if (!chartView.Plot.traces[i].IsDirty)
             {
                 cleanCount++;
             }
@@ -2708,20 +2708,20 @@ public sealed partial class MainForm : Form
 
         StagePickerForm picker = new StagePickerForm();
         picker.Icon = Icon;
-        if (chartView.Session.traces.Count == 0)
+        if (chartView.Plot.traces.Count == 0)
         {
             return;
         }
         picker.stageColors = new List<Color>(maxTracks);
         picker.Stages = new List<LapTimes>(maxTracks);
         picker.pickedNames = new List<string>(maxTracks);
-        for (i = 0; i < chartView.Session.traces.Count; i++)
+        for (i = 0; i < chartView.Plot.traces.Count; i++)
         {
-            if (!chartView.Session.traces[i].IsDirty)
+            if (!chartView.Plot.traces[i].IsDirty)
             {
-                picker.stageColors.Add(chartView.Session.traces[i].LapPen.Color);
-                picker.Stages.Add(chartView.Session.traces[i].Splits);
-                picker.pickedNames.Add(chartView.Session.traces[i].Caption);
+                picker.stageColors.Add(chartView.Plot.traces[i].LapPen.Color);
+                picker.Stages.Add(chartView.Plot.traces[i].Splits);
+                picker.pickedNames.Add(chartView.Plot.traces[i].Caption);
             }
         }
         picker.ShowDialog();
@@ -2741,9 +2741,9 @@ public sealed partial class MainForm : Form
 
         // Dirty tracks are the lap copies from an earlier comparison. Removing them from the back
         // keeps the lower indices valid.
-        for (i = chartView.Session.traces.Count - 1; i >= 0; i--)
+        for (i = chartView.Plot.traces.Count - 1; i >= 0; i--)
         {
-            if (chartView.Session.traces[i].IsDirty)
+            if (chartView.Plot.traces[i].IsDirty)
             {
                 timeline.RemoveItem(i);
                 RemoveTrack(i, false, true);
@@ -2752,9 +2752,9 @@ public sealed partial class MainForm : Form
 
         int trackIndex = 0;
         int lapIndex = 0;
-        for (i = 0; i < chartView.Session.traces.Count; i++)
+        for (i = 0; i < chartView.Plot.traces.Count; i++)
         {
-            chartView.Session.traces[i].HasFinish = true;
+            chartView.Plot.traces[i].HasFinish = true;
             timeline.SetItemVisible(i, false);
         }
 
@@ -2769,10 +2769,10 @@ public sealed partial class MainForm : Form
             // lap copy at the end of the session.
             if (lapIndex >= 0)
             {
-                AddLapTrack(picker.pickedNames[trackIndex], lapIndex, StringTable.Get(-23636738) + (lapIndex + 1).ToString() + StringTable.Get(-23638830) + chartView.Session.traces[trackIndex].BaseName);
+                AddLapTrack(picker.pickedNames[trackIndex], lapIndex, StringTable.Get(-23636738) + (lapIndex + 1).ToString() + StringTable.Get(-23638830) + chartView.Plot.traces[trackIndex].BaseName);
                 if (firstTrack < 0)
                 {
-                    firstTrack = chartView.Session.traces.Count - 1;
+                    firstTrack = chartView.Plot.traces.Count - 1;
                 }
             }
             else
@@ -2781,7 +2781,7 @@ public sealed partial class MainForm : Form
                 {
                     firstTrack = trackIndex;
                 }
-                chartView.Session.traces[trackIndex].HasFinish = false;
+                chartView.Plot.traces[trackIndex].HasFinish = false;
                 timeline.items[trackIndex].SetExpanded(false);
             }
         }
@@ -2790,7 +2790,7 @@ public sealed partial class MainForm : Form
         activeTrack = firstTrack;
         chartView.SetActiveCar(firstTrack);
         timeline.SelectItem(firstTrack);
-        chartView.Session.traces[firstTrack].HasFinish = false;
+        chartView.Plot.traces[firstTrack].HasFinish = false;
         timeline.SetItemVisible(firstTrack, true);
         timeline.RefreshItems();
         RequestMapRender(view);
@@ -2953,7 +2953,7 @@ public sealed partial class MainForm : Form
         {
             if (recenter)
             {
-                view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
+                view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
             }
         }
 
@@ -3036,7 +3036,7 @@ public sealed partial class MainForm : Form
                 timeline.RefreshItems();
                 PointD sample = chartView.GetSample(selected, playback.GetPosition());
                 // The view keeps Y negated relative to track coordinates.
-                view.Frame = new PointD(sample.X, -sample.Y);
+                view.Center = new PointD(sample.X, -sample.Y);
                 chartView.MarkDirty();
                 RequestMapRender(view);
                 chartView.MarkPending();
@@ -3071,24 +3071,24 @@ public sealed partial class MainForm : Form
                         metric = false;
                         break;
                     case ChartLegend.Auto:
-                        SetUnits(chartView.Session.traces[activeTrack].HasMetricHeader);
-                        metric = chartView.Session.traces[activeTrack].HasMetricHeader;
+                        SetUnits(chartView.Plot.traces[activeTrack].HasMetricHeader);
+                        metric = chartView.Plot.traces[activeTrack].HasMetricHeader;
                         break;
                 }
-                for (int i = 0; i < chartView.Session.traces.Count; i++)
+                for (int i = 0; i < chartView.Plot.traces.Count; i++)
                 {
-                    chartView.Session.traces[i].ShowLapTimes = metric;
+                    chartView.Plot.traces[i].ShowLapTimes = metric;
                 }
                 DocumentViewerForm viewer = new DocumentViewerForm();
                 viewer.Session = config;
                 viewer.Icon = Icon;
-                chartView.Session.traces[reportTrack].Snapshot = chartView.Session.RenderSnapshot(new Size(640, 480), reportTrack);
-                Graphics graphics = Graphics.FromImage(chartView.Session.traces[reportTrack].Snapshot);
-                viewer.PageImage = chartView.Session.traces[reportTrack].Snapshot;
+                chartView.Plot.traces[reportTrack].Snapshot = chartView.Plot.RenderSnapshot(new Size(640, 480), reportTrack);
+                Graphics graphics = Graphics.FromImage(chartView.Plot.traces[reportTrack].Snapshot);
+                viewer.PageImage = chartView.Plot.traces[reportTrack].Snapshot;
                 chartView.DrawLapLabels(reportTrack, graphics);
-                chartView.Session.traces[reportTrack].RenderTo(viewer.Editor);
-                viewer.DocumentName = chartView.Session.traces[reportTrack].FilePath + StringTable.Get(-23636761);
-                viewer.DefaultSaveFileName = chartView.Session.traces[reportTrack].BaseName + StringTable.Get(-23636777);
+                chartView.Plot.traces[reportTrack].RenderTo(viewer.Editor);
+                viewer.DocumentName = chartView.Plot.traces[reportTrack].FilePath + StringTable.Get(-23636761);
+                viewer.DefaultSaveFileName = chartView.Plot.traces[reportTrack].BaseName + StringTable.Get(-23636777);
                 viewer.Editor.SelectionStart = 0;
                 viewer.Editor.ScrollToCaret();
                 viewer.Show();
@@ -3099,14 +3099,14 @@ public sealed partial class MainForm : Form
                     if (timeline.items[i].ResetRequested)
                     {
                         timeline.items[i].ResetRequested = false;
-                        chartView.Session.traces[i].Offset = 0;
+                        chartView.Plot.traces[i].Offset = 0;
                         chartView.MarkPending();
                         RequestTimingRender(currentTime);
                         chartView.MarkDirty();
                         chartView.TimeIndex = currentTime;
                         if (!freezeViewCheckBox.Checked)
                         {
-                            view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
+                            view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, currentTime));
                         }
                         RequestMapRender(view);
                         if (i == activeTrack)
@@ -3152,14 +3152,14 @@ public sealed partial class MainForm : Form
         {
             dialog.InitialDirectory = Directory.GetCurrentDirectory();
         }
-        string baseName = chartView.Session.traces[index].BaseName;
+        string baseName = chartView.Plot.traces[index].BaseName;
         if (baseName.Length >= 7 && baseName.Substring(baseName.Length - 7) == StringTable.Get(-23636794))
         {
             dialog.FileName = baseName + StringTable.Get(-23636684);
         }
         else
         {
-            dialog.FileName = chartView.Session.traces[index].BaseName + StringTable.Get(-23636674);
+            dialog.FileName = chartView.Plot.traces[index].BaseName + StringTable.Get(-23636674);
         }
         if (dialog.ShowDialog() != DialogResult.OK)
         {
@@ -3172,8 +3172,8 @@ public sealed partial class MainForm : Form
             config.Save();
         }
         TrackRecorder recorder = new TrackRecorder();
-        recorder.UsesMiles = chartView.Session.traces[index].HasMetricHeader;
-        recorder.WriteSessionFile(chartView.Session.traces[index], fileName);
+        recorder.UsesMiles = chartView.Plot.traces[index].HasMetricHeader;
+        recorder.WriteSessionFile(chartView.Plot.traces[index], fileName);
         return true;
     }
 
@@ -3186,12 +3186,12 @@ public sealed partial class MainForm : Form
         marker.Heading = heading;
         marker.Radius = radius;
         // Flips Y back from the view sign. The absolute position adds the session origin.
-        marker.Position = new PointD(view.Frame.X, -view.Frame.Y);
+        marker.Position = new PointD(view.Center.X, -view.Center.Y);
         PointD position = marker.Position;
-        position.X = position.X + chartView.Session.firstPoint.X;
-        position.Y = position.Y + chartView.Session.firstPoint.Y;
-        PointD degree = chartView.Background.OffsetByOneDegree(position);
-        // Truncated to whole units: a Y of 0.5 from OffsetByOneDegree gives 100.
+        position.X = position.X + chartView.Plot.firstPoint.X;
+        position.Y = position.Y + chartView.Plot.firstPoint.Y;
+        PointD degree = chartView.Background.MetersPerUnit(position);
+        // Truncated to whole units: a Y of 0.5 from MetersPerUnit gives 100.
         int east = (int)(50d / degree.Y);
         marker.EastOffset = east;
         marker.NorthOffset = 0;
@@ -3217,22 +3217,22 @@ public sealed partial class MainForm : Form
             timeline.SetEditing(activeTrack, true);
             chartView.ShowHighlights = true;
             chartView.ShowArrows = true;
-            chartView.ActiveSeries = new List<TrackMarker>(8);
+            chartView.EditedMarkers = new List<TrackMarker>(8);
             TrackMarker marker;
             // Editing works on clones, so RevertMarkers can return to the track's own list. A
             // track without markers starts with one marker of radius 100.
-            if (chartView.Session.traces[activeTrack].Markers.Count > 0)
+            if (chartView.Plot.traces[activeTrack].Markers.Count > 0)
             {
-                for (int i = 0; i < chartView.Session.traces[activeTrack].Markers.Count; i++)
+                for (int i = 0; i < chartView.Plot.traces[activeTrack].Markers.Count; i++)
                 {
-                    chartView.ActiveSeries.Add((TrackMarker)chartView.Session.traces[activeTrack].Markers[i].Clone());
+                    chartView.EditedMarkers.Add((TrackMarker)chartView.Plot.traces[activeTrack].Markers[i].Clone());
                 }
             }
             else
             {
                 marker = CreateMarker(0, 100);
                 marker.IsLocked = true;
-                chartView.ActiveSeries.Add((TrackMarker)marker.Clone());
+                chartView.EditedMarkers.Add((TrackMarker)marker.Clone());
             }
             chartView.Mode = ChartMode.Markers;
             chartView.Overlay.IsVisible = true;
@@ -3256,7 +3256,7 @@ public sealed partial class MainForm : Form
     {
         if (shifting)
         {
-            chartView.Session.SetOverlayEnabled(false);
+            chartView.Plot.SetOverlayEnabled(false);
             chartView.Mode = ChartMode.Shift;
             if (state.Timeline == SessionState.Playing)
             {
@@ -3275,7 +3275,7 @@ public sealed partial class MainForm : Form
         {
             state.Timeline = SessionState.Idle;
             state.IsActive = false;
-            chartView.Session.SetOverlayEnabled(true);
+            chartView.Plot.SetOverlayEnabled(true);
             chartView.Mode = ChartMode.Normal;
             chartView.Overlay.IsVisible = false;
         }
@@ -3291,7 +3291,7 @@ public sealed partial class MainForm : Form
     {
         for (int i = 0; i < timeline.itemCount; i++)
         {
-            TrackLog track = chartView.Session.traces[i];
+            TrackLog track = chartView.Plot.traces[i];
             // The track's own position is the shared time plus its offset. Values appear only
             // while that position lies inside the track's points; otherwise the item keeps its
             // previous text.
@@ -3333,9 +3333,9 @@ public sealed partial class MainForm : Form
                         }
                         if (sector >= 0)
                         {
-                            // The sector text is Duration − (Start − index), all in tenths.
-                            // Example: Start 1200, Duration 300 and index 1250 give 300 − (−50) =
-                            // 350. A value of -1 makes FormatTime return its placeholder text.
+                            // The sector text is SplitTime − (CrossingTime − index), in tenths.
+                            // Example: CrossingTime 1200, SplitTime 300 and index 1250 give
+                            // 300 − (−50) = 350. A value of -1 makes FormatTime return its placeholder text.
                             sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].CrossingTime.TotalMilliseconds / 100d) - index;
                             sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].SplitTime.TotalMilliseconds / 100d) - sectorTime;
                         }
@@ -3412,15 +3412,15 @@ public sealed partial class MainForm : Form
     private PointD SnapToGrid(PointD position)
     {
         // Flips Y to the view's sign, then truncates to a multiple of the zoom (toward zero).
-        // Example at Duration 4: (10.7, 5.2) becomes (2.675, −1.3), then (2, −1), then (8, −4).
+        // Example at Scale 4: (10.7, 5.2) becomes (2.675, −1.3), then (2, −1), then (8, −4).
         PointD point = position;
         point.Y = point.Y * -1d;
-        point.X = point.X / view.Duration;
-        point.Y = point.Y / view.Duration;
+        point.X = point.X / view.Scale;
+        point.Y = point.Y / view.Scale;
         int x = (int)point.X;
         int y = (int)point.Y;
-        x *= (int)view.Duration;
-        y *= (int)view.Duration;
+        x *= (int)view.Scale;
+        y *= (int)view.Scale;
         point = new PointD(x, y);
         return point;
     }
@@ -3526,7 +3526,7 @@ public sealed partial class MainForm : Form
                             {
                                 if (!freezeViewCheckBox.Checked && playback.SpeedIndex != 0)
                                 {
-                                    view.Frame = SnapToGrid(chartView.GetPointAt(activeTrack, playback.AdvancePosition()));
+                                    view.Center = SnapToGrid(chartView.GetPointAt(activeTrack, playback.AdvancePosition()));
                                 }
                                 else
                                 {

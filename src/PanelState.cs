@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 
 /// <summary>
-/// The text lines drawn over the map: they start at Location and step down by Index pixels.
+/// The text lines drawn over the map: they start at Location and step down by LineStep pixels.
 /// </summary>
 public struct PanelState
 {
@@ -10,7 +10,7 @@ public struct PanelState
 
     public Point Location;
 
-    public int Index;
+    public int LineStep;
 
     public Font Font;
 

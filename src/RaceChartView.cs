@@ -1,11 +1,11 @@
 internal sealed partial class RaceChartView {
-	public WaveformPlot Session;
+	public WaveformPlot Plot;
 
 	public GeoGridRenderer Background;
 
 	private ChartRenderer chartRenderer;
 
-	public ConfigFile Display;
+	public ConfigFile Config;
 
 	public EventDispatcher Notifier;
 
@@ -67,17 +67,17 @@ internal sealed partial class RaceChartView {
 
 	private System.Drawing.SolidBrush selectionBrush;
 
-	public TrackMarker FocusedSeries;
+	public TrackMarker FocusedMarker;
 
 	public bool ShowSelection;
 
-	public System.Collections.Generic.List<TrackMarker> ActiveSeries;
+	public System.Collections.Generic.List<TrackMarker> EditedMarkers;
 
 	public System.Drawing.Rectangle[] PointBounds;
 
 	public System.Drawing.Rectangle[] TargetBounds;
 
-	public TrackMarker HitSeries;
+	public TrackMarker HitMarker;
 
 	public PanelState Overlay;
 
@@ -110,11 +110,11 @@ internal sealed partial class RaceChartView {
 	public ChartLegend Legend;
 
 	public RaceChartView() {
-		this.Session = new WaveformPlot();
-		// Display is not assigned yet; TryAddSelection copies it again before each trace is added.
-		this.Session.options = this.Display;
+		this.Plot = new WaveformPlot();
+		// Config is not assigned yet; TryAddSelection copies it again before each trace is added.
+		this.Plot.options = this.Config;
 		this.Notifier = new EventDispatcher();
-		this.Session.viewState.EventSink += new SessionHandler(this.OnSessionEvent);
+		this.Plot.events.EventSink += new SessionHandler(this.OnSessionEvent);
 		// Both loops start before the renderers and fonts exist; they only use them once a request
 		// arrives, which cannot happen before the constructor returns. These are foreground
 		// threads, so the process keeps running until ShutdownRequested is set.
@@ -141,10 +141,10 @@ internal sealed partial class RaceChartView {
 			this.PointBounds[i] = new System.Drawing.Rectangle(-1, -1, 0, 0);
 			this.TargetBounds[i] = new System.Drawing.Rectangle(-1, -1, 0, 0);
 		}
-		this.HitSeries = new TrackMarker();
+		this.HitMarker = new TrackMarker();
 		this.Overlay.IsVisible = true;
 		this.Overlay.Location = new System.Drawing.Point(0, 20);
-		this.Overlay.Index = 50;
+		this.Overlay.LineStep = 50;
 		this.Overlay.Font = new System.Drawing.Font(StringTable.Get(-23638907), 20);
 		this.Overlay.Items = new System.Collections.Generic.List<string>(4);
 		this.Overlay.Items.Add(StringTable.Get(-23638799));
@@ -155,8 +155,8 @@ internal sealed partial class RaceChartView {
 
 	public void SetCurrentLap(int lap) {
 		this.currentLap = lap;
-		if (this.Session != null) {
-			this.Session.activeTrace = this.currentLap;
+		if (this.Plot != null) {
+			this.Plot.activeTrace = this.currentLap;
 		}
 	}
 
@@ -165,15 +165,15 @@ internal sealed partial class RaceChartView {
 	}
 
 	/// <summary>
-	/// Display is copied first so the new trace uses the current options. The chart series is taken
+	/// Config is copied first so the new trace uses the current options. The chart series is taken
 	/// from the last trace, which relies on AddTrace appending. MaxLapCount is recomputed so the
 	/// chart covers the longest trace.
 	/// </summary>
 	public bool TryAddSelection(TrackLog track, System.Drawing.Pen trackPen, System.Drawing.Pen lapPen, System.Drawing.Pen markerPen, int index) {
-		this.Session.options = this.Display;
-		bool added = this.Session.AddTrace(track, trackPen, lapPen, markerPen, index);
+		this.Plot.options = this.Config;
+		bool added = this.Plot.AddTrace(track, trackPen, lapPen, markerPen, index);
 		if (added) {
-			this.chartRenderer.AddSeries(this.Session.traces[this.Session.traceCount - 1]);
+			this.chartRenderer.AddSeries(this.Plot.traces[this.Plot.traceCount - 1]);
 			this.MaxLapCount = this.GetMaxPointCount();
 			this.chartRenderer.MaxTime = this.MaxLapCount;
 		}
@@ -181,7 +181,7 @@ internal sealed partial class RaceChartView {
 	}
 
 	public int GetCarCount() {
-		return this.Session.traceCount;
+		return this.Plot.traceCount;
 	}
 
 	/// <summary>
@@ -191,24 +191,24 @@ internal sealed partial class RaceChartView {
 		if (index < 0) {
 			return 0;
 		}
-		if (index >= this.Session.traces.Count) {
+		if (index >= this.Plot.traces.Count) {
 			return 0;
 		}
-		return this.Session.traces[index].Points.Count;
+		return this.Plot.traces[index].Points.Count;
 	}
 
 	/// <summary>
 	/// Out-of-range indices give the origin.
 	/// </summary>
 	public PointD GetPointAt(int index, int sample) {
-		if (index >= this.Session.traces.Count || index < 0) {
+		if (index >= this.Plot.traces.Count || index < 0) {
 			return new PointD(0.0, 0.0);
 		}
-		return this.Session.traces[index].GetPoint(sample);
+		return this.Plot.traces[index].GetPoint(sample);
 	}
 
 	public bool ApplyLap(int index) {
-		bool removed = this.Session.RemoveTrace(index);
+		bool removed = this.Plot.RemoveTrace(index);
 		// &= does not short-circuit, so the chart series is removed even when RemoveTrace fails;
 		// the result is true only if both succeed.
 		removed &= this.chartRenderer.RemoveSeries(index);
@@ -218,7 +218,7 @@ internal sealed partial class RaceChartView {
 	}
 
 	public bool SetCarVisible(int index, bool hidden) {
-		return this.Session.SetTraceHidden(index, hidden);
+		return this.Plot.SetTraceHidden(index, hidden);
 	}
 
 	public int GetSampleCount() {
@@ -226,7 +226,7 @@ internal sealed partial class RaceChartView {
 	}
 
 	public void MarkDirty() {
-		this.Session.imageDirty = true;
+		this.Plot.imageDirty = true;
 	}
 
 	/// <summary>
@@ -279,19 +279,19 @@ internal sealed partial class RaceChartView {
 				// Draws onto a copy of the session image so the overlays land on this frame only.
 				// Layers go grid, car markers and labels, overlay text, reference line, each on
 				// top of the one before.
-				System.Drawing.Bitmap image = ((System.Drawing.Bitmap) this.Session.RenderPanned(frame).Clone());
+				System.Drawing.Bitmap image = ((System.Drawing.Bitmap) this.Plot.RenderPanned(frame).Clone());
 				System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(image);
-				graphics.DrawImage(this.Background.RenderSquareGrid(frame, this.Session.firstPoint), new System.Drawing.Point(0, 0));
+				graphics.DrawImage(this.Background.RenderSquareGrid(frame, this.Plot.firstPoint), new System.Drawing.Point(0, 0));
 				using (System.Drawing.Bitmap cars = this.RenderViewOverlay(frame)) {
 					graphics.DrawImage(cars, new System.Drawing.Point(0, 0));
 				}
-				// Overlay lines start at Location and step down by Overlay.Index pixels.
+				// Overlay lines start at Location and step down by Overlay.LineStep pixels.
 				if (this.Overlay.IsVisible) {
 					int x = this.Overlay.Location.X;
 					int y = this.Overlay.Location.Y;
 					for (int line = 0; line < this.Overlay.Items.Count; line++) {
 						graphics.DrawString(this.Overlay.Items[line], this.Overlay.Font, this.Overlay.Brush, new System.Drawing.PointF(x, y));
-						y += this.Overlay.Index;
+						y += this.Overlay.LineStep;
 					}
 				}
 				if (this.ReferenceLine.Visible) {
@@ -314,41 +314,41 @@ internal sealed partial class RaceChartView {
 		if (!this.ExportEnabled) {
 			return null;
 		}
-		System.Drawing.Bitmap bitmap = this.Session.RenderOverlayView(size, true, true, this.TimeIndex);
+		System.Drawing.Bitmap bitmap = this.Plot.RenderOverlayView(size, true, true, this.TimeIndex);
 		System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
-		if (this.ActiveSeries == null) {
+		if (this.EditedMarkers == null) {
 			return bitmap;
 		}
 		// Labels are drawn only while the current car index is inside the trace list; a null
-		// ActiveSeries returns the plain image.
-		if (this.Session.traces.Count > 0 && this.Session.traces.Count > this.GetCurrentLap()) {
+		// EditedMarkers returns the plain image.
+		if (this.Plot.traces.Count > 0 && this.Plot.traces.Count > this.GetCurrentLap()) {
 			int marker;
 			// After this loop marker equals Count - 1 unless the list is empty, in which case the
 			// check below skips the last label.
-			for (marker = 0; marker < this.ActiveSeries.Count - 1; marker++) {
-				this.DrawSeriesLabel(this.ActiveSeries[marker], this.Session.fullView, graphics, false, (marker + 1).ToString(), false, marker);
+			for (marker = 0; marker < this.EditedMarkers.Count - 1; marker++) {
+				this.DrawSeriesLabel(this.EditedMarkers[marker], this.Plot.fullView, graphics, false, (marker + 1).ToString(), false, marker);
 			}
-			if (marker == this.ActiveSeries.Count - 1) {
-				this.DrawSeriesLabel(this.ActiveSeries[marker], this.Session.fullView, graphics, false, StringTable.Get(-23638740), false, marker);
+			if (marker == this.EditedMarkers.Count - 1) {
+				this.DrawSeriesLabel(this.EditedMarkers[marker], this.Plot.fullView, graphics, false, StringTable.Get(-23638740), false, marker);
 			}
 		}
 		return bitmap;
 	}
 
 	public PointD GetSample(int index, int sample) {
-		return this.Session.GetTracePoint(index, sample);
+		return this.Plot.GetTracePoint(index, sample);
 	}
 
 	/// <summary>
-	/// Unlike ToWorld, this does not flip Y, so the result is in the same space as fullView.Frame.
-	/// Example: width 800, Frame.X 1000, Duration 2 and click X 500 give 1000 - (400 - 500) * 2 =
-	/// 1200. Only Frame is replaced; the rest of lastView is returned as is.
+	/// Unlike ToWorld, this does not flip Y, so the result is in the same space as fullView.Center.
+	/// Example: width 800, Center.X 1000, Scale 2 and click X 500 give 1000 - (400 - 500) * 2 =
+	/// 1200. Only Center is replaced; the rest of lastView is returned as is.
 	/// </summary>
 	public FrameEntry ToWorldPoint(System.Drawing.Point point) {
-		FrameEntry view = this.Session.lastView;
-		double x = this.Session.fullView.Frame.X - (this.Session.fullView.FrameSize.Width / 2 - point.X) * this.Session.fullView.Duration;
-		double y = this.Session.fullView.Frame.Y - (this.Session.fullView.FrameSize.Height / 2 - point.Y) * this.Session.fullView.Duration;
-		view.Frame = new PointD(x, y);
+		FrameEntry view = this.Plot.lastView;
+		double x = this.Plot.fullView.Center.X - (this.Plot.fullView.FrameSize.Width / 2 - point.X) * this.Plot.fullView.Scale;
+		double y = this.Plot.fullView.Center.Y - (this.Plot.fullView.FrameSize.Height / 2 - point.Y) * this.Plot.fullView.Scale;
+		view.Center = new PointD(x, y);
 		return view;
 	}
 
@@ -357,24 +357,24 @@ internal sealed partial class RaceChartView {
 	/// </summary>
 	public int GetMaxPointCount() {
 		int max = 0;
-		for (int index = 0; index < this.Session.traceCount; index++) {
-			if (max < this.Session.traces[index].Points.Count) {
-				max = this.Session.traces[index].Points.Count;
+		for (int index = 0; index < this.Plot.traceCount; index++) {
+			if (max < this.Plot.traces[index].Points.Count) {
+				max = this.Plot.traces[index].Points.Count;
 			}
 		}
 		return max;
 	}
 
 	public void SetAutoScale(bool enabled) {
-		this.chartRenderer.ShowTrack0 = enabled;
+		this.chartRenderer.ShowSpeed = enabled;
 	}
 
 	public void SetSmoothing(bool enabled) {
-		this.chartRenderer.ShowTrack1 = enabled;
+		this.chartRenderer.ShowAngle = enabled;
 	}
 
 	public void SetHighContrast(bool enabled) {
-		this.chartRenderer.ShowTrack2 = enabled;
+		this.chartRenderer.ShowGForce = enabled;
 	}
 
 	/// <summary>
@@ -418,7 +418,7 @@ internal sealed partial class RaceChartView {
 					scale = this.chartScale;
 				}
 				this.chartRenderer.NeedsRedraw = redraw;
-				this.chartRenderer.PixelsPerSample = scale;
+				this.chartRenderer.SamplesPerPixel = scale;
 				this.chartRenderer.SetViewSize(width, height);
 				this.chartImage = this.chartRenderer.RenderChart(time);
 				this.Notifier.RaiseEvent(CommandKind.ChartRendered, null);
@@ -443,11 +443,11 @@ internal sealed partial class RaceChartView {
 		System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
 		// Runs from the last car to the first so lower-numbered cars end up on top. Finished cars
 		// get no marker.
-		for (int index = this.Session.traceCount - 1; index >= 0; index--) {
-			if (!this.Session.traces[index].HasFinish) {
-				PointD position = this.Session.traces[index].GetPoint(this.TimeIndex);
+		for (int index = this.Plot.traceCount - 1; index >= 0; index--) {
+			if (!this.Plot.traces[index].HasFinish) {
+				PointD position = this.Plot.traces[index].GetPoint(this.TimeIndex);
 				position.Y *= -1.0;
-				PointD offset = new PointD(position.X - frame.Frame.X, position.Y - frame.Frame.Y);
+				PointD offset = new PointD(position.X - frame.Center.X, position.Y - frame.Center.Y);
 				this.DrawCarMarker(offset, frame, graphics, index);
 			}
 		}
@@ -455,8 +455,8 @@ internal sealed partial class RaceChartView {
 		// locked or not. An empty list draws nothing. These calls store hit-test bounds, so the
 		// slot index must stay below 8. The list is read once: this runs on the render thread while
 		// SetActiveCar sets the current car before its list.
-		System.Collections.Generic.List<TrackMarker> series = this.ActiveSeries;
-		if (series != null && this.Session.traces.Count > this.GetCurrentLap() && this.GetCurrentLap() > -1) {
+		System.Collections.Generic.List<TrackMarker> series = this.EditedMarkers;
+		if (series != null && this.Plot.traces.Count > this.GetCurrentLap() && this.GetCurrentLap() > -1) {
 			int marker;
 			for (marker = 0; marker < series.Count - 1; marker++) {
 				if (series[marker].IsLocked) {
@@ -492,12 +492,12 @@ internal sealed partial class RaceChartView {
 	/// finish the ToScreen mapping.
 	/// </summary>
 	private void DrawCarMarker(PointD position, FrameEntry frame, System.Drawing.Graphics graphics, int index) {
-		position.X /= frame.Duration;
-		position.Y /= frame.Duration;
+		position.X /= frame.Scale;
+		position.Y /= frame.Scale;
 		position.X = frame.FrameSize.Width / 2 + position.X;
 		position.Y = frame.FrameSize.Height / 2 + position.Y;
-		double heading = this.Session.traces[index].GetHeading(this.TimeIndex);
-		double angle = this.Session.traces[index].GetRadians(this.TimeIndex);
+		double heading = this.Plot.traces[index].GetHeading(this.TimeIndex);
+		double angle = this.Plot.traces[index].GetRadians(this.TimeIndex);
 		System.Drawing.PointF left = position.ToPointF();
 		double arrowLength = 30.0;
 		// The arrow is a triangle from the center to two points at distance side, spread either
@@ -514,9 +514,9 @@ internal sealed partial class RaceChartView {
 		right.Y += (float) (side * System.Math.Sin(heading + 1.5707963267948966 - spread));
 		// The disc uses the track color at alpha 170; the triangle and the label box use the lap
 		// color.
-		System.Drawing.Color markerColor = this.Session.traces[index].TrackPen.Color;
+		System.Drawing.Color markerColor = this.Plot.traces[index].TrackPen.Color;
 		System.Drawing.Color fillColor = System.Drawing.Color.FromArgb(170, markerColor.R, markerColor.G, markerColor.B);
-		markerColor = this.Session.traces[index].LapPen.Color;
+		markerColor = this.Plot.traces[index].LapPen.Color;
 		graphics.FillEllipse(new System.Drawing.SolidBrush(fillColor), new System.Drawing.RectangleF((float) position.X - this.MarkerRadius, (float) position.Y - this.MarkerRadius, this.MarkerRadius * 2, this.MarkerRadius * 2));
 		graphics.DrawEllipse(new System.Drawing.Pen(System.Drawing.Color.Black), new System.Drawing.RectangleF((float) position.X - this.MarkerRadius, (float) position.Y - this.MarkerRadius, this.MarkerRadius * 2, this.MarkerRadius * 2));
 		graphics.FillPolygon(new System.Drawing.SolidBrush(markerColor), new System.Drawing.PointF[] {position.ToPointF(), left, right, position.ToPointF()});
@@ -530,12 +530,12 @@ internal sealed partial class RaceChartView {
 		// Placement draws no label.
 		switch (this.Placement) {
 		case LabelStyle.Compact:
-			label = this.Session.traces[index].FormatSpeed(this.TimeIndex, false) + StringTable.Get(-23638830) + this.Session.traces[index].FormatGForce(this.TimeIndex, true) + StringTable.Get(-23638830) + this.Session.traces[index].FormatAngle(this.TimeIndex, true);
+			label = this.Plot.traces[index].FormatSpeed(this.TimeIndex, false) + StringTable.Get(-23638830) + this.Plot.traces[index].FormatGForce(this.TimeIndex, true) + StringTable.Get(-23638830) + this.Plot.traces[index].FormatAngle(this.TimeIndex, true);
 			graphics.FillRectangle(new System.Drawing.SolidBrush(markerColor), new System.Drawing.Rectangle((int) position.X + 5, (int) position.Y - 2, 140, 19));
 			graphics.DrawString(label, this.labelFont, new System.Drawing.SolidBrush(System.Drawing.Color.White), new System.Drawing.Point((int) position.X + 5, (int) position.Y));
 			break;
 		case LabelStyle.Extended:
-			label = this.Session.traces[index].FormatSpeed(this.TimeIndex, false) + StringTable.Get(-23638830) + this.Session.traces[index].FormatGForce(this.TimeIndex, true) + StringTable.Get(-23638830) + this.Session.traces[index].FormatAngle(this.TimeIndex, true) + this.Session.traces[index].FormatSegmentDistance(this.TimeIndex);
+			label = this.Plot.traces[index].FormatSpeed(this.TimeIndex, false) + StringTable.Get(-23638830) + this.Plot.traces[index].FormatGForce(this.TimeIndex, true) + StringTable.Get(-23638830) + this.Plot.traces[index].FormatAngle(this.TimeIndex, true) + this.Plot.traces[index].FormatSegmentDistance(this.TimeIndex);
 			graphics.FillRectangle(new System.Drawing.SolidBrush(markerColor), new System.Drawing.Rectangle((int) position.X + 5, (int) position.Y - 2, 190, 19));
 			graphics.DrawString(label, this.labelFont, new System.Drawing.SolidBrush(System.Drawing.Color.White), new System.Drawing.Point((int) position.X + 5, (int) position.Y));
 			break;
@@ -551,21 +551,21 @@ internal sealed partial class RaceChartView {
 	}
 
 	/// <summary>
-	/// A negative index clears ActiveSeries but leaves LeaderSeries as it was. ActiveSeries is the
+	/// A negative index clears EditedMarkers but leaves LeaderSeries as it was. EditedMarkers is the
 	/// trace's own Markers list, so changes made through it change the trace.
 	/// </summary>
 	public void SetActiveCar(int index) {
 		this.SetCurrentLap(index);
 		this.chartRenderer.SelectedSeries = this.GetCurrentLap();
 		if (this.GetCurrentLap() >= 0) {
-			this.LeaderSeries = this.Session.traces[index].Markers;
+			this.LeaderSeries = this.Plot.traces[index].Markers;
 		}
-		this.ActiveSeries = new System.Collections.Generic.List<TrackMarker>(8);
+		this.EditedMarkers = new System.Collections.Generic.List<TrackMarker>(8);
 		if (this.GetCurrentLap() < 0) {
-			this.ActiveSeries = null;
+			this.EditedMarkers = null;
 			return;
 		}
-		this.ActiveSeries = this.Session.traces[this.GetCurrentLap()].Markers;
+		this.EditedMarkers = this.Plot.traces[this.GetCurrentLap()].Markers;
 	}
 
 	public int HitTestSample(System.Drawing.Point point) {
@@ -576,18 +576,18 @@ internal sealed partial class RaceChartView {
 	}
 
 	/// <summary>
-	/// Maps a world point to pixels: flip Y, subtract the view center, divide by Duration (world
+	/// Maps a world point to pixels: flip Y, subtract the view center, divide by Scale (world
 	/// units per pixel), then shift by half the frame. Example: point (1200, -300), center (1000,
-	/// 100), Duration 2 and frame 800x600 give (500, 400). Half sizes use integer division, so an
+	/// 100), Scale 2 and frame 800x600 give (500, 400). Half sizes use integer division, so an
 	/// odd width loses half a pixel.
 	/// </summary>
 	public PointD ToScreen(PointD point, FrameEntry frame) {
 		PointD screen = point;
 		screen.Y *= -1.0;
-		screen.X -= frame.Frame.X;
-		screen.Y -= frame.Frame.Y;
-		screen.X /= frame.Duration;
-		screen.Y /= frame.Duration;
+		screen.X -= frame.Center.X;
+		screen.Y -= frame.Center.Y;
+		screen.X /= frame.Scale;
+		screen.Y /= frame.Scale;
 		screen.X = frame.FrameSize.Width / 2 + screen.X;
 		screen.Y = frame.FrameSize.Height / 2 + screen.Y;
 		return screen;
@@ -600,22 +600,22 @@ internal sealed partial class RaceChartView {
 	public PointD ToWorld(PointD point, FrameEntry frame) {
 		PointD world = point;
 		world.X -= frame.FrameSize.Width / 2;
-		world.X *= frame.Duration;
-		world.X += frame.Frame.X;
+		world.X *= frame.Scale;
+		world.X += frame.Center.X;
 		world.Y -= frame.FrameSize.Height / 2;
-		world.Y *= frame.Duration;
-		world.Y += frame.Frame.Y;
+		world.Y *= frame.Scale;
+		world.Y += frame.Center.Y;
 		world.Y *= -1.0;
 		return world;
 	}
 
 	public void DrawLapLabels(int lap, System.Drawing.Graphics graphics) {
 		int marker;
-		for (marker = 0; marker < this.ActiveSeries.Count - 1; marker++) {
-			this.DrawSeriesLabel(this.ActiveSeries[marker], this.Session.previewView, graphics, false, (marker + 1).ToString(), true, marker);
+		for (marker = 0; marker < this.EditedMarkers.Count - 1; marker++) {
+			this.DrawSeriesLabel(this.EditedMarkers[marker], this.Plot.previewView, graphics, false, (marker + 1).ToString(), true, marker);
 		}
-		if (marker == this.ActiveSeries.Count - 1) {
-			this.DrawSeriesLabel(this.ActiveSeries[marker], this.Session.previewView, graphics, false, StringTable.Get(-23638740), true, marker);
+		if (marker == this.EditedMarkers.Count - 1) {
+			this.DrawSeriesLabel(this.EditedMarkers[marker], this.Plot.previewView, graphics, false, StringTable.Get(-23638740), true, marker);
 		}
 	}
 
@@ -695,24 +695,24 @@ internal sealed partial class RaceChartView {
 
 	/// <summary>
 	/// Returns 0 for a hit on the origin square, 1 for the target square and -1 otherwise. Only
-	/// locked markers count, the first match in list order wins and sets HitSeries. Always -1 while
+	/// locked markers count, the first match in list order wins and sets HitMarker. Always -1 while
 	/// highlights are off.
 	/// </summary>
 	public int HitTestMarker(System.Drawing.Point point) {
 		if (!this.ShowHighlights) {
 			return -1;
 		}
-		if (this.ActiveSeries == null) {
+		if (this.EditedMarkers == null) {
 			return -1;
 		}
-		for (int marker = 0; marker < this.ActiveSeries.Count; marker++) {
-			if (this.ActiveSeries[marker].IsLocked) {
+		for (int marker = 0; marker < this.EditedMarkers.Count; marker++) {
+			if (this.EditedMarkers[marker].IsLocked) {
 				if (this.PointBounds[marker].Contains(point)) {
-					this.HitSeries = this.ActiveSeries[marker];
+					this.HitMarker = this.EditedMarkers[marker];
 					return 0;
 				}
 				if (this.TargetBounds[marker].Contains(point)) {
-					this.HitSeries = this.ActiveSeries[marker];
+					this.HitMarker = this.EditedMarkers[marker];
 					return 1;
 				}
 			}
@@ -737,9 +737,9 @@ internal sealed partial class RaceChartView {
 		FrameEntry view = new FrameEntry();
 		PointD start = this.ToWorld(new PointD(this.selectionStart), frame);
 		PointD end = this.ToWorld(new PointD(this.selectionEnd), frame);
-		view.Frame.X = start.X / 2.0 + end.X / 2.0;
-		view.Frame.Y = start.Y / 2.0 + end.Y / 2.0;
-		view.Duration = frame.Duration;
+		view.Center.X = start.X / 2.0 + end.X / 2.0;
+		view.Center.Y = start.Y / 2.0 + end.Y / 2.0;
+		view.Scale = frame.Scale;
 		int width = this.selectionEnd.X - this.selectionStart.X;
 		int height = this.selectionEnd.Y - this.selectionStart.Y;
 		view.FrameSize = new System.Drawing.Size(System.Math.Abs(width), System.Math.Abs(height));
@@ -747,21 +747,21 @@ internal sealed partial class RaceChartView {
 	}
 
 	public bool CanRenderView(FrameEntry frame) {
-		return this.Session.ComputeHistograms(frame);
+		return this.Plot.ComputeHistograms(frame);
 	}
 
 	public bool DrawSelectionBox(ref System.Drawing.Bitmap bitmap, System.Drawing.Color color, FrameEntry frame) {
 		System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
-		// ActiveSeries must be non-null here; only the last marker is labelled.
-		if (this.ActiveSeries.Count > 0) {
-			this.DrawSeriesLabel(this.ActiveSeries[this.ActiveSeries.Count - 1], this.Session.previewView, graphics, false, StringTable.Get(-23638740), true, this.ActiveSeries.Count - 1);
+		// EditedMarkers must be non-null here; only the last marker is labelled.
+		if (this.EditedMarkers.Count > 0) {
+			this.DrawSeriesLabel(this.EditedMarkers[this.EditedMarkers.Count - 1], this.Plot.previewView, graphics, false, StringTable.Get(-23638740), true, this.EditedMarkers.Count - 1);
 		}
 		// The selection is in frame pixels; going through world space maps it into previewView
 		// pixels. The corner takes the smaller coordinate on each axis.
 		PointD worldStart = this.ToWorld(new PointD(this.selectionStart), frame);
 		PointD worldEnd = this.ToWorld(new PointD(this.selectionEnd), frame);
-		PointD screenStart = this.ToScreen(worldStart, this.Session.previewView);
-		PointD screenEnd = this.ToScreen(worldEnd, this.Session.previewView);
+		PointD screenStart = this.ToScreen(worldStart, this.Plot.previewView);
+		PointD screenEnd = this.ToScreen(worldEnd, this.Plot.previewView);
 		PointD corner = screenStart;
 		if (screenEnd.X < screenStart.X) {
 			corner.X = screenEnd.X;
@@ -828,7 +828,7 @@ internal sealed partial class RaceChartView {
 
 	public void WriteReport(System.Windows.Forms.RichTextBox box) {
 		this.reportBox = box;
-		LapTimes[] laps = this.Session.histograms;
+		LapTimes[] laps = this.Plot.histograms;
 		this.reportBox.Clear();
 		this.AppendReport(StringTable.Get(-23638674), true, true);
 		// The snapshot goes in through the clipboard, which replaces and then clears whatever the
@@ -843,8 +843,8 @@ internal sealed partial class RaceChartView {
 		int slowest = -1;
 		this.AppendReport(StringTable.Get(-23638631), true, false);
 		// The unit header follows the first trace only.
-		if (this.Session.traceCount > 0) {
-			if (this.Session.traces[0].IsMetric) {
+		if (this.Plot.traceCount > 0) {
+			if (this.Plot.traces[0].IsMetric) {
 				this.AppendReport(StringTable.Get(-23639641), false, true);
 			} else {
 				this.AppendReport(StringTable.Get(-23639619), false, true);
@@ -852,10 +852,10 @@ internal sealed partial class RaceChartView {
 		}
 		// laps needs an entry for every trace index. Finished cars are left out of the table and
 		// only listed below.
-		for (int trace = 0; trace < this.Session.traceCount; trace++) {
-			if (!this.Session.traces[trace].HasFinish) {
-				this.AppendReport(StringTable.Get(-23638643) + (trace + 1).ToString() + StringTable.Get(-23638536), this.Session.traces[trace].TrackPen.Color, System.Drawing.Color.Black, true, false, false);
-				this.AppendReport(StringTable.Get(-23638556), this.Session.traces[trace].TrackPen.Color, System.Drawing.Color.Black, true, false, true);
+		for (int trace = 0; trace < this.Plot.traceCount; trace++) {
+			if (!this.Plot.traces[trace].HasFinish) {
+				this.AppendReport(StringTable.Get(-23638643) + (trace + 1).ToString() + StringTable.Get(-23638536), this.Plot.traces[trace].TrackPen.Color, System.Drawing.Color.Black, true, false, false);
+				this.AppendReport(StringTable.Get(-23638556), this.Plot.traces[trace].TrackPen.Color, System.Drawing.Color.Black, true, false, true);
 				// Reset per car so highlights never carry over from the previous car.
 				fastest = -1;
 				slowest = -1;
@@ -884,7 +884,7 @@ internal sealed partial class RaceChartView {
 					totalDistance /= laps[trace].Laps.Count - 2;
 				}
 				for (int lap = 0; lap < laps[trace].Laps.Count; lap++) {
-					// Writes into the lap entry held in Session.histograms, not a local copy.
+					// Writes into the lap entry held in Plot.histograms, not a local copy.
 					if (laps[trace].Laps[lap].Status == 0.0f) {
 						laps[trace].Laps[lap].AverageSpeed = 0.0f;
 					}
@@ -920,12 +920,12 @@ internal sealed partial class RaceChartView {
 		}
 		this.AppendReport(StringTable.Get(-23638763));
 		// Every car is listed here, finished ones with an extra suffix.
-		for (int trace = 0; trace < this.Session.traceCount; trace++) {
-			this.AppendReport(StringTable.Get(-23638643) + (trace + 1).ToString(), this.Session.traces[trace].LapPen.Color, System.Drawing.Color.White, true, false, false);
-			if (this.Session.traces[trace].HasFinish) {
-				this.AppendReport(StringTable.Get(-23638444) + this.Session.traces[trace].BaseName + StringTable.Get(-23638434));
+		for (int trace = 0; trace < this.Plot.traceCount; trace++) {
+			this.AppendReport(StringTable.Get(-23638643) + (trace + 1).ToString(), this.Plot.traces[trace].LapPen.Color, System.Drawing.Color.White, true, false, false);
+			if (this.Plot.traces[trace].HasFinish) {
+				this.AppendReport(StringTable.Get(-23638444) + this.Plot.traces[trace].BaseName + StringTable.Get(-23638434));
 			} else {
-				this.AppendReport(StringTable.Get(-23638444) + this.Session.traces[trace].BaseName);
+				this.AppendReport(StringTable.Get(-23638444) + this.Plot.traces[trace].BaseName);
 			}
 		}
 	}

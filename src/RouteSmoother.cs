@@ -39,7 +39,7 @@ internal sealed class RouteSmoother
 		{
 			return true;
 		}
-        PointD degree = gridRenderer.OffsetByOneDegree(new PointD(route.Xs[0], route.Ys[0]));
+        PointD degree = gridRenderer.MetersPerUnit(new PointD(route.Xs[0], route.Ys[0]));
         
         // The per-axis step limit is 9.7 times the one-degree offset taken at the first sample.
         double limitX = (degree.X * 9.7);
@@ -123,7 +123,7 @@ internal sealed class RouteSmoother
 		{
 			return true;
 		}
-        PointD degree = this.gridRenderer.OffsetByOneDegree(track.Points[0]);
+        PointD degree = this.gridRenderer.MetersPerUnit(track.Points[0]);
 		double limitX = 9.7 / degree.X;
 		double limitY = 9.7 / degree.Y;
         this.validFlags = new List<bool>(track.Points.Count);

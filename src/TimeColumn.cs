@@ -20,10 +20,10 @@ public struct TimeColumn: IComparable
     /// </summary>
     public int CompareTo(Object obj)
     {
-        TimeColumn temp = (TimeColumn)obj;
-        if (temp.Rank < Rank)
+        TimeColumn other = (TimeColumn)obj;
+        if (other.Rank < Rank)
             return 1;
-        else if (temp.Rank > Rank)
+        else if (other.Rank > Rank)
             return -1;
         else
             return 0;

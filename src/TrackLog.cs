@@ -123,7 +123,7 @@ public sealed partial class TrackLog : ICloneable {
     public void Recenter(PointD origin) {
         Origin = origin;
         renderer = new GeoGridRenderer();
-        PointD degree = renderer.OffsetByOneDegree(Origin);
+        PointD degree = renderer.MetersPerUnit(Origin);
         Scale = 1;
         // With a zero Y offset the ratio is undefined, so X is left unscaled.
         if (degree.Y != 0) {
@@ -680,7 +680,7 @@ public sealed partial class TrackLog : ICloneable {
             if (Points[i].X != 0 || Points[i].Y != 0) {
                 // The limit comes from the one-degree offset at the first fix and is used for the
                 // whole log.
-                speedLimit = renderer.OffsetByOneDegree(Points[i]);
+                speedLimit = renderer.MetersPerUnit(Points[i]);
                 speedLimit.X = 11 / Math.Abs(speedLimit.X);
                 speedLimit.Y = 11 / Math.Abs(speedLimit.Y);
 

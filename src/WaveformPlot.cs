@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 internal sealed partial class WaveformPlot
 {
-	public EventDispatcher		viewState;
+	public EventDispatcher		events;
 	private List<TimeColumn>	columns;				// The grid cells holding the point ranges of each trace
 	public  int		traceCount = 0;				// The number of loaded traces
 	private int		buildStart = 0;				// The time before the grid update <Seconds.x>
@@ -46,10 +46,10 @@ internal sealed partial class WaveformPlot
 
 	public WaveformPlot()
 	{
-		viewState = new EventDispatcher();
+		events = new EventDispatcher();
 		columns = new List<TimeColumn>(128);
 		traces			= new List<TrackLog>(8);
-		lastView.Duration		= -999;
+		lastView.Scale		= -999;
 
 		markerColor			= Color.FromArgb(100, 100, 100, 100);
 		framePen			= new System.Drawing.Pen(Color.Black, 2);
@@ -70,15 +70,15 @@ internal sealed partial class WaveformPlot
 	/// v true sets HasFinish false, the state that RenderView and the statistics include. The
 	/// images are marked dirty only when the value actually changes.
 	/// </summary>
-	public bool SetTraceHidden(int a, bool v)
+	public bool SetTraceHidden(int traceIndex, bool hidden)
 	{
-		if (a < 0) return false;
-		if (a >= traceCount) return false;
-		if (traces[a].HasFinish == v) {
+		if (traceIndex < 0) return false;
+		if (traceIndex >= traceCount) return false;
+		if (traces[traceIndex].HasFinish == hidden) {
 			imageDirty = true;
 			overviewDirty = true;
 		}
-		traces[a].HasFinish = !v;
+		traces[traceIndex].HasFinish = !hidden;
 		return true;
 	}
 
@@ -321,9 +321,9 @@ internal sealed partial class WaveformPlot
 				baseView.FrameSize			= new Size(0, 0);
 			}
 			else {
-				baseView.Frame			= new PointD(s.Points[0].X, -s.Points[0].Y);
+				baseView.Center			= new PointD(s.Points[0].X, -s.Points[0].Y);
 			}
-			baseView.Duration				= 10;
+			baseView.Scale				= 10;
 		}
 		traceCount++;
 		traces.Add(s);
@@ -408,12 +408,12 @@ internal sealed partial class WaveformPlot
 		Graphics g		= Graphics.FromImage(bmp);
 		g.FillRectangle		(new System.Drawing.SolidBrush(Color.White), new Rectangle(0, 0, bmp.Width, bmp.Height));
 
-		// Frame is the center in model units and Duration is the model units per pixel. An
+		// Center is in model units and Scale is the model units per pixel. An
 		// 800-pixel-wide view at 10 spans 4000 units on either side.
-		double x		= (double)(aoi.FrameSize.Width * aoi.Duration) / 2;
-		double y		= (double)(aoi.FrameSize.Height * aoi.Duration) / 2;
-		PointD p0			= new PointD(aoi.Frame.X - x, aoi.Frame.Y - y);
-		PointD p1			= new PointD(aoi.Frame.X + x, aoi.Frame.Y + y);
+		double x		= (double)(aoi.FrameSize.Width * aoi.Scale) / 2;
+		double y		= (double)(aoi.FrameSize.Height * aoi.Scale) / 2;
+		PointD p0			= new PointD(aoi.Center.X - x, aoi.Center.Y - y);
+		PointD p1			= new PointD(aoi.Center.X + x, aoi.Center.Y + y);
 		Point b0		= CellOf(p0);
 		Point b1		= CellOf(p1);
 
@@ -422,8 +422,8 @@ internal sealed partial class WaveformPlot
 		int mxn			= 0;
 		int st			= 1;	// Steps
 		if(scaleByZoom == true) {
-			// With a Duration of 3.7, every 3rd point is drawn; below 1, every point is drawn.
-			st			*= (int)(aoi.Duration);
+			// With a Scale of 3.7, every 3rd point is drawn; below 1, every point is drawn.
+			st			*= (int)(aoi.Scale);
 			if(st < 1) {
 				st		= 1;
 			}
@@ -463,10 +463,10 @@ internal sealed partial class WaveformPlot
 										// index is pushed one past at the far end, capped at the
 										// last point.
 										if(q0 == 0) {
-											ut	= ToScreen(i, q0, p0.ToPointF(), (float)(aoi.Duration));
+											ut	= ToScreen(i, q0, p0.ToPointF(), (float)(aoi.Scale));
 										}
 										else {
-											ut	= ToScreen(i, q0 - 1, p0.ToPointF(), (float)(aoi.Duration));
+											ut	= ToScreen(i, q0 - 1, p0.ToPointF(), (float)(aoi.Scale));
 										}
 										q1++;
 										if(q1	 >= traces[i].Points.Count) {
@@ -475,7 +475,7 @@ internal sealed partial class WaveformPlot
 										bool qx	= true;
 										int qi	= q0;
 										while(qx == true) {
-											pp	= ToScreen(i, qi, p0.ToPointF(), (float)(aoi.Duration));
+											pp	= ToScreen(i, qi, p0.ToPointF(), (float)(aoi.Scale));
 											try{
 												g.DrawLine(new Pen(GetSegmentColor(i, qi), traces[i].TrackPen.Width), pp, ut);
 											}
@@ -514,23 +514,23 @@ internal sealed partial class WaveformPlot
 
 		bool ichanged	= imageDirty;
 		imageDirty				= false;
-		// lastView.Duration starts at -999, so the first call always renders fully.
-		if(lastView.Duration	<= 0) {
+		// lastView.Scale starts at -999, so the first call always renders fully.
+		if(lastView.Scale	<= 0) {
 			ichanged	= true;
 		}
 		if(viewBitmap == null) {
 			ichanged	= true;
 		}
-		if(lastView.Duration != aoi.Duration) {
+		if(lastView.Scale != aoi.Scale) {
 			ichanged	= true;
 		}
 		if(lastView.FrameSize != aoi.FrameSize) {
 			ichanged	= true;
 		}
-		double mdl_x			= lastView.Frame.X - aoi.Frame.X;
-		double mdl_y			= lastView.Frame.Y - aoi.Frame.Y;
-		double pxl_x			= mdl_x / aoi.Duration;
-		double pxl_y			= mdl_y / aoi.Duration;
+		double mdl_x			= lastView.Center.X - aoi.Center.X;
+		double mdl_y			= lastView.Center.Y - aoi.Center.Y;
+		double pxl_x			= mdl_x / aoi.Scale;
+		double pxl_y			= mdl_y / aoi.Scale;
 		if(Math.Abs(mdl_x) >= aoi.FrameSize.Width) {
 			ichanged	= true;
 		}
@@ -549,21 +549,21 @@ internal sealed partial class WaveformPlot
 		using(Bitmap copy = new Bitmap(viewBitmap))
 			g.DrawImage(copy, new RectangleF((float)pxl_x, (float)pxl_y, viewBitmap.Width, viewBitmap.Height));
 		FrameEntry xaoi			= default(FrameEntry);
-		xaoi.Duration			= aoi.Duration;
+		xaoi.Scale			= aoi.Scale;
 		// Strips are padded by hp pixels on each side so no seam shows where they meet the shifted
 		// image.
 		int hp					= 1;
 		switch(Math.Sign(mdl_x))
 		{
 			case -1:
-				// This is the center of the exposed right-hand strip. With width 800, Duration 10
+				// This is the center of the exposed right-hand strip. With width 800, Scale 10
 				// and mdl_x -400, it lies 3800 units right of the frame center, covering 3600 to
 				// 4000 and 40 pixels wide.
-				double mdl0_x	= aoi.Frame.X + ((double)(aoi.FrameSize.Width) * aoi.Duration + mdl_x) / 2f;
-				double mdl0_y	= aoi.Frame.Y;
-				xaoi.Frame		= new PointD(mdl0_x, mdl0_y);
+				double mdl0_x	= aoi.Center.X + ((double)(aoi.FrameSize.Width) * aoi.Scale + mdl_x) / 2f;
+				double mdl0_y	= aoi.Center.Y;
+				xaoi.Center		= new PointD(mdl0_x, mdl0_y);
 				xaoi.FrameSize	= new Size((int)(-pxl_x)+hp*2, aoi.FrameSize.Height+hp*2);
-				xaoi.Duration		= aoi.Duration;
+				xaoi.Scale		= aoi.Scale;
 				Bitmap bmax		= RenderView(xaoi, -1);
 				if(bmax != null) {
 					Rectangle rcx	= new Rectangle(aoi.FrameSize.Width + (int)pxl_x - hp, -hp, xaoi.FrameSize.Width + hp*2, xaoi.FrameSize.Height + hp*2);
@@ -571,11 +571,11 @@ internal sealed partial class WaveformPlot
 				}
 			break;
 			case 1:
-				double ldl0_x	= aoi.Frame.X - ((double)(aoi.FrameSize.Width) * aoi.Duration - mdl_x) / 2f;
-				double ldl0_y	= aoi.Frame.Y;
-				xaoi.Frame		= new PointD(ldl0_x, ldl0_y);
+				double ldl0_x	= aoi.Center.X - ((double)(aoi.FrameSize.Width) * aoi.Scale - mdl_x) / 2f;
+				double ldl0_y	= aoi.Center.Y;
+				xaoi.Center		= new PointD(ldl0_x, ldl0_y);
 				xaoi.FrameSize	= new Size((int)(pxl_x) + hp*2, aoi.FrameSize.Height + hp*2);
-				xaoi.Duration		= aoi.Duration;
+				xaoi.Scale		= aoi.Scale;
 				Bitmap smax		= RenderView(xaoi, -1);
 				if(smax != null) {
 					Rectangle rxy	= new Rectangle(-hp, -hp, xaoi.FrameSize.Width + hp*2, xaoi.FrameSize.Height+ hp*2);
@@ -586,11 +586,11 @@ internal sealed partial class WaveformPlot
 		switch(Math.Sign(mdl_y))
 		{
 			case -1:
-				double mdl0_x	= aoi.Frame.X + mdl_x / 2f;
-				double mdl0_y	= aoi.Frame.Y + ((double)(aoi.FrameSize.Height) * aoi.Duration + mdl_y) / 2f;
-				xaoi.Frame		= new PointD(mdl0_x, mdl0_y);
+				double mdl0_x	= aoi.Center.X + mdl_x / 2f;
+				double mdl0_y	= aoi.Center.Y + ((double)(aoi.FrameSize.Height) * aoi.Scale + mdl_y) / 2f;
+				xaoi.Center		= new PointD(mdl0_x, mdl0_y);
 				xaoi.FrameSize	= new Size((int)(aoi.FrameSize.Width + pxl_x) + hp * 2, (int)(-pxl_y) + hp * 2);
-				xaoi.Duration		= aoi.Duration;
+				xaoi.Scale		= aoi.Scale;
 				Bitmap bmax		= RenderView(xaoi, -1);
 				Rectangle rcx	= new Rectangle(-hp, aoi.FrameSize.Height + (int)pxl_y - hp, xaoi.FrameSize.Width + hp*2, xaoi.FrameSize.Height + hp*2);
 				if(bmax != null) {
@@ -598,11 +598,11 @@ internal sealed partial class WaveformPlot
 				}
 			break;
 			case 1:
-				double ldl0_x	= aoi.Frame.X + mdl_x / 2f;
-				double ldl0_y	= aoi.Frame.Y - ((double)(aoi.FrameSize.Height) * aoi.Duration - mdl_y) / 2f;
-				xaoi.Frame		= new PointD(ldl0_x, ldl0_y);
+				double ldl0_x	= aoi.Center.X + mdl_x / 2f;
+				double ldl0_y	= aoi.Center.Y - ((double)(aoi.FrameSize.Height) * aoi.Scale - mdl_y) / 2f;
+				xaoi.Center		= new PointD(ldl0_x, ldl0_y);
 				xaoi.FrameSize	= new Size((int)(aoi.FrameSize.Width - pxl_x) + hp * 2, (int)(pxl_y) + hp * 2);
-				xaoi.Duration		= aoi.Duration;
+				xaoi.Scale		= aoi.Scale;
 				Bitmap smax		= RenderView(xaoi, -1);
 				Rectangle rxy	= new Rectangle((int)pxl_x-hp, -hp, xaoi.FrameSize.Width, xaoi.FrameSize.Height);
 				if(smax != null) {
@@ -677,7 +677,7 @@ internal sealed partial class WaveformPlot
 		// image.
 		aoi			= default(FrameEntry);
 		aoi.FrameSize		= rpt;
-		aoi.Frame		= new PointD((dx + ax)/2, (dy + ay)/-2);
+		aoi.Center		= new PointD((dx + ax)/2, (dy + ay)/-2);
 		double u0			= (double)(ax - dx) / rpt.Width;
 		double u1			= (double)(ay - dy) / rpt.Height;
 
@@ -686,11 +686,11 @@ internal sealed partial class WaveformPlot
 			u1			= u0;
 		}
 		// Takes the larger units per pixel so both axes fit, at least 0.5, and adds a 20% margin.
-		// The 4000 by 2000 example gives 20 and a Duration of 24.
+		// The 4000 by 2000 example gives 20 and a Scale of 24.
 		if(u1 < 0.5) {
 			u1			= 0.5;
 		}
-		aoi.Duration			= u1 * 1.2f;
+		aoi.Scale			= u1 * 1.2f;
 		bmp				= RenderView(aoi, x0);
 		scaleByZoom				= osx;
 		return bmp;
@@ -714,12 +714,12 @@ internal sealed partial class WaveformPlot
 			return null;
 		}
 		Bitmap img	= (Bitmap)overviewBitmap.Clone();
-		double dx	= lastView.Frame.X - (double)(lastView.FrameSize.Width/2*lastView.Duration);
-		double dy	= lastView.Frame.Y - (double)(lastView.FrameSize.Height/2*lastView.Duration);
-		double x	= (double)(fullView.FrameSize.Width/2) + ((dx - fullView.Frame.X) / fullView.Duration);
-		double y	= (double)(fullView.FrameSize.Height/2) + ((dy - fullView.Frame.Y) / fullView.Duration);
-		int w		= (int)((lastView.FrameSize.Width*lastView.Duration)/(fullView.Duration));
-		int h		= (int)((lastView.FrameSize.Height*lastView.Duration)/(fullView.Duration));
+		double dx	= lastView.Center.X - (double)(lastView.FrameSize.Width/2*lastView.Scale);
+		double dy	= lastView.Center.Y - (double)(lastView.FrameSize.Height/2*lastView.Scale);
+		double x	= (double)(fullView.FrameSize.Width/2) + ((dx - fullView.Center.X) / fullView.Scale);
+		double y	= (double)(fullView.FrameSize.Height/2) + ((dy - fullView.Center.Y) / fullView.Scale);
+		int w		= (int)((lastView.FrameSize.Width*lastView.Scale)/(fullView.Scale));
+		int h		= (int)((lastView.FrameSize.Height*lastView.Scale)/(fullView.Scale));
 
 		Bitmap xy		= (Bitmap)overviewBitmap.Clone();
 		Graphics g		= Graphics.FromImage(xy);
@@ -736,8 +736,8 @@ internal sealed partial class WaveformPlot
 			PointF ut	= traces[p].GetPoint(x0).ToPointF();
 			ut.Y		= ut.Y * -1;
 			Point pt = new Point(0, 0);
-			pt.X		= (int)((ut.X-fullView.Frame.X) / fullView.Duration + fullView.FrameSize.Width/2);
-			pt.Y		= (int)((ut.Y-fullView.Frame.Y) / fullView.Duration + fullView.FrameSize.Height/2);
+			pt.X		= (int)((ut.X-fullView.Center.X) / fullView.Scale + fullView.FrameSize.Width/2);
+			pt.Y		= (int)((ut.Y-fullView.Center.Y) / fullView.Scale + fullView.FrameSize.Height/2);
 			g.FillRectangle(new System.Drawing.SolidBrush(traces[p].TrackPen.Color), new Rectangle(pt.X-3, pt.Y-3, 7, 7));
 		}
 		return xy;
@@ -820,10 +820,10 @@ internal sealed partial class WaveformPlot
 			channelStats[ix]		= new ScheduleSlot();
 		}
 
-		double hw		= ((double)(aoi.FrameSize.Width) * aoi.Duration / 2f);
-		double hh		= ((double)(aoi.FrameSize.Height) * aoi.Duration / 2f);
-		PointD p0			= new PointD(aoi.Frame.X - hw, aoi.Frame.Y - hh);
-		PointD p1			= new PointD(aoi.Frame.X + hw, aoi.Frame.Y + hh);
+		double hw		= ((double)(aoi.FrameSize.Width) * aoi.Scale / 2f);
+		double hh		= ((double)(aoi.FrameSize.Height) * aoi.Scale / 2f);
+		PointD p0			= new PointD(aoi.Center.X - hw, aoi.Center.Y - hh);
+		PointD p1			= new PointD(aoi.Center.X + hw, aoi.Center.Y + hh);
 		Point b0		= CellOf(p0);
 		Point b1		= CellOf(p1);
 		Point pr;
@@ -919,10 +919,10 @@ internal sealed partial class WaveformPlot
 			}
 		}
 		
-		double hw		= ((double)(aoi.FrameSize.Width) * aoi.Duration / 2f);
-		double hh		= ((double)(aoi.FrameSize.Height) * aoi.Duration / 2f);
-		PointD p0			= new PointD(aoi.Frame.X - hw, aoi.Frame.Y - hh);
-		PointD p1			= new PointD(aoi.Frame.X + hw, aoi.Frame.Y + hh);
+		double hw		= ((double)(aoi.FrameSize.Width) * aoi.Scale / 2f);
+		double hh		= ((double)(aoi.FrameSize.Height) * aoi.Scale / 2f);
+		PointD p0			= new PointD(aoi.Center.X - hw, aoi.Center.Y - hh);
+		PointD p1			= new PointD(aoi.Center.X + hw, aoi.Center.Y + hh);
 		Point b0		= CellOf(p0);
 		Point b1		= CellOf(p1);
 		Point pr;

@@ -24,7 +24,7 @@ public class MainWindowFileTests
         TrackFiles.Click(form, "shiftTrackMenuItem");
         Assert.Equal(SessionState.TrackShift, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         // The map now draws the track in its marker colour; a pixel of it is pressed.
-        Color pen = chart.Session.traces[0].MarkerPen.Color;
+        Color pen = chart.Plot.traces[0].MarkerPen.Color;
         Point press = Point.Empty;
         for (int wait = 0; wait < 20 && press == Point.Empty; wait++)
         {
@@ -41,17 +41,17 @@ public class MainWindowFileTests
         Assert.True(chart.ReferenceLine.Visible);
         TrackFiles.WithDialogs(() => TrackFiles.Call(form, "mapPictureBox_MouseDown", null, TrackFiles.Mouse(MouseButtons.Left, end)),
             dialog => TrackFiles.Click(dialog, "yesButton"), form);
-        Assert.Equal(2, chart.Session.traces.Count);
+        Assert.Equal(2, chart.Plot.traces.Count);
         Assert.Equal(2, TrackFiles.Field<ItemListPanel>(form, "timeline").itemCount);
-        TrackLog copy = chart.Session.traces[1];
-        Assert.Equal(chart.Session.traces[0].Points.Count, copy.Points.Count);
+        TrackLog copy = chart.Plot.traces[1];
+        Assert.Equal(chart.Plot.traces[0].Points.Count, copy.Points.Count);
         // The copy takes the original's place as the active track.
         Assert.Equal(1, TrackFiles.Field<int>(form, "activeTrack"));
-        Assert.True(chart.Session.traces[0].HasFinish);
+        Assert.True(chart.Plot.traces[0].HasFinish);
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         // The copy was saved beside the original, loaded back and deleted.
-        Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(chart.Session.traces[0].FilePath) + "*"),
-            file => file != chart.Session.traces[0].FilePath);
+        Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(chart.Plot.traces[0].FilePath) + "*"),
+            file => file != chart.Plot.traces[0].FilePath);
         TrackFiles.Click(form, "shiftTrackMenuItem");
         TrackFiles.Call(form, "ProcessCmdKey", new Message(), Keys.Escape);
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
@@ -68,10 +68,10 @@ public class MainWindowFileTests
         Assert.True(File.Exists(saved));
         TrackFiles.WithDialogs(() => TrackFiles.Click(form, "openMenuItem"), dialog => TrackFiles.AnswerFile(dialog, saved), form);
         RaceChartView chart = Chart(form);
-        Assert.Equal(2, chart.Session.traces.Count);
-        Assert.Equal(chart.Session.traces[0].Points.Count, chart.Session.traces[1].Points.Count);
-        Assert.Equal(chart.Session.traces[0].Laps.Laps.Select(l => l.LapTime), chart.Session.traces[1].Laps.Laps.Select(l => l.LapTime));
-        Assert.Equal("TEST", chart.Session.traces[1].Name);
+        Assert.Equal(2, chart.Plot.traces.Count);
+        Assert.Equal(chart.Plot.traces[0].Points.Count, chart.Plot.traces[1].Points.Count);
+        Assert.Equal(chart.Plot.traces[0].Laps.Laps.Select(l => l.LapTime), chart.Plot.traces[1].Laps.Laps.Select(l => l.LapTime));
+        Assert.Equal("TEST", chart.Plot.traces[1].Name);
         form.Hide();
     }
 

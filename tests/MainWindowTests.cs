@@ -41,7 +41,7 @@ public class MainWindowTests
         string far = TrackFiles.Write(2, 48, 10), bad = TrackFiles.Save(new[] { "#TID=BAD", "[data]", "not,a,track" });
         MainForm form = null;
         var seen = TrackFiles.WithDialogs(() => form = TrackFiles.Open(first, second, far, bad), dialog => dialog.Close());
-        Assert.Equal(2, Chart(form).Session.traces.Count);
+        Assert.Equal(2, Chart(form).Plot.traces.Count);
         Assert.Equal(2, Timeline(form).itemCount);
         Assert.Single(seen);
         Assert.Contains(System.IO.Path.GetFileName(far), seen[0]);
@@ -54,11 +54,11 @@ public class MainWindowTests
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2), TrackFiles.Write(3));
         PressRow(Timeline(form).items[0], "crossButton", "Panel_MouseDoubleClick");
-        Assert.Single(Chart(form).Session.traces);
-        Assert.Equal(3, Chart(form).Session.traces[0].Splits.Laps.Count - 1);
+        Assert.Single(Chart(form).Plot.traces);
+        Assert.Equal(3, Chart(form).Plot.traces[0].Splits.Laps.Count - 1);
         Assert.Equal(1, Timeline(form).itemCount);
         TrackFiles.Click(form, "unloadMenuItem");
-        Assert.Empty(Chart(form).Session.traces);
+        Assert.Empty(Chart(form).Plot.traces);
         Assert.Equal(0, Timeline(form).itemCount);
         form.Hide();
     }
@@ -68,25 +68,25 @@ public class MainWindowTests
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
         // The map's cells hold the track's runs of points, the last run up to its last point.
-        TrackLog track = Chart(form).Session.traces[0];
-        Assert.Contains(TrackFiles.Field<System.Collections.Generic.List<TimeColumn>>(Chart(form).Session, "columns").SelectMany(c => c.Rows),
+        TrackLog track = Chart(form).Plot.traces[0];
+        Assert.Contains(TrackFiles.Field<System.Collections.Generic.List<TimeColumn>>(Chart(form).Plot, "columns").SelectMany(c => c.Rows),
             row => row.Lanes[0].Points.Any(run => run.Y == track.Points.Count - 1));
         FrameEntry start = TrackFiles.Field<FrameEntry>(form, "view");
         for (int i = 0; i < 4; i++)
         {
             TrackFiles.Call(form, "mapPictureBox_MouseWheel", null, Mouse(MouseButtons.None, 10, 10, -120));
         }
-        Assert.Equal(start.Duration + 2, TrackFiles.Field<FrameEntry>(form, "view").Duration);
+        Assert.Equal(start.Scale + 2, TrackFiles.Field<FrameEntry>(form, "view").Scale);
         TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.None, 100, 100));
         TrackFiles.Call(form, "mapPictureBox_MouseDown", null, Mouse(MouseButtons.Left, 100, 100));
         TrackFiles.Call(form, "mapPictureBox_MouseMove", null, Mouse(MouseButtons.Left, 90, 100));
         TrackFiles.Call(form, "mapPictureBox_MouseUp", null, Mouse(MouseButtons.Left, 90, 100));
         FrameEntry panned = TrackFiles.Field<FrameEntry>(form, "view");
-        Assert.Equal(start.Frame.X + 10 * panned.Duration, panned.Frame.X, 6);
+        Assert.Equal(start.Center.X + 10 * panned.Scale, panned.Center.X, 6);
         TrackFiles.Call(form, "MapKeyDown", null, new KeyEventArgs(Keys.Up));
-        Assert.Equal(panned.Frame.Y - panned.Duration, TrackFiles.Field<FrameEntry>(form, "view").Frame.Y, 6);
+        Assert.Equal(panned.Center.Y - panned.Scale, TrackFiles.Field<FrameEntry>(form, "view").Center.Y, 6);
         TrackFiles.Call(form, "overviewPictureBox_MouseDown", null, Mouse(MouseButtons.Left, 5, 5));
-        Assert.NotEqual(panned.Frame.X, TrackFiles.Field<FrameEntry>(form, "view").Frame.X);
+        Assert.NotEqual(panned.Center.X, TrackFiles.Field<FrameEntry>(form, "view").Center.X);
         TrackFiles.Click(form, "mapMenuItem");
         Assert.False(TrackFiles.Field<bool>(form, "mapVisible"));
         TrackFiles.Call(form, "timingPictureBox_MouseDoubleClick", null, Mouse(MouseButtons.Left, 5, 50));
@@ -94,9 +94,9 @@ public class MainWindowTests
         ChartRenderer strip = TrackFiles.Field<ChartRenderer>(Chart(form), "chartRenderer");
         TrackFiles.Click(form, "autoScaleMenuItem");
         TrackFiles.Click(form, "smoothingMenuItem");
-        Assert.False(strip.ShowTrack0 || strip.ShowTrack1);
+        Assert.False(strip.ShowSpeed || strip.ShowAngle);
         TrackFiles.Click(form, "highContrastMenuItem");
-        Assert.True(strip.ShowTrack2);
+        Assert.True(strip.ShowGForce);
         form.Hide();
     }
 
@@ -124,12 +124,12 @@ public class MainWindowTests
         TrackFiles.Call(form, "timingPictureBox_MouseDown", null, Mouse(MouseButtons.Left, line.X, line.Y));
         TrackFiles.Call(form, "timingPictureBox_MouseMove", null, Mouse(MouseButtons.Left, line.X - 10, line.Y));
         TrackFiles.Call(form, "timingPictureBox_MouseUp", null, Mouse(MouseButtons.Left, line.X - 10, line.Y));
-        Assert.Equal(10 * scale, chart.Session.traces[1].Offset);
+        Assert.Equal(10 * scale, chart.Plot.traces[1].Offset);
         Assert.Equal(10 * scale, Timeline(form).items[1].Rate);
         // The strip's right-click menu is a ContextMenu, whose Show holds Mono's thread until it
         // closes, so its items' handlers are called as its right-click would reach them.
         TrackFiles.Call(form, "ResetTrackOffset", null, EventArgs.Empty);
-        Assert.Equal(0, chart.Session.traces[1].Offset);
+        Assert.Equal(0, chart.Plot.traces[1].Offset);
         TrackFiles.Call(form, "HideTrack", null, EventArgs.Empty);
         Assert.True(Timeline(form).items[1].Expanded);
         form.Hide();
@@ -152,7 +152,7 @@ public class MainWindowTests
         ChartRenderer strip = new ChartRenderer();
         strip.AddSeries(track);
         strip.MaxTime = track.Points.Count;
-        strip.PixelsPerSample = 2;
+        strip.SamplesPerPixel = 2;
         strip.SetViewSize(400, 300);
         strip.RenderChart(1000);
         // Steps of three samples move the image by whole columns of two.
@@ -186,7 +186,7 @@ public class MainWindowTests
         int position = playback.GetPosition();
         Assert.True(position > 0);
         Assert.Equal(position, TrackFiles.Field<int>(form, "currentTime"));
-        Assert.Equal((int)Chart(form).Session.traces[0].GetSpeed(position), (int)row.Gauge);
+        Assert.Equal((int)Chart(form).Plot.traces[0].GetSpeed(position), (int)row.Gauge);
         TrackFiles.Click(form, "playButton");
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         TrackBar slider = TrackFiles.Field<TrackBar>(form, "timeTrackBar");
@@ -217,7 +217,7 @@ public class MainWindowTests
         Assert.True(timeline.items[1].IsRunning);
         PressRow(timeline.items[0], "sizeButton");
         Assert.True(timeline.items[0].Expanded);
-        Assert.True(Chart(form).Session.traces[0].HasFinish);
+        Assert.True(Chart(form).Plot.traces[0].HasFinish);
         PressRow(timeline.items[0], "sizeButton");
         Assert.False(timeline.items[0].Expanded);
         bool split = TrackFiles.Field<bool>(form, "showSplitTimes");
@@ -237,10 +237,10 @@ public class MainWindowTests
         Assert.NotEmpty(report.Editor.Text);
         Assert.False(row.PauseRequested);
         report.Close();
-        Chart(form).Session.traces[0].Offset = 25;
+        Chart(form).Plot.traces[0].Offset = 25;
         row.SetRate(25);
         TrackFiles.RowMenu(row, 4);
-        Assert.Equal(0, Chart(form).Session.traces[0].Offset);
+        Assert.Equal(0, Chart(form).Plot.traces[0].Offset);
         var seen = TrackFiles.WithDialogs(() => TrackFiles.RowMenu(row, 7), dialog => dialog.Close(), form);
         Assert.Single(seen);
         TrackFiles.RowMenu(row, 5);
@@ -266,7 +266,7 @@ public class MainWindowTests
             }
         }, form);
         RaceChartView chart = Chart(form);
-        Assert.Equal(3, chart.Session.traces.Count);
+        Assert.Equal(3, chart.Plot.traces.Count);
         Assert.Equal(3, Timeline(form).itemCount);
         Assert.Equal(2, TrackFiles.Field<int>(form, "activeTrack"));
         form.Hide();
@@ -277,7 +277,7 @@ public class MainWindowTests
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(2));
         CounterPanel row = Timeline(form).items[0];
-        TrackLog track = Chart(form).Session.traces[0];
+        TrackLog track = Chart(form).Plot.traces[0];
         Action<string> choose = button => TrackFiles.WithDialogs(() => TrackFiles.Click(form, "optionsMenuItem"), dialog =>
         {
             TrackFiles.Field<RadioButton>(dialog, button).Checked = true;

@@ -32,7 +32,7 @@ public class MarkerTests
         RaceChartView chart = TrackFiles.Field<RaceChartView>(form, "chartView");
         TrackFiles.Click(form, "markersMenuItem");
         TrackFiles.MapMenu(form, "s-23637875");
-        Assert.Equal(2, chart.Session.traces[0].LapEnds.Count);
+        Assert.Equal(2, chart.Plot.traces[0].LapEnds.Count);
         TrackFiles.DragBox(form, new Point(10, 10), new Point(790, 390));
         DocumentViewerForm report = Application.OpenForms.OfType<DocumentViewerForm>().Last();
         Assert.NotEmpty(report.Editor.Text);
@@ -45,22 +45,22 @@ public class MarkerTests
     {
         MainForm form = TrackFiles.Open(TrackFiles.Write(3), TrackFiles.Write(2));
         RaceChartView chart = TrackFiles.Field<RaceChartView>(form, "chartView");
-        TrackLog track = chart.Session.traces[0];
-        int[] laps = chart.Session.traces.Select(t => t.Laps.Laps.Count).ToArray();
+        TrackLog track = chart.Plot.traces[0];
+        int[] laps = chart.Plot.traces.Select(t => t.Laps.Laps.Count).ToArray();
         TrackFiles.Click(form, "markersMenuItem");
         Assert.Equal(SessionState.MarkerEdit, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
-        Assert.Equal(3, chart.ActiveSeries.Count);
+        Assert.Equal(3, chart.EditedMarkers.Count);
         TrackFiles.MapMenu(form, "s-23638007");
-        Assert.Equal(4, chart.ActiveSeries.Count);
+        Assert.Equal(4, chart.EditedMarkers.Count);
         TrackFiles.MapMenu(form, "s-23637893");
-        Assert.Equal(3, chart.ActiveSeries.Count);
+        Assert.Equal(3, chart.EditedMarkers.Count);
         // The map is drawn on its own thread, which then places the markers' grips.
         for (int wait = 0; wait < 20 && chart.PointBounds[2].X < 0; wait++)
         {
             TrackFiles.Call(form, "RequestMapRender", TrackFiles.Field<FrameEntry>(form, "view"));
             TrackFiles.Settle();
         }
-        TrackMarker finish = chart.ActiveSeries[2];
+        TrackMarker finish = chart.EditedMarkers[2];
         PointD before = finish.Position;
         Point grip = Middle(chart.PointBounds[2]);
         Drag(form, grip, new Point(grip.X + 20, grip.Y));
@@ -70,7 +70,7 @@ public class MarkerTests
         Drag(form, arrow, new Point(grip.X + 20, arrow.Y + 40));
         Assert.NotEqual(heading, finish.Heading);
         TrackFiles.MapMenu(form, "s-23637866");
-        Assert.Same(track.Markers, chart.ActiveSeries);
+        Assert.Same(track.Markers, chart.EditedMarkers);
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         // Applying the file's own gates rebuilds the same laps from the samples, in the unit
         // shown (here km/h), with the track's top and average speed; the report, which sets the
@@ -93,8 +93,8 @@ public class MarkerTests
         TrackFiles.Click(form, "markersMenuItem");
         TrackFiles.MapMenu(form, "s-23637893");
         TrackFiles.MapMenu(form, "s-23637790");
-        Assert.All(chart.Session.traces, t => Assert.Equal(2, t.Markers.Count));
-        Assert.Equal(laps, chart.Session.traces.Select(t => t.Laps.Laps.Count));
+        Assert.All(chart.Plot.traces, t => Assert.Equal(2, t.Markers.Count));
+        Assert.Equal(laps, chart.Plot.traces.Select(t => t.Laps.Laps.Count));
         // The numbered marker elements are named from hidden text that the placeholder strings
         // cannot match on import, so the finish alone is exported here.
         TrackFiles.Click(form, "markersMenuItem");
@@ -116,11 +116,11 @@ public class MarkerTests
         Assert.Equal(Path.GetFileNameWithoutExtension(track.FilePath), proposed);
         SlotTable imported = new SlotTable();
         Assert.True(imported.LoadFromXml(exported));
-        PointD finishPosition = chart.ActiveSeries[0].Position;
+        PointD finishPosition = chart.EditedMarkers[0].Position;
         Assert.Equal((finishPosition.X / track.Scale + track.Origin.X) / 1e6, imported.Slots[0].Position.Y, 5);
         Assert.Equal((finishPosition.Y + track.Origin.Y) / 1e6, imported.Slots[0].Position.X, 5);
         TrackFiles.MapMenu(form, "s-23637854");
-        Assert.Empty(chart.ActiveSeries);
+        Assert.Empty(chart.EditedMarkers);
         form.Hide();
     }
 }
