@@ -36,8 +36,8 @@ public sealed class BearingForm : Form {
 	public BearingForm() {
 		InitializeComponent();
 
-		scaleComboBox.Items.Add(StringTable.wp(-23655017));
-		scaleComboBox.Items.Add(StringTable.wp(-23655039));
+		scaleComboBox.Items.Add(StringTable.Get(-23655017));
+		scaleComboBox.Items.Add(StringTable.Get(-23655039));
 		scaleComboBox.SelectedIndex = initialScaleIndex;
 
 		// The slider covers -180..180 here, overriding the 0..360 set in the designer.
@@ -81,31 +81,31 @@ public sealed class BearingForm : Form {
 		// 
 		this.longitudeLabel.AutoSize = true;
 		this.longitudeLabel.Location = new System.Drawing.Point(60, 105);
-		this.longitudeLabel.Name = StringTable.wp(-23630518);
+		this.longitudeLabel.Name = StringTable.Get(-23630518);
 		this.longitudeLabel.Size = new System.Drawing.Size(71, 18);
 		this.longitudeLabel.TabIndex = 1;
-		this.longitudeLabel.Text = StringTable.wp(-23655028);
+		this.longitudeLabel.Text = StringTable.Get(-23655028);
 		// 
 		// latitudeLabel
 		// 
 		this.latitudeLabel.AutoSize = true;
 		this.latitudeLabel.Location = new System.Drawing.Point(60, 72);
-		this.latitudeLabel.Name = StringTable.wp(-23630368);
+		this.latitudeLabel.Name = StringTable.Get(-23630368);
 		this.latitudeLabel.Size = new System.Drawing.Size(58, 18);
 		this.latitudeLabel.TabIndex = 2;
-		this.latitudeLabel.Text = StringTable.wp(-23654916);
+		this.latitudeLabel.Text = StringTable.Get(-23654916);
 		// 
 		// latitudeTextBox
 		// 
 		this.latitudeTextBox.Location = new System.Drawing.Point(139, 69);
-		this.latitudeTextBox.Name = StringTable.wp(-23654933);
+		this.latitudeTextBox.Name = StringTable.Get(-23654933);
 		this.latitudeTextBox.Size = new System.Drawing.Size(135, 26);
 		this.latitudeTextBox.TabIndex = 3;
 		// 
 		// longitudeTextBox
 		// 
 		this.longitudeTextBox.Location = new System.Drawing.Point(139, 102);
-		this.longitudeTextBox.Name = StringTable.wp(-23654975);
+		this.longitudeTextBox.Name = StringTable.Get(-23654975);
 		this.longitudeTextBox.Size = new System.Drawing.Size(135, 26);
 		this.longitudeTextBox.TabIndex = 4;
 		// 
@@ -113,16 +113,16 @@ public sealed class BearingForm : Form {
 		// 
 		this.scaleLabel.AutoSize = true;
 		this.scaleLabel.Location = new System.Drawing.Point(12, 162);
-		this.scaleLabel.Name = StringTable.wp(-23630190);
+		this.scaleLabel.Name = StringTable.Get(-23630190);
 		this.scaleLabel.Size = new System.Drawing.Size(82, 18);
 		this.scaleLabel.TabIndex = 5;
-		this.scaleLabel.Text = StringTable.wp(-23654856);
+		this.scaleLabel.Text = StringTable.Get(-23654856);
 		// 
 		// scaleComboBox
 		// 
 		this.scaleComboBox.FormattingEnabled = true;
 		this.scaleComboBox.Location = new System.Drawing.Point(139, 159);
-		this.scaleComboBox.Name = StringTable.wp(-23654871);
+		this.scaleComboBox.Name = StringTable.Get(-23654871);
 		this.scaleComboBox.Size = new System.Drawing.Size(135, 26);
 		this.scaleComboBox.TabIndex = 6;
 		// 
@@ -130,16 +130,16 @@ public sealed class BearingForm : Form {
 		// 
 		this.headingLabel.AutoSize = true;
 		this.headingLabel.Location = new System.Drawing.Point(290, 13);
-		this.headingLabel.Name = StringTable.wp(-23654911);
+		this.headingLabel.Name = StringTable.Get(-23654911);
 		this.headingLabel.Size = new System.Drawing.Size(71, 18);
 		this.headingLabel.TabIndex = 8;
-		this.headingLabel.Text = StringTable.wp(-23634557);
+		this.headingLabel.Text = StringTable.Get(-23634557);
 		// 
 		// headingTrackBar
 		// 
 		this.headingTrackBar.Location = new System.Drawing.Point(293, 164);
 		this.headingTrackBar.Maximum = 360;
-		this.headingTrackBar.Name = StringTable.wp(-23654794);
+		this.headingTrackBar.Name = StringTable.Get(-23654794);
 		this.headingTrackBar.Size = new System.Drawing.Size(116, 45);
 		this.headingTrackBar.TabIndex = 9;
 		this.headingTrackBar.TickFrequency = 36;
@@ -147,26 +147,26 @@ public sealed class BearingForm : Form {
 		// okButton
 		// 
 		this.okButton.Location = new System.Drawing.Point(293, 205);
-		this.okButton.Name = StringTable.wp(-23654801);
+		this.okButton.Name = StringTable.Get(-23654801);
 		this.okButton.Size = new System.Drawing.Size(115, 55);
 		this.okButton.TabIndex = 10;
-		this.okButton.Text = StringTable.wp(-23654817);
+		this.okButton.Text = StringTable.Get(-23654817);
 		this.okButton.UseVisualStyleBackColor = true;
 		// 
 		// cancelButton
 		// 
 		this.cancelButton.Location = new System.Drawing.Point(160, 205);
-		this.cancelButton.Name = StringTable.wp(-23633042);
+		this.cancelButton.Name = StringTable.Get(-23633042);
 		this.cancelButton.Size = new System.Drawing.Size(115, 55);
 		this.cancelButton.TabIndex = 11;
-		this.cancelButton.Text = StringTable.wp(-23629666);
+		this.cancelButton.Text = StringTable.Get(-23629666);
 		this.cancelButton.UseVisualStyleBackColor = true;
 		// 
 		// arrowPictureBox
 		// 
 		this.arrowPictureBox.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
 		this.arrowPictureBox.Location = new System.Drawing.Point(293, 42);
-		this.arrowPictureBox.Name = StringTable.wp(-23654839);
+		this.arrowPictureBox.Name = StringTable.Get(-23654839);
 		this.arrowPictureBox.Size = new System.Drawing.Size(116, 116);
 		this.arrowPictureBox.TabIndex = 7;
 		this.arrowPictureBox.TabStop = false;
@@ -175,10 +175,10 @@ public sealed class BearingForm : Form {
 		// 
 		this.titleLabel.AutoSize = true;
 		this.titleLabel.Location = new System.Drawing.Point(12, 24);
-		this.titleLabel.Name = StringTable.wp(-23630027);
+		this.titleLabel.Name = StringTable.Get(-23630027);
 		this.titleLabel.Size = new System.Drawing.Size(158, 18);
 		this.titleLabel.TabIndex = 12;
-		this.titleLabel.Text = StringTable.wp(-23654723);
+		this.titleLabel.Text = StringTable.Get(-23654723);
 		// 
 		// BearingForm
 		// 
@@ -197,10 +197,10 @@ public sealed class BearingForm : Form {
 		this.Controls.Add(this.latitudeTextBox);
 		this.Controls.Add(this.latitudeLabel);
 		this.Controls.Add(this.longitudeLabel);
-		this.Font = new System.Drawing.Font(StringTable.wp(-23638907), 12F);
+		this.Font = new System.Drawing.Font(StringTable.Get(-23638907), 12F);
 		this.Margin = new System.Windows.Forms.Padding(4);
-		this.Name = StringTable.wp(-23654760);
-		this.Text = StringTable.wp(-23654771);
+		this.Name = StringTable.Get(-23654760);
+		this.Text = StringTable.Get(-23654771);
 		((System.ComponentModel.ISupportInitialize)(this.headingTrackBar)).EndInit();
 		((System.ComponentModel.ISupportInitialize)(this.arrowPictureBox)).EndInit();
 		this.ResumeLayout(false);
@@ -250,12 +250,12 @@ public sealed class BearingForm : Form {
 		arrowPictureBox.Image = RenderArrow(arrowPictureBox.Width, false);
 		if (shown != null)
 			shown.Dispose();
-		headingLabel.Text = String.Format(StringTable.wp(-23654657), Heading);
+		headingLabel.Text = String.Format(StringTable.Get(-23654657), Heading);
 
 		// The boxes are rewritten from the parsed values after every slider move, so a
 		// degrees-minutes-seconds entry is replaced by the formatted number.
-		latitudeTextBox.Text = String.Format(StringTable.wp(-23654700), Latitude);
-		longitudeTextBox.Text = String.Format(StringTable.wp(-23654700), Longitude);
+		latitudeTextBox.Text = String.Format(StringTable.Get(-23654700), Latitude);
+		longitudeTextBox.Text = String.Format(StringTable.Get(-23654700), Longitude);
 	}
 
 
@@ -396,10 +396,10 @@ public sealed class BearingForm : Form {
 		g.DrawLine(new Pen(Color.Black, 2), tip, headB);
 
 		if (showInfo) {
-			g.DrawString(ComputeHeading().ToString(), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 0);
-			g.DrawString(String.Format(StringTable.wp(-23635734), NorthOffset, EastOffset), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 20);
+			g.DrawString(ComputeHeading().ToString(), new Font(StringTable.Get(-23638907), 10), new SolidBrush(Color.Black), 0, 0);
+			g.DrawString(String.Format(StringTable.Get(-23635734), NorthOffset, EastOffset), new Font(StringTable.Get(-23638907), 10), new SolidBrush(Color.Black), 0, 20);
 
-			g.DrawString(String.Format(StringTable.wp(-23638024), (int)ComputeMagnitude()), new Font(StringTable.wp(-23638907), 10), new SolidBrush(Color.Black), 0, 40);
+			g.DrawString(String.Format(StringTable.Get(-23638024), (int)ComputeMagnitude()), new Font(StringTable.Get(-23638907), 10), new SolidBrush(Color.Black), 0, 40);
 		}
 		g.Dispose();
 		return bitmap;

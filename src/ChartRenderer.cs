@@ -68,8 +68,8 @@ using System.Drawing;
       PreviousCursor = default(RecordBounds);
       gridPen = new Pen(Color.FromArgb(50, 50, 50, 50));
       labelBrush = new SolidBrush(Color.Black);
-      labelFont = new Font(StringTable.wp(-23639718), 10f, FontStyle.Bold);
-      selectedFont = new Font(StringTable.wp(-23639718), 10f, FontStyle.Bold | FontStyle.Italic);
+      labelFont = new Font(StringTable.Get(-23639718), 10f, FontStyle.Bold);
+      selectedFont = new Font(StringTable.Get(-23639718), 10f, FontStyle.Bold | FontStyle.Italic);
     }
 
     public void SelectSeries(int index)
@@ -286,7 +286,7 @@ using System.Drawing;
       while (gridX < ViewWidth)
       {
         overlayGraphics.DrawLine(gridPen, new Point((int)gridX + LeftMargin, EdgeMargin), new Point((int)gridX + LeftMargin, overlayBitmap.Height - EdgeMargin));
-        label = string.Format(StringTable.wp(-23639732), minutes, secs);
+        label = string.Format(StringTable.Get(-23639732), minutes, secs);
         overlayGraphics.DrawString(label, labelFont, new SolidBrush(Color.Black), new PointF((int)gridX, 2f));
         seconds += secondsStep;
         minutes = seconds / 60;
@@ -418,9 +418,9 @@ using System.Drawing;
         // Clears the area behind the unit label so grid lines drawn earlier on the overlay do not
         // show through.
         g.FillRectangle(new SolidBrush(Color.White), 0f, top.Y, 14f, 30f);
-        string unit = StringTable.wp(-23639619);
+        string unit = StringTable.Get(-23639619);
         if (UseAlternateUnits)
-          unit = StringTable.wp(-23639641);
+          unit = StringTable.Get(-23639641);
         DrawVerticalLabel(new PointF(0f, top.Y), unit, g);
       }
       if (ShowAngle)
@@ -432,7 +432,7 @@ using System.Drawing;
         top.X -= 1f;
         bottom.X -= 1f;
         g.DrawLine(axisPen, top, bottom);
-        DrawVerticalLabel(new PointF(0f, top.Y), StringTable.wp(-23639663), g);
+        DrawVerticalLabel(new PointF(0f, top.Y), StringTable.Get(-23639663), g);
       }
       if (ShowGForce)
       {
@@ -441,7 +441,7 @@ using System.Drawing;
         top.X -= 1f;
         bottom.X -= 1f;
         g.DrawLine(axisPen, top, bottom);
-        DrawVerticalLabel(new PointF(0f, top.Y), StringTable.wp(-23639651), g);
+        DrawVerticalLabel(new PointF(0f, top.Y), StringTable.Get(-23639651), g);
       }
     }
 
@@ -468,7 +468,7 @@ using System.Drawing;
 
     private void DrawVerticalLabel(PointF position, string text, Graphics g)
     {
-      Font font = new Font(StringTable.wp(-23639675), 10f);
+      Font font = new Font(StringTable.Get(-23639675), 10f);
       SolidBrush brush = new SolidBrush(Color.Black);
       StringFormat format = new StringFormat(StringFormatFlags.DirectionVertical);
       g.DrawString(text, font, brush, position.X, position.Y, format);

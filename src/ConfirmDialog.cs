@@ -10,9 +10,9 @@ public sealed class ConfirmDialog : Form
     {
         InitializeComponent();
         Label_Message.AutoSize = true;
-        ButtonYesAll.Visible = ShowCancel;
+        ButtonNo.Visible = ShowCancel;
         ButtonYes.Click += ButtonYes_Click;
-        ButtonYesAll.Click += ButtonYesAll_Click;
+        ButtonNo.Click += ButtonNo_Click;
     }
     protected override void Dispose(bool disposing)
     {
@@ -25,9 +25,9 @@ public sealed class ConfirmDialog : Form
     private void InitializeComponent()
     {
         this.Label_Message = new System.Windows.Forms.Label();
-        this.CheckBox_CopyingRule = new System.Windows.Forms.CheckBox();
+        this.CheckBox_RememberChoice = new System.Windows.Forms.CheckBox();
         this.ButtonYes = new System.Windows.Forms.Button();
-        this.ButtonYesAll = new System.Windows.Forms.Button();
+        this.ButtonNo = new System.Windows.Forms.Button();
         this.SuspendLayout();
         // 
         // Label_Message
@@ -39,42 +39,42 @@ public sealed class ConfirmDialog : Form
         this.Label_Message.TabIndex = 0;
         this.Label_Message.Text = "Message";
         // 
-        // CheckBox_CopyingRule
+        // CheckBox_RememberChoice
         // 
-        this.CheckBox_CopyingRule.AutoSize = true;
-        this.CheckBox_CopyingRule.Location = new System.Drawing.Point(8, 150);
-        this.CheckBox_CopyingRule.Name = "CheckBox_CopyingRule";
-        this.CheckBox_CopyingRule.Size = new System.Drawing.Size(188, 22);
-        this.CheckBox_CopyingRule.TabIndex = 1;
-        this.CheckBox_CopyingRule.Text = "Copying by the rule";
-        this.CheckBox_CopyingRule.UseVisualStyleBackColor = true;
+        this.CheckBox_RememberChoice.AutoSize = true;
+        this.CheckBox_RememberChoice.Location = new System.Drawing.Point(8, 150);
+        this.CheckBox_RememberChoice.Name = "CheckBox_RememberChoice";
+        this.CheckBox_RememberChoice.Size = new System.Drawing.Size(188, 22);
+        this.CheckBox_RememberChoice.TabIndex = 1;
+        this.CheckBox_RememberChoice.Text = "Copying by the rule";
+        this.CheckBox_RememberChoice.UseVisualStyleBackColor = true;
         // 
-        // ButtonNo
+        // ButtonYes
         // 
         this.ButtonYes.Location = new System.Drawing.Point(349, 178);
-        this.ButtonYes.Name = "ButtonNo";
+        this.ButtonYes.Name = "ButtonYes";
         this.ButtonYes.Size = new System.Drawing.Size(148, 49);
         this.ButtonYes.TabIndex = 2;
         this.ButtonYes.Text = "YES ALL";
         this.ButtonYes.UseVisualStyleBackColor = true;
         // 
-        // ButtonYes
+        // ButtonNo
         // 
-        this.ButtonYesAll.Location = new System.Drawing.Point(195, 178);
-        this.ButtonYesAll.Name = "ButtonYes";
-        this.ButtonYesAll.Size = new System.Drawing.Size(148, 49);
-        this.ButtonYesAll.TabIndex = 3;
-        this.ButtonYesAll.Text = "ButtonYes";
-        this.ButtonYesAll.UseVisualStyleBackColor = true;
+        this.ButtonNo.Location = new System.Drawing.Point(195, 178);
+        this.ButtonNo.Name = "ButtonNo";
+        this.ButtonNo.Size = new System.Drawing.Size(148, 49);
+        this.ButtonNo.TabIndex = 3;
+        this.ButtonNo.Text = "ButtonYes";
+        this.ButtonNo.UseVisualStyleBackColor = true;
         // 
         // QuestionWindow
         // 
         this.AutoScaleDimensions = new System.Drawing.SizeF(9F, 18F);
         this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
         this.ClientSize = new System.Drawing.Size(499, 230);
-        this.Controls.Add(this.ButtonYesAll);
+        this.Controls.Add(this.ButtonNo);
         this.Controls.Add(this.ButtonYes);
-        this.Controls.Add(this.CheckBox_CopyingRule);
+        this.Controls.Add(this.CheckBox_RememberChoice);
         this.Controls.Add(this.Label_Message);
         this.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F);
         this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
@@ -86,18 +86,18 @@ public sealed class ConfirmDialog : Form
         this.PerformLayout();
     }
 
-    private void ButtonYesAll_Click(object sender, EventArgs e)
+    private void ButtonNo_Click(object sender, EventArgs e)
     {
         // The declining button, visible only when ShowCancel is true.
         Confirmed = false;
-        RememberChoice = CheckBox_CopyingRule.Checked;
+        RememberChoice = CheckBox_RememberChoice.Checked;
         Close();
     }
 
     private void ButtonYes_Click(object sender, EventArgs e)
     {
         Confirmed = true;
-        RememberChoice = CheckBox_CopyingRule.Checked;
+        RememberChoice = CheckBox_RememberChoice.Checked;
         Close();
     }
 
@@ -107,14 +107,14 @@ public sealed class ConfirmDialog : Form
         Label_Message.Text = Message;
         // Reapplied because ShowCancel is still false in the constructor; callers set it before
         // showing.
-        ButtonYesAll.Visible = ShowCancel;
+        ButtonNo.Visible = ShowCancel;
     }
 
     private IContainer components = null;
     private Label Label_Message;
-    private CheckBox CheckBox_CopyingRule;
+    private CheckBox CheckBox_RememberChoice;
     private Button ButtonYes;
-    private Button ButtonYesAll;
+    private Button ButtonNo;
     /// <summary>
     /// Closing the window without a button leaves Confirmed and RememberChoice false.
     /// </summary>

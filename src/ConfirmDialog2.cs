@@ -53,41 +53,41 @@ public sealed class ConfirmDialog2 : Form {
 		// messageLabel
 		// 
 		this.messageLabel.AutoSize = true;
-		this.messageLabel.Font = new System.Drawing.Font(StringTable.wp(-23638907), 10F);
+		this.messageLabel.Font = new System.Drawing.Font(StringTable.Get(-23638907), 10F);
 		this.messageLabel.Location = new System.Drawing.Point(94, 61);
-		this.messageLabel.Name = StringTable.wp(-23636205);
+		this.messageLabel.Name = StringTable.Get(-23636205);
 		this.messageLabel.Size = new System.Drawing.Size(217, 16);
 		this.messageLabel.TabIndex = 0;
-		this.messageLabel.Text = StringTable.wp(-23658455);
+		this.messageLabel.Text = StringTable.Get(-23658455);
 		// 
 		// yesButton
 		// 
 		this.yesButton.Location = new System.Drawing.Point(276, 125);
 		this.yesButton.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-		this.yesButton.Name = StringTable.wp(-23654801);
+		this.yesButton.Name = StringTable.Get(-23654801);
 		this.yesButton.Size = new System.Drawing.Size(116, 45);
 		this.yesButton.TabIndex = 1;
-		this.yesButton.Text = StringTable.wp(-23654817);
+		this.yesButton.Text = StringTable.Get(-23654817);
 		this.yesButton.UseVisualStyleBackColor = true;
 		// 
 		// noButton
 		// 
 		this.noButton.Location = new System.Drawing.Point(154, 125);
 		this.noButton.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-		this.noButton.Name = StringTable.wp(-23658485);
+		this.noButton.Name = StringTable.Get(-23658485);
 		this.noButton.Size = new System.Drawing.Size(116, 45);
 		this.noButton.TabIndex = 2;
-		this.noButton.Text = StringTable.wp(-23658374);
+		this.noButton.Text = StringTable.Get(-23658374);
 		this.noButton.UseVisualStyleBackColor = true;
 		// 
 		// cancelButton
 		// 
 		this.cancelButton.Location = new System.Drawing.Point(2, 125);
 		this.cancelButton.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-		this.cancelButton.Name = StringTable.wp(-23633042);
+		this.cancelButton.Name = StringTable.Get(-23633042);
 		this.cancelButton.Size = new System.Drawing.Size(146, 45);
 		this.cancelButton.TabIndex = 3;
-		this.cancelButton.Text = StringTable.wp(-23658395);
+		this.cancelButton.Text = StringTable.Get(-23658395);
 		this.cancelButton.UseVisualStyleBackColor = true;
 		// 
 		// ConfirmDialog2
@@ -99,11 +99,11 @@ public sealed class ConfirmDialog2 : Form {
 		this.Controls.Add(this.noButton);
 		this.Controls.Add(this.yesButton);
 		this.Controls.Add(this.messageLabel);
-		this.Font = new System.Drawing.Font(StringTable.wp(-23658404), 9F);
+		this.Font = new System.Drawing.Font(StringTable.Get(-23658404), 9F);
 		this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
 		this.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-		this.Name = StringTable.wp(-23658313);
-		this.Text = StringTable.wp(-23658350);
+		this.Name = StringTable.Get(-23658313);
+		this.Text = StringTable.Get(-23658350);
 		this.ResumeLayout(false);
 		this.PerformLayout();
 

@@ -24,7 +24,7 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
     public bool PlayRequested;
     public bool IsDisabled;
     public bool ShowCaption = true;
-    public float Gauge, Deviation, Offset;
+    public float Speed, Angle, GForce;
     public string PrimaryText = "";
     public string SecondaryText = "";
     public string HeaderText = "";
@@ -39,16 +39,16 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
     public Size CollapsedSize;
     public Size ExpandedSize;
     private Color panelColor;
-    public int PageIndex = -999;
+    public int Lap = -999;
     public int Rate = 0;
     private Font largeFont;
     private SolidBrush textBrush;
     private Font smallFont;
-    public int FirstCount;
-    public int SecondCount;
-    public PlaybackState Session;
-    public int LastIndex = -999;
-    public string StatusText = "°C";
+    public int MaxSpeed;
+    public int AverageSpeed;
+    public PlaybackState Playback;
+    public int Sector = -999;
+    public string DeltaText = "°C";
     private int buttonSize = 15;
     private string tooltipText = "";
 
@@ -59,12 +59,12 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
 
     #region Initialization
 
-    public CounterPanel(string squelchTooltip, int reserved, Color color, bool state)
+    public CounterPanel(string tooltip, int reserved, Color color, bool state)
     {
         // Painting goes through the prebuilt canvas bitmap, and double buffering avoids flicker on
         // each Refresh.
         this.DoubleBuffered = true;
-        this.tooltipText = squelchTooltip;
+        this.tooltipText = tooltip;
         this.Notifier = new EventDispatcher();
         Color modifiedColor = Color.FromArgb(255, (int)color.R, (int)color.G, (int)color.B);
 
@@ -118,9 +118,9 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
         this.canvasGraphics = Graphics.FromImage(this.canvas);
         this.canvasGraphics.DrawImageUnscaled(this.background, new Point(0, 0));
         //Init
-        this.Gauge = 0;
-        this.Deviation = 0F;
-        this.Offset = 0F;
+        this.Speed = 0;
+        this.Angle = 0F;
+        this.GForce = 0F;
         this.toolTips[0] = new ToolTip();
         this.toolTips[0].SetToolTip(this, this.tooltipText);
         this.MouseDown += new MouseEventHandler(Panel_MouseDown);
@@ -300,11 +300,11 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
         //Find out how many digits you need to add
         int leftAlignment = 75;
 
-        if (this.FirstCount < 100)
+        if (this.MaxSpeed < 100)
         {
             leftAlignment += 9;
         }
-        if (this.FirstCount < 10)
+        if (this.MaxSpeed < 10)
         {
             leftAlignment += 9;
         }
@@ -312,21 +312,21 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
         // Counters are drawn into the background bitmap, not the canvas, so they change only when
         // RenderBackground runs again. Each missing digit shifts the text right by 9 px: 7 draws
         // at x 93, 42 at 84, and 100 or more at 75.
-        this.backgroundGraphics.DrawString(this.FirstCount.ToString(), this.smallFont, this.textBrush, new Point(leftAlignment, 18));
+        this.backgroundGraphics.DrawString(this.MaxSpeed.ToString(), this.smallFont, this.textBrush, new Point(leftAlignment, 18));
 
         leftAlignment = 75;
 
         //Find out how many digits you need to add
-        if (this.SecondCount < 100)
+        if (this.AverageSpeed < 100)
         {
             leftAlignment += 9;
         }
-        if (this.SecondCount < 10)
+        if (this.AverageSpeed < 10)
         {
             leftAlignment += 9;
         }
 
-        this.backgroundGraphics.DrawString(this.SecondCount.ToString(), this.smallFont, this.textBrush, new PointF(leftAlignment, 34));
+        this.backgroundGraphics.DrawString(this.AverageSpeed.ToString(), this.smallFont, this.textBrush, new PointF(leftAlignment, 34));
 
         //Buttons and caption
         this.DrawRunButton(this.backgroundGraphics, this.IsRunning);
@@ -362,7 +362,7 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
         {
             g.FillRectangle(new SolidBrush(Color.White), this.runButton);
         }
-        string glyph = StringTable.wp(-23651900);
+        string glyph = StringTable.Get(-23651900);
         g.DrawString(glyph, this.symbolFont, new SolidBrush(Color.Black), new RectangleF(this.runButton.X, this.runButton.Y - 1, this.runButton.Width, this.runButton.Height - 1));
     }
 
@@ -413,8 +413,8 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
 
     private void StartMenuItem_Click(object sender, EventArgs e)
     {
-        // When Session.Timeline equals SessionState.PC7300, no flag is set and no event is raised.
-        if (Session.Timeline == SessionState.PC7300)
+        // When Playback.Timeline equals SessionState.PC7300, no flag is set and no event is raised.
+        if (Playback.Timeline == SessionState.PC7300)
         {
             return;
         }
@@ -521,74 +521,74 @@ public sealed class CounterPanel : System.Windows.Forms.UserControl
         this.canvasGraphics.DrawImage(background, new PointF(0, 0));
 
         int leftAlignment = 1;
-        int frequency = (int)this.Gauge;
+        int speed = (int)this.Speed;
         // This right-aligns up to three digits of the 27 pt value at 18 px per missing digit: 5
         // draws at x 37, 42 at 19, and 123 at 1.
-        if (frequency < 100)
+        if (speed < 100)
         {
             leftAlignment += 18;
         }
-        if (frequency < 10)
+        if (speed < 10)
         {
             leftAlignment += 18;
         }
-        this.canvasGraphics.DrawString(((int)this.Gauge).ToString(), this.largeFont, this.textBrush, new Point(leftAlignment, 15));
+        this.canvasGraphics.DrawString(((int)this.Speed).ToString(), this.largeFont, this.textBrush, new Point(leftAlignment, 15));
 
-        // The index is shown one-based, so PageIndex 0 reads "  1".
-        this.canvasGraphics.DrawString(PadIndex(this.PageIndex + 1), this.smallFont, this.textBrush, new Point(10, 72));
+        // The index is shown one-based, so Lap 0 reads "  1".
+        this.canvasGraphics.DrawString(PadIndex(this.Lap + 1), this.smallFont, this.textBrush, new Point(10, 72));
         this.canvasGraphics.DrawString(this.HeaderText, this.smallFont, this.textBrush, new Point(50, 72));
 
         this.canvasGraphics.DrawString(this.PrimaryText, this.smallFont, this.textBrush, new Point(18, 93));
         this.canvasGraphics.DrawString(this.SecondaryText, this.smallFont, this.textBrush, new Point(50, 93));
-        this.canvasGraphics.DrawString(this.StatusText, this.smallFont, this.textBrush, new Point(130, 93));
+        this.canvasGraphics.DrawString(this.DeltaText, this.smallFont, this.textBrush, new Point(130, 93));
 
         float outerRadius = 43;
         float fx = 165;
         float fy = 67;
         SolidBrush backBrush = new SolidBrush(this.panelColor);
-        int fs = (int)this.Deviation;
-        // Clamping to at least 2 degrees on either side keeps a sliver visible at zero deviation;
-        // fs of -1 or 0 behaves as -2 or 2.
-        if (fs < 0)
+        int angle = (int)this.Angle;
+        // Clamping to at least 2 degrees on either side keeps a sliver visible at zero angle;
+        // an angle of -1 or 0 behaves as -2 or 2.
+        if (angle < 0)
         {
-            if (fs > -2)
+            if (angle > -2)
             {
-                fs = -2;
+                angle = -2;
             }
             // GDI+ angles run clockwise from the positive x axis, so 270 is straight up and 180 is
             // due left. The panel-coloured pies leave visible only a wedge running from the
-            // deviation angle to 2 degrees past the top. For fs = -30 they cover 272..360 and
+            // angle to 2 degrees past the top. For angle = -30 they cover 272..360 and
             // 240..180, leaving 240..272.
             this.canvasGraphics.FillPie(backBrush, fx - outerRadius, fy - outerRadius, outerRadius * 2, outerRadius * 2, 272, 88);
-            this.canvasGraphics.FillPie(backBrush, fx - outerRadius, fy - outerRadius, outerRadius * 2, outerRadius * 2, 270 + fs, -90 - fs);
+            this.canvasGraphics.FillPie(backBrush, fx - outerRadius, fy - outerRadius, outerRadius * 2, outerRadius * 2, 270 + angle, -90 - angle);
         }
         else
         {
-            if (fs < 2)
+            if (angle < 2)
             {
-                fs = 2;
+                angle = 2;
             }
-            // This mirrors the negative case: for fs = 30 the pies cover 180..268 and 300..360,
+            // This mirrors the negative case: for angle = 30 the pies cover 180..268 and 300..360,
             // leaving 268..300.
             this.canvasGraphics.FillPie(backBrush, fx - outerRadius, fy - outerRadius, outerRadius * 2, outerRadius * 2, 180, 88);
-            this.canvasGraphics.FillPie(backBrush, fx - outerRadius, fy - outerRadius, outerRadius * 2, outerRadius * 2, 270 + fs, 90 - fs);
+            this.canvasGraphics.FillPie(backBrush, fx - outerRadius, fy - outerRadius, outerRadius * 2, outerRadius * 2, 270 + angle, 90 - angle);
         }
         
-        fs = (int)this.Deviation;
-        if (fs < 0)
+        angle = (int)this.Angle;
+        if (angle < 0)
         {
-            fs *= -1;
+            angle *= -1;
         }
         // The digits are centred on the dial: one digit shifts 6 px left, and more shift 12 px.
-        PointF g4 = (fs < 10) ? new PointF(fx - 6, fy - 12) : new PointF(fx - 12, fy - 12);
-        this.canvasGraphics.DrawString(fs.ToString(), new Font("Verdana", 12F), new SolidBrush(Color.White), g4);
+        PointF textPosition = (angle < 10) ? new PointF(fx - 6, fy - 12) : new PointF(fx - 12, fy - 12);
+        this.canvasGraphics.DrawString(angle.ToString(), new Font("Verdana", 12F), new SolidBrush(Color.White), textPosition);
 
-        // Offset scales to 31 px per unit, truncated, so Offset 0.5 gives dx 15. In the band at y
+        // GForce scales to 31 px per unit, truncated, so GForce 0.5 gives dx 15. In the band at y
         // 72..86, only the strip x 165..165+dx (or 166+dx..166 when negative) stays unmasked. Both
         // mask widths stay non-negative only while dx is within -46..46.
-        int dx = (int)(this.Offset * 31);
+        int dx = (int)(this.GForce * 31);
         SolidBrush bgBrush = new SolidBrush(this.panelColor);
-        if (this.Offset > 0)
+        if (this.GForce > 0)
         {
             this.canvasGraphics.FillRectangle(bgBrush, new RectangleF(fx + dx, fy + 5F, 46 - dx, 14));
             this.canvasGraphics.FillRectangle(bgBrush, new RectangleF(fx - 45F, fy + 5F, 46, 14));

@@ -14,7 +14,7 @@ public sealed class DocumentViewerForm : System.Windows.Forms.Form
   public System.Drawing.Bitmap PageImage;
   private string originalRtf;
   public ImagePosition ImageLayout;
-  public ConfigFile Session;
+  public ConfigFile Config;
   private int printCharIndex;
   private int printX;
   private int printY;
@@ -239,10 +239,10 @@ public sealed class DocumentViewerForm : System.Windows.Forms.Form
     System.Windows.Forms.SaveFileDialog saveDialog = new System.Windows.Forms.SaveFileDialog();
     saveDialog.InitialDirectory = System.IO.Directory.GetCurrentDirectory();
 
-    if (Session != null && Session.IsLoaded)
+    if (Config != null && Config.IsLoaded)
     {
       // The last report folder from the session is offered only when the session is loaded.
-      saveDialog.InitialDirectory = Session.Settings.Paths.ReportDirectory;
+      saveDialog.InitialDirectory = Config.Settings.Paths.ReportDirectory;
     }
 
     saveDialog.FileName = this.DefaultSaveFileName;
@@ -250,12 +250,12 @@ public sealed class DocumentViewerForm : System.Windows.Forms.Form
     if (saveDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
       return;
 
-    if (Session != null)
+    if (Config != null)
     {
       string selectedFile = saveDialog.FileName;
       // Remembers the chosen folder for the next save.
-      Session.Settings.Paths.ReportDirectory = Session.GetDirectory(selectedFile);
-      Session.Save();
+      Config.Settings.Paths.ReportDirectory = Config.GetDirectory(selectedFile);
+      Config.Save();
     }
 
     string fileName = saveDialog.FileName;
@@ -396,42 +396,42 @@ public sealed class DocumentViewerForm : System.Windows.Forms.Form
     this.Editor.BorderStyle = System.Windows.Forms.BorderStyle.FixedSingle;
     this.Editor.Font = new System.Drawing.Font("Lucida Sans Unicode", 9F);
     this.Editor.Location = new System.Drawing.Point(0, 0);
-    this.Editor.Name = "dz";
+    this.Editor.Name = "Editor";
     this.Editor.ScrollBars = System.Windows.Forms.RichTextBoxScrollBars.ForcedVertical;
     this.Editor.Size = new System.Drawing.Size(800, 500);
     this.Editor.TabIndex = 0;
     this.Editor.Text = string.Empty;
     this.closeButton.Font = new System.Drawing.Font("Lucida Sans Unicode", 9F);
     this.closeButton.Location = new System.Drawing.Point(673, 506);
-    this.closeButton.Name = "ww";
+    this.closeButton.Name = "closeButton";
     this.closeButton.Size = new System.Drawing.Size(127, 40);
     this.closeButton.TabIndex = 1;
     this.closeButton.Text = "CLOSE";
     this.closeButton.UseVisualStyleBackColor = true;
     this.zoomInButton.Font = new System.Drawing.Font("Lucida Sans Unicode", 9F);
     this.zoomInButton.Location = new System.Drawing.Point(0, 506);
-    this.zoomInButton.Name = "ea";
+    this.zoomInButton.Name = "zoomInButton";
     this.zoomInButton.Size = new System.Drawing.Size(75, 40);
     this.zoomInButton.TabIndex = 2;
     this.zoomInButton.Text = "ZOOM";
     this.zoomInButton.UseVisualStyleBackColor = true;
     this.zoomOutButton.Font = new System.Drawing.Font("Lucida Sans Unicode", 9F);
     this.zoomOutButton.Location = new System.Drawing.Point(81, 506);
-    this.zoomOutButton.Name = "dy";
+    this.zoomOutButton.Name = "zoomOutButton";
     this.zoomOutButton.Size = new System.Drawing.Size(75, 40);
     this.zoomOutButton.TabIndex = 3;
     this.zoomOutButton.Text = "ZOOM";
     this.zoomOutButton.UseVisualStyleBackColor = true;
     this.saveButton.Font = new System.Drawing.Font("Lucida Sans Unicode", 9F);
     this.saveButton.Location = new System.Drawing.Point(162, 506);
-    this.saveButton.Name = "eh";
+    this.saveButton.Name = "saveButton";
     this.saveButton.Size = new System.Drawing.Size(75, 40);
     this.saveButton.TabIndex = 4;
     this.saveButton.Text = "Save";
     this.saveButton.UseVisualStyleBackColor = true;
     this.printButton.Font = new System.Drawing.Font("Lucida Sans Unicode", 9F);
     this.printButton.Location = new System.Drawing.Point(243, 506);
-    this.printButton.Name = "ef";
+    this.printButton.Name = "printButton";
     this.printButton.Size = new System.Drawing.Size(75, 40);
     this.printButton.TabIndex = 5;
     this.printButton.Text = "PRINT";
@@ -446,7 +446,7 @@ public sealed class DocumentViewerForm : System.Windows.Forms.Form
     this.Controls.Add(this.zoomInButton);
     this.Controls.Add(this.closeButton);
     this.Controls.Add(this.Editor);
-    this.Name = "dh";
+    this.Name = "DocumentViewerForm";
     this.Text = "Generation Report";
     this.ResumeLayout(false);
   }

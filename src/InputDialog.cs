@@ -32,7 +32,7 @@ public sealed class InputDialog : Form {
 		okButton.Click += new EventHandler(OnOkClick);
 		cancelButton.Click += new EventHandler(OnCancelClick);
 
-		hintLabel.Text = String.Format(StringTable.wp(-23654719), MaxLength);
+		hintLabel.Text = String.Format(StringTable.Get(-23654719), MaxLength);
 		this.Text = Title;
 
 		this.VisibleChanged += new EventHandler(OnVisibleChanged);
@@ -111,12 +111,12 @@ public sealed class InputDialog : Form {
 
 		// This can go negative. OK still truncates the extra characters.
 		int remaining = MaxLength - inputTextBox.Text.Length;
-		remainingLabel.Text = StringTable.wp(-23654634) + remaining.ToString();
+		remainingLabel.Text = StringTable.Get(-23654634) + remaining.ToString();
 		if (remaining >= 0) {
 			inputTextBox.BackColor = System.Drawing.Color.White;
 			remainingLabel.ForeColor = System.Drawing.Color.Black;
 		} else {
-			remainingLabel.Text += StringTable.wp(-23654641);
+			remainingLabel.Text += StringTable.Get(-23654641);
 
 			inputTextBox.BackColor = System.Drawing.Color.Pink;
 			remainingLabel.ForeColor = System.Drawing.Color.Red;
@@ -158,27 +158,27 @@ public sealed class InputDialog : Form {
 		// 
 		this.remainingLabel.AutoSize = true;
 		this.remainingLabel.Location = new System.Drawing.Point(12, 9);
-		this.remainingLabel.Name = StringTable.wp(-23654547);
+		this.remainingLabel.Name = StringTable.Get(-23654547);
 		this.remainingLabel.Size = new System.Drawing.Size(110, 15);
 		this.remainingLabel.TabIndex = 0;
-		this.remainingLabel.Text = StringTable.wp(-23654590);
+		this.remainingLabel.Text = StringTable.Get(-23654590);
 		// 
 		// hintLabel
 		// 
 		this.hintLabel.AutoSize = true;
 		this.hintLabel.Location = new System.Drawing.Point(12, 38);
-		this.hintLabel.Name = StringTable.wp(-23636205);
+		this.hintLabel.Name = StringTable.Get(-23636205);
 		this.hintLabel.Size = new System.Drawing.Size(260, 15);
 		this.hintLabel.TabIndex = 1;
-		this.hintLabel.Text = StringTable.wp(-23654467);
+		this.hintLabel.Text = StringTable.Get(-23654467);
 		this.hintLabel.TextAlign = System.Drawing.ContentAlignment.TopCenter;
 		// 
 		// inputTextBox
 		// 
-		this.inputTextBox.Font = new System.Drawing.Font(StringTable.wp(-23639718), 12F);
+		this.inputTextBox.Font = new System.Drawing.Font(StringTable.Get(-23639718), 12F);
 		this.inputTextBox.ImeMode = System.Windows.Forms.ImeMode.Off;
 		this.inputTextBox.Location = new System.Drawing.Point(15, 57);
-		this.inputTextBox.Name = StringTable.wp(-23654415);
+		this.inputTextBox.Name = StringTable.Get(-23654415);
 		this.inputTextBox.Size = new System.Drawing.Size(323, 26);
 		this.inputTextBox.TabIndex = 2;
 		this.inputTextBox.WordWrap = false;
@@ -186,19 +186,19 @@ public sealed class InputDialog : Form {
 		// okButton
 		// 
 		this.okButton.Location = new System.Drawing.Point(233, 89);
-		this.okButton.Name = StringTable.wp(-23633034);
+		this.okButton.Name = StringTable.Get(-23633034);
 		this.okButton.Size = new System.Drawing.Size(111, 46);
 		this.okButton.TabIndex = 3;
-		this.okButton.Text = StringTable.wp(-23633051);
+		this.okButton.Text = StringTable.Get(-23633051);
 		this.okButton.UseVisualStyleBackColor = true;
 		// 
 		// cancelButton
 		// 
 		this.cancelButton.Location = new System.Drawing.Point(116, 89);
-		this.cancelButton.Name = StringTable.wp(-23654429);
+		this.cancelButton.Name = StringTable.Get(-23654429);
 		this.cancelButton.Size = new System.Drawing.Size(111, 46);
 		this.cancelButton.TabIndex = 4;
-		this.cancelButton.Text = StringTable.wp(-23654442);
+		this.cancelButton.Text = StringTable.Get(-23654442);
 		this.cancelButton.UseVisualStyleBackColor = true;
 		// 
 		// InputDialog
@@ -211,12 +211,12 @@ public sealed class InputDialog : Form {
 		this.Controls.Add(this.inputTextBox);
 		this.Controls.Add(this.hintLabel);
 		this.Controls.Add(this.remainingLabel);
-		this.Font = new System.Drawing.Font(StringTable.wp(-23638907), 9F);
+		this.Font = new System.Drawing.Font(StringTable.Get(-23638907), 9F);
 		this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
-		this.Icon = ((System.Drawing.Icon)(resources.GetObject(StringTable.wp(-23630805))));
+		this.Icon = ((System.Drawing.Icon)(resources.GetObject(StringTable.Get(-23630805))));
 		this.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
-		this.Name = StringTable.wp(-23654461);
-		this.Text = StringTable.wp(-23658444);
+		this.Name = StringTable.Get(-23654461);
+		this.Text = StringTable.Get(-23658444);
 		this.Load += new System.EventHandler(this.OnFormLoad);
 		this.ResumeLayout(false);
 		this.PerformLayout();

@@ -19,7 +19,7 @@ public sealed class ItemListPanel : System.Windows.Forms.UserControl
     private int width = 1;
     private int maskChar = -1;
     public EventDispatcher host;
-    public PlaybackState styleSource;
+    public PlaybackState playback;
 
     public ItemListPanel(Point location, Size size)
     {
@@ -48,7 +48,7 @@ public sealed class ItemListPanel : System.Windows.Forms.UserControl
         }
         CounterPanel listRow = new CounterPanel(rowText, width, rowFore, visible);
         listRow.Notifier.EventSink += new SessionHandler(this.OnClick);
-        listRow.Session = styleSource;
+        listRow.Playback = playback;
         this.SuspendLayout();
         // CalculateListLoc reads only rows below itemCount, so the new row is not yet counted in
         // its own offset.
@@ -251,13 +251,13 @@ public sealed class ItemListPanel : System.Windows.Forms.UserControl
                 {
                     // The cast truncates. 10 becomes 16, and 16 scaled back becomes 9, so a round
                     // trip can lose one.
-                    items[rowIndex].FirstCount = (int)(1.609 * items[rowIndex].FirstCount);
-                    items[rowIndex].SecondCount = (int)(1.609 * items[rowIndex].SecondCount);
+                    items[rowIndex].MaxSpeed = (int)(1.609 * items[rowIndex].MaxSpeed);
+                    items[rowIndex].AverageSpeed = (int)(1.609 * items[rowIndex].AverageSpeed);
                 } 
                 else 
                 {
-                    items[rowIndex].FirstCount = (int)(items[rowIndex].FirstCount / 1.609);
-                    items[rowIndex].SecondCount = (int)(items[rowIndex].SecondCount / 1.609);
+                    items[rowIndex].MaxSpeed = (int)(items[rowIndex].MaxSpeed / 1.609);
+                    items[rowIndex].AverageSpeed = (int)(items[rowIndex].AverageSpeed / 1.609);
                 }
                 items[rowIndex].ShowCaption = setToBigSize;
                 items[rowIndex].RebuildAndRender();

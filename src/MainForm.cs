@@ -69,8 +69,8 @@ public sealed partial class MainForm : Form
     private int frameCounter;
     private ConfigFile config = new ConfigFile();
     private bool showSplitTimes = true;
-    public bool invertAxis;
-    public bool showLabels;
+    public bool writeBinaryLog;
+    public bool logEnabled;
 
     private CultureInfo numberCulture;
 
@@ -244,7 +244,7 @@ public sealed partial class MainForm : Form
 
         // The timeline sits just below the overview.
         timeline = new ItemListPanel(new Point(0, 24 + overviewPictureBox.Height), new Size(overviewPictureBox.Width, 50));
-        timeline.styleSource = state;
+        timeline.playback = state;
         timeline.host.EventSink += new SessionHandler(HandleCommand);
         this.Controls.Add(timeline);
 
@@ -1003,8 +1003,8 @@ public sealed partial class MainForm : Form
         SettingsDialog dialog = new SettingsDialog();
         dialog.Icon = Icon;
         dialog.Mode = legend;
-        dialog.HiddenOption = showLabels;
-        dialog.FirstOption = invertAxis;
+        dialog.HiddenOption = logEnabled;
+        dialog.FirstOption = writeBinaryLog;
         dialog.ThirdOption = config.Settings.Rendering.UseFilter;
         // The config value, when loaded, replaces the mode taken from legend.
         dialog.Mode = ChartLegend.Auto;
@@ -1017,8 +1017,8 @@ public sealed partial class MainForm : Form
         {
             return;
         }
-        showLabels = dialog.HiddenOption;
-        invertAxis = dialog.FirstOption;
+        logEnabled = dialog.HiddenOption;
+        writeBinaryLog = dialog.FirstOption;
         legend = dialog.Mode;
         config.Settings.Rendering.UseFilter = dialog.ThirdOption;
         config.Save();
@@ -1490,7 +1490,7 @@ public sealed partial class MainForm : Form
                         MessageBox.Show(StringTable.Get(-23634089));
                     }
                     DocumentViewerForm viewer = new DocumentViewerForm();
-                    viewer.Session = config;
+                    viewer.Config = config;
                     viewer.Icon = Icon;
                     viewer.ImageLayout = ImagePosition.Stretch;
                     viewer.DefaultSaveFileName = StringTable.Get(-23634001);
@@ -2330,7 +2330,7 @@ public sealed partial class MainForm : Form
     private void aboutMenuItem_Click(object sender, EventArgs e)
     {
         DocumentViewerForm viewer = new DocumentViewerForm();
-        viewer.Session = config;
+        viewer.Config = config;
         viewer.DefaultSaveFileName = StringTable.Get(-23637447);
         viewer.Icon = Icon;
         viewer.AppendText(StringTable.Get(-23637481));
@@ -2554,11 +2554,11 @@ public sealed partial class MainForm : Form
         }
         chartView.TryAddSelection(track, new Pen(palette.TrackColor(true), 2f), new Pen(palette.LapColor(true), 2f), new Pen(palette.MarkerColor(true), 2f), markerWidth);
         timeline.AddItem(name, palette.LapColor(false), true);
-        timeline.items[timeline.items.Count - 1].FirstCount = (int)source.Splits.MaxSpeed;
-        timeline.items[timeline.items.Count - 1].SecondCount = (int)source.Splits.AverageSpeed;
+        timeline.items[timeline.items.Count - 1].MaxSpeed = (int)source.Splits.MaxSpeed;
+        timeline.items[timeline.items.Count - 1].AverageSpeed = (int)source.Splits.AverageSpeed;
         timeline.items[timeline.items.Count - 1].HeaderText = source.FormatTenths(source.Points.Count);
-        timeline.items[timeline.items.Count - 1].PageIndex = source.FindLapIndex(0);
-        timeline.items[timeline.items.Count - 1].LastIndex = source.GetLapIndex(0);
+        timeline.items[timeline.items.Count - 1].Lap = source.FindLapIndex(0);
+        timeline.items[timeline.items.Count - 1].Sector = source.GetLapIndex(0);
         timeline.items[timeline.items.Count - 1].RebuildAndRender();
         return true;
     }
@@ -2762,7 +2762,7 @@ public sealed partial class MainForm : Form
         for (int s = 0; s < picker.Selections.Count; s++)
         {
             // Picker rows list the clean tracks in session order. Once the dirty ones are gone,
-            // that is also their index in Session.traces.
+            // that is also their index in Plot.traces.
             trackIndex = picker.Selections[s].First;
             lapIndex = picker.Selections[s].Second;
             // Column -1 means the whole track: it is shown and unfinished. Any other column adds a
@@ -2813,8 +2813,8 @@ public sealed partial class MainForm : Form
         settings.Icon = Icon;
         settings.SetConfigFile(config);
         settings.allowEditing = true;
-        settings.writeBinaryLog = invertAxis;
-        settings.logEnabled = showLabels;
+        settings.writeBinaryLog = writeBinaryLog;
+        settings.logEnabled = logEnabled;
         settings.deviceEvents.EventSink += new SessionHandler(HandleCommand);
         settings.ShowDialog();
         settings.Close();
@@ -2831,8 +2831,8 @@ public sealed partial class MainForm : Form
         settings.Icon = Icon;
         settings.SetConfigFile(config);
         settings.allowEditing = false;
-        settings.writeBinaryLog = invertAxis;
-        settings.logEnabled = showLabels;
+        settings.writeBinaryLog = writeBinaryLog;
+        settings.logEnabled = logEnabled;
         settings.deviceEvents.EventSink += new SessionHandler(HandleCommand);
         settings.ShowDialog();
         settings.Close();
@@ -3080,7 +3080,7 @@ public sealed partial class MainForm : Form
                     chartView.Plot.traces[i].ShowLapTimes = metric;
                 }
                 DocumentViewerForm viewer = new DocumentViewerForm();
-                viewer.Session = config;
+                viewer.Config = config;
                 viewer.Icon = Icon;
                 chartView.Plot.traces[reportTrack].Snapshot = chartView.Plot.RenderSnapshot(new Size(640, 480), reportTrack);
                 Graphics graphics = Graphics.FromImage(chartView.Plot.traces[reportTrack].Snapshot);
@@ -3298,9 +3298,9 @@ public sealed partial class MainForm : Form
             int index = time + track.Offset;
             if (index < track.Points.Count)
             {
-                timeline.items[i].Gauge = track.GetSpeed(time);
-                timeline.items[i].Deviation = track.GetRawAngle(time);
-                timeline.items[i].Offset = track.GetGForce(time);
+                timeline.items[i].Speed = track.GetSpeed(time);
+                timeline.items[i].Angle = track.GetRawAngle(time);
+                timeline.items[i].GForce = track.GetGForce(time);
                 int lap = track.FindLapIndex(time);
                 if (lap < track.Splits.Laps.Count)
                 {
@@ -3309,13 +3309,13 @@ public sealed partial class MainForm : Form
                     int delta = (int)(track.Splits.Laps[lap].Delta.TotalMilliseconds / 100d);
                     if (delta >= 0)
                     {
-                        timeline.items[i].StatusText = StringTable.Get(-23635822) + FormatTime(delta);
+                        timeline.items[i].DeltaText = StringTable.Get(-23635822) + FormatTime(delta);
                     }
                     else
                     {
-                        timeline.items[i].StatusText = StringTable.Get(-23642047) + FormatTime(-delta);
+                        timeline.items[i].DeltaText = StringTable.Get(-23642047) + FormatTime(-delta);
                     }
-                    timeline.items[i].PageIndex = lap;
+                    timeline.items[i].Lap = lap;
                     int sector = track.GetLapIndex(time);
                     int sectorTime;
                     if (showSplitTimes)

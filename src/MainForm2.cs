@@ -38,11 +38,11 @@ public sealed partial class MainForm2 : Form
     /// <summary>
     /// Index 0 is empty so that months 1 to 12 index the array directly.
     /// </summary>
-    private string[] m_monthNames = new string[] { string.Empty, StringTable.wp(-23632494),
-        StringTable.wp(-23632484), StringTable.wp(-23632506), StringTable.wp(-23632400),
-        StringTable.wp(-23632390), StringTable.wp(-23632412), StringTable.wp(-23632402),
-        StringTable.wp(-23632424), StringTable.wp(-23632446), StringTable.wp(-23632436),
-        StringTable.wp(-23632330), StringTable.wp(-23632352) };
+    private string[] m_monthNames = new string[] { string.Empty, StringTable.Get(-23632494),
+        StringTable.Get(-23632484), StringTable.Get(-23632506), StringTable.Get(-23632400),
+        StringTable.Get(-23632390), StringTable.Get(-23632412), StringTable.Get(-23632402),
+        StringTable.Get(-23632424), StringTable.Get(-23632446), StringTable.Get(-23632436),
+        StringTable.Get(-23632330), StringTable.Get(-23632352) };
     /// <summary>
     /// Maps a port list entry to its index in m_controllers.
     /// </summary>
@@ -172,7 +172,7 @@ public sealed partial class MainForm2 : Form
         StartBinaryLog();
         m_debugWin = new DocumentViewerForm();
         InitializeComponent();
-        Text = StringTable.wp(-23632281);
+        Text = StringTable.Get(-23632281);
         Load += new EventHandler(MainForm2_Load);
 
         // Designer sizes are recorded before any resize, and MainForm2_Resize grows everything
@@ -199,24 +199,24 @@ public sealed partial class MainForm2 : Form
         dgv_Records.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(RecordsGrid_CellClick);
         dgv_Records.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
 
-        dgv_Records.Columns.Add(StringTable.wp(-23632314), String.Empty);
+        dgv_Records.Columns.Add(StringTable.Get(-23632314), String.Empty);
         var checkCol = new DataGridViewColumn();
-        checkCol.HeaderText = StringTable.wp(-23640983);
-        checkCol.Name = StringTable.wp(-23632206);
+        checkCol.HeaderText = StringTable.Get(-23640983);
+        checkCol.Name = StringTable.Get(-23632206);
         checkCol.CellTemplate = new DataGridViewCheckBoxCell();
         dgv_Records.Columns.Add(checkCol);
-        dgv_Records.Columns.Add(StringTable.wp(-23634918), StringTable.wp(-23634918));
-        dgv_Records.Columns.Add(StringTable.wp(-23634939), StringTable.wp(-23634939));
-        dgv_Records.Columns.Add(StringTable.wp(-23632193), StringTable.wp(-23632193));
-        dgv_Records.Columns.Add(StringTable.wp(-23634898), StringTable.wp(-23634898));
-        dgv_Records.Columns.Add(StringTable.wp(-23632210), StringTable.wp(-23632229));
+        dgv_Records.Columns.Add(StringTable.Get(-23634918), StringTable.Get(-23634918));
+        dgv_Records.Columns.Add(StringTable.Get(-23634939), StringTable.Get(-23634939));
+        dgv_Records.Columns.Add(StringTable.Get(-23632193), StringTable.Get(-23632193));
+        dgv_Records.Columns.Add(StringTable.Get(-23634898), StringTable.Get(-23634898));
+        dgv_Records.Columns.Add(StringTable.Get(-23632210), StringTable.Get(-23632229));
 
-        dgv_Records.Columns[StringTable.wp(-23632314)].Width = 50;
-        dgv_Records.Columns[StringTable.wp(-23632206)].Width = 50;
-        dgv_Records.Columns[StringTable.wp(-23634918)].Width = 120;
-        dgv_Records.Columns[StringTable.wp(-23634939)].Width = 120;
-        dgv_Records.Columns[StringTable.wp(-23632193)].Width = 100;
-        dgv_Records.Columns[StringTable.wp(-23634898)].Width = 300;
+        dgv_Records.Columns[StringTable.Get(-23632314)].Width = 50;
+        dgv_Records.Columns[StringTable.Get(-23632206)].Width = 50;
+        dgv_Records.Columns[StringTable.Get(-23634918)].Width = 120;
+        dgv_Records.Columns[StringTable.Get(-23634939)].Width = 120;
+        dgv_Records.Columns[StringTable.Get(-23632193)].Width = 100;
+        dgv_Records.Columns[StringTable.Get(-23634898)].Width = 300;
 
         for (int i = 0; i < dgv_Records.ColumnCount; i++) {
             dgv_Records.Columns[i].SortMode = DataGridViewColumnSortMode.NotSortable;
@@ -232,22 +232,22 @@ public sealed partial class MainForm2 : Form
 
         // Tablica slotów
         dgv_Slots.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-        dgv_Slots.Columns.Add(StringTable.wp(-23632314), StringTable.wp(-23632141));
+        dgv_Slots.Columns.Add(StringTable.Get(-23632314), StringTable.Get(-23632141));
 
         var checkCol2 = new DataGridViewColumn();
         checkCol2.HeaderText = String.Empty;
-        checkCol2.Name = StringTable.wp(-23632131);
+        checkCol2.Name = StringTable.Get(-23632131);
         checkCol2.CellTemplate = new DataGridViewCheckBoxCell();
         dgv_Slots.Columns.Add(checkCol2);
 
-        dgv_Slots.Columns.Add(StringTable.wp(-23634383), StringTable.wp(-23634383));
-        dgv_Slots.Columns.Add(StringTable.wp(-23634918), StringTable.wp(-23634918));
-        dgv_Slots.Columns.Add(StringTable.wp(-23634939), StringTable.wp(-23634939));
-        dgv_Slots.Columns.Add(StringTable.wp(-23638740), StringTable.wp(-23634695));
+        dgv_Slots.Columns.Add(StringTable.Get(-23634383), StringTable.Get(-23634383));
+        dgv_Slots.Columns.Add(StringTable.Get(-23634918), StringTable.Get(-23634918));
+        dgv_Slots.Columns.Add(StringTable.Get(-23634939), StringTable.Get(-23634939));
+        dgv_Slots.Columns.Add(StringTable.Get(-23638740), StringTable.Get(-23634695));
         // Seven marker columns follow the five fixed ones, so the marker columns are 5 to 11.
         for (int j = 0; j < 7; j++) {
-            string x = string.Format(StringTable.wp(-23632153), j);
-            string y = string.Format(StringTable.wp(-23632171), j + 1);
+            string x = string.Format(StringTable.Get(-23632153), j);
+            string y = string.Format(StringTable.Get(-23632171), j + 1);
             dgv_Slots.Columns.Add(x, y);
         }
 
@@ -262,27 +262,27 @@ public sealed partial class MainForm2 : Form
         dgv_Slots.EditMode = DataGridViewEditMode.EditProgrammatically;
         dgv_Slots.AllowUserToResizeColumns = true;
         dgv_Slots.AllowUserToResizeRows = false;
-        dgv_Slots.Columns[StringTable.wp(-23632314)].Width = 40;
-        dgv_Slots.Columns[StringTable.wp(-23632131)].Width = 40;
-        dgv_Slots.Columns[StringTable.wp(-23634383)].Width = 150;
-        dgv_Slots.Columns[StringTable.wp(-23634918)].Width = 120;
-        dgv_Slots.Columns[StringTable.wp(-23634939)].Width = 120;
+        dgv_Slots.Columns[StringTable.Get(-23632314)].Width = 40;
+        dgv_Slots.Columns[StringTable.Get(-23632131)].Width = 40;
+        dgv_Slots.Columns[StringTable.Get(-23634383)].Width = 150;
+        dgv_Slots.Columns[StringTable.Get(-23634918)].Width = 120;
+        dgv_Slots.Columns[StringTable.Get(-23634939)].Width = 120;
         dgv_Slots.CellMouseEnter += new System.Windows.Forms.DataGridViewCellEventHandler(SlotsGrid_CellMouseEnter);
 
         // Menu slotów
-        m_renameSlotMenuItem = new MenuItem(StringTable.wp(-23632186), new EventHandler(RenameSlotMenuItem_Click));
-        m_saveSlotMenuItem = new MenuItem(StringTable.wp(-23632068), new EventHandler(SaveSlotMenuItem_Click));
-        m_loadSlotMenuItem = new MenuItem(StringTable.wp(-23632081), new EventHandler(LoadSlotMenuItem_Click));
-        m_setDateMenuItem = new MenuItem(StringTable.wp(-23632124), new EventHandler(SetDateMenuItem_Click));
-        m_clearMarkerMenuItem = new MenuItem(StringTable.wp(-23632028), new EventHandler(ClearMarkerMenuItem_Click));
-        m_copyMarkerMenuItem = new MenuItem(StringTable.wp(-23632037), new EventHandler(CopyMarkerMenuItem_Click));
-        m_pasteMarkerMenuItem = new MenuItem(StringTable.wp(-23631952), new EventHandler(PasteMarkerMenuItem_Click));
-        m_pasteCoordinatesMenuItem = new MenuItem(StringTable.wp(-23631959), new EventHandler(PasteCoordinatesMenuItem_Click));
-        m_copyCoordinatesMenuItem = new MenuItem(StringTable.wp(-23631998), new EventHandler(CopyCoordinatesMenuItem_Click));
-        m_editMarkerMenuItem = new MenuItem(StringTable.wp(-23631878), new EventHandler(EditMarkerMenuItem_Click));
-        m_readSlotMenuItem = new MenuItem(StringTable.wp(-23631899), new EventHandler(ReadSlotMenuItem_Click));
-        m_writeSlotMenuItem = new MenuItem(StringTable.wp(-23631933), new EventHandler(WriteSlotMenuItem_Click));
-        m_clearSlotMenuItem = new MenuItem(StringTable.wp(-23627753), new EventHandler(ClearSlotMenuItem_Click));
+        m_renameSlotMenuItem = new MenuItem(StringTable.Get(-23632186), new EventHandler(RenameSlotMenuItem_Click));
+        m_saveSlotMenuItem = new MenuItem(StringTable.Get(-23632068), new EventHandler(SaveSlotMenuItem_Click));
+        m_loadSlotMenuItem = new MenuItem(StringTable.Get(-23632081), new EventHandler(LoadSlotMenuItem_Click));
+        m_setDateMenuItem = new MenuItem(StringTable.Get(-23632124), new EventHandler(SetDateMenuItem_Click));
+        m_clearMarkerMenuItem = new MenuItem(StringTable.Get(-23632028), new EventHandler(ClearMarkerMenuItem_Click));
+        m_copyMarkerMenuItem = new MenuItem(StringTable.Get(-23632037), new EventHandler(CopyMarkerMenuItem_Click));
+        m_pasteMarkerMenuItem = new MenuItem(StringTable.Get(-23631952), new EventHandler(PasteMarkerMenuItem_Click));
+        m_pasteCoordinatesMenuItem = new MenuItem(StringTable.Get(-23631959), new EventHandler(PasteCoordinatesMenuItem_Click));
+        m_copyCoordinatesMenuItem = new MenuItem(StringTable.Get(-23631998), new EventHandler(CopyCoordinatesMenuItem_Click));
+        m_editMarkerMenuItem = new MenuItem(StringTable.Get(-23631878), new EventHandler(EditMarkerMenuItem_Click));
+        m_readSlotMenuItem = new MenuItem(StringTable.Get(-23631899), new EventHandler(ReadSlotMenuItem_Click));
+        m_writeSlotMenuItem = new MenuItem(StringTable.Get(-23631933), new EventHandler(WriteSlotMenuItem_Click));
+        m_clearSlotMenuItem = new MenuItem(StringTable.Get(-23627753), new EventHandler(ClearSlotMenuItem_Click));
 
         cb_SelectAllSlots.Click += new EventHandler(SelectAllSlotsCheckBox_Click);
 
@@ -376,38 +376,38 @@ public sealed partial class MainForm2 : Form
             if (m_firstKey == (Keys.Control | Keys.P) && keyData == (Keys.Control | Keys.C)) {
                 applyCorrection = !applyCorrection;
                 if (applyCorrection) {
-                    SetStatus(StringTable.wp(-23627687));
+                    SetStatus(StringTable.Get(-23627687));
                 } else {
-                    SetStatus(StringTable.wp(-23627586));
+                    SetStatus(StringTable.Get(-23627586));
                 }
                 return true;
             }
             if (m_firstKey == (Keys.Control | Keys.G) && keyData == (Keys.Control | Keys.D)) {
                 configFile.Settings.Download.RouteCheck = !configFile.Settings.Download.RouteCheck;
                 if (configFile.Settings.Download.RouteCheck) {
-                    SetStatus(StringTable.wp(-23627644));
+                    SetStatus(StringTable.Get(-23627644));
                 } else {
-                    SetStatus(StringTable.wp(-23627545));
+                    SetStatus(StringTable.Get(-23627545));
                 }
                 return true;
             }
             if (m_firstKey == (Keys.Control | Keys.T) && keyData == (Keys.Control | Keys.S)) {
                 configFile.Settings.Download.Smoothing = !configFile.Settings.Download.Smoothing;
                 if (configFile.Settings.Download.Smoothing) {
-                    SetStatus(StringTable.wp(-23627573));
+                    SetStatus(StringTable.Get(-23627573));
                 } else {
-                    SetStatus(StringTable.wp(-23627474));
+                    SetStatus(StringTable.Get(-23627474));
                 }
                 return true;
             }
             // Unlike the toggles above, these only switch their flag on; nothing in this form
             // switches them off again.
             if (m_firstKey == (Keys.Control | Keys.T) && keyData == (Keys.Control | Keys.K)) {
-                SetStatus(StringTable.wp(-23627406));
+                SetStatus(StringTable.Get(-23627406));
                 debugMode = true;
             }
             if (m_firstKey == (Keys.Control | Keys.S) && keyData == (Keys.Control | Keys.D)) {
-                SetStatus(StringTable.wp(-23627440));
+                SetStatus(StringTable.Get(-23627440));
                 showLog = true;
                 if (m_debugWin == null) {
                     m_debugWin = new DocumentViewerForm();
@@ -415,12 +415,12 @@ public sealed partial class MainForm2 : Form
                 m_debugWin.Show();
             }
             if (m_firstKey == (Keys.Control | Keys.S) && keyData == (Keys.Control | Keys.H)) {
-                SetStatus(StringTable.wp(-23627443));
+                SetStatus(StringTable.Get(-23627443));
                 saveHeaderOnly = true;
             }
             if (m_firstKey == (Keys.Control | Keys.L) && keyData == (Keys.Control | Keys.H)) {
                 forceHeader = true;
-                SetStatus(StringTable.wp(-23627358));
+                SetStatus(StringTable.Get(-23627358));
             }
             // Unmatched pairs, and the matched ones above that fall through, return false so the
             // second key still reaches normal processing.
@@ -456,7 +456,7 @@ public sealed partial class MainForm2 : Form
         if (m_customTextState == 0) {
             m_customTextState = 1;
             txt_CustomText.Text = string.Empty;
-            txt_CustomText.Font = new Font(StringTable.wp(-23638907), 9f);
+            txt_CustomText.Font = new Font(StringTable.Get(-23638907), 9f);
             cb_NameCustom.Checked = true;
         }
     }
@@ -481,7 +481,7 @@ public sealed partial class MainForm2 : Form
             // clear the text.
             if (cb_NameCustom.Checked) {
                 m_customTextState = 1;
-                txt_CustomText.Font = new Font(StringTable.wp(-23638907), 9f);
+                txt_CustomText.Font = new Font(StringTable.Get(-23638907), 9f);
                 txt_CustomText.Text = configFile.Settings.Device.Display.CustomText;
             }
             cb_NameCounter.Checked = configFile.Settings.Device.Display.IncludeCounter;
@@ -621,7 +621,7 @@ public sealed partial class MainForm2 : Form
                 break;
             case DeviceKind.Simple:
                 if (m_controllers[i].IsPresent) {
-                    list_portList.Items.Add(string.Concat(m_controllers[i].Name, StringTable.wp(-23627390)));
+                    list_portList.Items.Add(string.Concat(m_controllers[i].Name, StringTable.Get(-23627390)));
                     m_portIndexes.Add(i);
                 } else {
                     m_controllers[i].Disconnect();
@@ -636,14 +636,14 @@ public sealed partial class MainForm2 : Form
                 }
                 break;
             case DeviceKind.Bootloader:
-                list_portList.Items.Add(StringTable.wp(-23627290));
+                list_portList.Items.Add(StringTable.Get(-23627290));
                 m_portIndexes.Add(i);
                 break;
             }
         }
 
         if (list_portList.Items.Count == 0) {
-            SetStatus(StringTable.wp(-23627300));
+            SetStatus(StringTable.Get(-23627300));
             return;
         }
         // With several devices the last one is chosen, and the SelectedIndex change selects it
@@ -664,13 +664,13 @@ public sealed partial class MainForm2 : Form
         string prefix = string.Empty;
         if (m_controller != null) {
             if (m_controller.Mode == DeviceKind.Standard) {
-                prefix = StringTable.wp(-23627213);
+                prefix = StringTable.Get(-23627213);
             }
         }
         if (count < 0) {
-            return prefix + string.Format(StringTable.wp(-23627201), port, version.TrimEnd(), address);
+            return prefix + string.Format(StringTable.Get(-23627201), port, version.TrimEnd(), address);
         }
-        return prefix + string.Format(StringTable.wp(-23627233), port, version.TrimEnd(), address, count);
+        return prefix + string.Format(StringTable.Get(-23627233), port, version.TrimEnd(), address, count);
     }
 
     private void DownloadButton_Click(object sender, EventArgs e)
@@ -682,7 +682,7 @@ public sealed partial class MainForm2 : Form
                 if (m_controller.Records[i].Kind <= 1 || m_controller.Records[i].Size <= 4351) {
                     if (m_controller.Records[i].Kind != 1 || m_controller.Records[i].Size <= 255) {
                         DataGridViewRow row = dgv_Records.Rows[i];
-                        row.Cells[StringTable.wp(-23632206)].Value = false;
+                        row.Cells[StringTable.Get(-23632206)].Value = false;
                     }
                 }
             }
@@ -693,15 +693,15 @@ public sealed partial class MainForm2 : Form
         // restored and the state set back to idle.
         case 5:
         case 6:
-            SetStatus(StringTable.wp(-23627123));
-            btn_Download.Text = StringTable.wp(-23627034);
+            SetStatus(StringTable.Get(-23627123));
+            btn_Download.Text = StringTable.Get(-23627034);
             m_controller.SendCommand(DeviceCommand.Reset, null);
             SetControlsEnabled(true);
             m_state = 4;
             return;
         case 600:
-            SetStatus(StringTable.wp(-23627123));
-            btn_Download.Text = StringTable.wp(-23627034);
+            SetStatus(StringTable.Get(-23627123));
+            btn_Download.Text = StringTable.Get(-23627034);
             m_controller.SendCommand(DeviceCommand.ResetStandard, null);
             SetControlsEnabled(true);
             m_state = 4;
@@ -761,17 +761,17 @@ public sealed partial class MainForm2 : Form
         }
         // Returning here also keeps usedSlots non-empty for the index below.
         if (emptySlots.Count == m_slots.Length) {
-            MessageBox.Show(StringTable.wp(-23627046), StringTable.wp(-23627007));
+            MessageBox.Show(StringTable.Get(-23627046), StringTable.Get(-23627007));
             return;
         }
-        string question = StringTable.wp(-23626995);
+        string question = StringTable.Get(-23626995);
         // Every number except the last is followed by one separator, and the last by a different
         // ending: slots 0, 3 and 4 are listed as 1, 4 and 5.
         for (int i = 0; i < usedSlots.Count - 1; i++) {
-            question = question + (usedSlots[i] + 1).ToString() + StringTable.wp(-23638182);
+            question = question + (usedSlots[i] + 1).ToString() + StringTable.Get(-23638182);
         }
-        question = question + (usedSlots[usedSlots.Count - 1] + 1).ToString() + StringTable.wp(-23638206);
-        if (MessageBox.Show(question, StringTable.wp(-23634186), MessageBoxButtons.OKCancel) == DialogResult.Cancel) {
+        question = question + (usedSlots[usedSlots.Count - 1] + 1).ToString() + StringTable.Get(-23638206);
+        if (MessageBox.Show(question, StringTable.Get(-23634186), MessageBoxButtons.OKCancel) == DialogResult.Cancel) {
             return;
         }
         m_pendingAction = PendingAction.WriteAllSlots;
@@ -808,7 +808,7 @@ public sealed partial class MainForm2 : Form
         if (m_state != 4) {
             return;
         }
-        DialogResult answer = MessageBox.Show(StringTable.wp(-23626901), StringTable.wp(-23634186), MessageBoxButtons.YesNo);
+        DialogResult answer = MessageBox.Show(StringTable.Get(-23626901), StringTable.Get(-23634186), MessageBoxButtons.YesNo);
         if (answer == DialogResult.No) {
             return;
         }
@@ -989,13 +989,13 @@ public sealed partial class MainForm2 : Form
         pb_Preview.Image = m_previewForm.RenderArrow(pb_Preview.Width, false);
         // Column 5, the first marker, has its own label; later markers are numbered from 1.
         if (e.ColumnIndex == 5) {
-            lbl_Marker.Text = StringTable.wp(-23626933) + (1 + e.RowIndex).ToString() + StringTable.wp(-23626824);
+            lbl_Marker.Text = StringTable.Get(-23626933) + (1 + e.RowIndex).ToString() + StringTable.Get(-23626824);
         } else {
-            lbl_Marker.Text = StringTable.wp(-23626933) + (1 + e.RowIndex).ToString() + StringTable.wp(-23626846) + (e.ColumnIndex - 5).ToString();
+            lbl_Marker.Text = StringTable.Get(-23626933) + (1 + e.RowIndex).ToString() + StringTable.Get(-23626846) + (e.ColumnIndex - 5).ToString();
         }
-        lbl_Position.Text = string.Format(StringTable.wp(-23626863), marker.Position.Latitude, marker.Position.Longitude);
-        lbl_Radius.Text = string.Concat(marker.Radius, StringTable.wp(-23638883));
-        lbl_Heading.Text = ((int)marker.GetHeadingDegrees()).ToString() + StringTable.wp(-23638142);
+        lbl_Position.Text = string.Format(StringTable.Get(-23626863), marker.Position.Latitude, marker.Position.Longitude);
+        lbl_Radius.Text = string.Concat(marker.Radius, StringTable.Get(-23638883));
+        lbl_Heading.Text = ((int)marker.GetHeadingDegrees()).ToString() + StringTable.Get(-23638142);
     }
 
     private void ShowSlotMenu(object sender, DataGridViewCellEventArgs e)
@@ -1067,29 +1067,29 @@ public sealed partial class MainForm2 : Form
         dgv_Records.Rows.Add();
         int index = dgv_Records.RowCount - 1;
         DataGridViewRow row = dgv_Records.Rows[index];
-        row.Cells[StringTable.wp(-23632314)].Value = (index + 1).ToString();
-        row.Cells[StringTable.wp(-23632206)].Value = true;
+        row.Cells[StringTable.Get(-23632314)].Value = (index + 1).ToString();
+        row.Cells[StringTable.Get(-23632206)].Value = true;
         try {
-            row.Cells[StringTable.wp(-23634918)].Value = string.Format(StringTable.wp(-23626870), day, m_monthNames[month], year);
-            row.Cells[StringTable.wp(-23634939)].Value = string.Format(StringTable.wp(-23626754), hour, minute, second);
+            row.Cells[StringTable.Get(-23634918)].Value = string.Format(StringTable.Get(-23626870), day, m_monthNames[month], year);
+            row.Cells[StringTable.Get(-23634939)].Value = string.Format(StringTable.Get(-23626754), hour, minute, second);
         } catch (Exception) {
-            row.Cells[StringTable.wp(-23634918)].Value = string.Format(StringTable.wp(-23626791), year, month, day);
-            row.Cells[StringTable.wp(-23634939)].Value = string.Format(StringTable.wp(-23626791), hour, minute, second);
-            row.Cells[StringTable.wp(-23632193)].Value = StringTable.wp(-23626694);
-            row.Cells[StringTable.wp(-23634898)].Value = tag;
+            row.Cells[StringTable.Get(-23634918)].Value = string.Format(StringTable.Get(-23626791), year, month, day);
+            row.Cells[StringTable.Get(-23634939)].Value = string.Format(StringTable.Get(-23626791), hour, minute, second);
+            row.Cells[StringTable.Get(-23632193)].Value = StringTable.Get(-23626694);
+            row.Cells[StringTable.Get(-23634898)].Value = tag;
             return true;
         }
         // duration is in seconds: 754 becomes 12 minutes and 34 seconds.
         int seconds = duration;
         int minutes = seconds / 60;
         seconds -= minutes * 60;
-        row.Cells[StringTable.wp(-23632193)].Value = string.Format(StringTable.wp(-23639732), minutes, seconds);
+        row.Cells[StringTable.Get(-23632193)].Value = string.Format(StringTable.Get(-23639732), minutes, seconds);
         // A record without a tag gets placeholder text in a gray cell.
         if (tag == null) {
-            row.Cells[StringTable.wp(-23634898)].Value = StringTable.wp(-23626714);
-            row.Cells[StringTable.wp(-23634898)].Style.BackColor = Color.LightGray;
+            row.Cells[StringTable.Get(-23634898)].Value = StringTable.Get(-23626714);
+            row.Cells[StringTable.Get(-23634898)].Style.BackColor = Color.LightGray;
         } else {
-            row.Cells[StringTable.wp(-23634898)].Value = tag;
+            row.Cells[StringTable.Get(-23634898)].Value = tag;
         }
         return true;
     }
@@ -1115,15 +1115,15 @@ public sealed partial class MainForm2 : Form
             return false;
         }
         if (m_slots[index] == null) {
-            row.Cells[2].Value = StringTable.wp(-23642047);
-            row.Cells[3].Value = StringTable.wp(-23626687);
-            row.Cells[4].Value = StringTable.wp(-23626675);
+            row.Cells[2].Value = StringTable.Get(-23642047);
+            row.Cells[3].Value = StringTable.Get(-23626687);
+            row.Cells[4].Value = StringTable.Get(-23626675);
             return true;
         }
         if (!m_slots[index].IsLoaded) {
-            row.Cells[2].Value = StringTable.wp(-23642047);
-            row.Cells[3].Value = StringTable.wp(-23626687);
-            row.Cells[4].Value = StringTable.wp(-23626675);
+            row.Cells[2].Value = StringTable.Get(-23642047);
+            row.Cells[3].Value = StringTable.Get(-23626687);
+            row.Cells[4].Value = StringTable.Get(-23626675);
             for (int i = 5; i < 13; i++) {
                 row.Cells[i].Value = string.Empty;
             }
@@ -1132,14 +1132,14 @@ public sealed partial class MainForm2 : Form
         SlotTable slot = m_slots[index];
         row.Cells[2].Value = m_slots[index].Name;
         // Month indexes m_monthNames and Year holds the year minus 2000.
-        row.Cells[3].Value = string.Format(StringTable.wp(-23626745), slot.Day, m_monthNames[slot.Month], slot.Year + 2000);
-        row.Cells[4].Value = string.Format(StringTable.wp(-23626754), slot.Hour, slot.Minute, slot.Second);
+        row.Cells[3].Value = string.Format(StringTable.Get(-23626745), slot.Day, m_monthNames[slot.Month], slot.Year + 2000);
+        row.Cells[4].Value = string.Format(StringTable.Get(-23626754), slot.Hour, slot.Minute, slot.Second);
         for (int i = 0; i < slot.Slots.Length; i++) {
             string text;
             // Only set markers show text; the others are blanked so that values do not linger
             // after a clear.
             if (m_slots[index].Slots[i].IsLocked) {
-                text = string.Format(StringTable.wp(-23626564), slot.Slots[i].Position.Latitude, slot.Slots[i].Position.Longitude,
+                text = string.Format(StringTable.Get(-23626564), slot.Slots[i].Position.Latitude, slot.Slots[i].Position.Longitude,
                     (int)slot.Slots[i].GetHeadingDegrees(), slot.Slots[i].Radius);
             } else {
                 text = string.Empty;
@@ -1193,19 +1193,19 @@ public sealed partial class MainForm2 : Form
         btn_ReadSlots.Location = btn_Download.Location;
         // Column widths are reapplied on every resize, and the slot selection column and its
         // select-all box are hidden each time.
-        dgv_Records.Columns[StringTable.wp(-23632314)].Width = 50;
-        dgv_Records.Columns[StringTable.wp(-23632206)].Width = 50;
-        dgv_Records.Columns[StringTable.wp(-23634918)].Width = 120;
-        dgv_Records.Columns[StringTable.wp(-23634939)].Width = 120;
-        dgv_Records.Columns[StringTable.wp(-23632193)].Width = 100;
-        dgv_Records.Columns[StringTable.wp(-23634898)].Width = 180;
-        dgv_Slots.Columns[StringTable.wp(-23632314)].Width = 40;
-        dgv_Slots.Columns[StringTable.wp(-23632131)].Width = 40;
-        dgv_Slots.Columns[StringTable.wp(-23632131)].Visible = false;
+        dgv_Records.Columns[StringTable.Get(-23632314)].Width = 50;
+        dgv_Records.Columns[StringTable.Get(-23632206)].Width = 50;
+        dgv_Records.Columns[StringTable.Get(-23634918)].Width = 120;
+        dgv_Records.Columns[StringTable.Get(-23634939)].Width = 120;
+        dgv_Records.Columns[StringTable.Get(-23632193)].Width = 100;
+        dgv_Records.Columns[StringTable.Get(-23634898)].Width = 180;
+        dgv_Slots.Columns[StringTable.Get(-23632314)].Width = 40;
+        dgv_Slots.Columns[StringTable.Get(-23632131)].Width = 40;
+        dgv_Slots.Columns[StringTable.Get(-23632131)].Visible = false;
         cb_SelectAllSlots.Visible = false;
-        dgv_Slots.Columns[StringTable.wp(-23634383)].Width = 150;
-        dgv_Slots.Columns[StringTable.wp(-23634918)].Width = 110;
-        dgv_Slots.Columns[StringTable.wp(-23634939)].Width = 90;
+        dgv_Slots.Columns[StringTable.Get(-23634383)].Width = 150;
+        dgv_Slots.Columns[StringTable.Get(-23634918)].Width = 110;
+        dgv_Slots.Columns[StringTable.Get(-23634939)].Width = 90;
         // Puts the select-all box over the selection column: 10 plus the 50 px number column gives
         // 60.
         int checkBoxLeft = 10;
@@ -1227,7 +1227,7 @@ public sealed partial class MainForm2 : Form
         if (m_state != 4) {
             return;
         }
-        DialogResult answer = MessageBox.Show(StringTable.wp(-23626622), StringTable.wp(-23626363), MessageBoxButtons.OKCancel);
+        DialogResult answer = MessageBox.Show(StringTable.Get(-23626622), StringTable.Get(-23626363), MessageBoxButtons.OKCancel);
         if (answer == DialogResult.OK) {
             m_pendingAction = PendingAction.UpdateFirmware;
         }
@@ -1246,7 +1246,7 @@ public sealed partial class MainForm2 : Form
                 m_controller.Dispatcher.StatusHandler += new MessageHandler((message, important) => SetStatus(message));
             }
             m_portSelected = true;
-            lbl_Device.Text = m_controller.Label + StringTable.wp(-23626253) + m_controller.Description;
+            lbl_Device.Text = m_controller.Label + StringTable.Get(-23626253) + m_controller.Description;
             // Back to state 0, which starts the connection on the next tick and ends the scan
             // button blinking.
             m_state = 0;
@@ -1269,7 +1269,7 @@ public sealed partial class MainForm2 : Form
                 if ((bool)dgv_Records[1, record].Value) {
                     phase = 4;
                     dgv_Records[1, record].Value = false;
-                    m_progressText = StringTable.wp(-23626244);
+                    m_progressText = StringTable.Get(-23626244);
                     return true;
                 }
                 record = record + 1;
@@ -1307,13 +1307,13 @@ public sealed partial class MainForm2 : Form
                 m_headerParsed = false;
                 if ((bool)dgv_Records[1, record].Value) {
                     if (m_controller.Records[record].Kind > 1) {
-                        m_progressText = StringTable.wp(-23626257);
+                        m_progressText = StringTable.Get(-23626257);
                         return true;
                     }
                 }
             } else if (phase == 1) {
                 if ((bool)dgv_Records[1, record].Value) {
-                    m_progressText = StringTable.wp(-23626244);
+                    m_progressText = StringTable.Get(-23626244);
                     return true;
                 }
             }
@@ -1362,16 +1362,16 @@ public sealed partial class MainForm2 : Form
         try {
             SlotTable slot = m_slots[m_selectedRow];
             writer.WriteStartDocument();
-            writer.WriteStartElement(StringTable.wp(-23634727));
-            writer.WriteStartElement(StringTable.wp(-23634637));
-            writer.WriteElementString(StringTable.wp(-23634383), slot.Name);
-            writer.WriteElementString(StringTable.wp(-23634445), slot.Day.ToString());
-            writer.WriteElementString(StringTable.wp(-23634435), slot.Month.ToString());
+            writer.WriteStartElement(StringTable.Get(-23634727));
+            writer.WriteStartElement(StringTable.Get(-23634637));
+            writer.WriteElementString(StringTable.Get(-23634383), slot.Name);
+            writer.WriteElementString(StringTable.Get(-23634445), slot.Day.ToString());
+            writer.WriteElementString(StringTable.Get(-23634435), slot.Month.ToString());
             // The year is written as a full year and converted back on load.
-            writer.WriteElementString(StringTable.wp(-23634457), (slot.Year + 2000).ToString());
-            writer.WriteElementString(StringTable.wp(-23634478), slot.Hour.ToString());
-            writer.WriteElementString(StringTable.wp(-23634467), slot.Minute.ToString());
-            writer.WriteElementString(StringTable.wp(-23634489), slot.Second.ToString());
+            writer.WriteElementString(StringTable.Get(-23634457), (slot.Year + 2000).ToString());
+            writer.WriteElementString(StringTable.Get(-23634478), slot.Hour.ToString());
+            writer.WriteElementString(StringTable.Get(-23634467), slot.Minute.ToString());
+            writer.WriteElementString(StringTable.Get(-23634489), slot.Second.ToString());
             writer.WriteEndElement();
             // SlotCount is recomputed from the first 8 markers before writing. With none set, only
             // the header element is written.
@@ -1387,16 +1387,16 @@ public sealed partial class MainForm2 : Form
                         // Marker 0 has its own element name; the other markers use a shared prefix
                         // plus their index.
                         if (i == 0) {
-                            writer.WriteStartElement(StringTable.wp(-23634621));
+                            writer.WriteStartElement(StringTable.Get(-23634621));
                         } else {
-                            writer.WriteStartElement(StringTable.wp(-23634147) + i.ToString());
+                            writer.WriteStartElement(StringTable.Get(-23634147) + i.ToString());
                         }
                         // Coordinates are formatted with m_culture, so the file does not follow
                         // the user's regional settings.
-                        writer.WriteElementString(StringTable.wp(-23634508), slot.Slots[i].Position.Latitude.ToString(m_culture));
-                        writer.WriteElementString(StringTable.wp(-23634525), slot.Slots[i].Position.Longitude.ToString(m_culture));
-                        writer.WriteElementString(StringTable.wp(-23634541), slot.Slots[i].GetScaleRange().ToString());
-                        writer.WriteElementString(StringTable.wp(-23634557), slot.Slots[i].GetHeadingDegrees().ToString());
+                        writer.WriteElementString(StringTable.Get(-23634508), slot.Slots[i].Position.Latitude.ToString(m_culture));
+                        writer.WriteElementString(StringTable.Get(-23634525), slot.Slots[i].Position.Longitude.ToString(m_culture));
+                        writer.WriteElementString(StringTable.Get(-23634541), slot.Slots[i].GetScaleRange().ToString());
+                        writer.WriteElementString(StringTable.Get(-23634557), slot.Slots[i].GetHeadingDegrees().ToString());
                         writer.WriteEndElement();
                     }
                 }
@@ -1439,36 +1439,36 @@ public sealed partial class MainForm2 : Form
                     // A root element with any other name ends the load and leaves the slot table
                     // untouched.
                     if (reader.Depth == 0) {
-                        if (reader.Name != StringTable.wp(-23634727)) {
+                        if (reader.Name != StringTable.Get(-23634727)) {
                             reader.Close();
                             return;
                         }
                     } else if (reader.Depth == 1) {
                         string sectionName = reader.Name;
-                        if (sectionName == StringTable.wp(-23634637)) {
+                        if (sectionName == StringTable.Get(-23634637)) {
                             section = 8;
-                        } else if (sectionName == StringTable.wp(-23634655)) {
+                        } else if (sectionName == StringTable.Get(-23634655)) {
                             section = 1;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634641)) {
+                        } else if (sectionName == StringTable.Get(-23634641)) {
                             section = 2;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634659)) {
+                        } else if (sectionName == StringTable.Get(-23634659)) {
                             section = 3;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634677)) {
+                        } else if (sectionName == StringTable.Get(-23634677)) {
                             section = 4;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634567)) {
+                        } else if (sectionName == StringTable.Get(-23634567)) {
                             section = 5;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634585)) {
+                        } else if (sectionName == StringTable.Get(-23634585)) {
                             section = 6;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634603)) {
+                        } else if (sectionName == StringTable.Get(-23634603)) {
                             section = 7;
                             found = new bool[4];
-                        } else if (sectionName == StringTable.wp(-23634621)) {
+                        } else if (sectionName == StringTable.Get(-23634621)) {
                             section = 0;
                             found = new bool[4];
                         }
@@ -1478,13 +1478,13 @@ public sealed partial class MainForm2 : Form
                     if (reader.Depth == 2) {
                         if (section >= 0 && section < 8) {
                             string markerField = reader.Name;
-                            if (markerField == StringTable.wp(-23634508)) {
+                            if (markerField == StringTable.Get(-23634508)) {
                                 slot.Slots[section].Position.Latitude = Convert.ToDouble(reader.ReadString().Replace(',', '.'), m_culture);
                                 found[0] = true;
-                            } else if (markerField == StringTable.wp(-23634525)) {
+                            } else if (markerField == StringTable.Get(-23634525)) {
                                 slot.Slots[section].Position.Longitude = Convert.ToDouble(reader.ReadString().Replace(',', '.'), m_culture);
                                 found[1] = true;
-                            } else if (markerField == StringTable.wp(-23634541)) {
+                            } else if (markerField == StringTable.Get(-23634541)) {
                                 value = Convert.ToInt32(reader.ReadString().Replace(',', '.'), m_culture);
                                 // A radius outside 10 to 200 is ignored, so that marker never
                                 // becomes set.
@@ -1492,7 +1492,7 @@ public sealed partial class MainForm2 : Form
                                     slot.Slots[section].Radius = value;
                                     found[2] = true;
                                 }
-                            } else if (markerField == StringTable.wp(-23634557)) {
+                            } else if (markerField == StringTable.Get(-23634557)) {
                                 // A fractional heading rounds to the nearest degree.
                                 value = Convert.ToInt32(Convert.ToDouble(reader.ReadString().Replace(',', '.'), m_culture));
                                 slot.Slots[section].Heading = value;
@@ -1501,19 +1501,19 @@ public sealed partial class MainForm2 : Form
                         }
                         if (section == 8) {
                             string headerField = reader.Name;
-                            if (headerField == StringTable.wp(-23634445)) {
+                            if (headerField == StringTable.Get(-23634445)) {
                                 slot.Day = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634435)) {
+                            } else if (headerField == StringTable.Get(-23634435)) {
                                 slot.Month = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634457)) {
+                            } else if (headerField == StringTable.Get(-23634457)) {
                                 slot.Year = Convert.ToInt32(reader.ReadString()) - 2000;
-                            } else if (headerField == StringTable.wp(-23634478)) {
+                            } else if (headerField == StringTable.Get(-23634478)) {
                                 slot.Hour = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634467)) {
+                            } else if (headerField == StringTable.Get(-23634467)) {
                                 slot.Minute = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634489)) {
+                            } else if (headerField == StringTable.Get(-23634489)) {
                                 slot.Second = Convert.ToInt32(reader.ReadString());
-                            } else if (headerField == StringTable.wp(-23634383)) {
+                            } else if (headerField == StringTable.Get(-23634383)) {
                                 slot.Name = reader.ReadString();
                             }
                         }
@@ -1797,7 +1797,7 @@ public sealed partial class MainForm2 : Form
 
     private void CopyCoordinatesMenuItem_Click(object sender, EventArgs e)
     {
-        string text = string.Format(StringTable.wp(-23635734), m_slots[m_selectedRow].Slots[m_selectedMarker].Position.Latitude,
+        string text = string.Format(StringTable.Get(-23635734), m_slots[m_selectedRow].Slots[m_selectedMarker].Position.Latitude,
             m_slots[m_selectedRow].Slots[m_selectedMarker].Position.Longitude);
         Clipboard.SetText(text);
     }
@@ -1823,7 +1823,7 @@ public sealed partial class MainForm2 : Form
     {
         InputDialog dialog = new InputDialog();
         dialog.Icon = Icon;
-        dialog.Title = StringTable.wp(-23626116);
+        dialog.Title = StringTable.Get(-23626116);
         // Slot names are limited to 15 characters.
         dialog.MaxLength = 15;
         dialog.inputText = (string)dgv_Slots[2, m_selectedRow].Value;
@@ -1892,7 +1892,7 @@ public sealed partial class MainForm2 : Form
         }
         // Same rule as the bulk write: a slot without its first marker is not sent.
         if (!m_slots[m_selectedRow].Slots[0].IsLocked) {
-            MessageBox.Show(StringTable.wp(-23626129), StringTable.wp(-23626694));
+            MessageBox.Show(StringTable.Get(-23626129), StringTable.Get(-23626694));
             return;
         }
         m_pendingAction = PendingAction.WriteSlot;
@@ -1935,12 +1935,12 @@ public sealed partial class MainForm2 : Form
         if (cb_NameDevice.Checked) {
             // Each chosen part is followed by the same separator. Tag, date and time come from
             // m_recordIndex, not from record.
-            name = m_controller.DeviceName.TrimEnd() + StringTable.wp(-23638830);
+            name = m_controller.DeviceName.TrimEnd() + StringTable.Get(-23638830);
             empty = false;
         }
         if (cb_NameTag.Checked) {
             if (m_controller.Tags[m_recordIndex] != null) {
-                name = name + m_controller.Tags[m_recordIndex].TrimEnd() + StringTable.wp(-23638830);
+                name = name + m_controller.Tags[m_recordIndex].TrimEnd() + StringTable.Get(-23638830);
             }
             empty = false;
         }
@@ -1950,15 +1950,15 @@ public sealed partial class MainForm2 : Form
             year -= 1000;
         }
         if (cb_NameDate.Checked) {
-            name += string.Format(StringTable.wp(-23626172), m_controller.Records[m_recordIndex].Month, m_controller.Records[m_recordIndex].Day, year);
+            name += string.Format(StringTable.Get(-23626172), m_controller.Records[m_recordIndex].Month, m_controller.Records[m_recordIndex].Day, year);
             empty = false;
         }
         if (cb_NameTime.Checked) {
-            name += string.Format(StringTable.wp(-23626053), m_controller.Records[m_recordIndex].Hour, m_controller.Records[m_recordIndex].Minute, m_controller.Records[m_recordIndex].Second);
+            name += string.Format(StringTable.Get(-23626053), m_controller.Records[m_recordIndex].Hour, m_controller.Records[m_recordIndex].Minute, m_controller.Records[m_recordIndex].Second);
             empty = false;
         }
         if (cb_NameCustom.Checked) {
-            name = name + txt_CustomText.Text + StringTable.wp(-23638830);
+            name = name + txt_CustomText.Text + StringTable.Get(-23638830);
             empty = false;
         }
         // Each name that uses the counter takes the current value and writes the next one back to
@@ -1966,10 +1966,10 @@ public sealed partial class MainForm2 : Form
         int counter = 1;
         if (cb_NameCounter.Checked) {
             if (!int.TryParse(txt_Counter.Text, out counter)) {
-                txt_Counter.Text = StringTable.wp(-23637602);
+                txt_Counter.Text = StringTable.Get(-23637602);
                 counter = 1;
             }
-            name = name + counter.ToString() + StringTable.wp(-23638830);
+            name = name + counter.ToString() + StringTable.Get(-23638830);
             counter++;
             txt_Counter.Text = counter.ToString();
             empty = false;
@@ -1977,7 +1977,7 @@ public sealed partial class MainForm2 : Form
         name = name.TrimStart();
         name = name.TrimEnd();
         if (empty) {
-            name = StringTable.wp(-23626091);
+            name = StringTable.Get(-23626091);
         }
         // Adds 1, 2 and so on between the name and the extension until no file in the output
         // directory has that full path. The directory is listed again on each try.
@@ -1987,9 +1987,9 @@ public sealed partial class MainForm2 : Form
         while (!unique) {
             unique = true;
             if (suffix > 0) {
-                fileName = name + StringTable.wp(-23626102) + suffix.ToString() + StringTable.wp(-23625998);
+                fileName = name + StringTable.Get(-23626102) + suffix.ToString() + StringTable.Get(-23625998);
             } else {
-                fileName = name + StringTable.wp(-23638345);
+                fileName = name + StringTable.Get(-23638345);
             }
             string[] existing;
             if (m_outputDirectory == null) {
@@ -1998,7 +1998,7 @@ public sealed partial class MainForm2 : Form
                 existing = Directory.GetFiles(m_outputDirectory);
             }
             for (int i = 0; i < existing.Length; i++) {
-                if (existing[i] == m_outputDirectory + StringTable.wp(-23640771) + fileName) {
+                if (existing[i] == m_outputDirectory + StringTable.Get(-23640771) + fileName) {
                     unique = false;
                     suffix++;
                     break;
@@ -2007,11 +2007,11 @@ public sealed partial class MainForm2 : Form
         }
         // When every chosen part came out blank only the extension is left, and a default name is
         // used instead.
-        if (fileName == StringTable.wp(-23638345)) {
-            fileName = StringTable.wp(-23625987);
+        if (fileName == StringTable.Get(-23638345)) {
+            fileName = StringTable.Get(-23625987);
         }
         if (m_outputDirectory != null) {
-            fileName = m_outputDirectory + StringTable.wp(-23640771) + fileName;
+            fileName = m_outputDirectory + StringTable.Get(-23640771) + fileName;
         }
         return fileName;
     }
@@ -2028,14 +2028,14 @@ public sealed partial class MainForm2 : Form
     private void StartBinaryLog()
     {
         m_binDataList = new List<byte>(8192);
-        string header = StringTable.wp(-23626027);
+        string header = StringTable.Get(-23626027);
         for (int i = 0; i < header.Length; i++) {
             // Each character is stored as its low byte only.
             m_binDataList.Add((byte)header[i]);
         }
         string info = string.Empty;
         if (m_controller == null) {
-            info = string.Concat(info, StringTable.wp(-23625931), 255);
+            info = string.Concat(info, StringTable.Get(-23625931), 255);
         } else {
             info = string.Concat(info, m_controller.Address, 255);
             info = string.Concat(info, m_controller.Description, 255);
@@ -2043,14 +2043,14 @@ public sealed partial class MainForm2 : Form
             info = string.Concat(info, m_controller.Count + 255);
             info = string.Concat(info, m_controller.Name, 255);
             if (m_controller.HasData) {
-                info += StringTable.wp(-23625944);
+                info += StringTable.Get(-23625944);
             } else {
-                info += StringTable.wp(-23638883);
+                info += StringTable.Get(-23638883);
             }
             if (writeBinaryLog) {
-                info += StringTable.wp(-23625968);
+                info += StringTable.Get(-23625968);
             } else {
-                info += StringTable.wp(-23625960);
+                info += StringTable.Get(-23625960);
             }
         }
         for (int i = 0; i < info.Length; i++) {
@@ -2099,7 +2099,7 @@ public sealed partial class MainForm2 : Form
     private void SaveBinaryLog(string path)
     {
         // The log goes beside the output file, with its own extension appended to the given path.
-        path += StringTable.wp(-23639697);
+        path += StringTable.Get(-23639697);
         try {
             FileStream stream = new FileStream(path, FileMode.Create);
             BinaryWriter writer = new BinaryWriter(stream);
@@ -2108,10 +2108,10 @@ public sealed partial class MainForm2 : Form
             writer.Write(data);
             writer.Close();
         } catch {
-            SetStatus(StringTable.wp(-23625984));
+            SetStatus(StringTable.Get(-23625984));
             return;
         }
-        SetStatus(StringTable.wp(-23625888) + (m_recordIndex + 1).ToString() + StringTable.wp(-23625896));
+        SetStatus(StringTable.Get(-23625888) + (m_recordIndex + 1).ToString() + StringTable.Get(-23625896));
     }
 
     /// <summary>
@@ -2198,7 +2198,7 @@ public sealed partial class MainForm2 : Form
                 break;
             case DeviceKind.Legacy:
                 m_controller.SendCommand(DeviceCommand.Connect, null);
-                SetStatus(StringTable.wp(-23625917));
+                SetStatus(StringTable.Get(-23625917));
                 break;
             case DeviceKind.Standard:
                 m_state = 230;
@@ -2218,7 +2218,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23625796));
+                SetStatus(StringTable.Get(-23625796));
                 m_state = 0;
                 break;
             }
@@ -2232,7 +2232,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23625796));
+                SetStatus(StringTable.Get(-23625796));
                 m_state = 0;
                 break;
             }
@@ -2306,9 +2306,9 @@ public sealed partial class MainForm2 : Form
                             m_slots[i] = new SlotTable();
                             UpdateSlotRow(i);
                         }
-                        SetStatus(StringTable.wp(-23629774));
+                        SetStatus(StringTable.Get(-23629774));
                     } else {
-                        SetStatus(StringTable.wp(-23629780));
+                        SetStatus(StringTable.Get(-23629780));
                     }
                     break;
                 case DeviceKind.Standard:
@@ -2320,9 +2320,9 @@ public sealed partial class MainForm2 : Form
                             m_slots[i] = new SlotTable();
                             UpdateSlotRow(i);
                         }
-                        SetStatus(StringTable.wp(-23629774));
+                        SetStatus(StringTable.Get(-23629774));
                     } else {
-                        SetStatus(StringTable.wp(-23629780));
+                        SetStatus(StringTable.Get(-23629780));
                     }
                     break;
                 }
@@ -2334,13 +2334,13 @@ public sealed partial class MainForm2 : Form
                     m_state = 35;
                     SetControlsEnabled(false);
                     dgv_Slots.Enabled = false;
-                    SetStatus(string.Concat(StringTable.wp(-23629813), (m_writeSlotIndex + 1).ToString()));
+                    SetStatus(string.Concat(StringTable.Get(-23629813), (m_writeSlotIndex + 1).ToString()));
                     break;
                 case DeviceKind.Standard:
                     m_state = 37;
                     SetControlsEnabled(false);
                     dgv_Slots.Enabled = false;
-                    SetStatus(string.Concat(StringTable.wp(-23629813), (m_writeSlotIndex + 1).ToString()));
+                    SetStatus(string.Concat(StringTable.Get(-23629813), (m_writeSlotIndex + 1).ToString()));
                     break;
                 }
                 break;
@@ -2348,7 +2348,7 @@ public sealed partial class MainForm2 : Form
             case PendingAction.WriteAllSlots:
                 m_slotCursor = 0;
                 dgv_Slots.Enabled = false;
-                SetStatus(StringTable.wp(-23629726));
+                SetStatus(StringTable.Get(-23629726));
                 for (int i = 0; i < m_slots.Length; i++) {
                     // Name cells of the slots about to be sent turn red, and states 31 and 33
                     // restore each one once its write finishes. Only loaded slots with a first
@@ -2372,9 +2372,9 @@ public sealed partial class MainForm2 : Form
                 if (m_controller.SendCommand(DeviceCommand.ReadSlot, m_selectedRow) == ChannelGroup.Accepted) {
                     dgv_Slots.Enabled = false;
                     SetControlsEnabled(false);
-                    SetStatus(string.Concat(StringTable.wp(-23629734), (m_readSlotIndex + 1).ToString()));
+                    SetStatus(string.Concat(StringTable.Get(-23629734), (m_readSlotIndex + 1).ToString()));
                 } else {
-                    SetStatus(StringTable.wp(-23629780));
+                    SetStatus(StringTable.Get(-23629780));
                 }
                 break;
 
@@ -2394,7 +2394,7 @@ public sealed partial class MainForm2 : Form
                 folderDialog.ValidateNames = false;
                 folderDialog.CheckFileExists = false;
                 folderDialog.CheckPathExists = true;
-                folderDialog.FileName = StringTable.wp(-23629648);
+                folderDialog.FileName = StringTable.Get(-23629648);
                 if (folderDialog.ShowDialog() == DialogResult.OK) {
                     m_outputDirectory = Path.GetDirectoryName(folderDialog.FileName);
                     if (configFile != null) {
@@ -2407,8 +2407,8 @@ public sealed partial class MainForm2 : Form
                     m_readPhase = 0;
                     m_state = 5;
                     SetControlsEnabled(false);
-                    SetStatus(StringTable.wp(-23629658));
-                    btn_Download.Text = StringTable.wp(-23629666);
+                    SetStatus(StringTable.Get(-23629658));
+                    btn_Download.Text = StringTable.Get(-23629666);
                 }
                 break;
             }
@@ -2420,7 +2420,7 @@ public sealed partial class MainForm2 : Form
                 // The Legacy command reads it from the controller, while the Standard command gets
                 // it as its argument.
                 nameDialog.MaxLength = 22;
-                nameDialog.Title = StringTable.wp(-23633693);
+                nameDialog.Title = StringTable.Get(-23633693);
                 nameDialog.inputText = m_controller.DeviceName;
                 nameDialog.ShowDialog();
                 if (nameDialog.Accepted) {
@@ -2428,8 +2428,8 @@ public sealed partial class MainForm2 : Form
                     switch (m_controller.Mode) {
                     case DeviceKind.Legacy:
                         if (m_controller.SendCommand(DeviceCommand.SetName, null) == ChannelGroup.Failed) {
-                            MessageBox.Show(StringTable.wp(-23629685));
-                            SetStatus(StringTable.wp(-23629685));
+                            MessageBox.Show(StringTable.Get(-23629685));
+                            SetStatus(StringTable.Get(-23629685));
                             m_state = 4;
                         } else {
                             m_state = 40;
@@ -2437,8 +2437,8 @@ public sealed partial class MainForm2 : Form
                         break;
                     case DeviceKind.Standard:
                         if (m_controller.SendCommand(DeviceCommand.SetNameStandard, m_controller.DeviceName) == ChannelGroup.Failed) {
-                            MessageBox.Show(StringTable.wp(-23629685));
-                            SetStatus(StringTable.wp(-23629685));
+                            MessageBox.Show(StringTable.Get(-23629685));
+                            SetStatus(StringTable.Get(-23629685));
                             m_state = 4;
                         } else {
                             m_state = 40;
@@ -2453,16 +2453,16 @@ public sealed partial class MainForm2 : Form
                 switch (m_controller.Mode) {
                 case DeviceKind.Legacy:
                     if (m_controller.SendCommand(DeviceCommand.EraseMemory, null) != ChannelGroup.Accepted) {
-                        MessageBox.Show(StringTable.wp(-23629585));
-                        SetStatus(StringTable.wp(-23629585));
+                        MessageBox.Show(StringTable.Get(-23629585));
+                        SetStatus(StringTable.Get(-23629585));
                     } else {
                         m_state = 50;
                     }
                     break;
                 case DeviceKind.Standard:
                     if (m_controller.SendCommand(DeviceCommand.EraseMemoryStandard, null) != ChannelGroup.Accepted) {
-                        MessageBox.Show(StringTable.wp(-23629585));
-                        SetStatus(StringTable.wp(-23629585));
+                        MessageBox.Show(StringTable.Get(-23629585));
+                        SetStatus(StringTable.Get(-23629585));
                     } else {
                         m_state = 50;
                     }
@@ -2490,7 +2490,7 @@ public sealed partial class MainForm2 : Form
                         }
                     }
                     if (selectedCount == 0) {
-                        SetStatus(StringTable.wp(-23629525));
+                        SetStatus(StringTable.Get(-23629525));
                     } else {
                         // Flags are rebuilt so that the Legacy command, and states 82 and 83 for
                         // Standard, see exactly this selection. Standard deletes slot by slot,
@@ -2502,7 +2502,7 @@ public sealed partial class MainForm2 : Form
                         switch (m_controller.Mode) {
                         case DeviceKind.Legacy:
                             if (m_controller.SendCommand(DeviceCommand.DeleteSlots, null) != ChannelGroup.Accepted) {
-                                SetStatus(StringTable.wp(-23629564));
+                                SetStatus(StringTable.Get(-23629564));
                             } else {
                                 m_state = 80;
                             }
@@ -2534,16 +2534,16 @@ public sealed partial class MainForm2 : Form
                         configFile.Settings.Firmware.LastDirectory = configFile.GetDirectory(firmwareDialog.FileName);
                         m_recordParser = new RecordFileParser();
                         if (!m_recordParser.ParseFile(firmwareDialog.FileName)) {
-                            MessageBox.Show(StringTable.wp(-23629484));
+                            MessageBox.Show(StringTable.Get(-23629484));
                         } else {
                             SetControlsEnabled(false);
                             dgv_Slots.Enabled = false;
                             if (m_controller.Mode == DeviceKind.Legacy) {
                                 m_state = 95;
-                                SetStatus(StringTable.wp(-23629391));
+                                SetStatus(StringTable.Get(-23629391));
                             } else {
                                 m_state = 90;
-                                SetStatus(StringTable.wp(-23629440));
+                                SetStatus(StringTable.Get(-23629440));
                             }
                         }
                     }
@@ -2558,16 +2558,16 @@ public sealed partial class MainForm2 : Form
                         configFile.Settings.Firmware.LastDirectory = configFile.GetDirectory(firmwareDialog.FileName);
                         m_segmentList = new SegmentList();
                         if (!m_segmentList.LoadFile(firmwareDialog.FileName)) {
-                            MessageBox.Show(StringTable.wp(-23629354));
+                            MessageBox.Show(StringTable.Get(-23629354));
                         } else {
                             SetControlsEnabled(false);
                             dgv_Slots.Enabled = false;
                             if (m_controller.Mode == DeviceKind.Standard) {
                                 m_state = 100;
-                                SetStatus(StringTable.wp(-23629391));
+                                SetStatus(StringTable.Get(-23629391));
                             } else {
                                 m_state = 120;
-                                SetStatus(StringTable.wp(-23629440));
+                                SetStatus(StringTable.Get(-23629440));
                             }
                         }
                     }
@@ -2593,8 +2593,8 @@ public sealed partial class MainForm2 : Form
             // cancels while a download runs, gets its normal text back.
             if (!NextRecordStep(ref m_recordIndex, ref m_readPhase)) {
                 m_state = 4;
-                SetStatus(StringTable.wp(-23629259));
-                btn_Download.Text = StringTable.wp(-23627034);
+                SetStatus(StringTable.Get(-23629259));
+                btn_Download.Text = StringTable.Get(-23627034);
                 SetControlsEnabled(true);
                 break;
             }
@@ -2612,9 +2612,9 @@ public sealed partial class MainForm2 : Form
                     m_state = 6;
                     break;
                 }
-                LogText(StringTable.wp(-23629267));
+                LogText(StringTable.Get(-23629267));
                 SaveBinaryLog(BuildFileName(m_recordIndex));
-                MessageBox.Show(string.Concat(StringTable.wp(-23629287), m_recordIndex.ToString(), StringTable.wp(-23629196)));
+                MessageBox.Show(string.Concat(StringTable.Get(-23629287), m_recordIndex.ToString(), StringTable.Get(-23629196)));
                 m_state = 0;
                 break;
             case 1:
@@ -2624,9 +2624,9 @@ public sealed partial class MainForm2 : Form
                         m_state = 6;
                         break;
                     }
-                    LogText(StringTable.wp(-23629215));
+                    LogText(StringTable.Get(-23629215));
                     SaveBinaryLog(BuildFileName(m_recordIndex));
-                    MessageBox.Show(string.Concat(StringTable.wp(-23629203), m_recordIndex.ToString(), StringTable.wp(-23629196)));
+                    MessageBox.Show(string.Concat(StringTable.Get(-23629203), m_recordIndex.ToString(), StringTable.Get(-23629196)));
                     m_state = 0;
                     break;
                 }
@@ -2634,9 +2634,9 @@ public sealed partial class MainForm2 : Form
                     m_state = 6;
                     break;
                 }
-                LogText(StringTable.wp(-23629240));
+                LogText(StringTable.Get(-23629240));
                 SaveBinaryLog(BuildFileName(m_recordIndex));
-                MessageBox.Show(string.Concat(StringTable.wp(-23629203), m_recordIndex.ToString(), StringTable.wp(-23629196)));
+                MessageBox.Show(string.Concat(StringTable.Get(-23629203), m_recordIndex.ToString(), StringTable.Get(-23629196)));
                 m_state = 0;
                 break;
             case 4:
@@ -2647,8 +2647,8 @@ public sealed partial class MainForm2 : Form
                     m_state = 600;
                     break;
                 }
-                LogText(StringTable.wp(-23629132));
-                MessageBox.Show(string.Concat(StringTable.wp(-23629152), m_recordIndex.ToString(), StringTable.wp(-23629196)));
+                LogText(StringTable.Get(-23629132));
+                MessageBox.Show(string.Concat(StringTable.Get(-23629152), m_recordIndex.ToString(), StringTable.Get(-23629196)));
                 m_state = 0;
                 break;
             }
@@ -2658,13 +2658,13 @@ public sealed partial class MainForm2 : Form
             // The +1 keeps an empty record from dividing by zero. ReadLength 2000 of Size 3999 shows
             // 2000 * 100 / 4000 = 50.
             int percent = m_controller.ReadLength * 100 / (m_controller.Records[m_recordIndex].Size + 1);
-            string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.wp(-23629164));
+            string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.Get(-23629164));
             switch (m_controller.GetStatus()) {
             case ChannelGroup.Failed:
                 // A failed transfer is marked on its row and logged, then the next step continues
                 // instead of the whole download stopping.
-                m_progressText += StringTable.wp(-23629156);
-                LogText(StringTable.wp(-23629174));
+                m_progressText += StringTable.Get(-23629156);
+                LogText(StringTable.Get(-23629174));
                 LogBytes(m_controller.ReadBuffer);
                 SaveBinaryLog(BuildFileName(m_recordIndex));
                 cellText = m_progressText;
@@ -2686,13 +2686,13 @@ public sealed partial class MainForm2 : Form
                             dumpDirectory = m_outputDirectory;
                         }
                         // Raw header dumps are always 4096 bytes long.
-                        WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.wp(-23629066), m_recordIndex + 1)), m_controller.ReadBuffer, 4096);
+                        WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.Get(-23629066), m_recordIndex + 1)), m_controller.ReadBuffer, 4096);
                     }
                     parsed = m_recorder.ParseFile(m_controller.ReadBuffer);
                     if (parsed) {
                         m_headerParsed = true;
                     } else {
-                        LogText(StringTable.wp(-23629096));
+                        LogText(StringTable.Get(-23629096));
                     }
                 } else {
                     if (cb_RawDump.Checked || saveHeaderOnly) {
@@ -2700,13 +2700,13 @@ public sealed partial class MainForm2 : Form
                         if (m_outputDirectory != null) {
                             dumpDirectory = m_outputDirectory;
                         }
-                        WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.wp(-23629115), m_recordIndex + 1)), m_controller.ReadBuffer, m_controller.ReadLength);
+                        WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.Get(-23629115), m_recordIndex + 1)), m_controller.ReadBuffer, m_controller.ReadLength);
                     }
                     LogBytes(m_controller.ReadBuffer);
                     // Sample data is only the first m_controller.ReadLength bytes of the read buffer.
                     parsed = m_recorder.ParseSamples(m_controller.ReadBuffer, m_controller.ReadLength);
                     if (!parsed) {
-                        LogText(StringTable.wp(-23629020));
+                        LogText(StringTable.Get(-23629020));
                     } else {
                         // Order matters here. Offsets are corrected and smoothed before lap
                         // statistics, which need a parsed header. A failed route check fills the
@@ -2721,8 +2721,8 @@ public sealed partial class MainForm2 : Form
                             parsed = m_recorder.ApplyLapStatistics();
                         }
                         if (!parsed) {
-                            MessageBox.Show(StringTable.wp(-23629039));
-                            LogText(StringTable.wp(-23629039));
+                            MessageBox.Show(StringTable.Get(-23629039));
+                            LogText(StringTable.Get(-23629039));
                         }
                         m_smoother = new RouteSmoother();
                         if (configFile.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
@@ -2757,10 +2757,10 @@ public sealed partial class MainForm2 : Form
                         if (last < 0) {
                             last = 0;
                         }
-                        m_progressText = string.Concat(pathParts[last], StringTable.wp(-23629026));
+                        m_progressText = string.Concat(pathParts[last], StringTable.Get(-23629026));
                     }
                 } else {
-                    m_progressText += StringTable.wp(-23629045);
+                    m_progressText += StringTable.Get(-23629045);
                 }
                 cellText = m_progressText;
                 m_state = 5;
@@ -2778,7 +2778,7 @@ public sealed partial class MainForm2 : Form
                     m_slots[i] = m_controller.Slots[i];
                     UpdateSlotRow(i);
                 }
-                SetStatus(StringTable.wp(-23628968));
+                SetStatus(StringTable.Get(-23628968));
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
                 if (debugMode) {
@@ -2789,10 +2789,10 @@ public sealed partial class MainForm2 : Form
             // Legacy read progress is SlotsRead out of 16; for example, SlotsRead 8 shows 50.
             int progress = m_controller.SlotsRead * 100 / 16;
             if (m_controller.SlotsRead < 16) {
-                SetStatus(string.Format(StringTable.wp(-23628879), progress));
+                SetStatus(string.Format(StringTable.Get(-23628879), progress));
                 break;
             }
-            SetStatus(StringTable.wp(-23628968));
+            SetStatus(StringTable.Get(-23628968));
             break;
         }
 
@@ -2804,7 +2804,7 @@ public sealed partial class MainForm2 : Form
                 m_slots[i] = m_controller.Slots[i];
                 UpdateSlotRow(i);
             }
-            SetStatus(StringTable.wp(-23628968));
+            SetStatus(StringTable.Get(-23628968));
             SetControlsEnabled(true);
             dgv_Slots.Enabled = true;
             if (debugMode) {
@@ -2823,13 +2823,13 @@ public sealed partial class MainForm2 : Form
                 } else if (!m_slots[m_slotCursor].Slots[0].IsLocked) {
                     m_slotCursor++;
                 } else {
-                    SetStatus(string.Concat(StringTable.wp(-23628881), (m_slotCursor + 1).ToString()));
+                    SetStatus(string.Concat(StringTable.Get(-23628881), (m_slotCursor + 1).ToString()));
                     m_controller.SlotIndex = m_slotCursor;
                     // Slots must hold the slot before the command is sent. The Legacy command
                     // also gets the slot as its argument.
                     m_controller.Slots[m_slotCursor] = m_slots[m_slotCursor];
                     if (m_controller.SendCommand(DeviceCommand.WriteSlot, m_slots[m_slotCursor]) != ChannelGroup.Accepted) {
-                        SetStatus(string.Concat(StringTable.wp(-23628922), (m_slotCursor + 1).ToString(), StringTable.wp(-23628806)));
+                        SetStatus(string.Concat(StringTable.Get(-23628922), (m_slotCursor + 1).ToString(), StringTable.Get(-23628806)));
                         m_slotCursor++;
                     } else {
                         m_state = 31;
@@ -2842,7 +2842,7 @@ public sealed partial class MainForm2 : Form
             }
             SetControlsEnabled(true);
             dgv_Slots.Enabled = true;
-            SetStatus(StringTable.wp(-23628824));
+            SetStatus(StringTable.Get(-23628824));
             m_state = 4;
             break;
 
@@ -2864,13 +2864,13 @@ public sealed partial class MainForm2 : Form
                 } else if (!m_slots[m_slotCursor].Slots[0].IsLocked) {
                     m_slotCursor++;
                 } else {
-                    SetStatus(string.Concat(StringTable.wp(-23628881), (m_slotCursor + 1).ToString()));
+                    SetStatus(string.Concat(StringTable.Get(-23628881), (m_slotCursor + 1).ToString()));
                     m_controller.SlotIndex = m_slotCursor;
                     // The Standard command carries only the index, so the controller takes the
                     // slot from the Slots entry set just above.
                     m_controller.Slots[m_slotCursor] = m_slots[m_slotCursor];
                     if (m_controller.SendCommand(DeviceCommand.WriteSlotStandard, m_slotCursor) != ChannelGroup.Accepted) {
-                        SetStatus(string.Concat(StringTable.wp(-23628922), (m_slotCursor + 1).ToString(), StringTable.wp(-23628806)));
+                        SetStatus(string.Concat(StringTable.Get(-23628922), (m_slotCursor + 1).ToString(), StringTable.Get(-23628806)));
                         m_slotCursor++;
                     } else {
                         m_state = 33;
@@ -2883,7 +2883,7 @@ public sealed partial class MainForm2 : Form
             }
             SetControlsEnabled(true);
             dgv_Slots.Enabled = true;
-            SetStatus(StringTable.wp(-23628824));
+            SetStatus(StringTable.Get(-23628824));
             m_state = 4;
             break;
 
@@ -2898,7 +2898,7 @@ public sealed partial class MainForm2 : Form
 
         case 35:
             if (m_controller.SendCommand(DeviceCommand.WriteSlot, m_slots[m_writeSlotIndex]) != ChannelGroup.Accepted) {
-                MessageBox.Show(string.Concat(StringTable.wp(-23628864), (m_writeSlotIndex + 1).ToString()));
+                MessageBox.Show(string.Concat(StringTable.Get(-23628864), (m_writeSlotIndex + 1).ToString()));
                 m_state = 4;
                 break;
             }
@@ -2910,10 +2910,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                MessageBox.Show(string.Concat(StringTable.wp(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.wp(-23628738)));
-                SetStatus(string.Concat(StringTable.wp(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.wp(-23628738)));
+                MessageBox.Show(string.Concat(StringTable.Get(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.Get(-23628738)));
+                SetStatus(string.Concat(StringTable.Get(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.Get(-23628738)));
             } else {
-                SetStatus(string.Concat(StringTable.wp(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.wp(-23628783)));
+                SetStatus(string.Concat(StringTable.Get(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.Get(-23628783)));
             }
             SetControlsEnabled(true);
             dgv_Slots.Enabled = true;
@@ -2922,7 +2922,7 @@ public sealed partial class MainForm2 : Form
 
         case 37:
             if (m_controller.SendCommand(DeviceCommand.WriteSlotStandard, m_writeSlotIndex) != ChannelGroup.Accepted) {
-                MessageBox.Show(string.Concat(StringTable.wp(-23628864), (m_writeSlotIndex + 1).ToString()));
+                MessageBox.Show(string.Concat(StringTable.Get(-23628864), (m_writeSlotIndex + 1).ToString()));
                 m_state = 4;
                 break;
             }
@@ -2934,10 +2934,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                MessageBox.Show(string.Concat(StringTable.wp(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.wp(-23628738)));
-                SetStatus(string.Concat(StringTable.wp(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.wp(-23628738)));
+                MessageBox.Show(string.Concat(StringTable.Get(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.Get(-23628738)));
+                SetStatus(string.Concat(StringTable.Get(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.Get(-23628738)));
             } else {
-                SetStatus(string.Concat(StringTable.wp(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.wp(-23628783)));
+                SetStatus(string.Concat(StringTable.Get(-23626933), (m_writeSlotIndex + 1).ToString(), StringTable.Get(-23628783)));
             }
             SetControlsEnabled(true);
             dgv_Slots.Enabled = true;
@@ -2949,7 +2949,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             m_state = 4;
-            SetStatus(StringTable.wp(-23628798));
+            SetStatus(StringTable.Get(-23628798));
             try {
                 list_portList.Items[list_portList.SelectedIndex] = FormatPortEntry(m_controller.Name, m_controller.DeviceName, m_controller.Address, m_controller.Count);
             } catch {
@@ -2962,10 +2962,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                MessageBox.Show(StringTable.wp(-23629585));
-                SetStatus(StringTable.wp(-23629585));
+                MessageBox.Show(StringTable.Get(-23629585));
+                SetStatus(StringTable.Get(-23629585));
             } else {
-                SetStatus(StringTable.wp(-23628677));
+                SetStatus(StringTable.Get(-23628677));
             }
             m_controller.Count = 100;
             try {
@@ -2981,10 +2981,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                MessageBox.Show(StringTable.wp(-23628732));
-                SetStatus(StringTable.wp(-23628732));
+                MessageBox.Show(StringTable.Get(-23628732));
+                SetStatus(StringTable.Get(-23628732));
             } else {
-                SetStatus(StringTable.wp(-23628638));
+                SetStatus(StringTable.Get(-23628638));
                 m_slots[m_readSlotIndex] = m_controller.Slots[m_readSlotIndex];
                 UpdateSlotRow(m_readSlotIndex);
             }
@@ -2998,10 +2998,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                MessageBox.Show(StringTable.wp(-23629617));
-                SetStatus(StringTable.wp(-23629617));
+                MessageBox.Show(StringTable.Get(-23629617));
+                SetStatus(StringTable.Get(-23629617));
             } else {
-                SetStatus(StringTable.wp(-23628560));
+                SetStatus(StringTable.Get(-23628560));
             }
             SetControlsEnabled(true);
             m_state = 4;
@@ -3027,10 +3027,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                MessageBox.Show(StringTable.wp(-23629617));
-                SetStatus(StringTable.wp(-23629617));
+                MessageBox.Show(StringTable.Get(-23629617));
+                SetStatus(StringTable.Get(-23629617));
             } else {
-                SetStatus(StringTable.wp(-23628560));
+                SetStatus(StringTable.Get(-23628560));
             }
             m_slotCursor++;
             if (m_slotCursor >= 15) {
@@ -3046,8 +3046,8 @@ public sealed partial class MainForm2 : Form
                 m_state = 4;
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
-                MessageBox.Show(StringTable.wp(-23628561), StringTable.wp(-23626694));
-                SetStatus(StringTable.wp(-23628561));
+                MessageBox.Show(StringTable.Get(-23628561), StringTable.Get(-23626694));
+                SetStatus(StringTable.Get(-23628561));
                 break;
             }
             m_state = 91;
@@ -3058,8 +3058,8 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() != ChannelGroup.Done) {
-                MessageBox.Show(StringTable.wp(-23628488));
-                SetStatus(StringTable.wp(-23628440));
+                MessageBox.Show(StringTable.Get(-23628488));
+                SetStatus(StringTable.Get(-23628440));
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
                 m_state = 4;
@@ -3075,8 +3075,8 @@ public sealed partial class MainForm2 : Form
 
         case 95:
             if (m_controller.SendCommand(DeviceCommand.ProgramFirmware, m_recordParser) != ChannelGroup.Accepted) {
-                MessageBox.Show(StringTable.wp(-23628467));
-                SetStatus(StringTable.wp(-23628467));
+                MessageBox.Show(StringTable.Get(-23628467));
+                SetStatus(StringTable.Get(-23628467));
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
                 m_state = 4;
@@ -3088,11 +3088,11 @@ public sealed partial class MainForm2 : Form
         case 96:
             switch (m_controller.GetStatus()) {
             case ChannelGroup.Busy:
-                SetStatus(string.Concat(StringTable.wp(-23628377), m_controller.Progress.ToString(), StringTable.wp(-23629164)));
+                SetStatus(string.Concat(StringTable.Get(-23628377), m_controller.Progress.ToString(), StringTable.Get(-23629164)));
                 break;
             case ChannelGroup.Failed:
-                MessageBox.Show(StringTable.wp(-23628393));
-                SetStatus(StringTable.wp(-23628393));
+                MessageBox.Show(StringTable.Get(-23628393));
+                SetStatus(StringTable.Get(-23628393));
                 // After Legacy programming the state goes to -1. With ports already scanned, the
                 // next tick moves to 0 and reconnects the selected port.
                 m_state = -1;
@@ -3100,7 +3100,7 @@ public sealed partial class MainForm2 : Form
                 dgv_Slots.Enabled = true;
                 break;
             case ChannelGroup.Done:
-                SetStatus(StringTable.wp(-23628291));
+                SetStatus(StringTable.Get(-23628291));
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
                 m_state = -1;
@@ -3113,8 +3113,8 @@ public sealed partial class MainForm2 : Form
                 m_state = 4;
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
-                MessageBox.Show(StringTable.wp(-23628324), StringTable.wp(-23626694));
-                SetStatus(StringTable.wp(-23628252));
+                MessageBox.Show(StringTable.Get(-23628324), StringTable.Get(-23626694));
+                SetStatus(StringTable.Get(-23628252));
                 break;
             }
             // The controller is switched to Bootloader mode as soon as the command is accepted, so
@@ -3128,7 +3128,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() != ChannelGroup.Done) {
-                SetStatus(StringTable.wp(-23628275));
+                SetStatus(StringTable.Get(-23628275));
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
                 m_state = 4;
@@ -3146,8 +3146,8 @@ public sealed partial class MainForm2 : Form
                 m_state = 4;
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
-                MessageBox.Show(StringTable.wp(-23628561), StringTable.wp(-23626694));
-                SetStatus(StringTable.wp(-23628561));
+                MessageBox.Show(StringTable.Get(-23628561), StringTable.Get(-23626694));
+                SetStatus(StringTable.Get(-23628561));
                 break;
             }
             m_state = 122;
@@ -3155,17 +3155,17 @@ public sealed partial class MainForm2 : Form
 
         case 122:
             if (m_controller.GetStatus() == ChannelGroup.Busy) {
-                SetStatus(string.Concat(StringTable.wp(-23628377), m_controller.Progress.ToString(), StringTable.wp(-23629164)));
+                SetStatus(string.Concat(StringTable.Get(-23628377), m_controller.Progress.ToString(), StringTable.Get(-23629164)));
                 break;
             }
             if (m_controller.GetStatus() != ChannelGroup.Done) {
-                SetStatus(StringTable.wp(-23628275));
+                SetStatus(StringTable.Get(-23628275));
                 SetControlsEnabled(true);
                 dgv_Slots.Enabled = true;
                 m_state = 4;
                 break;
             }
-            SetStatus(StringTable.wp(-23628191));
+            SetStatus(StringTable.Get(-23628191));
             SetControlsEnabled(true);
             dgv_Slots.Enabled = true;
             m_state = 4;
@@ -3173,7 +3173,7 @@ public sealed partial class MainForm2 : Form
 
         case 140:
             if (m_controller.SendCommand(DeviceCommand.PrepareDump, null) != ChannelGroup.Accepted) {
-                SetStatus(StringTable.wp(-23628199));
+                SetStatus(StringTable.Get(-23628199));
                 m_state = 4;
                 break;
             }
@@ -3185,7 +3185,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23628123));
+                SetStatus(StringTable.Get(-23628123));
                 m_state = 4;
                 break;
             }
@@ -3200,28 +3200,28 @@ public sealed partial class MainForm2 : Form
 
         case 150:
             if (m_controller.SendCommand(DeviceCommand.DumpMemory, m_tallyState) != ChannelGroup.Accepted) {
-                SetStatus(StringTable.wp(-23628148));
+                SetStatus(StringTable.Get(-23628148));
                 m_state = 4;
                 break;
             }
-            SetStatus(StringTable.wp(-23628069));
+            SetStatus(StringTable.Get(-23628069));
             m_state = 152;
             break;
 
         case 152:
             if (m_controller.GetStatus() == ChannelGroup.Busy) {
-                SetStatus(string.Concat(StringTable.wp(-23627991), m_controller.Progress.ToString(), StringTable.wp(-23629164)));
+                SetStatus(string.Concat(StringTable.Get(-23627991), m_controller.Progress.ToString(), StringTable.Get(-23629164)));
             } else if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23628030));
+                SetStatus(StringTable.Get(-23628030));
                 m_state = 4;
             } else {
                 // FirstUnit and LastUnit are 4096-byte block numbers, and the range is
                 // inclusive: 1 and 2 give bytes 4096 to 12287. The binary file and the hex file
                 // are both named from this range.
-                string range = string.Format(StringTable.wp(-23627921), m_tallyState.FirstUnit * 4096, m_tallyState.LastUnit * 4096 + 4095);
-                SetStatus(string.Concat(StringTable.wp(-23627851), range));
+                string range = string.Format(StringTable.Get(-23627921), m_tallyState.FirstUnit * 4096, m_tallyState.LastUnit * 4096 + 4095);
+                SetStatus(string.Concat(StringTable.Get(-23627851), range));
                 WriteBinaryFile(range, m_controller.DumpBytes, m_controller.DumpBytes.Count);
-                WriteHexDump(string.Format(StringTable.wp(-23627864), m_tallyState.FirstUnit * 4096, m_tallyState.LastUnit * 4096 + 4095), m_controller.DumpBytes);
+                WriteHexDump(string.Format(StringTable.Get(-23627864), m_tallyState.FirstUnit * 4096, m_tallyState.LastUnit * 4096 + 4095), m_controller.DumpBytes);
                 m_state = 4;
             }
             break;
@@ -3231,7 +3231,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23625796));
+                SetStatus(StringTable.Get(-23625796));
                 m_state = 0;
                 break;
             }
@@ -3251,10 +3251,10 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23625825));
+                SetStatus(StringTable.Get(-23625825));
             }
             if (m_controller.GetStatus() == ChannelGroup.Done) {
-                SetStatus(StringTable.wp(-23625758));
+                SetStatus(StringTable.Get(-23625758));
             }
             m_state = 2;
             m_controller.SendCommand(DeviceCommand.ReadRecordList, null);
@@ -3267,7 +3267,7 @@ public sealed partial class MainForm2 : Form
             // Cleared so that ConnectStandard is sent only once per port selection.
             m_portSelected = false;
             m_controller.SendCommand(DeviceCommand.ConnectStandard, null);
-            SetStatus(StringTable.wp(-23625917));
+            SetStatus(StringTable.Get(-23625917));
             SetControlsEnabled(false);
             m_state = 232;
             break;
@@ -3277,7 +3277,7 @@ public sealed partial class MainForm2 : Form
                 break;
             }
             if (m_controller.GetStatus() == ChannelGroup.Failed) {
-                SetStatus(StringTable.wp(-23625796));
+                SetStatus(StringTable.Get(-23625796));
                 m_state = 0;
                 break;
             }
@@ -3287,11 +3287,11 @@ public sealed partial class MainForm2 : Form
 
         case 600: {
             int percent = m_controller.ReadLength * 100 / (m_controller.Records[m_recordIndex].Size + 1);
-            string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.wp(-23629164));
+            string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.Get(-23629164));
             switch (m_controller.GetStatus()) {
             case ChannelGroup.Failed:
-                m_progressText += StringTable.wp(-23629156);
-                LogText(StringTable.wp(-23629174));
+                m_progressText += StringTable.Get(-23629156);
+                LogText(StringTable.Get(-23629174));
                 LogBytes(m_controller.ReadBuffer);
                 SaveBinaryLog(BuildFileName(m_recordIndex));
                 cellText = m_progressText;
@@ -3304,7 +3304,7 @@ public sealed partial class MainForm2 : Form
                     if (m_outputDirectory != null) {
                         dumpDirectory = m_outputDirectory;
                     }
-                    WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.wp(-23629066), m_recordIndex + 1)), m_controller.ReadBuffer, 4096);
+                    WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.Get(-23629066), m_recordIndex + 1)), m_controller.ReadBuffer, 4096);
                 }
                 // A Standard record arrives as one buffer: the first 4096 bytes are the header and
                 // the rest are samples. For example, 18496 bytes give a 14400-byte sample array.
@@ -3321,7 +3321,7 @@ public sealed partial class MainForm2 : Form
                 }
                 bool samplesParsed = m_recorder.ParseSamples(samples, samples.Length);
                 if (!samplesParsed) {
-                    LogText(StringTable.wp(-23629020));
+                    LogText(StringTable.Get(-23629020));
                 } else {
                     if (applyCorrection) {
                         m_recorder.CorrectOffsets();
@@ -3331,8 +3331,8 @@ public sealed partial class MainForm2 : Form
                     if (m_headerParsed) {
                         bool lapsApplied = m_recorder.ApplyLapStatistics();
                         if (!lapsApplied) {
-                            MessageBox.Show(StringTable.wp(-23629039));
-                            LogText(StringTable.wp(-23629039));
+                            MessageBox.Show(StringTable.Get(-23629039));
+                            LogText(StringTable.Get(-23629039));
                         }
                     }
                     m_smoother = new RouteSmoother();
@@ -3365,9 +3365,9 @@ public sealed partial class MainForm2 : Form
                     if (last < 0) {
                         last = 0;
                     }
-                    m_progressText = string.Concat(pathParts[last], StringTable.wp(-23629026));
+                    m_progressText = string.Concat(pathParts[last], StringTable.Get(-23629026));
                 } else {
-                    m_progressText += StringTable.wp(-23629045);
+                    m_progressText += StringTable.Get(-23629045);
                 }
                 cellText = m_progressText;
                 m_state = 5;
@@ -3400,7 +3400,7 @@ public sealed partial class MainForm2 : Form
             }
             string line = string.Empty;
             for (int i = 0; i < count; i++) {
-                line += string.Format(StringTable.wp(-23627890), data[position++]);
+                line += string.Format(StringTable.Get(-23627890), data[position++]);
             }
             writer.WriteLine(line);
         }
@@ -3487,20 +3487,20 @@ public sealed partial class MainForm2 : Form
         statusStrip.SuspendLayout();
         SuspendLayout();
 
-        list_portList.Font = new Font(StringTable.wp(-23638907), 11f);
+        list_portList.Font = new Font(StringTable.Get(-23638907), 11f);
         list_portList.FormattingEnabled = true;
         list_portList.Location = new Point(199, 14);
         list_portList.Margin = new Padding(3, 4, 3, 4);
-        list_portList.Name = StringTable.wp(-23630751);
+        list_portList.Name = StringTable.Get(-23630751);
         list_portList.Size = new Size(559, 25);
         list_portList.TabIndex = 1;
 
         tabControl.Controls.Add(tab_Records);
         tabControl.Controls.Add(tab_Slots);
-        tabControl.Font = new Font(StringTable.wp(-23638907), 12f);
+        tabControl.Font = new Font(StringTable.Get(-23638907), 12f);
         tabControl.Location = new Point(0, 88);
         tabControl.Margin = new Padding(3, 4, 3, 4);
-        tabControl.Name = StringTable.wp(-23627781);
+        tabControl.Name = StringTable.Get(-23627781);
         tabControl.SelectedIndex = 0;
         tabControl.Size = new Size(956, 441);
         tabControl.TabIndex = 2;
@@ -3515,63 +3515,63 @@ public sealed partial class MainForm2 : Form
         tab_Records.Controls.Add(dgv_Records);
         tab_Records.Location = new Point(4, 27);
         tab_Records.Margin = new Padding(3, 4, 3, 4);
-        tab_Records.Name = StringTable.wp(-23627795);
+        tab_Records.Name = StringTable.Get(-23627795);
         tab_Records.Padding = new Padding(3, 4, 3, 4);
         tab_Records.Size = new Size(948, 410);
         tab_Records.TabIndex = 0;
-        tab_Records.Text = StringTable.wp(-23627809);
+        tab_Records.Text = StringTable.Get(-23627809);
         tab_Records.UseVisualStyleBackColor = true;
 
         btn_Dump.Location = new Point(545, 328);
-        btn_Dump.Name = StringTable.wp(-23627830);
+        btn_Dump.Name = StringTable.Get(-23627830);
         btn_Dump.Size = new Size(129, 79);
         btn_Dump.TabIndex = 10;
-        btn_Dump.Text = StringTable.wp(-23632608);
+        btn_Dump.Text = StringTable.Get(-23632608);
         btn_Dump.UseVisualStyleBackColor = true;
         btn_Dump.Visible = false;
 
         btn_Service.Location = new Point(410, 328);
-        btn_Service.Name = StringTable.wp(-23656414);
+        btn_Service.Name = StringTable.Get(-23656414);
         btn_Service.Size = new Size(129, 79);
         btn_Service.TabIndex = 9;
-        btn_Service.Text = StringTable.wp(-23656424);
+        btn_Service.Text = StringTable.Get(-23656424);
         btn_Service.UseVisualStyleBackColor = true;
 
         btn_Firmware.Location = new Point(275, 328);
-        btn_Firmware.Name = StringTable.wp(-23656331);
+        btn_Firmware.Name = StringTable.Get(-23656331);
         btn_Firmware.Size = new Size(129, 79);
         btn_Firmware.TabIndex = 8;
-        btn_Firmware.Text = StringTable.wp(-23656339);
+        btn_Firmware.Text = StringTable.Get(-23656339);
         btn_Firmware.UseVisualStyleBackColor = true;
 
         btn_Erase.Location = new Point(140, 328);
-        btn_Erase.Name = StringTable.wp(-23656374);
+        btn_Erase.Name = StringTable.Get(-23656374);
         btn_Erase.Size = new Size(129, 79);
         btn_Erase.TabIndex = 7;
-        btn_Erase.Text = StringTable.wp(-23656257);
+        btn_Erase.Text = StringTable.Get(-23656257);
         btn_Erase.UseVisualStyleBackColor = true;
 
         btn_RenameDevice.Location = new Point(5, 328);
-        btn_RenameDevice.Name = StringTable.wp(-23656298);
+        btn_RenameDevice.Name = StringTable.Get(-23656298);
         btn_RenameDevice.Size = new Size(129, 79);
         btn_RenameDevice.TabIndex = 6;
-        btn_RenameDevice.Text = StringTable.wp(-23633693);
+        btn_RenameDevice.Text = StringTable.Get(-23633693);
         btn_RenameDevice.UseVisualStyleBackColor = true;
 
         cb_SelectAllRecords.AutoSize = true;
         cb_SelectAllRecords.Location = new Point(78, 11);
         cb_SelectAllRecords.Margin = new Padding(3, 4, 3, 4);
-        cb_SelectAllRecords.Name = StringTable.wp(-23656205);
+        cb_SelectAllRecords.Name = StringTable.Get(-23656205);
         cb_SelectAllRecords.Size = new Size(44, 22);
         cb_SelectAllRecords.TabIndex = 5;
-        cb_SelectAllRecords.Text = StringTable.wp(-23656210);
+        cb_SelectAllRecords.Text = StringTable.Get(-23656210);
         cb_SelectAllRecords.UseVisualStyleBackColor = true;
 
         btn_Download.Location = new Point(759, 328);
-        btn_Download.Name = StringTable.wp(-23656232);
+        btn_Download.Name = StringTable.Get(-23656232);
         btn_Download.Size = new Size(186, 79);
         btn_Download.TabIndex = 3;
-        btn_Download.Text = StringTable.wp(-23627034);
+        btn_Download.Text = StringTable.Get(-23627034);
         btn_Download.UseVisualStyleBackColor = true;
 
         dgv_Records.AllowUserToAddRows = false;
@@ -3579,7 +3579,7 @@ public sealed partial class MainForm2 : Form
         dgv_Records.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
         dgv_Records.Location = new Point(5, 41);
         dgv_Records.Margin = new Padding(3, 4, 3, 4);
-        dgv_Records.Name = StringTable.wp(-23656143);
+        dgv_Records.Name = StringTable.Get(-23656143);
         dgv_Records.ReadOnly = true;
         dgv_Records.RowHeadersVisible = false;
         dgv_Records.RowTemplate.Height = 24;
@@ -3598,57 +3598,57 @@ public sealed partial class MainForm2 : Form
         tab_Slots.Controls.Add(pb_Preview);
         tab_Slots.Location = new Point(4, 27);
         tab_Slots.Margin = new Padding(3, 4, 3, 4);
-        tab_Slots.Name = StringTable.wp(-23656152);
+        tab_Slots.Name = StringTable.Get(-23656152);
         tab_Slots.Padding = new Padding(3, 4, 3, 4);
         tab_Slots.Size = new Size(948, 410);
         tab_Slots.TabIndex = 1;
-        tab_Slots.Text = StringTable.wp(-23656164);
+        tab_Slots.Text = StringTable.Get(-23656164);
         tab_Slots.UseVisualStyleBackColor = true;
 
         lbl_Heading.AutoSize = true;
         lbl_Heading.Location = new Point(90, 584);
-        lbl_Heading.Name = StringTable.wp(-23656183);
+        lbl_Heading.Name = StringTable.Get(-23656183);
         lbl_Heading.Size = new Size(0, 18);
         lbl_Heading.TabIndex = 13;
 
         lbl_Radius.AutoSize = true;
         lbl_Radius.Location = new Point(90, 566);
-        lbl_Radius.Name = StringTable.wp(-23656085);
+        lbl_Radius.Name = StringTable.Get(-23656085);
         lbl_Radius.Size = new Size(0, 18);
         lbl_Radius.TabIndex = 12;
 
         lbl_Position.AutoSize = true;
         lbl_Position.Location = new Point(90, 548);
-        lbl_Position.Name = StringTable.wp(-23656119);
+        lbl_Position.Name = StringTable.Get(-23656119);
         lbl_Position.Size = new Size(0, 18);
         lbl_Position.TabIndex = 11;
 
         lbl_Marker.AutoSize = true;
         lbl_Marker.Location = new Point(90, 530);
-        lbl_Marker.Name = StringTable.wp(-23656022);
+        lbl_Marker.Name = StringTable.Get(-23656022);
         lbl_Marker.Size = new Size(0, 18);
         lbl_Marker.TabIndex = 10;
 
         btn_DeleteSlots.Location = new Point(376, 328);
-        btn_DeleteSlots.Name = StringTable.wp(-23656051);
+        btn_DeleteSlots.Name = StringTable.Get(-23656051);
         btn_DeleteSlots.Size = new Size(186, 79);
         btn_DeleteSlots.TabIndex = 8;
-        btn_DeleteSlots.Text = StringTable.wp(-23655962);
+        btn_DeleteSlots.Text = StringTable.Get(-23655962);
         btn_DeleteSlots.UseVisualStyleBackColor = true;
 
         btn_WriteSlots.Location = new Point(567, 328);
-        btn_WriteSlots.Name = StringTable.wp(-23655969);
+        btn_WriteSlots.Name = StringTable.Get(-23655969);
         btn_WriteSlots.Size = new Size(186, 79);
         btn_WriteSlots.TabIndex = 7;
-        btn_WriteSlots.Text = StringTable.wp(-23655880);
+        btn_WriteSlots.Text = StringTable.Get(-23655880);
         btn_WriteSlots.UseVisualStyleBackColor = true;
 
         cb_SelectAllSlots.AutoSize = true;
         cb_SelectAllSlots.Location = new Point(584, 12);
-        cb_SelectAllSlots.Name = StringTable.wp(-23655892);
+        cb_SelectAllSlots.Name = StringTable.Get(-23655892);
         cb_SelectAllSlots.Size = new Size(44, 22);
         cb_SelectAllSlots.TabIndex = 6;
-        cb_SelectAllSlots.Text = StringTable.wp(-23656210);
+        cb_SelectAllSlots.Text = StringTable.Get(-23656210);
         cb_SelectAllSlots.UseVisualStyleBackColor = true;
 
         dgv_Slots.AllowUserToAddRows = false;
@@ -3656,7 +3656,7 @@ public sealed partial class MainForm2 : Form
         dgv_Slots.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
         dgv_Slots.Location = new Point(5, 41);
         dgv_Slots.Margin = new Padding(3, 4, 3, 4);
-        dgv_Slots.Name = StringTable.wp(-23655927);
+        dgv_Slots.Name = StringTable.Get(-23655927);
         dgv_Slots.ReadOnly = true;
         dgv_Slots.RowHeadersVisible = false;
         dgv_Slots.RowTemplate.Height = 24;
@@ -3665,136 +3665,136 @@ public sealed partial class MainForm2 : Form
         dgv_Slots.TabIndex = 5;
 
         btn_ReadSlots.Location = new Point(760, 328);
-        btn_ReadSlots.Name = StringTable.wp(-23655838);
+        btn_ReadSlots.Name = StringTable.Get(-23655838);
         btn_ReadSlots.Size = new Size(186, 79);
         btn_ReadSlots.TabIndex = 4;
-        btn_ReadSlots.Text = StringTable.wp(-23655844);
+        btn_ReadSlots.Text = StringTable.Get(-23655844);
         btn_ReadSlots.UseVisualStyleBackColor = true;
 
         pb_Preview.BorderStyle = BorderStyle.FixedSingle;
         pb_Preview.Location = new Point(5, 328);
-        pb_Preview.Name = StringTable.wp(-23655758);
+        pb_Preview.Name = StringTable.Get(-23655758);
         pb_Preview.Size = new Size(79, 79);
         pb_Preview.TabIndex = 9;
         pb_Preview.TabStop = false;
 
         statusStrip.Items.AddRange(new ToolStripItem[] { lbl_Device, lbl_Status });
         statusStrip.Location = new Point(0, 527);
-        statusStrip.Name = StringTable.wp(-23655791);
+        statusStrip.Name = StringTable.Get(-23655791);
         statusStrip.Padding = new Padding(1, 0, 16, 0);
         statusStrip.Size = new Size(956, 22);
         statusStrip.TabIndex = 3;
-        statusStrip.Text = StringTable.wp(-23655791);
+        statusStrip.Text = StringTable.Get(-23655791);
 
-        lbl_Device.Name = StringTable.wp(-23655804);
+        lbl_Device.Name = StringTable.Get(-23655804);
         lbl_Device.Size = new Size(0, 17);
 
-        lbl_Status.Name = StringTable.wp(-23655711);
+        lbl_Status.Name = StringTable.Get(-23655711);
         lbl_Status.Size = new Size(0, 17);
 
-        btn_Exit.Font = new Font(StringTable.wp(-23638907), 12f);
+        btn_Exit.Font = new Font(StringTable.Get(-23638907), 12f);
         btn_Exit.Location = new Point(764, 12);
-        btn_Exit.Name = StringTable.wp(-23655725);
+        btn_Exit.Name = StringTable.Get(-23655725);
         btn_Exit.Size = new Size(191, 68);
         btn_Exit.TabIndex = 6;
-        btn_Exit.Text = StringTable.wp(-23630868);
+        btn_Exit.Text = StringTable.Get(-23630868);
         btn_Exit.UseVisualStyleBackColor = true;
 
         btn_ScanPorts.Location = new Point(5, 12);
-        btn_ScanPorts.Name = StringTable.wp(-23655740);
+        btn_ScanPorts.Name = StringTable.Get(-23655740);
         btn_ScanPorts.Size = new Size(188, 27);
         btn_ScanPorts.TabIndex = 7;
-        btn_ScanPorts.Text = StringTable.wp(-23655621);
+        btn_ScanPorts.Text = StringTable.Get(-23655621);
         btn_ScanPorts.UseVisualStyleBackColor = true;
 
         lbl_FileName.AutoSize = true;
-        lbl_FileName.Font = new Font(StringTable.wp(-23638907), 12f);
+        lbl_FileName.Font = new Font(StringTable.Get(-23638907), 12f);
         lbl_FileName.Location = new Point(6, 42);
-        lbl_FileName.Name = StringTable.wp(-23636205);
+        lbl_FileName.Name = StringTable.Get(-23636205);
         lbl_FileName.Size = new Size(134, 18);
         lbl_FileName.TabIndex = 10;
-        lbl_FileName.Text = StringTable.wp(-23655664);
+        lbl_FileName.Text = StringTable.Get(-23655664);
 
         cb_NameDevice.AutoSize = true;
-        cb_NameDevice.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameDevice.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_NameDevice.Location = new Point(9, 63);
-        cb_NameDevice.Name = StringTable.wp(-23655673);
+        cb_NameDevice.Name = StringTable.Get(-23655673);
         cb_NameDevice.Size = new Size(42, 22);
         cb_NameDevice.TabIndex = 11;
-        cb_NameDevice.Text = StringTable.wp(-23634907);
+        cb_NameDevice.Text = StringTable.Get(-23634907);
         cb_NameDevice.UseVisualStyleBackColor = true;
 
         cb_NameTag.AutoSize = true;
         cb_NameTag.Checked = true;
         cb_NameTag.CheckState = CheckState.Checked;
-        cb_NameTag.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameTag.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_NameTag.Location = new Point(61, 63);
-        cb_NameTag.Name = StringTable.wp(-23655578);
+        cb_NameTag.Name = StringTable.Get(-23655578);
         cb_NameTag.Size = new Size(65, 22);
         cb_NameTag.TabIndex = 12;
-        cb_NameTag.Text = StringTable.wp(-23634898);
+        cb_NameTag.Text = StringTable.Get(-23634898);
         cb_NameTag.UseVisualStyleBackColor = true;
 
         cb_NameDate.AutoSize = true;
         cb_NameDate.Checked = true;
         cb_NameDate.CheckState = CheckState.Checked;
-        cb_NameDate.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameDate.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_NameDate.Location = new Point(144, 63);
-        cb_NameDate.Name = StringTable.wp(-23655608);
+        cb_NameDate.Name = StringTable.Get(-23655608);
         cb_NameDate.Size = new Size(61, 22);
         cb_NameDate.TabIndex = 13;
-        cb_NameDate.Text = StringTable.wp(-23634918);
+        cb_NameDate.Text = StringTable.Get(-23634918);
         cb_NameDate.UseVisualStyleBackColor = true;
 
         cb_NameTime.AutoSize = true;
         cb_NameTime.Checked = true;
         cb_NameTime.CheckState = CheckState.Checked;
-        cb_NameTime.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameTime.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_NameTime.Location = new Point(225, 63);
-        cb_NameTime.Name = StringTable.wp(-23655511);
+        cb_NameTime.Name = StringTable.Get(-23655511);
         cb_NameTime.Size = new Size(61, 22);
         cb_NameTime.TabIndex = 14;
-        cb_NameTime.Text = StringTable.wp(-23634939);
+        cb_NameTime.Text = StringTable.Get(-23634939);
         cb_NameTime.UseVisualStyleBackColor = true;
 
         cb_NameCustom.AutoSize = true;
-        cb_NameCustom.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameCustom.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_NameCustom.Location = new Point(313, 67);
-        cb_NameCustom.Name = StringTable.wp(-23655542);
+        cb_NameCustom.Name = StringTable.Get(-23655542);
         cb_NameCustom.Size = new Size(15, 14);
         cb_NameCustom.TabIndex = 15;
         cb_NameCustom.UseVisualStyleBackColor = true;
 
         cb_NameCounter.AutoSize = true;
-        cb_NameCounter.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_NameCounter.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_NameCounter.Location = new Point(458, 63);
-        cb_NameCounter.Name = StringTable.wp(-23655443);
+        cb_NameCounter.Name = StringTable.Get(-23655443);
         cb_NameCounter.Size = new Size(64, 22);
         cb_NameCounter.TabIndex = 16;
-        cb_NameCounter.Text = StringTable.wp(-23655473);
+        cb_NameCounter.Text = StringTable.Get(-23655473);
         cb_NameCounter.UseVisualStyleBackColor = true;
 
-        txt_CustomText.Font = new Font(StringTable.wp(-23638907), 9f, FontStyle.Italic, GraphicsUnit.Point, 0);
+        txt_CustomText.Font = new Font(StringTable.Get(-23638907), 9f, FontStyle.Italic, GraphicsUnit.Point, 0);
         txt_CustomText.Location = new Point(327, 64);
-        txt_CustomText.Name = StringTable.wp(-23655366);
+        txt_CustomText.Name = StringTable.Get(-23655366);
         txt_CustomText.Size = new Size(100, 21);
         txt_CustomText.TabIndex = 17;
-        txt_CustomText.Text = StringTable.wp(-23655396);
+        txt_CustomText.Text = StringTable.Get(-23655396);
 
         txt_Counter.Location = new Point(516, 64);
-        txt_Counter.Name = StringTable.wp(-23655409);
+        txt_Counter.Name = StringTable.Get(-23655409);
         txt_Counter.Size = new Size(47, 21);
         txt_Counter.TabIndex = 18;
-        txt_Counter.Text = StringTable.wp(-23637602);
+        txt_Counter.Text = StringTable.Get(-23637602);
         txt_Counter.TextAlign = HorizontalAlignment.Right;
 
         cb_RawDump.AutoSize = true;
-        cb_RawDump.Font = new Font(StringTable.wp(-23638907), 12f);
+        cb_RawDump.Font = new Font(StringTable.Get(-23638907), 12f);
         cb_RawDump.Location = new Point(580, 63);
-        cb_RawDump.Name = StringTable.wp(-23655344);
+        cb_RawDump.Name = StringTable.Get(-23655344);
         cb_RawDump.Size = new Size(124, 22);
         cb_RawDump.TabIndex = 19;
-        cb_RawDump.Text = StringTable.wp(-23655354);
+        cb_RawDump.Text = StringTable.Get(-23655354);
         cb_RawDump.UseVisualStyleBackColor = true;
 
         AutoScaleDimensions = new SizeF(7f, 15f);
@@ -3815,10 +3815,10 @@ public sealed partial class MainForm2 : Form
         Controls.Add(statusStrip);
         Controls.Add(tabControl);
         Controls.Add(list_portList);
-        Font = new Font(StringTable.wp(-23638907), 9f);
+        Font = new Font(StringTable.Get(-23638907), 9f);
         Margin = new Padding(3, 4, 3, 4);
-        Name = StringTable.wp(-23655238);
-        Text = StringTable.wp(-23655238);
+        Name = StringTable.Get(-23655238);
+        Text = StringTable.Get(-23655238);
         tabControl.ResumeLayout(false);
         tab_Records.ResumeLayout(false);
         tab_Records.PerformLayout();

@@ -224,7 +224,7 @@ internal sealed class RouteSmoother
 
 
         {
-            FileStream fileStream = new FileStream(StringTable.wp(-23639464),
+            FileStream fileStream = new FileStream(StringTable.Get(-23639464),
                 FileMode.Create);
             StreamWriter streamWriter = new StreamWriter(fileStream);
             int lastValid = 0;

@@ -65,7 +65,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
     this.viewGroupBox.Controls.Add(this.sideViewRadioButton);
     this.viewGroupBox.Controls.Add(this.endViewRadioButton);
     this.viewGroupBox.Location = new System.Drawing.Point(12, 12);
-    this.viewGroupBox.Name = "dt";
+    this.viewGroupBox.Name = "viewGroupBox";
     this.viewGroupBox.Size = new System.Drawing.Size(226, 150);
     this.viewGroupBox.TabIndex = 0;
     this.viewGroupBox.TabStop = false;
@@ -73,7 +73,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
 
     this.topViewRadioButton.AutoSize = true;
     this.topViewRadioButton.Location = new System.Drawing.Point(44, 81);
-    this.topViewRadioButton.Name = "ek";
+    this.topViewRadioButton.Name = "topViewRadioButton";
     this.topViewRadioButton.Size = new System.Drawing.Size(114, 22);
     this.topViewRadioButton.TabIndex = 2;
     this.topViewRadioButton.TabStop = true;
@@ -82,7 +82,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
 
     this.sideViewRadioButton.AutoSize = true;
     this.sideViewRadioButton.Location = new System.Drawing.Point(44, 53);
-    this.sideViewRadioButton.Name = "ef";
+    this.sideViewRadioButton.Name = "sideViewRadioButton";
     this.sideViewRadioButton.Size = new System.Drawing.Size(90, 22);
     this.sideViewRadioButton.TabIndex = 1;
     this.sideViewRadioButton.TabStop = true;
@@ -91,7 +91,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
 
     this.endViewRadioButton.AutoSize = true;
     this.endViewRadioButton.Location = new System.Drawing.Point(44, 25);
-    this.endViewRadioButton.Name = "eg";
+    this.endViewRadioButton.Name = "endViewRadioButton";
     this.endViewRadioButton.Size = new System.Drawing.Size(90, 22);
     this.endViewRadioButton.TabIndex = 0;
     this.endViewRadioButton.TabStop = true;
@@ -99,14 +99,14 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
     this.endViewRadioButton.UseVisualStyleBackColor = true;
 
     this.okButton.Location = new System.Drawing.Point(373, 259);
-    this.okButton.Name = "uw";
+    this.okButton.Name = "okButton";
     this.okButton.Size = new System.Drawing.Size(137, 50);
     this.okButton.TabIndex = 1;
     this.okButton.Text = "OK";
     this.okButton.UseVisualStyleBackColor = true;
 
     this.cancelButton.Location = new System.Drawing.Point(223, 259);
-    this.cancelButton.Name = "uv";
+    this.cancelButton.Name = "cancelButton";
     this.cancelButton.Size = new System.Drawing.Size(137, 50);
     this.cancelButton.TabIndex = 2;
     this.cancelButton.Text = "CANCEL";
@@ -117,7 +117,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
     this.miscGroupBox.Controls.Add(this.displayFixCheckBox);
     this.miscGroupBox.Controls.Add(this.guidelinesCheckBox);
     this.miscGroupBox.Location = new System.Drawing.Point(244, 13);
-    this.miscGroupBox.Name = "ds";
+    this.miscGroupBox.Name = "miscGroupBox";
     this.miscGroupBox.Size = new System.Drawing.Size(266, 240);
     this.miscGroupBox.TabIndex = 3;
     this.miscGroupBox.TabStop = false;
@@ -125,7 +125,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
 
     this.siteTreeCheckBox.AutoSize = true;
     this.siteTreeCheckBox.Location = new System.Drawing.Point(19, 155);
-    this.siteTreeCheckBox.Name = "et";
+    this.siteTreeCheckBox.Name = "siteTreeCheckBox";
     this.siteTreeCheckBox.Size = new System.Drawing.Size(133, 22);
     this.siteTreeCheckBox.TabIndex = 3;
     this.siteTreeCheckBox.Text = "Show Site Tree";
@@ -133,14 +133,14 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
 
     this.displayFixLabel.AutoSize = true;
     this.displayFixLabel.Location = new System.Drawing.Point(16, 49);
-    this.displayFixLabel.Name = "ut";
+    this.displayFixLabel.Name = "displayFixLabel";
     this.displayFixLabel.Size = new System.Drawing.Size(225, 54);
     this.displayFixLabel.TabIndex = 2;
     this.displayFixLabel.Text = "Checking this option helps remedy display problems on some computers. This operation may slow the system performance.";
 
     this.displayFixCheckBox.AutoSize = true;
     this.displayFixCheckBox.Location = new System.Drawing.Point(19, 127);
-    this.displayFixCheckBox.Name = "iw";
+    this.displayFixCheckBox.Name = "displayFixCheckBox";
     this.displayFixCheckBox.Size = new System.Drawing.Size(149, 22);
     this.displayFixCheckBox.TabIndex = 1;
     this.displayFixCheckBox.Text = "Displayfix (slower)";
@@ -148,7 +148,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
 
     this.guidelinesCheckBox.AutoSize = true;
     this.guidelinesCheckBox.Location = new System.Drawing.Point(19, 24);
-    this.guidelinesCheckBox.Name = "iv";
+    this.guidelinesCheckBox.Name = "guidelinesCheckBox";
     this.guidelinesCheckBox.Size = new System.Drawing.Size(200, 22);
     this.guidelinesCheckBox.TabIndex = 0;
     this.guidelinesCheckBox.Text = "Show Object Guidelines";
@@ -164,7 +164,7 @@ public sealed class SettingsDialog : System.Windows.Forms.Form
     this.Font = new System.Drawing.Font("Lucida Sans Unicode", 12F);
     this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
     this.Margin = new System.Windows.Forms.Padding(4, 5, 4, 5);
-    this.Name = "ei";
+    this.Name = "SettingsDialog";
     this.Text = "Preferences";
     this.viewGroupBox.ResumeLayout(false);
     this.viewGroupBox.PerformLayout();

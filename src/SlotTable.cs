@@ -408,7 +408,7 @@ internal sealed class SlotTable
                     var depth = xmlReader.Depth;
                     if (depth == 0)
                     {
-                        if (xmlReader.Name != StringTable.wp(-23634727))
+                        if (xmlReader.Name != StringTable.Get(-23634727))
                         {
                             xmlReader.Close();
                             return false;
@@ -424,15 +424,15 @@ internal sealed class SlotTable
                             if (CodeTables.Sections == null)
                             {
                                 var sections = new Dictionary<string, int>(9);
-                                sections.Add(StringTable.wp(-23634637), 0);
-                                sections.Add(StringTable.wp(-23634655), 1);
-                                sections.Add(StringTable.wp(-23634641), 2);
-                                sections.Add(StringTable.wp(-23634659), 3);
-                                sections.Add(StringTable.wp(-23634677), 4);
-                                sections.Add(StringTable.wp(-23634567), 5);
-                                sections.Add(StringTable.wp(-23634585), 6);
-                                sections.Add(StringTable.wp(-23634603), 7);
-                                sections.Add(StringTable.wp(-23634621), 8);
+                                sections.Add(StringTable.Get(-23634637), 0);
+                                sections.Add(StringTable.Get(-23634655), 1);
+                                sections.Add(StringTable.Get(-23634641), 2);
+                                sections.Add(StringTable.Get(-23634659), 3);
+                                sections.Add(StringTable.Get(-23634677), 4);
+                                sections.Add(StringTable.Get(-23634567), 5);
+                                sections.Add(StringTable.Get(-23634585), 6);
+                                sections.Add(StringTable.Get(-23634603), 7);
+                                sections.Add(StringTable.Get(-23634621), 8);
                                 CodeTables.Sections = sections;
                             }
 
@@ -495,19 +495,19 @@ internal sealed class SlotTable
                             string fieldName;
                             if ((fieldName = xmlReader.Name) != null)
                             {
-                                if (fieldName == StringTable.wp(-23634525))
+                                if (fieldName == StringTable.Get(-23634525))
                                 {
                                     // Longitude goes to Y and latitude to X. Commas become dots
                                     // and parsing uses en-US, so "12,5" reads as 12.5.
                                     Slots[slot].Position.Y = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     seen[0] = true;
                                 }
-                                else if (fieldName == StringTable.wp(-23634508))
+                                else if (fieldName == StringTable.Get(-23634508))
                                 {
                                     Slots[slot].Position.X = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     seen[1] = true;
                                 }
-                                else if (fieldName == StringTable.wp(-23634541))
+                                else if (fieldName == StringTable.Get(-23634541))
                                 {
                                     var radius = Convert.ToDouble(xmlReader.ReadString().Replace(',', '.'), culture);
                                     // Rounds to the nearest integer, with halves going to even.
@@ -524,7 +524,7 @@ internal sealed class SlotTable
                                     }
                                     seen[2] = true;
                                 }
-                                else if (fieldName == StringTable.wp(-23634557))
+                                else if (fieldName == StringTable.Get(-23634557))
                                 {
                                     // Read as a number like the other fields, so a fractional
                                     // heading rounds to the nearest degree.
@@ -543,13 +543,13 @@ internal sealed class SlotTable
                                 if (CodeTables.HeaderFields == null)
                                 {
                                     var headerFields = new Dictionary<string, int>(7);
-                                    headerFields.Add(StringTable.wp(-23634445), 0);
-                                    headerFields.Add(StringTable.wp(-23634435), 1);
-                                    headerFields.Add(StringTable.wp(-23634457), 2);
-                                    headerFields.Add(StringTable.wp(-23634478), 3);
-                                    headerFields.Add(StringTable.wp(-23634467), 4);
-                                    headerFields.Add(StringTable.wp(-23634489), 5);
-                                    headerFields.Add(StringTable.wp(-23634383), 6);
+                                    headerFields.Add(StringTable.Get(-23634445), 0);
+                                    headerFields.Add(StringTable.Get(-23634435), 1);
+                                    headerFields.Add(StringTable.Get(-23634457), 2);
+                                    headerFields.Add(StringTable.Get(-23634478), 3);
+                                    headerFields.Add(StringTable.Get(-23634467), 4);
+                                    headerFields.Add(StringTable.Get(-23634489), 5);
+                                    headerFields.Add(StringTable.Get(-23634383), 6);
                                     CodeTables.HeaderFields = headerFields;
                                 }
 

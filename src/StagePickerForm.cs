@@ -20,45 +20,45 @@ public sealed class StagePickerForm : Form
 
     public int maxSelections = 6;
 
-    int remainLine;
+    int remainingRows;
     
     int formHeight;
     int formWidth;
     int panelHeight;
     int panelWidth;
-    Point backupPosition;
-    Point backupPosition2;
+    Point goBackBtnPosition;
+    Point finishBtnPosition;
     int numberChecked;
 
     private IContainer components;
-    private Label remainLines;
+    private Label remainingRowsLabel;
     private Button finishBtn;
     private Button goBackBtn;
     private Panel selectionPanel;
-    private Label nowSelections;
+    private Label selectionCountLabel;
 
     public StagePickerForm()
     {
         InitializeComponent();
-        // This runs before Load sets remainLine, so with 0 ticks against 0 the Finish button
+        // This runs before Load sets remainingRows, so with 0 ticks against 0 the Finish button
         // starts enabled.
-        refleshcounter();
+        RefreshCounter();
         Selections = new List<CellPosition>(0);
         pickedNames = new List<string>(maxSelections);
     }
 
-    private void advancedSelctionForm_Load(object sender, EventArgs e)
+    private void StagePickerForm_Load(object sender, EventArgs e)
     {
         formHeight = this.Height;
         formWidth = this.Width;
         panelHeight = selectionPanel.Height;
         panelWidth = selectionPanel.Width;
-        backupPosition = goBackBtn.Location;
-        backupPosition2 = finishBtn.Location;
+        goBackBtnPosition = goBackBtn.Location;
+        finishBtnPosition = finishBtn.Location;
         selectionPanel.AutoScroll = true;
         // Subscribed before initPanel so that the widening done there also resizes the panel and
         // moves the buttons.
-        this.SizeChanged += advancedSelctionForm_SizeChanged;
+        this.SizeChanged += StagePickerForm_SizeChanged;
         finishBtn.Click += finishBtn_Click;
         goBackBtn.Click += goBackBtn_Click;
 
@@ -66,9 +66,9 @@ public sealed class StagePickerForm : Form
 
 
         // Ticks still allowed. With maxSelections 6 and 2 names already picked, this is 4.
-        remainLine = maxSelections - pickedNames.Count;
-        remainLines.Text = string.Format("あと選択可能行数は{0}です",remainLine);
-        refleshcounter();
+        remainingRows = maxSelections - pickedNames.Count;
+        remainingRowsLabel.Text = string.Format("あと選択可能行数は{0}です",remainingRows);
+        RefreshCounter();
         initPanel();
 
     }
@@ -104,7 +104,7 @@ public sealed class StagePickerForm : Form
         this.Close();
     }
 
-    private void advancedSelctionForm_SizeChanged(object sender, EventArgs e)
+    private void StagePickerForm_SizeChanged(object sender, EventArgs e)
     {
         // Offsets are measured against the size captured at Load. Shrinking below that size leaves
         // the last layout in place.
@@ -113,14 +113,14 @@ public sealed class StagePickerForm : Form
         if (diffWidth >= 0)
         {
             selectionPanel.Width = panelWidth + diffWidth;
-            goBackBtn.Location = new Point(backupPosition.X + diffWidth, goBackBtn.Location.Y);
-            finishBtn.Location = new Point(backupPosition2.X + diffWidth, finishBtn.Location.Y);
+            goBackBtn.Location = new Point(goBackBtnPosition.X + diffWidth, goBackBtn.Location.Y);
+            finishBtn.Location = new Point(finishBtnPosition.X + diffWidth, finishBtn.Location.Y);
         }
         if (diffHeight >= 0)
         {
             selectionPanel.Height = panelHeight + diffHeight;
-            goBackBtn.Location = new Point(goBackBtn.Location.X, backupPosition.Y + diffHeight);
-            finishBtn.Location = new Point(finishBtn.Location.X, backupPosition2.Y + diffHeight);
+            goBackBtn.Location = new Point(goBackBtn.Location.X, goBackBtnPosition.Y + diffHeight);
+            finishBtn.Location = new Point(finishBtn.Location.X, finishBtnPosition.Y + diffHeight);
         }
     }
 
@@ -258,23 +258,23 @@ public sealed class StagePickerForm : Form
             numberChecked--;
         }
 
-        refleshcounter();
+        RefreshCounter();
 
     }
 
-    private void refleshcounter()
+    private void RefreshCounter()
     {
-        nowSelections.Text = numberChecked.ToString() + "/" + remainLine.ToString();
-        // More ticks than remainLine turns the counter red and disables Finish. This is what
+        selectionCountLabel.Text = numberChecked.ToString() + "/" + remainingRows.ToString();
+        // More ticks than remainingRows turns the counter red and disables Finish. This is what
         // enforces the cap.
-        if (numberChecked > remainLine)
+        if (numberChecked > remainingRows)
         {
-            nowSelections.ForeColor = Color.Red;
+            selectionCountLabel.ForeColor = Color.Red;
             finishBtn.Enabled = false;
         }
         else
         {
-            nowSelections.ForeColor = Color.Black;
+            selectionCountLabel.ForeColor = Color.Black;
             finishBtn.Enabled = true;
         }
 
@@ -291,19 +291,19 @@ public sealed class StagePickerForm : Form
 
     private void InitializeComponent()
     {
-        remainLines = new Label();
+        remainingRowsLabel = new Label();
         finishBtn = new Button();
         goBackBtn = new Button();
         selectionPanel = new Panel();
-        nowSelections = new Label();
+        selectionCountLabel = new Label();
         this.SuspendLayout();
 
-        remainLines.AutoSize = true;
-        remainLines.Location = new Point(2, 9);
-        remainLines.Name = "remainLines";
-        remainLines.Size = new Size(294, 18);
-        remainLines.TabIndex = 0;
-        remainLines.Text = "remainLines";
+        remainingRowsLabel.AutoSize = true;
+        remainingRowsLabel.Location = new Point(2, 9);
+        remainingRowsLabel.Name = "remainingRowsLabel";
+        remainingRowsLabel.Size = new Size(294, 18);
+        remainingRowsLabel.TabIndex = 0;
+        remainingRowsLabel.Text = "remainLines";
 
         finishBtn.Location = new Point(421, 440);
         finishBtn.Name = "finishBtn";
@@ -326,26 +326,26 @@ public sealed class StagePickerForm : Form
         selectionPanel.Size = new Size(551, 393);
         selectionPanel.TabIndex = 4;
 
-        nowSelections.AutoSize = true;
-        nowSelections.Location = new Point(334, 9);
-        nowSelections.Name = "nowSelections";
-        nowSelections.Size = new Size(109, 18);
-        nowSelections.TabIndex = 5;
-        nowSelections.Text = "0/6";
+        selectionCountLabel.AutoSize = true;
+        selectionCountLabel.Location = new Point(334, 9);
+        selectionCountLabel.Name = "selectionCountLabel";
+        selectionCountLabel.Size = new Size(109, 18);
+        selectionCountLabel.TabIndex = 5;
+        selectionCountLabel.Text = "0/6";
 
         this.AutoScaleDimensions = new SizeF(9F, 18F);
         this.AutoScaleMode = AutoScaleMode.Font;
         this.ClientSize = new Size(557, 483);
-        this.Controls.Add(nowSelections);
+        this.Controls.Add(selectionCountLabel);
         this.Controls.Add(selectionPanel);
         this.Controls.Add(goBackBtn);
         this.Controls.Add(finishBtn);
-        this.Controls.Add(remainLines);
+        this.Controls.Add(remainingRowsLabel);
         this.Font = new Font("Meiryo UI", 12F);
         this.Margin = new Padding(4, 5, 4, 5);
         this.Name = "StagePickerForm";
         this.Text = "Selection";
-        this.Load += advancedSelctionForm_Load;
+        this.Load += StagePickerForm_Load;
         this.ResumeLayout(false);
         this.PerformLayout();
     }

@@ -771,7 +771,7 @@ public sealed partial class TrackLog : ICloneable {
         Session.IsActive = HasMetricHeader;
 
         // The caption combines the file path with the time of day the load finished.
-        Caption = string.Format(StringTable.wp(-23638088), path, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
+        Caption = string.Format(StringTable.Get(-23638088), path, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second, DateTime.Now.Millisecond);
         return true;
     }
 

@@ -58,7 +58,7 @@ public sealed class TrackRecorder
     public bool IsLoaded;
     private VersionInfo versionInfo;
     public bool IsDirty;
-    public string ProgramName = StringTable.wp(-23641014);
+    public string ProgramName = StringTable.Get(-23641014);
     public string Comment = string.Empty;
     public string Title = string.Empty;
     public string Athlete = string.Empty;
@@ -67,7 +67,7 @@ public sealed class TrackRecorder
     public string DeviceModel = string.Empty;
     public string Category = string.Empty;
     public bool IsValid = true;
-    public string LastSavedPath = StringTable.wp(-23640906);
+    public string LastSavedPath = StringTable.Get(-23640906);
     public string OutputFolder = string.Empty;
     public string Label = string.Empty;
     public string Tag = string.Empty;

@@ -12,6 +12,6 @@ internal sealed class VersionInfo
 
     public string GetProductName()
     {
-        return StringTable.wp(-23635752);
+        return StringTable.Get(-23635752);
     }
 }

@@ -47,11 +47,11 @@ internal sealed class WebStatusPoller
 
     private WebClient webClient = new WebClient();
     private string statusUrl =
-        StringTable.wp(-23639410);
+        StringTable.Get(-23639410);
     private byte[] downloadedData = new byte[0];
     private List<string> lines = new List<string>(0);
     private string keyPrefix =
-        StringTable.wp(-23639330);
+        StringTable.Get(-23639330);
     private List<KeyValueEntry> entries = new List<KeyValueEntry>(32);
     private KeyValueEntry currentEntry = new KeyValueEntry();
 
@@ -161,13 +161,13 @@ internal sealed class WebStatusPoller
                             {
                                 case ',':
                                     // CSVの区切り
-                                    currentEntry.uw.Add(s);
+                                    currentEntry.Values.Add(s);
                                     s = string.Empty;
                                     break;
 
                                 case '<':
                                     // 項目の最後
-                                    currentEntry.uw.Add(s);
+                                    currentEntry.Values.Add(s);
                                     entries.Add(currentEntry);
                                     state = 0;
                                     break;
@@ -185,7 +185,7 @@ internal sealed class WebStatusPoller
 							if (ch == '=')
 							{
 								currentEntry = new KeyValueEntry();
-								currentEntry.uv = s;
+								currentEntry.Key = s;
 								s = string.Empty;
 								state++;
 							}
@@ -224,10 +224,10 @@ internal sealed class WebStatusPoller
 
                 for (int index = 0; index < entries.Count; index++)
                 {
-                    switch (entries[index].uv)
+                    switch (entries[index].Key)
                     {
                         case "ver":
-                            if (!int.TryParse(entries[index].uw[0], out CurrentLevel))
+                            if (!int.TryParse(entries[index].Values[0], out CurrentLevel))
                             {
                                 // TryParse writes 0 when it fails, so the fallback has to be
                                 // assigned afterwards.
@@ -236,20 +236,20 @@ internal sealed class WebStatusPoller
                             break;
 
                         case "uri":
-                            StationName = entries[index].uw[0];
-                            CurrentStationId = (int)this.ParseTrailingNumber(entries[index].uw[0]);
-                            entries[index].uv = string.Empty;
+                            StationName = entries[index].Values[0];
+                            CurrentStationId = (int)this.ParseTrailingNumber(entries[index].Values[0]);
+                            entries[index].Key = string.Empty;
                             break;
 
                         case "aid":
-                            CurrentStationLabel = entries[index].uw[0];
-                            CurrentStationLevel = (int)this.ParseTrailingNumber(entries[index].uw[0]);
+                            CurrentStationLabel = entries[index].Values[0];
+                            CurrentStationLevel = (int)this.ParseTrailingNumber(entries[index].Values[0]);
                             if (CurrentStationLabel == "0")
                             {
                                 // A label of exactly "0" is forced to level 10.
                                 CurrentStationLevel = 0x0a;
                             }
-                            entries[index].uv = string.Empty;
+                            entries[index].Key = string.Empty;
                             break;
                     }
 
@@ -288,12 +288,12 @@ internal sealed class WebStatusPoller
 						continue;
 					}
 				}
-				this.StatusTitle = StringTable.wp(-23639213);
-                this.StatusMessage = string.Format(StringTable.wp(-23639117), (object)CurrentStationLabel);
+				this.StatusTitle = StringTable.Get(-23639213);
+                this.StatusMessage = string.Format(StringTable.Get(-23639117), CurrentStationLabel);
                 this.Severity = ReportState.be;
                 // The handler runs on this thread. Phase 201 then polls UserChoice every 300 ms
                 // until the UI changes it.
-                this.Events.RaiseEvent(CommandKind.be, (object)null);
+                this.Events.RaiseEvent(CommandKind.be, null);
 				this.phase = 201;
 				continue;
 			case 201:
@@ -307,14 +307,14 @@ internal sealed class WebStatusPoller
 					{
 					case MenuChoice.be:
 						{
-							string str = StringTable.wp(-23639166);  //サイトURL
+							string str = StringTable.Get(-23639166);  //サイトURL
 							try
 							{
 								System.Diagnostics.Process.Start(str);
 							}
 							catch (Exception)
 							{
-								MessageBox.Show(StringTable.wp(-23639061) + str + StringTable.wp(-23639023));
+								MessageBox.Show(StringTable.Get(-23639061) + str + StringTable.Get(-23639023));
 							}
 						}
 						break;
@@ -349,12 +349,12 @@ internal sealed class WebStatusPoller
 					this.phase = 300;
 					continue;
 				}
-				this.StatusTitle = StringTable.wp(-23639025);
-				this.StatusMessage = string.Format(StringTable.wp(-23638939), (object)StationName);
+				this.StatusTitle = StringTable.Get(-23639025);
+				this.StatusMessage = string.Format(StringTable.Get(-23638939), StationName);
 				this.Severity = ReportState.bf;
 				this.UserChoice = MenuChoice.bf;
 				this.phase = 315;
-				this.Events.RaiseEvent(CommandKind.be, (object)null);
+				this.Events.RaiseEvent(CommandKind.be, null);
 				continue;
 			case 315:
 				if (this.UserChoice == MenuChoice.bf)
@@ -367,14 +367,14 @@ internal sealed class WebStatusPoller
 					{
 					case MenuChoice.be:
 						{
-							string str = StringTable.wp(-23639166);  //サイトURL
+							string str = StringTable.Get(-23639166);  //サイトURL
 							try
 							{
 								System.Diagnostics.Process.Start(str);
 							}
 							catch (Exception)
 							{
-								MessageBox.Show(StringTable.wp(-23639061) + str + StringTable.wp(-23638854));
+								MessageBox.Show(StringTable.Get(-23639061) + str + StringTable.Get(-23638854));
                             }
 						}
 						break;

@@ -186,7 +186,7 @@ public class MainWindowTests
         int position = playback.GetPosition();
         Assert.True(position > 0);
         Assert.Equal(position, TrackFiles.Field<int>(form, "currentTime"));
-        Assert.Equal((int)Chart(form).Plot.traces[0].GetSpeed(position), (int)row.Gauge);
+        Assert.Equal((int)Chart(form).Plot.traces[0].GetSpeed(position), (int)row.Speed);
         TrackFiles.Click(form, "playButton");
         Assert.Equal(SessionState.Idle, TrackFiles.Field<PlaybackState>(form, "state").Timeline);
         TrackBar slider = TrackFiles.Field<TrackBar>(form, "timeTrackBar");
@@ -284,11 +284,11 @@ public class MainWindowTests
             TrackFiles.Click(dialog, "okButton");
         }, form);
         // The file's header is not metric, so the rows start in miles.
-        int miles = row.FirstCount;
+        int miles = row.MaxSpeed;
         choose("endViewRadioButton");
         Assert.Equal(ChartLegend.Metric, TrackFiles.Field<ChartLegend>(form, "legend"));
         Assert.True(track.IsMetric && row.ShowCaption);
-        Assert.Equal((int)(miles * 1.609), row.FirstCount);
+        Assert.Equal((int)(miles * 1.609), row.MaxSpeed);
         float lap = track.Laps.Laps[1].MaxSpeed;
         choose("sideViewRadioButton");
         Assert.Equal(ChartLegend.Imperial, TrackFiles.Field<ChartLegend>(form, "legend"));
