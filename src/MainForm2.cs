@@ -2729,10 +2729,10 @@ public sealed partial class MainForm2 : Form
                             m_smoother.InterpolateGaps(ref m_recorder);
                             m_recorder.ComputeSmoothedOffsets(true);
                         }
-                        m_recorder.Title = m_controller.DeviceName;
-                        m_recorder.Event = m_controller.Label;
-                        m_recorder.Location = m_controller.Description;
-                        m_recorder.Athlete = m_controller.Address;
+                        m_recorder.VehicleId = m_controller.DeviceName;
+                        m_recorder.FileId = m_controller.Label;
+                        m_recorder.FileVersion = m_controller.Description;
+                        m_recorder.Activity = m_controller.Address;
                         m_recorder.Second = m_controller.Records[m_recordIndex].Second;
                         m_recorder.Minute = m_controller.Records[m_recordIndex].Minute;
                         m_recorder.Hour = m_controller.Records[m_recordIndex].Hour;
@@ -3340,10 +3340,10 @@ public sealed partial class MainForm2 : Form
                         m_smoother.InterpolateGaps(ref m_recorder);
                         m_recorder.ComputeSmoothedOffsets(true);
                     }
-                    m_recorder.Title = m_controller.DeviceName;
-                    m_recorder.Event = m_controller.Label;
-                    m_recorder.Location = m_controller.Description;
-                    m_recorder.Athlete = m_controller.Address;
+                    m_recorder.VehicleId = m_controller.DeviceName;
+                    m_recorder.FileId = m_controller.Label;
+                    m_recorder.FileVersion = m_controller.Description;
+                    m_recorder.Activity = m_controller.Address;
                     m_recorder.Second = m_controller.Records[m_recordIndex].Second;
                     m_recorder.Minute = m_controller.Records[m_recordIndex].Minute;
                     m_recorder.Hour = m_controller.Records[m_recordIndex].Hour;

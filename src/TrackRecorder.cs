@@ -60,10 +60,10 @@ public sealed class TrackRecorder
     public bool IsDirty;
     public string ProgramName = StringTable.Get(-23641014);
     public string Comment = string.Empty;
-    public string Title = string.Empty;
-    public string Athlete = string.Empty;
-    public string Event = string.Empty;
-    public string Location = string.Empty;
+    public string VehicleId = string.Empty;
+    public string Activity = string.Empty;
+    public string FileId = string.Empty;
+    public string FileVersion = string.Empty;
     public string DeviceModel = string.Empty;
     public string Category = string.Empty;
     public bool IsValid = true;
@@ -655,7 +655,7 @@ public sealed class TrackRecorder
     /// </summary>
     public bool WriteTextFile(int length, string fileName)
     {
-        string title = Title.Trim();
+        string title = VehicleId.Trim();
 
         int row_marker;
         string lapText;
@@ -684,12 +684,12 @@ public sealed class TrackRecorder
 
         writer.WriteLine("; PTV Speed File");
         writer.WriteLine("; Name of export file: " + file.Name);
-        writer.WriteLine("#VEHICLEID=" + Title);
+        writer.WriteLine("#VEHICLEID=" + VehicleId);
 
         writer.WriteLine(string.Format("#DATE={0:00}-{1:00}-{2} {3:00}:{4:00}:{5:00}", Day, Month, Year, Hour, Minute, Second));
-        writer.WriteLine("#ACTIVITY=" + Athlete);
-        writer.WriteLine("#FILEID=" + Event + "=");
-        writer.WriteLine("#FILEVERSION=" + Location + "=");
+        writer.WriteLine("#ACTIVITY=" + Activity);
+        writer.WriteLine("#FILEID=" + FileId + "=");
+        writer.WriteLine("#FILEVERSION=" + FileVersion + "=");
         writer.WriteLine("UpperLim/" + DeviceModel + ";Upper Limit");
         writer.WriteLine("#ADVANCED=" + IsManual);
 
@@ -768,7 +768,7 @@ public sealed class TrackRecorder
     /// </summary>
     public bool WriteTextFileSafe(int length, string fileName)
     {
-        string title = Title.Trim();
+        string title = VehicleId.Trim();
 
         int row_marker;
         string lapText;
@@ -795,12 +795,12 @@ public sealed class TrackRecorder
 
         writer.WriteLine("; PTV Speed File");
         writer.WriteLine("; Name of export file: " + file.Name);
-        writer.WriteLine("#VEHICLEID=" + Title);
+        writer.WriteLine("#VEHICLEID=" + VehicleId);
 
         writer.WriteLine(string.Format("#DATE={0:00}-{1:00}-{2} {3:00}:{4:00}:{5:00}", Day, Month, Year, Hour, Minute, Second));
-        writer.WriteLine("#ACTIVITY=" + Athlete);
-        writer.WriteLine("#FILEID=" + Event + "=");
-        writer.WriteLine("#FILEVERSION=" + Location + "=");
+        writer.WriteLine("#ACTIVITY=" + Activity);
+        writer.WriteLine("#FILEID=" + FileId + "=");
+        writer.WriteLine("#FILEVERSION=" + FileVersion + "=");
         writer.WriteLine("UpperLim/" + DeviceModel + ";Upper Limit");
         writer.WriteLine("#ADVANCED=" + IsManual);
 
@@ -869,7 +869,7 @@ public sealed class TrackRecorder
 
     public bool WriteSessionFile(TrackLog log, string fileName)
     {
-        string title = Title.Trim();
+        string title = VehicleId.Trim();
 
         int row_marker;
         string lapText;
