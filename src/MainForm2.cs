@@ -2708,14 +2708,14 @@ public sealed partial class MainForm2 : Form
                     if (!parsed) {
                         LogText(StringTable.Get(-23629020));
                     } else {
-                        // Order matters here. Offsets are corrected and smoothed before lap
+                        // Order matters here. Angles are corrected and g-forces smoothed before lap
                         // statistics, which need a parsed header. A failed route check fills the
-                        // gaps and recomputes the smoothed offsets. Series smoothing runs last,
+                        // gaps and recomputes the smoothed g-forces. Series smoothing runs last,
                         // just before the file is written.
                         if (applyCorrection) {
-                            m_recorder.CorrectOffsets();
+                            m_recorder.CorrectAngles();
                         }
-                        m_recorder.ComputeSmoothedOffsets(true);
+                        m_recorder.ComputeSmoothedGForces(true);
                         m_recorder.UsesMiles = m_controller.Records[m_recordIndex].UsesMiles;
                         if (m_headerParsed) {
                             parsed = m_recorder.ApplyLapStatistics();
@@ -2727,7 +2727,7 @@ public sealed partial class MainForm2 : Form
                         m_smoother = new RouteSmoother();
                         if (configFile.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
                             m_smoother.InterpolateGaps(ref m_recorder);
-                            m_recorder.ComputeSmoothedOffsets(true);
+                            m_recorder.ComputeSmoothedGForces(true);
                         }
                         m_recorder.VehicleId = m_controller.DeviceName;
                         m_recorder.FileId = m_controller.Label;
@@ -3324,9 +3324,9 @@ public sealed partial class MainForm2 : Form
                     LogText(StringTable.Get(-23629020));
                 } else {
                     if (applyCorrection) {
-                        m_recorder.CorrectOffsets();
+                        m_recorder.CorrectAngles();
                     }
-                    m_recorder.ComputeSmoothedOffsets(true);
+                    m_recorder.ComputeSmoothedGForces(true);
                     m_recorder.UsesMiles = m_controller.Records[m_recordIndex].UsesMiles;
                     if (m_headerParsed) {
                         bool lapsApplied = m_recorder.ApplyLapStatistics();
@@ -3338,7 +3338,7 @@ public sealed partial class MainForm2 : Form
                     m_smoother = new RouteSmoother();
                     if (configFile.Settings.Download.RouteCheck && !m_smoother.ValidateRoute(ref m_recorder)) {
                         m_smoother.InterpolateGaps(ref m_recorder);
-                        m_recorder.ComputeSmoothedOffsets(true);
+                        m_recorder.ComputeSmoothedGForces(true);
                     }
                     m_recorder.VehicleId = m_controller.DeviceName;
                     m_recorder.FileId = m_controller.Label;

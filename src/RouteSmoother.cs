@@ -280,7 +280,7 @@ internal sealed class RouteSmoother
 		int start = 0;
 		double stepX = 0.0;
 		double stepY = 0.0;
-		double cadence = 0.0;
+		double speed = 0.0;
 		for (int index = 1; index < validFlags.Count; index++)
 		{
 			switch (mode)
@@ -313,31 +313,31 @@ internal sealed class RouteSmoother
                         case InterpolationKind.Linear:
                             stepX = (route.Xs[index] - route.Xs[start]) / (double)span;
 							stepY = (route.Ys[index] - route.Ys[start]) / (double)span;
-							// Distance divided by 0.0447 and then by span gives one cadence value
+							// Distance divided by 0.0447 and then by span gives one speed value
 							// per step.
-							cadence = (double)this.gridRenderer.ApproximateDistance(new PointD(route.Xs[start], route.Ys[start]), new PointD(route.Xs[index], route.Ys[index])) / 0.0447;
-							cadence /= (double)span;
+							speed = (double)this.gridRenderer.ApproximateDistance(new PointD(route.Xs[start], route.Ys[start]), new PointD(route.Xs[index], route.Ys[index])) / 0.0447;
+							speed /= (double)span;
 							for (int k = start + 1; k < index; k++)
 							{
 								route.Xs[k] = route.Xs[k - 1] + stepX;
 								route.Ys[k] = route.Ys[k - 1] + stepY;
 
-								route.Cadences[k] = (int)cadence;
+								route.Speeds[k] = (int)speed;
 							}
-                            // Edge cadences come from their neighbours, the start itself at sample
+                            // Edge speeds come from their neighbours, the start itself at sample
                             // 0. SpeedBetween takes the absolute value, so argument order does not
                             // matter.
-                            route.Cadences[start] = (int)this.SpeedBetween(route, System.Math.Max(start - 1, 0), start + 1);
-                            route.Cadences[index] = (int)this.SpeedBetween(route, index + 1, index - 1);
+                            route.Speeds[start] = (int)this.SpeedBetween(route, System.Math.Max(start - 1, 0), start + 1);
+                            route.Speeds[index] = (int)this.SpeedBetween(route, index + 1, index - 1);
 							break;
                         case InterpolationKind.ConstantAcceleration:
                             {
                                 int steps = span;
-                                // Cadence ramps linearly, and distance is the trapezoid area. With
-                                // cadences 10 and 20 and a span of 4, acceleration is 2.5 and
+                                // Speed ramps linearly, and distance is the trapezoid area. With
+                                // speeds 10 and 20 and a span of 4, acceleration is 2.5 and
                                 // distance is 60. At t=2 the point is 25/60 of the way along.
-                                double acceleration = (route.Cadences[index] - route.Cadences[start]) / (double)steps;
-                                double distance = (double)route.Cadences[start] * (double)steps + 0.5 * (double)(route.Cadences[index] - route.Cadences[start]) * (double)steps;
+                                double acceleration = (route.Speeds[index] - route.Speeds[start]) / (double)steps;
+                                double distance = (double)route.Speeds[start] * (double)steps + 0.5 * (double)(route.Speeds[index] - route.Speeds[start]) * (double)steps;
                                 double ratioX = 0.0;
                                 // Zero distance leaves the gap points unchanged, but the run still
                                 // counts as handled.
@@ -349,9 +349,9 @@ internal sealed class RouteSmoother
                                     for (int k = start + 1; k < index; k++)
                                     {
                                         t = (double)(k - start);
-                                        route.Xs[k] = route.Xs[start] + ((double)route.Cadences[start] * t + 0.5 * acceleration * t * t) * ratioX;
-                                        route.Ys[k] = route.Ys[start] + ((double)route.Cadences[start] * t + 0.5 * acceleration * t * t) * ratioY;
-                                        route.Cadences[k] = (int)((double)route.Cadences[start] + acceleration * t);
+                                        route.Xs[k] = route.Xs[start] + ((double)route.Speeds[start] * t + 0.5 * acceleration * t * t) * ratioX;
+                                        route.Ys[k] = route.Ys[start] + ((double)route.Speeds[start] * t + 0.5 * acceleration * t * t) * ratioY;
+                                        route.Speeds[k] = (int)((double)route.Speeds[start] + acceleration * t);
                                     }
                                 }
 							}

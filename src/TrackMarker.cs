@@ -33,8 +33,8 @@ public sealed class TrackMarker : ICloneable
     public PointD GetShiftedPosition()
     {
         PointD shifted = new PointD(Position.X, Position.Y);
-        shifted.X = shifted.X + ((double)EastOffset / 1000000.0);
-        shifted.Y = shifted.Y - ((double)NorthOffset / 1000000.0);
+        shifted.X = shifted.X + (EastOffset / 1000000.0);
+        shifted.Y = shifted.Y - (NorthOffset / 1000000.0);
         return shifted;
     }
 
@@ -44,8 +44,8 @@ public sealed class TrackMarker : ICloneable
     public PointD GetReversedShiftedPosition()
     {
         PointD shifted = new PointD(Position.X, Position.Y);
-        shifted.X = shifted.X - ((double)EastOffset / 1000000.0);
-        shifted.Y = shifted.Y + ((double)NorthOffset / 1000000.0);
+        shifted.X = shifted.X - (EastOffset / 1000000.0);
+        shifted.Y = shifted.Y + (NorthOffset / 1000000.0);
         return shifted;
     }
 
@@ -75,8 +75,8 @@ public sealed class TrackMarker : ICloneable
 	/// </summary>
 	public double GetScaleRange()
 	{
-		double dx = ((double)EastOffset * 0.18522166666666666666666666666667);
-		double dy = ((double)NorthOffset * 0.18522166666666666666666666666667) * Math.Cos(Math.PI * Position.Y / 180.0);
+		double dx = (EastOffset * 0.18522166666666666666666666666667);
+		double dy = (NorthOffset * 0.18522166666666666666666666666667) * Math.Cos(Math.PI * Position.Y / 180.0);
 		double length = Math.Sqrt(dx * dx + dy * dy);
 		length *= 2;
 		double range = 30.0;
@@ -162,7 +162,7 @@ public sealed class TrackMarker : ICloneable
         // The base line runs through the centre, perpendicular to the shaft.
         double angleA = (angle - (1.5707963267948966192313216916398));
         double angleB = (angle + (1.5707963267948966192313216916398));
-        double length = (double)(size) * 0.4;
+        double length = size * 0.4;
 
         PointF center = new PointF();
         center.X = (float)(size / 2);

@@ -17,10 +17,10 @@ public sealed class TrackRecorder
     public double LastEastOffset;
     public List<double> Xs;
     public List<double> Ys;
-    public List<int> PrimaryOffsets;
-    public List<int> SecondaryOffsets;
-    public List<int> SmoothedOffsets;
-    public List<int> Cadences;
+    public List<int> Angles;
+    public List<int> GForces;
+    public List<int> SmoothedGForces;
+    public List<int> Speeds;
     public List<int> Heartrates;
     public List<int> Intensities;
     public List<int> Flags;
@@ -125,9 +125,9 @@ public sealed class TrackRecorder
         ScratchJ = new List<int>(0);
         Xs = new List<double>(0);
         Ys = new List<double>(0);
-        PrimaryOffsets = new List<int>(0);
-        SecondaryOffsets = new List<int>(0);
-        Cadences = new List<int>(0);
+        Angles = new List<int>(0);
+        GForces = new List<int>(0);
+        Speeds = new List<int>(0);
         Heartrates = new List<int>(0);
         Intensities = new List<int>(0);
         Flags = new List<int>(0);
@@ -473,14 +473,14 @@ public sealed class TrackRecorder
         int offset = 0;
         int rawLat;
         int rawLon;
-        int cadence;
+        int speed;
         int intensity;
         int flag;
-        int primaryA;
-        int primaryB;
+        int angleA;
+        int angleB;
 
-        int secondaryA;
-        int secondaryB;
+        int gForceA;
+        int gForceB;
         int heartrate;
         int lapIndex;
 
@@ -550,7 +550,7 @@ public sealed class TrackRecorder
                 longitude = rawLon / 1000000f;
 
                 // Byte 9 carries intensity in its low six bits. Any value above 63 sets the flag.
-                cadence = row[8];
+                speed = row[8];
                 intensity = row[9];
                 if (intensity > 63)
                     flag = 1;
@@ -560,19 +560,19 @@ public sealed class TrackRecorder
 
                 // Bytes 10 to 13 are biased by 80. A zero byte 10 means no data, and all four
                 // values are set to 0.
-                primaryA = row[10] - 80;
-                secondaryA = row[11] - 80;
-                primaryB = row[12] - 80;
-                secondaryB = row[13] - 80;
-                if (primaryA == -80)
+                angleA = row[10] - 80;
+                gForceA = row[11] - 80;
+                angleB = row[12] - 80;
+                gForceB = row[13] - 80;
+                if (angleA == -80)
                 {
-                    primaryA = 0;
-                    primaryB = 0;
-                    secondaryA = 0;
-                    secondaryB = 0;
+                    angleA = 0;
+                    angleB = 0;
+                    gForceA = 0;
+                    gForceB = 0;
                 }
                 heartrate = row[14];
-                // 0xFF becomes -255, which CorrectOffsets treats as no marker.
+                // 0xFF becomes -255, which CorrectAngles treats as no marker.
                 if (heartrate == 0xFF)
                     heartrate = -255;
                 else
@@ -594,11 +594,11 @@ public sealed class TrackRecorder
                 Xs.Add(latitude);
                 // Two primary and two secondary values per sample. Entry 2i comes from the first
                 // byte and entry 2i+1 from the second, which every later index relies on.
-                PrimaryOffsets.Add(primaryA);
-                PrimaryOffsets.Add(primaryB);
-                SecondaryOffsets.Add(secondaryA);
-                SecondaryOffsets.Add(secondaryB);
-                Cadences.Add(cadence);
+                Angles.Add(angleA);
+                Angles.Add(angleB);
+                GForces.Add(gForceA);
+                GForces.Add(gForceB);
+                Speeds.Add(speed);
                 Intensities.Add(intensity);
                 Heartrates.Add(heartrate);
                 Flags.Add(flag);
@@ -650,7 +650,7 @@ public sealed class TrackRecorder
     }
 
     /// <summary>
-    /// SmoothedOffsets must be filled first, because each row reads two entries from it. Rows are
+    /// SmoothedGForces must be filled first, because each row reads two entries from it. Rows are
     /// counted as length / 16 minus one.
     /// </summary>
     public bool WriteTextFile(int length, string fileName)
@@ -751,7 +751,7 @@ public sealed class TrackRecorder
             if (RecordCount == 0)
                 lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], Angles[row_marker * 2], Angles[(row_marker * 2) + 1], SmoothedGForces[row_marker * 2], SmoothedGForces[(row_marker * 2) + 1], Speeds[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -856,7 +856,7 @@ public sealed class TrackRecorder
             if (RecordCount == 0)
                 lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], PrimaryOffsets[row_marker * 2], PrimaryOffsets[(row_marker * 2) + 1], SmoothedOffsets[row_marker * 2], SmoothedOffsets[(row_marker * 2) + 1], Cadences[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], Angles[row_marker * 2], Angles[(row_marker * 2) + 1], SmoothedGForces[row_marker * 2], SmoothedGForces[(row_marker * 2) + 1], Speeds[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -1014,19 +1014,19 @@ public sealed class TrackRecorder
         return true;
     }
 
-    public bool CorrectOffsets()
+    public bool CorrectAngles()
     {
         int maxValue;
         int maxPos = 0;
         int count = 0;
         int negPos = 0;
-        int[] tileArray = new int[PrimaryOffsets.Count];
+        int[] tileArray = new int[Angles.Count];
 
-        // The scans read this unscaled copy while the scaling below writes into PrimaryOffsets, so
+        // The scans read this unscaled copy while the scaling below writes into Angles, so
         // earlier scaling never changes what later scans detect.
-        PrimaryOffsets.CopyTo(tileArray);
+        Angles.CopyTo(tileArray);
 
-        // Walks the offsets backwards, two per sample, so marker >> 1 is the sample index. A
+        // Walks the angles backwards, two per sample, so marker >> 1 is the sample index. A
         // sample whose heart rate is not -255 marks a peak to match. The inner scan moves the same
         // marker variable, so a scanned span is not visited again by this loop.
         for (int marker = tileArray.Length - 1; marker > -1; marker--)
@@ -1042,8 +1042,8 @@ public sealed class TrackRecorder
             if (marker > 0)
                 marker--;
 
-            // Phase 0 looks for the first same-signed offset above 10. Phase 1 tracks the largest
-            // same-signed offset. Phase 1 stops at a value below 3, at a sign change, or at the
+            // Phase 0 looks for the first same-signed angle above 10. Phase 1 tracks the largest
+            // same-signed angle. Phase 1 stops at a value below 3, at a sign change, or at the
             // next marked sample.
             while (marker > -1 && count < 2)
             {
@@ -1102,7 +1102,7 @@ public sealed class TrackRecorder
                 factor = Math.Abs(factor);
 
                 for (int sloppy = negPos; sloppy > marker; sloppy--)
-                    PrimaryOffsets[sloppy] = (int)(factor * PrimaryOffsets[sloppy]);
+                    Angles[sloppy] = (int)(factor * Angles[sloppy]);
             }
             else
                 RaiseMessage("%2%%2%%2%%2%\n", false);
@@ -1111,22 +1111,22 @@ public sealed class TrackRecorder
         return true;
     }
 
-    public bool ComputeSmoothedOffsets(bool smooth)
+    public bool ComputeSmoothedGForces(bool smooth)
     {
-        // Starts as a copy of SecondaryOffsets, so returning early keeps those values and keeps
+        // Starts as a copy of GForces, so returning early keeps those values and keeps
         // the two values per sample layout.
-        SmoothedOffsets = new List<int>(SecondaryOffsets.Count);
-        SmoothedOffsets.AddRange(SecondaryOffsets);
+        SmoothedGForces = new List<int>(GForces.Count);
+        SmoothedGForces.AddRange(GForces);
 
         // If smoothing is off, simply copy the array
         if (!smooth)
             return true;
 
         // Get out if there aren't enough values to be reliable
-        if (Cadences.Count < 12)
+        if (Speeds.Count < 12)
             return false;
 
-        float[] values = new float[Cadences.Count];
+        float[] values = new float[Speeds.Count];
 
         // 4 start values are ignored
         for (int row_marker = 0; row_marker < 3; row_marker++)
@@ -1136,33 +1136,33 @@ public sealed class TrackRecorder
         for (int row_marker = values.Length - 1; row_marker >= values.Length - 4; row_marker--)
             values[row_marker] = 0f;
 
-        // The slope over 7 samples is scaled by 24.19. Example: cadence rising from 100 to 107
+        // The slope over 7 samples is scaled by 24.19. Example: speed rising from 100 to 107
         // gives 7 * 24.19 / 7 = 24.19, stored as 24. The first and last four entries stay zero.
         for (int row_marker = 4; row_marker < values.Length - 4; row_marker++)
         {
-            values[row_marker] = Cadences[row_marker + 4] - Cadences[row_marker - 3];
+            values[row_marker] = Speeds[row_marker + 4] - Speeds[row_marker - 3];
             values[row_marker] = values[row_marker] * 24.19f;
             values[row_marker] = values[row_marker] / 7f;
         }
 
         // Entry 2i takes the value and entry 2i+1 the midpoint to the next value. This needs
-        // SecondaryOffsets to hold two entries per cadence.
+        // GForces to hold two entries per sample.
         for (int row_marker = 0; row_marker < values.Length; row_marker++)
         {
-            SmoothedOffsets[row_marker * 2] = (int)values[row_marker];
+            SmoothedGForces[row_marker * 2] = (int)values[row_marker];
 
             if (row_marker != (values.Length - 1))
-                SmoothedOffsets[(row_marker * 2) + 1] = (int)((values[row_marker] + values[row_marker + 1]) / 2);
+                SmoothedGForces[(row_marker * 2) + 1] = (int)((values[row_marker] + values[row_marker + 1]) / 2);
         }
 
         // The final odd entry has no next value, so it repeats the one before it.
-        SmoothedOffsets[SmoothedOffsets.Count - 1] = SmoothedOffsets[SmoothedOffsets.Count - 2];
+        SmoothedGForces[SmoothedGForces.Count - 1] = SmoothedGForces[SmoothedGForces.Count - 2];
 
         return true;
     }
 
     /// <summary>
-    /// Writes the maximum and minimum smoothed offsets of each lap back into the zone
+    /// Writes the maximum and minimum smoothed g-forces of each lap back into the zone
     /// data, so that the viewer can display the values.
     /// </summary>
     public bool AssignLapMinMax()
@@ -1171,8 +1171,8 @@ public sealed class TrackRecorder
         float maxGForce = 0;
         float minGForce = 0;
 
-        // Both lists must come from ParseSamples with two offsets per sample.
-        if (LapIndices.Count * 2 != SecondaryOffsets.Count)
+        // Both lists must come from ParseSamples with two g-forces per sample.
+        if (LapIndices.Count * 2 != GForces.Count)
             return false;
 
         if (Data == null)
@@ -1186,12 +1186,12 @@ public sealed class TrackRecorder
         for (int row_marker = 0; row_marker < LapIndices.Count; row_marker++)
         {
             // Example: a smoothed offset of 40 gives 0.75.
-            float val = SmoothedOffsets[row_marker * 2] * 1.5f / 80f;
+            float val = SmoothedGForces[row_marker * 2] * 1.5f / 80f;
             if (val > maxGForce)
                 maxGForce = val;
             if (val < minGForce)
                 minGForce = val;
-            val = SmoothedOffsets[row_marker * 2 + 1] * 1.5f / 80f;
+            val = SmoothedGForces[row_marker * 2 + 1] * 1.5f / 80f;
             if (val > maxGForce)
                 maxGForce = val;
             if (val < minGForce)
@@ -1256,12 +1256,12 @@ public sealed class TrackRecorder
         int maxAngle = 0;
         int minAngle = 0;
 
-        // 1.609344 is the number of kilometres in a mile, applied to the cadence average and
+        // 1.609344 is the number of kilometres in a mile, applied to the speed average and
         // maximum.
         if (UsesMiles)
             maxVar *= 1.609344f;
 
-        if (LapIndices.Count * 2 != SecondaryOffsets.Count)
+        if (LapIndices.Count * 2 != GForces.Count)
             return false;
 
         if (Data == null)
@@ -1272,30 +1272,30 @@ public sealed class TrackRecorder
 
         for (int row_marker = 0; row_marker < LapIndices.Count; row_marker++)
         {
-            float val = SmoothedOffsets[row_marker * 2];
+            float val = SmoothedGForces[row_marker * 2];
             if (val > maxGForce)
                 maxGForce = val;
             if (val < minGForce)
                 minGForce = val;
-            val = SmoothedOffsets[row_marker * 2 + 1];
+            val = SmoothedGForces[row_marker * 2 + 1];
             if (val > maxGForce)
                 maxGForce = val;
             if (val < minGForce)
                 minGForce = val;
 
-            val = Cadences[row_marker];
+            val = Speeds[row_marker];
             dist += val;
 
             if (val > maxSample)
                 maxSample = val;
 
-            int speed = PrimaryOffsets[row_marker * 2];
+            int speed = Angles[row_marker * 2];
             if (speed > maxAngle)
                 maxAngle = speed;
             if (speed < minAngle)
                 minAngle = speed;
     
-            speed = PrimaryOffsets[row_marker * 2 + 1];
+            speed = Angles[row_marker * 2 + 1];
             if (speed > maxAngle)
                 maxAngle = speed;
             if (speed < minAngle)
@@ -1327,7 +1327,7 @@ public sealed class TrackRecorder
                         }
 
                         // MaxGForce and MinGForce get raw smoothed values here, without the
-                        // 1.5 / 80 scaling that AssignLapMinMax uses. Example: cadences 100, 110
+                        // 1.5 / 80 scaling that AssignLapMinMax uses. Example: speeds 100, 110
                         // and 120 give AverageSpeed 110, or 177 with UsesMiles.
                         Snapshot zone = Data.Zones[last];
                         zone.MaxGForce = maxGForce;
@@ -1366,7 +1366,7 @@ public sealed class TrackRecorder
         float maxGForce = 0;
         float minGForce = 0;
 
-        if (LapIndices.Count * 2 != SecondaryOffsets.Count)
+        if (LapIndices.Count * 2 != GForces.Count)
             return false;
 
         if (Data == null)
@@ -1377,12 +1377,12 @@ public sealed class TrackRecorder
 
         for (int row_marker = 0; row_marker < LapIndices.Count; row_marker++)
         {
-            float val = SmoothedOffsets[row_marker * 2] * 1.5f / 80f;
+            float val = SmoothedGForces[row_marker * 2] * 1.5f / 80f;
             if (val > maxGForce)
                 maxGForce = val;
             if (val < minGForce)
                 minGForce = val;
-            val = SmoothedOffsets[row_marker * 2 + 1] * 1.5f / 80f;
+            val = SmoothedGForces[row_marker * 2 + 1] * 1.5f / 80f;
             if (val > maxGForce)
                 maxGForce = val;
             if (val < minGForce)
@@ -1430,7 +1430,7 @@ public sealed class TrackRecorder
     /// </summary>
     public bool SmoothTrack()
     {
-        // Cadences, Flags and Intensities must be at least as long as Xs, because each row is
+        // Speeds, Flags and Intensities must be at least as long as Xs, because each row is
         // tested through IsGoodSample and the distance bound.
         if (Xs.Count < 10)
             return false;
@@ -1484,7 +1484,7 @@ public sealed class TrackRecorder
                     {
                         if (!bad_row)
                             state = 10;
-                        else if (dist <= (Cadences[current_row] * 1.6 * 2.78 * (row_marker - current_row) * 2))
+                        else if (dist <= (Speeds[current_row] * 1.6 * 2.78 * (row_marker - current_row) * 2))
                         {
                             fixup = true;
                             state = 0;
