@@ -293,8 +293,8 @@ internal partial class ControllerBase : ICloneable
     }
 
     /// <summary>
-    /// Sends a request whose data comes as blocks before its answer, and joins the blocks; ReadLength
-    /// follows the bytes received.
+    /// Sends a request whose data comes as blocks before its answer, and joins the blocks;
+    /// ReadLength follows the bytes received.
     /// </summary>
     protected List<byte> ReadBlocks(byte id, byte[] request, int size)
     {

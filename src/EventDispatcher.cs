@@ -3,7 +3,7 @@ public sealed class EventDispatcher
     public MessageHandler StatusHandler;
     public string Label = string.Empty;
     public bool StatusEnabled = true;
-    public bool IsRunning;
+    public bool IsAttached;
     public bool EventsEnabled = true;
     public SessionHandler EventSink;
 

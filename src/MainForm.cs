@@ -3335,7 +3335,8 @@ public sealed partial class MainForm : Form
                         {
                             // The sector text is SplitTime − (CrossingTime − index), in tenths.
                             // Example: CrossingTime 1200, SplitTime 300 and index 1250 give
-                            // 300 − (−50) = 350. A value of -1 makes FormatTime return its placeholder text.
+                            // 300 − (−50) = 350. A value of -1 makes FormatTime return its
+                            // placeholder text.
                             sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].CrossingTime.TotalMilliseconds / 100d) - index;
                             sectorTime = (int)(track.Splits.Laps[lap].Splits[sector].SplitTime.TotalMilliseconds / 100d) - sectorTime;
                         }

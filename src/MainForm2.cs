@@ -1238,10 +1238,10 @@ public sealed partial class MainForm2 : Form
         // SelectedIndex is -1 after the list is cleared, and nothing changes then.
         if (list_portList.SelectedIndex >= 0) {
             m_controller = m_controllers[m_portIndexes[list_portList.SelectedIndex]];
-            // Dispatcher.IsRunning marks a controller whose status handler is already attached, so
+            // Dispatcher.IsAttached marks a controller whose status handler is already attached, so
             // selecting it again adds no second handler.
-            if (!m_controller.Dispatcher.IsRunning) {
-                m_controller.Dispatcher.IsRunning = true;
+            if (!m_controller.Dispatcher.IsAttached) {
+                m_controller.Dispatcher.IsAttached = true;
                 m_controller.Dispatcher.StatusEnabled = true;
                 m_controller.Dispatcher.StatusHandler += new MessageHandler((message, important) => SetStatus(message));
             }
@@ -2655,8 +2655,8 @@ public sealed partial class MainForm2 : Form
             break;
 
         case 6: {
-            // The +1 keeps an empty record from dividing by zero. ReadLength 2000 of Size 3999 shows
-            // 2000 * 100 / 4000 = 50.
+            // The +1 keeps an empty record from dividing by zero. ReadLength 2000 of Size 3999
+            // shows 2000 * 100 / 4000 = 50.
             int percent = m_controller.ReadLength * 100 / (m_controller.Records[m_recordIndex].Size + 1);
             string cellText = string.Concat(m_progressText, percent.ToString(), StringTable.Get(-23629164));
             switch (m_controller.GetStatus()) {
@@ -2703,7 +2703,8 @@ public sealed partial class MainForm2 : Form
                         WriteBinaryFile(string.Concat(dumpDirectory, string.Format(StringTable.Get(-23629115), m_recordIndex + 1)), m_controller.ReadBuffer, m_controller.ReadLength);
                     }
                     LogBytes(m_controller.ReadBuffer);
-                    // Sample data is only the first m_controller.ReadLength bytes of the read buffer.
+                    // Sample data is only the first m_controller.ReadLength bytes of the read
+                    // buffer.
                     parsed = m_recorder.ParseSamples(m_controller.ReadBuffer, m_controller.ReadLength);
                     if (!parsed) {
                         LogText(StringTable.Get(-23629020));

@@ -409,8 +409,8 @@ public sealed partial class TrackLog : ICloneable {
                 Markers = new List<TrackMarker>(8);
             }
             if (line.Contains("[dataheader]")) {
-                // HasMetricHeader ends true only when this same line also holds the metric tag. It later
-                // sets IsMetric and Session.IsActive.
+                // HasMetricHeader ends true only when this same line also holds the metric tag. It
+                // later sets IsMetric and Session.IsActive.
                 HasMetricHeader = false;
                 if (line.Contains("[dataheadermetric]")) {
                     this.HasMetricHeader = true;

@@ -21,7 +21,7 @@ public sealed class TrackRecorder
     public List<int> GForces;
     public List<int> SmoothedGForces;
     public List<int> Speeds;
-    public List<int> Heartrates;
+    public List<int> PeakAngles;
     public List<int> Intensities;
     public List<int> Flags;
     public List<int> LapIndices;
@@ -128,7 +128,7 @@ public sealed class TrackRecorder
         Angles = new List<int>(0);
         GForces = new List<int>(0);
         Speeds = new List<int>(0);
-        Heartrates = new List<int>(0);
+        PeakAngles = new List<int>(0);
         Intensities = new List<int>(0);
         Flags = new List<int>(0);
         LapIndices = new List<int>(0);
@@ -481,7 +481,7 @@ public sealed class TrackRecorder
 
         int gForceA;
         int gForceB;
-        int heartrate;
+        int peakAngle;
         int lapIndex;
 
         double latitude;
@@ -571,12 +571,12 @@ public sealed class TrackRecorder
                     gForceA = 0;
                     gForceB = 0;
                 }
-                heartrate = row[14];
+                peakAngle = row[14];
                 // 0xFF becomes -255, which CorrectAngles treats as no marker.
-                if (heartrate == 0xFF)
-                    heartrate = -255;
+                if (peakAngle == 0xFF)
+                    peakAngle = -255;
                 else
-                    heartrate = heartrate - 80;
+                    peakAngle = peakAngle - 80;
                 // 0xFF becomes 0, meaning no lap marker. Other values become 1-based.
                 lapIndex = row[15];
                 if (lapIndex == 0xFF)
@@ -600,7 +600,7 @@ public sealed class TrackRecorder
                 GForces.Add(gForceB);
                 Speeds.Add(speed);
                 Intensities.Add(intensity);
-                Heartrates.Add(heartrate);
+                PeakAngles.Add(peakAngle);
                 Flags.Add(flag);
                 LapIndices.Add(lapIndex);
 
@@ -751,7 +751,7 @@ public sealed class TrackRecorder
             if (RecordCount == 0)
                 lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], Angles[row_marker * 2], Angles[(row_marker * 2) + 1], SmoothedGForces[row_marker * 2], SmoothedGForces[(row_marker * 2) + 1], Speeds[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], Angles[row_marker * 2], Angles[(row_marker * 2) + 1], SmoothedGForces[row_marker * 2], SmoothedGForces[(row_marker * 2) + 1], Speeds[row_marker], PeakAngles[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -856,7 +856,7 @@ public sealed class TrackRecorder
             if (RecordCount == 0)
                 lapText = "0";
 
-            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], Angles[row_marker * 2], Angles[(row_marker * 2) + 1], SmoothedGForces[row_marker * 2], SmoothedGForces[(row_marker * 2) + 1], Speeds[row_marker], Heartrates[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
+            writer.WriteLine(string.Format(culture, "{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}", Xs[row_marker], Ys[row_marker], Angles[row_marker * 2], Angles[(row_marker * 2) + 1], SmoothedGForces[row_marker * 2], SmoothedGForces[(row_marker * 2) + 1], Speeds[row_marker], PeakAngles[row_marker], Intensities[row_marker], Flags[row_marker], lapText));
         }
 
         writer.WriteLine(";");
@@ -1027,14 +1027,14 @@ public sealed class TrackRecorder
         Angles.CopyTo(tileArray);
 
         // Walks the angles backwards, two per sample, so marker >> 1 is the sample index. A
-        // sample whose heart rate is not -255 marks a peak to match. The inner scan moves the same
+        // sample whose peak angle is not -255 marks a peak to match. The inner scan moves the same
         // marker variable, so a scanned span is not visited again by this loop.
         for (int marker = tileArray.Length - 1; marker > -1; marker--)
         {
-            if (Heartrates[marker >> 1] == -255)
+            if (PeakAngles[marker >> 1] == -255)
                 continue;
 
-            maxValue = Heartrates[marker >> 1];
+            maxValue = PeakAngles[marker >> 1];
             maxPos = 0;
             negPos = marker;
             count = 0;
@@ -1069,7 +1069,7 @@ public sealed class TrackRecorder
                             count = 2;
 
                         // don't grow on the next speed marker
-                        if (Heartrates[marker >> 1] != -255)
+                        if (PeakAngles[marker >> 1] != -255)
                         {
                             // Stepping forward by two here and back by one below leaves marker one
                             // ahead. The outer loop then still reaches the marked sample.
